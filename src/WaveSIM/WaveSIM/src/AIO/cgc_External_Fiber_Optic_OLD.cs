@@ -1,0 +1,1853 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using Rhino;
+using Rhino.Geometry;
+using Canopy;
+using App.Resources;
+using App.Surfaces;
+using Rhino.Geometry.Intersect;
+using Rhino.Input.Custom;
+using Rhino.Commands;
+using Rhino.Geometry.Collections;
+using nativeUnrolligClassses;
+
+namespace App.Caching
+{
+    public class SectionModel : CurveHelper
+    {
+        readonly ChannelData source;
+
+        Brep solid = null;
+        bool isBuilt = false;
+        bool hasError;
+
+        List<Brep> breps = new List<Brep>();
+        public double Margin = 15.0;
+
+        CurvePageCache settings = null;
+        List<CircleCurveDriver> sections = new List<CircleCurveDriver>();
+        bool isCapped;
+        Curve topCurve = null;
+        Curve bottomCurve = null;
+        Curve sideCurve = null;
+        List<PolylineCurve> polylineGuides = new List<PolylineCurve>();
+        List<Curve> guideCurves = new List<Curve>();
+        List<PolylineCurve> polylineOutlines = new List<PolylineCurve>();
+        List<Curve> outlineCurves = new List<Curve>();
+
+        Transform projection = Transform.PlanarProjection( Plane.WorldXY );
+        bool isProjected = false;
+
+        List<Curve> constraintCurves = new List<Curve>();
+
+        List<Curve> profileCurves = new List<Curve>();
+        int profileIndex;
+
+        List<Curve> topSections = new List<Curve>();
+        List<Curve> bottomSections = new List<Curve>();
+        RibBuilder loft;
+        bool isFinal = false;
+
+        List<Curve> connectors = new List<Curve>();
+
+        List<double> parameters = new List<double>();
+        List<double> offsets = new List<double>();
+
+        List<Point3d> points = new List<Point3d>();
+        List<string> labels = new List<string>();
+        Point3d? startPoint = null;
+        Point3d? endPoint = null;
+        List<Point3d> anchorPoints = new List<Point3d>();
+        List<Point3d> extraPoints = new List<Point3d>();
+
+        List<Curve> leftCurves = new List<Curve>();
+        List<Curve> rightCurves = new List<Curve>();
+
+        List<double> angles = new List<double>();
+        double spacing;
+        double scale = 0.0;
+        double offset = 0.0;
+        double thickness = 0.0;
+        int rows = 0;
+        int columns = 0;
+        int layers = 0;
+        List<Point3d> corners = new List<Point3d>();
+        bool isMirrored = false;
+        double height = 1000.0;
+        string prefix = StringTable2.GetString102();
+        Curve path = null;
+
+        #region properties
+
+        public ChannelData Source { get { return source; } }
+        public List<Brep> Breps { get { return breps; } set { breps = value; } }
+        public Brep Solid { get { return solid; } set { solid = value; } }
+        public bool IsBuilt { get { return isBuilt; } private set { isBuilt = value; } }
+        bool HasError { get { return hasError; } set { hasError = value; } }
+        public CurvePageCache Settings { get { return settings; } set { settings = value; } }
+        public List<CircleCurveDriver> Sections { get { return sections; } private set { sections = value; } }
+        public bool IsCapped { get { return isCapped; } private set { isCapped = value; } }
+        public Curve TopCurve { get { return topCurve; } private set { topCurve = value; } }
+        public Curve BottomCurve { get { return bottomCurve; } private set { bottomCurve = value; } }
+        public Curve SideCurve { get { return sideCurve; } private set { sideCurve = value; } }
+        public List<PolylineCurve> PolylineGuides { get { return polylineGuides; } private set { polylineGuides = value; } }
+        public List<Curve> GuideCurves { get { return guideCurves; } private set { guideCurves = value; } }
+        public List<PolylineCurve> PolylineOutlines { get { return polylineOutlines; } private set { polylineOutlines = value; } }
+        public List<Curve> OutlineCurves { get { return outlineCurves; } private set { outlineCurves = value; } }
+        public Transform Projection { get { return projection; } private set { projection = value; } }
+        public bool IsProjected { get { return isProjected; } private set { isProjected = value; } }
+        public List<Curve> ConstraintCurves { get { return constraintCurves; } private set { constraintCurves = value; } }
+        public List<Curve> ProfileCurves { get { return profileCurves; } private set { profileCurves = value; } }
+        public int ProfileIndex { get { return profileIndex; } private set { profileIndex = value; } }
+        public List<Curve> TopSections { get { return topSections; } set { topSections = value; } }
+        public List<Curve> BottomSections { get { return bottomSections; } set { bottomSections = value; } }
+        public RibBuilder Loft { get { return loft; } private set { loft = value; } }
+        public bool IsFinal { get { return isFinal; } set { isFinal = value; } }
+        public List<double> Parameters { get { return parameters; } set { parameters = value; } }
+        public List<double> Offsets { get { return offsets; } set { offsets = value; } }
+        public List<Point3d> Points { get { return points; } set { points = value; } }
+        public List<string> Labels { get { return labels; } private set { labels = value; } }
+        public List<Curve> Connectors { get { return connectors; } set { connectors = value; } }
+        public Point3d? StartPoint { get { return startPoint; } set { startPoint = value; } }
+        public Point3d? EndPoint { get { return endPoint; } set { endPoint = value; } }
+        public List<Point3d> AnchorPoints { get { return anchorPoints; } set { anchorPoints = value; } }
+        public List<Point3d> ExtraPoints { get { return extraPoints; } set { extraPoints = value; } }
+        public List<Curve> LeftCurves { get { return leftCurves; } private set { leftCurves = value; } }
+        public List<Curve> RightCurves { get { return rightCurves; } private set { rightCurves = value; } }
+        public List<double> Angles { get { return angles; } private set { angles = value; } }
+        public double Spacing { get { return spacing; } private set { spacing = value; } }
+        public double Scale { get { return scale; } set { scale = value; } }
+        public double Offset { get { return offset; } set { offset = value; } }
+        public double Thickness { get { return thickness; } set { thickness = value; } }
+        public int Rows { get { return rows; } set { rows = value; } }
+        public int Columns { get { return columns; } set { columns = value; } }
+        public int Layers { get { return layers; } set { layers = value; } }
+        public List<Point3d> Corners { get { return corners; } set { corners = value; } }
+        public bool IsMirrored { get { return isMirrored; } set { isMirrored = value; } }
+        public double Height { get { return height; } set { height = value; } }
+        public string Prefix { get { return prefix; } set { prefix = value; } }
+        public Curve Path { get { return path; } set { path = value; } }
+
+        #endregion
+
+        #region ctr
+
+        public SectionModel( CurvePageCache pageCache, ChannelData channel, Curve top, Curve bottom, List<CircleCurveDriver> drivers )
+        {
+            Settings = pageCache;
+            source = channel;
+            Sections = drivers;
+            Parameters = new List<double>( channel.Tops );
+            Angles = new List<double>( channel.Bottoms );
+            Offsets = new List<double>( channel.Centers );
+            if( bottom != null && top != null )
+            {
+                BottomCurve = bottom.DuplicateCurve();
+                TopCurve = top.DuplicateCurve();
+
+                IsCapped = true;
+            }
+            else
+            {
+                IsCapped = false;
+            }
+
+            IsBuilt = true;
+        }
+
+        public SectionModel() { }
+        #endregion
+
+        #region مراحل
+        public void Rebuild()
+        {
+            PolylineGuides = new List<PolylineCurve>();
+            GuideCurves = new List<Curve>();
+            PolylineOutlines = new List<PolylineCurve>();
+            OutlineCurves = new List<Curve>();
+
+            double d = Height;
+
+            if( LoadCurves( d ) )
+            {
+                if( GuideCurves.Count + OutlineCurves.Count > 0 )
+                {
+                    IsFinal = true;
+
+                }
+                TopCurve.Translate( 0, d, 0 );
+                BottomCurve.Translate( 0, d, 0 );
+
+
+                if( Path != null )
+                {
+                    FitToPath();
+                }
+
+                if( !IsMirrored )
+                {
+                    AddBrepsToLayer( Color.White, Prefix + StringTable2.GetString701(), StringTable2.GetString702(), new List<Curve>() { TopCurve }, Prefix + StringTable2.GetString483(), -1 );
+                    AddBrepsToLayer( Color.White, Prefix + StringTable2.GetString703(), StringTable2.GetString702(), new List<Curve>() { BottomCurve }, Prefix + StringTable2.GetString483(), -1 );
+                }
+
+                List<CircleSectionComponent> points = BuildComponents();
+                RibBuilder helpingHand = new RibBuilder( points, Sections, ConstraintCurves, Corners );
+                helpingHand.IsHidden = IsMirrored;
+                helpingHand.UpperBound = Height;
+                helpingHand.LabelPrefix = Prefix;
+                helpingHand.Prepare();
+
+                Brep unrollSrc = LoftProfiles();
+                Brep src = null;
+                if( unrollSrc != null )
+                {
+                    src = CutSegment( unrollSrc, helpingHand.ResultBreps, TopCurve );
+                }
+
+                helpingHand.CombinedBrep = src;
+
+                helpingHand.RibPoints = ExtraPoints;
+                helpingHand.AuxPoints = AnchorPoints;
+                Breps = helpingHand.BuildOutput();
+                LeftCurves = new List<Curve>( helpingHand.BaseLines );
+                RightCurves = new List<Curve>( helpingHand.MidLines );
+
+
+                Points = ComputePoints( Parameters, Angles );
+
+
+
+                {
+                    if( Breps.Count == points.Count - 1 )
+                    {
+                        for( int i = 0; i < Breps.Count; i++ )
+                        {
+                            bool loopStart = points[ i ].IsTrimmed;
+                            bool loopEnd = points[ i + 1 ].IsTrimmed;
+                            Brep b = Breps[ i ].DuplicateBrep();
+                            b.UserDictionary.Set( StringTable2.GetString492(), loopStart && loopEnd );
+                            Breps[ i ] = b;
+                        }
+                    }
+                }
+
+                Brep unrolledSegmentsNotInSegmentCalculation = helpingHand.ExtraBrep;
+                TopSections = helpingHand.MidLines;
+                BottomSections = helpingHand.BaseLines;
+                Loft = helpingHand;
+
+                if( unrolledSegmentsNotInSegmentCalculation != null )
+                {
+                    Solid = unrolledSegmentsNotInSegmentCalculation;
+                }
+
+                ExtraPoints = helpingHand.RibPoints;
+
+                AnchorPoints = helpingHand.AuxPoints;
+
+
+
+            }
+            else
+            {
+                HasError = true;
+            }
+        }
+
+        List<Point3d> ComputePoints( List<double> von, List<double> length )
+        {
+            List<Point3d> pts = new List<Point3d>();
+            List<string> names = new List<string>();
+            List<string> tempNames = Source.Labels;
+
+            Curve sensorsLocationsCurve = null;
+
+            if( LeftCurves.Count > 0 )
+            {
+                Curve[] cs = Curve.JoinCurves( LeftCurves );
+
+                if( cs.Length > 0 )
+                {
+                    sensorsLocationsCurve = cs[ 0 ];
+                }
+            }
+
+            if( RightCurves.Count > 0 )
+            {
+                Point3d p = new Point3d();
+                Curve nsh = RightCurves[ RightCurves.Count - 1 ];
+
+                {
+                    if( nsh.PointAtEnd.Y > nsh.PointAtStart.Y )
+                    {
+                        p = nsh.PointAtEnd;
+                    }
+                    else
+                    {
+                        p = nsh.PointAtStart;
+                    }
+
+
+                }
+                Point3d start = FindStartPoint( p );
+
+                EndPoint = p;
+                StartPoint = start;
+
+
+                double fullLength = p.DistanceTo( start );
+                Spacing = Math.Round( fullLength, 2 );
+                Vector3d dir = p - start;
+                Curve[] c = Curve.JoinCurves( RightCurves );
+
+                if( c.Length > 0 )
+                {
+                    Curve crvCrawl = c[ 0 ];
+
+
+                    dir.Unitize();
+                    if( fullLength > 0 && von.Count == length.Count )
+                    {
+                        for( int i = 0; i < von.Count; i++ )
+                        {
+                            if( von[ i ] == 0 )
+                            {
+                                continue;
+                            }
+                            string name = tempNames != null && i < tempNames.Count
+                                ? tempNames[ i ]
+                                : StringTable2.GetString102();
+
+                            double fc = von[ i ];
+
+
+
+                            Point3d pst = start + dir * fc;
+                            double pt;
+                            crvCrawl.ClosestPoint( pst, out pt );
+                            Point3d ptOnLine = crvCrawl.PointAt( pt );
+
+                            double middle = 0;
+                            Point3d? middlePt = null;
+
+                            if( i < Offsets.Count && Offsets[ i ] != 0 )
+                            {
+                                middle = Offsets[ i ];
+                                Point3d middleZero = IntersectCircleWithCurve( ptOnLine, middle, crvCrawl );
+
+
+                                if( middleZero != new Point3d() )
+                                {
+                                    if( length[ i ] != 0 )
+                                    {
+                                        middleZero = RotateAroundCurve( middleZero, length[ i ], crvCrawl, sensorsLocationsCurve );
+                                    }
+                                    pts.Add( middleZero );
+                                    names.Add( name );
+                                    middlePt = middleZero;
+                                }
+                            }
+
+                            {
+                                if( length[ i ] != 0 )
+                                {
+                                    ptOnLine = RotateAroundCurve( ptOnLine, length[ i ], crvCrawl, sensorsLocationsCurve );
+                                }
+                                pts.Add( ptOnLine );
+                                names.Add( name );
+
+                                if( middlePt.HasValue )
+                                {
+                                    Connectors.AddRange( BuildBridgeCurves( ptOnLine, middlePt.Value ) );
+                                }
+                            }
+                        }
+                    }
+                }
+
+            }
+
+            Labels = names;
+
+            return pts;
+        }
+
+        static List<Curve> BuildBridgeCurves( Point3d rds, Point3d endcrds )
+        {
+            List<Curve> fiberCoverLines = new List<Curve>();
+
+
+            double alturaCalha = 60.0;
+
+            double comprimentoCaboFibra = Math.Min( 10, Math.Min( alturaCalha, rds.DistanceTo( endcrds ) ) * 0.3 );
+
+            Vector3d dir = endcrds - rds;
+
+            dir.Unitize();
+            Vector3d up = -Vector3d.ZAxis;
+
+            Point3d AlturaCaloha = rds + up * alturaCalha;
+            Point3d AlturaCalohaEnd = endcrds + up * alturaCalha;
+
+
+
+            fiberCoverLines.Add( new LineCurve( rds, AlturaCaloha - up * comprimentoCaboFibra ) );
+
+            Point3d arc1start = AlturaCaloha - up * comprimentoCaboFibra;
+            Point3d arc1end = AlturaCaloha + dir * comprimentoCaboFibra;
+            Point3d arc1mid = AlturaCaloha + (-up + dir) * (comprimentoCaboFibra * 0.55);
+
+            fiberCoverLines.Add( new ArcCurve( new Arc( arc1start, arc1mid, arc1end ) ) );
+
+            fiberCoverLines.Add( new LineCurve( arc1end, AlturaCalohaEnd - dir * comprimentoCaboFibra ) );
+
+            Point3d arc2start = AlturaCalohaEnd - dir * comprimentoCaboFibra;
+            Point3d arc2end = AlturaCalohaEnd - up * comprimentoCaboFibra;
+            Point3d arc2mid = AlturaCalohaEnd + (-up - dir) * (comprimentoCaboFibra * 0.55);
+
+            fiberCoverLines.Add( new ArcCurve( new Arc( arc2start, arc2mid, arc2end ) ) );
+
+            fiberCoverLines.Add( new LineCurve( arc2end, endcrds ) );
+
+            return fiberCoverLines;
+        }
+
+
+        Point3d RotateAroundCurve( Point3d smartstrPKT, double length, Curve constraintCurve, Curve Ziel )
+        {
+            bool loopCalled = false;
+            Point3d itog = new Point3d( smartstrPKT );
+            if( Ziel == null )
+                return itog;
+
+            double t;
+            constraintCurve.ClosestPoint( smartstrPKT, out t );
+            Vector3d tangent = constraintCurve.TangentAt( t );
+            tangent.Unitize();
+
+            Vector3d perpendicular = new Vector3d( tangent );
+            perpendicular.Rotate( Rhino.RhinoMath.ToRadians( 90 ), new Vector3d( 1, 0, 0 ) );
+
+
+            Point3d outZackCurveStart = IntersectCurveWithRay( Ziel, smartstrPKT, perpendicular, 1 );
+            if( outZackCurveStart != new Point3d() )
+            {
+                loopCalled = true;
+                Point3d mid = smartstrPKT + (outZackCurveStart - smartstrPKT) / 2;
+                Vector3d dir = tangent;
+
+                itog.Transform( Transform.Rotation( length / RadiansToDegrees, dir, mid ) );
+            }
+
+            if( !loopCalled )
+            {
+                throw new Exception( StringTable2.GetString704() );
+            }
+
+            return itog;
+        }
+
+        Point3d FindStartPoint( Point3d dart )
+        {
+            Point3d itog = new Point3d();
+
+
+            Point3d cpjbLocalZero = new Point3d();
+            Point3d weirLocal = new Point3d();
+
+            if( Sections.Count > 0 )
+            {
+
+
+
+                Curve seeLine = TrimAtSection( RightCurves[ 0 ], Sections[ 0 ].Path.DuplicateCurve() );
+                RightCurves[ 0 ] = seeLine;
+
+
+                Line l = new Line( Sections[ 0 ].BaseCircle.Center, Sections[ 0 ].BaseCircle.Center + new Vector3d( 0, -1000, 0 ) );
+
+                CurveIntersections cisworldzx = Intersection.CurveCurve( l.ToNurbsCurve(), Sections[ 0 ].Path, 0.01, 0.01 );
+
+
+
+                List<Point3d> mate = new List<Point3d>();
+
+                foreach( IntersectionEvent x in cisworldzx )
+                {
+                    if( x.IsPoint )
+                    {
+                        mate.Add( x.PointA );
+
+                    }
+                }
+
+                if( mate.Count > 0 )
+                {
+                    mate.Sort( ( Point3d p1, Point3d p2 ) => p1.Y.CompareTo( p2.Y ) );
+                    cpjbLocalZero = mate[ 0 ];
+
+                    {
+                        Vector3d dring = new Vector3d( 0, 0, -1 );
+
+
+                        double radius = Sections[ 0 ].BaseCircle.Center.DistanceTo( dart );
+
+
+                        Circle circleXYatpqrt = new Circle( Plane.WorldYZ, dart, radius );
+
+
+
+                        CurveIntersections cisTemp = Intersection.CurveCurve( circleXYatpqrt.ToNurbsCurve(), Sections[ 0 ].BaseCircle.ToNurbsCurve(), 0.01, 0.01 );
+
+                        List<Point3d> interPoints = new List<Point3d>();
+
+                        foreach( var x in cisTemp )
+                        {
+                            if( x.IsPoint )
+                            {
+                                interPoints.Add( x.PointA );
+
+                            }
+                        }
+
+                        if( interPoints.Count > 0 )
+                        {
+                            interPoints.Sort( ( Point3d p1, Point3d p2 ) => p1.Z.CompareTo( p2.Z ) );
+                            Point3d firstPoint = interPoints[ 0 ];
+                            Vector3d dir = firstPoint - dart;
+                            dir.Unitize();
+
+
+
+
+                            bool worked;
+                            Point3d point = TryLineIntersectionPoint( firstPoint, dir, cpjbLocalZero, dring, out worked );
+
+
+
+                            if( worked && point.IsValid )
+                            {
+                                weirLocal = point;
+                            }
+                            else
+                            {
+                                weirLocal = cpjbLocalZero;
+                            }
+
+
+                        }
+                    }
+                }
+
+                itog = weirLocal;
+            }
+
+            return itog;
+        }
+
+        Point3d IntersectCircleWithCurve( Point3d center, double radius, Curve curve )
+        {
+            Point3d result = new Point3d();
+            Plane plane = new Plane( center, Vector3d.XAxis );
+            Circle circle = new Circle( plane, center, radius );
+            List<Point3d> hits = new List<Point3d>();
+
+            foreach( IntersectionEvent x in Intersection.CurveCurve( curve, circle.ToNurbsCurve(), 0.1, 0.1 ) )
+            {
+                if( x.IsPoint )
+                {
+                    hits.Add( x.PointA );
+                }
+            }
+
+            if( hits.Count == 1 )
+            {
+                result = hits[ 0 ];
+            }
+            else if( hits.Count > 1 )
+            {
+                hits.Sort( ( Point3d p1, Point3d p2 ) => p2.Y.CompareTo( p1.Y ) );
+                result = hits[ 0 ];
+            }
+
+            return result;
+        }
+
+
+        Brep CutSegment( Brep segment, List<Brep> tube, Curve Schnittkurve )
+        {
+            Brep sesemint = null;
+            List<Curve> vyrtyX = new List<Curve>();
+
+            for( int i = 0; i < tube.Count; i++ )
+            {
+                if( Intersection.BrepBrep( segment, tube[ i ], 0.1, out Curve[] tempCurves, out Point3d[] tempPoints ) )
+                {
+                    foreach( Curve temp in tempCurves )
+                    {
+                        vyrtyX.Add( temp );
+                    }
+                }
+            }
+
+            if( vyrtyX.Count > 0 )
+            {
+                Curve[] joinedCurves = Curve.JoinCurves( vyrtyX.ToArray() );
+
+                CollectAnchorPoints( joinedCurves );
+
+
+                List<Brep> split = new List<Brep>( segment.Split( joinedCurves, 0.1 ) );
+                Brep bigBrep = new Brep();
+
+                double tempy = double.MinValue;
+                int temp = -1;
+                for( int i = 0; i < split.Count; i++ )
+                {
+                    BoundingBox boundingBox = split[ i ].GetBoundingBox( true );
+                    if( boundingBox.Center.Y > tempy )
+                    {
+                        tempy = boundingBox.Center.Y;
+                        temp = i;
+                    }
+                }
+
+
+                if( temp != -1 )
+                {
+                    bigBrep = split[ temp ];
+                }
+
+                if( Schnittkurve != null && bigBrep != null )
+                {
+                    List<Curve> curveList = new List<Curve>();
+
+                    var rashu = Transform.PlanarProjection( Plane.WorldXY );
+                    Schnittkurve.Transform( rashu );
+
+                    curveList.Add( Schnittkurve );
+
+
+                    double minY = double.MaxValue;
+                    int index = -1;
+                    Brep[] split2 = bigBrep.Split( curveList, 0.1 );
+                    CollectProfileIntersections( Schnittkurve );
+
+                    for( int i = 0; i < split2.Length; i++ )
+                    {
+                        BoundingBox boundingBox = split2[ i ].GetBoundingBox( true );
+                        if( boundingBox.Center.Y < minY )
+                        {
+                            minY = boundingBox.Center.Y;
+                            index = i;
+                        }
+                    }
+
+                    if( index != -1 )
+                    {
+                        sesemint = split2[ index ];
+                    }
+
+                }
+            }
+
+            return sesemint;
+        }
+
+        void CollectProfileIntersections( Curve curve )
+        {
+            ExtraPoints = new List<Point3d>();
+
+            if( ProfileCurves.Count > 1 )
+            {
+                Point3d first = new Point3d();
+                Point3d second = new Point3d();
+
+
+                Curve wseriCurveFirst = ProfileCurves[ 0 ].DuplicateCurve();
+                Curve wseriCurveEnd = ProfileCurves[ 1 ].DuplicateCurve();
+
+
+                wseriCurveFirst = wseriCurveFirst.Extend( CurveEnd.Both, 300, CurveExtensionStyle.Line );
+                wseriCurveEnd = wseriCurveEnd.Extend( CurveEnd.Both, 300, CurveExtensionStyle.Line );
+
+
+                CurveIntersections wsentin1 = Intersection.CurveCurve( curve, wseriCurveFirst, 0.5, 0.5 );
+
+                List<Point3d> wsernat = new List<Point3d>();
+
+                foreach( var z in wsentin1 )
+                {
+                    if( z.IsPoint )
+                    {
+                        wsernat.Add( z.PointA );
+                    }
+                }
+                if( wsernat.Count > 0 )
+                {
+                    first = wsernat[ 0 ];
+                }
+
+
+                CurveIntersections wsentin11 = Intersection.CurveCurve( curve, wseriCurveEnd, 0.5, 0.5 );
+                List<Point3d> wsernescht = new List<Point3d>();
+
+                foreach( var z in wsentin11 )
+                {
+                    if( z.IsPoint )
+                    {
+                        wsernescht.Add( z.PointA );
+                    }
+                }
+                if( wsernescht.Count > 0 )
+                {
+                    second = wsernescht[ 0 ];
+                }
+
+                ExtraPoints.Add( first );
+                ExtraPoints.Add( second );
+            }
+        }
+        void CollectAnchorPoints( Curve[] curve )
+        {
+            List<Curve> curveList = new List<Curve>( curve );
+
+
+
+            AnchorPoints = new List<Point3d>();
+
+            if( curveList.Count > 0 )
+            {
+
+                curveList.Sort( ( Curve curve1, Curve curve2 ) => curve2.PointAtNormalizedLength( 0.5 ).Y.CompareTo( curve1.PointAtNormalizedLength( 0.5 ).Y ) );
+
+
+                Curve first = curveList[ 0 ];
+
+
+
+
+
+
+                Point3d one = first.PointAtStart;
+                Point3d two = first.PointAtEnd;
+
+                if( one.X > two.X )
+                {
+                    Point3d tmp = one;
+                    one = two;
+                    two = tmp;
+                }
+
+                AnchorPoints.Add( one );
+                AnchorPoints.Add( two );
+            }
+        }
+
+        Brep LoftProfiles()
+        {
+            Brep result = null;
+            if( ProfileIndex == 2 )
+            {
+                List<Curve> curves = new List<Curve>();
+                for( int i = 0; i < ProfileCurves.Count; i++ )
+                {
+                    Curve profile = ProfileCurves[ i ];
+                    if( profile.PointAtStart.Y > profile.PointAtEnd.Y )
+                    {
+                        profile.Reverse();
+                    }
+                    profile = profile.Extend( CurveEnd.Both, 500, CurveExtensionStyle.Line );
+                    curves.Add( profile );
+                }
+
+                Utility.Loft( curves, out List<Brep> lofts );
+                if( lofts.Count == 1 )
+                {
+                    result = lofts[ 0 ];
+                }
+            }
+            return result;
+        }
+
+        List<CircleSectionComponent> BuildComponents()
+        {
+            List<CircleSectionComponent> components = new List<CircleSectionComponent>();
+            SeamDimensioner seams = new SeamDimensioner( Margin );
+            seams.IsMirrored = IsMirrored;
+            seams.Prefix = Prefix;
+            seams.GuideCurves = GuideCurves;
+            seams.OutlineCurves = OutlineCurves;
+            seams.PolylineGuides = PolylineGuides;
+            seams.PolylineOutlines = PolylineOutlines;
+            seams.ConstraintCurves = ConstraintCurves;
+            List<PointVectorState> states = seams.BuildSegments();
+            Corners = new List<Point3d>( seams.Corners );
+
+            Vector3d previousDir = new Vector3d( 0, 0, 0 );
+            Vector3d nextDir = new Vector3d( 0, 0, 0 );
+            for( int i = 0; i < states.Count; i++ )
+            {
+                PointVectorState state = states[ i ];
+                if( i != 0 )
+                {
+                    previousDir = states[ i - 1 ].ClosestPoint - states[ i ].ClosestPoint;
+                    previousDir.Unitize();
+                }
+                if( i != states.Count - 1 )
+                {
+                    nextDir = states[ i + 1 ].ClosestPoint - states[ i ].ClosestPoint;
+                    nextDir.Unitize();
+                }
+
+                if( state.IsSnapped )
+                {
+                    double width = state.SecondPoint.DistanceTo( state.ClosestPoint );
+                    Point3d mid = state.ClosestPoint + (state.SecondPoint - state.ClosestPoint) / 2;
+                    state.Direction = state.ClosestPoint - state.SecondPoint;
+                    state.Direction.Unitize();
+                    CircleSectionComponent component = CreateComponent( state, width, mid, previousDir, nextDir );
+                    components.Add( component );
+                }
+            }
+            return components;
+        }
+
+        CircleSectionComponent CreateComponent( PointVectorState state, double width, Point3d mid, Vector3d previousDir, Vector3d nextDir )
+        {
+            bool enabled = state.IsEnabled;
+            Point3d second = state.SecondPoint;
+            Vector3d direction = state.Direction;
+            CircleSectionComponent component = new CircleSectionComponent();
+            component.IsTrimmed = enabled;
+            component.StartPoint = second;
+            component.EndPoint = mid;
+            component.Radius = width;
+            Vector3d normal = new Vector3d( direction );
+            normal.Rotate( Math.PI / 2, new Vector3d( 0, 0, 1 ) );
+            Plane plane = new Plane( mid, normal );
+            Circle circle = new Circle( plane, mid, component.Radius / 2 );
+            component.Circle = circle;
+            component.StartDirection = new Vector3d( previousDir );
+            component.EndDirection = new Vector3d( nextDir );
+            return component;
+        }
+
+        void FitToPath()
+        {
+            if( Path == null || TopCurve == null )
+            {
+                return;
+            }
+
+            Point3d pathStart = Path.PointAtStart;
+            Point3d pathEnd = Path.PointAtEnd;
+            Point3d topStart = TopCurve.PointAtStart;
+            Point3d topEnd = TopCurve.PointAtEnd;
+            double pathLength = pathStart.DistanceTo( pathEnd );
+            if( pathLength < 1e-06 )
+            {
+                return;
+            }
+
+            double factor = topStart.DistanceTo( topEnd ) / pathLength;
+            Transform scaling = Transform.Scale( pathStart, factor );
+            Transform xform = Transform.Translation( topStart - pathStart ) * scaling;
+
+            foreach( PolylineCurve crv in PolylineGuides )
+            {
+                crv.Transform( xform );
+            }
+            foreach( PolylineCurve crv in PolylineOutlines )
+            {
+                crv.Transform( xform );
+            }
+            foreach( Curve crv in GuideCurves )
+            {
+                crv.Transform( xform );
+            }
+            foreach( Curve crv in OutlineCurves )
+            {
+                crv.Transform( xform );
+            }
+            foreach( Curve crv in ConstraintCurves )
+            {
+                crv.Transform( xform );
+            }
+            foreach( Curve crv in ProfileCurves )
+            {
+                crv.Transform( xform );
+            }
+        }
+
+        bool LoadCurves( double shiftY )
+        {
+            if( TopCurve == null )
+            {
+                return false;
+            }
+
+            foreach( PolylineCurve crv in Settings.GuidePolylines )
+            {
+                if( crv != null )
+                {
+                    PolylineCurve copy = new PolylineCurve( crv );
+                    copy.Translate( 0, shiftY, 0 );
+                    copy.Transform( Projection );
+                    PolylineGuides.Add( copy );
+                }
+            }
+            if( PolylineGuides.Count > 0 )
+            {
+                PolylineGuides.Sort( ( PolylineCurve c1, PolylineCurve c2 ) => c1.PointAtNormalizedLength( 0.5 ).X.CompareTo( c2.PointAtNormalizedLength( 0.5 ).X ) );
+            }
+
+            foreach( Curve crv in Settings.GuideCurves )
+            {
+                if( crv != null )
+                {
+                    Curve copy = crv.DuplicateCurve();
+                    copy.Translate( 0, shiftY, 0 );
+                    copy.Transform( Projection );
+                    GuideCurves.Add( copy );
+                }
+            }
+            if( GuideCurves.Count > 0 )
+            {
+                GuideCurves.Sort( ( Curve c1, Curve c2 ) => c1.PointAtNormalizedLength( 0.5 ).X.CompareTo( c2.PointAtNormalizedLength( 0.5 ).X ) );
+            }
+
+            foreach( PolylineCurve crv in Settings.OutlinePolylines )
+            {
+                if( crv != null )
+                {
+                    PolylineCurve copy = new PolylineCurve( crv );
+                    copy.Translate( 0, shiftY, 0 );
+                    copy.Transform( Projection );
+                    PolylineOutlines.Add( copy );
+                }
+            }
+            if( PolylineOutlines.Count > 0 )
+            {
+                PolylineOutlines.Sort( ( PolylineCurve c1, PolylineCurve c2 ) => c1.PointAtNormalizedLength( 0.5 ).X.CompareTo( c2.PointAtNormalizedLength( 0.5 ).X ) );
+            }
+
+            foreach( Curve crv in Settings.OutlineCurves )
+            {
+                if( crv != null )
+                {
+                    Curve copy = crv.DuplicateCurve();
+                    copy.Translate( 0, shiftY, 0 );
+                    copy.Transform( Projection );
+                    OutlineCurves.Add( copy );
+                }
+            }
+            if( OutlineCurves.Count > 0 )
+            {
+                OutlineCurves.Sort( ( Curve c1, Curve c2 ) => c1.PointAtNormalizedLength( 0.5 ).X.CompareTo( c2.PointAtNormalizedLength( 0.5 ).X ) );
+            }
+
+            IsProjected = false;
+            foreach( Curve crv in Settings.ConstraintCurves )
+            {
+                if( crv != null )
+                {
+                    Curve copy = crv.DuplicateCurve();
+                    copy.Translate( 0, shiftY, 0 );
+                    IsProjected = true;
+                    ConstraintCurves.Add( copy );
+                }
+            }
+            if( ConstraintCurves.Count > 0 )
+            {
+                ConstraintCurves.Sort( ( Curve c1, Curve c2 ) => c1.PointAtNormalizedLength( 0.5 ).X.CompareTo( c2.PointAtNormalizedLength( 0.5 ).X ) );
+            }
+
+            ProfileIndex = 0;
+            foreach( Curve crv in Settings.GetProfileCurves() )
+            {
+                if( crv != null )
+                {
+                    Curve copy = crv.DuplicateCurve();
+                    copy.Translate( 0, shiftY, 0 );
+                    ProfileIndex = ProfileIndex + 1;
+                    ProfileCurves.Add( copy );
+                }
+            }
+            ProfileCurves.Sort( ( Curve c1, Curve c2 ) => c1.PointAtNormalizedLength( 0.5 ).X.CompareTo( c2.PointAtNormalizedLength( 0.5 ).X ) );
+
+            int guideCount = GuideCurves.Count + PolylineGuides.Count;
+            int outlineCount = PolylineOutlines.Count + OutlineCurves.Count;
+            if( guideCount > 0 && outlineCount > 0 )
+            {
+                return true;
+            }
+            return false;
+        }
+
+        Curve TrimAtSection( Curve curve, Curve section )
+        {
+            Curve result = curve.DuplicateCurve();
+            if( section != null )
+            {
+                Transform projectionYZ = Transform.PlanarProjection( new Plane( result.PointAtStart, Plane.WorldYZ.Normal ) );
+                result.Transform( projectionYZ );
+                section.Transform( projectionYZ );
+                CurveIntersections events = Intersection.CurveCurve( section, result, 0.01, 0.01 );
+                List<Point3d> hits = new List<Point3d>();
+                foreach( IntersectionEvent x in events )
+                {
+                    if( x.IsPoint )
+                    {
+                        hits.Add( x.PointA );
+                    }
+                }
+
+                if( hits.Count > 0 )
+                {
+                    Point3d hit = hits[ 0 ];
+                    double t;
+                    result.ClosestPoint( hit, out t );
+                    List<Curve> pieces = new List<Curve>( result.Split( t ) );
+                    pieces.Sort( ( Curve c1, Curve c2 ) => c2.PointAtNormalizedLength( 0.5 ).Y.CompareTo( c1.PointAtNormalizedLength( 0.5 ).Y ) );
+                    result = pieces[ 0 ];
+                }
+            }
+            return result;
+        }
+
+
+        public List<SectionProfile> BuildSectionObjects( CanopyModel model )
+        {
+            List<SectionProfile> blocks = new List<SectionProfile>();
+
+            List<Curve> secondaryUnrolledX = new List<Curve>( BottomSections );
+            List<Curve> secondaryUnrolledY = new List<Curve>( TopSections );
+
+            if( secondaryUnrolledY.Count > 0 )
+            {
+                Curve tmp = secondaryUnrolledY[ 0 ].Extend( CurveEnd.Both, 500, CurveExtensionStyle.Line );
+                secondaryUnrolledY[ 0 ] = tmp;
+            }
+
+            if( secondaryUnrolledX.Count > 0 )
+            {
+                Curve tmp = secondaryUnrolledX[ 0 ].Extend( CurveEnd.Both, 500, CurveExtensionStyle.Line );
+                secondaryUnrolledX[ 0 ] = tmp;
+            }
+
+            List<Brep> kobjInOutCut = new List<Brep>( Breps );
+
+
+
+            if( kobjInOutCut.Count == secondaryUnrolledX.Count && secondaryUnrolledX.Count == secondaryUnrolledY.Count )
+            {
+                for( int id = 0; id < kobjInOutCut.Count; id++ )
+                {
+                    SectionProfile data = new SectionProfile( kobjInOutCut[ id ], id == 0, id == kobjInOutCut.Count - 1, secondaryUnrolledX[ id ].DuplicateCurve() );
+                    bool result;
+                    kobjInOutCut[ id ].UserDictionary.TryGetBool( StringTable2.GetString492(), out result );
+                    data.IsFlipped = result;
+                    Curve zue = secondaryUnrolledY[ id ].DuplicateCurve();
+
+                    zue = zue.Trim( CurveEnd.Both, 0.1 );
+
+                    Curve jDotB = secondaryUnrolledX[ id ];
+                    Curve kcLnerr = secondaryUnrolledX[ id ].DuplicateCurve();
+                    jDotB.Translate( 0.01, 0, 0 );
+                    kcLnerr.Translate( -0.01, 0, 0 );
+
+                    Curve[] d1 = zue.PullToBrepFace( kobjInOutCut[ id ].Faces[ 0 ], 0.1 );
+                    List<Curve> d2 = new List<Curve>();
+                    for( int a = 0; a < d1.Length; a++ )
+                    {
+                        if( d1[ a ].GetLength() > 1 )
+                        {
+                            d2.Add( d1[ a ] );
+                        }
+                    }
+                    if( d2.Count == 1 )
+                    {
+                        zue = d2[ 0 ];
+                    }
+
+
+
+                    Point3d zuemim = new Point3d();
+                    Point3d zueax = new Point3d();
+                    if( zue.PointAtStart.DistanceTo( zue.PointAtEnd ) < 0.3 )
+                    {
+                        BoundingBox box = zue.GetBoundingBox( true );
+
+
+                        zuemim = box.Min;
+                        zueax = box.Max;
+
+
+                        zue.ClosestPoint( zuemim, out double chi );
+                        zue.ClosestPoint( zueax, out double chih );
+
+                        zuemim = zue.PointAt( chi );
+                        zueax = zue.PointAt( chih );
+
+                    }
+                    else
+                    {
+                        zuemim = zue.PointAtStart;
+                        zueax = zue.PointAtEnd;
+                    }
+
+
+
+
+                    Curve[] Zeelejurst = jDotB.PullToBrepFace( kobjInOutCut[ id ].Faces[ 0 ], 0.01 );
+                    if( Zeelejurst.Length == 1 )
+                    {
+                        jDotB = Zeelejurst[ 0 ];
+                    }
+
+
+
+                    Curve[] magie2225 = kcLnerr.PullToBrepFace( kobjInOutCut[ id ].Faces[ 0 ], 0.01 );
+                    if( magie2225.Length == 1 )
+                    {
+                        kcLnerr = magie2225[ 0 ];
+                    }
+
+
+
+
+                    jDotB = jDotB.Trim( CurveEnd.Both, 0.1 );
+                    kcLnerr = kcLnerr.Trim( CurveEnd.Both, 0.1 );
+
+
+
+                    Point3d two = zuemim;
+                    Point3d two2 = zueax;
+                    double ond = 1;
+                    ComponentIndex ci;
+                    double s;
+                    double t;
+                    Vector3d normal;
+                    data.InputBrep.ClosestPoint( jDotB.PointAtStart, out Point3d bacPKt, out ci, out s, out t, ond, out normal );
+                    data.InputBrep.ClosestPoint( jDotB.PointAtEnd, out Point3d bacPKt2, out ci, out s, out t, ond, out normal );
+                    data.InputBrep.ClosestPoint( kcLnerr.PointAtStart, out Point3d bacPKt3, out ci, out s, out t, ond, out normal );
+                    data.InputBrep.ClosestPoint( kcLnerr.PointAtEnd, out Point3d bacPKt4, out ci, out s, out t, ond, out normal );
+
+                    data.InputBrep.ClosestPoint( two, out two, out ci, out s, out t, ond, out normal );
+                    data.InputBrep.ClosestPoint( two2, out two2, out ci, out s, out t, ond, out normal );
+
+                    data.SetCornerPoints( bacPKt, bacPKt2, bacPKt3, bacPKt4, two, two2 );
+
+
+                    blocks.Add( data );
+
+
+                }
+            }
+
+            AssignSelectedPoints( blocks, Points, Labels );
+
+            AssignEndPoints( blocks, AnchorPoints );
+
+            return blocks;
+        }
+
+
+        void AssignSelectedPoints( List<SectionProfile> reihen, List<Point3d> points, List<string> names = null )
+        {
+            if( points.Count > 0 )
+            {
+                for( int i = 0; i < reihen.Count; i++ )
+                {
+                    List<Point3d> test = new List<Point3d>();
+                    List<string> test2 = new List<string>();
+                    for( int j = 0; j < points.Count; j++ )
+                    {
+                        if( reihen[ i ].InputBrep.ClosestPoint( points[ j ] ).DistanceTo( points[ j ] ) < 0.1 )
+                        {
+                            test.Add( points[ j ] );
+
+                            if( names != null )
+
+                            {
+                                if( j < names.Count )
+                                {
+                                    test2.Add( names[ j ] );
+                                }
+                            }
+                        }
+                    }
+
+                    if( test.Count > 0 )
+                    {
+                        reihen[ i ].AddPoints( test, reihen[ i ].selectedPointsKey );
+                        reihen[ i ].SelectedLabels = test2;
+                    }
+                }
+            }
+        }
+
+        void AssignEndPoints( List<SectionProfile> reihen, List<Point3d> points )
+        {
+            if( points == null || points.Count == 0 )
+            {
+                return;
+            }
+
+            for( int i = 0; i < reihen.Count; i++ )
+            {
+                List<Point3d> test = new List<Point3d>();
+                List<string> test2 = new List<string>();
+                for( int j = 0; j < points.Count; j++ )
+                {
+                    if( reihen[ i ].InputBrep.ClosestPoint( points[ j ] ).DistanceTo( points[ j ] ) < 0.1 )
+                    {
+                        test.Add( points[ j ] );
+                        test2.Add( StringTable2.GetString705() + (j + 1) );
+
+                    }
+                }
+
+                if( test.Count > 0 )
+                {
+                    reihen[ i ].AddPoints( test, reihen[ i ].endPointsKey );
+                    reihen[ i ].Labels = test2;
+                }
+            }
+        }
+
+
+
+
+
+        public void ArrangeSections( CanopyModel dsda, double uhmst, List<SectionProfile> blocks, List<double> zperi, Vector3d appVec = default, double velocity1 = double.NaN )
+        {
+            {
+                for( int i = 0; i < blocks.Count; i++ )
+                {
+                    blocks[ i ].ApplyLayout( true, true );
+                    blocks[ i ].UnrollAndFilter( 0.1, 0.1, 0.01 );
+                    blocks[ i ].LoadPoints( true, true );
+                    blocks[ i ].AssignCurvesToSegments();
+
+                }
+
+                Vector3d shift = new Vector3d( 0, 0, 0 );
+                for( int i = 0; i < blocks.Count; i++ )
+                {
+                    SectionProfile block = blocks[ i ];
+                    block.OrientFromTop();
+
+                    if( !block.StartTrimmed )
+                    {
+                        shift = shift + new Vector3d( 800, 0, 0 );
+                        block.MoveBy( shift );
+                    }
+
+
+
+                }
+
+                double xc = 0;
+
+                Vector3d reference = new Vector3d( 1, 0, 0 );
+                reference.Rotate( xc, new Vector3d( 0, 0, 1 ) );
+
+
+
+
+                for( int i = 0; i < blocks.Count; i++ )
+                {
+                    SectionProfile block = blocks[ i ];
+                    Vector3d atohe = block.TopInnerPoint - block.TopPoint;
+                    double huewt = SignedAngleBetweenXY( reference, atohe );
+
+                    block.RotateAbout( -huewt, block.TopPoint );
+
+
+                }
+
+
+                for( int i = 0; i < blocks.Count; i++ )
+                {
+                    SectionProfile block = blocks[ i ];
+                    if( block.StartTrimmed )
+                    {
+                        block.MoveBy( new Vector3d( 0, -1000, 0 ) + appVec );
+                    }
+
+                    if( !block.StartTrimmed )
+                    {
+                        Point3d kscyz = blocks[ i ].TopPoint;
+                        Vector3d vScale = blocks[ i - 1 ].TopInnerPoint - kscyz;
+
+                        vScale = vScale + new Vector3d( 200, 0, 0 );
+                        block.MoveBy( vScale );
+                    }
+                }
+
+                if( !double.IsNaN( velocity1 ) )
+                {
+                    BoundingBox boundingBox = BoundingBox.Empty;
+                    foreach( SectionProfile block2 in blocks )
+                    {
+                        if( block2.OutputBrep != null )
+                        {
+                            boundingBox.Union( block2.OutputBrep.GetBoundingBox( true ) );
+                        }
+                    }
+
+                    if( boundingBox.IsValid )
+                    {
+                        Vector3d targetShift = new Vector3d( 0, velocity1 - boundingBox.Max.Y, 0 );
+                        foreach( SectionProfile block5 in blocks )
+                        {
+                            block5.MoveBy( targetShift );
+                        }
+                    }
+                }
+                List<Brep> boxedCut = new List<Brep>();
+                List<SectionProfile> list2 = new List<SectionProfile>();
+
+                List<SectionProfile> cutBlocks = new List<SectionProfile>();
+                List<Curve> nsw = new List<Curve>();
+
+                for( int i = 0; i < blocks.Count; i++ )
+                {
+                    if( blocks[ i ].IsFlipped )
+                    {
+                        cutBlocks.Add( blocks[ i ] );
+
+                        if( blocks[ i ].LeftCurve != null )
+                        {
+                            nsw.Add( blocks[ i ].LeftCurve );
+                        }
+
+                        if( blocks[ i ].SectionCurves.Count > 0 )
+                        {
+                            nsw.AddRange( blocks[ i ].SectionCurves );
+                        }
+                    }
+                    else
+                    {
+                        list2.Add( blocks[ i ] );
+                    }
+                }
+
+                PanelBuilder sjdbf = new PanelBuilder( list2, uhmst, false );
+                sjdbf.SetParameters( new List<double>( zperi ) );
+
+
+                List<CurveNetworkBuilder> containerLines = new List<CurveNetworkBuilder>();
+
+
+                if( dsda.MiddleStrut2.IsFinal )
+                {
+                    int zqxh = 0;
+                    zqxh = zperi.Count * 2 + 1;
+
+
+                    sjdbf.BuildPieces( zqxh );
+
+                    containerLines.AddRange( sjdbf.GetPieces() );
+                }
+
+
+                BoundingBox secondaryBBox = new BoundingBox();
+                for( int cc = 1; cc < containerLines.Count; cc++ )
+                {
+                    if( containerLines[ cc - 1 ].JoinedBreps.Count > 0 && containerLines[ cc ].JoinedBreps.Count > 0 )
+                    {
+                        BoundingBox bBoxA = containerLines[ cc - 1 ].JoinedBreps[ 0 ].GetBoundingBox( true );
+                        BoundingBox bBoxB = containerLines[ cc ].JoinedBreps[ 0 ].GetBoundingBox( true );
+                        bBoxB.Union( bBoxA );
+
+
+                        if( cc > 1 )
+                        {
+                            bBoxB.Union( secondaryBBox );
+                        }
+
+                        secondaryBBox = bBoxB;
+                    }
+                }
+
+
+                bool hasContainerLines = false;
+
+
+                if( containerLines.Count > 0 )
+                {
+                    hasContainerLines = true;
+                }
+
+
+
+
+
+                if( cutBlocks.Count > 0 && containerLines.Count > 0 )
+                {
+                    Point3d zpit = cutBlocks[ cutBlocks.Count - 1 ].OutputBrep.GetBoundingBox( true ).PointAt( 1, 0, 0 );
+
+                    Point3d tert = secondaryBBox.PointAt( 0, 0, 0 );
+
+                    double jdis = zpit.X - tert.X;
+                    for( int i = 0; i < containerLines.Count; i++ )
+                    {
+                        containerLines[ i ].Translate3( jdis + 100, 0 );
+                    }
+
+
+
+                }
+
+                if( cutBlocks.Count > 0 )
+                {
+                    Brep enot = cutBlocks[ 0 ].OutputBrep;
+
+
+                    Curve dcbs = cutBlocks[ 0 ].LeftCurve;
+                    if( cutBlocks[ 0 ].LeftCurve == null && cutBlocks[ 0 ].SectionCurves.Count > 0 )
+                    {
+                        if( cutBlocks[ 0 ].SectionCurves.Count > 1 )
+                        {
+                            Curve[] ctew = Curve.JoinCurves( cutBlocks[ 0 ].SectionCurves );
+
+                            if( ctew.Length > 0 )
+                            {
+                                dcbs = ctew[ 0 ];
+
+                            }
+                        }
+                        else
+                        {
+                            dcbs = cutBlocks[ 0 ].SectionCurves[ 0 ].DuplicateCurve();
+                        }
+
+
+                    }
+
+                    Brep segment = TrimBrepWithOpenCurve( enot, dcbs );
+
+
+
+
+
+                    cutBlocks[ 0 ].OutputBrep = segment.DuplicateBrep();
+                }
+
+
+
+
+                if( hasContainerLines )
+                {
+                    for( int i = 0; i < containerLines.Count; i++ )
+                    {
+                        if( containerLines[ i ].JoinedBreps.Count > 0 )
+                        {
+                            List<Curve> tempCurves = new List<Curve>();
+                            tempCurves.AddRange( containerLines[ i ].NakedEdges );
+
+                            Curve helpingCurve = JoinCurveList( tempCurves );
+
+                            Brep gwtg = containerLines[ i ].JoinedBreps[ 0 ].DuplicateBrep();
+
+
+                            DrawCurve( Color.Blue, helpingCurve, StringTable2.GetString474() );
+
+
+
+                            gwtg.JoinNakedEdges( 0.1 );
+                            gwtg.CullUnusedEdges();
+                            gwtg.CullUnusedFaces();
+                            gwtg.Compact();
+                            gwtg.Repair( 0.1 );
+
+                            Brep osjt = TrimBrepWithOpenCurve( gwtg, helpingCurve );
+
+                            containerLines[ i ].JoinedBreps[ 0 ] = osjt.DuplicateBrep();
+
+                        }
+                    }
+                }
+
+
+
+                List<Point3d> wABCD = new List<Point3d>();
+                for( int i = 0; i < cutBlocks.Count; i++ )
+                {
+                    boxedCut.Add( cutBlocks[ i ].OutputBrep );
+
+                    if( cutBlocks[ i ].SelectedPoints.Count > 0 )
+                    {
+                        wABCD.AddRange( cutBlocks[ i ].SelectedPoints );
+                    }
+                }
+
+                DrawBreps( Color.Red, nsw, StringTable2.GetString474() );
+                DrawBreps( Color.White, boxedCut, StringTable2.GetString474() );
+                DrawBreps( Color.White, containerLines, StringTable2.GetString474() );
+                DrawBreps( Color.Blue, wABCD, StringTable2.GetString474() );
+                if( !hasContainerLines )
+                {
+                    PlaceSections( cutBlocks );
+
+                    AssignSelectedPoints( cutBlocks, Source.Pitch, Source.Roll );
+                }
+            }
+        }
+
+
+        void DrawOutline( List<SectionProfile> blocks, double wsi, double lsw )
+        {
+
+            double ywi = 3500;
+            List<SectionProfile> giho = new List<SectionProfile>();
+
+
+            for( int i = 0; i < blocks.Count; i++ )
+            {
+                SectionProfile block = new SectionProfile( blocks[ i ].OutputBrep.DuplicateBrep(), blocks[ i ].StartTrimmed, blocks[ i ].EndTrimmed, null );
+                block.IsFlipped = blocks[ i ].IsFlipped;
+
+                block.SelectedPoints = new List<Point3d>( blocks[ i ].SelectedPoints );
+                block.SelectedLabels = new List<string>( blocks[ i ].SelectedLabels );
+                block.EndPoints = new List<Point3d>( blocks[ i ].EndPoints );
+                block.Labels = new List<string>( blocks[ i ].Labels );
+
+                block.Curves = new List<Curve>();
+                for( int j = 0; j < blocks[ i ].Curves.Count; j++ )
+                {
+                    block.Curves.Add( blocks[ i ].Curves[ j ].DuplicateCurve() );
+
+                }
+
+                giho.Add( block );
+            }
+
+
+            bool hasContainerLines = true;
+            List<Point3d> vhz = new List<Point3d>();
+            List<string> workh1 = new List<string>();
+
+            List<Point3d> caloria = new List<Point3d>();
+            List<string> rufejj = new List<string>();
+
+            for( int i = 0; i < giho.Count; i++ )
+            {
+                giho[ i ].MoveBy( new Vector3d( ywi, 0, 0 ) );
+                if( giho[ i ].Curves.Count < 4 )
+                {
+                    hasContainerLines = false;
+                }
+            }
+
+            if( hasContainerLines )
+            {
+                AlignSections( giho );
+
+
+
+                List<Curve> wrtring = AlignSectionCurves( giho );
+
+
+
+                for( int i = 0; i < giho.Count; i++ )
+                {
+
+                    vhz.AddRange( giho[ i ].SelectedPoints );
+                    workh1.AddRange( giho[ i ].SelectedLabels );
+
+                    caloria.AddRange( giho[ i ].EndPoints );
+                    rufejj.AddRange( giho[ i ].Labels );
+                }
+
+                DrawCurve( Color.FromArgb( 255, 0, 255, 0 ), wrtring[ 1 ], StringTable2.GetString474() );
+                DrawCurve( Color.FromArgb( 255, 0, 255, 0 ), wrtring[ 3 ], StringTable2.GetString474() );
+                DrawBreps( Color.White, vhz, StringTable2.GetString474() );
+                DrawTextAtPoints( vhz, workh1, StringTable2.GetString474() );
+
+
+                if( caloria.Count > 0 )
+                {
+                    DrawBreps( Color.White, caloria, StringTable2.GetString474() );
+                    DrawTextAtPoints( caloria, rufejj, StringTable2.GetString474() );
+                }
+
+
+                Curve[] dofine = Curve.JoinCurves( ExtendOutline( wrtring, wsi ), 0.01 );
+
+                Curve root = null;
+
+                if( dofine.Length > 0 )
+                {
+                    root = dofine[ 0 ];
+
+
+                    DrawCurve( Color.Red, root, StringTable2.GetString474() );
+
+
+
+
+                    {
+                        string texte = GetDocumentShortName();
+                        DrawTextInBox( root.GetBoundingBox( true ), texte + StringTable2.GetString706(), StringTable2.GetString474() );
+                    }
+
+
+                    BrepEdgeOffsetter offsetter = new BrepEdgeOffsetter();
+
+                    List<Curve> core = new List<Curve>();
+
+                    try
+                    {
+                        if( lsw > 0 )
+                        {
+                            core = offsetter.OffsetBothSides( root, lsw );
+
+
+                            DrawBreps( Color.FromArgb( 255, 0, 255, 0 ), core, StringTable2.GetString474() );
+                        }
+
+
+                    }
+                    catch
+                    {
+
+
+                    }
+                }
+
+
+            }
+
+
+        }
+
+        List<Curve> ExtendOutline( List<Curve> dtrtQL, double fug )
+        {
+            List<Curve> enfes = new List<Curve>();
+
+            double uga1 = dtrtQL[ 1 ].GetLength() / 4.0;
+            double uga2 = dtrtQL[ 3 ].GetLength() / 4.0;
+
+            uga1 = uga1 + fug;
+            uga2 = uga2 + fug;
+
+            Curve qas1 = dtrtQL[ 0 ].DuplicateCurve();
+            Curve qas2 = dtrtQL[ 2 ].DuplicateCurve();
+
+
+            if( qas1.PointAtStart.X > qas1.PointAtEnd.X )
+            {
+                qas1.Reverse();
+            }
+
+            if( qas2.PointAtStart.X > qas2.PointAtEnd.X )
+            {
+                qas2.Reverse();
+            }
+
+            qas1 = qas1.Extend( CurveEnd.Start, uga1, CurveExtensionStyle.Line );
+            qas1 = qas1.Extend( CurveEnd.End, uga2, CurveExtensionStyle.Line );
+
+
+            qas2 = qas2.Extend( CurveEnd.Start, uga1, CurveExtensionStyle.Line );
+            qas2 = qas2.Extend( CurveEnd.End, uga2, CurveExtensionStyle.Line );
+
+            Curve drfk1 = new LineCurve( qas1.PointAtStart, qas2.PointAtStart );
+            Curve lsj = new LineCurve( qas1.PointAtEnd, qas2.PointAtEnd );
+
+            enfes.Add( qas1 );
+            enfes.Add( drfk1 );
+            enfes.Add( qas2 );
+            enfes.Add( lsj );
+
+            return enfes;
+        }
+
+
+        List<Curve> AlignSectionCurves( List<SectionProfile> reihen )
+        {
+            List<Curve> points= new List<Curve>();
+
+
+
+            for ( int i = 1; i < reihen.Count; i++)
+            {
+
+
+
+                double rfew = reihen[i - 1].Curves[0].PointAtEnd.Y - reihen[i].Curves[0].PointAtStart.Y;
+                reihen[i].Curves[0].Translate(new Vector3d(0, rfew, 0));
+
+
+
+                double rhrf = reihen[i - 1].Curves[2].PointAtEnd.Y - reihen[i].Curves[2].PointAtStart.Y;
+                reihen[i].Curves[2].Translate(new Vector3d(0, rhrf, 0));
+            }
+
+
+
+
+            List<Curve> ergre = new List<Curve>();
+            List<Curve> reth = new List<Curve>();
+            for ( int i = 0; i < reihen.Count; i++)
+            {
+                ergre.Add(reihen[i].Curves[0]);
+                reth.Add(reihen[i].Curves[2]);
+            }
+            
+
+            if( ergre.Count > 0)
+            {
+                Curve prhr = new LineCurve(ergre[0].PointAtStart, reth[0].PointAtStart);
+
+                Curve sth = new LineCurve(ergre[ergre.Count - 1].PointAtEnd, reth[reth.Count - 1].PointAtEnd);
+
+
+                Curve[] jhghuj = Curve.JoinCurves(ergre, 0.01);
+                Curve[] hjnn = Curve.JoinCurves(reth, 0.01);
+
+
+                if (jhghuj.Length > 0 )
+                {
+                    points.Add(jhghuj[0]);
+                }
+
+                points.Add(prhr);
+
+                if ( hjnn.Length > 0)
+                {
+                    points.Add(hjnn[0]);
+                }
+
+                points.Add(sth);
+
+
+
+            }
+
+            return points;
+        }
+
+
+
+        void AlignSections( List<SectionProfile> reihen )
+        {
+            for( int i = 0; i < reihen.Count; i++ )
+            {
+                if( reihen[ i ].Curves[ 0 ].PointAtStart.X > reihen[ i ].Curves[ 0 ].PointAtEnd.X )
+                {
+                    reihen[ i ].Curves[ 0 ].Reverse();
+                }
+            }
+
+            for( int i = 0; i < reihen.Count; i++ )
+            {
+                if( reihen[ i ].Curves[ 2 ].PointAtStart.X > reihen[ i ].Curves[ 2 ].PointAtEnd.X )
+                {
+                    reihen[ i ].Curves[ 2 ].Reverse();
+                }
+            }
+
+
+
+            for( int i = 1; i < reihen.Count; i++ )
+            {
+                double rfew = reihen[ i - 1 ].Curves[ 0 ].PointAtEnd.X - reihen[ i ].Curves[ 0 ].PointAtStart.X;
+                reihen[ i ].MoveBy( new Vector3d( rfew, 0, 0 ) );
+            }
+        }
+
+        void PlaceSections( List<SectionProfile> blocks )
+        {
+
+            List<Point3d> allPoints = new List<Point3d>();
+
+            for( int i = 0; i < blocks.Count; i++ )
+            {
+                blocks[ i ].MoveBy( new Vector3d( 3000, 0, 0 ) );
+
+
+
+                BrepEdgeOffsetter carrier = new BrepEdgeOffsetter();
+
+
+
+                if( i == 0 )
+                    carrier.UseFixedOffset = true;
+
+                if( i == 0 )
+                {
+                    carrier.FixedOffset = Thickness;
+                }
+
+                carrier.OffsetSourceCurves( (CurveSequenceBuilder)blocks[ i ], Scale, Offset, 100 );
+
+                DrawBreps( Color.LightGreen, carrier.JoinedCurves, StringTable2.GetString474() );
+
+                DrawBreps( Color.Red, carrier.ResultCurves, StringTable2.GetString474() );
+
+
+                DrawBreps( Color.Blue, blocks[ i ].SelectedPoints, StringTable2.GetString474() );
+
+                DrawTextAtPoints( blocks[ i ].SelectedPoints, blocks[ i ].SelectedLabels, StringTable2.GetString474() );
+
+
+                if( blocks[ i ].EndPoints.Count > 0 )
+                {
+                    DrawBreps( Color.Blue, blocks[ i ].EndPoints, StringTable2.GetString474() );
+                    DrawTextAtPoints( blocks[ i ].EndPoints, blocks[ i ].Labels, StringTable2.GetString474() );
+
+                }
+
+
+                if( carrier.ResultCurves.Count > 0 )
+                {
+                    string texte = GetDocumentShortName();
+
+                    BoundingBox boundingBox = BoundingBox.Empty;
+                    foreach( Curve entity in carrier.ResultCurves )
+                    {
+                        boundingBox.Union( entity.GetBoundingBox( true ) );
+                    }
+
+                    BoundingBox bb = boundingBox;
+
+
+
+                    DrawTextInBox( bb, texte + StringTable2.GetString707() + (i + 1), StringTable2.GetString474() );
+                }
+
+
+
+                blocks[ i ].StartIndex = Rows;
+                blocks[ i ].EndIndex = Columns;
+
+                if( i == 0 )
+                {
+                    blocks[ i ].Divisions = Layers;
+                }
+
+                blocks[i].ResetCurves(i==0);
+
+                allPoints.AddRange( blocks[ i ].BuildOutlinePoints() );
+            }
+
+            allPoints = CullDuplicatePoints( allPoints );
+
+
+
+            DrawBreps( Color.LightGreen, allPoints, StringTable2.GetString474() );
+
+
+        }
+
+
+
+        #endregion
+    }
+}

@@ -1,0 +1,2169 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rhino;
+using Rhino.Geometry;
+using Rhino.Geometry.Collections;
+using Rhino.Input.Custom;
+using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.Geometry.Intersect;
+using App.Resources;
+using App.Caching;
+
+namespace Canopy
+{
+    public class CurveHelper
+    {
+        #region Public Factor
+        protected double RadiansToDegrees = 57.29578;
+        //180 Degree = Math.PI(3.14)，
+        //(180) / (Math.PI) = 57.29578...
+
+        protected List<Point3d> CullDuplicatePoints(List<Point3d> e)
+        {
+            List<Point3d> cces = new List<Point3d>();
+            return new List<Point3d>((Point3d.CullDuplicates(e, 0.1)));
+        }
+
+        protected double SignedAngleBetweenXY(Vector3d e, Vector3d s)//向いている方向を取得
+        {
+            //平面図での向いている方向を取得
+            Vector3d d1 = new Vector3d(e);//1つ目のベクトル取得
+            Vector3d d2 = new Vector3d(s);//2つ目のベクトル取得
+            d1.Unitize();//長さ 1 のベクトルに単位化
+            d2.Unitize();//長さ 1 のベクトルに単位化
+            double d3 = Math.Atan2(d1.Y, d1.X);//ベクトルの向いている方向を数値化
+            double d4 = Math.Atan2(d2.Y, d2.X);//ベクトルの向いている方向を数値化
+
+            return d4 - d3;
+        }
+
+        protected double UnsignedAngleBetween(Vector3d e, Vector3d s)//向いている方向を取得
+        {
+            if (e.IsParallelTo(s) == 0)
+            {
+                Vector3d d1 = new Vector3d(e);//1つ目のベクトル取得
+                Vector3d d2 = new Vector3d(s);//2つ目のベクトル取得
+                d1.Unitize();//長さ 1 のベクトルに単位化
+                d2.Unitize();//長さ 1 のベクトルに単位化
+                return Math.Acos(d1 * d2);
+            }
+            else
+            {
+                return 0;
+            }
+        }
+
+        //dist0 < dist1を探して返す
+        public static bool CurvesCentroidCloser(List<Curve> libcis0, List<Curve> ciss, Point3d pdpc)//dist0 < dist1を探して返す
+        {
+            bool resultBool = true;
+            int tmpi;
+            double dist0;
+            double dist1;
+            Point3d pt0;
+            Point3d pt1;
+            //平均値を求める
+            pt0 = new Point3d();
+            for (tmpi = 0; tmpi < libcis0.Count; tmpi++)//dist0 < dist1を探して返す
+            {
+                Curve cindiv = (Curve)libcis0[tmpi];//dist0 < dist1を探して返す
+                pt0 += cindiv.PointAtNormalizedLength(0.5);
+            }
+            pt0 = pt0 / libcis0.Count;
+            pt1 = new Point3d();
+            for (tmpi = 0; tmpi < ciss.Count; tmpi++)//dist0 < dist1を探して返す
+            {
+                Curve cindiv = (Curve)ciss[tmpi];//dist0 < dist1を探して返す
+                pt1 += cindiv.PointAtNormalizedLength(0.5);
+            }
+            pt1 = pt1 / ciss.Count;
+            dist0 = pt0.DistanceTo(pdpc);
+            dist1 = pt1.DistanceTo(pdpc);
+            if (dist1 < dist0)
+            {
+                resultBool = false;
+            }
+
+            return resultBool;
+        }
+
+        public static bool IsFirstLongerOnBrep(List<Curve> libcis0, List<Curve> ciss, Brep ai)
+        {//dist0 > dist1を探して返す
+            double dist0;
+            double dist1;
+            bool resultBool = false;
+            dist0 = GetOverlapLength(libcis0, ai);
+            dist1 = GetOverlapLength(ciss, ai);
+            if (dist0 > dist1)
+            {
+                resultBool = true;
+            }
+            return resultBool;
+        }
+
+        static double GetOverlapLength(List<Curve> libcis, Brep libbai)//断面カーブ長さを求める
+        {
+            double totallength = 0;
+            double tls = 0.1;
+            foreach (Curve sindicrv in libcis)//断面カーブ長さを求める
+            {
+                if (libbai.Faces.Count > 0)
+                {
+                    Curve[] overlap;//重なり部分
+                    Point3d[] iptis;//交点配列
+                    Intersection.CurveBrep(sindicrv, libbai, 0.5, out overlap, out iptis);
+                    sindicrv.PullToBrepFace(libbai.Faces[0], tls);
+                    if (overlap != null)
+                    {
+                        foreach (Curve libovrc in overlap)//断面カーブ長さを求める
+                        {
+                            totallength += libovrc.GetLength();
+                        }
+                    }
+                }
+            }
+            return totallength;
+        }
+
+        protected Curve FitCurveThroughCurves(List<Curve> items)
+        {
+            if (items.Count == 1)
+            {
+                return items[0];
+            }
+            else
+            {
+                bool xPrior = true;
+                List<Point3d> cnsds = new List<Point3d>();
+                for (int i = 0; i < items.Count; i++)
+                {
+                    cnsds.Add(items[i].PointAtStart);
+                    cnsds.Add(items[i].PointAtNormalizedLength(0.5));
+                    cnsds.Add(items[i].PointAtEnd);
+                }
+                BoundingBox hdr = new BoundingBox(cnsds);
+                double yLength = hdr.Max.Y - hdr.Min.Y;
+                double xLength = hdr.Max.X - hdr.Min.X;
+
+                List<Curve> cnscis = new List<Curve>();
+                var edges = hdr.GetEdges();
+                for (int i = 0; i < edges.Length; i++)
+                {
+                    cnscis.Add((Curve)edges[i].ToNurbsCurve());
+                }
+
+                if (xLength > yLength)
+                {
+                    xPrior = false;
+                }
+                List<Point3d> cnssd = new List<Point3d>();
+                if (xPrior)
+                {
+                    cnssd = GetPointsAlongY(items);
+                }
+                else
+                {
+                    cnssd = GetPointsAlongX(items);
+                }
+                Curve res = null;
+                if (cnssd.Count == 2)
+                {
+                    res = new LineCurve(cnssd[0], cnssd[0]);//その１点を結ぶ線分を返す
+                }
+                else if (cnssd.Count > 2)
+                {
+                    cnssd = ThinClosePoints(cnssd);
+                    res = Curve.CreateInterpolatedCurve(cnssd, 3, CurveKnotStyle.Chord);
+                }
+                return res;
+            }
+        }
+
+        private List<Point3d> ThinClosePoints(List<Point3d> cnsds)
+        {
+            List<Point3d> cnssd = new List<Point3d>();
+            cnssd.Add(cnsds[0]);//最初の１つ
+            for (int i = 1; i < cnsds.Count - 1; i++)
+            {
+                double cmhs = cnsds[i].DistanceTo(cnsds[i - 1]);//一つ前の点との距離
+                if (cmhs > 3)
+                {
+                    cnssd.Add(cnsds[i]);
+                }
+            }
+            cnssd.Add(cnsds[cnsds.Count - 1]);//最後の１つ
+            return cnssd;
+        }
+
+        private List<Point3d> GetPointsAlongX(List<Curve> clsds)
+        {
+            List<Point3d> cnssd = new List<Point3d>();
+            clsds.Sort((s1, s2) => s2.PointAtNormalizedLength(0.5).X.CompareTo(s1.PointAtNormalizedLength(0.5).X));//x座標が大きい順に並び変える、右から左の順序
+            if (clsds.Count > 1)
+            {
+                Point3d cmsHsMkc = GetExtremeEndpointX(clsds[0], true);//接線方向を考慮したカーブの始点
+                Point3d cmsHxMkc = GetExtremeEndpointX(clsds[clsds.Count - 1], false);
+                cnssd.Add(cmsHsMkc);
+                cnssd.Add(cmsHxMkc);
+            }
+            for (int i = 0; i < clsds.Count; i++)
+            {
+                if (i < clsds.Count - 1)
+                {
+                    Curve cmsCHI = clsds[i];
+                    Curve cmsSKx = clsds[i + 1];
+                    Point3d cmsHkMkc = GetExtremeEndpointX(cmsCHI, false);//接線方向を考慮したカーブの終点
+                    Point3d cmsHsMkc = GetExtremeEndpointX(cmsSKx, true);//接線方向を考慮したカーブの始点
+                    Point3d mkcHs = cmsHkMkc + ((cmsHsMkc - cmsHkMkc) / 2);
+                    cnssd.Add(mkcHs);
+                }
+                Point3d cms = clsds[i].PointAtNormalizedLength(0.5);
+                cnssd.Add(cms);
+            }
+            cnssd.Sort((s1, s2) => s1.X.CompareTo(s2.X));//x座標が小さい順に並び変える、左から右の順序
+
+            return cnssd;
+        }
+
+        private Point3d GetExtremeEndpointX(Curve cms, bool x)//始点か終点か配列
+        {//始点と終点を返す
+            Point3d mkcHs = cms.PointAtStart;
+            Point3d mkcHx = cms.PointAtEnd;
+            if (x)
+            {
+                if (mkcHs.X > mkcHx.X)//x座標が大きいのは
+                {
+                    return mkcHs;
+                }
+                else
+                {
+                    return mkcHx;
+                }
+            }
+            else
+            {
+                if (mkcHs.X < mkcHx.X)//x座標が小さいのは
+                {
+                    return mkcHs;
+                }
+                else
+                {
+                    return mkcHx;
+                }
+            }
+        }
+
+        private List<Point3d> GetPointsAlongY(List<Curve> clsds)
+        {
+            List<Point3d> cnssd = new List<Point3d>();
+            clsds.Sort((s1, s2) => s2.PointAtNormalizedLength(0.5).Y.CompareTo(s1.PointAtNormalizedLength(0.5).Y));//y座標が大きい順に並び変える
+            if (clsds.Count > 1)
+            {
+                Point3d cmsHsMkc = GetExtremeEndpointY(clsds[0], true);//接線方向を考慮したカーブの始点
+                Point3d cmsHxMkc = GetExtremeEndpointY(clsds[clsds.Count - 1], false);
+                cnssd.Add(cmsHsMkc);
+                cnssd.Add(cmsHxMkc);
+            }
+            for (int i = 0; i < clsds.Count; i++)
+            {
+                if (i < clsds.Count - 1)
+                {
+                    Curve cmsCHI = clsds[i];
+                    Curve cmsSKx = clsds[i + 1];
+                    Point3d cmsHkMkc = GetExtremeEndpointY(cmsCHI, false);//接線方向を考慮したカーブの終点
+                    Point3d cmsHsMkc = GetExtremeEndpointY(cmsSKx, true);//接線方向を考慮したカーブの始点
+                    Point3d mkcHs = cmsHkMkc + ((cmsHsMkc - cmsHkMkc) / 2);
+                    cnssd.Add(mkcHs);
+                }
+                Point3d cms = clsds[i].PointAtNormalizedLength(0.5);
+                cnssd.Add(cms);
+            }
+            cnssd.Sort((s1, s2) => s1.Y.CompareTo(s2.Y));//y座標が小さい順に並び変える
+
+            return cnssd;
+        }
+
+        protected Point3d GetExtremeEndpointY(Curve cms, bool x)//始点か終点か配列
+        {//始点と終点を返す
+            Point3d mkcHs = cms.PointAtStart;
+            Point3d mkcHx = cms.PointAtEnd;
+            if (x)
+            {
+                if (mkcHs.Y > mkcHx.Y)//y座標が大きいのは
+                {
+                    return mkcHs;
+                }
+                else
+                {
+                    return mkcHx;
+                }
+            }
+            else
+            {
+                if (mkcHs.Y < mkcHx.Y)//y座標が小さいのは
+                {
+                    return mkcHs;
+                }
+                else
+                {
+                    return mkcHx;
+                }
+            }
+        }
+
+        public List<Curve> ExtendAndJoinCurves(List<Curve> ciss, double extendlen = 500)//交差している部分のカーブを取得
+        {
+            List<Curve> libcia = new List<Curve>();//出力用カーブ
+
+            for (int i = 0; i < ciss.Count; i++)//交差している部分のカーブを取得
+            {//500距離延長
+                ciss[i] = ciss[i].Extend(CurveEnd.Both, extendlen, CurveExtensionStyle.Line);
+            }
+
+            for (int i = 0; i < ciss.Count; i++)//交差している部分のカーブを取得
+            {//交点
+                List<Point3d> iptis = new List<Point3d>();
+                for (int j = 0; j < ciss.Count; j++)//交差している部分のカーブを取得
+                {
+                    if (i != j)
+                    {
+                        Curve ici0 = ciss[i];
+                        Curve ici1 = ciss[j];
+                        var events = Intersection.CurveCurve(ici0, ici1, 0.001, 0.001);
+                        foreach (var ievt in events)
+                        {
+                            if (ievt.IsPoint)
+                            {
+                                iptis.Add(ievt.PointA);
+                            }
+                        }
+                    }
+                }
+                if (iptis.Count >= 2)
+                {
+                    Curve clde = TrimCurveBetweenPoints(ciss[i], iptis);//交点配置によるカットカーブ取得
+                    libcia.Add(clde);
+                }
+            }
+            return new List<Curve>(Curve.JoinCurves(libcia));
+        }
+
+        public List<Curve> RebuildCurvesAtIntersections(List<Curve> ciss, List<Curve> libcis)//交差している部分のカーブを取得、断面カーブとの交点
+        {
+            List<Curve> libcia = new List<Curve>();
+            for (int i = 0; i < ciss.Count; i++)//交差している部分のカーブを取得
+            {//交点
+                List<Point3d> iptis = new List<Point3d>();
+                for (int j = 0; j < ciss.Count; j++)//交差している部分のカーブを取得
+                {
+                    if (i != j)
+                    {
+                        Curve ici0 = ciss[i];
+                        Curve ici1 = ciss[j];
+                        var events = Intersection.CurveCurve(ici0, ici1, 0.001, 0.001);
+                        foreach (var ievt in events)
+                        {
+                            if (ievt.IsPoint)
+                            {
+                                iptis.Add(ievt.PointA);
+                            }
+                        }
+                    }
+                }
+                if (iptis.Count == 0)
+                {
+                    Curve ccid = ciss[i];
+                    List<Point3d> iptis2;
+                    if (TryGetIntersectionPoints(ccid, libcis, out iptis2) && iptis2.Count >= 2)
+                    {
+                        Curve clde = TrimCurveBetweenPoints(ccid, iptis2);//交点配置によるカットカーブ取得
+                        libcia.Add(clde);
+                    }
+                }
+                else if (iptis.Count == 1)
+                {
+                    Curve clde = ciss[i];
+                    List<Point3d> iptis2 = new List<Point3d>();
+                    iptis2.Add(iptis[0]);
+                    List<Point3d> libiptis3;
+                    if (TryGetIntersectionPoints(clde, libcis, out libiptis3))
+                    {
+                        iptis2.AddRange(libiptis3);
+                        if (iptis2.Count >= 2)
+                        {
+                            Curve rtnclvs = TrimCurveBetweenPoints(clde, iptis2);//交点配置によるカットカーブ取得
+                            libcia.Add(rtnclvs);
+                        }
+                    }
+                }
+                else if (iptis.Count >= 2)
+                {
+                    Curve rtnclvs = TrimCurveBetweenPoints(ciss[i], iptis);//交点配置によるカットカーブ取得
+                    libcia.Add(rtnclvs);
+                }
+            }
+            return libcia;
+        }
+
+        static Curve TrimCurveBetweenPoints(Curve ciss, List<Point3d> iptis)
+        {
+            Curve rtnclvs = null;
+            if (iptis.Count >= 2)
+            {
+                Point3d ni0 = new Point3d();
+                Point3d ni1 = new Point3d();
+                double ld0 = double.MaxValue;//差分最大値
+                double ld1 = double.MaxValue;//差分最大値
+                for (int i = 0; i < iptis.Count; i++)
+                {
+                    Point3d ici = iptis[i];
+                    double hs = ici.DistanceTo(ciss.PointAtStart);//始点と交点の距離
+                    ici = iptis[i];
+                    double kx = ici.DistanceTo(ciss.PointAtEnd);//終点と交点の距離
+                    if (hs < ld0)//差のが小さい
+                    {
+                        ld0 = hs;
+                        ni0 = iptis[i];
+                    }
+                    if (kx < ld1)//差のが小さい
+                    {
+                        ld1 = kx;
+                        ni1 = iptis[i];
+                    }
+                }
+                List<Point3d> libpti = new List<Point3d>(2);//最大2つ
+                libpti.Add(ni0);
+                libpti.Add(ni1);
+                List<Curve> cutdlidis = SplitCurveAtPoints(ciss, libpti);//分割したカーブ
+                bool logical0 = false;
+                for (int i = 0; i < cutdlidis.Count; i++)
+                {
+                    Point3d poi0 = cutdlidis[i].PointAtStart;
+                    if (poi0.DistanceTo(ni0) < 0.1)
+                    {
+                        poi0 = cutdlidis[i].PointAtEnd;
+                        if (poi0.DistanceTo(ni1) < 0.1)
+                        {
+                            rtnclvs = cutdlidis[i];
+                            logical0 = true;
+                            continue;
+                        }
+                    }
+                    poi0 = cutdlidis[i].PointAtStart;
+                    if (poi0.DistanceTo(ni1) < 0.1)
+                    {
+                        poi0 = cutdlidis[i].PointAtEnd;
+                        if (poi0.DistanceTo(ni0) < 0.1)
+                        {
+                            rtnclvs = cutdlidis[i];
+                            logical0 = true;
+                        }
+                    }
+                }
+                if (logical0)
+                {
+                    return rtnclvs;
+                }
+                else
+                {
+                    return ciss;//分割しない
+                }
+            }
+            else
+            {
+                return rtnclvs;
+            }
+        }
+
+        public static List<Curve> SplitCurveAtPoints(Curve ciss, List<Point3d> libipt)
+        {
+            List<Curve> libcis = new List<Curve>();//部分カーブ
+            List<double> doulist = new List<double>();
+            for (int i = 0; i < libipt.Count; i++)
+            {
+                double cip;
+                ciss.ClosestPoint(libipt[i], out cip);
+                doulist.Add(cip);
+            }
+            Curve[] tmpli = ciss.Split(doulist);
+            libcis.AddRange(tmpli);
+            return libcis;
+        }
+
+        bool TryGetIntersectionPoints(Curve ciss, List<Curve> libcis, out List<Point3d> libiptis)//交差しているポイントを取得
+        {//交差しているポイントを取得
+            bool logical = false;
+            libiptis = new List<Point3d>();
+            for (int i = 0; i < libcis.Count; i++)
+            {
+                Curve cvb = libcis[i];
+                var events = Intersection.CurveCurve(ciss, cvb, 0.001, 0.001);
+                foreach (var ievt in events)
+                {
+                    if (ievt.IsPoint)
+                    {
+                        logical = true;
+                        libiptis.Add(ievt.PointA);
+                    }
+                }
+            }
+            return logical;
+        }
+
+        public static List<Curve> RebuildCurvesAtIntersections(List<Curve> ciss, List<Point3d> libipt)//点の配列をカーブに適応して、カーブを分割する
+        {//分割する
+            List<Curve> libcis = new List<Curve>();//部分カーブ
+            for (int i = 0; i < ciss.Count; i++)
+            {
+                List<Curve> tmpli = SplitCurveByParameters(ciss[i], libipt);//分割する
+                libcis.AddRange(tmpli);
+            }
+            return libcis;
+        }
+
+        public static List<Curve> SplitCurveByParameters(Curve ciss, List<Point3d> libipt)//点の配列をカーブに適応して、カーブを分割する
+        {
+            List<Curve> libcis = new List<Curve>();//部分カーブ
+            List<double> doulist = new List<double>();
+            for (int i = 0; i < libipt.Count; i++)
+            {
+                double cip;
+                ciss.ClosestPoint(libipt[i], out cip);
+                doulist.Add(cip);
+            }
+            Curve[] tmpli = ciss.Split(doulist);
+            libcis.AddRange(tmpli);
+            return libcis;
+        }
+
+        public Curve GetLongestSplitPiece(Curve ciss, double vmn)//指定の割合からどの範囲にあるカーブか
+        {//0.35 = 35%の位置
+
+            Curve cutcrvSlt = null;
+
+            Point3d mdPt = ciss.PointAtNormalizedLength(vmn);
+            double rptcmax;
+            ciss.NormalizedLengthParameter(vmn, out rptcmax);
+            Curve[] cutcrv = ciss.Split(rptcmax);//カーブを切る
+            if (cutcrv.Length > 1)//長さがあれば
+            {
+                List<Curve> lstcrvSlt = new List<Curve>(cutcrv);
+                lstcrvSlt.Sort((s1, s2) => s2.GetLength().CompareTo(s1.GetLength()));//長い順に並び変える
+                cutcrvSlt = lstcrvSlt[0];
+            }
+            return cutcrvSlt;
+        }
+
+        public Brep TrimBrepWithCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        {
+            Brep r = null;
+            Curve CisXtd = ciss.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+            CisXtd.Translate(0, 0, -10);//交点が出るように低い位置に移動
+            Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
+            Brep[] iBrp = ai.Split(eBrp, 0.001);
+            double lastsf = double.MinValue;
+            int defaultint = 0;
+            if (iBrp.Length > 0)
+            {
+                for (int i = 0; i < iBrp.Length; i++)
+                {
+                    double brpsf = iBrp[i].GetArea();
+                    if (brpsf > lastsf)
+                    {
+                        lastsf = brpsf;
+                        defaultint = i;
+                    }
+                }
+                r = iBrp[defaultint];
+            }
+            else
+            {
+                r = ai;//処理ができなければそもそもの値を戻しておきます。
+            }
+            return r;
+        }
+
+        public Brep TrimBrepWithCurveAlongY(Brep ai, Curve ciss)//最も低い位置のブレプを取得
+        {
+            Brep r = null;
+            Curve CisXtd = ciss.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+            CisXtd.Translate(0, 0, -1000);//交点が出るように低い位置に移動
+            Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
+            Brep[] iBrp = ai.Split(eBrp, 0.001);
+            if (iBrp.Length > 0)
+            {
+                List<Brep> iBrp1 = new List<Brep>(iBrp);
+                iBrp1.Sort((s1, s2) => s1.GetBoundingBox(true).Min.Y.CompareTo(s2.GetBoundingBox(true).Min.Y));//y座標が小さい順から並び変える
+                r = iBrp1[0];//一番低いやつ
+            }
+            else
+            {
+                r = ai;//処理ができなければそもそもの値を戻しておきます。
+            }
+
+            return r;
+        }
+
+        public Brep TrimBrepWithOpenCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        {
+            if (ciss != null)//交差しあっているサーフェイスを残す
+            {
+                Brep r = null;
+                Curve CisXtd = ciss.DuplicateCurve();
+                if (CisXtd.IsClosed != true)
+                {
+                    CisXtd = CisXtd.Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+                    CisXtd.Translate(0, 0, -10);//交点が出るように低い位置に移動
+                    Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
+                    Brep[] iBrp = ai.Split(eBrp, 0.001);
+                    if (iBrp.Length > 0)
+                    {
+                        List<Brep> iBrp1 = new List<Brep>(iBrp);
+                        iBrp1.Sort((s1, s2) => s2.GetBoundingBox(true).Center.X.CompareTo(s1.GetBoundingBox(true).Center.X));//中心のx座標が大きい順に並び変える、右から左の順序
+                        r = iBrp1[0];//最初の値を返す
+                    }
+                    else
+                    {
+                        r = ai;//処理ができなければそもそもの値を戻しておきます。
+                    }
+                    if (r.IsValid)
+                    {
+                        return r;
+                    }
+                    else
+                    {
+                        return ai;
+                    }
+                }
+                else
+                {
+                    return ai;
+                }
+            }
+            else
+            {
+                return ai;
+            }
+        }
+
+        public Brep TrimBrepWithDeepCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        {
+            if (ciss != null)//交差しあっているサーフェイスを残す
+            {
+                Brep r = null;
+                Curve CisXtd = ciss.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+                CisXtd.Translate(0, 0, -2000);//交点が出るように低い位置に移動
+                Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
+                Brep[] iBrp = ai.Split(eBrp, 0.001);
+                if (iBrp.Length > 0)
+                {
+                    List<Brep> iBrp1 = new List<Brep>(iBrp);
+                    iBrp1.Sort((s1, s2) => s2.GetBoundingBox(true).Center.X.CompareTo(s1.GetBoundingBox(true).Center.X));//中心のx座標が大きい順から並び変える、右から左
+                    r = iBrp1[0];
+                }
+                else
+                {
+                    r = ai;//処理ができなければそもそもの値を戻しておきます。
+                }
+                return r;
+            }
+            else
+            {
+                return ai;
+            }
+        }
+
+        public Brep SplitBrepWithCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        {
+            if (ciss != null)//交差しあっているサーフェイスを残す
+            {
+                Brep r = null;
+                Curve cs = ciss.DuplicateCurve();
+                Brep[] iBrp = ai.Split(new List<Curve>() { cs }, 0.001);
+                if (iBrp.Length > 0)
+                {
+                    List<Brep> iBrp1 = new List<Brep>(iBrp);
+                    iBrp1.Sort((s1, s2) => s1.GetBoundingBox(true).Center.X.CompareTo(s2.GetBoundingBox(true).Center.X));//中心のx座標が小さい順に並び変える、左から右の順序
+                    r = iBrp1[0];
+                }
+                else
+                {
+                    r = ai;//処理ができなければそもそもの値を戻しておきます。
+                }
+                return r;
+            }
+            else
+            {
+                return ai;
+            }
+        }
+        #endregion
+        #region Public Output note
+        protected void DrawBrep(System.Drawing.Color items, Brep ai, string param = "")//ノート出力
+        {
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            Rhino.Geometry.Brep tobj = ai;//経由をして出力カーブを明示する
+
+            AddToDocument(rhino_doc, ObjAttr, tobj);
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+        }
+
+        private static void AddToDocument(RhinoDoc io_doc, Rhino.DocObjects.ObjectAttributes ob, Brep ai)
+        {
+            if (ai != null)
+            {
+                io_doc.Objects.Add(ai, ob);
+            }
+        }
+
+        private static void AddToDocument(RhinoDoc io_doc, Rhino.DocObjects.ObjectAttributes ob, Curve ai)
+        {
+            if (ai != null)
+            {
+                io_doc.Objects.Add(ai, ob);
+            }
+        }
+
+        private void AddToDocument(RhinoDoc io_doc, Rhino.DocObjects.ObjectAttributes ob, Mesh ai)
+        {
+            if (ai != null)
+            {
+                io_doc.Objects.Add(ai, ob);
+            }
+        }
+
+        protected void DrawBreps(System.Drawing.Color items, List<Mesh> aies, string param = "")
+        {
+            if (aies == null)
+            {
+                return;
+            }
+            if (aies.Count == 0)
+            {
+                return;
+            }
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            for (int i = 0; i < aies.Count; i++)
+            {
+                Mesh tobj = aies[i];//経由をして出力カーブを明示する
+                this.AddToDocument(rhino_doc, ObjAttr, tobj);
+            }
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+        }
+
+        protected void DrawBreps(System.Drawing.Color items, List<Brep> aies, string param = "")
+        {
+            if (aies == null)
+            {
+                return;
+            }
+            if (aies.Count == 0)
+            {
+                return;
+            }
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes(); ObjAttr.ObjectColor = items; ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            for (int i = 0; i < aies.Count; i++)
+            {
+                Brep tobj = aies[i];//経由をして出力カーブを明示する
+                AddToDocument(rhino_doc, ObjAttr, tobj);
+            }
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+        }
+
+        public void DrawBreps(System.Drawing.Color items, List<CurveNetworkBuilder> networks, string layerName = "")
+        {
+            List<Brep> aies = new List<Brep>();
+            List<Curve> ciss = new List<Curve>();
+            List<Point3d> pis = new List<Point3d>();
+            List<Point3d> pis0 = new List<Point3d>();
+            for (int i = 0; i < networks.Count; i++)
+            {
+                if (networks[i].JoinedBreps().Count > 0)
+                {
+                    aies.Add(networks[i].JoinedBreps()[0]);
+                    ciss.AddRange(networks[i].NakedEdges());
+                    pis0.AddRange(networks[i].Points());
+                    pis.AddRange(networks[i].Anchors());
+                }
+            }
+            DrawBreps(items, aies, layerName);
+            DrawBreps(System.Drawing.Color.Red, ciss, layerName);
+            DrawBreps(System.Drawing.Color.Blue, pis0, layerName);
+            DrawBreps(System.Drawing.Color.LightGreen, pis, layerName);
+        }
+
+        protected void DrawPoint(System.Drawing.Color items, Point3d dir, string param = "")//ノート出力
+        {
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            Point3d tobj = dir;//経由をして出力カーブを明示する
+            rhino_doc.Objects.AddPoint(tobj, ObjAttr);
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+        }
+
+        protected void DrawBreps(System.Drawing.Color items, List<Point3d> tdirs, string param = "")
+        {
+            if (tdirs == null)
+            {
+                return;
+            }
+            if (tdirs.Count == 0)
+            {
+                return;
+            }
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            for (int i = 0; i < tdirs.Count; i++)
+            {
+                Point3d tobj = tdirs[i];//経由をして出力カーブを明示する
+                rhino_doc.Objects.AddPoint(tobj, ObjAttr);
+            }
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+        }
+
+        protected static void DrawCurve(System.Drawing.Color items, Curve ciss, string param = "")//ノート出力
+        {
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            Curve tobj = ciss;//経由をして出力カーブを明示する
+            AddToDocument(rhino_doc, ObjAttr, tobj);
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+        }
+
+        protected void DrawBreps(System.Drawing.Color items, List<Curve> ciss, string param = "")
+        {
+            if (ciss == null)
+            {
+                return;
+            }
+            if (ciss.Count == 0)
+            {
+                return;
+            }
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            for (int i = 0; i < ciss.Count; i++)
+            {
+                Curve tobj = ciss[i];//経由をして出力カーブを明示する
+                AddToDocument(rhino_doc, ObjAttr, tobj);
+            }
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+
+        }
+
+        protected void DrawTextEntities(List<TextLabel> tit, string param = "")
+        {
+            if (tit == null || tit.Count == 0)
+            {
+                return;
+            }
+
+            RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            foreach (var label in tit)
+            {
+                var te = new TextEntity();
+                te.PlainText = label.Text();
+                te.Plane = new Plane(label.Origin(), label.Orientation().Normal);
+                te.TextHeight = label.Height();
+
+                // Style
+                var style = io_doc.DimStyles.Current;
+                te.DimensionStyleId = style.Id;
+
+                DimensionStyle ds = new DimensionStyle();
+                ds.TextHeight = label.Height();
+                ds.DimensionScale = 1.0;
+                te.SetOverrideDimStyle(ds);
+
+                ObjectAttributes attrib = new ObjectAttributes();
+                attrib.ObjectColor = label.Color();
+                attrib.ColorSource = ObjectColorSource.ColorFromObject;
+
+                if (param != StringTable2.GetString102())
+                {
+                    Layer layer = io_doc.Layers.FindName(param);
+                    if (layer != null)
+                        attrib.LayerIndex = layer.Index;
+                }
+
+                io_doc.Objects.AddText(te, attrib);
+            }
+            io_doc.Views.Redraw();
+        }
+
+        protected void DrawBreps(System.Drawing.Color items, List<PolylineCurve> ciss, string param = "")
+        {
+            if (ciss == null)
+            {
+                return;
+            }
+            if (ciss.Count == 0)
+            {
+                return;
+            }
+            // Obtain the active Rhino document
+            RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes(); ObjAttr.ObjectColor = items; ObjAttr.WireDensity = -1;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤーの有無
+            if (param != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = rhino_doc.Layers.FindName(param);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+            // Add the geometry to the Rhino document
+            for (int i = 0; i < ciss.Count; i++)
+            {
+                Curve tobj = ciss[i];//経由をして出力カーブを明示する
+                AddToDocument(rhino_doc, ObjAttr, tobj);
+            }
+
+            // Redraw Rhino's views
+            rhino_doc.Views.Redraw();
+
+        }
+
+        public void DrawVectorsAtPoints(System.Drawing.Color items, List<Vector3d> vectccs, List<Point3d> vectpts, double vectlength)
+        {
+            if (vectccs.Count != vectpts.Count)
+            {
+                return;
+            }
+            for (int i = 0; i < vectccs.Count; i++)
+            {
+
+                DrawArrow(vectccs[i], vectpts[i], vectlength, items, StringTable2.GetString102(), true);
+            }
+        }
+
+        public void DrawPlaneRectangles(System.Drawing.Color items, List<Plane> tps, double length = 200)
+        {
+            for (int i = 0; i < tps.Count; i++)
+            {
+                Plane cPln = tps[i];
+                Rectangle3d rectSqr = new Rectangle3d(cPln, length, length);
+                Brep rctArea = Brep.CreateFromCornerPoints(rectSqr.Corner(0), rectSqr.Corner(1), rectSqr.Corner(2), rectSqr.Corner(3), 0.1);
+                //矩形をレイヤーに出力
+                DrawBrep(items, rctArea, StringTable2.GetString416());
+            }
+        }
+
+        public void DrawArrow(Vector3d normalVectorPerpendicularToLine, Point3d linePointOrigin, double length, System.Drawing.Color colour, string layername = "", bool unitize = true)
+        {
+            Vector3d normal = new Vector3d(normalVectorPerpendicularToLine);
+            if (unitize)//正規化（単位化）
+            {
+                normal.Unitize();
+            }
+            Point3d end = linePointOrigin + normal * length;//終点を求める
+            LineCurve sen = new LineCurve(linePointOrigin, end);//中線
+            double edgeLength = length * 0.12;
+            Vector3d initialSideDirection;
+            if (Math.Abs(normal.Z) < 0.9)
+            {
+                initialSideDirection = Vector3d.CrossProduct(normal, Vector3d.ZAxis);
+            }
+            else
+            {
+                initialSideDirection = Vector3d.CrossProduct(normal, Vector3d.XAxis);
+            }
+            initialSideDirection.Unitize();//正規化（単位化）
+            Point3d cApex = end - normal * (edgeLength);//矢印の中心位置
+            Point3d cSide1 = cApex + (initialSideDirection * edgeLength * 0.4);
+            Point3d cSide2 = cApex - (initialSideDirection * edgeLength * 0.4);
+            LineCurve cLine0 = new LineCurve(end, cSide1);
+            LineCurve cLine1 = new LineCurve(end, cSide2);
+            List<Curve> cCrvs = new List<Curve>()//ベクトル表示を出力する
+            {
+                sen,
+                cLine0,
+                cLine1
+            };
+            DrawBreps(colour, cCrvs, layername);
+        }
+
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<PolylineCurve> ciss, string param1 = "", int param2 = -1)
+        {
+            RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = param2;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤー有無
+            if (param1 != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = io_doc.Layers.FindName(param1);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+
+            //delete-uuidobjects-stringobjects
+            List<Guid> lidelGuid;
+            lidelGuid = GetGuidsFromStrings(param);
+            if (lidelGuid.Count > 0)
+            {
+                DeleteObjects(lidelGuid);
+            }
+
+            lidelGuid = new List<Guid>();
+            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            {
+                PolylineCurve cindiv = ciss[tmpi];
+                if (cindiv != null)
+                {
+                    // Add the geometry to the Rhino document
+                    Guid curveGuid = io_doc.Objects.Add(cindiv, ObjAttr);
+                    lidelGuid.Add(curveGuid);
+                }
+            }
+            SaveGuidsToStrings(lidelGuid, param, param0);
+
+            // Redraw Rhino's views
+            RhinoDoc.ActiveDoc.Views.Redraw();
+        }
+
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Point3d> ciss, string param1 = "", int param2 = -1)
+        {
+            //Point3d
+            RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = param2;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤー有無
+            if (param1 != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = io_doc.Layers.FindName(param1);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+
+
+            //delete-uuidobjects-stringobjects
+            List<Guid> lidelGuid;
+            lidelGuid = GetGuidsFromStrings(param);
+            if (lidelGuid.Count > 0)
+            {
+                DeleteObjects(lidelGuid);
+            }
+
+
+            lidelGuid = new List<Guid>();
+            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            {
+                Point3d cindiv = ciss[tmpi];
+                // Add the geometry to the Rhino document
+                Guid curveGuid = io_doc.Objects.AddPoint(cindiv, ObjAttr);
+                lidelGuid.Add(curveGuid);
+            }
+            SaveGuidsToStrings(lidelGuid, param, param0);
+
+            // Redraw Rhino's views
+            RhinoDoc.ActiveDoc.Views.Redraw();
+        }
+
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Curve> ciss, string param1 = "", int param2 = -1)
+        {
+            //Curve
+            RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = param2;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤー有無
+            if (param1 != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = io_doc.Layers.FindName(param1);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+
+
+            //delete-uuidobjects-stringobjects
+            List<Guid> lidelGuid;
+            lidelGuid = GetGuidsFromStrings(param);
+            if (lidelGuid.Count > 0)
+            {
+                DeleteObjects(lidelGuid);
+            }
+
+
+            lidelGuid = new List<Guid>();
+            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            {
+                Curve cindiv = ciss[tmpi];
+                if (cindiv != null)
+                {
+                    // Add the geometry to the Rhino document
+                    Guid curveGuid = io_doc.Objects.Add(cindiv, ObjAttr);
+                    lidelGuid.Add(curveGuid);
+                }
+            }
+            SaveGuidsToStrings(lidelGuid, param, param0);
+        }
+
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Brep> ciss, string param1 = "", int param2 = -1)
+        {
+            //Brep
+            RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
+
+            // Create an ObjectAttributes for the output
+            Rhino.DocObjects.ObjectAttributes ObjAttr = new Rhino.DocObjects.ObjectAttributes();
+            ObjAttr.ObjectColor = items;
+            ObjAttr.WireDensity = param2;
+            ObjAttr.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+            //レイヤー有無
+            if (param1 != StringTable2.GetString102())
+            {
+                Rhino.DocObjects.Layer paraparam0 = io_doc.Layers.FindName(param1);
+                if (paraparam0 != null)
+                    ObjAttr.LayerIndex = paraparam0.Index;
+            }
+
+
+            //delete-uuidobjects-stringobjects
+            List<Guid> lidelGuid;
+            lidelGuid = GetGuidsFromStrings(param);
+            if (lidelGuid.Count > 0)
+            {
+                DeleteObjects(lidelGuid);
+            }
+
+
+            //ciss-uuidobjects-stringobjects
+            lidelGuid = new List<Guid>();
+            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            {
+                Brep cindiv = ciss[tmpi];
+                if (cindiv != null)
+                {
+                    // Add the geometry to the Rhino document
+                    Guid curveGuid = io_doc.Objects.Add(cindiv, ObjAttr);
+                    lidelGuid.Add(curveGuid);
+                }
+            }
+            SaveGuidsToStrings(lidelGuid, param, param0);
+
+            // Redraw Rhino's views
+            RhinoDoc.ActiveDoc.Views.Redraw();
+        }
+
+        public List<Guid> GetGuidsFromStrings(string param)//保管されているguidを取得する
+        {
+            RhinoDoc rhino_doc = RhinoDoc.ActiveDoc;
+            List<Guid> llGuid = new List<System.Guid>();
+            if (rhino_doc != null)
+            {
+                string[] strval = rhino_doc.Strings.GetEntryNames(param);
+                if (strval.Length > 0)
+                {
+                    for (int tmpi = 0; tmpi < strval.Length; tmpi++)
+                    {
+                        string strguid = rhino_doc.Strings.GetValue(param, strval[tmpi]);
+                        try
+                        {
+                            llGuid.Add(Guid.Parse(strguid));
+                        }
+                        catch
+                        {
+                        }
+                    }//end for
+                }//end if
+            }
+            return llGuid;
+        }
+        #endregion
+        #region ラベル用の文字列
+
+
+        public static int DeleteObjectsOnLayer(string layerName)
+        {
+            RhinoDoc doc = Rhino.RhinoDoc.ActiveDoc;
+            if (doc == null || string.IsNullOrEmpty(layerName)) return 0;
+
+            // 対象レイヤー
+            var layer = doc.Layers.FindName(layerName);
+            if (layer == null)
+            {
+                return 0;
+            }
+
+            // 対象レイヤーのオブジェクトIDを集める
+            var ids = new List<Guid>();
+            foreach (var rh in doc.Objects)
+            {
+                if (rh == null) continue;
+                if (rh.Attributes.LayerIndex != layer.Index) continue;
+                ids.Add(rh.Id);
+            }
+
+            // 表示してロック解除してから削除
+            int count = 0;
+            foreach (var id in ids)
+            {
+                doc.Objects.Show(id, true);
+                doc.Objects.Unlock(id, true);
+                if (doc.Objects.Delete(id, true)) count++;
+            }
+
+            // 再描画は呼び出し側でしてもらう
+            return count;
+        }
+        private void DeleteObjects(List<Guid> items)
+        {
+            RhinoDoc rhino_doc = RhinoDoc.ActiveDoc;
+            for (int tmpi = 0; tmpi < items.Count; tmpi++)
+            {
+                rhino_doc.Objects.Show(items[tmpi], true);
+                rhino_doc.Objects.Delete(items[tmpi], true);
+            }
+        }
+
+        public void SaveGuidsToStrings(List<Guid> lidelGuid, string param, string param0)
+        {
+            RhinoDoc rhino_doc = RhinoDoc.ActiveDoc;
+            ClearStrings(param);//paramの値を削除
+
+            //ドキュメントに格納
+            if (lidelGuid.Count > 0)
+            {
+                for (int tmpi = 0; tmpi < lidelGuid.Count; tmpi++)
+                {
+                    string tmps = param0 + tmpi.ToString();
+                    rhino_doc.Strings.SetString(param, tmps, lidelGuid[tmpi].ToString());
+                }
+            }//end if
+        }
+
+        private void ClearStrings(string param)
+        {
+            RhinoDoc rhino_doc = RhinoDoc.ActiveDoc;
+            //既存の値を削除
+            string[] strval = rhino_doc.Strings.GetEntryNames(param);
+            if (strval.Length > 0)
+            {
+                for (int tmpi = 0; tmpi < strval.Length; tmpi++)
+                {
+                    rhino_doc.Strings.Delete(param, strval[tmpi]);
+                }
+            }
+        }
+        #endregion
+        #region 点の移動
+        protected Point3d IntersectCurveWithRay(Curve ciss, Point3d mpo, Vector3d dir, int direction)
+        {
+            dir = dir * direction;
+            Point3d rtnpt;
+            Vector3d move = dir;
+            Line line = new Line(mpo, move);
+            var events = Intersection.CurveLine(ciss, line, 0.1, 0.1);
+            if (events != null && events.Count != 0)
+            {
+                rtnpt = events[0].PointA;
+            }
+            else
+            {
+                rtnpt = new Point3d(-100000, -100000, -100000);
+            }
+            return rtnpt;
+        }
+
+        public Point3d LineIntersectionPoint(Point3d orgPoint, Vector3d orgDirection, Point3d mbrPoint, Vector3d mbrDirction)
+        {
+            Line orgLine = new Line(orgPoint, orgDirection * -100);
+            Line mbrLine = new Line(mbrPoint, mbrDirction * -100);
+            double orgLineParam, mbrLineParam;
+            if (!Intersection.LineLine(orgLine, mbrLine, out orgLineParam, out mbrLineParam))
+                return new Point3d(0, 0, 0);
+
+            Point3d rtnPoint = orgLine.PointAt(orgLineParam);
+            Point3d mPntAt = mbrLine.PointAt(mbrLineParam);
+
+            return rtnPoint;
+        }
+
+        public Point3d TryLineIntersectionPoint(Point3d orgPoint, Vector3d orgDirection, Point3d mbrPoint, Vector3d mbrDirction, out bool logical)//ナナメ交点
+        {
+            logical = false;
+            Line orgLine = new Line(orgPoint, orgDirection * -100);
+            Line mbrLine = new Line(mbrPoint, mbrDirction * -100);
+            double orgLineParam, mbrLineParam;
+            if (!Intersection.LineLine(orgLine, mbrLine, out orgLineParam, out mbrLineParam))
+                return new Point3d(0, 0, 0);
+
+            Point3d rtnPoint = orgLine.PointAt(orgLineParam);
+            Point3d mPntAt = mbrLine.PointAt(mbrLineParam);
+
+            logical = true;
+
+            return rtnPoint;
+        }
+        #endregion
+
+        #region 回転行列
+        protected List<Point3d> RotatePointsByAngles(List<Point3d> tletdots, List<double> libslli, Vector3d rotaXis)
+        {
+            List<Point3d> libptrl = new List<Point3d>();
+            bool logical = false;
+            for (int tmpi = 0; tmpi < libslli.Count; tmpi++)
+            {
+                if (libslli[tmpi] != 0)
+                {
+                    logical = true;
+                }
+            }
+            if (logical)
+            {
+                List<Point3d> libtsd1 = new List<Point3d>(tletdots);//点群
+                List<Point3d> libxtd = new List<Point3d>();//回転させた点群
+                List<double> libdrgs2 = new List<double>(libslli);//度数
+                if (tletdots.Count == libslli.Count + 1)//点の数が度の数よりも1つ多い場合
+                {
+                    for (int tmpi = 0; tmpi < libslli.Count; tmpi++)
+                    {
+                        if (tmpi != 0)
+                        {
+                            rotaXis = tletdots[tmpi] - tletdots[tmpi - 1];
+                            rotaXis.Rotate(-Math.PI / 2, new Vector3d(0, 0, 1));//90度回転
+                        }
+                        RotatePointsAroundFirstInPlace(libtsd1, libdrgs2, rotaXis);//回転
+                        if (libtsd1.Count >= 1)
+                        {
+                            libxtd.Add(libtsd1[0]);
+                        }
+                    }
+                }
+                if (tletdots.Count > 0)
+                {
+                    libxtd.Insert(0, tletdots[0]);
+                }//始点のデータを最初へ
+
+                libptrl = libxtd;//回転させた点群
+            }
+            else
+            {
+                libptrl = tletdots;
+            }
+            return libptrl;
+        }
+
+        protected void RotatePointsAroundFirst(List<Point3d> libds1, List<double> libds2, Vector3d vc1)
+        {
+            if (libds1.Count > 0)
+            {
+                Point3d cpls = new Point3d(libds1[0]);
+                double csls = libds2[0];
+                libds1.RemoveAt(0); libds2.RemoveAt(0);
+                for (int tmpi = 0; tmpi < libds1.Count; tmpi++)
+                {
+                    Point3d pp = Transform.Rotation(Math.PI * csls / 180, vc1, cpls) * libds1[tmpi];
+
+                    libds1[tmpi] = pp;
+                }
+            }
+        }
+
+        protected List<Point3d> RotatePointsSequentially(List<Point3d> tletdots, List<double> libslli, Vector3d rotaXis)
+        {
+            List<Point3d> libptrl = new List<Point3d>();
+            bool logical = false;
+            for (int tmpi = 0; tmpi < libslli.Count; tmpi++)
+            {
+                if (libslli[tmpi] != 0)
+                {
+                    logical = true;
+                }
+            }
+            if (logical)
+            {
+                List<Point3d> libtsd1 = new List<Point3d>(tletdots);//点群
+                List<Point3d> libxtd = new List<Point3d>();//回転させた点群
+                List<double> libdrgs2 = new List<double>(libslli);//度数
+                if (tletdots.Count == libslli.Count + 1)//点の数が度の数よりも1つ多い場合
+                {
+                    for (int tmpi = 0; tmpi < libslli.Count; tmpi++)
+                    {
+                        RotatePointsAroundFirstInPlace(libtsd1, libdrgs2, rotaXis);//回転
+                        if (libtsd1.Count >= 1)
+                        {
+                            libxtd.Add(libtsd1[0]);
+                        }
+                    }
+                }
+                if (tletdots.Count > 0)
+                {
+                    libxtd.Insert(0, tletdots[0]);
+                }
+                libptrl = libxtd;//回転させた点群
+            }
+            else
+            {
+                libptrl = tletdots;
+            }
+            return libptrl;
+        }
+
+        protected void RotatePointsAroundFirstInPlace(List<Point3d> libds1, List<double> libds2, Vector3d vc1)
+        {
+            if (libds1.Count > 0)
+            {
+                Point3d cpls = new Point3d(libds1[0]);
+                double csls = libds2[0];
+                libds1.RemoveAt(0); libds2.RemoveAt(0);
+                for (int tmpi = 0; tmpi < libds1.Count; tmpi++)
+                {
+                    Point3d pp = Transform.Rotation(Math.PI * csls / 180, vc1, cpls) * libds1[tmpi];
+
+                    libds1[tmpi] = pp;
+                }
+            }
+        }
+        #endregion
+        #region 鏡像
+        protected List<Point3d> MirrorBreps(List<Point3d> libds1, Plane aei2d)
+        {
+            List<Point3d> cpls = new List<Point3d>();
+
+            for (int tmpi = 0; tmpi < libds1.Count; tmpi++)
+            {
+                var transform = Rhino.Geometry.Transform.Mirror(aei2d);
+
+                Point3d bufferPoint = new Point3d(libds1[tmpi]);
+                bufferPoint.Transform(transform);
+                cpls.Add(bufferPoint);
+            }
+            return cpls;//点の配列なら
+        }
+
+        protected List<Curve> MirrorBreps(List<Curve> cis1, Plane aei2d)
+        {
+            List<Curve> cplsc = new List<Curve>();
+
+            for (int tmpi = 0; tmpi < cis1.Count; tmpi++)
+            {
+                var transform = Rhino.Geometry.Transform.Mirror(aei2d);
+
+                Curve bufferPoint = cis1[tmpi].DuplicateCurve();
+                bufferPoint.Transform(transform);
+                cplsc.Add(bufferPoint);
+            }
+            return cplsc;//カーブの配列なら
+        }
+
+        protected List<Brep> MirrorBreps(List<Brep> abrf1, Plane aei2d)
+        {
+            List<Brep> cplsa = new List<Brep>();
+
+            for (int tmpi = 0; tmpi < abrf1.Count; tmpi++)
+            {
+                var transform = Rhino.Geometry.Transform.Mirror(aei2d);
+
+                Brep bufferPoint = abrf1[tmpi].DuplicateBrep();
+                bufferPoint.Transform(transform);
+                cplsa.Add(bufferPoint);
+            }
+            return cplsa;//ブレプの配列なら
+        }
+
+        protected List<Point3d> MirrorAndCombineBreps(Plane aei2d, List<Point3d> libds1)
+        {
+            List<Point3d> cpls = new List<Point3d>();
+            List<Point3d> cplshd = MirrorBreps(libds1, aei2d);
+            cpls.AddRange(libds1);//生成
+            cpls.AddRange(cplshd);//同結
+            return cpls;
+        }
+
+        protected List<Curve> MirrorAndCombineBreps(Plane aei2d, List<Curve> cis)
+        {
+            List<Curve> cplsc = new List<Curve>();
+            List<Curve> cplshd = MirrorBreps(cis, aei2d);
+            cplsc.AddRange(cis);
+            cplsc.AddRange(cplshd);
+            cis.Clear();
+            return cplsc;
+        }
+
+        protected List<Brep> MirrorAndCombineBreps(Plane aei2d, List<Brep> ai1)
+        {
+            List<Brep> cplsa = new List<Brep>();
+            List<Brep> cplshd = MirrorBreps(ai1, aei2d);
+            cplsa.AddRange(ai1);
+            cplsa.AddRange(cplshd);
+            ai1.Clear();
+            return cplsa;
+        }
+
+        protected List<PolylineCurve> OrientPolylines(List<PolylineCurve> libplc1)
+        {
+            List<PolylineCurve> libcis = new List<PolylineCurve>();
+            libplc1.Sort((s1, s2) => s1.PointAtNormalizedLength(0.5).X.CompareTo(s2.PointAtNormalizedLength(0.5).X));//x座標が小さい順に並び変える、左から右の順序
+            foreach (PolylineCurve ispolyline in libplc1)
+            {
+                ispolyline.Point(0);
+                Point3d iptis = ispolyline.PointAtStart;
+                if (ispolyline.PointAtStart.X > ispolyline.PointAtEnd.X)
+                {
+                    //反転させる
+                    List<Point3d> iptis2 = new List<Point3d>();
+                    for (int i = 0; i < ispolyline.PointCount; i++)
+                    {
+                        iptis2.Add(ispolyline.Point(i));
+                    }
+                    iptis2.Reverse();
+                    PolylineCurve lbde = new PolylineCurve(iptis2);
+                    libcis.Add(lbde);
+                }
+                else
+                {
+                    libcis.Add(ispolyline);
+                }
+            }
+            return libcis;
+        }
+
+        protected List<Curve> OrientCurves(List<Curve> ciss)
+        {
+            List<Curve> libcis = new List<Curve>();
+            ciss.Sort((s1, s2) => s1.PointAtNormalizedLength(0.5).X.CompareTo(s2.PointAtNormalizedLength(0.5).X));//x座標が小さい順に並び変える、左から右の順序
+            foreach (Curve cci in ciss)
+            {
+                if (cci != null)
+                {
+                    if (cci.PointAtStart.X > cci.PointAtEnd.X)
+                    {
+                        cci.Reverse();
+                    }
+                }
+                libcis.Add(cci);
+            }
+            return libcis;
+        }
+        #endregion
+        #region 未分割カーブを取得する
+
+        protected void GetSelectedCurves(out List<Curve> libcis, out List<Guid> libguid)
+        {
+            ObjectType filter = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjectTypes();//選択オブジェクトタイプを取得
+            libcis = new List<Curve>();//返り値用リスト
+            libguid = new List<Guid>();
+            if (filter == ObjectType.Curve)//選択タイプがCurveなら
+            {
+                IEnumerable<RhinoObject> iosumc = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjects(false, false);//object。geometryリスト
+                List<RhinoObject> ros = iosumc.ToList();
+                int counttmp = ros.Count;
+                foreach (RhinoObject ros1 in ros)
+                {
+                    Curve cci = ros1.Geometry as Curve;//受けとり変換
+                    if (cci.IsPolyline())
+                    {
+                        Curve polyline = new LineCurve(cci.PointAtStart, cci.PointAtEnd);//先頭と終端のみの直線
+                        libcis.Add(polyline);
+                        libguid.Add(ros1.Id);
+                    }
+                    else
+                    {
+                        LineCurve lncv = ros1.Geometry as LineCurve;
+                        if (lncv != null)
+                        {
+                            libcis.Add(lncv);
+                            libguid.Add(ros1.Id);
+                        }
+                        else
+                        {
+                            Curve crvs = ros1.Geometry as Curve;
+                            libcis.Add(crvs);
+                            libguid.Add(ros1.Id);
+                        }
+                    }
+                }
+            }//endif
+        }
+
+        protected Curve GetCurveById(Guid guidcis)
+        {
+            Curve crvs = null;
+            DocumentGeometrySource rhinofunction_getplcr2d = new DocumentGeometrySource(Rhino.RhinoDoc.ActiveDoc);
+            crvs = GetCurveFromSource(guidcis, rhinofunction_getplcr2d);
+            return crvs;
+        }
+
+        protected Curve GetCurveFromSource(Guid guidcis, GeometrySource dr0)
+        {
+            Curve cplc = null;
+            string strid = guidcis.ToString();
+            if (strid != null && strid != StringTable2.GetString102() && strid != StringTable2.GetString417())//guidがnullならスキップ
+            {
+                Rhino.Geometry.GeometryBase ronbj;
+                Rhino.DocObjects.ObjectAttributes ronatr;
+                ronbj = dr0.GetGeometry(guidcis, out ronatr);//guidの物を拾ってくる
+                if (ronbj != null)
+                {
+                    cplc = (Curve)ronbj;
+                    System.Drawing.Color snatr = ronatr.ObjectColor;
+                    string snscs = ColorToLabel(snatr);
+                    cplc.SetUserString(StringTable2.GetString418(), snscs);
+
+                }//end if
+            }//end if
+            return cplc;
+        }
+
+        protected PolylineCurve GetPolylineById(Guid guidcis)
+        {
+            PolylineCurve rldDno = null;
+            DocumentGeometrySource rhinofunction_getplcr2d = new DocumentGeometrySource(Rhino.RhinoDoc.ActiveDoc);
+            rldDno = GetPolylineFromSource(guidcis, rhinofunction_getplcr2d);
+            return rldDno;
+        }
+
+        protected PolylineCurve GetPolylineFromSource(Guid guidcis, GeometrySource dr0)
+        {
+            PolylineCurve rldDno = null;
+            string strid = guidcis.ToString();
+            if (strid != null && strid != StringTable2.GetString102() && strid != StringTable2.GetString417())//guidがnullならスキップ
+            {
+                Rhino.Geometry.GeometryBase ronbj;
+                Rhino.DocObjects.ObjectAttributes ronatr;
+                ronbj = dr0.GetGeometry(guidcis, out ronatr);//guidの物を拾ってくる
+                if (ronbj != null)
+                {
+                    try
+                    {
+                        ((Rhino.Geometry.Curve)ronbj).IsLinear();
+                        rldDno = (PolylineCurve)ronbj;
+                    }
+                    catch
+                    {
+                        rldDno = ((LineCurve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                    }
+                }
+            }
+            return rldDno;
+        }
+
+        protected PolylineCurve GetPolylineOrCurveById(Guid guidcis, out Curve CurveBuff)
+        {
+            DocumentGeometrySource Func_GetPolylineCurve = new DocumentGeometrySource(Rhino.RhinoDoc.ActiveDoc);
+            return GetPolylineOrCurveFromSource(guidcis, Func_GetPolylineCurve, out CurveBuff);
+        }
+
+        protected PolylineCurve GetPolylineOrCurveFromSource(Guid guidcis, GeometrySource Rhino_GetPolyline, out Curve CurveBuff)
+        {
+            CurveBuff = null;
+            PolylineCurve rldDno = null;
+            string strid = guidcis.ToString();
+            if (strid != null && strid != StringTable2.GetString102() && strid != StringTable2.GetString417())
+            {
+                Rhino.Geometry.GeometryBase ronbj;
+                Rhino.DocObjects.ObjectAttributes ronatr;
+                ronbj = Rhino_GetPolyline.GetGeometry(guidcis, out ronatr);//guidの物を拾ってくる
+                if (ronbj != null)
+                {
+                    try
+                    {
+                        ((Rhino.Geometry.Curve)ronbj).IsLinear();
+
+                        rldDno = (PolylineCurve)ronbj;
+                    }
+                    catch
+                    {
+                        Curve crv = ((Rhino.Geometry.Curve)ronbj);
+                        if (crv.HasNurbsForm() == 1)
+                        {
+                            Curve clses = ((Rhino.Geometry.Curve)ronbj);
+                            LineCurve llclcute = new LineCurve(clses.PointAtStart, clses.PointAtEnd);
+                            CurveBuff = llclcute.DuplicateCurve();
+                        }
+                        else
+                        {
+                            if (crv.IsLinear())
+                            {
+                                rldDno = ((LineCurve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                            }
+                            else
+                            {
+                                CurveBuff = (Curve)ronbj;
+                            }
+                        }
+                    }
+                }
+                if (rldDno != null)
+                {
+                    System.Drawing.Color snatr = ronatr.ObjectColor;
+                    string snscs = ColorToLabel(snatr);
+                    rldDno.SetUserString(StringTable2.GetString418(), snscs);
+                }
+                if (CurveBuff != null)
+                {
+                    System.Drawing.Color snatr = ronatr.ObjectColor;
+                    string snscs = ColorToLabel(snatr);
+                    CurveBuff.SetUserString(StringTable2.GetString418(), snscs);
+                }
+            }
+            return rldDno;
+        }
+
+        protected bool TryGetSelectedCurve(out Curve re, out Guid out_guid)//複数があるのではなく、選択が 0個か 1個　どちらか
+        {
+            ObjectType ote = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjectTypes();//選択オブジェクトタイプを取得
+            re = null;
+            out_guid = new Guid();
+            if (ote == ObjectType.Curve)//選択タイプがCurveなら
+            {
+                IEnumerable<RhinoObject> oiosc = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjects(false, false);//object.geometryリスト
+
+                List<Curve> selectedCv = new List<Curve>();//出力用のcurveリスト
+                List<Guid> guidcrvs = new List<Guid>();//出力用のguidリスト
+
+                foreach (RhinoObject ox in oiosc)
+                {
+                    Curve rcindiv = ox.Geometry as Curve;//受けとり変換
+                    selectedCv.Add(rcindiv);
+                    guidcrvs.Add(ox.Id);
+                }//endforeach
+
+                if (selectedCv.Count != 1)
+                {
+                    return true;//リストの対象の数が1以外なら、強制的に抜ける
+                }
+                else
+                {
+                    re = selectedCv[0];//アウトプット
+                    if (guidcrvs.Count > 0)
+                    {
+                        out_guid = guidcrvs[0];//uuidアウトプット
+                    }
+                }
+                return true;
+            }
+            else
+            {
+                System.Windows.Forms.DialogResult result24 = System.Windows.Forms.MessageBox.Show(StringTable2.GetString419(), StringTable2.GetString420(), System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Warning);
+                if (result24 == System.Windows.Forms.DialogResult.Cancel)
+                {
+                    return false;
+                }
+                else
+                {
+                    return true;
+                }
+            }
+        }
+        #endregion
+
+        #region 色の変換
+        protected string ColorToLabel(System.Drawing.Color tcolor)
+        {
+            if (tcolor.R == 255 && tcolor.G == 0 && tcolor.B == 0)
+            {
+                return StringTable2.GetString421();
+            }
+            else if (tcolor.R == 255 && tcolor.G == 127 && tcolor.B == 0)
+            {
+                return StringTable2.GetString422();
+            }
+            else if (tcolor.R == 255 && tcolor.G == 191 && tcolor.B == 191)
+            {
+                return StringTable2.GetString423();
+            }
+            //default
+            else
+            {
+                string ccolorString = tcolor.ToString();
+                return ccolorString;
+            }
+        }
+        
+        private System.Drawing.Color ParseColor(string val)
+        {
+            System.Text.RegularExpressions.Match met = System.Text.RegularExpressions.Regex.Match(val, StringTable2.GetString424());
+            if (met.Success)
+            {
+                return System.Drawing.Color.FromArgb(int.Parse(met.Groups[1].Value), int.Parse(met.Groups[2].Value), int.Parse(met.Groups[3].Value), int.Parse(met.Groups[4].Value));
+            }
+            else
+            {
+                var schemecodeolorConv = new System.Drawing.ColorConverter();
+                return (System.Drawing.Color)schemecodeolorConv.ConvertFromString(val);
+            }
+        }
+
+        protected System.Drawing.Color LabelToColor(string val)
+        {
+            if (val == StringTable2.GetString421())
+            {
+                return System.Drawing.Color.FromArgb(255, 0, 0);
+            }
+            else if (val == StringTable2.GetString422())
+            {
+                return System.Drawing.Color.FromArgb(255, 127, 0);
+            }
+            else if (val == StringTable2.GetString423())
+            {
+                return System.Drawing.Color.FromArgb(255, 191, 191);
+            }
+            try
+            {
+                return ParseColor(val);
+            }
+            catch
+            {
+                return System.Drawing.Color.FromArgb(0, 0, 0);
+            }
+        }
+        #endregion
+
+        protected void GetSelectedPolylinesAndCurves(out List<PolylineCurve> plccis, out List<Curve> crvCis, out List<Guid> crvGuids, out List<Guid> plcGuids)
+        {
+            ObjectType filter = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjectTypes();//選択オブジェクトタイプを取得
+
+            plccis = new List<PolylineCurve>();
+            crvCis = new List<Curve>();
+            plcGuids = new List<System.Guid>();
+            crvGuids = new List<System.Guid>();
+
+            if (filter == ObjectType.Curve)//選択タイプがCurveなら
+            {
+                IEnumerable<RhinoObject> iosumc = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjects(false, false);//object。geometryリスト
+                List<RhinoObject> ros = iosumc.ToList();
+                int counttmp = ros.Count;
+                foreach (RhinoObject ros1 in ros)
+                {
+                    System.Drawing.Color RosColor1 = ros1.Attributes.ObjectColor;
+                    string RosColorString = ColorToLabel(RosColor1);
+                    Curve curBuff = ros1.Geometry as Curve;
+                    curBuff.SetUserString(StringTable2.GetString418(), RosColorString);
+                    bool logicalPolyline = curBuff.IsPolyline();
+                    bool logicalLinear = curBuff.IsLinear();
+                    if (logicalPolyline)
+                    {
+                        if (logicalLinear)
+                        {
+                            LineCurve lncv = ros1.Geometry as LineCurve;
+                            if (lncv != null)
+                            {
+                                PolylineCurve polyline = lncv.ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                                plccis.Add(polyline);
+                                plcGuids.Add(ros1.Id);
+                            }
+                            else
+                            {
+                                PolylineCurve polyline = (ros1.Geometry as Curve).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                                plccis.Add(polyline);
+                                plcGuids.Add(ros1.Id);
+                            }
+                        }
+                        else
+                        {
+                            PolylineCurve plccriv = ros1.Geometry as PolylineCurve;
+                            plccis.Add(plccriv);
+                            plcGuids.Add(ros1.Id);
+                        }
+
+                        //end if line
+                    }
+                    else
+                    {
+                        Curve crv = ros1.Geometry as Curve;
+                        crvCis.Add(crv);
+                        crvGuids.Add(ros1.Id);
+                    }
+                }
+            }//endif
+        }
+
+        protected static Curve GetBoundaryPathBetweenPoints(Brep ab, Point3d ha, Point3d hj)
+        {
+            double tolerance = 0.01;
+            double maxDegreeDeviation = 0.1;
+
+            Point3d startPt = Point3d.Unset;
+            Point3d endPt = Point3d.Unset;
+
+            //ポイントが最も近い輪郭線の端点を求める
+            double spd = double.MaxValue;
+            double epd = double.MaxValue;
+            foreach (BrepEdge brpedg in ab.Edges)
+            {
+                double sptocvu = brpedg.StartVertex.Location.DistanceTo(ha);
+                double eptocvu = brpedg.EndVertex.Location.DistanceTo(ha);
+                double sptcvBuff = brpedg.StartVertex.Location.DistanceTo(hj);
+                double eptcvBuff = brpedg.EndVertex.Location.DistanceTo(hj);
+                if (sptocvu < spd) { spd = sptocvu; startPt = brpedg.StartVertex.Location; }
+                if (eptocvu < spd) { spd = eptocvu; startPt = brpedg.EndVertex.Location; }
+                if (sptcvBuff < epd) { epd = sptcvBuff; endPt = brpedg.StartVertex.Location; }
+                if (eptcvBuff < epd) { epd = eptcvBuff; endPt = brpedg.EndVertex.Location; }
+            }
+
+
+            if (startPt == Point3d.Unset || endPt == Point3d.Unset)
+            {
+                return null;
+            }
+
+            Point3d pt0 = startPt;
+            Point3d pt1 = endPt;
+
+            //両端点を結ぶ1本の輪郭線があればそれを返す
+            for (int i = 0; i < ab.Edges.Count; i++)
+            {
+                BrepEdge cEdg = ab.Edges[i];
+                bool l0stSd0 = cEdg.StartVertex.Location.DistanceTo(pt0) < tolerance;
+                bool l0stEd0 = cEdg.EndVertex.Location.DistanceTo(pt0) < tolerance;
+                bool l1stSd0 = cEdg.StartVertex.Location.DistanceTo(pt1) < tolerance;
+                bool l1stEd0 = cEdg.EndVertex.Location.DistanceTo(pt1) < tolerance;
+
+                if ((l0stSd0 && l1stEd0) || (l0stEd0 && l1stSd0))
+                {
+                    return cEdg.EdgeCurve.DuplicateCurve();
+                }
+            }
+
+            var clsCrvs = new HashSet<int>();
+
+            var lstCrvsIX = new List<Curve>();
+            var cp = pt0;
+            while (cp.DistanceTo(pt1) >= tolerance)
+            {
+                bool fnd = false;
+                for (int j = 0; j < ab.Edges.Count; j++)
+                {
+                    if (!clsCrvs.Contains(j))
+                    {
+                        BrepEdge cEdg = ab.Edges[j];
+                        Point3d cEdgpt0 = cEdg.StartVertex.Location;
+                        Point3d cEdgpt1 = cEdg.EndVertex.Location;
+                        if (cEdgpt0.DistanceTo(cp) < tolerance)
+                        {
+                            lstCrvsIX.Add(cEdg.EdgeCurve.DuplicateCurve());
+                            clsCrvs.Add(j);
+                            cp = cEdgpt1;//start pt from edge end
+                            fnd = true;
+                            break;
+                        }
+                        else if (cEdgpt1.DistanceTo(cp) < tolerance)
+                        {
+                            lstCrvsIX.Add(cEdg.EdgeCurve.DuplicateCurve());
+                            clsCrvs.Add(j);
+                            cp = cEdgpt0;//start pt from edge start
+                            fnd = true;
+                            break;
+                        }
+                    }
+                }
+                if (fnd == false)
+                {
+                    return null;//edge Error
+                }
+                if (clsCrvs.Count > ab.Edges.Count)
+                {
+                    return null;//edge Error
+                }
+            }
+
+            if (lstCrvsIX.Count == 0)
+            {
+                return null;//edge Error
+            }
+            else if (lstCrvsIX.Count == 1)
+            {
+                return lstCrvsIX[0];
+            }
+
+            var cca = Curve.JoinCurves(lstCrvsIX, maxDegreeDeviation);
+
+            if (cca == null || cca.Length == 0)
+            {
+                return null;
+            }
+            return cca[0];
+        }
+
+        protected static string GetDocumentShortName()
+        {
+            RhinoDoc kci = RhinoDoc.ActiveDoc;
+            if (kci == null)
+            {
+                return StringTable2.GetString102();
+            }
+            string aitn = kci.Name ?? StringTable2.GetString102();
+            string fyt = StringTable2.GetString120();
+            //check extension
+            if (aitn.EndsWith(fyt, StringComparison.OrdinalIgnoreCase))
+            {
+                aitn = aitn.Substring(0, aitn.Length - fyt.Length);
+            }
+
+            if (aitn.Length <= 5)
+            {
+                return aitn;
+            }
+            return aitn.Substring(0, 5);
+        }
+
+        protected void DrawTextInBox(BoundingBox aai, string param, string param0 = "")
+        {
+            if (!aai.IsValid || string.IsNullOrEmpty(param))
+            {
+                return;
+            }
+
+            double tc0 = (aai.Min.X + aai.Max.X) * 0.5;
+            double tc1 = aai.Min.Y + (aai.Max.Y - aai.Min.Y) * (2.0 / 3.0);
+            double x0 = tc0 - ((aai.Max.X - aai.Min.X) / 3);
+            double y0 = tc1;
+            const double tc2 = 0.0;
+            const double fonttop = 22;
+
+            TextLabel TT = new TextLabel(param, new Point3d(x0, y0, tc2), fonttop);
+
+            DrawTextEntities(new List<TextLabel> { TT }, param0);
+        }
+
+        protected void DrawTextAtPoints(List<Point3d> aiselect_TxtPts, List<string> aiselect_Txt, string param = "")
+        {
+            if (aiselect_TxtPts == null || aiselect_Txt == null)
+            {
+                return;
+            }
+
+            List<TextLabel> tit = new List<TextLabel>();
+            const double fontsize = 8.0;   // 既存挙動と同じ固定サイズにする
+            int count = Math.Min(aiselect_TxtPts.Count, aiselect_Txt.Count);
+            for (int i = 0; i < count; i++)
+            {
+                if (string.IsNullOrWhiteSpace(aiselect_Txt[i])) continue;
+                tit.Add(new TextLabel(aiselect_Txt[i], aiselect_TxtPts[i], fontsize));
+            }
+            if (tit.Count > 0)
+            {
+                DrawTextEntities(tit, param);
+            }
+        }
+    }
+}
