@@ -115,6 +115,14 @@ public class WingViewModel : System.ComponentModel.INotifyPropertyChanged
         set => IsLocked = !value;
     }
 
+    // The names ExcelSettingsDialog binds (it shows FirstSheetIndex + 1, i.e. the bay count).
+    public int FirstSheetIndex { get => BayCount - 1; set => BayCount = value + 1; }
+    public bool GIsSingle { get => RearWingMode; set => RearWingMode = value; }
+    public bool GIsMultiple { get => RearWingCenterMode; set => RearWingCenterMode = value; }
+    public int GNumber { get => ForeliftDivisions; set => ForeliftDivisions = value; }
+    public bool OIsSingle { get => IsCountMode; set => IsCountMode = value; }
+    public bool OIsMultiple { get => IsPositionMode; set => IsPositionMode = value; }
+
 
     public string FileName
     {
@@ -137,9 +145,9 @@ public class WingViewModel : System.ComponentModel.INotifyPropertyChanged
 
         // Update ViewModel fields from stored values
         this.bayCount = data.Heights?.Count ?? 7;
-        this.hasRearWing = data.IsLocked;
-        this.foreliftDivisions = data.Peaks?.Count > 0 ? data.Peaks.Count + 1 : 5;
-        this.rearliftDivisions = data.Totals?.Count > 0 ? data.Totals.Count + 1 : 3;
+        this.hasRearWing = data.IsLocked();
+        this.foreliftDivisions = data.Peaks()?.Count > 0 ? data.Peaks().Count + 1 : 5;
+        this.rearliftDivisions = data.Totals()?.Count > 0 ? data.Totals().Count + 1 : 3;
 
         // Notify UI of changes
         OnPropertyChanged(StringTable2.GetString32());
@@ -242,8 +250,8 @@ public class WingViewModel : System.ComponentModel.INotifyPropertyChanged
         var data = store.GetFreshWingData();
         if (data == null) return 6.0;
 
-        double width = data.Left;
-        double thickness = data.Right;
+        double width = data.Left();
+        double thickness = data.Right();
 
         // final area
         if (width > 0 && thickness > 0)
@@ -259,9 +267,9 @@ public class WingViewModel : System.ComponentModel.INotifyPropertyChanged
         var data = store.GetFreshWingData();
         if (data == null) return 2.5;
 
-        if (data.Right > 0)
+        if (data.Right() > 0)
         {
-            return data.Left / data.Right;
+            return data.Left() / data.Right();
         }
 
         return 2.5;

@@ -55,7 +55,7 @@ namespace App.Caching
         public CanopyModel() { }
 
 		public List<Point3d> SnapPoints2 { get; private set; }
-		public Curve LeftEdge2 { get; set; }
+		private Curve leftEdge2; public Curve LeftEdge2() => leftEdge2; public void LeftEdge2(Curve e) => leftEdge2 = e;
 		public Curve RightEdge2 { get; set; }
 		public List<Brep> CanopyBreps2 { get; private set; } = new List<Brep>();
 		public List<Curve> LeadingInnerCurves2 { get; private set; } = new List<Curve>();
@@ -67,7 +67,7 @@ namespace App.Caching
 		public List<Curve> LeadingFrameCurves2 { get; private set; } = new List<Curve>();
 		public List<Curve> TensionedFrameCurves2 { get; private set; } = new List<Curve>();
 		public List<Curve> SupportCurves2 { get; set; }
-		public List<Brep> LeadingPanelBreps2 { get; set; } = new List<Brep>();
+		private List<Brep> leadingPanelBreps2 = new List<Brep>(); public List<Brep> LeadingPanelBreps2() => leadingPanelBreps2; public void LeadingPanelBreps2(List<Brep> e) => leadingPanelBreps2 = e;
 		public List<Curve> LeadingPanelCurves2 { get; set; } = new List<Curve>();
 		public List<Curve> FoldCurves2 { get; set; }
 		public List<Curve> StrutCurves2 { get; set; } = new List<Curve>();
@@ -88,6 +88,15 @@ namespace App.Caching
 		public bool IsTensioned2 { get; internal set; }
 		public SweepBuilder TrailingPanel2 { get; internal set; }
 		public List<Brep> TensionedPanelBreps2 { get; internal set; } = new List<Brep>();
+		public void TrailingPanelBreps2(List<Brep> e) => TensionedPanelBreps2 = e;
+		public List<Brep> _builtCanopyBreps => CanopyBreps;
+		// What ScaleWingCommand (RecomputeBoundingBoxCommands) reads of the computed wing.
+		public WingBuilder coordinateSystems => FrontSource;
+		public Curve GridLineHost => ProfileCurve; // the centre profile, in the plane x = const that StationAngles samples
+		public List<Point3d> SpanwiseCoordinateValues => SnapPoints2;
+		public SectionModel GetUpdatedWingData() => MiddleStrut2;
+		/// <summary>The canopy layout, whose CanopyCanvasContext() is the canopy-canvas context.</summary>
+		public LayoutBuilder GetCanopy() => MainRig2;
 		#region draw
 		public void ReprojectToPlane()
 		{
@@ -124,7 +133,7 @@ namespace App.Caching
 				}
 				else
 				{
-					this.StrutBreps2 = this.MirrorAndCombineBreps(plane, new List<Brep>(this.LeadingPanelBreps2));
+					this.StrutBreps2 = this.MirrorAndCombineBreps(plane, new List<Brep>(this.LeadingPanelBreps2()));
 					this.WingCurves2 = this.MirrorAndCombineBreps(plane, new List<Curve>(this.LeadingPanelCurves2));
 					if (this.FoldCurves2 != null)
 					{
@@ -413,6 +422,12 @@ namespace App.Caching
 			return this.ComputeNetArea();
 		}
 
+		/// <summary>Reference area (m²) that ScaleWingCommand scales from; with Height() it gives the aspect ratio Height²/Span, as in WingMath.ComputeScaleFactors.</summary>
+		public double Span() => ActiveArea();
+
+		/// <summary>Full span (m) that ScaleWingCommand scales from.</summary>
+		public double Height() => SpanWidth();
+
 		public double SpanWidth()
 		{
 			return this.ComputeSpanWidth();
@@ -437,10 +452,10 @@ namespace App.Caching
 
 		private double ComputeGrossArea()
 		{
-			if (this.LeftEdge2 != null && this.RightEdge2 != null)
+			if (this.LeftEdge2() != null && this.RightEdge2 != null)
 			{
 				Curve curve = this.RightEdge2.DuplicateCurve();
-				Curve curve2 = this.LeftEdge2.DuplicateCurve();
+				Curve curve2 = this.LeftEdge2().DuplicateCurve();
 				if (curve2.PointAtStart.X > curve2.PointAtEnd.X)
 				{
 					curve2.Reverse();
@@ -601,7 +616,7 @@ namespace App.Caching
             return list;
         }
 		private void AddExtraLabels(List<TextLabel> e) { }
-		public void BakeAll(BakingPreferences preferences)
+		public void BakeSelectedComponents(BakingPreferences preferences)
 		{
 			var listx = new List<Point3d>();
 			var listy = new List<Curve>();

@@ -524,6 +524,12 @@ namespace App.Caching
             }
         }
 
+        /// <summary>The lofted infill before BuildOutput turns it into the strut's solid.</summary>
+        public Brep GetBrep() => CombinedBrep;
+
+        /// <summary>The point BuildOutput rotates the solid about.</summary>
+        public Point3d GetCenterPoint() => Origin;
+
         public List<Brep> BuildOutput()
         {
             BuildPathLines();

@@ -388,7 +388,7 @@ namespace App.Surfaces
 			List<Brep> breps = new List<Brep>();
 			for (int i = 0; i < sections.Count; i++)
 			{
-				sections[i].AlignSeam = sections[i].ProjectedStart;
+				sections[i].AlignSeam(sections[i].ProjectedStart);
 				if (sections[i].InputCurve != null)
 				{
 					sections[i].ProjectedEnd = sections[i].InputCurve.PointAtNormalizedLength(0.5);
@@ -452,8 +452,8 @@ namespace App.Surfaces
 		public SectionProfile BuildEndSegment(CircleSectionComponent section, CircleCurveDriver driver)
 		{
 			CircleSectionComponent endSection = this.ExportSection(driver);
-			section.AlignSeam = section.ProjectedStart;
-			endSection.AlignSeam = endSection.ProjectedStart;
+			section.AlignSeam(section.ProjectedStart);
+			endSection.AlignSeam(endSection.ProjectedStart);
 			if (section.InputCurve != null)
 			{
 				section.ProjectedEnd = section.InputCurve.PointAtNormalizedLength(0.5);

@@ -52,154 +52,55 @@ namespace Canopy
 
         private bool isVerbose;
 
-        public int MaxIterations
-        {
-            get { return maxIterations; }
-            set { maxIterations = value; }
-        }
+        public int MaxIterations() => maxIterations;
 
-        public int DecimalPlaces
-        {
-            get { return decimalPlaces; }
-            set { decimalPlaces = value; }
-        }
+        public int DecimalPlaces() => decimalPlaces;
 
-        public double Tolerance
-        {
-            get { return tolerance; }
-            set { tolerance = value; }
-        }
+        public double Tolerance() => tolerance;
 
-        public bool IsActive
-        {
-            get { return isActive; }
-            set { isActive = value; }
-        }
+        public bool IsActive() => isActive;
 
-        public SimulationScope Strategy
-        {
-            get { return strategy; }
-            set { strategy = value; }
-        }
+        public SimulationScope Strategy() => strategy;
+        public void Strategy(SimulationScope e) => strategy = e;
 
-        public bool IsVerbose
-        {
-            get { return isVerbose; }
-            set { isVerbose = value; }
-        }
+        public bool IsVerbose() => isVerbose;
 
-        public double MinimumSpan
-        {
-            get { return minimumSpan; }
-            set { minimumSpan = value; }
-        }
+        public double MinimumSpan() => minimumSpan;
 
-        public double MaximumSpan
-        {
-            get { return maximumSpan; }
-            set { maximumSpan = value; }
-        }
+        public double MaximumSpan() => maximumSpan;
 
-        public double StepSize
-        {
-            get { return stepSize; }
-            set { stepSize = value; }
-        }
+        public double StepSize() => stepSize;
 
-        public double BatchSize
-        {
-            get { return batchSize; }
-            set { batchSize = value; }
-        }
+        public double BatchSize() => batchSize;
 
-        public double Damping
-        {
-            get { return damping; }
-            set { damping = value; }
-        }
+        public double Damping() => damping;
 
-        public double Epsilon
-        {
-            get { return epsilon; }
-            set { epsilon = value; }
-        }
+        public double Epsilon() => epsilon;
 
-        public double WarmupSteps
-        {
-            get { return warmupSteps; }
-            set { warmupSteps = value; }
-        }
+        public double WarmupSteps() => warmupSteps;
 
-        public double Weight
-        {
-            get { return weight; }
-            set { weight = value; }
-        }
+        public double Weight() => weight;
 
-        public double Interval
-        {
-            get { return interval; }
-            set { interval = value; }
-        }
+        public double Interval() => interval;
 
-        public double Retries
-        {
-            get { return retries; }
-            set { retries = value; }
-        }
+        public double Retries() => retries;
 
-        public double LearningRate
-        {
-            get { return learningRate; }
-            set { learningRate = value; }
-        }
+        public double LearningRate() => learningRate;
 
-        public bool AutoRefresh
-        {
-            get { return autoRefresh; }
-            set { autoRefresh = value; }
-        }
+        public bool AutoRefresh() => autoRefresh;
 
-        public double Threshold
-        {
-            get { return threshold; }
-            set { threshold = value; }
-        }
+        public double Threshold() => threshold;
 
-        public double Multiplier
-        {
-            get { return multiplier; }
-            set { multiplier = value; }
-        }
+        public double Multiplier() => multiplier;
 
-        public double Capacity
-        {
-            get { return capacity; }
-            set { capacity = value; }
-        }
+        public double Capacity() => capacity;
 
-        public double LowerBound
-        {
-            get { return lowerBound; }
-            set { lowerBound = value; }
-        }
+        public double LowerBound() => lowerBound;
 
-        public double UpperBound
-        {
-            get { return upperBound; }
-            set { upperBound = value; }
-        }
+        public double UpperBound() => upperBound;
 
-        public double Timeout
-        {
-            get { return timeout; }
-            set { timeout = value; }
-        }
+        public double Timeout() => timeout;
 
-        public string Source
-        {
-            get { return source; }
-            set { source = value; }
-        }
+        public string Source() => source;
     }
 }

@@ -94,7 +94,7 @@ namespace Canopy
             };
         }
 
-        public void TransformAll(Transform e)
+        public void ApplyTransform(Transform e)
         {
             if (!e.IsValid || e.IsIdentity)
             {
@@ -140,7 +140,8 @@ namespace Canopy
             edgeD = (edgeE = null);
         }
 
-        public void WriteToDocument()
+        /// <summary>Writes the context to the document strings; ReadFromDocument reads it back.</summary>
+        public void Refresh()
         {
             RhinoDoc activeDoc = RhinoDoc.ActiveDoc;
             if (activeDoc == null || !IsComplete())

@@ -155,8 +155,8 @@ namespace Canopy
 
       private void WriteSummary(_Worksheet sheet, ChannelData data)
       {
-         WriteColumn(sheet, 50, 1, data.Peaks());
-         WriteColumn(sheet, 50, 2, data.Valleys());
+         WriteColumn(sheet, 51, 1, data.Peaks());
+         WriteColumn(sheet, 51, 2, data.Valleys());
          WriteColumn(sheet, 50, 3, data.Totals());
          SetCell(sheet, 60, 2, data.Minimum());
          SetCell(sheet, 61, 2, data.Maximum());
@@ -198,7 +198,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
                     Microsoft.Office.Interop.Excel.Range col = null;
                     try { col = (Microsoft.Office.Interop.Excel.Range)sheet.Columns[i + 1]; col.ColumnWidth = layout.ColumnWidths[i]; }
                     catch { }
-                    finally { if (col != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(col); }
+                    finally { if (col != null) Marshal.ReleaseComObject(col); }
                 }
             }
             if (layout.RowHeights != null)
@@ -208,7 +208,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
                     Microsoft.Office.Interop.Excel.Range row = null;
                     try { row = (Microsoft.Office.Interop.Excel.Range)sheet.Rows[i + 1]; row.RowHeight = layout.RowHeights[i]; }
                     catch { }
-                    finally { if (row != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(row); }
+                    finally { if (row != null) Marshal.ReleaseComObject(row); }
                 }
             }
 
@@ -234,7 +234,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
                 font.Font.Size = 11;
             }
             catch { }
-            finally { if (font != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(font); }
+            finally { if (font != null) Marshal.ReleaseComObject(font); }
 
             if (layout.CellFormats != null)
             {
@@ -281,7 +281,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
             Microsoft.Office.Interop.Excel.Range cell = null;
             try { cell = (Microsoft.Office.Interop.Excel.Range)sheet.Cells[row, column]; cell.NumberFormat = format; }
             catch { }
-            finally { if (cell != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(cell); }
+            finally { if (cell != null) Marshal.ReleaseComObject(cell); }
         }
 
         private static void ApplyCellFormats(_Worksheet sheet, List<WingLoader.CellFormat> formats)
@@ -300,7 +300,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
                     ApplyBorder(cell.Borders[XlBordersIndex.xlEdgeLeft], item.LeftBorder);
                 }
                 catch { }
-                finally { if (cell != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(cell); }
+                finally { if (cell != null) Marshal.ReleaseComObject(cell); }
             }
         }
 
@@ -340,7 +340,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
                 catch
                 {
                 }
-                finally { if (range != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(range); }
+                finally { if (range != null) Marshal.ReleaseComObject(range); }
             }
         }
 
@@ -367,7 +367,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
                 catch
                 {
                 }
-                finally { if (block != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(block); }
+                finally { if (block != null) Marshal.ReleaseComObject(block); }
             }
 
             Microsoft.Office.Interop.Excel.Range inner = null;
@@ -383,7 +383,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
             catch
             {
             }
-            finally { if (inner != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(inner); }
+            finally { if (inner != null) Marshal.ReleaseComObject(inner); }
         }
 
         private static void SetBorder(Border border, bool thin = false)
@@ -418,7 +418,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
             finally
             {
                 if (app != null) app.DisplayAlerts = wasDisplayAlerts;
-                if (usedRange != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(usedRange);
+                if (usedRange != null) Marshal.ReleaseComObject(usedRange);
             }
         }
 
@@ -428,7 +428,7 @@ public void ApplySheetLayout(_Worksheet sheet, WingLoader.WingParameters2 layout
             try { cell = (Microsoft.Office.Interop.Excel.Range)sheet.Cells[row, column]; cell.Value2 = value; }
             catch (System.Runtime.InteropServices.COMException)
             { }
-            finally { if (cell != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(cell); }
+            finally { if (cell != null) Marshal.ReleaseComObject(cell); }
         }
 
         private static void WriteColumn(_Worksheet sheet, int row, int column, List<double> values)

@@ -78,21 +78,20 @@ namespace App.Surfaces
         private void CutLayer(string e) => cutLayer = e;
         public List<Point3d> ProjectedPoints() => projectedPoints;
         private void ProjectedPoints(List<Point3d> e) => projectedPoints = e;
-        public bool IsFlipped() => isFlipped;
-        internal void IsFlipped(bool e) => isFlipped = e;
+        public bool IsFlipped { get => isFlipped; internal set => isFlipped = value; }
         //  ------------------------ 构造函数 ------------------------
         public SectionProfile(Brep Profile, bool isSymmetry, bool isRearView)
         {
-            InputBrep(Profile);
-            StartTrimmed(isSymmetry);
-            EndTrimmed(isRearView);
+            InputBrep = Profile;
+            StartTrimmed = isSymmetry;
+            EndTrimmed = isRearView;
         }
         public SectionProfile(Brep Profile, bool isSymmetry, bool isRearView, Curve cncCutMark)
         {
-            InputBrep(Profile);
-            StartTrimmed(isSymmetry);
-            EndTrimmed(isRearView);
-            Guide(cncCutMark);
+            InputBrep = Profile;
+            StartTrimmed = isSymmetry;
+            EndTrimmed = isRearView;
+            Guide = cncCutMark;
         }
         //  ------------------------ 方法 ------------------------
         /// <summary>
@@ -107,6 +106,8 @@ namespace App.Surfaces
         /// 给板件添加曲线集合
         /// </summary>
         public void AddMainCurves(List<Curve> cutLines) => AddUntrimmedCurves(cutLines, mainLayer);
+        public void AddCurves(List<Curve> cutLines) => AddMainCurves(cutLines);
+        public void SetSectionCurves(List<Curve> curves) => SectionCurves(curves);
         /// <summary>
         /// 设置板件的角点
         /// </summary>
@@ -123,12 +124,12 @@ namespace App.Surfaces
             Point3d p5 = default, Point3d p6 = default
         )
         {
-            StartPoint(p1);
-            InnerEndPoint(p2);
-            LeftPoint(p3);
-            RightPoint(p4);
-            BottomPoint(p5);
-            BottomInnerPoint(p6);
+            StartPoint = p1;
+            InnerEndPoint = p2;
+            LeftPoint = p3;
+            RightPoint = p4;
+            BottomPoint = p5;
+            BottomInnerPoint = p6;
         }
         /// <summary>
         /// 默认翻转矩形板件，使长边在上方
@@ -136,15 +137,15 @@ namespace App.Surfaces
         public void OrientFromTop()
         {
             Point3d YcPt =
-                new Line(TopPoint(), TopInnerPoint()).ToNurbsCurve().PointAtNormalizedLength(0.5);
+                new Line(TopPoint, TopInnerPoint).ToNurbsCurve().PointAtNormalizedLength(0.5);
 
             if
             (
-                new Line(InnerStartPoint(), EndPoint()).ToNurbsCurve().PointAtNormalizedLength(0.5)
+                new Line(InnerStartPoint, EndPoint).ToNurbsCurve().PointAtNormalizedLength(0.5)
                 .Y > YcPt.Y
             )
             {
-                Vector3d tangent = TopInnerPoint() - TopPoint();
+                Vector3d tangent = TopInnerPoint - TopPoint;
                 tangent.Unitize();
                 tangent.Rotate(-90 * (Math.PI / 180), new Vector3d(0, 0, 1));
 
@@ -159,10 +160,10 @@ namespace App.Surfaces
         public void OrientByWinding()
         {
             Point3d YcPt =
-                new Line(TopPoint(), TopInnerPoint()).ToNurbsCurve().PointAtNormalizedLength(0.5);
+                new Line(TopPoint, TopInnerPoint).ToNurbsCurve().PointAtNormalizedLength(0.5);
 
-            Vector3d nd = InnerStartPoint() - EndPoint();
-            Vector3d ne = TopInnerPoint() - EndPoint();
+            Vector3d nd = InnerStartPoint - EndPoint;
+            Vector3d ne = TopInnerPoint - EndPoint;
             nd.Unitize();
             ne.Unitize();
 
@@ -170,7 +171,7 @@ namespace App.Surfaces
             if (Vector3d.CrossProduct(nd, ne).Z < 0)
             {
 
-                Vector3d tangent = TopInnerPoint() - TopPoint();
+                Vector3d tangent = TopInnerPoint - TopPoint;
                 tangent.Unitize();
                 tangent.Rotate(-90 * (Math.PI / 180), new Vector3d(0, 0, 1));
                 Plane edgePlane = new Plane(YcPt, tangent);
@@ -183,36 +184,36 @@ namespace App.Surfaces
         /// </summary>
         public void AssignCurvesToSegments()
         {
-            if (this.CurveLabels().Count <= this.OutputCurves().Count)
+            if (this.CurveLabels.Count <= this.OutputCurves.Count)
             {
-                for (int i = 0; i < this.CurveLabels().Count; i++)
+                for (int i = 0; i < this.CurveLabels.Count; i++)
                 {
-                    BrepUnrollBase.CurveLabel tag = this.CurveLabels()[i];
+                    BrepUnrollBase.CurveLabel tag = this.CurveLabels[i];
 
                     //  筛选出符合字符标签的标注线
-                    if (tag.Text() == mainLayer)
+                    if (tag.Text == mainLayer)
                     {
-                        if (!tag.IsRange())  //  最上最下最右最左的标记线
-                            LeftCurve(this.OutputCurves()[tag.Index()]);
+                        if (!tag.IsRange)  //  最上最下最右最左的标记线
+                            LeftCurve(this.OutputCurves[tag.Index]);
 
                         else  //  长孔标注
                         {
                             SectionCurves(new List<Curve>());
-                            for (int j = tag.StartIndex(); j <= tag.EndIndex(); j++)
+                            for (int j = tag.StartIndex; j <= tag.EndIndex; j++)
                             {
                                 //  安全检查，防止越界异常，仅在下标有效时添加
-                                if (j < this.OutputCurves().Count)
+                                if (j < this.OutputCurves.Count)
                                 {
-                                    this.SectionCurves().Add(this.OutputCurves()[j]);
+                                    this.SectionCurves().Add(this.OutputCurves[j]);
                                 }
                             }
                         }
                     }
                     //  筛选出符合字符标签的标注线
-                    if (tag.Text() == SideLayer())
+                    if (tag.Text == SideLayer())
                     {
-                        if (!tag.IsRange())  //  最上最下最右最左的标记线
-                            RightCurve(this.OutputCurves()[tag.Index()]);
+                        if (!tag.IsRange)  //  最上最下最右最左的标记线
+                            RightCurve(this.OutputCurves[tag.Index]);
                     }
                 }
             }
@@ -222,12 +223,12 @@ namespace App.Surfaces
         /// </summary>
         public void ResetCurves(bool flag = false)
         {
-            Labels(SectionCurves().ToList());
-            IsClosed(true);
-            Reversed(flag);
+            Curves = SectionCurves().ToList();
+            IsClosed = true;
+            Reversed = flag;
 
             if (LeftCurve() != null)
-                ExtraCurve(LeftCurve().DuplicateCurve());
+                ExtraCurve = LeftCurve().DuplicateCurve();
         }
         /// <summary>
         /// 内部将镜像所有几何参数
@@ -239,10 +240,10 @@ namespace App.Surfaces
 
             //  镜像及移动所有属性几何
             //  所有几何变换
-            if (OutputBrep() != null)
+            if (OutputBrep != null)
             {
-                OutputBrep().Transform(transformR);
-                OutputBrep().Transform(transformF);
+                OutputBrep.Transform(transformR);
+                OutputBrep.Transform(transformF);
             }
 
             if (SectionCurves().Count > 0)
@@ -266,27 +267,27 @@ namespace App.Surfaces
                 RightCurve().Transform(transformF);
             }
 
-            InnerStartPoint(TransformPoint(InnerStartPoint(), transformR));
-            InnerStartPoint(TransformPoint(InnerStartPoint(), transformF));
+            InnerStartPoint = TransformPoint(InnerStartPoint, transformR);
+            InnerStartPoint = TransformPoint(InnerStartPoint, transformF);
 
-            EndPoint(TransformPoint(EndPoint(), transformR));
-            EndPoint(TransformPoint(EndPoint(), transformF));
+            EndPoint = TransformPoint(EndPoint, transformR);
+            EndPoint = TransformPoint(EndPoint, transformF);
 
-            LeftInnerPoint(TransformPoint(LeftInnerPoint(), transformR));
-            LeftInnerPoint(TransformPoint(LeftInnerPoint(), transformF));
+            LeftInnerPoint = TransformPoint(LeftInnerPoint, transformR);
+            LeftInnerPoint = TransformPoint(LeftInnerPoint, transformF);
 
-            RightInnerPoint(TransformPoint(RightInnerPoint(), transformR));
-            RightInnerPoint(TransformPoint(RightInnerPoint(), transformF));
+            RightInnerPoint = TransformPoint(RightInnerPoint, transformR);
+            RightInnerPoint = TransformPoint(RightInnerPoint, transformF);
 
-            TopPoint(TransformPoint(TopPoint(), transformR));
-            TopPoint(TransformPoint(TopPoint(), transformF));
+            TopPoint = TransformPoint(TopPoint, transformR);
+            TopPoint = TransformPoint(TopPoint, transformF);
 
-            TopInnerPoint(TransformPoint(TopInnerPoint(), transformR));
-            TopInnerPoint(TransformPoint(TopInnerPoint(), transformF));
+            TopInnerPoint = TransformPoint(TopInnerPoint, transformR);
+            TopInnerPoint = TransformPoint(TopInnerPoint, transformF);
 
             //  几何坐标变换镜像
-            for (int i = 0; i < SelectedPoints().Count; i++)
-                SelectedPoints()[i] = TransformPoint(SelectedPoints()[i], transformR);
+            for (int i = 0; i < SelectedPoints.Count; i++)
+                SelectedPoints[i] = TransformPoint(SelectedPoints[i], transformR);
 
             for (int i = 0; i < StartPoints().Count; i++)
                 StartPoints()[i] = TransformPoint(StartPoints()[i], transformR);
@@ -315,15 +316,15 @@ namespace App.Surfaces
         public void MoveBy(Vector3d edgeVector)
         {
             //  所有几何变换
-            InnerStartPoint(InnerStartPoint() + edgeVector);
-            EndPoint(EndPoint() + edgeVector);
-            LeftInnerPoint(LeftInnerPoint() + edgeVector);
-            RightInnerPoint(RightInnerPoint() + edgeVector);
-            TopPoint(TopPoint() + edgeVector);
-            TopInnerPoint(TopInnerPoint() + edgeVector);
+            InnerStartPoint = InnerStartPoint + edgeVector;
+            EndPoint = EndPoint + edgeVector;
+            LeftInnerPoint = LeftInnerPoint + edgeVector;
+            RightInnerPoint = RightInnerPoint + edgeVector;
+            TopPoint = TopPoint + edgeVector;
+            TopInnerPoint = TopInnerPoint + edgeVector;
 
-            if (OutputBrep() != null)
-                OutputBrep().Translate(edgeVector);
+            if (OutputBrep != null)
+                OutputBrep.Translate(edgeVector);
 
             if (SectionCurves().Count > 0)
             {
@@ -337,16 +338,16 @@ namespace App.Surfaces
             if (RightCurve() != null)
                 RightCurve().Translate(edgeVector);
 
-            if (SelectedPoints().Count > 0)
-                for (int i = 0; i < SelectedPoints().Count; i++) SelectedPoints()[i] += edgeVector;
+            if (SelectedPoints.Count > 0)
+                for (int i = 0; i < SelectedPoints.Count; i++) SelectedPoints[i] += edgeVector;
 
             if (StartPoints().Count > 0)
                 for (int i = 0; i < StartPoints().Count; i++) StartPoints()[i] += edgeVector;
 
-            if (EndPoints().Count > 0)
-                for (int i = 0; i < EndPoints().Count; i++) EndPoints()[i] += edgeVector;
+            if (EndPoints.Count > 0)
+                for (int i = 0; i < EndPoints.Count; i++) EndPoints[i] += edgeVector;
 
-            for (int i = 0; i < Curves().Count; i++) Curves()[i].Translate(edgeVector);
+            for (int i = 0; i < Curves.Count; i++) Curves[i].Translate(edgeVector);
         }
         /// <summary>
         /// 内部将旋转所有几何参数
@@ -355,17 +356,17 @@ namespace App.Surfaces
         {
             var ZAxes = new Vector3d(0, 0, 1);
 
-            if (OutputBrep() != null)
-                OutputBrep().Rotate(edgeAngle, ZAxes, edgePoint);
+            if (OutputBrep != null)
+                OutputBrep.Rotate(edgeAngle, ZAxes, edgePoint);
 
             Transform tran = Transform.Rotation(edgeAngle, ZAxes, edgePoint);
 
-            InnerStartPoint(TransformPoint(InnerStartPoint(), tran));
-            EndPoint(TransformPoint(EndPoint(), tran));
-            LeftInnerPoint(TransformPoint(LeftInnerPoint(), tran));
-            RightInnerPoint(TransformPoint(RightInnerPoint(), tran));
-            TopPoint(TransformPoint(TopPoint(), tran));
-            TopInnerPoint(TransformPoint(TopInnerPoint(), tran));
+            InnerStartPoint = TransformPoint(InnerStartPoint, tran);
+            EndPoint = TransformPoint(EndPoint, tran);
+            LeftInnerPoint = TransformPoint(LeftInnerPoint, tran);
+            RightInnerPoint = TransformPoint(RightInnerPoint, tran);
+            TopPoint = TransformPoint(TopPoint, tran);
+            TopInnerPoint = TransformPoint(TopInnerPoint, tran);
 
             if (SectionCurves().Count > 0)
             {
@@ -379,14 +380,14 @@ namespace App.Surfaces
             if (RightCurve() != null)
                 RightCurve().Rotate(edgeAngle, ZAxes, edgePoint);
 
-            if (SelectedPoints().Count > 0)
-                for (int i = 0; i < SelectedPoints().Count; i++) SelectedPoints()[i] = TransformPoint(SelectedPoints()[i], tran);
+            if (SelectedPoints.Count > 0)
+                for (int i = 0; i < SelectedPoints.Count; i++) SelectedPoints[i] = TransformPoint(SelectedPoints[i], tran);
 
             if (StartPoints().Count > 0)
                 for (int i = 0; i < StartPoints().Count; i++) StartPoints()[i] = TransformPoint(StartPoints()[i], tran);
 
-            if (EndPoints().Count > 0)
-                for (int i = 0; i < EndPoints().Count; i++) EndPoints()[i] = TransformPoint(EndPoints()[i], tran);
+            if (EndPoints.Count > 0)
+                for (int i = 0; i < EndPoints.Count; i++) EndPoints[i] = TransformPoint(EndPoints[i], tran);
         }
         /// <summary>
         /// 收集板件的角点
@@ -471,28 +472,28 @@ namespace App.Surfaces
         /// </summary>
         public void AssignCornerPoints()
         {
-            CollectVertexPoints(OutputBrep());
+            CollectVertexPoints(OutputBrep);
 
             for (int i = 0; i < VertexPoints().Count; i++)
             {
                 var vertix = VertexPoints()[i];
 
-                if (vertix.DistanceTo(LeftInnerPoint()) < 3)
+                if (vertix.DistanceTo(LeftInnerPoint) < 3)
                 {
                     EndPoint2(vertix);
                     continue;
                 }
-                else if (vertix.DistanceTo(RightInnerPoint()) < 3)
+                else if (vertix.DistanceTo(RightInnerPoint) < 3)
                 {
                     StartPoint2(vertix);
                     continue;
                 }
-                else if (vertix.DistanceTo(InnerStartPoint()) < 3)
+                else if (vertix.DistanceTo(InnerStartPoint) < 3)
                 {
                     BasePoint(vertix);
                     continue;
                 }
-                else if (vertix.DistanceTo(EndPoint()) < 3)
+                else if (vertix.DistanceTo(EndPoint) < 3)
                 {
                     ApexPoint(vertix);
                 }
@@ -558,28 +559,28 @@ namespace App.Surfaces
         /// </summary>
         public void ClassifyCornerPoints()
         {
-            CollectVertexPoints(OutputBrep());
+            CollectVertexPoints(OutputBrep);
 
             for (int i = 0; i < VertexPoints().Count; i++)
             {
                 var vertix = VertexPoints()[i];
 
-                if (vertix.DistanceTo(LeftInnerPoint()) < 3)
+                if (vertix.DistanceTo(LeftInnerPoint) < 3)
                 {
                     EndPoint2(vertix);
                     continue;
                 }
-                else if (vertix.DistanceTo(RightInnerPoint()) < 3)
+                else if (vertix.DistanceTo(RightInnerPoint) < 3)
                 {
                     StartPoint2(vertix);
                     continue;
                 }
-                else if (vertix.DistanceTo(InnerStartPoint()) < 3)
+                else if (vertix.DistanceTo(InnerStartPoint) < 3)
                 {
                     BasePoint(vertix);
                     continue;
                 }
-                else if (vertix.DistanceTo(EndPoint()) < 3)
+                else if (vertix.DistanceTo(EndPoint) < 3)
                 {
                     ApexPoint(vertix);
                 }
@@ -592,13 +593,13 @@ namespace App.Surfaces
         {
             List<BrepSnapshot> newProfiles = new List<BrepSnapshot>();
 
-            int topLineIndex = FindEdgeIndex(EndPoint3(), BasePoint(), OutputBrep());
-            int btmLineIndex = FindEdgeIndex(StartPoint3(), ApexPoint(), OutputBrep());
+            int topLineIndex = FindEdgeIndex(EndPoint3(), BasePoint(), OutputBrep);
+            int btmLineIndex = FindEdgeIndex(StartPoint3(), ApexPoint(), OutputBrep);
 
             if (topLineIndex == -1 || btmLineIndex == -1) return null;
 
-            Curve topLine = OutputBrep().Edges[topLineIndex].EdgeCurve;
-            Curve btmLine = OutputBrep().Edges[btmLineIndex].EdgeCurve;
+            Curve topLine = OutputBrep.Edges[topLineIndex].EdgeCurve;
+            Curve btmLine = OutputBrep.Edges[btmLineIndex].EdgeCurve;
 
             List<Point3d> bottomStartPts = new List<Point3d>();
             List<Point3d> bottomEndPts = new List<Point3d>();
@@ -621,7 +622,7 @@ namespace App.Surfaces
                 lines.Add(line);
             }
 
-            Brep[] breps = OutputBrep().Split(lines, 0.1);
+            Brep[] breps = OutputBrep.Split(lines, 0.1);
 
             List<Brep> breps2 = new List<Brep>();
             breps2.AddRange(breps);
@@ -655,9 +656,9 @@ namespace App.Surfaces
                     newOne.Curves(list.ToList());
                 }
 
-                var ptss = new List<Point3d>(SelectedPoints());
+                var ptss = new List<Point3d>(SelectedPoints);
                 ptss.AddRange(StartPoints());
-                newOne.Curves(PointsOnBrep(newOne.Surface(), ptss));
+                newOne.Points = PointsOnBrep(newOne.Surface(), ptss);
 
                 newProfiles.Add(newOne);
             }
@@ -672,14 +673,14 @@ namespace App.Surfaces
             //  板件切割后获得的板件集合
             List<BrepSnapshot> newProfiles = new List<BrepSnapshot>();
 
-            int topLineIndex = FindEdgeIndex(EndPoint3(), BasePoint(), OutputBrep());
-            int btmLineIndex = FindEdgeIndex(StartPoint3(), ApexPoint(), OutputBrep());
+            int topLineIndex = FindEdgeIndex(EndPoint3(), BasePoint(), OutputBrep);
+            int btmLineIndex = FindEdgeIndex(StartPoint3(), ApexPoint(), OutputBrep);
 
             //  防止异常状态
             if (topLineIndex == -1 || btmLineIndex == -1) return null;
 
-            Curve topLine = OutputBrep().Edges[topLineIndex].EdgeCurve.DuplicateCurve();
-            Curve btmLine = OutputBrep().Edges[btmLineIndex].EdgeCurve.DuplicateCurve();
+            Curve topLine = OutputBrep.Edges[topLineIndex].EdgeCurve.DuplicateCurve();
+            Curve btmLine = OutputBrep.Edges[btmLineIndex].EdgeCurve.DuplicateCurve();
 
             List<Point3d> bottomStartPts = new List<Point3d>();
             List<Point3d> bottomEndPts = new List<Point3d>();
@@ -749,7 +750,7 @@ namespace App.Surfaces
             DrawBreps(Color.Red, lines, StringTable2.GetString475());
 
             //  进行切割
-            Brep[] breps = OutputBrep().Split(lines, 0.1);
+            Brep[] breps = OutputBrep.Split(lines, 0.1);
 
             //  对集合进行排序，目的是方便后续找到对应的基础板件及镜像后的相对属性
             List<Brep> breps2 = new List<Brep>();
@@ -792,7 +793,7 @@ namespace App.Surfaces
                 }
 
                 //  清空点集合
-                newOne.Curves(new List<Point3d>());
+                newOne.Points = new List<Point3d>();
                 newOne.PickedPoints(new List<Point3d>());
 
                 newProfiles.Add(newOne);
@@ -800,7 +801,7 @@ namespace App.Surfaces
 
             //  将点分配到最近的板件
             CatchedPointTag(newProfiles, StartPoints(), 1, false);
-            CatchedPointTag(newProfiles, SelectedPoints(), 1, true);
+            CatchedPointTag(newProfiles, SelectedPoints, 1, true);
         }
         /// <summary>
         /// 将每个点分配给距离最近的板件
@@ -827,7 +828,7 @@ namespace App.Surfaces
                 for (int k = 0; k < c; k++)
                 {
                     if (flag) profiles[de[k].Key].PickedPoints().Add(points[i]);
-                    else profiles[de[k].Key].Points().Add(points[i]);
+                    else profiles[de[k].Key].Points.Add(points[i]);
                 }
             }
         }
@@ -883,14 +884,14 @@ namespace App.Surfaces
             //  板件切割后获得的板件集合
             List<BrepSnapshot> newProfiles = new List<BrepSnapshot>();
 
-            int topLineIndex = FindEdgeIndex(EndPoint3(), BasePoint(), OutputBrep());
-            int btmLineIndex = FindEdgeIndex(StartPoint3(), ApexPoint(), OutputBrep());
+            int topLineIndex = FindEdgeIndex(EndPoint3(), BasePoint(), OutputBrep);
+            int btmLineIndex = FindEdgeIndex(StartPoint3(), ApexPoint(), OutputBrep);
 
             //  防止异常状态
             if (topLineIndex == -1 || btmLineIndex == -1) return null;
 
-            Curve topLine = OutputBrep().Edges[topLineIndex].EdgeCurve;
-            Curve btmLine = OutputBrep().Edges[btmLineIndex].EdgeCurve;
+            Curve topLine = OutputBrep.Edges[topLineIndex].EdgeCurve;
+            Curve btmLine = OutputBrep.Edges[btmLineIndex].EdgeCurve;
 
             List<Point3d> bottomStartPts = new List<Point3d>();
             List<Point3d> bottomEndPts = new List<Point3d>();
@@ -926,7 +927,7 @@ namespace App.Surfaces
             }
 
             //  进行切割
-            Brep[] breps = OutputBrep().Split(lines, 0.1);
+            Brep[] breps = OutputBrep.Split(lines, 0.1);
 
             //  对集合进行排序，目的是方便后续找到对应的基础板件及镜像后的相对属性
             List<Brep> breps2 = new List<Brep>();
@@ -963,9 +964,9 @@ namespace App.Surfaces
                 }
 
 
-                var ptss = new List<Point3d>(SelectedPoints());
+                var ptss = new List<Point3d>(SelectedPoints);
                 ptss.AddRange(StartPoints());
-                newOne.Curves(PointsOnBrep(newOne.Surface(), ptss));
+                newOne.Points = PointsOnBrep(newOne.Surface(), ptss);
 
                 newProfiles.Add(newOne);
             }

@@ -39,11 +39,8 @@ namespace Canopy
             private set { labels = value; }
         }
 
-        public BoundingBox Bounds
-        {
-            get { return bounds; }
-            private set { bounds = value; }
-        }
+        public BoundingBox Bounds() => bounds;
+        private void Bounds(BoundingBox e) => bounds = e;
 
         public void SetPrimarySeries(WingBuilder e)
         {
@@ -365,7 +362,7 @@ namespace Canopy
                 Point3d labelMax = new Point3d(label.Origin.X + textWidth, label.Origin.Y + label.Height, 0);
                 box.Union(new BoundingBox(labelMin, labelMax));
             }
-            Bounds = box;
+            Bounds(box);
         }
     }
 }

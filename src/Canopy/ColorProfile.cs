@@ -71,11 +71,8 @@ public class ColorProfile
         set => isMirrored = value;
     }
 
-    public int Segments
-    {
-        get => segments;
-        set => segments = value;
-    }
+    public int Segments() => segments;
+    public void Segments(int e) => segments = e;
 
     public bool IsReversed
     {
@@ -138,7 +135,7 @@ public class ColorProfile
         stringBuilder.Append((int)Mode).Append('|');
         stringBuilder.Append(HasPresetName ? '1' : '0').Append('|');
         stringBuilder.Append(IsMirrored ? '1' : '0').Append('|');
-        stringBuilder.Append(Segments).Append('|');
+        stringBuilder.Append(Segments()).Append('|');
         stringBuilder.Append(string.Join(StringTable2.GetString219(), Points.Select(p => p.X.ToString(StringTable2.GetString443(), (IFormatProvider)invariantCulture) + StringTable2.GetString442() + p.Y.ToString(StringTable2.GetString443(), (IFormatProvider)invariantCulture) + StringTable2.GetString442() + (p.Smooth ? StringTable2.GetString465() : StringTable2.GetString428()))));
         stringBuilder.Append('|').Append(Argb.ToString((IFormatProvider)invariantCulture));
         stringBuilder.Append('|').Append(IsReversed ? '1' : '0');
@@ -166,7 +163,7 @@ public class ColorProfile
         profile.IsMirrored = strArray1[3] == StringTable2.GetString465();
         int segmentCount;
         if (int.TryParse(strArray1[4], NumberStyles.Integer, (IFormatProvider)invariantCulture, out segmentCount))
-            profile.Segments = segmentCount;
+            profile.Segments(segmentCount);
         foreach (string str in strArray1[5].Split(';'))
         {
             if (!string.IsNullOrEmpty(str))

@@ -49,6 +49,7 @@ namespace Canopy {
 		public List<BrepSectionTool> Panels { get; private set; } = new List<BrepSectionTool>();
 
 		public CanopyModel Output { get; private set; }
+		public CanopyModel CanopyCanvasContext() => Output;
 
 		public List<BrepSectionTool> MirroredPanels { get; private set; } = new List<BrepSectionTool>();
 
@@ -69,6 +70,7 @@ namespace Canopy {
 		public List<Curve> CurveSequence { get; internal set; }
 
 		public List<Point3d> SamplePoints { get; internal set; }
+		public void ExtraPoints(List<Point3d> e) => SamplePoints = e;
 
 		public List<double> Parameters { get; set; } = new List<double>();
 
@@ -858,7 +860,7 @@ namespace Canopy {
 			}
 
 			CanopyCanvas cti = new CanopyCanvas();
-			if (cti.Curves.Count == 0)
+			if (cti.Curves().Count == 0)
 			{
 				return res;
 			}
@@ -866,7 +868,7 @@ namespace Canopy {
 			int columnTimesCount = 0;
 			int wallTimesCount = 0;
 			var mirror = Transform.Mirror(newOrigin, new Vector3d(1, 0, 0));
-			foreach (var t in cti.Curves)
+			foreach (var t in cti.Curves())
 			{
 				var curveTo = cti.BuildCurve(t, mmr);
 				if (curveTo != null)

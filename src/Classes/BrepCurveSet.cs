@@ -67,6 +67,10 @@ namespace App.Surfaces
             AddCurve(trajectory, mtangencyStr);
         }
 
+        // AssignCurves keeps the back (tangency) curve as TangentCurve, or as TangentCurves when it spans several output curves.
+        public Curve GetBackCurve() => TangentCurve;
+        public List<Curve> GetPulledCurves() => TangentCurves;
+
         public void AssignCurves()
         {
             if (CurveLabels.Count <= OutputCurves.Count)
@@ -272,7 +276,7 @@ namespace App.Surfaces
 
         public void DuplicateCurves()
         {
-            ExtraCurves = new List<Curve>(TangentCurves);
+            TrimmedCurves = new List<Curve>(TangentCurves);
             if (TangentCurve != null)
             {
                 ExtraCurve = TangentCurve.DuplicateCurve();

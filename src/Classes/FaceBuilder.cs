@@ -50,17 +50,17 @@ namespace App.Caching
                 if (tempBrushBeams.Count == 0)
                 {
                     BrepSnapshot tempBrushBeam = new BrepSnapshot();
-                    tempBrushBeam.Surface = element.OutputBrep.DuplicateBrep();
+                    tempBrushBeam.Surface(element.OutputBrep.DuplicateBrep());
                     tempBrushBeam.Points = new List<Point3d>(element.SelectedPoints);
-                    tempBrushBeam.Curves = new List<Curve>(element.ResultCurves);
+                    tempBrushBeam.Curves(new List<Curve>(element.ResultCurves));
                     tempBrushBeams.Add(tempBrushBeam);
                 }
                 if (tempBrushBeams != null && tempBrushBeams.Count <= tempListFJ.Count)
                 {
                     for (int i = 0; i < tempBrushBeams.Count; i++)
                     {
-                        tempListFJ[i].AddUnit(tempBrushBeams[i].Surface, tempBrushBeams[i].Points);
-                        tempListFJ[i].Curves.AddRange(new List<Curve>(tempBrushBeams[i].Curves));
+                        tempListFJ[i].AddUnit(tempBrushBeams[i].Surface(), tempBrushBeams[i].Points);
+                        tempListFJ[i].Curves.AddRange(new List<Curve>(tempBrushBeams[i].Curves()));
                     }
                 }
             }

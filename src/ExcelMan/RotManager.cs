@@ -27,6 +27,8 @@ namespace Calleria.ExcelMan
         }
         public static List<object> GetRunningInstances(string[] progIds, out List<string> displayNames)
         {
+            // The running object table is a Windows COM service: elsewhere (Mono on Linux) no instance is running.
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) { displayNames = new List<string>(); return new List<object>(); }
             ////
             ////  Convert ProgIds to Guid strings
             ////

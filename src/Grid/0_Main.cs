@@ -101,8 +101,8 @@ namespace App.Caching
                 {
                     for (int j = 0; j < builders.Count; j++)
                     {
-                        builders[j].AddUnit(slices[j].Surface(), slices[j].Points());
-                        builders[j].Curves().AddRange(slices[j].Curves());
+                        builders[j].AddUnit(slices[j].Surface(), slices[j].Points);
+                        builders[j].Curves.AddRange(slices[j].Curves());
                     }
                 }
             }
@@ -111,7 +111,7 @@ namespace App.Caching
             for (int i = 0; i < builders.Count; i++)
             {
                 builders[i].Build(false);
-                this.breps.AddRange(builders[i].JoinedBreps());
+                this.breps.AddRange(builders[i].JoinedBreps);
             }
 
             this.pieces = new List<CurveNetworkBuilder>(builders);

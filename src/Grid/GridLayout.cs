@@ -16,7 +16,12 @@ namespace App.Caching
             Bottom = 0,
             Top = 1,
             Left = 2,
-            Right = 3
+            Right = 3,
+            // the names the unroll and layout callers use: the sail canopy on the top row (titled as the canopy layer), the LE patterns on the wide bottom row
+            INSERT = Top,
+            Main = Bottom,
+            Sections = Left,
+            Preview = Right
         }
 
         public const string LayerKey = "Layout::Grid";
@@ -148,8 +153,8 @@ namespace App.Caching
 
         public double GetSlotY(Slot slot, CanopyModel model)
         {
-            var size = model != null && model.MiddleStrut2() != null && model.MiddleStrut2().djm() > 0
-                ? model.MiddleStrut2().djm()
+            var size = model != null && model.MiddleStrut2 != null && model.MiddleStrut2.Spacing > 0
+                ? model.MiddleStrut2.Spacing
                 : 5000;
             var topY = (model != null && model.Anchors.Count > 0
                 ? model.Anchors[0].Y
@@ -175,8 +180,8 @@ namespace App.Caching
         {
             if (!bounds.IsValid) return 0;
 
-            var size = model != null && model.MiddleStrut2() != null && model.MiddleStrut2().djm() > 0
-                ? model.MiddleStrut2().djm()
+            var size = model != null && model.MiddleStrut2 != null && model.MiddleStrut2.Spacing > 0
+                ? model.MiddleStrut2.Spacing
                 : 5000;
             var gap = SideGapFactor * size;
             switch (slot)

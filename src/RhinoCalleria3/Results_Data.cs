@@ -4,23 +4,14 @@ namespace Canopy
 {
     public class ImportSettings
     {
-        public bool IsEnabled
-        {
-            get { return isEnabled; }
-            set { isEnabled = value; }
-        }
+        public bool IsEnabled() => isEnabled;
+        public void IsEnabled(bool e) => isEnabled = e;
 
-        public bool IsVerbose
-        {
-            get { return isVerbose; }
-            set { isVerbose = value; }
-        }
+        public bool IsVerbose() => isVerbose;
+        public void IsVerbose(bool e) => isVerbose = e;
 
-        public int RetryCount
-        {
-            get { return retryCount; }
-            set { retryCount = value; }
-        }
+        public int RetryCount() => retryCount;
+        public void RetryCount(int e) => retryCount = e;
 
         public System.TimeSpan Timeout
         {
@@ -28,60 +19,34 @@ namespace Canopy
             set { timeout = value; }
         }
 
-        public System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> Surfaces
-        {
-            get { return surfaces; }
-            set { surfaces = value; }
-        }
+        public System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> Surfaces() => surfaces;
+        public void Surfaces(System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> e) => surfaces = e;
 
-        public System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> TrimmedSurfaces
-        {
-            get { return trimmedSurfaces; }
-            set { trimmedSurfaces = value; }
-        }
+        public System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> TrimmedSurfaces() => trimmedSurfaces;
+        public void TrimmedSurfaces(System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> e) => trimmedSurfaces = e;
 
-        public System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> ExtraSurfaces
-        {
-            get { return extraSurfaces; }
-            set { extraSurfaces = value; }
-        }
+        public System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> ExtraSurfaces() => extraSurfaces;
+        public void ExtraSurfaces(System.Collections.Generic.List<Rhino.Geometry.NurbsSurface> e) => extraSurfaces = e;
 
-        public System.Collections.Generic.List<Rhino.Geometry.Mesh> Meshes
-        {
-            get { return meshes; }
-            set { meshes = value; }
-        }
+        public System.Collections.Generic.List<Rhino.Geometry.Mesh> Meshes() => meshes;
+        public void Meshes(System.Collections.Generic.List<Rhino.Geometry.Mesh> e) => meshes = e;
 
-        public System.Collections.Generic.List<Rhino.Geometry.Mesh> DerivedMeshes
-        {
-            get { return derivedMeshes; }
-            set { derivedMeshes = value; }
-        }
+        public System.Collections.Generic.List<Rhino.Geometry.Mesh> DerivedMeshes() => derivedMeshes;
+        public void DerivedMeshes(System.Collections.Generic.List<Rhino.Geometry.Mesh> e) => derivedMeshes = e;
 
-        public string SourcePath
-        {
-            get { return sourcePath; }
-            set { sourcePath = value; }
-        }
+        public string SourcePath() => sourcePath;
+        public void StandardOutput(string e) => sourcePath = e; // the solver's log
 
-        public string OutputPath
-        {
-            get { return outputPath; }
-            set { outputPath = value; }
-        }
+        public string OutputPath() => outputPath;
+        public void StandardError(string e) => outputPath = e; // the solver's errors
 
-        public string Label
-        {
-            get { return label; }
-            set { label = value; }
-        }
+        public string Label() => label;
+        public void InputFilePath(string e) => label = e; // the input deck
+        public void Elapsed(System.TimeSpan e) => timeout = e; // shown by Describe
 
-        public string Describe
+        public string Describe()
         {
-            get
-            {
-                return StringTable2.GetString395() + IsEnabled + StringTable2.GetString396() + IsVerbose + StringTable2.GetString397() + RetryCount + StringTable2.GetString209() + Timeout.TotalSeconds.ToString(StringTable2.GetString68()) + StringTable2.GetString210();
-            }
+                return StringTable2.GetString395() + IsEnabled() + StringTable2.GetString396() + IsVerbose() + StringTable2.GetString397() + RetryCount() + StringTable2.GetString209() + Timeout.TotalSeconds.ToString(StringTable2.GetString68()) + StringTable2.GetString210();
         }
 
         private bool isEnabled;

@@ -1,3 +1,5 @@
+// RelayCommand2 (WingViewModel) is the same command class.
+global using RelayCommand2 = Calleria.Scaling.RelayCommand;
 using System;
 using System.ComponentModel;
 using System.Windows.Input;

@@ -1032,13 +1032,13 @@ namespace Calleria.ExcelMan
             sortedData.Ends.Insert(0, endFirst);
 
             double leftFirst = ReadDoubleFromCell(xlWorksheet, 3, 6);
-            sortedData.Lefts(ReadDoubleFromCell(xlWorksheet, 4, 6));
+            sortedData.Gain(ReadDoubleFromCell(xlWorksheet, 4, 6));
             sortedData.Lefts(ReadSubRange(xlWorksheet, 5, 18, 6));
             sortedData.Lefts().Insert(0, leftFirst);
 
             double gainFirst = ReadDoubleFromCell(xlWorksheet, 3, 7);
-            sortedData.Gain(ReadDoubleFromCell(xlWorksheet, 4, 7));
-            sortedData.Gain(ReadSubRange(xlWorksheet, 5, 18, 7));
+            sortedData.Threshold(ReadDoubleFromCell(xlWorksheet, 4, 7));
+            sortedData.Rights(ReadSubRange(xlWorksheet, 5, 18, 7));
             sortedData.Rights().Insert(0, gainFirst);
 
             if (xlWorksheet.Cells[2, 7].Value2?.ToString() == "Seam Points °")
@@ -1051,90 +1051,90 @@ namespace Calleria.ExcelMan
             sortedData.Offsets = ReadSubRange(xlWorksheet, 5, 18, 8);
             sortedData.Offsets.Insert(0, offsetFirst);
 
-            sortedData.Threshold(ReadDoubleFromCell(xlWorksheet, 22, 2));
+            sortedData.MinimumValue(ReadDoubleFromCell(xlWorksheet, 22, 2));
 
             // Tack data (Excel row 23)
-            sortedData.Rights(ReadSubRange(xlWorksheet, 24, 33, 1));
+            sortedData.Tops(ReadSubRange(xlWorksheet, 24, 33, 1));
 
-            sortedData.Threshold(ReadSubRange(xlWorksheet, 24, 33, 2));
-            sortedData.Bias(ReadSubRange(xlWorksheet, 24, 33, 3));
-            sortedData.Lefts(ReadSubRangeStrings(xlWorksheet, 24, 33, 4));
+            sortedData.Bottoms(ReadSubRange(xlWorksheet, 24, 33, 2));
+            sortedData.Centers(ReadSubRange(xlWorksheet, 24, 33, 3));
+            sortedData.Labels(ReadSubRangeStrings(xlWorksheet, 24, 33, 4));
 
             // Head data (Excel row 36)
-            sortedData.MinimumValue(ReadSubRange(xlWorksheet, 37, 46, 1));
+            sortedData.Lows(ReadSubRange(xlWorksheet, 37, 46, 1));
 
-            sortedData.Tops(ReadSubRange(xlWorksheet, 37, 46, 2));
-            sortedData.Bottoms(ReadSubRange(xlWorksheet, 37, 46, 3));
-            sortedData.Gain(ReadSubRangeStrings(xlWorksheet, 37, 46, 4));
+            sortedData.Highs(ReadSubRange(xlWorksheet, 37, 46, 2));
+            sortedData.Medians(ReadSubRange(xlWorksheet, 37, 46, 3));
+            sortedData.Names(ReadSubRangeStrings(xlWorksheet, 37, 46, 4));
 
             // Marker data, with 0 inserted at the front
             var preliminaryMarkers = ReadSubRange(xlWorksheet, 5, 18, 9);
             preliminaryMarkers.Insert(0, 0.0);
-            sortedData.Lefts(preliminaryMarkers.Select(x => (int)x).ToList());
+            sortedData.Indices(preliminaryMarkers.Select(x => (int)x).ToList());
 
 
 
-            sortedData.Centers(ReadSubRange(xlWorksheet, 23, 26, 6));
-            sortedData.Bias(ReadDoubleFromCell(xlWorksheet, 24, 8));  // H24
-            sortedData.MinimumValue(ReadDoubleFromCell(xlWorksheet, 25, 8));  // H25
-            sortedData.MinimumValue((int)ReadDoubleFromCell(xlWorksheet, 26, 9));  // I26
-            sortedData.Lefts((int)ReadDoubleFromCell(xlWorksheet, 24, 9));  // I24
-            sortedData.Gain((int)ReadDoubleFromCell(xlWorksheet, 25, 9));  // I25
-            sortedData.Tops(ReadDoubleFromCell(xlWorksheet, 24, 11));  // K24
-            sortedData.Bottoms(ReadDoubleFromCell(xlWorksheet, 25, 11));  // K25
-            sortedData.Centers(ReadDoubleFromCell(xlWorksheet, 26, 11));  // K26
-            sortedData.Rights((int)ReadDoubleFromCell(xlWorksheet, 24, 12)); // L24
-            sortedData.Threshold((int)ReadDoubleFromCell(xlWorksheet, 25, 12)); // L25
-            sortedData.Bias((int)ReadDoubleFromCell(xlWorksheet, 26, 12)); // L26
+            sortedData.Samples(ReadSubRange(xlWorksheet, 23, 26, 6));
+            sortedData.Slope(ReadDoubleFromCell(xlWorksheet, 24, 8));  // H24
+            sortedData.Intercept(ReadDoubleFromCell(xlWorksheet, 25, 8));  // H25
+            sortedData.SixthIndex((int)ReadDoubleFromCell(xlWorksheet, 26, 9));  // I26
+            sortedData.FirstIndex((int)ReadDoubleFromCell(xlWorksheet, 24, 9));  // I24
+            sortedData.SecondIndex((int)ReadDoubleFromCell(xlWorksheet, 25, 9));  // I25
+            sortedData.Scale(ReadDoubleFromCell(xlWorksheet, 24, 11));  // K24
+            sortedData.Offset(ReadDoubleFromCell(xlWorksheet, 25, 11));  // K25
+            sortedData.Tolerance(ReadDoubleFromCell(xlWorksheet, 26, 11));  // K26
+            sortedData.ThirdIndex((int)ReadDoubleFromCell(xlWorksheet, 24, 12)); // L24
+            sortedData.FourthIndex((int)ReadDoubleFromCell(xlWorksheet, 25, 12)); // L25
+            sortedData.FifthIndex((int)ReadDoubleFromCell(xlWorksheet, 26, 12)); // L26
 
             // LE mode: read from the Rhino document
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             if (doc != null)
             {
                 string modeStr = doc.Strings.GetValue("LEMode");
-                sortedData.Lefts(modeStr == "Continuous");
+                sortedData.IsLocked(modeStr == "Continuous");
             }
             else
             {
-                sortedData.Lefts(true);
+                sortedData.IsLocked(true);
             }
 
-            sortedData.Tops((int)ReadDoubleFromCell(xlWorksheet, 49, 2));  // B49
+            sortedData.Count((int)ReadDoubleFromCell(xlWorksheet, 49, 2));  // B49
 
-            sortedData.Labels(ReadSubRange(xlWorksheet, 51,
+            sortedData.Peaks(ReadSubRange(xlWorksheet, 51,
                 58, 1));
 
-            sortedData.Lows(ReadSubRange(xlWorksheet, 51,
+            sortedData.Valleys(ReadSubRange(xlWorksheet, 51,
                 58, 2));
 
 
-            sortedData.Highs(ReadSubRange(xlWorksheet, 50
+            sortedData.Totals(ReadSubRange(xlWorksheet, 50
                 , 58, 3));
 
 
-            sortedData.Labels(ReadDoubleFromCell(xlWorksheet, 60, 2));   // B60
-            sortedData.Lows(ReadDoubleFromCell(xlWorksheet, 61, 2));   // B61
+            sortedData.Minimum(ReadDoubleFromCell(xlWorksheet, 60, 2));   // B60
+            sortedData.Maximum(ReadDoubleFromCell(xlWorksheet, 61, 2));   // B61
 
-            sortedData.Highs(ReadDoubleFromCell(xlWorksheet, 26, 8)); // H26
-            sortedData.FourthIndex(ReadDoubleFromCell(xlWorksheet, 27, 8));   // H27
-            sortedData.FifthIndex(ReadDoubleFromCell(xlWorksheet, 28, 8));   // H28
-            sortedData.SecondIndex(ReadDoubleFromCell(xlWorksheet, 27, 11));   // K27
-            sortedData.ThirdIndex(ReadDoubleFromCell(xlWorksheet, 28, 11));   // K28
-            sortedData.Medians(ReadDoubleFromCell(xlWorksheet, 30, 8));   // H30
-            sortedData.Names(ReadDoubleFromCell(xlWorksheet, 31, 8));   // H31
+            sortedData.Start(ReadDoubleFromCell(xlWorksheet, 26, 8)); // H26
+            sortedData.Yaw(ReadDoubleFromCell(xlWorksheet, 27, 8));   // H27
+            sortedData.Zoom(ReadDoubleFromCell(xlWorksheet, 28, 8));   // H28
+            sortedData.Pitch(ReadDoubleFromCell(xlWorksheet, 27, 11));   // K27
+            sortedData.Roll(ReadDoubleFromCell(xlWorksheet, 28, 11));   // K28
+            sortedData.End(ReadDoubleFromCell(xlWorksheet, 30, 8));   // H30
+            sortedData.Step(ReadDoubleFromCell(xlWorksheet, 31, 8));   // H31
 
             // Strut rotation and tensioned strut trim (E48/E49)
-            sortedData.Indices(ReadDoubleFromCell(xlWorksheet, 48, 5));
-            sortedData.Samples(ReadDoubleFromCell(xlWorksheet, 49, 5));
+            sortedData.Width(ReadDoubleFromCell(xlWorksheet, 48, 5));
+            sortedData.LowerLimit(ReadDoubleFromCell(xlWorksheet, 49, 5));
 
             // Wing shape data (L3:L9)
-            sortedData.Slope(ReadDoubleFromCell(xlWorksheet, 3, 12));
-            sortedData.Intercept(ReadDoubleFromCell(xlWorksheet, 4, 12));
-            sortedData.Scale(ReadDoubleFromCell(xlWorksheet, 5, 12));
-            sortedData.Offset(ReadDoubleFromCell(xlWorksheet, 6, 12));
-            sortedData.Tolerance(ReadDoubleFromCell(xlWorksheet, 7, 12));
-            sortedData.FirstIndex(ReadDoubleFromCell(xlWorksheet, 8, 12));
-            sortedData.Gain(ReadDoubleFromCell(xlWorksheet, 9, 12) >= 1.0);
+            sortedData.Left(ReadDoubleFromCell(xlWorksheet, 3, 12));
+            sortedData.Right(ReadDoubleFromCell(xlWorksheet, 4, 12));
+            sortedData.Top(ReadDoubleFromCell(xlWorksheet, 5, 12));
+            sortedData.Bottom(ReadDoubleFromCell(xlWorksheet, 6, 12));
+            sortedData.Depth(ReadDoubleFromCell(xlWorksheet, 7, 12));
+            sortedData.Radius(ReadDoubleFromCell(xlWorksheet, 8, 12));
+            sortedData.IsVisible(ReadDoubleFromCell(xlWorksheet, 9, 12) >= 1.0);
         }
 
         static List<double> ReadSubRange(Excel._Worksheet xlWorksheet, int startRow, int endRow, int column)
@@ -1530,15 +1530,15 @@ namespace Calleria.ExcelMan
                 // Clean up references
 
                 if (xlWorkbook != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(xlWorkbook);
+                    Marshal.ReleaseComObject(xlWorkbook);
 
 
                 if (xlWorksheet != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(xlWorksheet);
+                    Marshal.ReleaseComObject(xlWorksheet);
 
 
                 if (xlRange != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(xlRange);
+                    Marshal.ReleaseComObject(xlRange);
 
 
                 xlWorkbook = null;
@@ -1557,7 +1557,7 @@ namespace Calleria.ExcelMan
                         // Check if any other workbooks are open before quitting
                         var Workbooks = xlApp.Workbooks;
                         int workbookCount = Workbooks.Count;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(Workbooks);
+                        Marshal.ReleaseComObject(Workbooks);
                         
                         if (workbookCount == 0)
                         {
@@ -1565,7 +1565,7 @@ namespace Calleria.ExcelMan
                         }
                     }
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(xlApp);
+                    Marshal.ReleaseComObject(xlApp);
                     xlApp = null;
                 }
                 WeCreatedExcel = false;
@@ -1730,6 +1730,7 @@ namespace Calleria.ExcelMan
         {
             // Use the window handle to find the process ID
             uint processId;
+            if (excelApp.Hwnd == 0) return 0; // no Excel window (e.g. outside Windows): no process to track
             GetWindowThreadProcessId(new IntPtr(excelApp.Hwnd), out processId);
             return (int)processId;
         }

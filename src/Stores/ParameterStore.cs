@@ -114,6 +114,58 @@ namespace Calleria.UI.Stores
             InitializeExcel("test.xlsx", true);
         }
 
+        // Attaches the parameter workbook <doc>.xlsx beside the document (copied from the import template that ships
+        // beside the plug-in when it is missing), reads the wing parameters and follows the sheet's changes.
+        // initOnOpen: initialize again by itself once the next document has been opened.
+        public void InitializeExcel(string importFile, bool initOnOpen)
+        {
+            if (string.IsNullOrEmpty(RhinoDoc.ActiveDoc?.Path))
+            {
+                RhinoApp.WriteLine("Save the document first: its parameter workbook is kept beside it.");
+                return;
+            }
+            string template = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), importFile);
+            excelMan.SolveInstance(template, out string workbook, out bool workbookExists, out ChannelData data);
+            if (!workbookExists || data == null)
+            {
+                RhinoApp.WriteLine(workbook);
+                return;
+            }
+            WingParameters = data;
+            associatedWB = workbook;
+            excelMan.xlApp.Visible = true;
+            if (globalWB != excelMan.xlWorkbook)
+            {
+                globalWB = excelMan.xlWorkbook;
+                globalWB.SheetChange += OnSheetChange;
+            }
+            excelOpened = true;
+            ExcelInitialized = true;
+            initExcelAutomatically = initOnOpen;
+        }
+
+        public void OnSaveDocument(object sender, DocumentSaveEventArgs e)
+        {
+            // The wizard's Save As starts a new design whose workbook the wizard writes: the old one is not carried over.
+            if (!ExcelInitialized || WizardSaveAsInProgress)
+                return;
+            if (excelMan.saveExcel(e))
+                SaveAsCompleteFlag = true; // re-initialized for the new name after the debounce (OnIdleEvent)
+        }
+
+        public void OnDocumentClose(object sender, DocumentEventArgs e)
+        {
+            if (!excelOpened)
+                return;
+            if (globalWB != null)
+                globalWB.SheetChange -= OnSheetChange;
+            globalWB = null;
+            excelMan.CloseExcel();
+            excelOpened = false;
+            ExcelInitialized = false;
+            associatedWB = "";
+        }
+
         private void OnDebounceSaveAsElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             lock (timerLock)
@@ -323,7 +375,7 @@ namespace Calleria.UI.Stores
 
         public void ComputeWing(bool threaded = false)
         {
-            if (Calleria.nativeUnrolligClassses.Utility.ValidateLicenceC(
+            if (nativeUnrolligClassses.Utility.ValidateLicenceC(
                     out int LicTimeRemaining, out int allowContinuousLEStrutRaw))
             {
                 int deltaDays = allowContinuousLEStrutRaw;
@@ -453,11 +505,14 @@ namespace Calleria.UI.Stores
                 wingCalculator.RefreshPreview();
             }
         }
-        public void RecomputeWing(bool threaded = false)
+        /// <summary>Re-reads the workbook and computes the wing; true when a computed wing is there afterwards.
+        /// forceCsRecalc: ScaleWingCommand passes false; it writes the CS summary itself (ApplyCsSummary), so the recompute is the same.</summary>
+        public bool RecomputeWing(bool threaded = false, bool forceCsRecalc = false)
         {
             WingParameters = new ChannelData();
             WingParameters = excelMan.readFile(associatedWB, excelMan.xlApp);
             ComputeWing(threaded);
+            return wingCalculator?.Result != null;
         }
 
         /// <summary>
@@ -549,10 +604,10 @@ namespace Calleria.UI.Stores
         /// just-computed wing, falling back to a context restored from the
         /// document. Restored contexts are cached per document.
         /// </summary>
-        private CanopyModel _restoredCanvasContext;
+        private Canopy.CanopyModel _restoredCanvasContext;
         private uint _restoredCanvasContextDoc;
 
-        public CanopyModel GetCanopyCanvasContext()
+        public Canopy.CanopyModel GetCanopyCanvasContext()
         {
             var fresh = wingCalculator?.Result?.GetCanopy()?.CanopyCanvasContext();
             if (fresh != null)
@@ -561,7 +616,7 @@ namespace Calleria.UI.Stores
             var docSerial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
             if (_restoredCanvasContext == null || _restoredCanvasContextDoc != docSerial)
             {
-                _restoredCanvasContext = CanopyModel.ReadFromDocument();
+                _restoredCanvasContext = Canopy.CanopyModel.ReadFromDocument();
                 _restoredCanvasContextDoc = docSerial;
             }
 

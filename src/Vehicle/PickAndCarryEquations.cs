@@ -198,30 +198,30 @@ namespace Canopy
             data.OffsetValue = -90.0;
 
             double firstAngle = FirstValueOr(profile.GetAngles(), 0.0);
-            data.Lefts = new List<double>(count + 1) { firstAngle };
-            data.Lefts.AddRange(Enumerable.Repeat(0.0, count));
-            data.Gain = profile.GetSpacing();
+            data.Lefts(new List<double>(count + 1) { firstAngle });
+            data.Lefts().AddRange(Enumerable.Repeat(0.0, count));
+            data.Gain(profile.GetSpacing());
 
             double firstLength = FirstValueOr(profile.GetLengths(), 0.0);
-            data.Rights = new List<double>(count + 1) { firstLength };
-            data.Rights.AddRange(Enumerable.Repeat(0.0, count));
-            data.Threshold = profile.GetScale();
+            data.Rights(new List<double>(count + 1) { firstLength });
+            data.Rights().AddRange(Enumerable.Repeat(0.0, count));
+            data.Threshold(profile.GetScale());
 
             data.SegmentIndices = ZeroIndices(count);
-            data.IsLocked = settings.GetKind() == ProfileKind.Primary;
+            data.IsLocked(settings.GetKind() == ProfileKind.Primary);
             data.SegmentCount = settings.GetKind() == ProfileKind.Primary ? count : 0;
-            data.Peaks = LowerHalfPercents(settings.GetInnerSegments());
+            data.Peaks(LowerHalfPercents(settings.GetInnerSegments()));
             data.UpperPercents = UpperHalfPercents(settings.GetInnerSegments());
             data.LowerBound = 50.0;
             data.UpperBound = 200.0;
-            data.Totals = HalfPercentsOdd(settings.GetMode() == SweepMode.ByCount ? settings.GetLayerCount() : 1);
+            data.Totals(HalfPercentsOdd(settings.GetMode() == SweepMode.ByCount ? settings.GetLayerCount() : 1));
 
             ComputeScaleFactors(settings.GetHeight(), settings.GetWidth(), profile.GetThickness(), profile.GetRadius(),
                 out double spanFactor, out double chordFactor);
             double baseSpan = Math.Sqrt(profile.GetThickness() * profile.GetRadius()) * 1000.0;
             double baseChord = Math.Sqrt(profile.GetThickness() / profile.GetRadius()) * 1000.0;
-            data.Left = Math.Round(baseSpan * spanFactor, 0);
-            data.Right = Math.Round(baseChord * chordFactor, 0);
+            data.Left(Math.Round(baseSpan * spanFactor, 0));
+            data.Right(Math.Round(baseChord * chordFactor, 0));
 
             return data;
         }

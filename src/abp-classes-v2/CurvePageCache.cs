@@ -48,6 +48,50 @@ namespace App.Caching
         private string _layerCW = StringTable2.GetString647();
         public string LayerCW { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => _layerCW; [MethodImpl(MethodImplOptions.AggressiveInlining)] set => _layerCW = value; }
 
+        // The callers name the same slots in four schemes (ParameterStore, CanopyModel2, WingScaler, ScaleWingCommand, SectionModel):
+        // leading edge = BaseCurve, trailing edge = GuideCurve, middle profile = AreaCurve, strut top = Obstacle*, strut bottom = Building*,
+        // strut rib lines = ComponentCurves, infill panel edges = crvCW.
+        public Curve LEadingCurve { get => BaseCurve; set => BaseCurve = value; }
+        public Curve LE { get => BaseCurve; set => BaseCurve = value; }
+        public Curve PrimaryCurve { get => BaseCurve; set => BaseCurve = value; }
+        public Guid MidStrutCurve { get => BaseCurveId; set => BaseCurveId = value; }
+        public Guid BoundingBox { get => BaseCurveId; set => BaseCurveId = value; }
+        public Curve TEdgeCurve { get => GuideCurve; set => GuideCurve = value; }
+        public Curve TU { get => GuideCurve; set => GuideCurve = value; }
+        public Guid BottomEdge { get => GuideCurveId; set => GuideCurveId = value; }
+        public Guid BoundingRect { get => GuideCurveId; set => GuideCurveId = value; }
+        public Curve TopEdge { get => AreaCurve; set => AreaCurve = value; }
+        public Curve LV { get => AreaCurve; set => AreaCurve = value; }
+        public Guid MiddleLeverPath { get => AreaCurveId; set => AreaCurveId = value; }
+        public Guid Diagonal { get => AreaCurveId; set => AreaCurveId = value; }
+        public List<Curve> UpperCurves { get => ObstacleCurves; set => ObstacleCurves = value; }
+        public List<Curve> Leading { get => ObstacleCurves; set => ObstacleCurves = value; }
+        public List<Curve> InnerTwistHigh { get => ObstacleCurves; set => ObstacleCurves = value; }
+        public List<Curve> GuideCurves { get => ObstacleCurves; set => ObstacleCurves = value; }
+        public List<PolylineCurve> UpperPolylines { get => ObstaclePolylines; set => ObstaclePolylines = value; }
+        public List<PolylineCurve> Trailing { get => ObstaclePolylines; set => ObstaclePolylines = value; }
+        public List<PolylineCurve> OuterTwistHighCurves { get => ObstaclePolylines; set => ObstaclePolylines = value; }
+        public List<PolylineCurve> GuidePolylines { get => ObstaclePolylines; set => ObstaclePolylines = value; }
+        public List<Curve> LowerCurves { get => BuildingCurves; set => BuildingCurves = value; }
+        public List<Curve> LeadingDirect { get => BuildingCurves; set => BuildingCurves = value; }
+        public List<Curve> InnerTwistLow { get => BuildingCurves; set => BuildingCurves = value; }
+        public List<Curve> OutlineCurves { get => BuildingCurves; set => BuildingCurves = value; }
+        public List<PolylineCurve> LowerPolylines { get => BuildingPolylines; set => BuildingPolylines = value; }
+        public List<PolylineCurve> TrailingDirect { get => BuildingPolylines; set => BuildingPolylines = value; }
+        public List<PolylineCurve> OuterTwistLowCurves { get => BuildingPolylines; set => BuildingPolylines = value; }
+        public List<PolylineCurve> OutlinePolylines { get => BuildingPolylines; set => BuildingPolylines = value; }
+        public List<Curve> ExtraCurves { get => ComponentCurves; set => ComponentCurves = value; }
+        public List<Curve> Profiles { get => ComponentCurves; set => ComponentCurves = value; }
+        public List<Curve> CenterTwist { get => ComponentCurves; set => ComponentCurves = value; }
+        public List<Curve> ConstraintCurves { get => ComponentCurves; set => ComponentCurves = value; }
+        public string InnerTwistHighIds => ObstacleCurvesKey;
+        public string OuterTwistHighIds => ObstaclePolylinesKey;
+        public string InnerTwistLowIds => BuildingCurvesKey;
+        public string OuterTwistLowIds => BuildingPolylinesKey;
+        public string CenterTwistIds => ComponentCurvesKey;
+        public void SetTrimCurves(List<Curve> curves) => crvCW = curves;
+        public List<Curve> GetProfileCurves() => crvCW;
+
         public CurvePageCache()
         {
             LoadFromDocument();
@@ -55,7 +99,7 @@ namespace App.Caching
 
 
 
-        public void SelectBaseCurve()
+        public void SelectUnassignedLE()
         {
             var doc = RhinoDoc.ActiveDoc;
             Curve crv;
@@ -73,7 +117,7 @@ namespace App.Caching
             RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
-        public void SelectGuideCurve()
+        public void SelectUnassignedTE()
         {
             var doc = RhinoDoc.ActiveDoc;
             Curve crv;
@@ -95,7 +139,7 @@ namespace App.Caching
             RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
-        public void SelectAreaCurve()
+        public void SelectMiddleCurve()
         {
             var doc = RhinoDoc.ActiveDoc;
             Curve crv;
@@ -110,7 +154,7 @@ namespace App.Caching
             AreaCurveId = id;
         }
 
-        public void SelectBuildings()
+        public void SelectStrutBottom()
         {
             List<Guid> currentBuildingghostbakeInt = GetGuidsFromStrings(BuildingCurvesKey);
             List<Guid> currentBuildingbakeInt = GetGuidsFromStrings(BuildingPolylinesKey);
@@ -160,7 +204,7 @@ namespace App.Caching
             RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
-        public void SelectObstacles()
+        public void SelectStrutTop()
         {
             List<Guid> currentObjectstoAvoidghostbakeInt = GetGuidsFromStrings(ObstacleCurvesKey);
             List<Guid> currentObjectstoAvoidbakeInt = GetGuidsFromStrings(ObstaclePolylinesKey);
@@ -210,7 +254,7 @@ namespace App.Caching
             RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
-        public void SelectComponents()
+        public void SelectStrutRib()
         {
             List<Guid> comp = GetGuidsFromStrings(ComponentCurvesKey);
             setLayer(comp, StringTable2.GetString654());
@@ -242,7 +286,7 @@ namespace App.Caching
             RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
-        public void SelectCWCurves()
+        public void SelectInfillPanel()
         {
             List<Guid> comp = GetGuidsFromStrings(TextThickness);
             setLayer(comp, StringTable2.GetString655());
@@ -271,7 +315,7 @@ namespace App.Caching
             RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
-        internal void SelectTopAndCWCurves()
+        internal void SelectMeshCanopySailCurve()
         {
             List<PolylineCurve> polyCWghost;
             List<Curve> crvCWghost;
@@ -517,6 +561,28 @@ namespace App.Caching
                 }
             }
         }
+        /// <summary>Re-reads the three assigned curves from the document before a computation: they may have been edited, scaled or undone since.</summary>
+        public void ResolveSplitFlapAssignments()
+        {
+            BaseCurve = GetStoredCurve(BaseCurveKey, out BaseCurveId);
+            GuideCurve = GetStoredCurve(GuideCurveKey, out GuideCurveId);
+            GuideCurve = GuideCurve?.Extend(CurveEnd.Both, 300, CurveExtensionStyle.Line) ?? GuideCurve;
+            AreaCurve = GetStoredCurve(AreaCurveKey, out AreaCurveId);
+        }
+
+        /// <summary>Forgets the ids of the assigned curves after they were transformed; ResolveSplitFlapAssignments reads them again.</summary>
+        public void ClearBoundingBoxGuids()
+        {
+            BaseCurveId = GuideCurveId = AreaCurveId = Guid.Empty;
+        }
+
+        public IEnumerable<Guid> ParseGuids(string key) => GetGuidsFromStrings(key);
+
+        public bool IsClosed() => BaseCurve != null && BaseCurve.IsClosed;
+
+        /// <summary>Where LayoutBuilder starts the flat panels: the spare curve's start when one is stored, else LayoutBuilder's own default.</summary>
+        public Point3d GetReferencePoint() => SpareCurve?.PointAtStart ?? new Point3d(0, 3000, 0);
+
         public Curve GetStoredCurve(string layer, out Guid ghostbakeInt)
         {
             ghostbakeInt = Guid.Empty;

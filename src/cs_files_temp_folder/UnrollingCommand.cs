@@ -35,16 +35,10 @@ namespace App.Caching
             get { return this.scale; }
             set { this.scale = value; }
         }
-        public double OriginX
-        {
-            get { return this.originX; }
-            set { this.originX = value; }
-        }
-        public double OriginY
-        {
-            get { return this.originY; }
-            set { this.originY = value; }
-        }
+        public double OriginX() => originX;
+        public void OriginX(double e) => originX = e;
+        public double OriginY() => originY;
+        public void OriginY(double e) => originY = e;
         public double Angle
         {
             get { return this.angle; }
@@ -55,26 +49,15 @@ namespace App.Caching
             get { return this.spacing; }
             set { this.spacing = value; }
         }
-        public int GridRows
-        {
-            get { return this.gridRows; }
-            set { this.gridRows = value; }
-        }
-        public int GridColumns
-        {
-            get { return this.gridColumns; }
-            set { this.gridColumns = value; }
-        }
-        public int SampleCount
-        {
-            get { return this.sampleCount; }
-            set { this.sampleCount = value; }
-        }
-        public int Direction
-        {
-            get { return this.direction; }
-            set { this.direction = value; }
-        }
+        public int GridRows() => gridRows;
+        public void GridRows(int e) => gridRows = e;
+        public int GridColumns() => gridColumns;
+        public void GridColumns(int e) => gridColumns = e;
+        public int SampleCount() => sampleCount;
+        public void SampleCount(int e) => sampleCount = e;
+        public int Direction() => direction;
+        public void Direction(int e) => direction = e;
+        public void SetSpacings(List<double> e) => Samples = e;
         public List<double> Samples
         {
             get { return this.samples; }
@@ -287,7 +270,7 @@ namespace App.Caching
 
                 //OutputWorkingCurves
                 BrepEdgeOffsetter culmCCO = new BrepEdgeOffsetter();
-                culmCCO.OffsetSourceCurves(beamInfoW[i], this.OriginX, this.OriginY, 500);
+                culmCCO.OffsetSourceCurves(beamInfoW[i], this.OriginX(), this.OriginY(), 500);
                 compiledProfilingCurvesFromBeams.AddRange(culmCCO.JoinedCurves);
                 compiledCutoutCurvesFromBeams.AddRange(culmCCO.ResultCurves);
 
@@ -328,10 +311,10 @@ namespace App.Caching
                     compiledOffsetCurvesFromBeams.AddRange(offSC2);
                 }
 
-                beamInfoW[i].Step = this.GridRows;
-                beamInfoW[i].StartIndex = this.GridColumns;
-                beamInfoW[i].EndIndex = this.SampleCount;
-                beamInfoW[i].Divisions = this.Direction;
+                beamInfoW[i].Step = this.GridRows();
+                beamInfoW[i].StartIndex = this.GridColumns();
+                beamInfoW[i].EndIndex = this.SampleCount();
+                beamInfoW[i].Divisions = this.Direction();
 
                 //REORIENTED FACES
                 beamInfoW[i].DuplicateCurves();
@@ -396,7 +379,7 @@ namespace App.Caching
                     if (tempHolder.Count > 0)
                     {
                         curveSets[i].AddPoints(tempHolder, curveSets[i].selectedPointsKey);
-                        curveSets[i].Curves = tempStrHolder;
+                        curveSets[i].SelectedLabels = tempStrHolder;
 
                     }
                 }
@@ -416,7 +399,7 @@ namespace App.Caching
             Brep cEnvelope = sectionModel.Breps[0];
             cEnvelope.UserDictionary.TryGetBool(StringTable2.GetString492(), out bool isTempBrepSolid);
             Brep breps = cEnvelope.DuplicateBrep();
-            List<Brep> cSol = model.LeadingPanelBreps2;
+            List<Brep> cSol = model.LeadingPanelBreps2();
             if (model.IsTensioned2)
             {
                 int maxLimInit = 30;
@@ -604,7 +587,7 @@ namespace App.Caching
                 //Extract and Rotate solid
                 Brep brepCopyC0 = this.Context.MiddleStrut2.Solid.DuplicateBrep();
                 double angleRotate = Math.PI / 2;
-                Point3d cvP = this.Context.MiddleStrut2.Loft.GetCenterPoint();
+                Point3d cvP = this.Context.MiddleStrut2.Loft().GetCenterPoint();
 
                 brepCopyC0.Rotate(-angleRotate, new Vector3d(0, 1, 0), cvP);
                 brepCopyC0.Rotate(-angleRotate, new Vector3d(0, 0, 1), cvP);

@@ -22,12 +22,12 @@ namespace App.Caching
 
         public void DrawSections(double shadeDistance, double offsetDistance, CurveNetworkBuilder builder, double translateY = -4500)
         {
-            builder.IsPlanar(true);
+            builder.IsPlanar = true;
             builder.Build(false);
-            if (builder.JoinedBreps().Count > 0)
+            if (builder.JoinedBreps.Count > 0)
             {
                 builder.Translate3(0, translateY);
-                Brep headDoor = builder.JoinedBreps()[0].DuplicateBrep();
+                Brep headDoor = builder.JoinedBreps[0].DuplicateBrep();
 
                 List<Point3d> bv = headDoor.Vertices.ToList().Select(v => v.Location).ToList();
                 bv.Sort((i, j) => i.X.CompareTo(j.X));
@@ -58,7 +58,7 @@ namespace App.Caching
 
                 //记录旋转信息
                 builder.Rotate3(center, angle, Vector3d.ZAxis);
-                List<Point3d> heads = builder.Anchors();
+                List<Point3d> heads = builder.Anchors;
                 pointMin = rotation * pointMin;
                 pointMin2 = rotation * pointMin2;
 
@@ -71,7 +71,7 @@ namespace App.Caching
 
                 //记录标注
                 List<string> labels = new List<string>();
-                List<string> addLabels = builder.Labels();
+                List<string> addLabels = builder.Labels;
                 if (addLabels is not null && addLabels.Count > 0)
                 {
                     for (int i = 0; i < heads.Count; i++)

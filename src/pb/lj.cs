@@ -21,27 +21,27 @@ namespace App.Caching
         {
             CircleSectionComponent ribNew = new CircleSectionComponent();
 
-            ribNew.StartPoint(rib.GetStartPoint());
-            ribNew.EndPoint(rib.GetFarPoint());
-            ribNew.Radius(rib.GetAngle());
-            ribNew.Circle(rib.BaseCircle);
+            ribNew.StartPoint = rib.GetStartPoint();
+            ribNew.EndPoint = rib.GetFarPoint();
+            ribNew.Radius = rib.GetAngle();
+            ribNew.Circle = rib.BaseCircle;
 
-            ribNew.StartDirection(new Vector3d(rib.Offset));
-            ribNew.EndDirection(new Vector3d(rib.Displacement));
-            ribNew.EndOffset(new Vector3d(rib.Tangent));
-            ribNew.StartOffset(new Vector3d(rib.Direction));
+            ribNew.StartDirection = new Vector3d(rib.Offset);
+            ribNew.EndDirection = new Vector3d(rib.Displacement);
+            ribNew.EndOffset = new Vector3d(rib.Tangent);
+            ribNew.StartOffset = new Vector3d(rib.Direction);
 
-            ribNew.ForceClosed(rib.GetLocked());
-            ribNew.ReverseStart(rib.GetMirrored());
-            ribNew.ReverseEnd(rib.GetAligned());
+            ribNew.ForceClosed = rib.GetLocked();
+            ribNew.ReverseStart = rib.GetMirrored();
+            ribNew.ReverseEnd = rib.GetAligned();
 
             if (rib.Path != null)
             {
-                ribNew.InputCurve(rib.Path.DuplicateCurve());
+                ribNew.InputCurve = rib.Path.DuplicateCurve();
             }
 
-            ribNew.SeamPoint(rib.GetEndPoint());
-            ribNew.ProjectedStart(rib.GetMidPoint());
+            ribNew.SeamPoint = rib.GetEndPoint();
+            ribNew.ProjectedStart = rib.GetMidPoint();
 
 
             return ribNew;

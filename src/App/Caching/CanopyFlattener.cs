@@ -16,16 +16,16 @@ namespace App.Caching
         private const double MinCutLength = 2.0;
         private const int DeviationSamples = 60;
         private const int AlignmentSamples = 40;
-        private readonly CanopyModel model;
+        private readonly Canopy.CanopyModel model;
         private readonly double tolerance;
 
-        public CanopyFlattener(CanopyModel state)
+        public CanopyFlattener(Canopy.CanopyModel state)
         {
             this.model = state;
             this.tolerance = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.01;
         }
 
-        public void ImprintCuts(List<KeyValuePair<Curve, Curve>> cuts)
+        public void ShowCurvesForDebug(List<KeyValuePair<Curve, Curve>> cuts)
         {
             RhinoDoc activeDoc = RhinoDoc.ActiveDoc;
             if (activeDoc == null)
@@ -40,7 +40,7 @@ namespace App.Caching
                 List<List<Curve>> curveListList = new List<List<Curve>>();
                 for (int index = 0; index < cuts.Count; ++index)
                     curveListList.Add(new List<Curve>());
-                foreach (CanopyModel.Marker region in this.model.Markers)
+                foreach (Canopy.CanopyModel.Marker region in this.model.Markers)
                     this.ImprintCutsOnMarker(region, cuts, curveListList);
                 int layerIndex = GetOrCreateLayer(activeDoc);
                 ObjectAttributes attributes = new ObjectAttributes()
@@ -67,7 +67,7 @@ namespace App.Caching
         }
 
         private void ImprintCutsOnMarker(
-          CanopyModel.Marker region,
+          Canopy.CanopyModel.Marker region,
           List<KeyValuePair<Curve, Curve>> cuts,
           List<List<Curve>> imprintedCutsByOriginal)
         {
@@ -131,11 +131,11 @@ namespace App.Caching
             }
         }
 
-        private bool TryFindAlignment(CanopyModel.Marker region, Curve flattenedCut, out Transform xform)
+        private bool TryFindAlignment(Canopy.CanopyModel.Marker region, Curve flattenedCut, out Transform xform)
         {
             xform = Transform.Identity;
-            Curve canopyProfile = this.model.EdgeD;
-            Curve depthProfile = this.model.EdgeA;
+            Curve canopyProfile = this.model.EdgeD();
+            Curve depthProfile = this.model.EdgeA();
             if (canopyProfile == null || depthProfile == null || flattenedCut == null)
                 return false;
             double startPosition;

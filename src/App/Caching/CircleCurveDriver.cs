@@ -120,6 +120,10 @@ namespace App.Caching
         private Cone startCone;
         private Cone endCone;
         public Curve Path;
+        public Curve ProfileCurve => Path; // the rib's section curve, as CanopyModel2 and UnrollingCommand name it
+        public Curve Profile => Path;
+        public Point3d GetCenter() => GetFarPoint(); // the rib circle's centre (WingBuilder sets it as the far point)
+        public Point3d GetSeamPoint() => GetStartPoint(); // the rib's point on the leading edge
         public bool IsClosed;
         private Point3d axisPoint;
         private bool aligned;
@@ -512,45 +516,45 @@ namespace App.Caching
         {
 
             BrepSectionComponent section = new BrepSectionComponent();
-            section.Origin(this.GetFarPoint());
-            section.TargetBrep(this.BottomBrep);
-            section.SourceBrep(this.TopBrep);
-            section.BoundaryCircle(this.BaseCircle);
-            section.IsEnabled(this.GetLocked());
-            section.YAxis(this.Displacement);
-            section.XAxis(this.Offset);
-            section.CutPlane(this.GetWorkPlane());
+            section.Origin = this.GetFarPoint();
+            section.TargetBrep = this.BottomBrep;
+            section.SourceBrep = this.TopBrep;
+            section.BoundaryCircle = this.BaseCircle;
+            section.IsEnabled = this.GetLocked();
+            section.YAxis = this.Displacement;
+            section.XAxis = this.Offset;
+            section.CutPlane = this.GetWorkPlane();
             section.Solve(SkyNet);
 
 
-            if (section.HasFailed())
+            if (section.HasFailed)
             {
                 //Geometry Creation
                 CircularIntersectionTool gc = new CircularIntersectionTool();
-                gc.SourceCircle(this.BaseCircle);
-                gc.Center(new Point3d(this.GetStartPoint()));
-                gc.BasePoint(new Point3d(this.GetFarPoint()));
-                gc.ForceCurve(this.GetAligned());
-                gc.SkipJoin(this.GetMirrored());
+                gc.SourceCircle = this.BaseCircle;
+                gc.Center = new Point3d(this.GetStartPoint());
+                gc.BasePoint = new Point3d(this.GetFarPoint());
+                gc.ForceCurve = this.GetAligned();
+                gc.SkipJoin = this.GetMirrored();
                 gc.IsParallel = this.GetLocked();
-                gc.FirstDirection(new Vector3d(this.Tangent));
-                gc.SecondDirection(new Vector3d(this.Direction));
-                gc.Radius(this.GetAngle());
+                gc.FirstDirection = new Vector3d(this.Tangent);
+                gc.SecondDirection = new Vector3d(this.Direction);
+                gc.Radius = this.GetAngle();
                 gc.BuildCylinders();
                 gc.BuildPlaneIntersection();
-                if (gc.ForceCircle())
+                if (gc.ForceCircle)
                 {
-                    this.Path = section.BoundaryCircle().ToNurbsCurve();
+                    this.Path = section.BoundaryCircle.ToNurbsCurve();
                 }
                 else
                 {
-                    this.Path = gc.GuideCurve().DuplicateCurve();
+                    this.Path = gc.GuideCurve.DuplicateCurve();
                 }
              
             }
             else
             {
-                this.Path = section.ResultCurve();
+                this.Path = section.ResultCurve;
                   
             }
         }

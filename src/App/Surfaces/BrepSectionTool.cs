@@ -604,7 +604,7 @@ namespace App.Surfaces
                 pieces[i].CullUnusedFaces();
                 pieces[i].Compact();
                 pieces[i].CullUnusedSurfaces();
-                snapshot.Surface = pieces[i];
+                snapshot.Surface(pieces[i]);
 
                 List<Curve> pulledCurves = new List<Curve>();
                 if (ResultCurves.Count > 0)
@@ -628,7 +628,7 @@ namespace App.Surfaces
 
                 }
 
-                snapshot.Curves = pulledCurves;
+                snapshot.Curves(pulledCurves);
 
 
                 snapshots.Add(snapshot);

@@ -73,7 +73,7 @@ namespace App.Caching
         {
             model = value;
         }
-        public void SetSurfaces(List<Brep> value)
+        public void SetBreps(List<Brep> value)
         {
             surfaces = value;
         }

@@ -107,10 +107,10 @@ namespace Calleria.Scaling
             scaledWingData.WidthValue *= diamScale;
 
             // Apply wingtip and core wing-specific parameters
-            scaledWingData.Scale(sp.WingtipPositionPct);
-            scaledWingData.Offset(sp.WingtipLengthPct);
-            scaledWingData.Tolerance(sp.WingtipAngle);
-            scaledWingData.FirstIndex(sp.CenterSweepAngle);
+            scaledWingData.Top(sp.WingtipPositionPct);
+            scaledWingData.Bottom(sp.WingtipLengthPct);
+            scaledWingData.Depth(sp.WingtipAngle);
+            scaledWingData.Radius(sp.CenterSweepAngle);
 
             var scaledWing = new CanopyModel2(in scaledWingData);
             scaledWing.LeadingCurve = scaledLECurve;
@@ -225,10 +225,10 @@ namespace Calleria.Scaling
             scaledWingData.WidthValue *= diamScale;
 
             // Apply wingtip and core wing-specific parameters
-            scaledWingData.Scale(sp.WingtipPositionPct);
-            scaledWingData.Offset(sp.WingtipLengthPct);
-            scaledWingData.Tolerance(sp.WingtipAngle);
-            scaledWingData.FirstIndex(sp.CenterSweepAngle);
+            scaledWingData.Top(sp.WingtipPositionPct);
+            scaledWingData.Bottom(sp.WingtipLengthPct);
+            scaledWingData.Depth(sp.WingtipAngle);
+            scaledWingData.Radius(sp.CenterSweepAngle);
 
             var scaledWing = new CanopyModel2(in scaledWingData);
             scaledWing.LeadingCurve = scaledLECurve;
@@ -281,7 +281,7 @@ namespace Calleria.Scaling
         /// <summary>
         /// Bakes a computed scaled wing back to the Rhino document.
         /// </summary>
-        private void BakeScaledWing(CanopyModel wing)
+        private void BakeScaledWing(App.Caching.CanopyModel wing)
         {
             BakeScaledWingWithOffset(wing, 0);
         }
@@ -289,7 +289,7 @@ namespace Calleria.Scaling
         /// <summary>
         /// Bakes a scaled wing with optional Y-offset for side-by-side comparison.
         /// </summary>
-        private void BakeScaledWingWithOffset(CanopyModel wing, double yOffset)
+        private void BakeScaledWingWithOffset(App.Caching.CanopyModel wing, double yOffset)
         {
             string wingName = "Scaled Wing";
             var offsetTransform = Transform.Translation(0, yOffset, 0);
@@ -298,9 +298,9 @@ namespace Calleria.Scaling
             allBreps.AddRange(wing.CanopyBreps);
             allBreps.AddRange(wing.TubeBreps);
             allBreps.AddRange(wing.CanopyPanels);
-            if (wing.IsTensioned2())
+            if (wing.IsTensioned2)
             {
-                allBreps.AddRange(wing.CanopyBreps2());
+                allBreps.AddRange(wing.CanopyBreps2);
             }
 
             if (wing.LeadingPanelBreps2() != null)
@@ -308,24 +308,24 @@ namespace Calleria.Scaling
                 allBreps.AddRange(wing.LeadingPanelBreps2());
             }
 
-            if (wing.MiddleStrut2()?.GetSurface() != null)
+            if (wing.MiddleStrut2?.GetSurface() != null)
             {
-                allBreps.AddRange(wing.MiddleStrut2().GetSurface());
+                allBreps.AddRange(wing.MiddleStrut2.GetSurface());
             }
 
-            if (wing.MiddleStrut2()?.GetInterior() != null)
+            if (wing.MiddleStrut2?.GetInterior() != null)
             {
-                allBreps.Add(wing.MiddleStrut2().GetInterior());
+                allBreps.Add(wing.MiddleStrut2.GetInterior());
             }
 
-            if (wing.TensionedMiddleStrut()?.GetSurface() != null)
+            if (wing.TensionedMiddleStrut?.GetSurface() != null)
             {
-                allBreps.AddRange(wing.TensionedMiddleStrut().GetSurface());
+                allBreps.AddRange(wing.TensionedMiddleStrut.GetSurface());
             }
 
-            if (wing.TensionedMiddleStrut()?.GetInterior() != null)
+            if (wing.TensionedMiddleStrut?.GetInterior() != null)
             {
-                allBreps.Add(wing.TensionedMiddleStrut().GetInterior());
+                allBreps.Add(wing.TensionedMiddleStrut.GetInterior());
             }
 
             foreach (var brep in allBreps)
@@ -342,8 +342,8 @@ namespace Calleria.Scaling
             allCurves.AddRange(wing.RearCurves);
             if (wing.LeftEdge2() != null)
                 allCurves.Add(wing.LeftEdge2());
-            if (wing.RightEdge2() != null)
-                allCurves.Add(wing.RightEdge2());
+            if (wing.RightEdge2 != null)
+                allCurves.Add(wing.RightEdge2);
             if (wing.ProfileCurve != null)
                 allCurves.Add(wing.ProfileCurve);
 
@@ -372,7 +372,7 @@ namespace Calleria.Scaling
         /// </summary>
         private Curve GetOriginalFlatProfile()
         {
-            return _parameterStore.wingCalculator?.Result?.MiddleStrut2()?.GetNormal()?.DuplicateCurve();
+            return _parameterStore.wingCalculator?.Result?.MiddleStrut2?.GetNormal()?.DuplicateCurve();
         }
 
         /// <summary>

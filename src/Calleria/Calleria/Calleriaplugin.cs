@@ -18,9 +18,6 @@ namespace Canopy
             g_plugin = this;
         }
 
-        public static CalleriaPlugIn Instance
-        {
-            get { return g_plugin; }
-        }
+        public static CalleriaPlugIn Instance() => g_plugin;
     }
 }

@@ -153,17 +153,17 @@ namespace Canopy
         private static Transform ComputeTwistZScaleProportional(CanopyModel2 calculator, CurvePageCache? selection, double newScaleZ)
         {
             SectionModel? updatedWing = calculator.Result?.GetUpdatedWingData();
-            if (updatedWing == null || updatedWing.TopCurve() == null || updatedWing.BottomCurve() == null)
+            if (updatedWing == null || updatedWing.TopCurve == null || updatedWing.BottomCurve == null)
             {
                 return Transform.Identity;
             }
 
-            double rootGridY = updatedWing.Height();
-            Curve gridLineHostCopy = updatedWing.BottomCurve().DuplicateCurve();
+            double rootGridY = updatedWing.Height;
+            Curve gridLineHostCopy = updatedWing.BottomCurve.DuplicateCurve();
             gridLineHostCopy.Translate(0.0, -rootGridY, 0.0);
 
             // Get Real Trailing Edge X
-            double trailingEdgeX = Math.Max(updatedWing.TopCurve().PointAtStart.X, updatedWing.TopCurve().PointAtEnd.X);
+            double trailingEdgeX = Math.Max(updatedWing.TopCurve.PointAtStart.X, updatedWing.TopCurve.PointAtEnd.X);
 
             // Collect all twist curves
             List<Curve> allCurves = [];

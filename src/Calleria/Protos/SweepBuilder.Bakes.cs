@@ -98,7 +98,7 @@ namespace App.Surfaces
         public Curve LeftRail { get; internal set; }
         public Curve RightRail { get; internal set; }
         public Curve CapCurve { get; internal set; }
-        public List<CircleSectionComponent> Stations { get; internal set; } = new List<CircleSectionComponent>();
+        private List<CircleSectionComponent> stations = new List<CircleSectionComponent>(); public List<CircleSectionComponent> Stations() => stations; internal void Stations(List<CircleSectionComponent> e) => stations = e;
         public List<CircleSectionComponent> Frames { get; set; }
 
         public double Width { get; set; }
@@ -106,7 +106,7 @@ namespace App.Surfaces
         public int StationIndex { get; set; }
         
         public List<Curve> Guides { get; set; } = new List<Curve>();
-        public bool IsLooped { get; set; }
+        private bool isLooped; public void IsLooped(bool e) => isLooped = e;
         public bool IsComplete { get; private set; }
         public List<CircleCurveDriver> Nodes { get; private set; } = new List<CircleCurveDriver>();
         public List<Brep> Panels { get; private set; } = new List<Brep>();
@@ -258,7 +258,7 @@ namespace App.Surfaces
                     }
                 }
             }
-            Stations = new List<CircleSectionComponent>(coas.Sections);
+            Stations(new List<CircleSectionComponent>(coas.Sections));
             Frames = coas.Joints;
             ExtendBeyondStation(coas, bakes.Count);
             SamplePoints = ProjectLeftPoints();
@@ -636,7 +636,7 @@ namespace App.Surfaces
                     }
                 }
             }
-            Stations = new List<CircleSectionComponent>(coas.Sections);
+            Stations(new List<CircleSectionComponent>(coas.Sections));
             Frames = coas.Joints;
             SamplePoints = ProjectLeftPoints();
         }
@@ -704,7 +704,7 @@ namespace App.Surfaces
                 crv.ClosestPoint(gyilku, out var pomgama);
                 var mamapa = crv.TangentAt(pomgama);
                 var gegphoto = new Circle(new Plane(gyilku, mamapa), gyilku, bakes[emu].BaseCircle.Radius);
-                var cbio = gegphoto.ToNurbsCurve();
+                Curve cbio = gegphoto.ToNurbsCurve();
                 cbio = SeamCurveAt(cbio, bakes[emu].GetMidPoint());
                 fap.Add(cbio);
                 cik.Add(gegphoto);
@@ -1083,7 +1083,7 @@ namespace App.Surfaces
                 crvs[i].DuplicateCurves();
                 de.AddRange(crvs[i].BuildOutlinePoints());
             }
-            de = CleanPoints(de);
+            de = CullDuplicatePoints(de);
             DrawBreps(System.Drawing.Color.LightGreen, de, StringTable2.GetString678());
             #endregion
             #region PutToScreen
@@ -1160,7 +1160,7 @@ namespace App.Surfaces
             for (int i = 0; i < boca.Count; i++)
             {
                 curBreps.Add(boca[i].OutputBrep);
-                curCurves.Add(boca[i].RightCurve);
+                curCurves.Add(boca[i].RightCurve());
 
             }
             DrawBreps(System.Drawing.Color.Khaki, curBreps, StringTable2.GetString475());
@@ -1174,9 +1174,9 @@ namespace App.Surfaces
                 {
                     selectedPoints.AddRange(boca[i].SelectedPoints);
                 }
-                if (boca[i].StartPoints.Count > 0)
+                if (boca[i].StartPoints().Count > 0)
                 {
-                    startPoints.AddRange(boca[i].StartPoints);
+                    startPoints.AddRange(boca[i].StartPoints());
                 }
             }
             DrawBreps(System.Drawing.Color.Red, selectedPoints, StringTable2.GetString475());
@@ -1317,8 +1317,8 @@ namespace App.Surfaces
                     mqpa += new Vector3d(dd, 0, 0);
                     abo.MoveBy(mqpa);
                 }
-                DrawBreps(System.Drawing.Color.Blue, abo.SectionCurves, StringTable2.GetString475());
-                CurveHelper.DrawCurve(System.Drawing.Color.Brown, abo.LeftCurve, StringTable2.GetString475());
+                DrawBreps(System.Drawing.Color.Blue, abo.SectionCurves(), StringTable2.GetString475());
+                CurveHelper.DrawCurve(System.Drawing.Color.Brown, abo.LeftCurve(), StringTable2.GetString475());
             }
             return gogo;
         }

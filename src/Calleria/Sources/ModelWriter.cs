@@ -36,7 +36,7 @@ namespace Canopy
         private readonly List<int> elementIds = new();
         private readonly List<(int edgeSolidId, Brep brep, BrepFace face)> faceEntries = new();
 
-        public List<string> ExportModel(CanopyModel model, SimulationSettings settings)
+        public List<string> ExportModel(App.Caching.CanopyModel model, SimulationSettings settings)
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
@@ -386,7 +386,7 @@ namespace Canopy
             curveLines.Add($"{StringTable2.GetString289()}{nodeId2}");
         }
 
-        private void AddOriginContacts(CanopyModel model, SimulationSettings settings, int stepId)
+        private void AddOriginContacts(App.Caching.CanopyModel model, SimulationSettings settings, int stepId)
         {
             var mesh = model.BackSource;
             if (mesh == null)

@@ -63,16 +63,16 @@ namespace Canopy
         private static void CopyWingParameters(ChannelData data, ProfileSettings settings)
         {
             WingLoader.WingParameters2 parameters = settings.GetProfile().GetLayer();
-            data.MinimumValue = parameters.LongPanelWidthPercentage;
-            data.Tops = parameters.StrutHandlePositions ?? new List<double>();
-            data.Bottoms = parameters.StrutHandleAngles ?? new List<double>();
-            data.Centers = parameters.StrutHandleLengths ?? new List<double>();
-            data.Labels = parameters.StrutMarkPointDesignations ?? new List<string>();
-            data.Lows = parameters.LeHandlePositions ?? new List<double>();
-            data.Highs = parameters.LeHandleAngles ?? new List<double>();
-            data.Medians = parameters.LeHandleLengths ?? new List<double>();
-            data.Names = parameters.LeMarkPointDesignations ?? new List<string>();
-            data.Indices = parameters.Offsets ?? new List<double>();
+            data.MinimumValue(parameters.LongPanelWidthPercentage);
+            data.Tops(parameters.StrutHandlePositions ?? new List<double>());
+            data.Bottoms(parameters.StrutHandleAngles ?? new List<double>());
+            data.Centers(parameters.StrutHandleLengths ?? new List<double>());
+            data.Labels(parameters.StrutMarkPointDesignations ?? new List<string>());
+            data.Lows(parameters.LeHandlePositions ?? new List<double>());
+            data.Highs(parameters.LeHandleAngles ?? new List<double>());
+            data.Medians(parameters.LeHandleLengths ?? new List<double>());
+            data.Names(parameters.LeMarkPointDesignations ?? new List<string>());
+            data.Samples(parameters.Offsets ?? new List<double>());
             data.LeIntersegmentOffset = parameters.LeIntersegmentOffset;
             data.LeClosingSeamOffset = parameters.LeClosingSeamOffset;
             data.SowToLineOffset = parameters.SowToLineOffset;
@@ -97,8 +97,8 @@ namespace Canopy
             ProfileData profile = settings.GetProfile();
             double referenceArea = parameters.ComputedReferenceProjectedAreaM2 > 0 ? parameters.ComputedReferenceProjectedAreaM2 : profile.GetThickness();
             WingMath.ComputeScaleFactors(settings.GetHeight(), settings.GetWidth(), referenceArea, profile.GetRadius(), out double spanFactor, out double chordFactor);
-            data.Left = Math.Round(parameters.WingShapeSpan * spanFactor, 0);
-            data.Right = Math.Round(parameters.WingShapeChord * chordFactor, 0);
+            data.Left(Math.Round(parameters.WingShapeSpan * spanFactor, 0));
+            data.Right(Math.Round(parameters.WingShapeChord * chordFactor, 0));
             data.WingShapeWingtipPositionPct = parameters.WingShapeWingtipPositionPct;
             data.WingShapeWingtipLengthPct = parameters.WingShapeWingtipLengthPct;
             data.WingShapeWingtipAngle = parameters.WingShapeWingtipAngle;
@@ -162,7 +162,7 @@ namespace Canopy
             Excel.Workbook workbook = null;
             try
             {
-                application = (Excel.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable2.GetString144())));
+                application = new Excel.Application();
                 application.Visible = false;
                 workbook = application.Workbooks.Add();
                 ((Excel._Workbook)workbook).SaveAs(path, AccessMode: Excel.XlSaveAsAccessMode.xlNoChange);
@@ -194,7 +194,7 @@ namespace Canopy
                 }
                 catch
                 {
-                    application = (Excel.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(StringTable2.GetString144())));
+                    application = new Excel.Application();
                     createdApplication = true;
                 }
 

@@ -100,6 +100,10 @@ namespace Canopy
             get { return isClosed; }
             set { isClosed = value; }
         }
+        // FindCorners sorts the corners lower-left, lower-right, upper-left, upper-right; units chain along their lower edge.
+        public Point3d GetStartPoint() => FirstCorner;
+        public Point3d GetEndPoint() => SecondCorner;
+        public Point3d GetCornerPoint() => ThirdCorner;
         public BrepPointSet(Brep brep)
         {
             Tolerance = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
@@ -349,17 +353,11 @@ namespace Canopy
     public class BrepSnapshot
     {
         private Brep surface = new Brep();
-        public Brep Surface
-        {
-            get { return surface; }
-            set { surface = value; }
-        }
+        public Brep Surface() => surface;
+        public void Surface(Brep e) => surface = e;
         private List<Curve> curves = new List<Curve>();
-        public List<Curve> Curves
-        {
-            get { return curves; }
-            set { curves = value; }
-        }
+        public List<Curve> Curves() => curves;
+        public void Curves(List<Curve> e) => curves = e;
         private List<Point3d> points = new List<Point3d>();
         public List<Point3d> Points
         {
@@ -367,11 +365,8 @@ namespace Canopy
             set { points = value; }
         }
         private List<Point3d> pickedPoints = new List<Point3d>();
-        public List<Point3d> PickedPoints
-        {
-            get { return pickedPoints; }
-            internal set { pickedPoints = value; }
-        }
+        public List<Point3d> PickedPoints() => pickedPoints;
+        internal void PickedPoints(List<Point3d> e) => pickedPoints = e;
         private List<Curve> trimCurves = new List<Curve>();
         public List<Curve> TrimCurves
         {

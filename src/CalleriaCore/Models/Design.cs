@@ -106,8 +106,8 @@ namespace App.Caching
                 {
                     for (int j = 0; j < bdes.Count; j++)
                     {
-                        bdes[j].AddUnit(boundaries[j].Surface, boundaries[j].Points, boundaries[j].PickedPoints, null);
-                        bdes[j].Curves.AddRange(boundaries[j].Curves);
+                        bdes[j].AddUnit(boundaries[j].Surface(), boundaries[j].Points, boundaries[j].PickedPoints(), null);
+                        bdes[j].Curves.AddRange(boundaries[j].Curves());
                         bdes[j].Curves.AddRange(boundaries[j].TrimCurves);
                     }
                 }

@@ -498,7 +498,7 @@ namespace Canopy
                     data.ComputedReferenceAspectRatio = spanM / chordM;
                 }
 
-                CanopyModel? canopy = wingParameter.wingCalculator?.jf;
+                App.Caching.CanopyModel? canopy = wingParameter.wingCalculator?.Result;
                 if (canopy != null)
                 {
                     double activeArea = canopy.ActiveArea();

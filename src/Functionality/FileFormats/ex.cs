@@ -57,7 +57,7 @@ namespace App.Surfaces {
 
         public List<string> SelectedLabels { get; set; } = new List<string>();
 
-        public List<Point3d> StartPoints { get; set; } = new List<Point3d>();
+        private List<Point3d> startPoints = new List<Point3d>(); public List<Point3d> StartPoints() => startPoints; public void StartPoints(List<Point3d> e) => startPoints = e;
 
         public List<Point3d> EndPoints { get; set; } = new List<Point3d>();
 
@@ -290,13 +290,13 @@ namespace App.Surfaces {
                             SelectedPoints.Add(OutputPoints[obj.Index]);
                         }
                     } else if (obj.Text == startPointsKey) {
-                        StartPoints = new List<Point3d>();
+                        StartPoints(new List<Point3d>());
                         if (obj.IsRange == true) {
                             for (int i1 = obj.StartIndex; i1 <= obj.EndIndex; i1++) {
-                                StartPoints.Add(OutputPoints[i1]);
+                                StartPoints().Add(OutputPoints[i1]);
                             }
                         } else {
-                            StartPoints.Add(OutputPoints[obj.Index]);
+                            StartPoints().Add(OutputPoints[obj.Index]);
                         }
                     } else if (obj.Text == endPointsKey) {
                         EndPoints = new List<Point3d>();

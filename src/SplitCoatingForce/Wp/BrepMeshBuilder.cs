@@ -58,23 +58,23 @@ public class BrepMeshBuilder : CurveHelper
         List<Brep> breps;
         List<Curve> curves;
         double midX;
-        var useSweep = model.IsTensioned2()
-                       && model.TrailingPanel2() is { } panel
-                       && panel.Segments()?.Count > 0;
+        var useSweep = model.IsTensioned2
+                       && model.TrailingPanel2 is { } panel
+                       && panel.Segments?.Count > 0;
 
         if (useSweep)
         {
-            progress?.Report(StringTable2.GetString549() + model.TrailingPanel2().Solids().Count
+            progress?.Report(StringTable2.GetString549() + model.TrailingPanel2.Solids.Count
                                                          + StringTable2.GetString550());
-            (breps, curves, midX) = CollectSweepGeometry(model.TrailingPanel2(), parameters.Timeout(), progress);
+            (breps, curves, midX) = CollectSweepGeometry(model.TrailingPanel2, parameters.Timeout(), progress);
         }
         else
         {
-            progress?.Report(StringTable2.GetString551() + model.IsTensioned2()
+            progress?.Report(StringTable2.GetString551() + model.IsTensioned2
                              + StringTable2.GetString292() + StringTable2.GetString552()
-                             + (model.TrailingPanel2() == null)
+                             + (model.TrailingPanel2 == null)
                              + StringTable2.GetString292() + StringTable2.GetString553()
-                             + (model.TrailingPanel2()?.Solids()?.Count ?? 0) + StringTable2.GetString554());
+                             + (model.TrailingPanel2?.Solids?.Count ?? 0) + StringTable2.GetString554());
             (breps, curves, midX) = CollectWingGeometry(model.BackSource);
         }
 
@@ -82,12 +82,12 @@ public class BrepMeshBuilder : CurveHelper
         {
             Point3d? center = null;
             if (parameters.Strategy() == SimulationScope.Translate
-                && (model.MiddleStrut2()?.IsBuilt() ?? false)
-                && model.MiddleStrut2().Breps()?.Count > 0)
+                && (model.MiddleStrut2?.IsBuilt() ?? false)
+                && model.MiddleStrut2.Breps?.Count > 0)
                 BuildTranslateShell(breps, center ?? Point3d.Unset, curves, midX, model, parameters, progress);
             else if (parameters.Strategy() == SimulationScope.Presinter_1_8
-                     && (model.MiddleStrut2()?.IsBuilt() ?? false)
-                     && model.MiddleStrut2().Breps()?.Count > 0)
+                     && (model.MiddleStrut2?.IsBuilt() ?? false)
+                     && model.MiddleStrut2.Breps?.Count > 0)
                 BuildCapShell(breps, center ?? Point3d.Unset, model, parameters, progress);
             else
             {
@@ -119,7 +119,7 @@ public class BrepMeshBuilder : CurveHelper
             AddSectionSprings(model, parameters);
 
             // 将 Y 最大的角点约束到 XY 平面
-            var corners = model.MiddleStrut2()?.Corners();
+            var corners = model.MiddleStrut2?.Corners;
             if (corners is { Count: > 0 })
             {
                 var topCorner = corners.OrderByDescending(p => p.Y).First();
@@ -170,15 +170,15 @@ public class BrepMeshBuilder : CurveHelper
     private (List<Brep> breps, List<Curve> curves, double midX) CollectSweepGeometry(
         SweepBuilder sweep, double filletRadius = 0, IProgress<string> progress = null)
     {
-        var segments = sweep.Segments();
-        var source = sweep.Source();
+        var segments = sweep.Segments;
+        var source = sweep.Source;
         if (segments == null || segments.Count == 0)
             return (new List<Brep>(), new List<Curve>(), 0);
 
         var midX = source.GetMirrorOrigin().X;
 
         var joined = Brep.JoinBreps(
-            segments.Select(r => r.InputBrep()).Where(r => r != null).ToList(), 0.1);
+            segments.Select(r => r.InputBrep).Where(r => r != null).ToList(), 0.1);
         if (joined == null || joined.Length == 0)
             return (new List<Brep>(), new List<Curve>(), 0);
 
@@ -286,8 +286,8 @@ public class BrepMeshBuilder : CurveHelper
 
         // 镜像轮廓曲线
         var outCurves = new List<Curve>();
-        if (sweep.Stations() != null && sweep.Stations().Count > 0 && sweep.Stations()[0].dnp() != null)
-            outCurves.Add(sweep.Stations()[0].dnp());
+        if (sweep.Stations() != null && sweep.Stations().Count > 0 && sweep.Stations()[0].InputCurve != null)
+            outCurves.Add(sweep.Stations()[0].InputCurve);
 
         foreach (var c in capCurves)
         {
@@ -297,23 +297,23 @@ public class BrepMeshBuilder : CurveHelper
             outCurves.Add(m);
         }
 
-        if (sweep.RightRail() != null)
+        if (sweep.RightRail != null)
         {
-            outCurves.Add(sweep.RightRail());
-            var m = sweep.RightRail().DuplicateCurve();
+            outCurves.Add(sweep.RightRail);
+            var m = sweep.RightRail.DuplicateCurve();
             m.Transform(midPlaneTransform);
             outCurves.Add(m);
         }
 
-        if (sweep.CapCurve() != null)
+        if (sweep.CapCurve != null)
         {
-            outCurves.Add(sweep.CapCurve());
-            var m = sweep.CapCurve().DuplicateCurve();
+            outCurves.Add(sweep.CapCurve);
+            var m = sweep.CapCurve.DuplicateCurve();
             m.Transform(midPlaneTransform);
             outCurves.Add(m);
         }
 
-        foreach (var c in sweep.Outlines() ?? Enumerable.Empty<Curve>())
+        foreach (var c in sweep.Outlines ?? Enumerable.Empty<Curve>())
             if (c != null)
             {
                 outCurves.Add(c);
@@ -363,7 +363,7 @@ public class BrepMeshBuilder : CurveHelper
     {
         var segmentBreps = new List<Brep>();
         foreach (var segment in segments)
-            segmentBreps.Add(segment.InputBrep());
+            segmentBreps.Add(segment.InputBrep);
 
         var breps = new List<Brep>(segmentBreps);
         if (plates != null)
@@ -371,7 +371,7 @@ public class BrepMeshBuilder : CurveHelper
 
         foreach (var segment in segments)
         {
-            var dup = segment.InputBrep().DuplicateBrep();
+            var dup = segment.InputBrep.DuplicateBrep();
             dup.Transform(mirror);
             dup.Flip();
             breps.Add(dup);
@@ -470,8 +470,8 @@ public class BrepMeshBuilder : CurveHelper
     private void BuildTranslateShell(List<Brep> breps, Point3d origin, List<Curve> guideCurves, double midX,
         CanopyModel model, TuningParameters parameters, IProgress<string> progress)
     {
-        var section = model.MiddleStrut2();
-        var sectionBreps = section.Breps();
+        var section = model.MiddleStrut2;
+        var sectionBreps = section.Breps;
 
         progress?.Report(StringTable2.GetString558());
         var outerSolid = Brep.JoinBreps(breps, 0.1)?.FirstOrDefault(r => r.IsSolid);
@@ -535,11 +535,11 @@ public class BrepMeshBuilder : CurveHelper
 
         var wallCurves = new List<Curve>();
 
-        foreach (var edgeCrv in section.LeftCurves() ?? Enumerable.Empty<Curve>())
+        foreach (var edgeCrv in section.LeftCurves ?? Enumerable.Empty<Curve>())
             if (edgeCrv != null)
                 wallCurves.Add(edgeCrv);
 
-        foreach (var edgeCrv in section.RightCurves() ?? Enumerable.Empty<Curve>())
+        foreach (var edgeCrv in section.RightCurves ?? Enumerable.Empty<Curve>())
             if (edgeCrv != null)
                 wallCurves.Add(edgeCrv);
 
@@ -903,8 +903,8 @@ public class BrepMeshBuilder : CurveHelper
         IProgress<string> progress)
     {
         Brep outerCap = null;
-        var section = model.MiddleStrut2();
-        var sectionBreps = section.Breps();
+        var section = model.MiddleStrut2;
+        var sectionBreps = section.Breps;
 
         progress?.Report(StringTable2.GetString558());
         var outerSolid = Brep.JoinBreps(breps, 0.1)?.FirstOrDefault(r => r.IsSolid);
@@ -990,11 +990,11 @@ public class BrepMeshBuilder : CurveHelper
 
         var wallCurves = new List<Curve>();
 
-        foreach (var edgeCrv in section.LeftCurves() ?? Enumerable.Empty<Curve>())
+        foreach (var edgeCrv in section.LeftCurves ?? Enumerable.Empty<Curve>())
             if (edgeCrv != null)
                 wallCurves.Add(edgeCrv);
 
-        foreach (var edgeCrv in section.RightCurves() ?? Enumerable.Empty<Curve>())
+        foreach (var edgeCrv in section.RightCurves ?? Enumerable.Empty<Curve>())
             if (edgeCrv != null)
                 wallCurves.Add(edgeCrv);
 
@@ -1790,7 +1790,7 @@ public class BrepMeshBuilder : CurveHelper
     private void AddSectionSprings(CanopyModel model, TuningParameters parameters)
     {
         var sectionPoints = model.BackSource?.GetSectionPoints();
-        var rigPoints = model.MainRig2()?.lh;
+        var rigPoints = model.MainRig2?.TargetPoints;
         if (sectionPoints == null || rigPoints == null) return;
 
         // 对应点之间按当前距离加弹簧

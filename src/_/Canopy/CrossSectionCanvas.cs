@@ -123,7 +123,7 @@ public class CanopyCanvas : CurveHelper
     }
 
     /// <summary>Removes one curve and resaves remaining slots. Returns false if index is invalid.</summary>
-    public bool RemoveCurveAt(int index, CanopyModel model, PreviewConduit conduit)
+    public bool RemoveCurveAt(int index, Canopy.CanopyModel model, PreviewConduit conduit)
     {
         EnsureCurvesSynced();
         if (index < 0 || index >= _curves.Count)
@@ -154,7 +154,7 @@ public class CanopyCanvas : CurveHelper
         RhinoDoc.ActiveDoc?.Views.Redraw();
     }
 
-    public bool TryAddCurve(Curve modelCurve, CanopyAnchor view, CanopyModel model, out string err)
+    public bool TryAddCurve(Curve modelCurve, CanopyAnchor view, Canopy.CanopyModel model, out string err)
     {
         return TryAddColoredCurve(modelCurve, view, model, Color.DarkOrange, out err);
     }
@@ -163,7 +163,7 @@ public class CanopyCanvas : CurveHelper
     public bool TryAddColoredCurve(
         Curve modelCurve,
         CanopyAnchor view,
-        CanopyModel model,
+        Canopy.CanopyModel model,
         Color curveColor,
         out string err
     )
@@ -207,11 +207,11 @@ public class CanopyCanvas : CurveHelper
         }
 
         ColorProfile data = new ColorProfile();
-        data.Mode(view);
-        data.IsMirrored(sourceModelCurve.IsClosed);
-        data.IsReversed(isPolylineSource);
+        data.Mode = view;
+        data.IsMirrored = sourceModelCurve.IsClosed;
+        data.IsReversed = isPolylineSource;
         data.Segments(sourceModelCurve.Degree <= 1 ? 1 : 3);
-        data.Argb(curveColor.ToArgb());
+        data.Argb = curveColor.ToArgb();
 
         foreach (SamplePoint sample in samples)
         {
@@ -244,10 +244,10 @@ public class CanopyCanvas : CurveHelper
                 storedInward = poleInward;
             }
 
-            data.Points().Add(new ColorProfile.CurvePoint(along, storedInward, sample.IsBreak));
+            data.Points.Add(new ColorProfile.CurvePoint(along, storedInward, sample.IsBreak));
         }
 
-        if (data.Points().Count < 2)
+        if (data.Points.Count < 2)
         {
             err = StringTable2.GetString727();
             return false;
@@ -258,10 +258,10 @@ public class CanopyCanvas : CurveHelper
         return true;
     }
 
-    public int Refresh(CanopyModel model, PreviewConduit conduit) => Redraw(model, conduit, IsEnabled());
+    public int Refresh(Canopy.CanopyModel model, PreviewConduit conduit) => Redraw(model, conduit, IsEnabled());
 
     /// <param name="bake">When true, the curves are also baked onto the canvas layer.</param>
-    public int Redraw(CanopyModel model, PreviewConduit conduit, bool bake)
+    public int Redraw(Canopy.CanopyModel model, PreviewConduit conduit, bool bake)
     {
         EnsureCurvesSynced();
         if (conduit != null)
@@ -298,7 +298,7 @@ public class CanopyCanvas : CurveHelper
             Curve c = BuildCurve(item, model);
             if (c != null)
             {
-                Color color = Color.FromArgb(item.Argb());
+                Color color = Color.FromArgb(item.Argb);
                 merged.Add(new KeyValuePair<Curve, Color>(c, color));
             }
         }
@@ -343,7 +343,7 @@ public class CanopyCanvas : CurveHelper
         return directionalMergedCount;
     }
 
-    private List<KeyValuePair<Curve, Color>> MergedMeasurementCurves(CanopyModel model)
+    private List<KeyValuePair<Curve, Color>> MergedMeasurementCurves(Canopy.CanopyModel model)
     {
         var merged = new List<KeyValuePair<Curve, Color>>();
         if (model == null || !model.HasAllEdges())
@@ -365,7 +365,7 @@ public class CanopyCanvas : CurveHelper
                 continue;
             }
 
-            var rimColour = Color.FromArgb(item.Argb());
+            var rimColour = Color.FromArgb(item.Argb);
             merged.Add(new KeyValuePair<Curve, Color>(c, rimColour));
         }
 
@@ -385,7 +385,7 @@ public class CanopyCanvas : CurveHelper
         return merged;
     }
 
-    private static Plane MirrorPlane(CanopyModel model)
+    private static Plane MirrorPlane(Canopy.CanopyModel model)
     {
         Curve axis = model.EdgeD();
         if (axis == null)
@@ -417,22 +417,22 @@ public class CanopyCanvas : CurveHelper
         return new Plane(origin, Vector3d.XAxis);
     }
 
-    public Curve BuildCurve(ColorProfile item, CanopyModel model)
+    public Curve BuildCurve(ColorProfile item, Canopy.CanopyModel model)
     {
         List<SamplePoint> pts = CurveFramePoints(item, model);
         return pts == null ? null : CurveFromPoints(pts, item);
     }
 
-    private List<SamplePoint> CurveFramePoints(ColorProfile item, CanopyModel model)
+    private List<SamplePoint> CurveFramePoints(ColorProfile item, Canopy.CanopyModel model)
     {
-        Curve poleCurve = model.GetEdge(item.Mode());
-        if (poleCurve == null || item.Points().Count < 2)
+        Curve poleCurve = model.GetEdge(item.Mode);
+        if (poleCurve == null || item.Points.Count < 2)
         {
             return null;
         }
 
         var framePoints = new List<SamplePoint>();
-        foreach (ColorProfile.CurvePoint cp in item.Points())
+        foreach (ColorProfile.CurvePoint cp in item.Points)
         {
             double a = Math.Min(1, Math.Max(0, cp.X));
             if (!poleCurve.NormalizedLengthParameter(a, out double pt))
@@ -446,7 +446,7 @@ public class CanopyCanvas : CurveHelper
                 continue;
             }
 
-            double inScaled = item.Mode() == CanopyAnchor.Side
+            double inScaled = item.Mode == CanopyAnchor.Side
                 ? cp.Y * CrossWidth(onPoleSrc, model)
                 : cp.Y;
 
@@ -465,7 +465,7 @@ public class CanopyCanvas : CurveHelper
     private static Curve CurveFromPoints(List<SamplePoint> points, ColorProfile item)
     {
         var path = points.Select(p => p.Position).ToList();
-        if (item.IsMirrored())
+        if (item.IsMirrored)
         {
             if (path[0].DistanceTo(path[path.Count - 1]) > 1)
             {
@@ -474,7 +474,7 @@ public class CanopyCanvas : CurveHelper
             }
         }
 
-        if (item.IsReversed() || item.Segments() <= 1)
+        if (item.IsReversed || item.Segments() <= 1)
         {
             return new PolylineCurve(path);
         }
@@ -482,7 +482,7 @@ public class CanopyCanvas : CurveHelper
         return InterpolatedCanvasCurve(points, item.Segments());
     }
 
-    public Curve BuildGridCurve(ColorProfile item, CanopyModel model)
+    public Curve BuildGridCurve(ColorProfile item, Canopy.CanopyModel model)
     {
         if (model == null || !model.HasAllEdges())
         {
@@ -499,7 +499,7 @@ public class CanopyCanvas : CurveHelper
     }
 
     /// <summary>Maps the curve through the model's edge grid and snaps it onto the nearest patch.</summary>
-    private Curve BuildGridCurve(ColorProfile item, CanopyModel model, CanopyGrid poleFrame)
+    private Curve BuildGridCurve(ColorProfile item, Canopy.CanopyModel model, CanopyGrid poleFrame)
     {
         List<SamplePoint> raw = CurveFramePoints(item, model);
         if (raw == null)
@@ -541,7 +541,7 @@ public class CanopyCanvas : CurveHelper
         return true;
     }
 
-    private static Point3d NearestPatchPoint(Point3d p, CanopyModel model)
+    private static Point3d NearestPatchPoint(Point3d p, Canopy.CanopyModel model)
     {
         Point3d q = p;
         double best = double.MaxValue;
@@ -621,7 +621,7 @@ public class CanopyCanvas : CurveHelper
     }
 
     /// <summary>Debug button: bakes the model's edge curves onto a layer and prints the model's curve counts. Use Undo to remove.</summary>
-    public void RebuildDocumentCurves(CanopyModel model)
+    public void RebuildDocumentCurves(Canopy.CanopyModel model)
     {
         var doc = RhinoDoc.ActiveDoc;
         if (doc == null)
@@ -696,7 +696,7 @@ public class CanopyCanvas : CurveHelper
         doc.Views.Redraw();
     }
 
-    public void ExportCurves(CanopyModel model)
+    public void ExportCurves(Canopy.CanopyModel model)
     {
         EnsureCurvesSynced();
 
@@ -850,7 +850,7 @@ public class CanopyCanvas : CurveHelper
         return globalInward.Unitize();
     }
 
-    private static Curve NearToSymmetryAxis(Curve curve, CanopyModel model)
+    private static Curve NearToSymmetryAxis(Curve curve, Canopy.CanopyModel model)
     {
         if (!model.Frame.IsValid)
         {
@@ -914,10 +914,10 @@ public class CanopyCanvas : CurveHelper
         return fractions;
     }
 
-    private static double CrossWidth(Point3d p, CanopyModel model) =>
+    private static double CrossWidth(Point3d p, Canopy.CanopyModel model) =>
         PerpendicularGap(p, model.EdgeA()) + PerpendicularGap(p, model.EdgeC());
 
-    private static Point3d ModelCenter(CanopyModel model)
+    private static Point3d ModelCenter(Canopy.CanopyModel model)
     {
         if (model.Center.IsValid)
         {
@@ -1038,7 +1038,7 @@ public class CanopyCanvas : CurveHelper
         private readonly Point3d[] _edgeD = new Point3d[Resolution + 1];
         private readonly Point3d[] _edgeE = new Point3d[Resolution + 1];
 
-        public CanopyGrid(CanopyModel model)
+        public CanopyGrid(Canopy.CanopyModel model)
         {
             Curve edgeA = model.EdgeA();
             Curve edgeC = model.EdgeC();

@@ -34,7 +34,7 @@ namespace Canopy
         ChannelData parameters = new ChannelData();
         private Point3d startPoint;
         private Point3d endPoint;
-        public CanopyModel Result;
+        public App.Caching.CanopyModel Result;
         public bool DrawCanopy;
         public bool DrawLeadingTube;
         public bool DrawProfiles;
@@ -83,7 +83,7 @@ namespace Canopy
         {
             Context = previewConduit;
             parameters = inputParameters;
-            Result = new CanopyModel(previewConduit);
+            Result = new App.Caching.CanopyModel(previewConduit);
             DrawCanopy = true;
             DrawLeadingTube = true;
             DrawProfiles = true;
@@ -92,7 +92,7 @@ namespace Canopy
         public CanopyModel2(in ChannelData inputParameters)
         {
             parameters = inputParameters;
-            Result = new CanopyModel();
+            Result = new App.Caching.CanopyModel();
             DrawCanopy = true;
             DrawLeadingTube = true;
             DrawProfiles = true;
@@ -212,7 +212,7 @@ namespace Canopy
             bool flag = CheckTensioned(enableDebug);
             EnsureLayers();
             Result.LeftEdge2(LeadingCurve);
-            Result.RightEdge2(ReferenceCurve);
+            Result.RightEdge2 = ReferenceCurve;
             string strValue = RhinoDoc.ActiveDoc?.Strings.GetValue(StringTable2.GetString134());
             bool flag2 = strValue != null && strValue == StringTable2.GetString135();
             WingBuilder pPolygonTrapez = new WingBuilder(parameters, LeadingCurve, flag2);
@@ -241,7 +241,7 @@ namespace Canopy
                 }
                 return sErrorCallStack;
             }
-            Result.TipCurve2(this.ProfileCurve.DuplicateCurve());
+            Result.TipCurve2 = this.ProfileCurve.DuplicateCurve();
             WingBuilder pPolygonTrapezMid = new WingBuilder(parameters, LeadingCurve, flag2);
             pPolygonTrapezMid.SetSectionCurves(new List<Curve>(pPolygonTrapez.GetSectionCurves()));
             if (!token.IsCancellationRequested)
@@ -258,33 +258,33 @@ namespace Canopy
             }
 
             SweepBuilder pProfilesGen = new SweepBuilder(pPolygonTrapez, this.ReferenceCurve, parameters.Count());
-            pProfilesGen.IsLooped(parameters.Peaks());
+            pProfilesGen.Percentages = parameters.Peaks();
             pProfilesGen.Thickness(parameters.Valleys());
-            pProfilesGen.Width(parameters.Minimum());
-            pProfilesGen.Height(parameters.Maximum());
+            pProfilesGen.Width = parameters.Minimum();
+            pProfilesGen.Height = parameters.Maximum();
 
             SweepBuilder pProfilesGenMid = new SweepBuilder(pPolygonTrapezMid, this.ReferenceCurve, parameters.Count());
-            pProfilesGenMid.IsLooped(parameters.Peaks());
+            pProfilesGenMid.Percentages = parameters.Peaks();
             pProfilesGenMid.Thickness(parameters.Valleys());
-            pProfilesGenMid.Width(parameters.Minimum());
-            pProfilesGenMid.Height(parameters.Maximum());
-            pProfilesGenMid.Depth(parameters.Zoom());
-            pProfilesGenMid.Margin(parameters.Yaw());
+            pProfilesGenMid.Width = parameters.Minimum();
+            pProfilesGenMid.Height = parameters.Maximum();
+            pProfilesGenMid.Depth = parameters.Zoom();
+            pProfilesGenMid.Margin = parameters.Yaw();
 
             if (!token.IsCancellationRequested)
             {
                 if (flag)
                 {
-                    Result.IsTensioned2(true);
+                    Result.IsTensioned2 = true;
                     pProfilesGen.IsLooped(false);
                     pProfilesGen.Generate();
-                    Result.LeadingPanel2(pProfilesGen);
-                    Result.LeadingPanelBreps2(new List<Curve>(pProfilesGen.Rails()));
+                    Result.LeadingPanel2 = pProfilesGen;
+                    Result.TensionedCurves2 = new List<Curve>(pProfilesGen.Rails);
                     pProfilesGenMid.IsLooped(true);
                     pProfilesGenMid.Generate();
-                    Result.TrailingPanel2(pProfilesGenMid);
-                    Result.TrailingPanelBreps2(new List<Brep>(pProfilesGenMid.Solids()));
-                    Result.SupportCurves2(new List<Curve>(pProfilesGenMid.Rails()));
+                    Result.TrailingPanel2 = pProfilesGenMid;
+                    Result.TrailingPanelBreps2(new List<Brep>(pProfilesGenMid.Solids));
+                    Result.SupportCurves2 = new List<Curve>(pProfilesGenMid.Rails);
                 }
             }
             else
@@ -304,8 +304,8 @@ namespace Canopy
             Result.RearCurves = pPolygonTrapez.GetBackCurves();
             if (flag)
             {
-                Result.Tips = pProfilesGen.Anchors();
-                Result.MainCurves = pProfilesGen.Rails();
+                Result.Tips = pProfilesGen.Anchors;
+                Result.MainCurves = pProfilesGen.Rails;
             }
             Result.SecondaryCurves = pPolygonTrapez.GetInnerCurves();
           
@@ -318,27 +318,27 @@ namespace Canopy
             Curve curve4 = curve2?.DuplicateCurve();
             if (flag)
             {
-                DrawSideProfiles(pProfilesGen.Frames(), Result.ProfileCurve, out curve, out curve2);
+                DrawSideProfiles(pProfilesGen.Frames, Result.ProfileCurve, out curve, out curve2);
             }
 
             Result.BackSource = pPolygonTrapezMid;
             Result.FrontSource = pPolygonTrapez;
             Result.LeadingPanelBreps2(pPolygonTrapezMid.GetSurfaces());
-            Result.LeadingPanelCurves2(pPolygonTrapezMid.GetSectionCurves());
-            Result.FoldCurves2(pPolygonTrapezMid.GetInnerCurves());
-            Result.StrutCurves2(pPolygonTrapezMid.GetBackCurves());
+            Result.LeadingPanelCurves2 = pPolygonTrapezMid.GetSectionCurves();
+            Result.FoldCurves2 = pPolygonTrapezMid.GetInnerCurves();
+            Result.StrutCurves2 = pPolygonTrapezMid.GetBackCurves();
             chart.SetSecondarySeries(pPolygonTrapez);
             chart.SetPrimarySeries(pPolygonTrapezMid);
             chart.BuildChart();
-            Result.LeftWing2(chart);
+            Result.LeftWing2 = chart;
             if (!token.IsCancellationRequested)
             {
-                Result.MiddleStrut2(BuildMiddleStrut(pPolygonTrapez, curve, curve2, pPolygonTrapezMid));
+                Result.MiddleStrut2 = BuildMiddleStrut(pPolygonTrapez, curve, curve2, pPolygonTrapezMid);
                 bool flag3 = parameters.Width() != 0.0;
                 bool flag4 = parameters.LowerLimit() != 0.0 && parameters.LowerLimit() != -1000.0;
-                if ((flag3 || flag4) && Result.MiddleStrut2().IsBuilt())
+                if ((flag3 || flag4) && Result.MiddleStrut2.IsBuilt())
                 {
-                    Result.TensionedMiddleStrut(BuildTensionedMiddleStrut(pPolygonTrapez, curve3, curve4, pPolygonTrapezMid, Result.MiddleStrut2()));
+                    Result.TensionedMiddleStrut = BuildTensionedMiddleStrut(pPolygonTrapez, curve3, curve4, pPolygonTrapezMid, Result.MiddleStrut2);
                 }
             }
             else
@@ -355,7 +355,7 @@ namespace Canopy
                 sectionPlot.ExpandExtent(chart.Bounds().Max.X + 1000.0);
             }
             sectionPlot.BuildPlot();
-            Result.RightWing2(sectionPlot);
+            Result.RightWing2 = sectionPlot;
             Result.ReprojectToPlane();
 
             Result.CollectPreviewGeometry(DrawCanopy, DrawLeadingTube, DrawProfiles, DrawPoints, GetTensionedTube(), DrawMiddleStrut, GetTensionedStrut(), GetLeFlairing());
@@ -422,14 +422,14 @@ namespace Canopy
             double xValue = -7000.0;
             profCrvRADISIDE = null;
             profCrvDRASIDE = null;
-            if (pBPY.Count > 0 && opProfileCurve != null && pBPY[0].InputCurve() != null)
+            if (pBPY.Count > 0 && opProfileCurve != null && pBPY[0].InputCurve != null)
             {
-                Point3d center = new Point3d(pBPY[0].StartPoint());
-                new Point3d(pBPY[0].SeamPoint());
+                Point3d center = new Point3d(pBPY[0].StartPoint);
+                new Point3d(pBPY[0].SeamPoint);
 
 
                 Curve curve11 = opProfileCurve.DuplicateCurve();
-                Curve curve = pBPY[0].InputCurve().DuplicateCurve();
+                Curve curve = pBPY[0].InputCurve.DuplicateCurve();
                 curve11.Rotate(-1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
                 curve.Rotate(-1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
                 curve11.Rotate(-1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center);
@@ -485,8 +485,8 @@ namespace Canopy
                 _ = pPoints.Ribs[0];
             }
             SectionModel gd=new SectionModel(BaseGeometry, parameters, opProfileCurve, mid_opCanoDrawAdjust, pPoints.Ribs);
-            gd.IsMirrored(false);
-            gd.Path(GetTrajectory());
+            gd.IsMirrored = false;
+            gd.Path = GetTrajectory();
             gd.Scale(parameters.Scale());
             gd.Offset(parameters.Offset());
             gd.Thickness(parameters.Tolerance());
@@ -494,9 +494,9 @@ namespace Canopy
             gd.Columns(parameters.FourthIndex());
             gd.Layers(parameters.FifthIndex());
             gd.Rebuild();
-            if (gd.Breps().Count != 0 && gd.TopSections().Count != 0 && gd.BottomSections().Count != 0 && pPoints.GetRibLines().Count > 0)
+            if (gd.Breps.Count != 0 && gd.TopSections.Count != 0 && gd.BottomSections.Count != 0 && pPoints.GetRibLines().Count > 0)
             {
-                gd.Breps()[0] = CopyLoftBrep(gd,pPointsMid.GetSurfaces(), pPoints);
+                gd.Breps[0] = CopyLoftBrep(gd,pPointsMid.GetSurfaces(), pPoints);
             }
             return gd;
         }
@@ -638,15 +638,15 @@ namespace Canopy
             Point3d vector3d = FindIntersectionPoint(mid_opCanvoDrawAdjust, bFullrib_UPRIB: false, opCanoRibsZipping);
             Vector3d opVectorTension = GetTensionDirection(pointOnCanopyArc, vector3d);
             SectionModel customObjectRib_Mid = new SectionModel(TranslateBaseGeometry(opCanoRibsZipping, opVectorTension, parameters.LowerLimit()), parameters, opProfileCurve, mid_opCanvoDrawAdjust, pPoints.Ribs);
-            customObjectRib_Mid.IsMirrored(false);
+            customObjectRib_Mid.IsMirrored = false;
             if (GetTrajectory() != null)
             {
                 Curve curve = GetTrajectory().DuplicateCurve();
                 curve.Translate(0.0, 1000.0, 0.0);
-                customObjectRib_Mid.Path(curve);
+                customObjectRib_Mid.Path = curve;
             }
-            customObjectRib_Mid.Height(2000.0);
-            customObjectRib_Mid.Prefix(StringTable2.GetString491());
+            customObjectRib_Mid.Height = 2000.0;
+            customObjectRib_Mid.Prefix = StringTable2.GetString491();
             customObjectRib_Mid.Scale(parameters.Scale());
             customObjectRib_Mid.Offset(parameters.Offset());
             customObjectRib_Mid.Thickness(parameters.Tolerance());
@@ -669,13 +669,13 @@ namespace Canopy
                 brep.Translate(7000.0, -2000.0, 0.0);
                 brep.Rotate(1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center);
                 brep.Rotate(1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
-                customObjectRib_Mid.Solid(brep);
+                customObjectRib_Mid.Solid = brep;
             }
-            if (customObjectRib_Mid.Breps().Count != 0 && customObjectRib_Mid.TopSections().Count != 0 && customObjectRib_Mid.BottomSections().Count != 0 && pPoints.GetRibLines().Count > 0)
+            if (customObjectRib_Mid.Breps.Count != 0 && customObjectRib_Mid.TopSections.Count != 0 && customObjectRib_Mid.BottomSections.Count != 0 && pPoints.GetRibLines().Count > 0)
             {
-                customObjectRib_Mid.Breps()[0] = CopyLoftBrep(customObjectRib_Mid, pPointsMid.GetSurfaces(), pPoints);
+                customObjectRib_Mid.Breps[0] = CopyLoftBrep(customObjectRib_Mid, pPointsMid.GetSurfaces(), pPoints);
             }
-            if (pCustomObjectRib.Loft() != null && pCustomObjectRib.AnchorPoints().Count > 0)
+            if (pCustomObjectRib.Loft() != null && pCustomObjectRib.AnchorPoints.Count > 0)
             {
                 Point3d center2 = new Point3d(pPoints.Ribs[0].GetCenter());
                 Point3d point3d4 = new Point3d(pointOnCanopyArc.X, pointOnCanopyArc.Y + 2000.0, 0.0);
@@ -685,7 +685,7 @@ namespace Canopy
                 Transform transform4 = Transform.Rotation(1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center2);
                 Transform xform = Transform.Rotation(angleDeg, new Vector3d(0.0, 0.0, 1.0), point3d4);
                 List<Point3d> list = new List<Point3d>();
-                foreach (Point3d item in pCustomObjectRib.AnchorPoints())
+                foreach (Point3d item in pCustomObjectRib.AnchorPoints)
                 {
                     Point3d point3d5 = new Point3d(item);
                     point3d5.Transform(transform);
@@ -702,7 +702,7 @@ namespace Canopy
                     point3d5.Transform(transform4);
                     list.Add(point3d5);
                 }
-                customObjectRib_Mid.AnchorPoints(list);
+                customObjectRib_Mid.AnchorPoints = list;
             }
             return customObjectRib_Mid;
         }
@@ -780,34 +780,34 @@ namespace Canopy
 
         private Brep CopyLoftBrep(SectionModel opCustomRibObjectMainCano, List<Brep> pBreps, WingBuilder pPolygonTrapez)
         {
-            Brep val = opCustomRibObjectMainCano.Breps()[0].DuplicateBrep();
+            Brep val = opCustomRibObjectMainCano.Breps[0].DuplicateBrep();
             bool value;
-            opCustomRibObjectMainCano.Breps()[0].UserDictionary.TryGetBool(StringTable2.GetString492(), out value);
+            opCustomRibObjectMainCano.Breps[0].UserDictionary.TryGetBool(StringTable2.GetString492(), out value);
             val.UserDictionary.Set(StringTable2.GetString492(), value);
             return val;
         }
         private void BuildLayout(bool bSimulatedTension = false)
         {
             LayoutBuilder HARDLINE1 = new LayoutBuilder(parameters.Indices());
-            HARDLINE1.Spacing(parameters.Samples());
-            HARDLINE1.FirstScale(parameters.Start());
-            HARDLINE1.Divisions(parameters.SixthIndex());
-            HARDLINE1.SecondScale(parameters.End());
-            HARDLINE1.ThirdScale(parameters.Step());
-            HARDLINE1.IsClosed(BaseGeometry.IsClosed());
-            HARDLINE1.ReferencePoint(BaseGeometry.GetReferencePoint());
+            HARDLINE1.Parameters = parameters.Samples();
+            HARDLINE1.FirstScale = parameters.Start();
+            HARDLINE1.Divisions = parameters.SixthIndex();
+            HARDLINE1.SecondScale = parameters.End();
+            HARDLINE1.ThirdScale = parameters.Step();
+            HARDLINE1.IsClosed = BaseGeometry.IsClosed();
+            HARDLINE1.ReferencePoint = BaseGeometry.GetReferencePoint();
             HARDLINE1.BasePoints = Result.Tips;
-            HARDLINE1.IsFlipped(bSimulatedTension);
-            HARDLINE1.CurveSequence(Result.MainCurves);
+            HARDLINE1.IsFlipped = bSimulatedTension;
+            HARDLINE1.CurveSequence = Result.MainCurves;
             HARDLINE1.TargetPoints = Result.Supports;
             HARDLINE1.StartCurve = Result.ProfileCurve;
-            HARDLINE1.ExtraPoints(Result.MiddleStrut2().ExtraPoints());
+            HARDLINE1.ExtraPoints(Result.MiddleStrut2.ExtraPoints);
             if (ReferenceCurve != null)
             {
                 HARDLINE1.EndCurve = ReferenceCurve.DuplicateCurve();
             }
             HARDLINE1.Build(false);
-            Result.MainRig2(HARDLINE1);
+            Result.MainRig2 = HARDLINE1;
             Result.CanopyBreps = HARDLINE1.Breps;
         }
         private Curve BuildProfileCurve()
@@ -879,9 +879,9 @@ namespace Canopy
             UnrollingCommand fh = new UnrollingCommand(Result, -1.0);
             fh.OriginX(parameters.Slope());
             fh.OriginY(parameters.Intercept());
-            fh.Angle(parameters.Start());
-            fh.PageHeight(parameters.Zoom());
-            fh.PageWidth(parameters.Yaw());
+            fh.Angle = parameters.Start();
+            fh.PageHeight = parameters.Zoom();
+            fh.PageWidth = parameters.Yaw();
             fh.SampleCount(parameters.SecondIndex());
             fh.GridColumns(parameters.FirstIndex());
             fh.GridRows(parameters.SixthIndex());
@@ -890,7 +890,7 @@ namespace Canopy
         }
         internal void ApplyPartialUpdate()
         {
-            if (Result.TrailingPanel2() != null)
+            if (Result.TrailingPanel2 != null)
             {
                 UnrollingCommand fh = new UnrollingCommand(Result, -1.0);
                 fh.OriginX(parameters.Slope());
@@ -909,7 +909,7 @@ namespace Canopy
             List<double> list = parameters.Totals();
             if (list == null || list.Count == 0)
             {
-                if (Result.MiddleStrut2().OutlineCurves().Count > 0 || Result.MiddleStrut2().GuideCurves().Count > 0)
+                if (Result.MiddleStrut2.OutlineCurves.Count > 0 || Result.MiddleStrut2.GuideCurves.Count > 0)
                 {
                     MessageBox.Show(StringTable2.GetString493(), StringTable2.GetString494(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     list = new List<double>
@@ -927,9 +927,9 @@ namespace Canopy
         {
             if (Result.CanopyBreps.Count != 0)
             {
-                Result.MainRig2().CurveSequence(Result.TensionedCurves2());
+                Result.MainRig2.CurveSequence = Result.TensionedCurves2;
                 GridLayout gridLayout = new GridLayout();
-                Result.MainRig2().ReferencePoint(new Point3d(0.0, 0.0, 0.0));
+                Result.MainRig2.ReferencePoint = new Point3d(0.0, 0.0, 0.0);
                 int num = CurveHelper.DeleteObjectsOnLayer(StringTable2.GetString472());
                 double val;
                 Vector3d offset;
@@ -938,10 +938,10 @@ namespace Canopy
                     RhinoApp.WriteLine(StringTable2.GetString495() + num + StringTable2.GetString496());
                 }
                 val = gridLayout.GetSlotY(GridLayout.Slot.INSERT, Result) - 300.0;
-                Result.MainRig2().Generate(useRibInputForLEtation, val);
+                Result.MainRig2.Generate(useRibInputForLEtation, val);
                 offset = gridLayout.ArrangeLayer(GridLayout.Slot.INSERT, Result, StringTable2.GetString472(), null);
-                Result.MainRig2().Output()?.ApplyTransform(Transform.Translation(offset));
-                Result.MainRig2().Output()?.Refresh();
+                Result.MainRig2.Output?.ApplyTransform(Transform.Translation(offset));
+                Result.MainRig2.Output?.Refresh();
             }
         }
         public void ClearResults()

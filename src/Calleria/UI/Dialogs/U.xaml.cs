@@ -12,7 +12,7 @@ namespace Canopy
     {
         public MainView()
         {
-            var paramStore = CalleriaPlugIn.Instance.Store;
+            var paramStore = CalleriaPlugIn.Instance().Store;
             var mainViewModel = new MainViewModel(paramStore);
             
             DataContext = mainViewModel;

@@ -13,11 +13,11 @@ namespace Canopy;
 
 public class SimulationSolver
 {
-    private readonly CanopyModel canopyModel;
+    private readonly App.Caching.CanopyModel canopyModel;
     private readonly TuningParameters parameters;
     private const string SimulationObjectsKey = "Calleria_SimulationObjects";
 
-    public SimulationSolver(CanopyModel model, TuningParameters tuningParameters)
+    public SimulationSolver(App.Caching.CanopyModel model, TuningParameters tuningParameters)
     {
         canopyModel = model ?? throw new ArgumentNullException(StringTable2.GetString212());
         parameters = tuningParameters ?? throw new ArgumentNullException(StringTable2.GetString213());
@@ -78,7 +78,7 @@ public class SimulationSolver
         report.SetIterationCount(iteration);
         report.SetMaxResidual(system.GetvSum());
         report.SetElapsed(stopwatch.Elapsed);
-        report.SetMeshes(new List<Rhino.Geometry.Point3d>());
+        report.SetPoints(new List<Rhino.Geometry.Point3d>());
         report.SetPath((Rhino.Geometry.Curve)null);
         report.SetMeshes(builder.GetMeshes(system));
         report.SetExtraMeshes(builder.GetSecondaryMeshes(system));
@@ -93,7 +93,7 @@ public class SimulationSolver
         report.SetIterationCount(iteration);
         report.SetMaxResidual(system.GetvSum());
         report.SetElapsed(stopwatch.Elapsed);
-        report.SetMeshes(new List<Rhino.Geometry.Point3d>());
+        report.SetPoints(new List<Rhino.Geometry.Point3d>());
         report.SetPath((Rhino.Geometry.Curve)null);
         report.SetMeshes(builder.GetMeshes(system));
         report.SetExtraMeshes(builder.GetSecondaryMeshes(system));

@@ -16,7 +16,7 @@ namespace Canopy
         public string Text { get { return text; } set { text = value; } }
         public Point3d Origin { get { return location; } set { location = value; } }
         public double Height { get { return textHeight; } set { textHeight = value; } }
-        public Plane Orientation { get { return plane; } set { plane = value; } }
+        public Plane Orientation() => plane;
         public Color Color { get { return color; } set { color = value; } }
 
         public TextLabel(string _text, Point3d _location, Plane _plane = default(Plane), Color _color = default(Color))

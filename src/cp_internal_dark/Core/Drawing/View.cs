@@ -25,10 +25,12 @@ namespace Canopy
 
         public List<TextLabel> Labels { get { return labels; } set { labels = value; } }
         public List<Point3d> Points { get { return points; } set { points = value; } }
-        public List<Curve> Curves { get { return curves; } set { curves = value; } }
-        public List<TessellatedCurve> PatternedPolylines { get { return patternedPolylines; } set { patternedPolylines = value; } }
-        public List<TessellatedCurve> Polylines { get { return polylines; } set { polylines = value; } }
-        public bool PatternEnabled { get { return ShowBackgroundMesh; } set { ShowBackgroundMesh = value; } }
+        public List<Curve> Curves() => curves; public void Curves(List<Curve> e) => curves = e;
+        public void Curves(List<Point3d> e) => points = e; // App.Caching.CanopyModel hands points, curves and labels through the one name
+        public void Curves(List<TextLabel> e) => labels = e;
+        public List<TessellatedCurve> PatternedPolylines() => patternedPolylines;
+        public List<TessellatedCurve> Polylines() => polylines;
+        public void PatternEnabled(bool e) => ShowBackgroundMesh = e;
 
 
         protected override void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
@@ -132,17 +134,17 @@ namespace Canopy
             }
 
             // draw curves
-            for (int i = 0; i < Curves.Count; i++)
+            for (int i = 0; i < Curves().Count; i++)
             {
-                e.Display.DrawCurve(Curves[i], System.Drawing.Color.Orange, 2);
+                e.Display.DrawCurve(Curves()[i], System.Drawing.Color.Orange, 2);
             }
 
             if (ShowBackgroundMesh)
             {
-                DrawPolylines(e, PatternedPolylines);
+                DrawPolylines(e, PatternedPolylines());
             }
 
-            DrawPolylines(e, Polylines);
+            DrawPolylines(e, Polylines());
 
             // draw labels
             for (int i = 0; i < this.Labels.Count; i++)

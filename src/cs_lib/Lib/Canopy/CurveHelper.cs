@@ -26,6 +26,13 @@ namespace Canopy
             return new List<Point3d>((Point3d.CullDuplicates(e, 0.1)));
         }
 
+        /// <summary>Joins the curves (e.g. the naked edges of a strip) into one curve; null when nothing joins.</summary>
+        protected Curve JoinToSingleCurve(List<Curve> crvs)
+        {
+            Curve[] joined = Curve.JoinCurves(crvs, 0.1);
+            return joined != null && joined.Length > 0 ? joined[0] : null;
+        }
+
         protected double SignedAngleBetweenXY(Vector3d e, Vector3d s)//向いている方向を取得
         {
             //平面図での向いている方向を取得
@@ -829,12 +836,12 @@ namespace Canopy
             List<Point3d> pis0 = new List<Point3d>();
             for (int i = 0; i < networks.Count; i++)
             {
-                if (networks[i].JoinedBreps().Count > 0)
+                if (networks[i].JoinedBreps.Count > 0)
                 {
-                    aies.Add(networks[i].JoinedBreps()[0]);
-                    ciss.AddRange(networks[i].NakedEdges());
-                    pis0.AddRange(networks[i].Points());
-                    pis.AddRange(networks[i].Anchors());
+                    aies.Add(networks[i].JoinedBreps[0]);
+                    ciss.AddRange(networks[i].NakedEdges);
+                    pis0.AddRange(networks[i].Points);
+                    pis.AddRange(networks[i].Anchors);
                 }
             }
             DrawBreps(items, aies, layerName);
@@ -978,21 +985,21 @@ namespace Canopy
             foreach (var label in tit)
             {
                 var te = new TextEntity();
-                te.PlainText = label.Text();
-                te.Plane = new Plane(label.Origin(), label.Orientation().Normal);
-                te.TextHeight = label.Height();
+                te.PlainText = label.Text;
+                te.Plane = new Plane(label.Origin, label.Orientation().Normal);
+                te.TextHeight = label.Height;
 
                 // Style
                 var style = io_doc.DimStyles.Current;
                 te.DimensionStyleId = style.Id;
 
                 DimensionStyle ds = new DimensionStyle();
-                ds.TextHeight = label.Height();
+                ds.TextHeight = label.Height;
                 ds.DimensionScale = 1.0;
                 te.SetOverrideDimStyle(ds);
 
                 ObjectAttributes attrib = new ObjectAttributes();
-                attrib.ObjectColor = label.Color();
+                attrib.ObjectColor = label.Color;
                 attrib.ColorSource = ObjectColorSource.ColorFromObject;
 
                 if (param != StringTable2.GetString102())

@@ -22,7 +22,7 @@ namespace Canopy
     /// </summary>
     public class SimulationExporter
     {
-        private readonly CanopyModel model;
+        private readonly App.Caching.CanopyModel model;
         private readonly SimulationSettings settings;
         private List<NurbsSurface> sourceSurfaces;
         private int primarySurfaceCount;
@@ -31,7 +31,7 @@ namespace Canopy
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        public SimulationExporter(CanopyModel model, SimulationSettings settings)
+        public SimulationExporter(App.Caching.CanopyModel model, SimulationSettings settings)
         {
             this.model = model ?? throw new ArgumentNullException(StringTable2.GetString212());
             this.settings = settings ?? throw new ArgumentNullException(StringTable2.GetString213());

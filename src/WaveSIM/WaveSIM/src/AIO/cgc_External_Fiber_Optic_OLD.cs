@@ -83,7 +83,7 @@ namespace App.Caching
         public ChannelData Source { get { return source; } }
         public List<Brep> Breps { get { return breps; } set { breps = value; } }
         public Brep Solid { get { return solid; } set { solid = value; } }
-        public bool IsBuilt { get { return isBuilt; } private set { isBuilt = value; } }
+        public bool IsBuilt() => isBuilt; private void IsBuilt(bool e) => isBuilt = e;
         bool HasError { get { return hasError; } set { hasError = value; } }
         public CurvePageCache Settings { get { return settings; } set { settings = value; } }
         public List<CircleCurveDriver> Sections { get { return sections; } private set { sections = value; } }
@@ -102,7 +102,7 @@ namespace App.Caching
         public int ProfileIndex { get { return profileIndex; } private set { profileIndex = value; } }
         public List<Curve> TopSections { get { return topSections; } set { topSections = value; } }
         public List<Curve> BottomSections { get { return bottomSections; } set { bottomSections = value; } }
-        public RibBuilder Loft { get { return loft; } private set { loft = value; } }
+        public RibBuilder Loft() => loft; private void Loft(RibBuilder e) => loft = e;
         public bool IsFinal { get { return isFinal; } set { isFinal = value; } }
         public List<double> Parameters { get { return parameters; } set { parameters = value; } }
         public List<double> Offsets { get { return offsets; } set { offsets = value; } }
@@ -117,12 +117,12 @@ namespace App.Caching
         public List<Curve> RightCurves { get { return rightCurves; } private set { rightCurves = value; } }
         public List<double> Angles { get { return angles; } private set { angles = value; } }
         public double Spacing { get { return spacing; } private set { spacing = value; } }
-        public double Scale { get { return scale; } set { scale = value; } }
-        public double Offset { get { return offset; } set { offset = value; } }
-        public double Thickness { get { return thickness; } set { thickness = value; } }
-        public int Rows { get { return rows; } set { rows = value; } }
-        public int Columns { get { return columns; } set { columns = value; } }
-        public int Layers { get { return layers; } set { layers = value; } }
+        public double Scale() => scale; public void Scale(double e) => scale = e;
+        public double Offset() => offset; public void Offset(double e) => offset = e;
+        public double Thickness() => thickness; public void Thickness(double e) => thickness = e;
+        public int Rows() => rows; public void Rows(int e) => rows = e;
+        public int Columns() => columns; public void Columns(int e) => columns = e;
+        public int Layers() => layers; public void Layers(int e) => layers = e;
         public List<Point3d> Corners { get { return corners; } set { corners = value; } }
         public bool IsMirrored { get { return isMirrored; } set { isMirrored = value; } }
         public double Height { get { return height; } set { height = value; } }
@@ -131,6 +131,11 @@ namespace App.Caching
 
         #endregion
 
+        // The names WingScaler and GridLayout use: the strut's surfaces, its solid, its flat top profile (the scaling reference).
+        public List<Brep> GetSurface() => breps;
+        public Brep GetInterior() => solid;
+        public Curve GetNormal() => topCurve;
+
         #region ctr
 
         public SectionModel( CurvePageCache pageCache, ChannelData channel, Curve top, Curve bottom, List<CircleCurveDriver> drivers )
@@ -138,9 +143,9 @@ namespace App.Caching
             Settings = pageCache;
             source = channel;
             Sections = drivers;
-            Parameters = new List<double>( channel.Tops );
-            Angles = new List<double>( channel.Bottoms );
-            Offsets = new List<double>( channel.Centers );
+            Parameters = new List<double>( channel.Tops() );
+            Angles = new List<double>( channel.Bottoms() );
+            Offsets = new List<double>( channel.Centers() );
             if( bottom != null && top != null )
             {
                 BottomCurve = bottom.DuplicateCurve();
@@ -153,7 +158,7 @@ namespace App.Caching
                 IsCapped = false;
             }
 
-            IsBuilt = true;
+            IsBuilt(true);
         }
 
         public SectionModel() { }
@@ -235,7 +240,7 @@ namespace App.Caching
                 Brep unrolledSegmentsNotInSegmentCalculation = helpingHand.ExtraBrep;
                 TopSections = helpingHand.MidLines;
                 BottomSections = helpingHand.BaseLines;
-                Loft = helpingHand;
+                Loft(helpingHand);
 
                 if( unrolledSegmentsNotInSegmentCalculation != null )
                 {
@@ -259,7 +264,7 @@ namespace App.Caching
         {
             List<Point3d> pts = new List<Point3d>();
             List<string> names = new List<string>();
-            List<string> tempNames = Source.Labels;
+            List<string> tempNames = Source.Labels();
 
             Curve sensorsLocationsCurve = null;
 
@@ -775,13 +780,13 @@ namespace App.Caching
         {
             List<CircleSectionComponent> components = new List<CircleSectionComponent>();
             SeamDimensioner seams = new SeamDimensioner( Margin );
-            seams.IsMirrored = IsMirrored;
-            seams.Prefix = Prefix;
-            seams.GuideCurves = GuideCurves;
-            seams.OutlineCurves = OutlineCurves;
-            seams.PolylineGuides = PolylineGuides;
-            seams.PolylineOutlines = PolylineOutlines;
-            seams.ConstraintCurves = ConstraintCurves;
+            seams.SuppressPreview = IsMirrored;
+            seams.LabelPrefix = Prefix;
+            seams.SourceCurves = GuideCurves;
+            seams.TargetCurves = OutlineCurves;
+            seams.SourcePolylines = PolylineGuides;
+            seams.TargetPolylines = PolylineOutlines;
+            seams.ExtraCurves = ConstraintCurves;
             List<PointVectorState> states = seams.BuildSegments();
             Corners = new List<Point3d>( seams.Corners );
 
@@ -1320,14 +1325,14 @@ namespace App.Caching
                     {
                         cutBlocks.Add( blocks[ i ] );
 
-                        if( blocks[ i ].LeftCurve != null )
+                        if( blocks[ i ].LeftCurve() != null )
                         {
-                            nsw.Add( blocks[ i ].LeftCurve );
+                            nsw.Add( blocks[ i ].LeftCurve() );
                         }
 
-                        if( blocks[ i ].SectionCurves.Count > 0 )
+                        if( blocks[ i ].SectionCurves().Count > 0 )
                         {
-                            nsw.AddRange( blocks[ i ].SectionCurves );
+                            nsw.AddRange( blocks[ i ].SectionCurves() );
                         }
                     }
                     else
@@ -1337,7 +1342,7 @@ namespace App.Caching
                 }
 
                 PanelBuilder sjdbf = new PanelBuilder( list2, uhmst, false );
-                sjdbf.SetParameters( new List<double>( zperi ) );
+                sjdbf.SetSpacings( new List<double>( zperi ) );
 
 
                 List<CurveNetworkBuilder> containerLines = new List<CurveNetworkBuilder>();
@@ -1408,12 +1413,12 @@ namespace App.Caching
                     Brep enot = cutBlocks[ 0 ].OutputBrep;
 
 
-                    Curve dcbs = cutBlocks[ 0 ].LeftCurve;
-                    if( cutBlocks[ 0 ].LeftCurve == null && cutBlocks[ 0 ].SectionCurves.Count > 0 )
+                    Curve dcbs = cutBlocks[ 0 ].LeftCurve();
+                    if( cutBlocks[ 0 ].LeftCurve() == null && cutBlocks[ 0 ].SectionCurves().Count > 0 )
                     {
-                        if( cutBlocks[ 0 ].SectionCurves.Count > 1 )
+                        if( cutBlocks[ 0 ].SectionCurves().Count > 1 )
                         {
-                            Curve[] ctew = Curve.JoinCurves( cutBlocks[ 0 ].SectionCurves );
+                            Curve[] ctew = Curve.JoinCurves( cutBlocks[ 0 ].SectionCurves() );
 
                             if( ctew.Length > 0 )
                             {
@@ -1423,7 +1428,7 @@ namespace App.Caching
                         }
                         else
                         {
-                            dcbs = cutBlocks[ 0 ].SectionCurves[ 0 ].DuplicateCurve();
+                            dcbs = cutBlocks[ 0 ].SectionCurves()[ 0 ].DuplicateCurve();
                         }
 
 
@@ -1450,7 +1455,7 @@ namespace App.Caching
                             List<Curve> tempCurves = new List<Curve>();
                             tempCurves.AddRange( containerLines[ i ].NakedEdges );
 
-                            Curve helpingCurve = JoinCurveList( tempCurves );
+                            Curve helpingCurve = JoinToSingleCurve( tempCurves );
 
                             Brep gwtg = containerLines[ i ].JoinedBreps[ 0 ].DuplicateBrep();
 
@@ -1494,7 +1499,7 @@ namespace App.Caching
                 {
                     PlaceSections( cutBlocks );
 
-                    AssignSelectedPoints( cutBlocks, Source.Pitch, Source.Roll );
+                    AssignSelectedPoints( cutBlocks, Points, Labels );
                 }
             }
         }
@@ -1782,10 +1787,10 @@ namespace App.Caching
 
                 if( i == 0 )
                 {
-                    carrier.FixedOffset = Thickness;
+                    carrier.FixedOffset = Thickness();
                 }
 
-                carrier.OffsetSourceCurves( (CurveSequenceBuilder)blocks[ i ], Scale, Offset, 100 );
+                carrier.OffsetSourceCurves( (CurveSequenceBuilder)blocks[ i ], Scale(), Offset(), 100 );
 
                 DrawBreps( Color.LightGreen, carrier.JoinedCurves, StringTable2.GetString474() );
 
@@ -1824,12 +1829,12 @@ namespace App.Caching
 
 
 
-                blocks[ i ].StartIndex = Rows;
-                blocks[ i ].EndIndex = Columns;
+                blocks[ i ].StartIndex = Rows();
+                blocks[ i ].EndIndex = Columns();
 
                 if( i == 0 )
                 {
-                    blocks[ i ].Divisions = Layers;
+                    blocks[ i ].Divisions = Layers();
                 }
 
                 blocks[i].ResetCurves(i==0);

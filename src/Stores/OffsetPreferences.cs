@@ -1,0 +1,6 @@
+namespace Calleria.UI.Stores
+{
+    public class OffsetPreferences
+    {
+    }
+}
