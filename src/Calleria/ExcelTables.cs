@@ -57,6 +57,7 @@ namespace Canopy
       private void WriteChannelColumns(_Worksheet sheet, ChannelData data)
       {
          WriteColumn(sheet, 5, 2, data.Heights);
+         WriteColumn(sheet, 5 + data.Heights.Count, 2, new List<double>(new double[14 - data.Heights.Count])); // no rib in the rows a longer wing left
          SetCell(sheet, 3, 3, data.StartValue);
          WriteColumn(sheet, 5, 3, data.Starts);
          if (data.Widths.Count > 0)

@@ -4,20 +4,20 @@ namespace App.Resources
     public static class StringTable2
     {
         public static string GetString0() => "A task is already running; the new request is ignored.";
-        public static string GetString2() => "Ellipse Tuning";
-        public static string GetString3() => "Default offset: {0:F2}, default neck offset: {1:F2}";
+        public static string GetString2() => "Resize wing";
+        public static string GetString3() => "Current area: {0:F2} m², aspect ratio: {1:F2}";
         public static string GetString4() => "OK";
         public static string GetString5() => "Cancel";
-        public static string GetString6() => "Offsets";
-        public static string GetString7() => "Offset:";
-        public static string GetString8() => "Neck offset:";
-        public static string GetString9() => "No ellipse selected yet.";
-        public static string GetString10() => "Select Ellipse";
-        public static string GetString11() => "Ellipse Selection";
-        public static string GetString12() => "Nothing selected. Select an ellipse first.";
-        public static string GetString13() => "{0} value(s) read from the selected ellipse.";
+        public static string GetString6() => "Target size";
+        public static string GetString7() => "Area (m²):";
+        public static string GetString8() => "Aspect ratio:";
+        public static string GetString9() => "Cross-section angles not computed yet.";
+        public static string GetString10() => "Compute cross-section angles";
+        public static string GetString11() => "Cross-section angles";
+        public static string GetString12() => "No angles were computed.";
+        public static string GetString13() => "{0} angle(s) computed and written to the workbook.";
         public static string GetString14() => "Error: ";
-        public static string GetString15() => "Geometric mean: {0:F2}   Ratio x1000: {1:F2}";
+        public static string GetString15() => "Span: {0:F0} mm   Mean chord: {1:F0} mm";
         public static string GetString16() => "Excel Settings";
         public static string GetString17() => "First Sheet";
         public static string GetString18() => "Sheet number:";
@@ -391,8 +391,8 @@ namespace App.Resources
         public static string GetString416() => "Bounding Area";
         public static string GetString417() => "00000000-0000-0000-0000-000000000000";
         public static string GetString418() => "ColorTag";
-        public static string GetString419() => "The curve colour is not one of the known tags (red, orange, pink). Continue?";
-        public static string GetString420() => "Unknown Colour";
+        public static string GetString419() => "The selection is not a curve. OK clears this assignment, Cancel keeps it.";
+        public static string GetString420() => "Select a curve";
         public static string GetString421() => "Red";
         public static string GetString422() => "Orange";
         public static string GetString423() => "Pink";

@@ -12,7 +12,9 @@ namespace Calleria.Scaling
     public class ScaleCommand : CommandBase
     {
         private readonly ParameterStore _parameterStore;
-        private ScalingWindow _window;
+        // The window (WPF) is held as object and opened in ShowWindow, so that the checks also run where WPF is missing (Mono).
+        private object _windowObject;
+        private ScalingWindow _window { get => (ScalingWindow)_windowObject; set => _windowObject = value; }
 
         public ScaleCommand(ParameterStore parameterStore)
         {
@@ -34,6 +36,11 @@ namespace Calleria.Scaling
                 return;
             }
 
+            ShowWindow();
+        }
+
+        private void ShowWindow()
+        {
             // Bring existing window to front instead of opening a duplicate
             if (_window != null && _window.IsLoaded)
             {

@@ -448,7 +448,7 @@ namespace Calleria.UI.Stores
                             wingCalculator.ApplyPreview(previewPreferences);
 
                             wingCalculator.Generate(allowContinuousLEStrut, mainViewModel, cancellationToken, dispatcher);
-                            dispatcher.Invoke(() => mainViewModel._ProgressStatus = 100);
+                            dispatcher.Invoke((Action)(() => mainViewModel._ProgressStatus = 100), null);
                             if (mainViewModel.AutoUnroll == true)
                             {
                                 wingCalculator.Export();

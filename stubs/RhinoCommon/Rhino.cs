@@ -13,9 +13,10 @@ namespace Rhino
     {
         /// <summary>Raised by <see cref="RaiseIdle"/>; the start calls it (or <see cref="RunIdle"/>) where Rhino would be idle.</summary>
         public static event EventHandler Idle;
-        // The UI thread is the thread that first used RhinoApp (the start's main thread); calls from other threads wait in a queue
-        // that the UI thread runs when idle, as Rhino's message loop does.
-        static readonly int s_uiThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
+        // The UI thread is the thread that first used RhinoApp, and after that the one that last ran the idle loop (the start's
+        // main thread, a test's thread); calls from other threads wait in a queue that the UI thread runs when idle, as Rhino's
+        // message loop does.
+        static int s_uiThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
         static readonly Queue<Action> s_uiCalls = new Queue<Action>();
         static RhinoApp() { } // no beforefieldinit: the UI thread is fixed at the first use of RhinoApp
         static bool InvokeRequired => System.Threading.Thread.CurrentThread.ManagedThreadId != s_uiThread;
@@ -27,6 +28,7 @@ namespace Rhino
         /// <summary>Runs the queued UI-thread calls, then raises Idle.</summary>
         public static void RaiseIdle()
         {
+            s_uiThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
             while (true)
             {
                 Action a;

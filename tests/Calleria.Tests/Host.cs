@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Calleria.UI.ViewModels;
 using Canopy;
 using Rhino;
@@ -38,6 +40,39 @@ namespace Calleria.Tests
             Doc.Objects.UnselectAll();
             foreach (var obj in Doc.Objects)
                 if (Array.IndexOf(names, obj.Attributes.Name) >= 0) obj.Select(true);
+        }
+
+        // Runs the action and answers the modal dialog it opens (a WinForms MessageBox or form) as the user would; returns its caption.
+        public static string Answer(DialogResult answer, Action action)
+        {
+            string caption = null;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                    if (dialog != null) { caption = dialog.Text; dialog.DialogResult = answer; }
+                };
+                timer.Start();
+                action();
+            }
+            return caption;
+        }
+
+        // Runs the action and hands each modal dialog it opens, once, to answer, which closes it as the user would (sets values, presses a button).
+        public static void Answer(Action<Form> answer, Action action)
+        {
+            var answered = new System.Collections.Generic.HashSet<Form>();
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !answered.Contains(f));
+                    if (dialog != null && answered.Add(dialog)) answer(dialog);
+                };
+                timer.Start();
+                action();
+            }
         }
 
         static string FindRoot()

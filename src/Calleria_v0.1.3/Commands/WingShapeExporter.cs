@@ -873,6 +873,7 @@ namespace Canopy
             string compositeKey = family + StringTable2.GetString531() + index;
             string? value = doc.Strings.GetValue(StringTable2.GetString524(), compositeKey);
             if (string.IsNullOrEmpty(value)) value = doc.Strings.GetValue(compositeKey);
+            if (string.IsNullOrEmpty(value)) value = doc.Strings.GetValue(family, StringTable2.GetString651() + index); // as the strut selection keeps them (SaveGuidsToStrings)
 
             if (string.IsNullOrEmpty(value))
             {

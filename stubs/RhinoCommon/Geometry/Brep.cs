@@ -299,6 +299,7 @@ namespace Rhino.Geometry
 
         public static Brep CreateFromCylinder(Cylinder cylinder, bool capBottom, bool capTop)
         {
+            if (!cylinder.IsValid) return null; // as Rhino: no brep from a cylinder without height or radius
             var c = cylinder.CircleAt(cylinder.Height1).ToNurbsCurve();
             var b = CreateFromSurface(Surface.CreateExtrusion(c, cylinder.Axis * (cylinder.Height2 - cylinder.Height1)));
             var caps = new List<Curve>();
@@ -312,7 +313,8 @@ namespace Rhino.Geometry
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
-            var loops = inputLoops.Where(c => c != null && c.IsClosed).ToList();
+            // as Rhino, curves that meet end to end (within the tolerance) are joined into loops first
+            var loops = Curve.JoinCurves(inputLoops.Where(c => c != null), tolerance).Where(c => c.IsClosed).ToList();
             var planes = new List<Plane>();
             var keep = new List<Curve>();
             foreach (var c in loops)
@@ -462,7 +464,6 @@ namespace Rhino.Geometry
         public int[] AdjacentFaces() => AdjacentEdges().SelectMany(e => brep.Edges[e].faceIdx).Where(i => i != index).Distinct().ToArray();
         public bool ShrinkFace(ShrinkDisableSide disableSide) => true; // the surfaces here are built to their trims already
         public Brep DuplicateFace(bool duplicateMeshes) => new Brep().WithFace((Surface)srf.Duplicate(), trims?.Select(l => l.Select(c => c.DuplicateCurve()).ToList()).ToList());
-        public Surface DuplicateSurface() => (Surface)srf.Duplicate();
         // pulled curve: its points moved to their closest points on the face, through which a curve is interpolated (polylines stay polylines)
         public Curve PullCurve(Curve curve, double tolerance)
         {
@@ -480,6 +481,7 @@ namespace Rhino.Geometry
         public override Vector3d NormalAt(double u, double v) => reversed ? -srf.NormalAt(u, v) : srf.NormalAt(u, v);
         public override int Degree(int direction) => srf.Degree(direction);
         public override NurbsSurface ToNurbsSurface() => srf.ToNurbsSurface();
+        public override Surface DuplicateSurface() => (Surface)srf.Duplicate();
         public override Curve IsoCurve(int direction, double constantParameter) => srf.IsoCurve(direction, constantParameter);
         public override bool TryGetPlane(out Plane plane, double tolerance) => srf.TryGetPlane(out plane, tolerance);
         internal void TransformFace(Transform x) { tcache.Clear(); srf.Transform(x); if (trims != null) foreach (var l in trims) foreach (var c in l) c.Transform(x); }

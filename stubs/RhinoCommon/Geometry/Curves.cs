@@ -182,7 +182,7 @@ namespace Rhino.Geometry
             return s + (b > lo ? SmoothLength(lo, b) : 0);
         }
         /// <summary>Span breaks and the arc length from the start to each break.</summary>
-        internal (double[] br, double[] cum) LengthTable()
+        internal virtual (double[] br, double[] cum) LengthTable()
         {
             var br = Breaks(); var cum = new double[br.Length];
             for (int i = 1; i < br.Length; i++) cum[i] = cum[i - 1] + SmoothLength(br[i - 1], br[i]);
@@ -1169,8 +1169,9 @@ namespace Rhino.Geometry
 
         // full knot vector (superfluous end knots added) and homogeneous points
         // cached (read-only) until a member that changes points, weights or knots calls Touch()
-        [NonSerialized] double[] cu; [NonSerialized] Point4d[] ch;
-        internal void Touch() { cu = null; ch = null; }
+        [NonSerialized] double[] cu; [NonSerialized] Point4d[] ch; [NonSerialized] (double[] br, double[] cum)? lt;
+        internal void Touch() { cu = null; ch = null; lt = null; }
+        internal override (double[] br, double[] cum) LengthTable() => lt ?? (lt = base.LengthTable()).Value;
         double[] Full()
         {
             if (cu != null) return cu; var u = new double[K.Length + 2]; u[0] = K[0]; Array.Copy(K, 0, u, 1, K.Length); u[u.Length - 1] = K[K.Length - 1]; return cu = u;
@@ -1182,8 +1183,8 @@ namespace Rhino.Geometry
         }
         int Span(double[] u, double t, int side)
         {
-            int p = Degree, n = P.Length, s = p;
-            for (int i = p; i < n; i++) if (side < 0 ? u[i] < t : u[i] <= t) s = i;
+            int p = Degree, n = P.Length, s = p, hi = n - 1; // the last i in [p, n) with u[i] <= t (< t from the left), by bisection
+            while (s < hi) { int m = (s + hi + 1) / 2; if (side < 0 ? u[m] < t : u[m] <= t) s = m; else hi = m - 1; }
             while (s > p && u[s] == u[s + 1]) s--; return Math.Min(s, n - 1);
         }
         static Point4d DeBoor(double[] u, Point4d[] pts, int p, int s, double t, int first)

@@ -141,7 +141,13 @@ namespace Rhino.Geometry.Intersect
 
         public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance) => Events(curveA, curveB, tolerance, overlapTolerance, false);
         public static CurveIntersections CurveSelf(Curve curve, double tolerance) => Events(curve, curve, tolerance, tolerance, true);
-        public static CurveIntersections CurveLine(Curve curve, Line line, double tolerance, double overlapTolerance) => Events(curve, new LineCurve(line), tolerance, overlapTolerance, false);
+        /// <summary>As in RhinoCommon the line is infinite: here the segment along it that reaches past the curve's bounding box.</summary>
+        public static CurveIntersections CurveLine(Curve curve, Line line, double tolerance, double overlapTolerance)
+        {
+            var d = line.Direction; d.Unitize();
+            double r = curve == null ? line.Length : curve.GetBoundingBox(false).Diagonal.Length + line.From.DistanceTo(curve.GetBoundingBox(false).Center);
+            return Events(curve, new LineCurve(line.From - d * r, line.From + d * r), tolerance, overlapTolerance, false);
+        }
 
         public static CurveIntersections CurvePlane(Curve curve, Plane plane, double tolerance)
         {

@@ -12,7 +12,7 @@ namespace Rhino.Geometry
     {
         public abstract Interval Domain(int direction);
         public abstract Point3d PointAt(double u, double v);
-        public virtual NurbsSurface ToNurbsSurface() => NurbsSurface.FromGrid(SampleGrid(Math.Max(3, Degree(0) * 8), Math.Max(3, Degree(1) * 8)), 1, 1);
+        public virtual NurbsSurface ToNurbsSurface() => NurbsSurface.FromGrid(SampleGrid(Math.Max(3, Degree(0) * 8), Math.Max(3, Degree(1) * 8)), 1, 1).WithDomains(Domain(0), Domain(1));
         public virtual int Degree(int direction) => 3;
         public virtual bool IsPeriodic(int direction) => false;
         public virtual bool SetDomain(int direction, Interval domain) => false;
@@ -79,11 +79,26 @@ namespace Rhino.Geometry
             {
                 Evaluate(u, v, 1, out var p, out var d);
                 var r = p - testPoint;
-                double a = d[0] * d[0], b = d[0] * d[1], c = d[1] * d[1], e = r * d[0], f = r * d[1], det = a * c - b * b;
+                double a = d[0] * d[0], b = d[0] * d[1], c = d[1] * d[1], e = r * d[0], f = r * d[1];
+                {   // Newton: the curvature terms r·S_uu, r·S_uv, r·S_vv by differences (without them far points converge slowly)
+                    double hu = Math.Max(du.Length, 1e-9) * 1e-4, hv = Math.Max(dv.Length, 1e-9) * 1e-4;
+                    double uc = Math.Max(du.Min + hu, Math.Min(du.Max - hu, u)), vc = Math.Max(dv.Min + hv, Math.Min(dv.Max - hv, v));
+                    Point3d pc = PointAt(uc, vc), pu0 = PointAt(uc - hu, vc), pu1 = PointAt(uc + hu, vc), pv0 = PointAt(uc, vc - hv), pv1 = PointAt(uc, vc + hv);
+                    double ruu = r * ((pu1 - pc) + (pu0 - pc)) / (hu * hu), rvv = r * ((pv1 - pc) + (pv0 - pc)) / (hv * hv);
+                    double ruv = r * ((PointAt(uc + hu, vc + hv) - PointAt(uc + hu, vc - hv)) - (PointAt(uc - hu, vc + hv) - PointAt(uc - hu, vc - hv))) / (4 * hu * hv);
+                    if ((a + ruu) > 0 && (a + ruu) * (c + rvv) - (b + ruv) * (b + ruv) > 0) { a += ruu; b += ruv; c += rvv; }
+                }
+                double det = a * c - b * b;
                 if (Math.Abs(det) < 1e-20) break;
                 double su = (c * e - b * f) / det, sv = (a * f - b * e) / det;
-                double nu = Math.Max(du.Min, Math.Min(du.Max, u - su)), nv = Math.Max(dv.Min, Math.Min(dv.Max, v - sv));
-                if (PointAt(nu, nv).DistanceToSquared(testPoint) > p.DistanceToSquared(testPoint)) break;
+                double nu = u, nv = v, f0 = p.DistanceToSquared(testPoint);
+                bool better = false;
+                for (double k = 1; k > 1e-3 && !better; k /= 2)
+                {   // damped step, kept inside the domain
+                    nu = Math.Max(du.Min, Math.Min(du.Max, u - k * su)); nv = Math.Max(dv.Min, Math.Min(dv.Max, v - k * sv));
+                    better = PointAt(nu, nv).DistanceToSquared(testPoint) <= f0;
+                }
+                if (!better) break;
                 bool done = Math.Abs(nu - u) < 1e-12 * (1 + du.Length) && Math.Abs(nv - v) < 1e-12 * (1 + dv.Length);
                 u = nu; v = nv;
                 if (done) break;
@@ -137,7 +152,7 @@ namespace Rhino.Geometry
         }
 
         protected internal override IEnumerable<Point3d> BoxPoints() => SampleGrid(16, 16).Cast<Point3d>();
-        public Surface DuplicateSurface() => (Surface)Duplicate();
+        public virtual Surface DuplicateSurface() => (Surface)Duplicate();
     }
 
     public class NurbsSurface : Surface

@@ -226,7 +226,7 @@ namespace Canopy
             }
             if (q != null)
             {
-                q.Invoke(() => vm._ProgressStatus = 20);
+                q.Invoke((Action)(() => vm._ProgressStatus = 20), null);
             }
 
             Result.TubeBreps = pPolygonTrapez.GetSurfaces();
@@ -235,15 +235,15 @@ namespace Canopy
                 sErrorCallStack += StringTable2.GetString487();
                 if (q != null)
                 {
-                    q.Invoke(() => vm.ErrorText += sErrorCallStack);
-                    q.Invoke(() => vm._ProgressStatus = 100);
-                    q.Invoke(() => vm.DisplayError = true);
+                    q.Invoke((Action)(() => vm.ErrorText += sErrorCallStack), null);
+                    q.Invoke((Action)(() => vm._ProgressStatus = 100), null);
+                    q.Invoke((Action)(() => vm.DisplayError = true), null);
                 }
                 return sErrorCallStack;
             }
             Result.TipCurve2 = this.ProfileCurve.DuplicateCurve();
             WingBuilder pPolygonTrapezMid = new WingBuilder(parameters, LeadingCurve, flag2);
-            pPolygonTrapezMid.SetSectionCurves(new List<Curve>(pPolygonTrapez.GetSectionCurves()));
+            pPolygonTrapezMid.SetFrontCurves(new List<Curve>(pPolygonTrapez.GetSectionCurves()));
             if (!token.IsCancellationRequested)
             {
                 pPolygonTrapezMid.RecalculateFromRibs();
@@ -254,7 +254,7 @@ namespace Canopy
             }
             if (q != null)
             {
-                q.Invoke(() => vm._ProgressStatus = 50);
+                q.Invoke((Action)(() => vm._ProgressStatus = 50), null);
             }
 
             SweepBuilder pProfilesGen = new SweepBuilder(pPolygonTrapez, this.ReferenceCurve, parameters.Count());
@@ -293,7 +293,7 @@ namespace Canopy
             }
             if (q != null)
             {
-                q.Invoke(() => vm._ProgressStatus = 80);
+                q.Invoke((Action)(() => vm._ProgressStatus = 80), null);
             }
 
 

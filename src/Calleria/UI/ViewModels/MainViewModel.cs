@@ -25,9 +25,7 @@ namespace Calleria.UI.ViewModels
         public ICommand Kiwi3DSimulationLauncherCommand { get; }
         public ICommand AbortSimulationCommand { get; }
         public ICommand CanopyCanvasCommand { get; }
-        // ScaleCommand holds a WPF window: it is made when first asked for, so that the panel also loads where WPF doesn't run.
-        public ICommand ScaleCommand => scaleCommand ??= new Calleria.Scaling.ScaleCommand(_parameterStore);
-        private ICommand scaleCommand;
+        public ICommand ScaleCommand { get; }
         public ICommand ScaleWingCommand { get; }
         public ICommand ExcelSettingsCommand { get; }
         public ICommand SaveAsWizardCommand { get; }
@@ -48,6 +46,7 @@ namespace Calleria.UI.ViewModels
             Kiwi3DSimulationLauncherCommand = new Kiwi3DSimulationLauncherCommand(parameterStore);
             AbortSimulationCommand = new AbortSimulationCommand(parameterStore);
             CanopyCanvasCommand = new CanopyCanvasCommand(parameterStore);
+            ScaleCommand = new Calleria.Scaling.ScaleCommand(parameterStore);
             ScaleWingCommand = new Canopy.ScaleWingCommand(parameterStore);
             ExcelSettingsCommand = new Canopy.ExcelSettingsCommand(parameterStore);
             SaveAsWizardCommand = new Canopy.SaveAsWizardCommand(parameterStore);

@@ -215,6 +215,8 @@ namespace Canopy
                 var exporter = new RhinoExcelExporter();
                 Rhino.RhinoApp.WriteLine(exporter.ExportToExcel(settings));
                 exporter.RefreshCurves(settings);
+                store.OnDocumentClose(null, null);          // the old design's workbook is let go, and the new one attached,
+                store.InitializeExcel("test.xlsx", false); // as ExpireSolution does after a plain Save As
                 store.initSelectedCurves();
             }
             catch (Exception ex)
