@@ -16,7 +16,6 @@ namespace Eto.Drawing
         public Padding(int all) : this(all, all, all, all) { }
         public Padding(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
         public static implicit operator Padding(int all) => new Padding(all);
-        internal System.Windows.Forms.Padding ToSWF() => new System.Windows.Forms.Padding(Left, Top, Right, Bottom);
     }
 
     public struct Color
@@ -29,16 +28,14 @@ namespace Eto.Drawing
 
     public static class Colors
     {
-        public static Color Black => new Color(0, 0, 0);
-        public static Color White => new Color(1, 1, 1);
         public static Color Gray => new Color(128 / 255f, 128 / 255f, 128 / 255f);
         public static Color Red => new Color(1, 0, 0);
         public static Color Green => new Color(0, 128 / 255f, 0);
     }
 
-    public enum FontStyle { None = 0, Bold = 1, Italic = 2 }
+    public enum FontStyle { None = 0 }
 
-    public enum SystemFont { Default, Bold, Label }
+    public enum SystemFont { Default, Bold }
 
     public class Font
     {
@@ -52,6 +49,5 @@ namespace Eto.Drawing
         {
             Native = new SD.Font(family, size, (SD.FontStyle)(int)style);
         }
-        public float Size => Native.SizeInPoints;
     }
 }

@@ -11,11 +11,11 @@ namespace Eto.Forms
 {
     public enum Orientation { Horizontal, Vertical }
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
-    public enum WrapMode { None, Word, Character }
+    public enum VerticalAlignment { Top, Center, Bottom }
+    public enum WrapMode { None, Word }
     public enum BorderType { Bezel, Line, None }
     public enum MessageBoxType { Information, Warning, Error, Question }
-    public enum DialogResult { None, Ok, Cancel, Yes, No }
+    public enum DialogResult { None, Ok }
 
     /// <summary>A collection that tells its owner when it changes, so the native control is brought up to date.</summary>
     public class EtoCollection<T> : Collection<T>
@@ -38,7 +38,6 @@ namespace Eto.Forms
         private int width = -1, height = -1;
         protected Control(SWF.Control native) { Native = native; native.AutoSize = false; defaultSize = native.Size; }
         /// <summary>The WinForms control this one wraps (Eto: the platform control).</summary>
-        public object ControlObject => Native;
         public bool Enabled { get => Native.Enabled; set => Native.Enabled = value; }
         public bool Visible { get => visible; set { visible = value; Native.Visible = value; Relayout(); } }
         public int Width { get => width >= 0 ? width : Native.Width; set { width = value; Native.Width = value; Relayout(); } }
@@ -295,8 +294,6 @@ namespace Eto.Forms
 
     public class Dialog : Window
     {
-        public void ShowModal() => ShowModal(null);
-
         /// <summary>Sizes the window to its content (at least MinimumSize) and shows it modally until Close.</summary>
         public void ShowModal(Control owner)
         {

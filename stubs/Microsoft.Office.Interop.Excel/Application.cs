@@ -33,9 +33,6 @@ namespace Microsoft.Office.Interop.Excel
         internal Workbooks(Application app) { Application = app; }
         public Application Application { get; }
         public int Count => List.Count;
-        public Workbook this[object Index] => Index is string s
-            ? List.Find(w => string.Equals(w.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw new COMException("No open workbook named " + s)
-            : List[Convert.ToInt32(Index) - 1];
         public IEnumerator GetEnumerator() => List.GetEnumerator();
 
         // An already open workbook of the same file is returned as it is, as Excel does.
@@ -69,10 +66,7 @@ namespace Microsoft.Office.Interop.Excel
         internal _Workbook(Application app, string file) { Application = app; File = file; Saved = true; }
         public Application Application { get; }
         public Sheets Sheets => new Sheets(this);
-        public Sheets Worksheets => Sheets;
         public string FullName => File ?? BookName;
-        public string Name => File != null ? IOPath.GetFileName(File) : BookName;
-        public string Path => File != null ? IOPath.GetDirectoryName(File) : "";
         public bool Saved { get; set; }
 
         internal Worksheet AddSheet(string name) { var ws = new Worksheet((Workbook)this, name); SheetList.Add(ws); return ws; }
@@ -127,7 +121,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         readonly _Workbook wb;
         internal Sheets(_Workbook wb) { this.wb = wb; }
-        public int Count => wb.SheetList.Count;
         public object this[object Index] => Index is string s
             ? wb.SheetList.Find(w => string.Equals(w.Name, s, StringComparison.OrdinalIgnoreCase)) ?? throw new COMException("No sheet named " + s)
             : wb.SheetList[Convert.ToInt32(Index) - 1];

@@ -6,6 +6,6 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlLineStyle { xlContinuous = 1, xlLineStyleNone = -4142 }
     public enum XlBorderWeight { xlThin = 2, xlMedium = -4138 }
     public enum XlColorIndex { xlColorIndexAutomatic = -4105, xlColorIndexNone = -4142 }
-    public enum XlInsertShiftDirection { xlShiftDown = -4121, xlShiftToRight = -4161 }
+    public enum XlInsertShiftDirection { xlShiftToRight = -4161 }
     public enum XlSaveAsAccessMode { xlNoChange = 1 }
 }

@@ -89,11 +89,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Range Cells => new Range(Sheet, R1, C1, R2, C2);
-        public Range Rows => new Range(Sheet, R1, C1, R2, C2, 'r');
-        public Range Columns => new Range(Sheet, R1, C1, R2, C2, 'k');
-        public int Row => R1;
-        public int Column => C1;
-        public int Count => kind == 'r' ? R2 - R1 + 1 : kind == 'k' ? C2 - C1 + 1 : (R2 - R1 + 1) * (C2 - C1 + 1);
 
         // One cell: its value (double, string, bool or null). Several: object[1..rows, 1..columns].
         public object Value2
@@ -122,9 +117,6 @@ namespace Microsoft.Office.Interop.Excel
                 Sheet.Parent.Changed((Worksheet)Sheet, this);
             }
         }
-
-        // Dates are kept as serial numbers here, so Value answers as Value2 does.
-        public object Value { get => Value2; set => Value2 = value; }
 
         public Font Font => new Font(this);
         public Interior Interior => new Interior(this);

@@ -10,26 +10,14 @@ namespace Rhino.Collections
     public class ArchivableDictionary : IEnumerable<KeyValuePair<string, object>>
     {
         readonly Dictionary<string, object> _d = new Dictionary<string, object>();
-        public int Count => _d.Count;
-        public string[] Keys => _d.Keys.ToArray();
-        public bool ContainsKey(string key) { return _d.ContainsKey(key); }
-        public bool Remove(string key) { return _d.Remove(key); }
-        public void Clear() { _d.Clear(); }
         bool SetValue(string key, object value) { if (key == null) return false; _d[key] = value; return true; }
         public bool Set(string key, bool val) { return SetValue(key, val); }
-        public bool Set(string key, int val) { return SetValue(key, val); }
-        public bool Set(string key, double val) { return SetValue(key, val); }
-        public bool Set(string key, string val) { return SetValue(key, val); }
-        public bool TryGetValue(string key, out object value) { return _d.TryGetValue(key, out value); }
         bool TryGet<T>(string key, out T value)
         {
             if (key != null && _d.TryGetValue(key, out var o) && o is T t) { value = t; return true; }
             value = default(T); return false;
         }
         public bool TryGetBool(string key, out bool value) { return TryGet(key, out value); }
-        public bool TryGetInteger(string key, out int value) { return TryGet(key, out value); }
-        public bool TryGetDouble(string key, out double value) { return TryGet(key, out value); }
-        public bool TryGetString(string key, out string value) { return TryGet(key, out value); }
         public ArchivableDictionary Clone()
         {
             var c = new ArchivableDictionary();

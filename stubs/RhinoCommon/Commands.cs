@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4, CancelModelessDialog = 5, ExitRhino = 0x0FFFFFFF }
+    public enum Result { Success = 0, Cancel = 1, Failure = 3, UnknownCommand = 4 }
     public enum RunMode { Interactive = 0, Scripted = 1 }
 
     public class CustomUndoEventArgs : EventArgs
@@ -39,7 +39,5 @@ namespace Rhino.PlugIns
 {
     public abstract class PlugIn
     {
-        public string Name => GetType().Assembly.GetName().Name;
-        public Guid Id => GetType().GUID;
     }
 }

@@ -8,8 +8,8 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum DepthMode { Neutral = 0, AlwaysInFront = 1, AlwaysInBack = 2 }
-    public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, X = 3, RoundSimple = 4, RoundControlPoint = 5, RoundActivePoint = 6, Square = 7, Circle = 8, Triangle = 9 }
+    public enum DepthMode { Neutral = 0, AlwaysInFront = 1 }
+    public enum PointStyle { Simple = 0, X = 3 }
 
     public class DisplayMaterial
     {
@@ -63,7 +63,6 @@ namespace Rhino.Display
     {
         internal DrawEventArgs(RhinoView view, DisplayPipeline pipeline) { View = view; Display = pipeline; }
         public RhinoView View { get; }
-        public RhinoViewport Viewport => Display.Viewport;
         public DisplayPipeline Display { get; }
     }
 

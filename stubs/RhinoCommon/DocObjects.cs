@@ -9,14 +9,10 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType : uint
     {
-        None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100, Annotation = 0x200,
-        InstanceDefinition = 0x800, InstanceReference = 0x1000, TextDot = 0x2000, Grip = 0x4000, Detail = 0x8000, Hatch = 0x10000,
-        MorphControl = 0x20000, SubD = 0x40000, BrepLoop = 0x80000, PolysrfFilter = 0x200000, EdgeFilter = 0x400000,
-        PolyedgeFilter = 0x800000, MeshVertex = 0x1000000, MeshEdge = 0x2000000, MeshFace = 0x4000000, Cage = 0x8000000,
-        Phantom = 0x10000000, ClipPlane = 0x20000000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF
+        None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Annotation = 0x200, TextDot = 0x2000, Extrusion = 0x40000000
     }
-    public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2, InstanceDefinitionObject = 3 }
-    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
+    public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2 }
+    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1 }
 
     public class ObjectAttributes
     {
@@ -30,7 +26,6 @@ namespace Rhino.DocObjects
         public bool Visible { get; set; } = true;
         public int WireDensity { get; set; } = 1;
         public bool SetUserString(string key, string value) { if (value == null) _userStrings.Remove(key); else _userStrings[key] = value; return true; }
-        public string GetUserString(string key) { return _userStrings[key]; }
         public NameValueCollection GetUserStrings() { return new NameValueCollection(_userStrings); }
         /// <summary>The colour the object is drawn with: its own, else its layer's.</summary>
         public Color DrawColor(RhinoDoc document)
@@ -108,8 +103,6 @@ namespace Rhino.DocObjects
         public bool IsLocked => Attributes.Mode == ObjectMode.Locked;
         public bool IsNormal => Attributes.Mode == ObjectMode.Normal;
         internal bool _selected;
-        /// <summary>0 when not selected, 2 when selected (Rhino's "selected persistently").</summary>
-        public int IsSelected(bool checkSubObjects) { return _selected ? 2 : 0; }
         /// <summary>Normal, visible objects on a visible, unlocked layer can be selected.</summary>
         public bool IsSelectable() { return !IsDeleted && IsNormal && Attributes.Visible && !(Document?.Layers.FindIndex(Attributes.LayerIndex) is Layer l && (!l.IsVisible || l.IsLocked)); }
         public int Select(bool on) { if (on && !IsSelectable()) return 0; _selected = on; return 1; }

@@ -43,9 +43,7 @@ namespace Rhino.FileIO
     public class File3dmObjectTable : IEnumerable<File3dmObject>
     {
         readonly List<File3dmObject> _items = new List<File3dmObject>();
-        public int Count => _items.Count;
         /// <summary>Adds a copy of the geometry, as Rhino does.</summary>
-        public Guid Add(GeometryBase geometry, ObjectAttributes attributes) { return geometry == null ? Guid.Empty : AddShared(geometry.Duplicate(), attributes); }
         internal Guid AddShared(GeometryBase geometry, ObjectAttributes attributes)
         {
             var a = attributes?.Duplicate() ?? new ObjectAttributes();

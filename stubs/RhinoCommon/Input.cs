@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, String = 13 }
+    public enum GetResult { NoResult = 0, Cancel = 1, Option = 3 }
 
     public static class RhinoGet
     {
@@ -43,7 +43,6 @@ namespace Rhino.Input.Custom
         /// <summary>Adds an option; returns its index (1-based, as in Rhino).</summary>
         public int AddOption(string englishOption) { _options.Add(new CommandLineOption(_options.Count + 1, englishOption)); return _options.Count; }
         public CommandLineOption Option() { return _option; }
-        public GetResult Result() { return _result; }
         public Rhino.Commands.Result CommandResult()
         {
             return _result == GetResult.Cancel ? Rhino.Commands.Result.Cancel : _result == GetResult.Option ? Rhino.Commands.Result.Success : Rhino.Commands.Result.Failure;

@@ -45,8 +45,6 @@ namespace Rhino
             RaiseIdle();
         }
         public static void WriteLine(string message) { Console.WriteLine(message); }
-        public static void WriteLine(string format, params object[] args) { Console.WriteLine(format, args); }
-        public static void Write(string message) { Console.Write(message); }
         /// <summary>Runs a macro: its first word names the command (Save, SaveAs, or a registered plug-in command); the words after it
         /// answer the command's prompts before the queued answers (Input.RhinoGet.Answers). False when nothing ran or it was cancelled.</summary>
         public static bool RunScript(string script, bool echo)
@@ -204,7 +202,6 @@ namespace Rhino
         /// <summary>Undoes the last record: calls its custom undo handlers (last first) and puts the object table back as it was.</summary>
         public bool Undo() { return Step(_undo, _redo, false); }
         /// <summary>Redoes the last undone record: calls its custom undo handlers with CreatedByRedo and puts the objects back.</summary>
-        public bool Redo() { return Step(_redo, _undo, true); }
         bool Step(List<UndoRecord> from, List<UndoRecord> to, bool redo)
         {
             if (from.Count == 0) return false;

@@ -27,20 +27,12 @@ namespace Rhino.DocObjects.Tables
             _doc.Modified = true;
             return a.ObjectId;
         }
-        public Guid Add(GeometryBase geometry) { return Add(geometry, null); }
-        public Guid AddCurve(Curve curve) { return Add(curve, null); }
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) { return Add(curve, attributes); }
-        public Guid AddBrep(Brep brep) { return Add(brep, null); }
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) { return Add(brep, attributes); }
-        public Guid AddMesh(Mesh mesh) { return Add(mesh, null); }
         public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) { return Add(mesh, attributes); }
-        public Guid AddPoint(Point3d point) { return Add(new Rhino.Geometry.Point(point), null); }
         public Guid AddPoint(Point3d point, ObjectAttributes attributes) { return Add(new Rhino.Geometry.Point(point), attributes); }
-        public Guid AddTextDot(TextDot dot) { return Add(dot, null); }
         public Guid AddTextDot(TextDot dot, ObjectAttributes attributes) { return Add(dot, attributes); }
-        public Guid AddTextDot(string text, Point3d location) { return Add(new TextDot(text, location), null); }
         public Guid AddTextDot(string text, Point3d location, ObjectAttributes attributes) { return Add(new TextDot(text, location), attributes); }
-        public Guid AddText(TextEntity text) { return Add(text, null); }
         public Guid AddText(TextEntity text, ObjectAttributes attributes) { return Add(text, attributes); }
 
         public RhinoObject FindId(Guid id) { return id == Guid.Empty ? null : _objects.FirstOrDefault(o => o.Id == id)?.LookedUp(); }
@@ -55,11 +47,6 @@ namespace Rhino.DocObjects.Tables
             obj.IsDeleted = true; obj._selected = false; _doc.Modified = true;
             return true;
         }
-        /// <summary>Puts a copy of the geometry in place of the object's, keeping id, attributes and selection.</summary>
-        public bool Replace(Guid objectId, GeometryBase geometry) { return geometry != null && ReplaceShared(objectId, geometry.Duplicate()); }
-        public bool Replace(Guid objectId, Curve curve) { return Replace(objectId, (GeometryBase)curve); }
-        public bool Replace(Guid objectId, Brep brep) { return Replace(objectId, (GeometryBase)brep); }
-        public bool Replace(Guid objectId, Mesh mesh) { return Replace(objectId, (GeometryBase)mesh); }
         bool ReplaceShared(Guid objectId, GeometryBase geometry)
         {
             var obj = FindId(objectId);
@@ -80,17 +67,6 @@ namespace Rhino.DocObjects.Tables
             return Add(g, a);
         }
 
-        /// <summary>Replaces the object's attributes by a copy of <paramref name="newAttributes"/> (the id stays).</summary>
-        public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet)
-        {
-            var obj = FindId(objectId);
-            if (obj == null || newAttributes == null) return false;
-            var a = newAttributes.Duplicate(); a.ObjectId = objectId;
-            obj.Attributes = a; _doc.Modified = true;
-            if (!obj.IsSelectable()) obj._selected = false;
-            return true;
-        }
-        public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet) { return obj != null && ModifyAttributes(obj.Id, newAttributes, quiet); }
         bool SetMode(Guid id, ObjectMode from, ObjectMode to)
         {
             var o = FindId(id);
@@ -102,8 +78,6 @@ namespace Rhino.DocObjects.Tables
         public bool Hide(Guid objectId, bool ignoreLayerMode) { return SetMode(objectId, ObjectMode.Normal, ObjectMode.Hidden); }
         public bool Unlock(Guid objectId, bool ignoreLayerMode) { return SetMode(objectId, ObjectMode.Locked, ObjectMode.Normal); }
 
-        public bool Select(Guid objectId) { return Select(objectId, true); }
-        public bool Select(Guid objectId, bool select) { var o = FindId(objectId); return o != null && o.Select(select) == 1; }
         public int UnselectAll() { int n = 0; foreach (var o in _objects) if (o._selected) { o._selected = false; n++; } return n; }
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) { return _objects.Where(o => o._selected).Select(o => o.LookedUp()).ToArray(); }
         public ObjectType GetSelectedObjectTypes()

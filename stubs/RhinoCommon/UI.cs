@@ -8,7 +8,7 @@ using System.Linq;
 namespace Rhino.UI
 {
     public enum PanelType { PerDoc = 0, System = 1 }
-    public enum ShowMessageResult { None = 0, OK = 1, Cancel = 2 }
+    public enum ShowMessageResult { None = 0, OK = 1 }
 
     public static class Panels
     {

@@ -1,14 +1,6 @@
-using System;
 using System.Drawing;
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
 using App.Caching;
-using Canopy;
-using Rhino;
 using Rhino.DocObjects;
-using Rhino.Geometry;
-using Xunit;
 using CanvasContext = Canopy.CanopyModel;
 
 namespace Calleria.Tests
@@ -134,19 +126,38 @@ namespace Calleria.Tests
             store.BakeCanopyCanvasSpineDiagnostics();                   // a second bake replaces the first
             Assert.Equal(5, OnLayer(host.Doc, "Canopy canvas debug").Length);
 
-            var output = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(output);
-            try
+            var said = Host.Said(() =>
             {
                 store.BakeCanopyCanvasFlattenedCheck();                 // the context read from the document has no markers
                 store.CanopyCanvas.ExportCurves(Context());             // the unrolled wing's context: the curve cut on the 3D patch, unrolled
-            }
-            finally { Console.SetOut(stdout); }
-            Assert.Contains("No markers to flatten.", output.ToString());
+            });
+            Assert.Contains("No markers to flatten.", said);
             var check = OnLayer(host.Doc, "Canopy canvas debug").Select(o => (Curve)o.Geometry).Skip(5).Single();
             Near(At(context.EdgeA(), context.EdgeC(), 0.2, 0.25), check.PointAtStart, 5); // the flattened cut lies where the curve was drawn
             Near(At(context.EdgeA(), context.EdgeC(), 0.7, 0.75), check.PointAtEnd, 5);
+        }
+
+        // A canvas curve's colour profile is kept in the document strings: its version tag, separators, flags and
+        // round-trip number format must read back what they wrote.
+        [Fact]
+        public void ColorProfileReadsBackWhatItWrites()
+        {
+            var profile = new ColorProfile { Mode = CanopyAnchor.TopFace, IsMirrored = true, IsReversed = true, Argb = -65536 };
+            profile.Segments(5);
+            profile.Points.Add(new ColorProfile.CurvePoint(0.1, 1.0 / 3.0, true));
+            profile.Points.Add(new ColorProfile.CurvePoint(0.9, -2.5e-7));
+
+            var read = ColorProfile.Parse(profile.Serialize(), out bool legacy);
+
+            Assert.False(legacy);
+            Assert.Equal(CanopyAnchor.TopFace, read.Mode);
+            Assert.True(read.IsMirrored && read.IsReversed);
+            Assert.Equal(5, read.Segments());
+            Assert.Equal(-65536, read.Argb);
+            Assert.Equal(1.0 / 3.0, read.Points[0].Y);
+            Assert.True(read.Points[0].Smooth);
+            Assert.Equal(-2.5e-7, read.Points[1].Y);
+            Assert.False(read.Points[1].Smooth);
         }
     }
 }

@@ -1,32 +1,15 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using App.Resources;
-using Canopy;
-using Rhino.Geometry;
-using Xunit;
-
 namespace Calleria.Tests
 {
     // Jobs 4-6 (issue 11): compute the wing, preview it, bake it. Pressing Compute meets the licence check; the rest starts behind it
     // (Wing.Compute: Generate's steps with the stand-in's lofts in place of the native one). The wing is computed once for the class.
-    public class ComputeTests : IClassFixture<ComputeTests.Computed>
+    public class ComputeTests : IClassFixture<Wing.Computed>
     {
-        public sealed class Computed : IDisposable
-        {
-            public readonly Host Host = new Host();
-            public readonly ChannelData P;
-            public readonly CanopyModel2 Model;
-            public Computed() { P = Wing.Parameters(Host); Model = Wing.Compute(Host, P); }
-            public void Dispose() { Host.PlugIn.Store.globalPreviewConduit.Enabled = false; }
-        }
-
         readonly Host host;
         readonly ChannelData p;
         readonly CanopyModel2 m;
         App.Caching.CanopyModel r => m.Result;
 
-        public ComputeTests(Computed c) { host = c.Host; p = c.P; m = c.Model; }
+        public ComputeTests(Wing.Computed c) { host = c.Host; p = c.P; m = c.Model; }
 
         [Fact]
         public void ComputeButtonMeetsTheLicenceCheck()

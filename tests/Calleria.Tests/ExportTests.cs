@@ -1,15 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
-using App.Resources;
-using Canopy;
-using Rhino;
-using Rhino.Geometry;
-using Xunit;
-using Excel = Microsoft.Office.Interop.Excel;
-
 namespace Calleria.Tests
 {
     // Jobs 18-20: export the wing shape as JSON (read back by WingLoader as a template), regenerate the workbook from the
@@ -30,15 +18,14 @@ namespace Calleria.Tests
                 Assert.False(File.Exists(json));
 
                 host.ViewModel.InitializeExcelCommand.Execute(null);
-                var assigned = new Dictionary<string, string> { ["LeadingEdge"] = "LeadingEdge", ["TrailingEdge"] = "TrailingEdge",
-                    ["MiddleProfile"] = "MiddleProfile", ["StroutTop"] = "StrutTop", ["StroutBottomCurve"] = "StrutBottom" };
-                foreach (var a in assigned) { host.Select(a.Value); host.ViewModel.SelectCommand.Execute(a.Key); }
+                var assigned = Wing.Inputs.Take(5).ToList();   // edges, middle profile, strut top and bottom
+                foreach (var a in assigned) { host.Select(a[1]); host.ViewModel.SelectCommand.Execute(a[0]); }
                 Assert.Equal(StringTable2.GetString508(), Host.Answer(DialogResult.OK, () => host.ViewModel.ExportCommand.Execute(null)));
 
                 var wing = WingLoader.ReadWingFile(json);
                 Assert.Equal("SampleWing", wing.GetName());
                 var read = new[] { wing.GetOuterPoints(), wing.GetInnerPoints(), wing.GetLeftPoints(), wing.GetRightPoints(), wing.GetTopPoints() };
-                foreach (var (points, name) in read.Zip(assigned.Values, (p, n) => (p, n)))
+                foreach (var (points, name) in read.Zip(assigned, (p, a) => (p, a[1])))
                 {
                     var curve = (Curve)host.Doc.Objects.First(o => o.Name == name).Geometry;
                     Assert.True(points.Length > 2 && points[0].DistanceTo(curve.PointAtStart) < 1e-9 && points.Last().DistanceTo(curve.PointAtEnd) < 1e-9, name);
@@ -75,11 +62,8 @@ namespace Calleria.Tests
                 Assert.Equal(StringTable2.GetString20(), host.Doc.Strings.GetValue(StringTable2.GetString128()));
 
                 // The template's six rib positions 16..92 resampled to four bays, in the saved file and in what the computation reads.
-                var book = new Excel.Application().Workbooks.Open(Path.ChangeExtension(host.Doc.Path, ".xlsx"));
-                var sheet = ((Excel._Worksheet)book.Sheets[1]).Range;
-                Assert.Equal(new object[] { 16.0, 42.7, 69.3, 92.0 }, Enumerable.Range(5, 4).Select(r => sheet["B" + r].Value2));
-                Assert.Equal((3200.0, 1700.0), ((double)sheet["L3"].Value2, (double)sheet["L4"].Value2));
-                book.Close(false);
+                var saved = Host.Cells(Path.ChangeExtension(host.Doc.Path, ".xlsx"), "B5", "B6", "B7", "B8", "L3", "L4");
+                Assert.Equal(new object[] { 16.0, 42.7, 69.3, 92.0, 3200.0, 1700.0 }, saved);
                 Assert.Equal(new[] { 16.0, 42.7, 69.3, 92.0 }, store.GetFreshWingData().Heights);
 
                 store.excelMan.xlApp.Visible = false;
@@ -107,17 +91,15 @@ namespace Calleria.Tests
                 {
                     foreach (var text in new[] { "Next >", "Next >", "Next >", "Finish" })
                     {
-                        pages.Add(All(form).OfType<Label>().First().Text);
-                        All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
+                        pages.Add(Host.All(form).OfType<Label>().First().Text);
+                        Host.All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
                     }
                 }, () => host.ViewModel.SaveAsWizardCommand.Execute(null));
                 Assert.Equal(new[] { "Save As (1/4)", "Save As (2/4)", "Save As (3/4)", "Save As (4/4)" }, pages);
                 Assert.Equal(path, RhinoDoc.ActiveDoc.Path);
 
-                var book = new Excel.Application().Workbooks.Open(Path.ChangeExtension(path, ".xlsx"));
-                var sheet = ((Excel._Worksheet)book.Sheets[1]).Range;
-                double span = (double)sheet["L3"].Value2, chord = (double)sheet["L4"].Value2;
-                book.Close(false);
+                var size = Host.Cells(Path.ChangeExtension(path, ".xlsx"), "L3", "L4");
+                double span = (double)size[0], chord = (double)size[1];
                 Assert.Equal(5.44, span * chord / 1e6, 2);   // the template's size, the gap clamped to its range 2.00..2.82
                 Assert.Equal(2.0, span / chord, 2);
 
@@ -151,7 +133,5 @@ namespace Calleria.Tests
             Assert.Empty(Directory.GetFiles(host.Folder, "*.xlsx"));
             Assert.Equal(objects, host.Doc.Objects.Select(o => o.Id));
         }
-
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));
     }
 }

@@ -1,10 +1,15 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
+global using System;
+global using System.Collections.Generic;
+global using System.IO;
+global using System.Linq;
+global using System.Windows.Forms;
+global using App.Resources;
+global using Canopy;
+global using Rhino;
+global using Rhino.Geometry;
+global using Xunit;
+global using Excel = Microsoft.Office.Interop.Excel;
 using Calleria.UI.ViewModels;
-using Canopy;
-using Rhino;
 
 // RhinoDoc.ActiveDoc and the plug-in are process-wide, as in Rhino: tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -62,7 +67,7 @@ namespace Calleria.Tests
         // Runs the action and hands each modal dialog it opens, once, to answer, which closes it as the user would (sets values, presses a button).
         public static void Answer(Action<Form> answer, Action action)
         {
-            var answered = new System.Collections.Generic.HashSet<Form>();
+            var answered = new HashSet<Form>();
             using (var timer = new Timer { Interval = 50 })
             {
                 timer.Tick += (s, e) =>
@@ -74,6 +79,29 @@ namespace Calleria.Tests
                 action();
             }
         }
+
+        // The first sheet of the workbook the store works on.
+        public Excel.Range Sheet => ((Excel._Worksheet)PlugIn.Store.excelMan.xlWorkbook.Sheets[1]).Range;
+
+        // The values of these cells in a saved workbook, as Excel opens it.
+        public static object[] Cells(string book, params string[] addresses)
+        {
+            var wb = new Excel.Application().Workbooks.Open(book);
+            try { return addresses.Select(a => ((Excel._Worksheet)wb.Sheets[1]).Range[a].Value2).ToArray(); } finally { wb.Close(false); }
+        }
+
+        // What the action prints on the command line (RhinoApp.WriteLine).
+        public static string Said(Action action)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try { action(); } finally { Console.SetOut(console); }
+            return output.ToString();
+        }
+
+        // A dialog's controls, nested ones too.
+        public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         static string FindRoot()
         {

@@ -1,9 +1,6 @@
-using Canopy;
-using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
 using Rhino.UI;
-using Xunit;
 
 namespace Calleria.Tests
 {

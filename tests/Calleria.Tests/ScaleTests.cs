@@ -1,55 +1,21 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
 using App.Caching;
-using App.Resources;
 using App.Surfaces;
 using Calleria.Localization;
 using Calleria.Scaling;
 using Calleria.UI.Stores;
-using Canopy;
-using Rhino.Geometry;
-using Xunit;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Calleria.Tests
 {
     // Jobs 16 and 17: scale the wing (the view model of the WPF ScalingWindow, and WingScaler) and resize it to a target area and
     // aspect ratio (ScaleWingCommand with the Eto TuningDialog), on the sample wing.
-    public class ScaleTests : IDisposable
+    // The wing tests share one computed wing (Wing.Compute, behind the licence check, with the workbook attached); what they
+    // change in the document and the workbook they undo, or it does not matter to the others (Match frame's wing shape).
+    public class ScaleTests : IClassFixture<Wing.Computed>
     {
-        readonly Host host = new Host();
-        readonly StringWriter output = new StringWriter();    // the command history (RhinoApp.WriteLine)
-        readonly TextWriter console = Console.Out;
+        readonly Host host;
+        readonly CanopyModel2 wing;
         ParameterStore Store => host.PlugIn.Store;
-        public ScaleTests() => Console.SetOut(output);
-        public void Dispose() { Console.SetOut(console); Store.OnDocumentClose(null, null); }
-
-        // The sample wing computed behind the licence check: workbook attached, curves assigned, ComputeWing's CanopyModel2, and of its
-        // result what the commands read: the ribs (WingBuilder built up to the native loft, which refuses here), the trailing edge, the
-        // centre profile moved into the plane x = 0, the rib paths as spans; ReprojectToPlane keeps the leading-edge points (span, area).
-        CanopyModel2 Wing()
-        {
-            host.ViewModel.InitializeExcelCommand.Execute(null);
-            foreach (var name in new[] { "LeadingEdge", "TrailingEdge", "MiddleProfile" }) { host.Select(name); host.ViewModel.SelectCommand.Execute(name); }
-            var c = Store.selectedCurves;
-            c.ResolveSplitFlapAssignments();
-            var wing = new CanopyModel2(Store.GetFreshWingData(), Store.globalPreviewConduit)
-            { BaseGeometry = c, LeadingCurve = c.LEadingCurve, ReferenceCurve = c.TEdgeCurve, ProfileCurve = c.TopEdge };
-            var ribs = new WingBuilder(Store.GetFreshWingData(), c.LEadingCurve);
-            Assert.Throws<TypeInitializationException>(() => ribs.BuildWing());
-            var profile = c.TopEdge.DuplicateCurve();
-            var toCentre = Transform.Identity;    // side view (x, y) -> (0, x - x0, y)
-            toCentre.M00 = 0; toCentre.M10 = 1; toCentre.M11 = 0; toCentre.M13 = -profile.PointAtStart.X; toCentre.M21 = 1; toCentre.M22 = 0;
-            profile.Transform(toCentre);
-            var r = wing.Result;
-            r.FrontSource = ribs; r.RightEdge2 = c.TEdgeCurve; r.ProfileCurve = profile; r.Anchors = ribs.SegmentPoints;
-            r.Spans = ribs.Ribs.Select(x => x.Path).ToList(); r.MainRig2 = new LayoutBuilder();
-            r.ReprojectToPlane();
-            return Store.wingCalculator = wing;
-        }
+        public ScaleTests(Wing.Computed c) { host = c.Host; wing = c.Model; }
 
         // Resize: the dialog offers the wing's area (m²) and aspect ratio; OK with new ones scales the leading and trailing edge (same objects)
         // about the leading edge's centre end, span by sqrt(area*AR) and chord by sqrt(area/AR), in one undo record, writes span and chord
@@ -57,14 +23,14 @@ namespace Calleria.Tests
         [Fact]
         public void ResizeScalesTheCurvesUndoablyAndWritesSpanAndChord()
         {
-            var r = Wing().Result;
+            var r = wing.Result;
             double area = r.Span(), ar = r.Height() * r.Height() / area, l3 = Cell("L3"), l4 = Cell("L4");
             var objects = new[] { "LeadingEdge", "TrailingEdge" }.Select(n => host.Doc.Objects.Single(x => x.Name == n).Id).ToList();
             var before = objects.Select(Points).ToList();
             decimal[] offered = null;
             Assert.Throws<TypeInitializationException>(() => Host.Answer(dialog =>
             {
-                var steppers = All(dialog).OfType<NumericUpDown>().ToList();
+                var steppers = Host.All(dialog).OfType<NumericUpDown>().ToList();
                 offered = steppers.Select(s => s.Value).ToArray();
                 steppers[0].Value = 6m; steppers[1].Value = 3m;
                 Press(dialog, StringTable2.GetString4());
@@ -86,7 +52,7 @@ namespace Calleria.Tests
         [Fact]
         public void ResizeWritesTheStationAnglesUndoably()
         {
-            var r = Wing().Result;
+            var r = wing.Result;
             var cs = new StationAngles(r.GridLineHost, r.coordinateSystems, r.SpanwiseCoordinateValues).ComputeAngles();
             var rows = Enumerable.Range(3, 16).Select(row => "E" + row).ToList();
             var before = rows.Select(Cell).ToList();
@@ -94,7 +60,7 @@ namespace Calleria.Tests
             Host.Answer(dialog =>
             {
                 Press(dialog, StringTable2.GetString10());
-                status = All(dialog).OfType<Label>().Last().Text;
+                status = Host.All(dialog).OfType<Label>().Last().Text;
                 Press(dialog, StringTable2.GetString5());
             }, () => host.ViewModel.ScaleWingCommand.Execute(null));
 
@@ -105,32 +71,12 @@ namespace Calleria.Tests
             Assert.Equal(before, rows.Select(Cell));
         }
 
-        // Without a workbook, then without a computed wing, both commands and the scaling window's commands say so and change nothing.
-        [Fact]
-        public void CommandsReportTheMissingWorkbookAndWing()
-        {
-            Assert.Equal("Calleria hasn't been initialized. Please use the Initialize button first.", MessageBox(host.ViewModel.ScaleCommand));
-            host.ViewModel.ScaleWingCommand.Execute(null);
-            Assert.Contains(UiStrings.ExcelNotInitialized, output.ToString());
-            host.ViewModel.InitializeExcelCommand.Execute(null);
-            int count = host.Doc.Objects.Count;
-            Assert.Equal("Please compute the wing first (click Update).", MessageBox(host.ViewModel.ScaleCommand));
-            host.ViewModel.ScaleWingCommand.Execute(null);
-            var scaling = new ScalingViewModel(Store);
-            foreach (var command in new[] { scaling.PreviewCommand, scaling.ApplyCommand, scaling.MatchFrameCommand }) command.Execute(null);
-            var said = output.ToString();
-            foreach (var text in new[] { UiStrings.NoWingData, "Preview: No computed wing available.", "Scaling: No computed wing available.", "Wing calculator not available." })
-                Assert.Contains(text, said);
-            Assert.Equal(count, host.Doc.Objects.Count);
-        }
-
         // The scaling window's view model: filled from the workbook's wing shape (L5:L8); Match frame measures the wing's curves and writes
         // the wing shape (L3:L8) and takes it; Reset goes back to scale 1 and the workbook's values; Preview and Apply compute the scaled
         // wing, which meets the licence check at its loft: reported, nothing baked.
         [Fact]
         public void ScalingViewModelMatchesTheFrameResetsAndReportsTheLicenceCheck()
         {
-            var wing = Wing();
             var scaling = new ScalingViewModel(Store);
             Func<double[]> shape = () => new[] { scaling.WingtipPositionPct, scaling.WingtipLengthPct, scaling.WingtipAngle, scaling.CenterSweepAngle };
             Assert.Equal(new[] { "L5", "L6", "L7", "L8" }.Select(Cell), shape());
@@ -145,14 +91,13 @@ namespace Calleria.Tests
             scaling.ResetCommand.Execute(null);
             Assert.Equal(new[] { 1.0, 1.0 }, new[] { scaling.SpanScale, scaling.ChordScale });
             Assert.Equal(matched, shape());
-            scaling.PreviewCommand.Execute(null);
-            scaling.ApplyCommand.Execute(null);
-            foreach (var said in new[] { "Preview error: ", "Scaling error: " })
-                Assert.Contains(said + "The type initializer for 'nativeUnrolligClassses.UnsafeNativeMethods'", output.ToString());
+            var said = Host.Said(() => { scaling.PreviewCommand.Execute(null); scaling.ApplyCommand.Execute(null); });
+            foreach (var error in new[] { "Preview error: ", "Scaling error: " })
+                Assert.Contains(error + "The type initializer for 'nativeUnrolligClassses.UnsafeNativeMethods'", said);
             Assert.DoesNotContain(host.Doc.Objects, x => host.Doc.Layers[x.Attributes.LayerIndex].Name == "Scaled Wing");
         }
 
-        double Cell(string address) => Convert.ToDouble(((Excel._Worksheet)Store.excelMan.xlWorkbook.Sheets[1]).Range[address].Value2);
+        double Cell(string address) => Convert.ToDouble(host.Sheet[address].Value2);
         List<Point3d> Points(Guid id)
         {
             var c = (Curve)host.Doc.Objects.FindId(id).Geometry;
@@ -160,10 +105,9 @@ namespace Calleria.Tests
         }
         // A curve's ends, the one at the centre (greater x) first.
         static Point3d[] Ends(Curve c) => new[] { c.PointAtStart, c.PointAtEnd }.OrderByDescending(p => p.X).ToArray();
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-        static void Press(Form dialog, string text) => All(dialog).OfType<Button>().Single(b => b.Text == text).PerformClick();
+                static void Press(Form dialog, string text) => Host.All(dialog).OfType<Button>().Single(b => b.Text == text).PerformClick();
         // Presses the command and closes the message box it shows; returns its text.
-        static string MessageBox(System.Windows.Input.ICommand command)
+        internal static string MessageBox(System.Windows.Input.ICommand command)
         {
             string text = null;
             Host.Answer(box => { text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box); box.Close(); },
@@ -173,5 +117,33 @@ namespace Calleria.Tests
         class PointComparer : IEqualityComparer<Point3d> { public bool Equals(Point3d a, Point3d b) => a.DistanceTo(b) < 1e-6; public int GetHashCode(Point3d p) => 0; }
         class ListComparer : IEqualityComparer<List<Point3d>> { public bool Equals(List<Point3d> a, List<Point3d> b) => a.SequenceEqual(b, new PointComparer()); public int GetHashCode(List<Point3d> p) => 0; }
         class DoubleComparer : IEqualityComparer<double> { public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-6; public int GetHashCode(double d) => 0; }
+    }
+
+    public class ScaleCommandTests
+    {
+        // Without a workbook, then without a computed wing, both commands and the scaling window's commands say so and change nothing.
+        [Fact]
+        public void CommandsReportTheMissingWorkbookAndWing()
+        {
+            var host = new Host();
+            try
+            {
+                Assert.Equal("Calleria hasn't been initialized. Please use the Initialize button first.", ScaleTests.MessageBox(host.ViewModel.ScaleCommand));
+                Assert.Contains(UiStrings.ExcelNotInitialized, Host.Said(() => host.ViewModel.ScaleWingCommand.Execute(null)));
+                host.ViewModel.InitializeExcelCommand.Execute(null);
+                int count = host.Doc.Objects.Count;
+                Assert.Equal("Please compute the wing first (click Update).", ScaleTests.MessageBox(host.ViewModel.ScaleCommand));
+                var said = Host.Said(() =>
+                {
+                    host.ViewModel.ScaleWingCommand.Execute(null);
+                    var scaling = new ScalingViewModel(host.PlugIn.Store);
+                    foreach (var command in new[] { scaling.PreviewCommand, scaling.ApplyCommand, scaling.MatchFrameCommand }) command.Execute(null);
+                });
+                foreach (var text in new[] { UiStrings.NoWingData, "Preview: No computed wing available.", "Scaling: No computed wing available.", "Wing calculator not available." })
+                    Assert.Contains(text, said);
+                Assert.Equal(count, host.Doc.Objects.Count);
+            }
+            finally { host.PlugIn.Store.OnDocumentClose(null, null); }
+        }
     }
 }

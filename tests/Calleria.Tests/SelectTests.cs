@@ -1,13 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Forms;
 using App.Caching;
-using App.Resources;
-using Rhino;
 using Rhino.DocObjects;
-using Rhino.Geometry;
-using Xunit;
 
 namespace Calleria.Tests
 {

@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
-using System.Windows.Forms;
-using App.Resources;
 using App.Surfaces;
 using Calleria.UI.Stores;
-using Canopy;
-using Rhino;
-using Rhino.Geometry;
-using Xunit;
 
 namespace Calleria.Tests
 {

@@ -1,16 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using App.Caching;
-using App.Resources;
 using App.Surfaces;
 using Calleria.UI.Stores;
-using Canopy;
-using Rhino;
-using Rhino.Geometry;
-using Xunit;
 
 namespace Calleria.Tests
 {
@@ -42,6 +33,17 @@ namespace Calleria.Tests
             string book = Path.Combine(host.Folder, "Parameters.xlsx");
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(ParameterStore).Assembly.Location), "test.xlsx"), book, true);
             return host.PlugIn.Store.excelMan.readFile(book, new Microsoft.Office.Interop.Excel.Application());
+        }
+
+        // One computed wing for a test class (an xunit class fixture): the sample document, its workbook attached as the panel
+        // does it (InitializeExcel), the wing computed once from the sample curves and the template's parameters.
+        public class Computed : IDisposable
+        {
+            public readonly Host Host = new Host();
+            public readonly ChannelData P;
+            public readonly CanopyModel2 Model;
+            public Computed() { Host.ViewModel.InitializeExcelCommand.Execute(null); P = Parameters(Host); Model = Compute(Host, P); }
+            public void Dispose() { Host.PlugIn.Store.globalPreviewConduit.Enabled = false; Host.PlugIn.Store.OnDocumentClose(null, null); }
         }
 
         public static CanopyModel2 Compute(Host host, ChannelData p = null)

@@ -1,9 +1,4 @@
-using System;
-using System.IO;
 using Calleria.UI.Stores;
-using Rhino;
-using Xunit;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Calleria.Tests
 {
@@ -26,13 +21,11 @@ namespace Calleria.Tests
                 var data = store.GetFreshWingData();
                 Assert.Equal((3200.0, 1700.0, 10.0), (data.Left(), data.Right(), data.Radius()));   // span L3, chord L4, centre sweep L8
 
-                Sheet(store)["L3"].Value2 = 3500;   // the user types a new span into the sheet
+                host.Sheet["L3"].Value2 = 3500;   // the user types a new span into the sheet
                 Assert.Equal(3500, store.GetFreshWingData().Left());
 
                 host.Doc.Write();                   // Save: the workbook is saved with the document
-                var disk = new Excel.Application().Workbooks.Open(book);
-                Assert.Equal(3500.0, ((Excel._Worksheet)disk.Sheets[1]).Range["L3"].Value2);
-                disk.Close(false);
+                Assert.Equal(3500.0, Host.Cells(book, "L3")[0]);
 
                 RhinoDoc.Open(host.Doc.Path);       // closes the document (and its workbook) and opens it again
                 Assert.False(store.ExcelInitialized);
@@ -51,7 +44,7 @@ namespace Calleria.Tests
             WithDocumentEvents(host, store =>
             {
                 host.ViewModel.InitializeExcelCommand.Execute(null);
-                Sheet(store)["L4"].Value2 = 1800;   // chord
+                host.Sheet["L4"].Value2 = 1800;   // chord
                 host.Doc.Write(Path.Combine(host.Folder, "Wing2.3dm"));
                 Assert.True(File.Exists(copy));
                 Assert.Null(store.excelMan.xlWorkbook);
@@ -59,10 +52,10 @@ namespace Calleria.Tests
                 Assert.Equal(copy, store.excelMan.xlWorkbook.FullName);
                 Assert.Equal(1800, store.GetFreshWingData().Right());
 
-                Sheet(store)["L4"].Value2 = 1900;   // later edits go to the new workbook only
+                host.Sheet["L4"].Value2 = 1900;   // later edits go to the new workbook only
                 host.Doc.Write();
-                Assert.Equal(1900, Chord(copy));
-                Assert.Equal(1800, Chord(old));
+                Assert.Equal(new object[] { 1900.0 }, Host.Cells(copy, "L4"));
+                Assert.Equal(new object[] { 1800.0 }, Host.Cells(old, "L4"));
             });
         }
 
@@ -75,7 +68,7 @@ namespace Calleria.Tests
             WithDocumentEvents(host, store =>
             {
                 host.ViewModel.InitializeExcelCommand.Execute(null);
-                Sheet(store)["B7"].Value2 = "";     // rib 3 (48 %, diameter 165, sow-to angle 75)
+                host.Sheet["B7"].Value2 = "";     // rib 3 (48 %, diameter 165, sow-to angle 75)
                 var data = store.GetFreshWingData();
                 Assert.Equal(new double[] { 16, 32, 64, 80, 92 }, data.Heights);
                 Assert.Equal(new double[] { 200, 190, 180, 150, 130, 110, 90 }, data.Widths);   // middle D3, ribs, end D4
@@ -105,22 +98,14 @@ namespace Calleria.Tests
                 Assert.Equal("Continuous", host.Doc.Strings.GetValue("LEMode"));
                 Assert.True(data.IsLocked());
                 Assert.Equal(-1, data.Count());
-                Assert.Equal("Hybrid LE: smooth segment count", Sheet(store)["A49"].Value2);
+                Assert.Equal("Hybrid LE: smooth segment count", host.Sheet["A49"].Value2);
             });
         }
-
-        static Excel.Range Sheet(ParameterStore store) => ((Excel._Worksheet)store.excelMan.xlApp.ActiveWorkbook.Sheets[1]).Range;
 
         // Rhino sits idle (its timers run) until done, for at most 20 s.
         static void IdleUntil(Func<bool> done)
         {
             for (int i = 0; i < 100 && !done(); i++) RhinoApp.RunIdle(200);
-        }
-
-        static double Chord(string book)
-        {
-            var wb = new Excel.Application().Workbooks.Open(book);
-            try { return (double)((Excel._Worksheet)wb.Sheets[1]).Range["L4"].Value2; } finally { wb.Close(false); }
         }
 
         // Rhino's document events reach the store as the panel attaches them (CalleriaPanel.cs); afterwards they are detached and

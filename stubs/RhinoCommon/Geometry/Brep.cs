@@ -8,9 +8,9 @@ using Rhino.Geometry.Collections;
 namespace Rhino.Geometry
 {
     public enum EdgeAdjacency { None, Naked, Interior, NonManifold }
-    public enum BrepLoopType { Unknown, Outer, Inner, Slit, CurveOnSurface, PointOnSurface }
-    public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
-    public enum ComponentIndexType { InvalidType = 0, BrepVertex = 1, BrepEdge = 2, BrepFace = 3, BrepTrim = 4, BrepLoop = 5 }
+    public enum BrepLoopType { Unknown, Outer, Inner }
+    public enum BrepSolidOrientation { None = 0 }
+    public enum ComponentIndexType { InvalidType = 0, BrepFace = 3 }
     public struct ComponentIndex
     {
         public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
@@ -18,8 +18,8 @@ namespace Rhino.Geometry
         public int Index { get; }
         public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
     }
-    public enum BlendType { Fillet, Chamfer, Blend }
-    public enum RailType { DistanceFromEdge, RollingBall, DistanceBetweenRails }
+    public enum BlendType { Fillet }
+    public enum RailType { DistanceFromEdge, RollingBall }
 
     public class Brep : GeometryBase
     {
@@ -38,7 +38,6 @@ namespace Rhino.Geometry
         public BrepEdgeList Edges { get { Build(); return new BrepEdgeList(edges); } }
         public BrepVertexList Vertices { get { Build(); return new BrepVertexList(vertices); } }
         public BrepLoopList Loops { get { Build(); return new BrepLoopList(loops); } }
-        public BrepTrimList Trims { get { Build(); return new BrepTrimList(loops.SelectMany(l => l.trims).ToList()); } }
 
         // edges: the faces' boundary curves, merged where two faces share one (within the join tolerance)
         void Build()
@@ -71,18 +70,7 @@ namespace Rhino.Geometry
         }
 
         public bool IsSolid => faces.Count > 0 && Edges.All(e => e.Valence == EdgeAdjacency.Interior);
-        public bool IsSurface => faces.Count == 1;
-        public bool IsManifold => Edges.All(e => e.Valence != EdgeAdjacency.NonManifold);
         public override bool IsValid => faces.Count > 0;
-        public BrepSolidOrientation SolidOrientation
-        {
-            get
-            {
-                if (!IsSolid) return BrepSolidOrientation.None;
-                double v = SignedVolume();
-                return v > 0 ? BrepSolidOrientation.Outward : v < 0 ? BrepSolidOrientation.Inward : BrepSolidOrientation.Unknown;
-            }
-        }
 
         // triangulation of every face, used for area, volume, meshing and intersections
         internal List<Point3d[]> Triangles(int density = 0)
@@ -91,11 +79,7 @@ namespace Rhino.Geometry
             foreach (var f in faces) r.AddRange(f.Triangles(density));
             return r;
         }
-        internal double SignedVolume() => Triangles().Sum(t => (t[0].X * (t[1].Y * t[2].Z - t[2].Y * t[1].Z) - t[0].Y * (t[1].X * t[2].Z - t[2].X * t[1].Z) + t[0].Z * (t[1].X * t[2].Y - t[2].X * t[1].Y)) / 6.0);
         public double GetArea() => Triangles().Sum(t => BrepMath.Area(t));
-        public double GetArea(double relativeTolerance, double absoluteTolerance) => GetArea();
-        public double GetVolume() => Math.Abs(SignedVolume());
-        public double GetVolume(double relativeTolerance, double absoluteTolerance) => GetVolume();
 
         // ray parity against the triangulation
         public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn)
@@ -108,8 +92,6 @@ namespace Rhino.Geometry
             return hits % 2 == 1;
         }
 
-        public Curve[] DuplicateEdgeCurves() => Edges.Select(e => e.DuplicateCurve()).ToArray();
-        public Curve[] DuplicateEdgeCurves(bool nakedOnly) => Edges.Where(e => !nakedOnly || e.Valence == EdgeAdjacency.Naked).Select(e => e.DuplicateCurve()).ToArray();
         public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => Edges.Where(e => e.Valence == EdgeAdjacency.Naked).Select(e => e.DuplicateCurve()).ToArray();
 
         public Brep DuplicateBrep() => (Brep)Duplicate();
@@ -155,7 +137,6 @@ namespace Rhino.Geometry
         public bool CullUnusedFaces() => true;      // faces here are never left unused
         public bool CullUnusedSurfaces() => true;
         public bool CullUnusedEdges() => true;
-        public bool CullUnusedVertices() => true;
 
         // faces of a closed brep turned outward: a ray from a face along its normal must leave through an even number of triangles
         internal void OrientOutward()
@@ -172,22 +153,9 @@ namespace Rhino.Geometry
 
         public void Flip() { foreach (var f in faces) f.reversed = !f.reversed; }
         public void Append(Brep other) { if (other == null) return; foreach (var f in other.faces) faces.Add(f.Copy(this)); Touch(); }
-        public bool Join(Brep otherBrep, double tolerance, bool compact) { Append(otherBrep); JoinNakedEdges(tolerance); return true; }
         public int JoinNakedEdges(double tolerance) { joinTolerance = Math.Max(joinTolerance, tolerance); Touch(); OrientOutward(); return Edges.Count(e => e.Valence == EdgeAdjacency.Interior); }
         public bool Repair(double tolerance) => true; // the stand-in's breps carry no tolerance defects to repair
         public void Compact() { }
-        public void Standardize() { }
-        public bool MergeCoplanarFaces(double tolerance) => false;
-        public Brep CapPlanarHoles(double tolerance)
-        {
-            var naked = Curve.JoinCurves(DuplicateNakedEdgeCurves(true, true), tolerance);
-            var caps = CreatePlanarBreps(naked, tolerance);
-            if (caps == null || caps.Length == 0) return null;
-            var b = DuplicateBrep();
-            foreach (var c in caps) b.Append(c);
-            b.JoinNakedEdges(tolerance);
-            return b;
-        }
 
         // splitting: the triangles are cut where they cross each cutter and regrouped into the pieces the cuts separate; each piece is a face of triangles
         // bounded by its outline (the kernel splits the surfaces exactly; here the cut line runs across triangles of 1/48 of the face)
@@ -294,8 +262,6 @@ namespace Rhino.Geometry
             var g = new Point3d[2, 2] { { a, d }, { b, c } };
             return new Brep().WithFace(NurbsSurface.FromGrid(g, 1, 1));
         }
-        public static Brep CreateFromCornerPoints(Point3d a, Point3d b, Point3d c, double tolerance)
-            => new Brep().WithFace(new PlaneSurface(new Plane(a, b, c), new Interval(0, 1), new Interval(0, 1)), new List<List<Curve>> { BrepMath.Loop(new[] { a, b, c, a }) });
 
         public static Brep CreateFromCylinder(Cylinder cylinder, bool capBottom, bool capTop)
         {
@@ -373,7 +339,6 @@ namespace Rhino.Geometry
         }
 
         // sweep along one rail: with one shape, the shape is carried along the rail by rotation-minimizing frames; with several, the shapes (already placed along the rail) are lofted
-        public static Brep[] CreateFromSweep(Curve rail, Curve shape, bool closed, double tolerance) => CreateFromSweep(rail, new[] { shape }, closed, tolerance);
         public static Brep[] CreateFromSweep(Curve rail, IEnumerable<Curve> shapes, bool closed, double tolerance)
         {
             var sh = shapes?.Where(c => c != null).ToList();
@@ -420,8 +385,6 @@ namespace Rhino.Geometry
             return Loft(new[] { a, b }, LoftType.Straight, false, 0);
         }
         public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
-        public static Brep[] CreateBooleanIntersection(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => new Brep[0];
-        public static Brep[] CreateBooleanIntersection(Brep firstBrep, Brep secondBrep, double tolerance) => new Brep[0];
 
         // join: breps that share an edge (within tolerance) are merged into one
         public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
@@ -452,16 +415,12 @@ namespace Rhino.Geometry
         internal BrepFace(Brep b, Surface s, List<List<Curve>> loops) { brep = b; srf = s; trims = loops; }
         internal BrepFace Copy(Brep owner) => new BrepFace(owner, (Surface)srf.Duplicate(), trims?.Select(l => l.Select(c => c.DuplicateCurve()).ToList()).ToList()) { reversed = reversed };
 
-        public enum ShrinkDisableSide { ShrinkAllSides = 0, DoNotShrinkSouthSide = 1, DoNotShrinkEastSide = 2, DoNotShrinkNorthSide = 4, DoNotShrinkWestSide = 8 }
-        public Brep Brep => brep;
+        public enum ShrinkDisableSide { ShrinkAllSides = 0 }
         public int FaceIndex => index;
         public bool OrientationIsReversed { get => reversed; set => reversed = value; }
         public bool IsSurface => trims == null;
         public Surface UnderlyingSurface() => srf;
-        public BrepLoop OuterLoop => Loops.FirstOrDefault();
         public BrepLoopList Loops => new BrepLoopList(brep.Loops.Where(l => l.Face == this).ToList());
-        public int[] AdjacentEdges() => brep.Edges.Where(e => e.faceIdx.Contains(index)).Select(e => e.EdgeIndex).ToArray();
-        public int[] AdjacentFaces() => AdjacentEdges().SelectMany(e => brep.Edges[e].faceIdx).Where(i => i != index).Distinct().ToArray();
         public bool ShrinkFace(ShrinkDisableSide disableSide) => true; // the surfaces here are built to their trims already
         public Brep DuplicateFace(bool duplicateMeshes) => new Brep().WithFace((Surface)srf.Duplicate(), trims?.Select(l => l.Select(c => c.DuplicateCurve()).ToList()).ToList());
         // pulled curve: its points moved to their closest points on the face, through which a curve is interpolated (polylines stay polylines)
@@ -481,7 +440,6 @@ namespace Rhino.Geometry
         public override Vector3d NormalAt(double u, double v) => reversed ? -srf.NormalAt(u, v) : srf.NormalAt(u, v);
         public override int Degree(int direction) => srf.Degree(direction);
         public override NurbsSurface ToNurbsSurface() => srf.ToNurbsSurface();
-        public override Surface DuplicateSurface() => (Surface)srf.Duplicate();
         public override Curve IsoCurve(int direction, double constantParameter) => srf.IsoCurve(direction, constantParameter);
         public override bool TryGetPlane(out Plane plane, double tolerance) => srf.TryGetPlane(out plane, tolerance);
         internal void TransformFace(Transform x) { tcache.Clear(); srf.Transform(x); if (trims != null) foreach (var l in trims) foreach (var c in l) c.Transform(x); }
@@ -584,7 +542,6 @@ namespace Rhino.Geometry
         internal Brep brep; internal List<int> faceIdx = new List<int>();
         internal BrepEdge(Brep b, Curve c, int index) : base(c.ToNurbsCurve()) { brep = b; EdgeIndex = index; }
         public int EdgeIndex { get; }
-        public Brep Brep => brep;
         public Curve EdgeCurve => DuplicateCurve();
         public EdgeAdjacency Valence => faceIdx.Count == 1 ? EdgeAdjacency.Naked : faceIdx.Count == 2 ? EdgeAdjacency.Interior : faceIdx.Count == 0 ? EdgeAdjacency.None : EdgeAdjacency.NonManifold;
         public int[] AdjacentFaces() => faceIdx.ToArray();
@@ -619,7 +576,6 @@ namespace Rhino.Geometry
         public int LoopIndex { get; }
         public BrepTrimList Trims => new BrepTrimList(trims);
         public Curve To3dCurve() => Curve.JoinCurves(trims.Select(t => t.Edge.DuplicateCurve())).FirstOrDefault();
-        public Curve To2dCurve() => Curve.JoinCurves(trims.Select(t => t.DuplicateCurve())).FirstOrDefault();
     }
 
     // trim: the edge's curve in the face's parameter space (a polyline through the pulled-back points)
@@ -636,7 +592,6 @@ namespace Rhino.Geometry
     {
         internal static double Area(Point3d[] t) => Vector3d.CrossProduct(t[1] - t[0], t[2] - t[0]).Length / 2;
         internal static Point3d Centroid(Curve c) { var p = SurfaceMath.Sample(c); if (c.IsClosed && p.Count > 1) p.RemoveAt(p.Count - 1); return new Point3d(p.Average(q => q.X), p.Average(q => q.Y), p.Average(q => q.Z)); }
-        internal static List<Curve> Loop(IList<Point3d> pts) => Enumerable.Range(0, pts.Count - 1).Select(i => (Curve)new LineCurve(pts[i], pts[i + 1])).ToList();
         internal static Curve Project(Curve c, Plane p) { var d = c.DuplicateCurve(); d.Transform(Transform.PlanarProjection(p)); return d; }
         internal static List<Curve> Segments(Curve c) { var s = c.DuplicateSegments(); return s != null && s.Length > 0 ? s.ToList() : new List<Curve> { c }; }
         internal static List<Point3d> SampleByLength(Curve c, int n)
@@ -818,8 +773,6 @@ namespace Rhino.Geometry.Collections
         public BrepFace this[int index] => b.faces[index];
         public void RemoveAt(int index) { b.faces.RemoveAt(index); b.Touch(); }
         public bool SplitKinkyFaces(double kinkTolerance, bool compact) => true; // faces built here carry no kinks to split
-        public Brep ExtractFace(int index) { var f = b.faces[index].DuplicateFace(false); RemoveAt(index); return f; }
-        public void Flip(bool onlyReversedFaces) { foreach (var f in b.faces) if (!onlyReversedFaces || f.reversed) f.reversed = !f.reversed; }
         public IEnumerator<BrepFace> GetEnumerator() => b.faces.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -836,7 +789,6 @@ namespace Rhino.Geometry.Collections
     {
         readonly List<BrepVertex> l;
         internal BrepVertexList(List<BrepVertex> l) { this.l = l; }
-        public int Count => l.Count;
         public BrepVertex this[int index] => l[index];
         public IEnumerator<BrepVertex> GetEnumerator() => l.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -845,8 +797,6 @@ namespace Rhino.Geometry.Collections
     {
         readonly List<BrepLoop> l;
         internal BrepLoopList(List<BrepLoop> l) { this.l = l; }
-        public int Count => l.Count;
-        public BrepLoop this[int index] => l[index];
         public IEnumerator<BrepLoop> GetEnumerator() => l.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -854,8 +804,6 @@ namespace Rhino.Geometry.Collections
     {
         readonly List<BrepTrim> l;
         internal BrepTrimList(List<BrepTrim> l) { this.l = l; }
-        public int Count => l.Count;
-        public BrepTrim this[int index] => l[index];
         public IEnumerator<BrepTrim> GetEnumerator() => l.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

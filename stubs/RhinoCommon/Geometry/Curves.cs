@@ -14,20 +14,9 @@ namespace Rhino.Collections
     public class Point3dList : List<Point3d>
     {
         public Point3dList() { }
-        public Point3dList(int capacity) : base(capacity) { }
         public Point3dList(IEnumerable<Point3d> points) : base(points ?? Enumerable.Empty<Point3d>()) { }
         public Point3dList(params Point3d[] points) : base(points ?? new Point3d[0]) { }
-        public Point3d First { get => this[0]; set => this[0] = value; }
-        public Point3d Last { get => this[Count - 1]; set => this[Count - 1] = value; }
         public BoundingBox BoundingBox => new BoundingBox(this);
-        public void Add(double x, double y, double z) => Add(new Point3d(x, y, z));
-        public static int ClosestIndexInList(IList<Point3d> list, Point3d p)
-        {
-            int best = -1; double bd = double.MaxValue;
-            for (int i = 0; i < list.Count; i++) { double d = list[i].DistanceToSquared(p); if (d < bd) { bd = d; best = i; } }
-            return best;
-        }
-        public void Transform(Transform xform) { for (int i = 0; i < Count; i++) this[i] = xform * this[i]; }
     }
 }
 
@@ -36,66 +25,30 @@ namespace Rhino.Geometry
     using Rhino.Collections;
 
     public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
-    public enum CurveKnotStyle { Uniform = 0, Chord = 1, ChordSquareRoot = 2, UniformPeriodic = 3, ChordPeriodic = 4, ChordSquareRootPeriodic = 5 }
-    public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
-    public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
-    public enum BlendContinuity { Position = 0, Tangency = 1, Curvature = 2 }
+    public enum CurveKnotStyle { Uniform = 0, Chord = 1 }
+    public enum CurveOffsetCornerStyle { None = 0 }
+    public enum CurveExtensionStyle { Line = 0, Smooth = 2 }
+    public enum BlendContinuity { Position = 0, Tangency = 1 }
     public enum CurveOrientation { Undefined = 0, Clockwise = -1, CounterClockwise = 1 }
-    public enum Continuity { None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5, C0_locus_continuous = 6, C1_locus_continuous = 7, C2_locus_continuous = 8, G1_locus_continuous = 9, G2_locus_continuous = 10, Cinfinity_continuous = 11, Gsmooth_continuous = 12 }
-    public enum CurveSimplifyOptions { None = 0, SplitAtFullyMultipleKnots = 1, RebuildLines = 2, RebuildArcs = 4, RebuildRationals = 8, AdjustG1 = 16, Merge = 32, All = 63 }
+    public enum Continuity { None = 0, C1_locus_continuous = 7 }
+    public enum CurveSimplifyOptions { None = 0 }
 
     /// <summary>Polyline: an ordered list of vertices.</summary>
     [Serializable]
     public class Polyline : Point3dList
     {
         public Polyline() { }
-        public Polyline(int capacity) : base(capacity) { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public bool IsValid => Count >= 2 && SegmentCount > 0;
-        public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
-        public int SegmentCount => Math.Max(0, Count - 1);
-        public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
-        public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
-        public Point3d PointAt(double t) { if (Count == 0) return Point3d.Unset; int i = (int)Math.Floor(t); i = Math.Max(0, Math.Min(SegmentCount - 1, i)); return Count == 1 ? this[0] : SegmentAt(i).PointAt(t - i); }
-        public Vector3d TangentAt(double t) { int i = Math.Max(0, Math.Min(SegmentCount - 1, (int)Math.Floor(t))); return SegmentAt(i).UnitTangent; }
-        public double ClosestParameter(Point3d p)
-        {
-            double best = double.MaxValue, bt = 0;
-            for (int i = 0; i < SegmentCount; i++) { var s = SegmentAt(i); double t = RhinoMath.Clamp(s.ClosestParameter(p), 0, 1), d = s.PointAt(t).DistanceToSquared(p); if (d < best) { best = d; bt = i + t; } }
-            return bt;
-        }
-        public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
-        public int DeleteShortSegments(double tolerance)
-        {
-            int removed = 0;
-            for (int i = Count - 2; i >= 0 && Count > 2; i--) if (this[i].DistanceTo(this[i + 1]) <= tolerance) { RemoveAt(i == Count - 2 ? i : i + 1); removed++; }
-            return removed;
-        }
-        public Polyline Trim(Interval domain)
-        {
-            var r = new Polyline { PointAt(domain.T0) }; for (int i = (int)Math.Floor(domain.T0) + 1; i < domain.T1; i++) r.Add(this[i]); r.Add(PointAt(domain.T1)); return r;
-        }
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
-        public static Polyline CreateInscribedPolygon(Circle circle, int sideCount)
-        {
-            var p = new Polyline(); for (int i = 0; i <= sideCount; i++) p.Add(circle.PointAt(2 * Math.PI * (i % sideCount) / sideCount)); return p;
-        }
     }
 
     public struct ControlPoint
     {
         public Point3d Location { get; set; }
         public double Weight { get; set; }
-        public ControlPoint(Point3d pt) { Location = pt; Weight = 1; }
         public ControlPoint(Point3d pt, double weight) { Location = pt; Weight = weight; }
-        public ControlPoint(double x, double y, double z) : this(new Point3d(x, y, z)) { }
         public ControlPoint(double x, double y, double z, double w) : this(new Point3d(x, y, z), w) { }
-        public double X => Location.X;
-        public double Y => Location.Y;
-        public double Z => Location.Z;
-        public static ControlPoint Unset => new ControlPoint(Point3d.Unset, RhinoMath.UnsetValue);
     }
 
     /// <summary>Base of all curves. Subclasses give evaluation, spans, trimming, reversal and NURBS form; the rest is computed here.</summary>
@@ -119,8 +72,6 @@ namespace Rhino.Geometry
         public abstract bool Reverse();
         public abstract NurbsCurve ToNurbsCurve();
         public virtual int Degree => 3;
-        public int SpanCount => Breaks().Length - 1;
-        public virtual bool IsPeriodic => false;
 
         public Curve DuplicateCurve() => (Curve)Duplicate();
         public Point3d PointAtStart => PointAt(Domain.T0);
@@ -150,18 +101,6 @@ namespace Rhino.Geometry
             var d = DerivativeAt(t, 2); var d1 = d[1]; double l2 = d1.SquareLength; if (l2 <= 0) return Vector3d.Zero;
             return (d[2] - d1 * (d1 * d[2] / l2)) / l2;
         }
-        public bool FrameAt(double t, out Plane plane)
-        {
-            var x = TangentAt(t); var k = CurvatureAt(t); var y = k - x * (k * x);
-            if (!y.Unitize()) { y.PerpendicularTo(x); y.Unitize(); }
-            plane = new Plane(PointAt(t), x, y); return x.Length > 0;
-        }
-        public bool PerpendicularFrameAt(double t, out Plane plane)
-        {
-            var z = TangentAt(t); var k = CurvatureAt(t); var x = k - z * (k * z);
-            if (!x.Unitize()) { x.PerpendicularTo(z); x.Unitize(); }
-            plane = new Plane(PointAt(t), x, Vector3d.CrossProduct(z, x)); return z.Length > 0;
-        }
         public virtual bool SetStartPoint(Point3d point) => false;
         public virtual bool SetEndPoint(Point3d point) => false;
 
@@ -189,7 +128,6 @@ namespace Rhino.Geometry
             return (br, cum);
         }
         public double GetLength() => LengthBetween(Domain.T0, Domain.T1);
-        public double GetLength(double fractionalTolerance) => GetLength();
         public double GetLength(Interval subdomain) => Math.Abs(LengthBetween(subdomain.Min, subdomain.Max));
         /// <summary>Parameter at arc length s from the start (Newton with bisection in the span that holds it).</summary>
         public bool LengthParameter(double segmentLength, out double t) => LengthParameter(segmentLength, out t, LengthTable());
@@ -210,11 +148,8 @@ namespace Rhino.Geometry
             }
             t = x; return true;
         }
-        public bool LengthParameter(double segmentLength, out double t, double fractionalTolerance) => LengthParameter(segmentLength, out t);
         public bool NormalizedLengthParameter(double s, out double t) { var tb = LengthTable(); bool ok = LengthParameter(RhinoMath.Clamp(s, 0, 1) * tb.cum[tb.cum.Length - 1], out t, tb); return ok && s >= 0 && s <= 1; }
-        public bool NormalizedLengthParameter(double s, out double t, double fractionalTolerance) => NormalizedLengthParameter(s, out t);
         /// <summary>Parameters at the given arc lengths from the start (one length table for all).</summary>
-        internal double[] LengthParameters(IEnumerable<double> lengths) { var tb = LengthTable(); return lengths.Select(x => { LengthParameter(x, out var t, tb); return t; }).ToArray(); }
         public Point3d PointAtLength(double length) { var tb = LengthTable(); LengthParameter(RhinoMath.Clamp(length, 0, tb.cum[tb.cum.Length - 1]), out var t, tb); return PointAt(t); }
         public Point3d PointAtNormalizedLength(double length) { NormalizedLengthParameter(length, out var t); return PointAt(t); }
 
@@ -224,31 +159,6 @@ namespace Rhino.Geometry
             if (segmentCount < 1) return null; var tb = LengthTable(); double l = tb.cum[tb.cum.Length - 1]; bool closed = IsClosed; var r = new List<double>();
             for (int i = includeEnds ? 0 : 1; i <= (closed || !includeEnds ? segmentCount - 1 : segmentCount); i++) { LengthParameter(l * i / segmentCount, out var t, tb); r.Add(i == segmentCount ? Domain.T1 : t); }
             return r.ToArray();
-        }
-        public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points) { var t = DivideByCount(segmentCount, includeEnds); points = t?.Select(PointAt).ToArray(); return t; }
-        public double[] DivideByLength(double segmentLength, bool includeEnds) => DivideByLength(segmentLength, includeEnds, false);
-        public double[] DivideByLength(double segmentLength, bool includeEnds, bool reverse)
-        {
-            if (!(segmentLength > 0)) return null; var c = reverse ? DuplicateCurve() : this; if (reverse) c.Reverse();
-            var tb = c.LengthTable(); double l = tb.cum[tb.cum.Length - 1]; var r = new List<double>();
-            for (int k = includeEnds ? 0 : 1; k * segmentLength <= l * (1 + 1e-12); k++) { c.LengthParameter(Math.Min(l, k * segmentLength), out var t, tb); r.Add(reverse ? -t : t); }
-            return r.Count > 0 ? r.ToArray() : null;
-        }
-        public double[] DivideByLength(double segmentLength, bool includeEnds, out Point3d[] points) { var t = DivideByLength(segmentLength, includeEnds); points = t?.Select(PointAt).ToArray(); return t; }
-        public double[] DivideByLength(double segmentLength, bool includeEnds, bool reverse, out Point3d[] points) { var t = DivideByLength(segmentLength, includeEnds, reverse); points = t?.Select(PointAt).ToArray(); return t; }
-        /// <summary>Points along the curve whose straight distance from the previous one is distance.</summary>
-        public Point3d[] DivideEquidistant(double distance)
-        {
-            if (!(distance > 0)) return null; var pl = SamplePolyline(); var pts = new List<Point3d> { pl[0] }; var cur = pl[0]; int i = 1;
-            while (i < pl.Count)
-            {
-                if (cur.DistanceTo(pl[i]) < distance) { i++; continue; }
-                var a = pl[i - 1]; var b = pl[i];
-                // point on segment a-b at distance from cur: |a + s(b-a) - cur| = distance, take the larger root
-                var ab = b - a; var ac = a - cur; double A = ab * ab, B = 2 * (ab * ac), C = ac * ac - distance * distance, disc = Math.Max(0, B * B - 4 * A * C);
-                double s = A > 0 ? RhinoMath.Clamp((-B + Math.Sqrt(disc)) / (2 * A), 0, 1) : 1; cur = a + ab * s; pts.Add(cur); pl[i - 1] = cur;
-            }
-            return pts.ToArray();
         }
 
         /// <summary>Fine sampling: each span cut into pieces until the chord sag is below about 1e-4 of the span length.</summary>
@@ -312,8 +222,6 @@ namespace Rhino.Geometry
         }
         public bool IsPolyline() => TryGetPolyline(out _);
         public virtual bool TryGetPolyline(out Polyline polyline) { polyline = null; return false; }
-        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
-        public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         public bool TryGetPlane(out Plane plane, double tolerance)
         {
@@ -327,28 +235,7 @@ namespace Rhino.Geometry
             if (IsLinear(tolerance)) { var x = dir; x.Unitize(); var y = new Vector3d(); y.PerpendicularTo(x); plane = new Plane(PointAtStart, x, y); return true; }
             plane = Plane.Unset; return false;
         }
-        public bool IsArc() => TryGetArc(out _, RhinoMath.ZeroTolerance);
-        public bool IsArc(double tolerance) => TryGetArc(out _, tolerance);
-        public bool IsCircle() => IsCircle(RhinoMath.ZeroTolerance);
-        public bool IsCircle(double tolerance) => IsClosed && TryGetCircle(out _, tolerance);
-        public bool TryGetCircle(out Circle circle) => TryGetCircle(out circle, RhinoMath.ZeroTolerance);
-        public virtual bool TryGetCircle(out Circle circle, double tolerance)
-        {
-            var pts = SamplePolyline(4); tolerance = Math.Max(tolerance, 1e-9 * pts.Length);
-            if (!IsClosed || !Circle.TryFitCircleToPoints(pts, out circle)) { circle = Circle.Unset; return false; }
-            var c = circle; return pts.All(p => Math.Abs(p.DistanceTo(c.Center) - c.Radius) <= tolerance && Math.Abs(c.Plane.DistanceTo(p)) <= tolerance);
-        }
-        public bool TryGetArc(out Arc arc) => TryGetArc(out arc, RhinoMath.ZeroTolerance);
-        public virtual bool TryGetArc(out Arc arc, double tolerance)
-        {
-            arc = Arc.Unset; if (IsLinear(tolerance)) return false;
-            var a = new Arc(PointAtStart, PointAt(Domain.Mid), PointAtEnd); if (!a.IsValid) return false;
-            var pts = SamplePolyline(4); tolerance = Math.Max(tolerance, 1e-9 * pts.Length);
-            if (!pts.All(p => Math.Abs(p.DistanceTo(a.Center) - a.Radius) <= tolerance && Math.Abs(a.Plane.DistanceTo(p)) <= tolerance)) return false;
-            arc = a; return true;
-        }
         /// <summary>Orientation of a closed curve seen from upDirection (sign of its projected area).</summary>
-        public CurveOrientation ClosedCurveOrientation() => ClosedCurveOrientation(TryGetPlane(out var p, 1e-3) ? p.ZAxis : Vector3d.ZAxis);
         public CurveOrientation ClosedCurveOrientation(Vector3d upDirection) => ClosedCurveOrientation(new Plane(PointAtStart, upDirection));
         public CurveOrientation ClosedCurveOrientation(Plane plane)
         {
@@ -356,7 +243,6 @@ namespace Rhino.Geometry
             double a = SignedArea(SamplePolyline(8), plane);
             return a > 0 ? CurveOrientation.CounterClockwise : a < 0 ? CurveOrientation.Clockwise : CurveOrientation.Undefined;
         }
-        public CurveOrientation ClosedCurveOrientation(Transform xform) { var c = DuplicateCurve(); c.Transform(xform); return c.ClosedCurveOrientation(Vector3d.ZAxis); }
         internal static double SignedArea(IList<Point3d> pts, Plane plane)
         {
             double a = 0; for (int i = 0; i < pts.Count; i++)
@@ -364,15 +250,6 @@ namespace Rhino.Geometry
                 plane.ClosestParameter(pts[i], out var x0, out var y0); plane.ClosestParameter(pts[(i + 1) % pts.Count], out var x1, out var y1); a += x0 * y1 - x1 * y0;
             }
             return a / 2;
-        }
-        /// <summary>Point in closed planar curve, tested on the fine polygon in the given plane.</summary>
-        public PointContainment Contains(Point3d testPoint) => Contains(testPoint, TryGetPlane(out var p, 1e-3) ? p : Plane.WorldXY, 1e-3);
-        public PointContainment Contains(Point3d testPoint, Plane plane) => Contains(testPoint, plane, 1e-3);
-        public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
-        {
-            if (!IsClosed) return PointContainment.Unset;
-            var pl = SamplePolyline(8); if (pl.ClosestPoint(testPoint).DistanceTo(plane.ClosestPoint(testPoint)) <= tolerance) return PointContainment.Coincident;
-            return InPolygon(pl, testPoint, plane) ? PointContainment.Inside : PointContainment.Outside;
         }
         internal static bool InPolygon(IList<Point3d> pts, Point3d p, Plane plane)
         {
@@ -385,7 +262,6 @@ namespace Rhino.Geometry
             return inside;
         }
 
-        public bool IsInPlane(Plane testPlane) => IsInPlane(testPlane, RhinoMath.ZeroTolerance);
         public bool IsInPlane(Plane testPlane, double tolerance) => SamplePolyline(4).All(p => Math.Abs(testPlane.DistanceTo(p)) <= tolerance);
         /// <summary>All curves here have an exact NURBS form (1).</summary>
         public int HasNurbsForm() => 1;
@@ -436,16 +312,18 @@ namespace Rhino.Geometry
         }
         public bool TryGetEllipse(out Ellipse ellipse) => TryGetEllipse(out ellipse, RhinoMath.ZeroTolerance);
         public bool TryGetEllipse(out Ellipse ellipse, double tolerance) { ellipse = new Ellipse(); return TryGetPlane(out var p, tolerance) && TryGetEllipse(p, out ellipse, tolerance); }
-        /// <summary>Ellipse through the closed curve: least-squares conic in the plane, accepted when every sample lies within tolerance.</summary>
+        /// <summary>Ellipse through the curve (closed, or an elliptic arc): least-squares conic in the plane (scaled to unit size),
+        /// accepted when every sample lies within tolerance of it.</summary>
         public bool TryGetEllipse(Plane plane, out Ellipse ellipse, double tolerance)
         {
-            ellipse = new Ellipse(); if (!IsClosed || !IsInPlane(plane, Math.Max(tolerance, 1e-9))) return false;
+            ellipse = new Ellipse(); if (!IsInPlane(plane, Math.Max(tolerance, 1e-9))) return false;
             var pts = SamplePolyline(8); var uv = pts.Select(p => { plane.ClosestParameter(p, out var u, out var v); return (u, v); }).ToList();
-            double cu = uv.Average(q => q.u), cv = uv.Average(q => q.v);
+            double cu = uv.Average(q => q.u), cv = uv.Average(q => q.v), sc = uv.Max(q => Math.Max(Math.Abs(q.u - cu), Math.Abs(q.v - cv)));
+            if (!(sc > 0)) return false;
             var m = new double[5, 5]; var rhs = new double[5];
             foreach (var (u0, v0) in uv)
             {
-                double x = u0 - cu, y = v0 - cv; var row = new[] { x * x, x * y, y * y, x, y };
+                double x = (u0 - cu) / sc, y = (v0 - cv) / sc; var row = new[] { x * x, x * y, y * y, x, y };
                 for (int i = 0; i < 5; i++) { rhs[i] += row[i]; for (int j = 0; j < 5; j++) m[i, j] += row[i] * row[j]; }
             }
             var s = Solve(m, rhs); if (s == null) return false;
@@ -454,13 +332,19 @@ namespace Rhino.Geometry
             double th = 0.5 * Math.Atan2(B, A - C), ct = Math.Cos(th), st = Math.Sin(th);
             double l1 = A * ct * ct + B * ct * st + C * st * st, l2 = A * st * st - B * ct * st + C * ct * ct;
             if (-f / l1 <= 0 || -f / l2 <= 0) return false;
-            var xa = plane.XAxis * ct + plane.YAxis * st; var pl = new Plane(plane.PointAt(cu + x0, cv + y0), xa, Vector3d.CrossProduct(plane.ZAxis, xa));
-            double r1 = Math.Sqrt(-f / l1), r2 = Math.Sqrt(-f / l2);
+            var xa = plane.XAxis * ct + plane.YAxis * st; var pl = new Plane(plane.PointAt(cu + x0 * sc, cv + y0 * sc), xa, Vector3d.CrossProduct(plane.ZAxis, xa));
+            double r1 = sc * Math.Sqrt(-f / l1), r2 = sc * Math.Sqrt(-f / l2);
             if (r1 < r2) { pl = new Plane(pl.Origin, pl.YAxis, -pl.XAxis); var r = r1; r1 = r2; r2 = r; } // major axis along X
             var e = new Ellipse(pl, r1, r2);
-            var ring = new Polyline(Enumerable.Range(0, 721).Select(i => e.PointAt(2 * Math.PI * i / 720)));
+            var ring = Enumerable.Range(0, 720).Select(i => e.PointAt(2 * Math.PI * i / 720)).ToList();
+            double Gap(Point3d p) // nearest ring point, refined by ternary search on the angle
+            {
+                int k = Enumerable.Range(0, 720).OrderBy(i => ring[i].DistanceTo(p)).First(); double a = 2 * Math.PI * (k - 1) / 720, b = 2 * Math.PI * (k + 1) / 720;
+                for (int it = 0; it < 60; it++) { double a1 = a + (b - a) / 3, b1 = b - (b - a) / 3; if (e.PointAt(a1).DistanceTo(p) < e.PointAt(b1).DistanceTo(p)) b = b1; else a = a1; }
+                return e.PointAt(0.5 * (a + b)).DistanceTo(p);
+            }
             double tol = Math.Max(tolerance, 1e-6 * Math.Max(e.Radius1, e.Radius2));
-            if (!pts.All(p => ring.ClosestPoint(p).DistanceTo(p) <= tol)) return false;
+            if (!pts.All(p => Gap(p) <= tol)) return false;
             ellipse = e; return true;
         }
 
@@ -491,7 +375,6 @@ namespace Rhino.Geometry
         /// <summary>Pieces cut where the curve meets the brep (intersections from Rhino.Geometry.Intersect).</summary>
         public Curve[] Split(Brep cutter, double tolerance, double angleToleranceRadians)
             => cutter != null && Intersect.Intersection.CurveBrep(this, cutter, tolerance, angleToleranceRadians, out double[] t) && t != null && t.Length > 0 ? Split(t) : new Curve[0];
-        public Curve[] Split(Surface cutter, double tolerance, double angleToleranceRadians) => Split(Brep.CreateFromSurface(cutter), tolerance, angleToleranceRadians);
         /// <summary>The curve pulled onto the face (BrepFace.PullCurve); the face's trims do not cut it.</summary>
         public Curve[] PullToBrepFace(BrepFace face, double tolerance) { var c = face?.PullCurve(this, tolerance); return c == null ? new Curve[0] : new[] { c }; }
         public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance) => curve?.PullToBrepFace(face, tolerance) ?? new Curve[0];
@@ -527,7 +410,6 @@ namespace Rhino.Geometry
             if (this is PolylineCurve pl) return Enumerable.Range(0, pl.PointCount - 1).Select(i => (Curve)new LineCurve(pl.Point(i), pl.Point(i + 1))).ToArray();
             return new[] { DuplicateCurve() };
         }
-        public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians) => DuplicateCurve();
         public bool RemoveShortSegments(double tolerance) => this is PolylineCurve pl && pl.RemoveShort(tolerance);
 
         /// <summary>Extends an end by length: Line adds a straight piece along the end tangent, Arc/Smooth a tangent arc with the end curvature.</summary>
@@ -555,15 +437,6 @@ namespace Rhino.Geometry
             var pc = new PolyCurve();
             if (atEnd) { pc.Append(this); pc.Append(ext); } else { ext.Reverse(); pc.Append(ext); pc.Append(this); }
             return pc;
-        }
-        public Curve Extend(double t0, double t1) => Extend(new Interval(t0, t1));
-        /// <summary>Extends to the parameter domain given, by the end-tangent lengths that the parameters imply.</summary>
-        public virtual Curve Extend(Interval domain)
-        {
-            var d = Domain; Curve c = DuplicateCurve();
-            if (domain.Min < d.T0) c = c.ExtendOne(false, D1(d.T0, 1).Length * (d.T0 - domain.Min), CurveExtensionStyle.Smooth);
-            if (domain.Max > d.T1) c = c.ExtendOne(true, D1(d.T1, -1).Length * (domain.Max - d.T1), CurveExtensionStyle.Smooth);
-            return c;
         }
         /// <summary>Extends the chosen end(s) to endPoint: Line style by a straight piece to the point, Arc/Smooth by a tangent arc.</summary>
         public Curve Extend(CurveEnd side, CurveExtensionStyle style, Point3d endPoint)
@@ -605,60 +478,6 @@ namespace Rhino.Geometry
             return NurbsCurve.Fit(q, u, degree, pointCount, k, preserveTangents ? TangentAtStart : Vector3d.Unset, preserveTangents ? TangentAtEnd : Vector3d.Unset);
         }
 
-        /// <summary>Offset in a plane: positive distance to the right of the direction seen from the plane's normal (T x N),
-        /// corners sharp, round or chamfered. Lines stay lines, arcs stay arcs; other curves become fine polylines.
-        /// Self-intersecting loops of the offset are not trimmed (Rhino does).</summary>
-        public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
-        {
-            var pts = OffsetPoints(plane, distance, cornerStyle); if (pts == null) return null;
-            if (this is LineCurve && pts.Count == 2) return new Curve[] { new LineCurve(pts[0], pts[1]) };
-            if (this is ArcCurve ac && ac.Arc.Plane.ZAxis.IsParallelTo(plane.ZAxis) != 0)
-            {
-                var a = ac.Arc; a.Radius += a.Plane.ZAxis * plane.ZAxis > 0 ? distance : -distance; // right of a counterclockwise arc is outside
-                return a.Radius > 0 ? new Curve[] { new ArcCurve(a, ac.Domain.T0, ac.Domain.T1) } : null;
-            }
-            return new Curve[] { new PolylineCurve(pts) };
-        }
-        public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle, bool loose) => Offset(plane, distance, tolerance, cornerStyle);
-        public Curve[] Offset(Point3d directionPoint, Vector3d normal, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
-        {
-            ClosestPoint(directionPoint, out var t); var side = Vector3d.CrossProduct(TangentAt(t), normal);
-            double sign = (directionPoint - PointAt(t)) * side >= 0 ? 1 : -1; return Offset(new Plane(PointAtStart, normal), sign * distance, tolerance, cornerStyle);
-        }
-        internal Polyline OffsetPoints(Plane plane, double distance, CurveOffsetCornerStyle corner)
-        {
-            var src = TryGetPolyline(out var pl) ? pl : SamplePolyline(8); var n = plane.ZAxis; bool closed = IsClosed;
-            var p = new List<Point3d>(src); for (int i = p.Count - 1; i > 0; i--) if (p[i].DistanceTo(p[i - 1]) <= 1e-12) p.RemoveAt(i);
-            if (closed && p.Count > 2 && p[0].DistanceTo(p[p.Count - 1]) <= 1e-9) p.RemoveAt(p.Count - 1);
-            int segs = closed ? p.Count : p.Count - 1; if (segs < 1) return null;
-            var dirs = new Vector3d[segs]; var offs = new Vector3d[segs];
-            for (int i = 0; i < segs; i++) { var t = p[(i + 1) % p.Count] - p[i]; t -= n * (t * n); t.Unitize(); dirs[i] = t; var o = Vector3d.CrossProduct(t, n); o.Unitize(); offs[i] = o * distance; }
-            var res = new Polyline();
-            for (int i = 0; i < p.Count; i++)
-            {
-                bool hasPrev = closed || i > 0, hasNext = closed || i < segs;
-                if (!hasPrev) { res.Add(p[i] + offs[0]); continue; }
-                if (!hasNext) { res.Add(p[i] + offs[segs - 1]); continue; }
-                int a = (i - 1 + segs) % segs, b = i % segs; var pa = p[i] + offs[a]; var pb = p[i] + offs[b];
-                double turn = Vector3d.CrossProduct(dirs[a], dirs[b]) * n; // >0 turns left
-                bool gap = turn * distance > 0; // the offset side is on the outside of the turn
-                if (dirs[a] * dirs[b] > Math.Cos(1e-6)) { res.Add(pa); continue; }
-                if (gap && (corner == CurveOffsetCornerStyle.Round || corner == CurveOffsetCornerStyle.Smooth))
-                {
-                    double ang = Vector3d.VectorAngle(offs[a], offs[b]); int k = Math.Max(1, (int)Math.Ceiling(ang / (5 * Math.PI / 180)));
-                    var axis = Vector3d.CrossProduct(offs[a], offs[b]);
-                    for (int j = 0; j <= k; j++) { var v = offs[a]; v.Rotate(ang * j / k, axis); res.Add(p[i] + v); }
-                }
-                else if (gap && corner == CurveOffsetCornerStyle.Chamfer) { res.Add(pa); res.Add(pb); }
-                else
-                {
-                    // intersection of the two offset lines (in the plane)
-                    var la = new Line(pa, dirs[a]); var lb = new Line(pb, dirs[b]); Line.ClosestParameters(la, lb, false, out var ta, out _); res.Add(la.PointAt(ta));
-                }
-            }
-            if (closed) res.Add(res[0]);
-            return res;
-        }
 
         // ---- statics
         /// <summary>Chains curves whose ends lie within tolerance; lines and polylines join into a polyline, others into a poly-curve.</summary>
@@ -719,8 +538,6 @@ namespace Rhino.Geometry
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) => CreateInterpolatedCurve(points, degree, knots, Vector3d.Unset, Vector3d.Unset);
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots, Vector3d startTangent, Vector3d endTangent)
             => NurbsCurve.Interpolate(points?.ToList(), degree, knots, startTangent, endTangent);
-        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.Create(false, degree, points);
-        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points) => NurbsCurve.Create(false, 3, points);
         /// <summary>True when the curves run the same way: tangents compared at points of a near their closest points on b.</summary>
         public static bool DoDirectionsMatch(Curve curveA, Curve curveB)
         {
@@ -734,11 +551,7 @@ namespace Rhino.Geometry
         }
 
         // ---- planar region booleans, on the fine polygons of the closed curves
-        public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB) => Boolean(curveA, new[] { curveB }, 1);
         public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance) => Boolean(curveA, new[] { curveB }, 1);
-        public static Curve[] CreateBooleanDifference(Curve curveA, IEnumerable<Curve> subtractors) => Boolean(curveA, subtractors, 1);
-        public static Curve[] CreateBooleanDifference(Curve curveA, IEnumerable<Curve> subtractors, double tolerance) => Boolean(curveA, subtractors, 1);
-        public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB) => Boolean(curveA, new[] { curveB }, 2);
         public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance) => Boolean(curveA, new[] { curveB }, 2);
         /// <summary>Region boolean of closed planar curves (op 0 union, 1 difference, 2 intersection): both polygons are cut at their
         /// crossings and the pieces inside/outside the other are joined. Results are polylines.</summary>
@@ -839,11 +652,9 @@ namespace Rhino.Geometry
     {
         Interval dom;
         public Line Line { get; set; }
-        public LineCurve() : this(new Line(Point3d.Origin, new Point3d(1, 0, 0))) { }
         public LineCurve(Line line) : this(line, 0, line.Length > 0 ? line.Length : 1) { }
         public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
         public LineCurve(Line line, double t0, double t1) { Line = line; dom = new Interval(t0, t1); }
-        public LineCurve(LineCurve other) : this(other.Line, other.dom.T0, other.dom.T1) { }
         public override Interval Domain { get => dom; set => dom = value; }
         public override int Degree => 1;
         public override bool IsValid => Line.IsValid && dom.IsIncreasing;
@@ -867,7 +678,6 @@ namespace Rhino.Geometry
             var l = Line; l.Extend(atEnd ? 0 : length, atEnd ? length : 0); double dl = length * dom.Length / Math.Max(1e-300, Line.Length);
             return new LineCurve(l, atEnd ? dom.T0 : dom.T0 - dl, atEnd ? dom.T1 + dl : dom.T1);
         }
-        public override Curve Extend(Interval domain) { double lo = Math.Min(domain.Min, dom.T0), hi = Math.Max(domain.Max, dom.T1); return new LineCurve(new Line(PointAt(lo), PointAt(hi)), lo, hi); }
         protected override bool CopyFrom(Curve c) { if (!(c is LineCurve l)) return false; Line = l.Line; dom = l.dom; return true; }
     }
 
@@ -876,15 +686,11 @@ namespace Rhino.Geometry
     public class PolylineCurve : Curve
     {
         List<Point3d> pts; List<double> par;
-        public PolylineCurve() { pts = new List<Point3d>(); par = new List<double>(); }
         public PolylineCurve(IEnumerable<Point3d> points) { pts = points.ToList(); par = Enumerable.Range(0, pts.Count).Select(i => (double)i).ToList(); }
         public PolylineCurve(IEnumerable<Point3d> points, IEnumerable<double> parameters) { pts = points.ToList(); par = parameters.ToList(); }
         public PolylineCurve(PolylineCurve other) : this(other.pts, other.par) { }
         public int PointCount => pts.Count;
         public Point3d Point(int index) => pts[index];
-        public void SetPoint(int index, Point3d point) => pts[index] = point;
-        public double Parameter(int index) => par[index];
-        public Polyline ToPolyline() => new Polyline(pts);
         public override Interval Domain
         {
             get => pts.Count > 0 ? new Interval(par[0], par[par.Count - 1]) : Interval.Unset;
@@ -966,9 +772,6 @@ namespace Rhino.Geometry
         public ArcCurve(Arc arc) { Arc = arc; dom = new Interval(0, arc.Length > 0 ? arc.Length : 1); } // domain [0, length] as openNURBS
         public ArcCurve(Arc arc, double t0, double t1) { Arc = arc; dom = new Interval(t0, t1); }
         public ArcCurve(Circle circle) : this(new Arc(circle, 2 * Math.PI)) { }
-        public ArcCurve(Circle circle, double t0, double t1) : this(new Arc(circle, 2 * Math.PI), t0, t1) { }
-        public ArcCurve(ArcCurve other) : this(other.Arc, other.dom.T0, other.dom.T1) { }
-        public double Radius => Arc.Radius;
         public override Interval Domain { get => dom; set => dom = value; }
         public override int Degree => 2;
         public override bool IsValid => Arc.IsValid && dom.IsIncreasing;
@@ -996,11 +799,9 @@ namespace Rhino.Geometry
         {
             double a = Arc.ClosestParameter(p); t = dom.ParameterAt(Arc.AngleDomain.NormalizedParameterAt(a)); return true;
         }
-        public override bool TryGetArc(out Arc arc, double tolerance) { arc = Arc; return true; }
         /// <summary>New arc through the new start, the old middle and the old end (a full circle cannot move its ends).</summary>
         public override bool SetStartPoint(Point3d point) { if (IsClosed) return false; var a = new Arc(point, Arc.MidPoint, Arc.EndPoint); if (!a.IsValid) return false; Arc = a; return true; }
         public override bool SetEndPoint(Point3d point) { if (IsClosed) return false; var a = new Arc(Arc.StartPoint, Arc.MidPoint, point); if (!a.IsValid) return false; Arc = a; return true; }
-        public override bool TryGetCircle(out Circle circle, double tolerance) { circle = new Circle(Arc.Plane, Arc.Radius); return Arc.IsCircle; }
         public override bool IsLinear(double tolerance) => false;
         protected override bool CopyFrom(Curve c) { if (!(c is ArcCurve a)) return false; Arc = a.Arc; dom = a.dom; return true; }
     }
@@ -1023,8 +824,6 @@ namespace Rhino.Geometry
             if (ts.Count == 0) { ts.Add(d.T0); ts.Add(d.T1); } else ts.Add(ts[ts.Count - 1] + d.Length);
             segs.Add(c); return true;
         }
-        public bool Append(Line line) => Append(new LineCurve(line));
-        public bool Append(Arc arc) => Append(new ArcCurve(arc));
         public override Interval Domain
         {
             get => ts.Count > 1 ? new Interval(ts[0], ts[ts.Count - 1]) : Interval.Unset;
@@ -1114,11 +913,7 @@ namespace Rhino.Geometry
         public int Count => c.P.Length;
         public ControlPoint this[int index] { get => new ControlPoint(c.P[index], c.W[index]); set { c.Touch(); c.P[index] = value.Location; c.W[index] = value.Weight; } }
         public bool SetPoint(int index, Point3d point) { c.Touch(); c.P[index] = point; return true; }
-        public bool SetPoint(int index, double x, double y, double z) => SetPoint(index, new Point3d(x, y, z));
         public bool SetPoint(int index, Point3d point, double weight) { c.Touch(); c.P[index] = point; c.W[index] = weight; return true; }
-        public bool SetPoint(int index, Point4d point) { c.Touch(); c.W[index] = point.W; c.P[index] = new Point3d(point); return true; }
-        public bool GetPoint(int index, out Point3d point) { point = c.P[index]; return true; }
-        public bool GetPoint(int index, out Point4d point) { var p = c.P[index]; var w = c.W[index]; point = new Point4d(p.X * w, p.Y * w, p.Z * w, w); return true; }
         public IEnumerator<ControlPoint> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -1130,9 +925,6 @@ namespace Rhino.Geometry
         internal NurbsCurveKnotList(NurbsCurve curve) { c = curve; }
         public int Count => c.K.Length;
         public double this[int index] { get => c.K[index]; set { c.Touch(); c.K[index] = value; } }
-        public bool InsertKnot(double value) => InsertKnot(value, 1);
-        public bool InsertKnot(double value, int multiplicity) { if (!c.Domain.IncludesParameter(value)) return false; c.Insert(value, multiplicity); return true; }
-        public double[] ToArray() => (double[])c.K.Clone();
         public IEnumerator<double> GetEnumerator() => ((IEnumerable<double>)c.K).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -1142,7 +934,6 @@ namespace Rhino.Geometry
     public class NurbsCurve : Curve
     {
         internal Point3d[] P; internal double[] W; internal double[] K; int order;
-        public NurbsCurve(int degree, int pointCount) : this(3, false, degree + 1, pointCount) { }
         public NurbsCurve(int dimension, bool rational, int order, int pointCount)
         {
             this.order = order; P = new Point3d[pointCount]; W = Enumerable.Repeat(1.0, pointCount).ToArray(); K = new double[order + pointCount - 2];
@@ -1164,7 +955,6 @@ namespace Rhino.Geometry
             get => new Interval(K[order - 2], K[P.Length - 1]);
             set { Touch(); var d = Domain; for (int i = 0; i < K.Length; i++) K[i] = value.T0 + (K[i] - d.T0) * value.Length / d.Length; }
         }
-        public double GrevilleParameter(int index) { int p = Degree; double s = 0; for (int j = 0; j < p; j++) s += K[RhinoMath.Clamp(index + j, 0, K.Length - 1)]; return p > 0 ? s / p : K[index]; }
         public bool MakePiecewiseBezier(bool setEndWeightsToOne) { foreach (var k in K.Distinct().ToArray()) Insert(k, Degree); return true; }
 
         // full knot vector (superfluous end knots added) and homogeneous points
@@ -1288,7 +1078,6 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform) { Touch(); for (int i = 0; i < P.Length; i++) P[i] = xform * P[i]; return true; }
         protected override GeometryBase DuplicateShallowCore() => new NurbsCurve(this);
         public override NurbsCurve ToNurbsCurve() => CopyUserDataTo(new NurbsCurve(this));
-        public NurbsCurve ToNurbsCurve(Interval subdomain) => Trim(subdomain)?.ToNurbsCurve();
         public override bool TryGetPolyline(out Polyline polyline)
         {
             polyline = null; if (Degree != 1) return false; var br = Breaks(); polyline = new Polyline(br.Select(PointAt)); return true;
@@ -1307,17 +1096,6 @@ namespace Rhino.Geometry
             for (int i = 0; i < k.Length; i++) k[i] = domain.ParameterAt((double)RhinoMath.Clamp(i - degree + 1, 0, spans) / spans);
             return k;
         }
-        /// <summary>Clamped NURBS with uniform knots (spacing 1); a periodic one wraps degree points and is stored clamped.</summary>
-        public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
-        {
-            var pts = points?.ToList(); if (pts == null || pts.Count < 2) return null; degree = Math.Max(1, Math.Min(degree, pts.Count - 1));
-            if (!periodic) return new NurbsCurve(degree, pts.ToArray(), null, UniformKnots(degree, pts.Count, new Interval(0, pts.Count - degree)));
-            if (pts.Count > 2 && IsNear(pts[0], pts[pts.Count - 1])) pts.RemoveAt(pts.Count - 1);
-            int n = pts.Count; var wrapped = pts.Concat(pts.Take(degree)).ToArray();
-            var k = Enumerable.Range(0, wrapped.Length + degree - 1).Select(i => (double)(i - degree + 1)).ToArray();
-            var c = new NurbsCurve(degree, wrapped, null, k); var d = c.Domain; return (NurbsCurve)c.TrimCore(d.T0, d.T1);
-        }
-        public static NurbsCurve CreateFromLine(Line line) => new LineCurve(line).ToNurbsCurve();
         /// <summary>Exact rational quadratic arc, one piece per quarter turn at most; domain = angle domain.</summary>
         public static NurbsCurve CreateFromArc(Arc arc)
         {

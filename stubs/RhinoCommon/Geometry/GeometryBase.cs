@@ -21,14 +21,10 @@ namespace Rhino.Geometry
         public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
         public bool Translate(double x, double y, double z) => Transform(Geometry.Transform.Translation(x, y, z));
         public bool Rotate(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) => Transform(Geometry.Transform.Rotation(angleRadians, rotationAxis, rotationCenter));
-        public bool Scale(double scaleFactor) => Transform(Geometry.Transform.Scale(Point3d.Origin, scaleFactor));
 
         /// <summary>Points whose box is the geometry's box (subclasses give their vertices or a fine sampling).</summary>
         protected internal abstract IEnumerable<Point3d> BoxPoints();
         public BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(BoxPoints());
-        public BoundingBox GetBoundingBox(Transform xform) => new BoundingBox(BoxPoints(), xform);
-        /// <summary>Box in plane coordinates.</summary>
-        public BoundingBox GetBoundingBox(Plane plane) => new BoundingBox(BoxPoints(), Geometry.Transform.ChangeBasis(Plane.WorldXY, plane));
 
         /// <summary>A copy of the geometry itself (user strings are copied by Duplicate); default: member-wise copy, override for deep copies.</summary>
         protected virtual GeometryBase DuplicateShallowCore() => (GeometryBase)MemberwiseClone();
@@ -41,7 +37,6 @@ namespace Rhino.Geometry
 
         public bool SetUserString(string key, string value) { if (key == null) return false; if (value == null) userStrings.Remove(key); else userStrings[key] = value; return true; }
         public string GetUserString(string key) => key != null && userStrings.TryGetValue(key, out var v) ? v : null;
-        public NameValueCollection GetUserStrings() { var c = new NameValueCollection(); foreach (var kv in userStrings) c.Add(kv.Key, kv.Value); return c; }
 
         public void Dispose() { IsDisposed = true; GC.SuppressFinalize(this); }
     }
@@ -74,7 +69,7 @@ namespace Rhino.Geometry
         protected override GeometryBase DuplicateShallowCore() => new TextDot(Text, Point) { SecondaryText = SecondaryText, FontHeight = FontHeight, FontFace = FontFace };
     }
 
-    public enum TextJustification { None = 0, Left = 1, Center = 2, Right = 4, Bottom = 65536, Middle = 131072, Top = 262144, BottomLeft = 65537, BottomCenter = 65538, BottomRight = 65540, MiddleLeft = 131073, MiddleCenter = 131074, MiddleRight = 131076, TopLeft = 262145, TopCenter = 262146, TopRight = 262148 }
+    public enum TextJustification { None = 0, BottomLeft = 65537 }
 
     /// <summary>Annotation base: a plane and its text.</summary>
     [Serializable]
@@ -82,7 +77,6 @@ namespace Rhino.Geometry
     {
         public Plane Plane { get; set; } = Plane.WorldXY;
         public string PlainText { get; set; } = "";
-        public string Text { get => PlainText; set => PlainText = value; }
         public double TextHeight { get; set; } = 1.0;
         public string Font { get; set; } = "Arial";
         public Guid DimensionStyleId { get; set; }

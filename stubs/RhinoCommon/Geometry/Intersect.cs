@@ -182,18 +182,6 @@ namespace Rhino.Geometry.Intersect
             a = (bb * ee - cc * dd) / den; b = (aa * ee - bb * dd) / den;
             return true;
         }
-        public static bool LineLine(Line lineA, Line lineB, out double a, out double b, double tolerance, bool finiteSegments)
-        {
-            if (!LineLine(lineA, lineB, out a, out b)) return false;
-            if (finiteSegments) { a = Clamp(a); b = Clamp(b); }
-            return tolerance <= 0 || lineA.PointAt(a).DistanceTo(lineB.PointAt(b)) <= tolerance;
-        }
-        public static bool LinePlane(Line line, Plane plane, out double lineParameter)
-        {
-            double d0 = plane.DistanceTo(line.From), d1 = plane.DistanceTo(line.To);
-            lineParameter = d0 == d1 ? 0 : d0 / (d0 - d1);
-            return d0 != d1;
-        }
         public static PlaneCircleIntersection PlaneCircle(Plane plane, Circle circle, out double firstCircleParameter, out double secondCircleParameter)
         {
             firstCircleParameter = secondCircleParameter = RhinoMath.UnsetValue;

@@ -9,8 +9,6 @@ namespace Rhino.Geometry
     {
         public double Area { get; private set; }
         public Point3d Centroid { get; private set; }
-        public double AreaError => 0;
-        public Vector3d CentroidError => Vector3d.Zero;
 
         internal static AreaMassProperties FromTriangles(IEnumerable<Point3d[]> tris)
         {
@@ -23,9 +21,7 @@ namespace Rhino.Geometry
             return a > 0 ? new AreaMassProperties { Area = a, Centroid = new Point3d(c / a) } : null;
         }
         public static AreaMassProperties Compute(Brep brep) => brep == null ? null : FromTriangles(brep.Triangles());
-        public static AreaMassProperties Compute(Brep brep, bool area, bool firstMoments, bool secondMoments, bool productMoments) => Compute(brep);
         public static AreaMassProperties Compute(Surface surface) => surface == null ? null : surface is BrepFace f ? FromTriangles(f.Triangles(0)) : Compute(surface.ToBrep());
-        public static AreaMassProperties Compute(Mesh mesh) => mesh == null ? null : FromTriangles(mesh.Triangles());
         // closed planar curve: the polygon's area and centroid in its plane
         public static AreaMassProperties Compute(Curve closedPlanarCurve) => Compute(closedPlanarCurve, 1e-6);
         public static AreaMassProperties Compute(Curve closedPlanarCurve, double planarTolerance)
@@ -45,33 +41,5 @@ namespace Rhino.Geometry
             a /= 2;
             return new AreaMassProperties { Area = Math.Abs(a), Centroid = pl.PointAt(cx / (6 * a), cy / (6 * a)) };
         }
-        public static AreaMassProperties Compute(IEnumerable<GeometryBase> geometry)
-        {
-            var parts = geometry.Select(g => g is Brep b ? Compute(b) : g is Surface s ? Compute(s) : g is Mesh m ? Compute(m) : g is Curve c ? Compute(c) : null).Where(p => p != null).ToList();
-            double a = parts.Sum(p => p.Area);
-            if (a <= 0) return null;
-            var c0 = parts.Aggregate(new Vector3d(), (acc, p) => acc + new Vector3d(p.Centroid) * p.Area) / a;
-            return new AreaMassProperties { Area = a, Centroid = new Point3d(c0) };
-        }
-    }
-
-    // volume of closed breps and meshes by the divergence theorem over their triangles
-    public class VolumeMassProperties
-    {
-        public double Volume { get; private set; }
-        public Point3d Centroid { get; private set; }
-        public double VolumeError => 0;
-        static VolumeMassProperties FromTriangles(IEnumerable<Point3d[]> tris)
-        {
-            double v = 0; var c = new Vector3d();
-            foreach (var t in tris)
-            {
-                double tv = (new Vector3d(t[0]) * Vector3d.CrossProduct(new Vector3d(t[1]), new Vector3d(t[2]))) / 6;
-                v += tv; c += (new Vector3d(t[0]) + new Vector3d(t[1]) + new Vector3d(t[2])) * (tv / 4);
-            }
-            return Math.Abs(v) > 0 ? new VolumeMassProperties { Volume = Math.Abs(v), Centroid = new Point3d(c / v) } : null;
-        }
-        public static VolumeMassProperties Compute(Brep brep) => brep == null || !brep.IsSolid ? null : FromTriangles(brep.Triangles());
-        public static VolumeMassProperties Compute(Mesh mesh) => mesh == null || !mesh.IsClosed ? null : FromTriangles(mesh.Triangles());
     }
 }

@@ -18,7 +18,6 @@ namespace Rhino.Geometry
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
         public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
-        public bool IsValid() => A >= 0 && B >= 0 && C >= 0 && D >= 0;
         public MeshFace Flip() => IsQuad ? new MeshFace(A, D, C, B) : new MeshFace(A, C, B);
         public int this[int i] => i == 0 ? A : i == 1 ? B : i == 2 ? C : D;
     }
@@ -26,31 +25,21 @@ namespace Rhino.Geometry
     public class MeshingParameters
     {
         public static MeshingParameters Default => new MeshingParameters();
-        public static MeshingParameters FastRenderMesh => new MeshingParameters();
-        public static MeshingParameters QualityRenderMesh => new MeshingParameters { GridMinCount = 32 };
-        public static MeshingParameters Minimal => new MeshingParameters { GridMinCount = 4 };
         public double MaximumEdgeLength { get; set; }
         public double MinimumEdgeLength { get; set; }
         public int GridMinCount { get; set; }
         public bool RefineGrid { get; set; } = true;
         public bool SimplePlanes { get; set; }
         public bool JaggedSeams { get; set; }
-        public double Tolerance { get; set; }
-        public double GridAspectRatio { get; set; }
-        public double GridAngle { get; set; }
-        public double RelativeTolerance { get; set; }
     }
 
     public class QuadRemeshParameters
     {
         public double TargetEdgeLength { get; set; }
-        public int TargetQuadCount { get; set; }
         public bool AdaptiveQuadCount { get; set; }
         public double AdaptiveSize { get; set; }
         public bool DetectHardEdges { get; set; }
         public int GuideCurveInfluence { get; set; }
-        public int SymmetryAxis { get; set; }
-        public bool PreserveMeshArrayEdgesMode { get; set; }
     }
 
     public class Mesh : GeometryBase
@@ -66,19 +55,6 @@ namespace Rhino.Geometry
         public MeshFaceNormalList FaceNormals => new MeshFaceNormalList(this);
         public MeshVertexColorList VertexColors => new MeshVertexColorList(this);
         public override bool IsValid => v.Count > 0 && f.Count > 0 && f.All(x => Math.Max(Math.Max(x.A, x.B), Math.Max(x.C, x.D)) < v.Count);
-        public bool IsClosed => Edges().Values.All(c => c == 2);
-
-        Dictionary<(int, int), int> Edges()
-        {
-            var d = new Dictionary<(int, int), int>();
-            foreach (var x in f)
-                for (int i = 0, n = x.IsQuad ? 4 : 3; i < n; i++)
-                {
-                    int a = x[i], b = x[(i + 1) % n]; var k = a < b ? (a, b) : (b, a);
-                    d[k] = d.TryGetValue(k, out int c) ? c + 1 : 1;
-                }
-            return d;
-        }
 
         // one mesh per brep face, as Rhino does; grid density from the maximum edge length when one is given
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
@@ -99,8 +75,6 @@ namespace Rhino.Geometry
             }
             return r.ToArray();
         }
-        public static Mesh[] CreateFromBrep(Brep brep) => CreateFromBrep(brep, MeshingParameters.Default);
-        public static Mesh CreateFromSurface(Surface surface, MeshingParameters meshingParameters) => CreateFromBrep(surface.ToBrep(), meshingParameters)?.FirstOrDefault();
         internal static Mesh FromTriangles(IEnumerable<Point3d[]> tris)
         {
             var m = new Mesh();
@@ -118,7 +92,6 @@ namespace Rhino.Geometry
             if (vn.Count == o && other.vn.Count == other.v.Count) vn.AddRange(other.vn); else vn.Clear();
             fn.Clear(); colors.Clear();
         }
-        public void Append(IEnumerable<Mesh> meshes) { foreach (var m in meshes) Append(m); }
 
         // merges coincident vertices (positions equal to 1e-9 relative); the angle is not needed since normals are recomputed
         public void Weld(double angleToleranceRadians)
@@ -198,15 +171,7 @@ namespace Rhino.Geometry
             foreach (var t in Triangles()) { var p = MeshMath.ClosestOnTriangle(testPoint, t, out _, out _); double d = p.DistanceToSquared(testPoint); if (d < bd) { bd = d; best = p; } }
             return best;
         }
-        public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn)
-        {
-            if (!IsClosed) return false;
-            var dir = new Vector3d(0.5773, 0.5774, 0.5775); int hits = 0;
-            foreach (var t in Triangles()) if (BrepMath.RayTriangle(point, dir, t, out double s) && s > tolerance) hits++;
-            return hits % 2 == 1;
-        }
         public bool RebuildNormals() { FaceNormals.ComputeFaceNormals(); return Normals.ComputeNormals(); }
-        public double Area() => Triangles().Sum(t => BrepMath.Area(t));
 
         public override bool Transform(Transform xform)
         {
@@ -260,11 +225,8 @@ namespace Rhino.Geometry.Collections
         public Point3d this[int index] { get => m.v[index]; set => m.v[index] = value; }
         public int Add(Point3d p) { m.v.Add(p); return m.v.Count - 1; }
         public int Add(double x, double y, double z) => Add(new Point3d(x, y, z));
-        public void AddVertices(IEnumerable<Point3d> points) { foreach (var p in points) Add(p); }
         public bool SetVertex(int index, Point3d p) { m.v[index] = p; return true; }
         public bool SetVertex(int index, double x, double y, double z) => SetVertex(index, new Point3d(x, y, z));
-        public Point3d[] ToPoint3dArray() => m.v.ToArray();
-        public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional) { m.Weld(Math.PI); return true; }
         public IEnumerator<Point3d> GetEnumerator() => m.v.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -278,13 +240,11 @@ namespace Rhino.Geometry.Collections
         public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
         public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
         public void RemoveAt(int index) { m.f.RemoveAt(index); m.fn.Clear(); }
-        public int DeleteFaces(IEnumerable<int> indices) { var s = new HashSet<int>(indices); int n = m.f.Count; m.f = m.f.Where((_, i) => !s.Contains(i)).ToList(); m.fn.Clear(); return n - m.f.Count; }
         public bool ConvertQuadsToTriangles()
         {
             m.f = m.f.SelectMany(x => x.IsQuad ? new[] { new MeshFace(x.A, x.B, x.C), new MeshFace(x.A, x.C, x.D) } : new[] { x }).ToList();
             m.fn.Clear(); return true;
         }
-        public Point3d GetFaceCenter(int index) { var x = m.f[index]; var idx = x.IsQuad ? new[] { x.A, x.B, x.C, x.D } : new[] { x.A, x.B, x.C }; return new Point3d(idx.Average(i => m.v[i].X), idx.Average(i => m.v[i].Y), idx.Average(i => m.v[i].Z)); }
         public IEnumerator<MeshFace> GetEnumerator() => m.f.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -310,8 +270,6 @@ namespace Rhino.Geometry.Collections
     {
         readonly Mesh m;
         internal MeshVertexNormalList(Mesh m) { this.m = m; }
-        public int Count => m.vn.Count;
-        public Vector3d this[int index] => m.vn[index];
         // area-weighted mean of the adjacent face normals
         public bool ComputeNormals()
         {
@@ -331,8 +289,6 @@ namespace Rhino.Geometry.Collections
     {
         readonly Mesh m;
         internal MeshVertexColorList(Mesh m) { this.m = m; }
-        public int Count => m.colors.Count;
-        public Color this[int index] { get => m.colors[index]; set => m.colors[index] = value; }
         public int Add(Color c) { m.colors.Add(c); return m.colors.Count - 1; }
         public void Clear() => m.colors.Clear();
         public IEnumerator<Color> GetEnumerator() => m.colors.GetEnumerator();

@@ -5,8 +5,8 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public enum IsoStatus { None, X, Y, West, South, East, North }
-    public enum LoftType { Normal, Loose, Tight, Straight, Developable, Uniform }
+    public enum IsoStatus { None, West, South, East, North }
+    public enum LoftType { Normal, Straight, Developable }
 
     public abstract class Surface : GeometryBase
     {
@@ -52,14 +52,6 @@ namespace Rhino.Geometry
             }
             n.Unitize();
             return n;
-        }
-        public bool FrameAt(double u, double v, out Plane frame)
-        {
-            Evaluate(u, v, 1, out var p, out var d);
-            var x = d[0]; x.Unitize();
-            var n = NormalAt(u, v);
-            frame = new Plane(p, x, Vector3d.CrossProduct(n, x));
-            return true;
         }
 
         // closest point: search on a grid, then Newton steps on the parameters
@@ -126,7 +118,6 @@ namespace Rhino.Geometry
             var pts = SampleGrid(8, 8).Cast<Point3d>().ToList();
             return SurfaceMath.FitPlane(pts, tolerance, out plane);
         }
-        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, 1e-6);
 
         // extension: the surface is continued by a ruled strip along its edge tangents (plain, not the kernel's smooth extension)
         public Surface Extend(IsoStatus edge, double length, bool smooth)
@@ -152,7 +143,6 @@ namespace Rhino.Geometry
         }
 
         protected internal override IEnumerable<Point3d> BoxPoints() => SampleGrid(16, 16).Cast<Point3d>();
-        public virtual Surface DuplicateSurface() => (Surface)Duplicate();
     }
 
     public class NurbsSurface : Surface
@@ -209,9 +199,6 @@ namespace Rhino.Geometry
         public NurbsSurfacePointList Points => new NurbsSurfacePointList(this);
         public NurbsSurfaceKnotList KnotsU => new NurbsSurfaceKnotList(this, 0);
         public NurbsSurfaceKnotList KnotsV => new NurbsSurfaceKnotList(this, 1);
-        public int OrderU => orderU;
-        public int OrderV => orderV;
-        public bool IsRational => rational;
         public override int Degree(int direction) => (direction == 0 ? orderU : orderV) - 1;
         public override Interval Domain(int direction)
         {
@@ -314,13 +301,9 @@ namespace Rhino.Geometry
         internal NurbsSurfacePointList(NurbsSurface s) { this.s = s; }
         public int CountU => s.cps.GetLength(0);
         public int CountV => s.cps.GetLength(1);
-        public int Count => CountU * CountV;
         public ControlPoint GetControlPoint(int u, int v) => s.cps[u, v];
         public bool SetControlPoint(int u, int v, ControlPoint cp) { s.cps[u, v] = cp; if (Math.Abs(cp.Weight - 1) > 1e-12) s.rational = true; return true; }
-        public bool SetControlPoint(int u, int v, Point3d p) => SetControlPoint(u, v, new ControlPoint(p, 1));
-        public bool SetPoint(int u, int v, Point3d p) => SetControlPoint(u, v, new ControlPoint(p, 1));
         public bool SetPoint(int u, int v, Point3d p, double weight) => SetControlPoint(u, v, new ControlPoint(p, weight));
-        public bool GetPoint(int u, int v, out Point3d point) { point = s.cps[u, v].Location; return true; }
     }
 
     public class NurbsSurfaceKnotList
@@ -354,12 +337,6 @@ namespace Rhino.Geometry
     {
         Curve profile; Vector3d dir;
         internal Extrusion(Curve profile, Vector3d direction) { this.profile = profile.DuplicateCurve(); dir = direction; }
-        // Extrusion.Create(planar curve, height, cap): extruded along the curve plane's normal; caps added as planar faces
-        public static Extrusion Create(Curve planarCurve, double height, bool cap)
-        {
-            if (planarCurve == null || !planarCurve.TryGetPlane(out Plane pl)) return null;
-            return new Extrusion(planarCurve, pl.Normal * height) { capped = cap && planarCurve.IsClosed };
-        }
         // the curve projected to the plane, extruded along the plane's normal
         public static Extrusion Create(Curve curve, Plane plane, double height, bool cap)
         {

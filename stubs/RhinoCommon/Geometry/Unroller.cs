@@ -12,17 +12,12 @@ namespace Rhino.Geometry
         readonly List<Point3d> points = new List<Point3d>();
         readonly List<TextDot> dots = new List<TextDot>();
         public Unroller(Brep brep) { this.brep = brep; }
-        public Unroller(Surface surface) { brep = surface?.ToBrep(); }
         public bool ExplodeOutput { get; set; } = true;
         public double ExplodeSpacing { get; set; } = 2.0;
         public double AbsoluteTolerance { get; set; } = 0.01;
         public double RelativeTolerance { get; set; } = 0.01;
         public void AddFollowingGeometry(IEnumerable<Curve> curves) { if (curves != null) this.curves.AddRange(curves.Where(c => c != null)); }
-        public void AddFollowingGeometry(Curve curve) { if (curve != null) curves.Add(curve); }
         public void AddFollowingGeometry(IEnumerable<Point3d> points) { if (points != null) this.points.AddRange(points); }
-        public void AddFollowingGeometry(Point3d point) => points.Add(point);
-        public void AddFollowingGeometry(IEnumerable<TextDot> dots) { if (dots != null) this.dots.AddRange(dots.Where(d => d != null)); }
-        public void AddFollowingGeometry(TextDot dot) { if (dot != null) dots.Add(dot); }
 
         public Brep[] PerformUnroll(out Curve[] unrolledCurves, out Point3d[] unrolledPoints, out TextDot[] unrolledDots)
         {

@@ -8,13 +8,11 @@ namespace Rhino
     public static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321E+308, ZeroTolerance = 2.3283064365386963E-10, SqrtEpsilon = 1.490116119385E-08;
-        public const double DefaultAngleTolerance = Math.PI / 180.0, Epsilon = 2.220446049250313E-16;
+        public const double DefaultAngleTolerance = Math.PI / 180.0;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         public static double Clamp(double v, double lo, double hi) => v < lo ? lo : (v > hi ? hi : v);
         public static int Clamp(int v, int lo, int hi) => v < lo ? lo : (v > hi ? hi : v);
-        public static bool EpsilonEquals(double a, double b, double eps) => Math.Abs(a - b) <= eps;
         /// <summary>Factor converting lengths in unit system 'from' to 'to'.</summary>
         public static double UnitScale(UnitSystem from, UnitSystem to) => MetersPer(from) / MetersPer(to);
         static double MetersPer(UnitSystem u)
@@ -36,7 +34,7 @@ namespace Rhino
 namespace Rhino.Geometry
 {
     public enum PlaneFitResult { Failure = -1, Success = 0, Inconclusive = 1 }
-    public enum PointContainment { Unset, Inside, Outside, Coincident }
+    public enum PointContainment { Unset }
 
     [Serializable]
     public struct Point3d : IEquatable<Point3d>, IComparable<Point3d>
@@ -52,47 +50,24 @@ namespace Rhino.Geometry
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public double MaximumCoordinate => Math.Max(Math.Abs(X), Math.Max(Math.Abs(Y), Math.Abs(Z)));
-        public double this[int i] { get => i == 0 ? X : i == 1 ? Y : Z; set { if (i == 0) X = value; else if (i == 1) Y = value; else Z = value; } }
         public double DistanceTo(Point3d o) => Math.Sqrt(DistanceToSquared(o));
         public double DistanceToSquared(Point3d o) { double dx = X - o.X, dy = Y - o.Y, dz = Z - o.Z; return dx * dx + dy * dy + dz * dz; }
         public void Transform(Transform xform) { this = xform * this; }
-        public void Interpolate(Point3d a, Point3d b, double t) { this = a + (b - a) * t; }
-        public bool EpsilonEquals(Point3d o, double eps) => Math.Abs(X - o.X) <= eps && Math.Abs(Y - o.Y) <= eps && Math.Abs(Z - o.Z) <= eps;
-        public static Point3d Add(Point3d a, Vector3d b) => a + b;
-        public static Point3d Add(Point3d a, Point3d b) => a + b;
-        public static Vector3d Subtract(Point3d a, Point3d b) => a - b;
-        public static Point3d Subtract(Point3d a, Vector3d b) => a - b;
-        public static Point3d Multiply(Point3d a, double t) => a * t;
-        public static Point3d Divide(Point3d a, double t) => a / t;
         public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Vector3d b, Point3d a) => a + b;
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator -(Point3d a, Vector3d b) => new Point3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator -(Point3d a) => new Point3d(-a.X, -a.Y, -a.Z);
         public static Point3d operator *(Point3d a, double t) => new Point3d(a.X * t, a.Y * t, a.Z * t);
         public static Point3d operator *(double t, Point3d a) => a * t;
         public static Point3d operator /(Point3d a, double t) => new Point3d(a.X / t, a.Y / t, a.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
-        public static bool operator <(Point3d a, Point3d b) => a.CompareTo(b) < 0;
-        public static bool operator >(Point3d a, Point3d b) => a.CompareTo(b) > 0;
-        public static explicit operator Point3d(Vector3d v) => new Point3d(v);
-        public static implicit operator Point3d(ControlPoint p) => p.Location;
-        public static explicit operator Point3d(Point4d p) => new Point3d(p);
         public bool Equals(Point3d o) => this == o;
         public override bool Equals(object o) => o is Point3d p && this == p;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         public int CompareTo(Point3d o) => X != o.X ? X.CompareTo(o.X) : Y != o.Y ? Y.CompareTo(o.Y) : Z.CompareTo(o.Z);
         public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
-        public static bool TryParse(string s, out Point3d p)
-        {
-            p = Unset; var a = (s ?? "").Split(',');
-            if (a.Length != 3) return false;
-            var c = System.Globalization.CultureInfo.InvariantCulture;
-            if (!double.TryParse(a[0], System.Globalization.NumberStyles.Float, c, out var x) || !double.TryParse(a[1], System.Globalization.NumberStyles.Float, c, out var y) || !double.TryParse(a[2], System.Globalization.NumberStyles.Float, c, out var z)) return false;
-            p = new Point3d(x, y, z); return true;
-        }
         /// <summary>Removes points closer than tolerance to an earlier kept point.</summary>
         public static Point3d[] CullDuplicates(IEnumerable<Point3d> points, double tolerance)
         {
@@ -110,7 +85,6 @@ namespace Rhino.Geometry
         public double Z { get; set; }
         public double W { get; set; }
         public Point4d(double x, double y, double z, double w) { X = x; Y = y; Z = z; W = w; }
-        public Point4d(Point3d p) : this(p.X, p.Y, p.Z, 1) { }
         public static Point4d operator +(Point4d a, Point4d b) => new Point4d(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
         public static Point4d operator -(Point4d a, Point4d b) => new Point4d(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
         public static Point4d operator *(Point4d a, double t) => new Point4d(a.X * t, a.Y * t, a.Z * t, a.W * t);
@@ -136,9 +110,7 @@ namespace Rhino.Geometry
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public bool IsTiny(double tol = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tol && Math.Abs(Y) <= tol && Math.Abs(Z) <= tol;
-        public double MaximumCoordinate => Math.Max(Math.Abs(X), Math.Max(Math.Abs(Y), Math.Abs(Z)));
         public bool Unitize() { double l = Length; if (!(l > 0) || !IsValid) return false; X /= l; Y /= l; Z /= l; return true; }
-        public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public void Transform(Transform xform) { this = xform * this; }
         public bool Rotate(double angle, Vector3d axis) { this = Geometry.Transform.Rotation(angle, axis, Point3d.Origin) * this; return true; }
         /// <summary>A vector perpendicular to v (openNURBS' choice of axes).</summary>
@@ -160,27 +132,11 @@ namespace Rhino.Geometry
         }
         public bool EpsilonEquals(Vector3d o, double eps) => Math.Abs(X - o.X) <= eps && Math.Abs(Y - o.Y) <= eps && Math.Abs(Z - o.Z) <= eps;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-        public static double Multiply(Vector3d a, Vector3d b) => a * b;
-        public static Vector3d Multiply(Vector3d a, double t) => a * t;
-        public static Vector3d Multiply(double t, Vector3d a) => a * t;
-        public static Vector3d Add(Vector3d a, Vector3d b) => a + b;
-        public static Vector3d Subtract(Vector3d a, Vector3d b) => a - b;
-        public static Vector3d Divide(Vector3d a, double t) => a / t;
         public static double VectorAngle(Vector3d a, Vector3d b)
         {
             if (!a.Unitize() || !b.Unitize()) return RhinoMath.UnsetValue;
             double d = a * b; if (d > 1) d = 1; if (d < -1) d = -1; return Math.Acos(d);
         }
-        /// <summary>Angle from a to b measured counterclockwise about the plane's normal, in [0, 2pi).</summary>
-        public static double VectorAngle(Vector3d a, Vector3d b, Plane plane)
-        {
-            double ax = a * plane.XAxis, ay = a * plane.YAxis, bx = b * plane.XAxis, by = b * plane.YAxis;
-            if ((ax == 0 && ay == 0) || (bx == 0 && by == 0)) return RhinoMath.UnsetValue;
-            double ang = Math.Atan2(by, bx) - Math.Atan2(ay, ax);
-            if (ang < 0) ang += 2 * Math.PI; if (ang >= 2 * Math.PI) ang -= 2 * Math.PI;
-            return ang;
-        }
-        public static double VectorAngle(Vector3d a, Vector3d b, Vector3d vNormal) => VectorAngle(a, b, new Plane(Point3d.Origin, vNormal));
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
@@ -204,9 +160,7 @@ namespace Rhino.Geometry
         public double T0 { get; set; }
         public double T1 { get; set; }
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public Interval(Interval other) : this(other.T0, other.T1) { }
         public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-        public double this[int i] { get => i == 0 ? T0 : T1; set { if (i == 0) T0 = value; else T1 = value; } }
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Mid => 0.5 * (T0 + T1);
@@ -215,16 +169,8 @@ namespace Rhino.Geometry
         public bool IsIncreasing => IsValid && T0 < T1;
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
         public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
-        public bool IncludesParameter(double t, bool strict) => strict ? t > Min && t < Max : IncludesParameter(t);
-        public void Swap() { double t = T0; T0 = T1; T1 = t; }
-        public void Reverse() { double t = T0; T0 = -T1; T1 = -t; }
-        public static Interval operator +(Interval a, double d) => new Interval(a.T0 + d, a.T1 + d);
-        public static Interval operator -(Interval a, double d) => new Interval(a.T0 - d, a.T1 - d);
-        public static Interval operator *(Interval a, double d) => new Interval(a.T0 * d, a.T1 * d);
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);
-        public bool EpsilonEquals(Interval o, double eps) => Math.Abs(T0 - o.T0) <= eps && Math.Abs(T1 - o.T1) <= eps;
         public bool Equals(Interval o) => this == o;
         public override bool Equals(object o) => o is Interval i && this == i;
         public override int GetHashCode() => T0.GetHashCode() ^ (T1.GetHashCode() * 397);
@@ -238,8 +184,6 @@ namespace Rhino.Geometry
         public Vector3d XAxis { get; set; }
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }
-        public double OriginX { get => Origin.X; set => Origin = new Point3d(value, Origin.Y, Origin.Z); }
-        public double OriginY { get => Origin.Y; set => Origin = new Point3d(Origin.X, value, Origin.Z); }
         public Vector3d Normal => ZAxis;
         public Plane(Plane other) { Origin = other.Origin; XAxis = other.XAxis; YAxis = other.YAxis; ZAxis = other.ZAxis; }
         /// <summary>Plane through origin with the given normal; X axis chosen as openNURBS does.</summary>
@@ -255,23 +199,16 @@ namespace Rhino.Geometry
         }
         public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
         /// <summary>Plane a*x + b*y + c*z + d = 0.</summary>
-        public Plane(double a, double b, double c, double d) : this(Point3d.Origin, new Vector3d(a, b, c))
-        {
-            double l2 = a * a + b * b + c * c; Origin = new Point3d(-d * a / l2, -d * b / l2, -d * c / l2);
-        }
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
         public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public bool IsValid => Origin.IsValid && XAxis.IsValid && ZAxis.IsValid && Math.Abs(ZAxis.Length - 1) < 1e-6 && Math.Abs(XAxis.Length - 1) < 1e-6;
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
-        public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
         public bool ClosestParameter(Point3d p, out double s, out double t) { var d = p - Origin; s = d * XAxis; t = d * YAxis; return true; }
         public Point3d ClosestPoint(Point3d p) { ClosestParameter(p, out var s, out var t); return PointAt(s, t); }
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
-        public bool RemapToPlaneSpace(Point3d p, out Point3d mapped) { var d = p - Origin; mapped = new Point3d(d * XAxis, d * YAxis, d * ZAxis); return true; }
         public void Flip() { var x = XAxis; XAxis = YAxis; YAxis = x; ZAxis = -ZAxis; }
         public bool Translate(Vector3d delta) { Origin += delta; return true; }
-        public bool Rotate(double angle, Vector3d axis) => Transform(Geometry.Transform.Rotation(angle, axis, Origin));
         public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
         public bool Transform(Transform xform)
         {
@@ -316,7 +253,6 @@ namespace Rhino.Geometry
         }
         public static bool operator ==(Plane a, Plane b) => a.Origin == b.Origin && a.XAxis == b.XAxis && a.YAxis == b.YAxis && a.ZAxis == b.ZAxis;
         public static bool operator !=(Plane a, Plane b) => !(a == b);
-        public bool EpsilonEquals(Plane o, double eps) => Origin.EpsilonEquals(o.Origin, eps) && XAxis.EpsilonEquals(o.XAxis, eps) && YAxis.EpsilonEquals(o.YAxis, eps);
         public bool Equals(Plane o) => this == o;
         public override bool Equals(object o) => o is Plane p && this == p;
         public override int GetHashCode() => Origin.GetHashCode() ^ ZAxis.GetHashCode();
@@ -336,10 +272,8 @@ namespace Rhino.Geometry
         }
         public static Transform Identity => new Transform(1);
         public static Transform ZeroTransformation => new Transform(0);
-        public static Transform Unset { get { var t = new Transform(); for (int i = 0; i < 16; i++) t[i / 4, i % 4] = RhinoMath.UnsetValue; return t; } }
         public bool IsValid { get { for (int i = 0; i < 16; i++) if (!RhinoMath.IsValidDouble(this[i / 4, i % 4])) return false; return true; } }
         public bool IsIdentity => this == Identity;
-        public bool IsZero => this == ZeroTransformation;
         public double Determinant { get { var m = ToArray(); return Det(m, 4); } }
         /// <summary>Affine and the linear part a uniform scale times a rotation or reflection.</summary>
         public bool IsSimilarity
@@ -362,7 +296,6 @@ namespace Rhino.Geometry
         }
         /// <summary>Rotation by angle (radians) about an axis through center (right-hand rule).</summary>
         public static Transform Rotation(double angle, Vector3d axis, Point3d center) => Rotation(Math.Sin(angle), Math.Cos(angle), axis, center);
-        public static Transform Rotation(double angle, Point3d center) => Rotation(angle, Vector3d.ZAxis, center);
         public static Transform Rotation(double sinAngle, double cosAngle, Vector3d axis, Point3d center)
         {
             var a = axis; a.Unitize(); double s = sinAngle, c = cosAngle, t = 1 - c, x = a.X, y = a.Y, z = a.Z;
@@ -372,17 +305,7 @@ namespace Rhino.Geometry
             r.M20 = t * x * z - s * y; r.M21 = t * y * z + s * x; r.M22 = t * z * z + c;
             return Translation(center.X, center.Y, center.Z) * r * Translation(-center.X, -center.Y, -center.Z);
         }
-        /// <summary>Rotation taking direction startDirection to endDirection about center.</summary>
-        public static Transform Rotation(Vector3d startDirection, Vector3d endDirection, Point3d center)
-        {
-            var a = startDirection; var b = endDirection; if (!a.Unitize() || !b.Unitize()) return Identity;
-            var axis = Vector3d.CrossProduct(a, b); double s = axis.Length, c = a * b;
-            if (s < 1e-14) { if (c > 0) return Identity; axis.PerpendicularTo(a); s = 0; c = -1; }
-            return Rotation(s, c, axis, center);
-        }
         /// <summary>Rotation taking the frame (x0,y0,z0) to (x1,y1,z1) about the origin.</summary>
-        public static Transform Rotation(Vector3d x0, Vector3d y0, Vector3d z0, Vector3d x1, Vector3d y1, Vector3d z1)
-            => PlaneToPlane(new Plane { Origin = Point3d.Origin, XAxis = x0, YAxis = y0, ZAxis = z0 }, new Plane { Origin = Point3d.Origin, XAxis = x1, YAxis = y1, ZAxis = z1 });
         static Transform Frame(Plane p)
         {
             var t = Identity;
@@ -391,13 +314,6 @@ namespace Rhino.Geometry
         }
         /// <summary>Maps plane0 onto plane1: origin to origin, axes to axes.</summary>
         public static Transform PlaneToPlane(Plane plane0, Plane plane1) { Frame(plane0).TryGetInverse(out var inv); return Frame(plane1) * inv; }
-        /// <summary>Maps coordinates relative to plane0 to coordinates relative to plane1.</summary>
-        public static Transform ChangeBasis(Plane plane0, Plane plane1) { Frame(plane1).TryGetInverse(out var inv); return inv * Frame(plane0); }
-        public static Transform ChangeBasis(Vector3d x0, Vector3d y0, Vector3d z0, Vector3d x1, Vector3d y1, Vector3d z1)
-        {
-            var f0 = Frame(new Plane { Origin = Point3d.Origin, XAxis = x0, YAxis = y0, ZAxis = z0 });
-            Frame(new Plane { Origin = Point3d.Origin, XAxis = x1, YAxis = y1, ZAxis = z1 }).TryGetInverse(out var inv); return inv * f0;
-        }
         public static Transform Mirror(Plane mirrorPlane) => Mirror(mirrorPlane.Origin, mirrorPlane.ZAxis);
         public static Transform Mirror(Point3d pointOnMirrorPlane, Vector3d normalToMirrorPlane)
         {
@@ -411,7 +327,6 @@ namespace Rhino.Geometry
             for (int i = 0; i < 3; i++) { for (int j = 0; j < 3; j++) t[i, j] -= n[i] * n[j]; t[i, 3] = d * n[i]; }
             return t;
         }
-        public static Transform Multiply(Transform a, Transform b) => a * b;
         double[,] ToArray() { var m = new double[4, 4]; for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) m[i, j] = this[i, j]; return m; }
         static double Det(double[,] m, int n)
         {
@@ -471,14 +386,10 @@ namespace Rhino.Geometry
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
         public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ) : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
         public BoundingBox(IEnumerable<Point3d> points) : this(Point3d.Unset, Point3d.Unset) { foreach (var p in points) Union(p); }
-        public BoundingBox(IEnumerable<Point3d> points, Transform xform) : this(points.Select(p => xform * p)) { }
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
-        public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => 0.5 * (Min + Max);
         public Vector3d Diagonal => Max - Min;
-        public double Area { get { var d = Diagonal; return IsValid ? 2 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X) : 0; } }
-        public double Volume { get { var d = Diagonal; return IsValid ? d.X * d.Y * d.Z : 0; } }
         public void Union(Point3d p)
         {
             if (!p.IsValid) return;
@@ -487,8 +398,6 @@ namespace Rhino.Geometry
             Max = new Point3d(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z));
         }
         public void Union(BoundingBox b) { if (b.IsValid) { Union(b.Min); Union(b.Max); } }
-        public static BoundingBox Union(BoundingBox a, BoundingBox b) { var r = a; r.Union(b); return r; }
-        public static BoundingBox Union(BoundingBox a, Point3d p) { var r = a; r.Union(p); return r; }
         public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
         {
             var r = new BoundingBox(new Point3d(Math.Max(a.Min.X, b.Min.X), Math.Max(a.Min.Y, b.Min.Y), Math.Max(a.Min.Z, b.Min.Z)), new Point3d(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
@@ -497,7 +406,6 @@ namespace Rhino.Geometry
         public bool Contains(Point3d p) => Contains(p, false);
         public bool Contains(Point3d p, bool strict) => IsValid && (strict ? p.X > Min.X && p.X < Max.X && p.Y > Min.Y && p.Y < Max.Y && p.Z > Min.Z && p.Z < Max.Z
             : p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z);
-        public bool Contains(BoundingBox b) => Contains(b.Min) && Contains(b.Max);
         public void Inflate(double d) => Inflate(d, d, d);
         public void Inflate(double x, double y, double z) { if (!IsValid) return; Min -= new Vector3d(x, y, z); Max += new Vector3d(x, y, z); }
         public Point3d[] GetCorners()
@@ -511,10 +419,7 @@ namespace Rhino.Geometry
             var c = GetCorners(); if (c == null) return null;
             return new[] { new Line(c[0], c[1]), new Line(c[1], c[2]), new Line(c[2], c[3]), new Line(c[3], c[0]), new Line(c[4], c[5]), new Line(c[5], c[6]), new Line(c[6], c[7]), new Line(c[7], c[4]), new Line(c[0], c[4]), new Line(c[1], c[5]), new Line(c[2], c[6]), new Line(c[3], c[7]) };
         }
-        public Point3d Corner(bool minX, bool minY, bool minZ) => new Point3d(minX ? Min.X : Max.X, minY ? Min.Y : Max.Y, minZ ? Min.Z : Max.Z);
         public Point3d PointAt(double tx, double ty, double tz) => new Point3d(Min.X + tx * (Max.X - Min.X), Min.Y + ty * (Max.Y - Min.Y), Min.Z + tz * (Max.Z - Min.Z));
-        public Point3d ClosestPoint(Point3d p) => new Point3d(RhinoMath.Clamp(p.X, Min.X, Max.X), RhinoMath.Clamp(p.Y, Min.Y, Max.Y), RhinoMath.Clamp(p.Z, Min.Z, Max.Z));
-        public bool Transform(Transform xform) { var c = GetCorners(); if (c == null) return false; this = new BoundingBox(c.Select(p => xform * p)); return true; }
         public override string ToString() => $"{Min} - {Max}";
     }
 
@@ -524,52 +429,22 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
         public Line(Point3d start, Vector3d span) : this(start, start + span) { }
-        public Line(Point3d start, Vector3d direction, double length) { var d = direction; d.Unitize(); From = start; To = start + d * length; }
-        public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public double Length { get => From.DistanceTo(To); set { var d = Direction; d.Unitize(); To = From + d * value; } }
         public Vector3d Direction => To - From;
         public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
-        public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
         public Point3d PointAt(double t) => From + (To - From) * t;
-        public Point3d PointAtLength(double d) => From + UnitTangent * d;
         public double ClosestParameter(Point3d p) { var d = Direction; double l2 = d.SquareLength; return l2 > 0 ? (p - From) * d / l2 : 0; }
         public Point3d ClosestPoint(Point3d p, bool limitToFiniteSegment) { double t = ClosestParameter(p); if (limitToFiniteSegment) t = RhinoMath.Clamp(t, 0, 1); return PointAt(t); }
         public double DistanceTo(Point3d p, bool limitToFiniteSegment) => ClosestPoint(p, limitToFiniteSegment).DistanceTo(p);
-        public double MinimumDistanceTo(Point3d p) => DistanceTo(p, true);
-        public double MinimumDistanceTo(Line other) { ClosestParameters(this, other, true, out var a, out var b); return PointAt(a).DistanceTo(other.PointAt(b)); }
         /// <summary>Parameters of the closest points of two lines (clamped to [0,1] for finite segments).</summary>
-        public static bool ClosestParameters(Line l0, Line l1, bool finiteSegments, out double a, out double b)
-        {
-            Vector3d d0 = l0.Direction, d1 = l1.Direction, r = l0.From - l1.From; double A = d0 * d0, B = d0 * d1, C = d1 * d1, D = d0 * r, E = d1 * r, den = A * C - B * B;
-            bool parallel = den <= 1e-14 * A * C;
-            a = parallel ? 0 : (B * E - C * D) / den; b = parallel ? (C > 0 ? E / C : 0) : (A * E - B * D) / den;
-            if (finiteSegments)
-            {
-                // segment-segment closest points (Ericson, Real-Time Collision Detection 5.1.9)
-                if (A <= 0) { a = 0; b = C > 0 ? RhinoMath.Clamp(E / C, 0, 1) : 0; return !parallel; }
-                if (C <= 0) { b = 0; a = RhinoMath.Clamp(-D / A, 0, 1); return !parallel; }
-                a = parallel ? 0 : RhinoMath.Clamp((B * E - C * D) / den, 0, 1); b = (B * a + E) / C;
-                if (b < 0) { b = 0; a = RhinoMath.Clamp(-D / A, 0, 1); } else if (b > 1) { b = 1; a = RhinoMath.Clamp((B - D) / A, 0, 1); }
-            }
-            return !parallel;
-        }
         public void Flip() { var t = From; From = To; To = t; }
         public bool Extend(double startLength, double endLength) { var d = UnitTangent; if (d.IsZero) return false; var f = From - d * startLength; To += d * endLength; From = f; return true; }
-        public bool ExtendThroughBox(BoundingBox box) => ExtendThroughBox(box, 0);
-        public bool ExtendThroughBox(BoundingBox box, double additionalLength)
-        {
-            var c = box.GetCorners(); if (c == null || !IsValid) return false;
-            double lo = double.MaxValue, hi = double.MinValue; foreach (var p in c) { var t = ClosestParameter(p); lo = Math.Min(lo, t); hi = Math.Max(hi, t); }
-            double l = Length, a = additionalLength / l; var f = PointAt(Math.Min(lo, 0) - a); To = PointAt(Math.Max(hi, 1) + a); From = f; return true;
-        }
         public bool Transform(Transform xform) { From = xform * From; To = xform * To; return true; }
         public NurbsCurve ToNurbsCurve() => new LineCurve(this).ToNurbsCurve();
         public static bool operator ==(Line a, Line b) => a.From == b.From && a.To == b.To;
         public static bool operator !=(Line a, Line b) => !(a == b);
-        public bool EpsilonEquals(Line o, double eps) => From.EpsilonEquals(o.From, eps) && To.EpsilonEquals(o.To, eps);
         public bool Equals(Line o) => this == o;
         public override bool Equals(object o) => o is Line l && this == l;
         public override int GetHashCode() => From.GetHashCode() ^ (To.GetHashCode() * 31);
@@ -583,9 +458,7 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Circle(double radius) : this(Plane.WorldXY, radius) { }
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-        public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.XAxis, Vector3d.YAxis), radius) { }
         public Circle(Plane plane, Point3d center, double radius) : this(plane, radius) { var p = plane; p.Origin = center; Plane = p; }
-        public Circle(Arc arc) : this(arc.Plane, arc.Radius) { }
         /// <summary>Circle through three points.</summary>
         public Circle(Point3d a, Point3d b, Point3d c)
         {
@@ -606,16 +479,7 @@ namespace Rhino.Geometry
         public Point3d Center { get => Plane.Origin; set { var p = Plane; p.Origin = value; Plane = p; } }
         public Vector3d Normal => Plane.ZAxis;
         public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
-        public BoundingBox BoundingBox
-        {
-            get
-            {
-                var p = Plane; double r = Radius; var ext = new Vector3d(r * Math.Sqrt(1 - p.ZAxis.X * p.ZAxis.X), r * Math.Sqrt(1 - p.ZAxis.Y * p.ZAxis.Y), r * Math.Sqrt(1 - p.ZAxis.Z * p.ZAxis.Z));
-                return new BoundingBox(Center - ext, Center + ext);
-            }
-        }
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-        public Vector3d TangentAt(double t) { var v = Plane.YAxis * Math.Cos(t) - Plane.XAxis * Math.Sin(t); v.Unitize(); return v; }
         public Vector3d DerivativeAt(int derivative, double t)
         {
             double r = Radius; switch (((derivative % 4) + 4) % 4)
@@ -642,7 +506,6 @@ namespace Rhino.Geometry
         public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
         public void Reverse() { var p = Plane; p.YAxis = -p.YAxis; p.ZAxis = -p.ZAxis; Plane = p; }
         public NurbsCurve ToNurbsCurve() => NurbsCurve.CreateFromCircle(this);
-        public NurbsCurve ToNurbsCurve(int degree, int cvCount) => ToNurbsCurve();
         /// <summary>Least-squares circle: plane fitted first, then an algebraic (Kasa) fit in that plane.</summary>
         public static bool TryFitCircleToPoints(IEnumerable<Point3d> points, out Circle circle)
         {
@@ -668,9 +531,6 @@ namespace Rhino.Geometry
         public Interval AngleDomain { get; set; }
         public Arc(Circle circle, double angleRadians) : this(circle, new Interval(0, angleRadians)) { }
         public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
-        public Arc(Plane plane, double radius, double angleRadians) : this(new Circle(plane, radius), angleRadians) { }
-        public Arc(Point3d center, double radius, double angleRadians) : this(new Circle(center, radius), angleRadians) { }
-        public Arc(Plane plane, Point3d center, double radius, double angleRadians) : this(new Circle(plane, center, radius), angleRadians) { }
         /// <summary>Arc from startPoint through pointOnInterior to endPoint.</summary>
         public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
         {
@@ -688,11 +548,9 @@ namespace Rhino.Geometry
             c.Plane.ClosestParameter(endPoint, out var u, out var v); double a = Math.Atan2(v, u); if (a < 0) a += 2 * Math.PI;
             AngleDomain = new Interval(0, a);
         }
-        public static Arc Unset => new Arc(Circle.Unset, Interval.Unset);
         public bool IsValid => Radius > 0 && Plane.IsValid && AngleDomain.IsValid && AngleDomain.Length > 0 && AngleDomain.Length <= 2 * Math.PI + 1e-12;
         public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
         public Point3d Center { get => Plane.Origin; set { var p = Plane; p.Origin = value; Plane = p; } }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
         public double StartAngle { get => AngleDomain.T0; set => AngleDomain = new Interval(value, AngleDomain.T1); }
         public double EndAngle { get => AngleDomain.T1; set => AngleDomain = new Interval(AngleDomain.T0, value); }
         public double Angle { get => AngleDomain.Length; set => AngleDomain = new Interval(AngleDomain.T0, AngleDomain.T0 + value); }
@@ -700,9 +558,7 @@ namespace Rhino.Geometry
         public Point3d StartPoint => PointAt(StartAngle);
         public Point3d MidPoint => PointAt(AngleDomain.Mid);
         public Point3d EndPoint => PointAt(EndAngle);
-        public BoundingBox BoundingBox() { var pts = new List<Point3d>(); for (int i = 0; i <= 64; i++) pts.Add(PointAt(AngleDomain.ParameterAt(i / 64.0))); return new BoundingBox(pts); }
         public Point3d PointAt(double t) => new Circle(Plane, Radius).PointAt(t);
-        public Vector3d TangentAt(double t) => new Circle(Plane, Radius).TangentAt(t);
         public double ClosestParameter(Point3d p)
         {
             new Circle(Plane, Radius).ClosestParameter(p, out var t);
@@ -710,7 +566,6 @@ namespace Rhino.Geometry
             if (t > AngleDomain.T1) t = StartPoint.DistanceTo(p) <= EndPoint.DistanceTo(p) ? AngleDomain.T0 : AngleDomain.T1;
             return t;
         }
-        public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
         public void Reverse() { var c = new Circle(Plane, Radius); c.Reverse(); Plane = c.Plane; AngleDomain = new Interval(-AngleDomain.T1, -AngleDomain.T0); }
         public bool Transform(Transform xform)
         {
@@ -719,7 +574,6 @@ namespace Rhino.Geometry
             var s = StartPoint; var m = MidPoint; var e = EndPoint; var a = new Arc(xform * s, xform * m, xform * e);
             if (!a.IsValid) return false; this = a; return true;
         }
-        public NurbsCurve ToNurbsCurve() => NurbsCurve.CreateFromArc(this);
         public override string ToString() => $"Arc {Center} r={Radius} {AngleDomain}";
     }
 
@@ -732,12 +586,7 @@ namespace Rhino.Geometry
         public double Radius2 { get; set; }
         public Ellipse(Plane plane, double radius1, double radius2) { Plane = plane; Radius1 = radius1; Radius2 = radius2; }
         public Point3d Center => Plane.Origin;
-        public bool IsValid => Plane.IsValid && Radius1 > 0 && Radius2 > 0;
         public Point3d PointAt(double t) => Plane.PointAt(Radius1 * Math.Cos(t), Radius2 * Math.Sin(t));
-        public NurbsCurve ToNurbsCurve()
-        {
-            var c = NurbsCurve.CreateFromCircle(new Circle(Plane.WorldXY, 1)); c.Transform(Geometry.Transform.PlaneToPlane(Plane.WorldXY, Plane) * Geometry.Transform.Scale(Plane.WorldXY, Radius1, Radius2, 1)); return c;
-        }
     }
 
     [Serializable]
@@ -753,17 +602,8 @@ namespace Rhino.Geometry
             Plane = plane; plane.ClosestParameter(cornerA, out var a0, out var a1); plane.ClosestParameter(cornerB, out var b0, out var b1);
             X = new Interval(a0, b0); Y = new Interval(a1, b1);
         }
-        public static Rectangle3d Unset => new Rectangle3d(Plane.Unset, Interval.Unset, Interval.Unset);
-        public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid && X.Length != 0 && Y.Length != 0;
-        public double Width => Math.Abs(X.Length);
-        public double Height => Math.Abs(Y.Length);
-        public double Area => Width * Height;
-        public Point3d Center => Plane.PointAt(X.Mid, Y.Mid);
         /// <summary>Corners counterclockwise from (X.T0, Y.T0).</summary>
         public Point3d Corner(int index) => index == 0 ? Plane.PointAt(X.T0, Y.T0) : index == 1 ? Plane.PointAt(X.T1, Y.T0) : index == 2 ? Plane.PointAt(X.T1, Y.T1) : Plane.PointAt(X.T0, Y.T1);
-        public BoundingBox BoundingBox => new BoundingBox(new[] { Corner(0), Corner(1), Corner(2), Corner(3) });
-        public Point3d PointAt(double x, double y) => Plane.PointAt(X.ParameterAt(x), Y.ParameterAt(y));
-        public bool Transform(Transform xform) { var r = this; var c = Enumerable.Range(0, 4).Select(i => xform * r.Corner(i)).ToArray(); var p = new Plane(c[0], c[1], c[3]); if (!p.IsValid) return false; this = new Rectangle3d(p, c[0], c[2]); return true; }
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
         public NurbsCurve ToNurbsCurve() => ToPolyline().ToNurbsCurve();
     }
@@ -776,13 +616,9 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         /// <summary>Base circle at plane.Origin + Height * ZAxis; apex at plane.Origin (as in Rhino).</summary>
         public Cone(Plane plane, double height, double radius) { Plane = plane; Height = height; Radius = radius; }
-        public static Cone Unset => new Cone(Plane.Unset, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-        public bool IsValid => Plane.IsValid && Height != 0 && Radius != 0 && RhinoMath.IsValidDouble(Height) && RhinoMath.IsValidDouble(Radius);
         public Point3d ApexPoint => Plane.Origin;
-        public Point3d BasePoint => Plane.Origin + Plane.ZAxis * Height;
         public Vector3d Axis => Plane.ZAxis;
         public double AngleInRadians() => Math.Atan2(Radius, Height);
-        public Circle BaseCircle() { var p = Plane; p.Origin = BasePoint; return new Circle(p, Math.Abs(Radius)); }
     }
 
     [Serializable]
@@ -791,13 +627,9 @@ namespace Rhino.Geometry
         public Circle BaseCircle { get; set; }
         public double Height1 { get; set; }
         public double Height2 { get; set; }
-        public Cylinder(Circle baseCircle) : this(baseCircle, 0) { Height2 = 0; }
         public Cylinder(Circle baseCircle, double height) { BaseCircle = baseCircle; Height1 = 0; Height2 = height; }
-        public static Cylinder Unset => new Cylinder(Circle.Unset, 0);
         public bool IsValid => BaseCircle.IsValid && Height1 != Height2;
-        public double Radius => BaseCircle.Radius;
         public Vector3d Axis => BaseCircle.Normal;
-        public Point3d Center => BaseCircle.Center;
         public Brep ToBrep(bool capBottom, bool capTop) => Brep.CreateFromCylinder(this, capBottom, capTop);
         public Circle CircleAt(double linearParameter) { var c = BaseCircle; c.Center = BaseCircle.Center + Axis * linearParameter; return c; }
     }
