@@ -146,7 +146,6 @@ namespace App.Resources
         public static string GetString141() => "Template.xlsx";
         public static string GetString142() => "McNeel";
         public static string GetString143() => "*.xlsx";
-        public static string GetString144() => "00024500-0000-0000-C000-000000000046";
         public static string GetString145() => "Excel.Application";
         public static string GetString146() => "Writing the worksheet failed: ";
         public static string GetString147() => "Applying the sheet layout failed: ";
