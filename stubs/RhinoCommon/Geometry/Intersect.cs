@@ -38,6 +38,11 @@ namespace Rhino.Geometry.Intersect
         static List<(double t, Point3d p)> Poly(Curve c, int n = 256)
         {
             var r = new List<(double, Point3d)>();
+            if (c.Degree == 1 && c is NurbsCurve nk && nk.Knots.Count == nk.Points.Count)
+            {   // degree 1 with Rhino-style knots: vertex i sits at knot i (a closest-point search per vertex took minutes on long edges)
+                for (int i = 0; i < nk.Knots.Count; i++) r.Add((nk.Knots[i], c.PointAt(nk.Knots[i])));
+                return r;
+            }
             if (c is PolylineCurve || c is LineCurve || (c.Degree == 1 && c is NurbsCurve nc0 && nc0.Points.Count < 2000))
             {
                 var pts = SurfaceMath.Sample(c);
@@ -67,12 +72,11 @@ namespace Rhino.Geometry.Intersect
         static double Clamp(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
 
         // refine a pair of curve parameters by alternating closest points
-        static void Refine(Curve a, Curve b, ref double ta, ref double tb)
+        static void Refine(Curve a, List<(double t, Point3d p)> sa, Curve b, List<(double t, Point3d p)> sb, ref double ta, ref double tb)
         {
             for (int i = 0; i < 20; i++)
             {
-                if (!b.ClosestPoint(a.PointAt(ta), out double nb)) break;
-                if (!a.ClosestPoint(b.PointAt(nb), out double na)) break;
+                double nb = Near(b, sb, a.PointAt(ta)), na = Near(a, sa, b.PointAt(nb));
                 bool done = Math.Abs(na - ta) < 1e-12 && Math.Abs(nb - tb) < 1e-12;
                 ta = na; tb = nb;
                 if (done) break;
@@ -83,36 +87,32 @@ namespace Rhino.Geometry.Intersect
         {
             var ev = new List<IntersectionEvent>();
             if (curveA == null || curveB == null) return new CurveIntersections(ev);
+            if (!self && curveA is NurbsCurve na && curveB is NurbsCurve nb)
+            {   // a NURBS curve lies in the hull of its control points: far-apart curves are told apart before they are sampled
+                var ha = new BoundingBox(na.Points.Select(q => q.Location)); var hb = new BoundingBox(nb.Points.Select(q => q.Location));
+                ha.Inflate(tolerance, tolerance, tolerance);
+                if (!BoundingBox.Intersection(ha, hb).IsValid) return new CurveIntersections(ev);
+            }
             var pa = Poly(curveA); var pb = self ? pa : Poly(curveB);
             var bbA = new BoundingBox(pa.Select(x => x.p)); var bbB = new BoundingBox(pb.Select(x => x.p));
             bbA.Inflate(tolerance, tolerance, tolerance);
             if (BoundingBox.Intersection(bbA, bbB).IsValid == false) return new CurveIntersections(ev);
-            double tolC = tolerance + Math.Max(bbA.Diagonal.Length, 1e-9) * 2e-3; // the polylines stand off the curves by their chord error
-            for (int i = 0; i + 1 < pa.Count; i++)
-            {
-                var sa = new BoundingBox(new[] { pa[i].p, pa[i + 1].p }); sa.Inflate(tolC, tolC, tolC);
-                for (int j = self ? i + 2 : 0; j + 1 < pb.Count; j++)
-                {
-                    if (self && i == 0 && j + 2 == pb.Count && curveA.IsClosed) continue;
-                    var pj0 = pb[j].p; var pj1 = pb[j + 1].p;
-                    if (Math.Max(pj0.X, pj1.X) < sa.Min.X || Math.Min(pj0.X, pj1.X) > sa.Max.X || Math.Max(pj0.Y, pj1.Y) < sa.Min.Y || Math.Min(pj0.Y, pj1.Y) > sa.Max.Y || Math.Max(pj0.Z, pj1.Z) < sa.Min.Z || Math.Min(pj0.Z, pj1.Z) > sa.Max.Z) continue;
-                    SegSeg(pa[i].p, pa[i + 1].p, pj0, pj1, out double s, out double t);
-                    var x = pa[i].p + (pa[i + 1].p - pa[i].p) * s; var y = pj0 + (pj1 - pj0) * t;
-                    if (x.DistanceTo(y) > tolC) continue;
-                    double ta = pa[i].t + (pa[i + 1].t - pa[i].t) * s, tb = pb[j].t + (pb[j + 1].t - pb[j].t) * t;
-                    if (!self) Refine(curveA, curveB, ref ta, ref tb);
-                    Point3d A = curveA.PointAt(ta), B = curveB.PointAt(tb);
-                    if (A.DistanceTo(B) > tolerance) continue;
-                    if (ev.Any(e => e.PointA.DistanceTo(A) <= tolerance)) continue;
-                    ev.Add(new IntersectionEvent { PointA = A, PointB = B, PointA2 = A, PointB2 = B, ParameterA = ta, ParameterB = tb, OverlapA = new Interval(ta, ta), OverlapB = new Interval(tb, tb) });
-                }
-            }
+            // the polylines stand off the curves by their chord error (measured at the segments' middles, doubled for safety); a fixed
+            // share of the size made long curves lying near each other close pair by pair everywhere, each pair refined on its own
+            double tolC = tolerance + 2 * (Sag(curveA, pa) + (self ? 0 : Sag(curveB, pb))) + Math.Max(bbA.Diagonal.Length, 1e-9) * 1e-9;
+            // overlaps first: runs of A's samples lying on B (within the overlap tolerance), found in one sweep over A's samples;
+            // A's segments inside a run are then not searched pair by pair for points (curves lying along each other made every
+            // segment pair close and each was refined on its own: minutes), and point events inside the runs are dropped
+            var ov = new List<IntersectionEvent>();
             if (!self)
-            {   // overlaps: runs of A's samples lying on B (within the overlap tolerance); point events inside them are dropped
+            {
                 double ot = Math.Max(overlapTolerance, tolerance);
-                Func<double, bool> on = t => { var p = curveA.PointAt(t); return curveB.ClosestPoint(p, out double tb) && curveB.PointAt(tb).DistanceTo(p) <= ot; };
+                Func<double, bool> on = t => { var p = curveA.PointAt(t); return curveB.PointAt(Near(curveB, pb, p)).DistanceTo(p) <= ot; };
                 var da = Enumerable.Range(0, 257).Select(k => { double t = curveA.Domain.ParameterAt(k / 256.0); return (t, p: curveA.PointAt(t)); }).ToList();
-                var near = da.Select(x => pb.Count > 1 && Enumerable.Range(0, pb.Count - 1).Any(j => { SegSeg(x.p, x.p, pb[j].p, pb[j + 1].p, out _, out double t); return (pb[j].p + (pb[j + 1].p - pb[j].p) * t).DistanceTo(x.p) <= ot + tolC - tolerance; }) && on(x.t)).ToArray();
+                double reach = ot + tolC - tolerance; var bbN = bbB; bbN.Inflate(reach, reach, reach);
+                var near = da.Select(x => pb.Count > 1 && bbN.Contains(x.p) && Enumerable.Range(0, pb.Count - 1).Any(j => { Point3d q0 = pb[j].p, q1 = pb[j + 1].p;
+                    if (x.p.X < Math.Min(q0.X, q1.X) - reach || x.p.X > Math.Max(q0.X, q1.X) + reach || x.p.Y < Math.Min(q0.Y, q1.Y) - reach || x.p.Y > Math.Max(q0.Y, q1.Y) + reach || x.p.Z < Math.Min(q0.Z, q1.Z) - reach || x.p.Z > Math.Max(q0.Z, q1.Z) + reach) return false;
+                    SegSeg(x.p, x.p, q0, q1, out _, out double t); return (q0 + (q1 - q0) * t).DistanceTo(x.p) <= reach; }) && on(x.t)).ToArray();
                 for (int i = 0; i < da.Count; i++)
                 {
                     if (!near[i]) continue;
@@ -124,14 +124,45 @@ namespace Rhino.Geometry.Intersect
                         if (j + 1 < da.Count) a1 = Edge(on, da[j + 1].t, a1);
                         Point3d A0 = curveA.PointAt(a0), A1 = curveA.PointAt(a1);
                         curveB.ClosestPoint(A0, out double b0); curveB.ClosestPoint(A1, out double b1);
-                        ev.RemoveAll(e => e.ParameterA >= a0 - 1e-9 && e.ParameterA <= a1 + 1e-9);
-                        ev.Add(new IntersectionEvent { IsOverlap = true, PointA = A0, PointA2 = A1, PointB = curveB.PointAt(b0), PointB2 = curveB.PointAt(b1), ParameterA = a0, ParameterB = b0, OverlapA = new Interval(a0, a1), OverlapB = new Interval(b0, b1) });
+                        ov.Add(new IntersectionEvent { IsOverlap = true, PointA = A0, PointA2 = A1, PointB = curveB.PointAt(b0), PointB2 = curveB.PointAt(b1), ParameterA = a0, ParameterB = b0, OverlapA = new Interval(a0, a1), OverlapB = new Interval(b0, b1) });
                     }
                     i = j;
                 }
             }
+            for (int i = 0; i + 1 < pa.Count; i++)
+            {
+                if (ov.Any(o => pa[i].t >= o.OverlapA.T0 - 1e-9 && pa[i + 1].t <= o.OverlapA.T1 + 1e-9)) continue;
+                var sa = new BoundingBox(new[] { pa[i].p, pa[i + 1].p }); sa.Inflate(tolC, tolC, tolC);
+                for (int j = self ? i + 2 : 0; j + 1 < pb.Count; j++)
+                {
+                    if (self && i == 0 && j + 2 == pb.Count && curveA.IsClosed) continue;
+                    var pj0 = pb[j].p; var pj1 = pb[j + 1].p;
+                    if (Math.Max(pj0.X, pj1.X) < sa.Min.X || Math.Min(pj0.X, pj1.X) > sa.Max.X || Math.Max(pj0.Y, pj1.Y) < sa.Min.Y || Math.Min(pj0.Y, pj1.Y) > sa.Max.Y || Math.Max(pj0.Z, pj1.Z) < sa.Min.Z || Math.Min(pj0.Z, pj1.Z) > sa.Max.Z) continue;
+                    SegSeg(pa[i].p, pa[i + 1].p, pj0, pj1, out double s, out double t);
+                    var x = pa[i].p + (pa[i + 1].p - pa[i].p) * s; var y = pj0 + (pj1 - pj0) * t;
+                    if (x.DistanceTo(y) > tolC) continue;
+                    double ta = pa[i].t + (pa[i + 1].t - pa[i].t) * s, tb = pb[j].t + (pb[j + 1].t - pb[j].t) * t;
+                    if (!self) Refine(curveA, pa, curveB, pb, ref ta, ref tb);
+                    Point3d A = curveA.PointAt(ta), B = curveB.PointAt(tb);
+                    if (A.DistanceTo(B) > tolerance) continue;
+                    if (ev.Any(e => e.PointA.DistanceTo(A) <= tolerance)) continue;
+                    ev.Add(new IntersectionEvent { PointA = A, PointB = B, PointA2 = A, PointB2 = B, ParameterA = ta, ParameterB = tb, OverlapA = new Interval(ta, ta), OverlapB = new Interval(tb, tb) });
+                }
+            }
+            foreach (var o in ov) { ev.RemoveAll(e => e.ParameterA >= o.OverlapA.T0 - 1e-9 && e.ParameterA <= o.OverlapA.T1 + 1e-9); ev.Add(o); }
             return new CurveIntersections(ev.OrderBy(e => e.ParameterA).ToList());
         }
+        // the point of curve b nearest to p: searched on b around the nearest segment of its samples s (a search over all of b per point was slow)
+        static double Near(Curve b, List<(double t, Point3d p)> s, Point3d p)
+        {
+            if (b is PolylineCurve || b is LineCurve || b is ArcCurve) { b.ClosestPoint(p, out double tc); return tc; }   // exact and quick
+            int j = 0; double best = double.MaxValue;
+            for (int k = 0; k + 1 < s.Count; k++) { SegSeg(p, p, s[k].p, s[k + 1].p, out _, out double u); double d = (s[k].p + (s[k + 1].p - s[k].p) * u).DistanceToSquared(p); if (d < best) { best = d; j = k; } }
+            if (s.Count < 2) return b.Domain.T0;
+            return Curve.GoldenMin(x => b.PointAt(x).DistanceToSquared(p), s[Math.Max(0, j - 1)].t, s[Math.Min(s.Count - 1, j + 2)].t);
+        }
+        static double Sag(Curve c, List<(double t, Point3d p)> s) => Enumerable.Range(0, Math.Max(0, s.Count - 1)).Select(i =>
+            { var m = c.PointAt(0.5 * (s[i].t + s[i + 1].t)); SegSeg(m, m, s[i].p, s[i + 1].p, out _, out double u); return m.DistanceTo(s[i].p + (s[i + 1].p - s[i].p) * u); }).DefaultIfEmpty(0).Max();
         // where `on` turns from false (at off) to true (at inside), by bisection
         static double Edge(Func<double, bool> on, double off, double inside)
         {
