@@ -93,7 +93,7 @@ namespace App.Resources
         public static string GetString88() => "Bahnschrift";
         public static string GetString89() => "A1:H1";
         public static string GetString90() => "K1:L1";
-        public static string GetString91() => "A22:D22";
+        public static string GetString91() => "A21:D21";
         public static string GetString92() => "A35:D35";
         public static string GetString93() => "A2:I19";
         public static string GetString94() => "A23:D33";
@@ -616,12 +616,12 @@ namespace App.Resources
         public static string GetString654() => "RB";
         public static string GetString655() => "IP";
         public static string GetString656() => "CalleriaLabel_";
-        public static string GetString657() => "Rib spacing: ";
+        public static string GetString657() => "Canopy area: ";
         public static string GetString658() => " m2";
         public static string GetString659() => "Gross area: ";
         public static string GetString660() => "Net area: ";
         public static string GetString661() => "Span: ";
-        public static string GetString662() => " (mm)";
+        public static string GetString662() => " m";
         public static string GetString663() => "Strut spacing: ";
         public static string GetString664() => "Tip";
         public static string GetString665() => "Middle Strut";

@@ -63,7 +63,8 @@ namespace Calleria.Tests
             var drawn = Draw(host, context);
             var start = At(context.EdgeA(), context.EdgeC(), 0.2, 0.25);
 
-            store.CaptureCanopyCanvasCurve(CanopyAnchor.Side);
+            using (new Calleria.UI.Views.CanopyCanvasForm(store))      // the canvas window, its preview box ticked
+                store.CaptureCanopyCanvasCurve(CanopyAnchor.Side);
             Assert.Equal("Canopy canvas: added Side curve (1 total), replaced the drawn original.", host.ViewModel.ErrorText);
             Assert.Null(host.Doc.Objects.FindId(drawn));
             Assert.Equal(new[] { "Profile-0" }, host.Doc.Strings.GetEntryNames("CanopyCanvasCurves"));
@@ -81,6 +82,7 @@ namespace Calleria.Tests
             // the preview: the flat curves, and the curves on the 3D canopy, at the same place of its grid
             Assert.Equal(2, store.globalPreviewConduit.PatternedPolylines().Count);
             Assert.Equal(2, store.globalPreviewConduit.Polylines().Count);
+            Assert.Equal(4, host.Doc.Views.ActiveView.LastFrame.Drawn.Count(d => d.Kind == "PatternedPolyline"));   // both drawn
             Near(At(context.EdgeD(), context.EdgeE(), 0.2, 0.25), store.globalPreviewConduit.Polylines()[0].Polyline[0], 5);
 
             host.Doc.Write();                                           // save, reopen: the capture comes back from the document

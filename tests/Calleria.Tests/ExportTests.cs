@@ -98,8 +98,9 @@ namespace Calleria.Tests
                 Assert.Equal(new[] { "Save As (1/4)", "Save As (2/4)", "Save As (3/4)", "Save As (4/4)" }, pages);
                 Assert.Equal(path, RhinoDoc.ActiveDoc.Path);
 
-                var size = Host.Cells(Path.ChangeExtension(path, ".xlsx"), "L3", "L4");
+                var size = Host.Cells(Path.ChangeExtension(path, ".xlsx"), "L3", "L4", "B22");
                 double span = (double)size[0], chord = (double)size[1];
+                Assert.Equal(50.0, size[2]);   // the long-panel width %, beside the merged title rows
                 Assert.Equal(5.44, span * chord / 1e6, 2);   // the template's size, the gap clamped to its range 2.00..2.82
                 Assert.Equal(2.0, span / chord, 2);
 
@@ -110,7 +111,7 @@ namespace Calleria.Tests
                 var end = curves[StringTable2.GetString158()].PointAtEnd;   // the sample's LE end (-1600, 850) scaled as span and chord
                 Assert.True(end.DistanceTo(new Point3d(-1600 * span / 3200, 850 * chord / 1700, 0)) < 1, end.ToString());
                 Assert.Equal(StringTable2.GetString20(), doc.Strings.GetValue(StringTable2.GetString128()));
-                Assert.Equal(span, store.GetFreshWingData().Left());   // the store works on the new workbook
+                Assert.Equal((span, 50.0), (store.GetFreshWingData().Left(), store.GetFreshWingData().MinimumValue()));   // the store works on the new workbook
             }
             finally { store.OnDocumentClose(null, null); }
         }

@@ -9,7 +9,6 @@ namespace Rhino.Geometry
 {
     public enum EdgeAdjacency { None, Naked, Interior, NonManifold }
     public enum BrepLoopType { Unknown, Outer, Inner }
-    public enum BrepSolidOrientation { None = 0 }
     public enum ComponentIndexType { InvalidType = 0, BrepFace = 3 }
     public struct ComponentIndex
     {

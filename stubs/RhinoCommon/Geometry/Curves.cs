@@ -26,12 +26,10 @@ namespace Rhino.Geometry
 
     public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
     public enum CurveKnotStyle { Uniform = 0, Chord = 1 }
-    public enum CurveOffsetCornerStyle { None = 0 }
     public enum CurveExtensionStyle { Line = 0, Smooth = 2 }
     public enum BlendContinuity { Position = 0, Tangency = 1 }
     public enum CurveOrientation { Undefined = 0, Clockwise = -1, CounterClockwise = 1 }
     public enum Continuity { None = 0, C1_locus_continuous = 7 }
-    public enum CurveSimplifyOptions { None = 0 }
 
     /// <summary>Polyline: an ordered list of vertices.</summary>
     [Serializable]

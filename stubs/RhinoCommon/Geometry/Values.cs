@@ -34,7 +34,6 @@ namespace Rhino
 namespace Rhino.Geometry
 {
     public enum PlaneFitResult { Failure = -1, Success = 0, Inconclusive = 1 }
-    public enum PointContainment { Unset }
 
     [Serializable]
     public struct Point3d : IEquatable<Point3d>, IComparable<Point3d>

@@ -38,7 +38,7 @@ namespace Calleria.UI.Views
             layout.Controls.Add(MakeButton("Bake flattened check", store.BakeCanopyCanvasFlattenedCheck));
             layout.Controls.Add(statusLabel);
             Controls.Add(layout);
-            RefreshView();
+            Run(() => store.SetCanopyCanvasPreviewVisible(previewBox.Checked));   // the preview follows the box from the start
         }
 
         private Button MakeButton(string text, Action action)
