@@ -22,9 +22,6 @@ namespace Calleria.Tests
             return new App.Caching.CanopyModel { BackSource = wing };
         }
 
-        // The stand-in solver program, as built beside this project (the Kiwi3D settings' executable path points at it).
-        static readonly string Solver = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Calleria.Tests"), Path.Combine("stubs", "Kiwi3DSolver")), "Kiwi3DSolver.exe");
-
         // From the panel both buttons need the workbook, then run into the licence check through RecomputeWing; the error box shows it.
         // Abort then cancels the store's token of that run: a solve given it stops at its next report.
         [Fact]
@@ -82,16 +79,13 @@ namespace Calleria.Tests
             }
         }
 
-        // The round trip through the outside solver: the deck written, the solver started (its progress lines reported), its results
-        // read back as surfaces and meshes, and baked. The stand-in solver expands each patch by the deck's thermal strain about its centre.
+        // The round trip through the outside solver with the settings RunKiwi3DSimulationAsync gives it (the solver found beside the
+        // plug-in): the deck written, the solver started (its progress lines reported), its results read back as surfaces and meshes, and baked.
         [Fact]
         public void Kiwi3DRoundTripThroughTheSolver()
         {
             var host = new Host();
             var settings = new SimulationSettings();
-            settings.ExecutablePath(Solver);
-            settings.ThermalExpansion(1e-3);
-            settings.Absorption(50);                                                   // strain 0.05
             var model = SmallTube();
             var exporter = new SimulationExporter(model, settings);
             var messages = new List<string>();
@@ -104,25 +98,32 @@ namespace Calleria.Tests
             var source = model.BackSource.GetSurfaces()[0].Faces[0].UnderlyingSurface().ToNurbsSurface();
             var solved = result.Surfaces()[0];
             Assert.Equal(Enumerable.Range(0, source.KnotsU.Count).Select(i => source.KnotsU[i]), Enumerable.Range(0, solved.KnotsU.Count).Select(i => solved.KnotsU[i]));
-            var points = Points(source);
-            var centre = new Point3d(points.Average(p => p.X), points.Average(p => p.Y), points.Average(p => p.Z));
-            Assert.All(points.Zip(Points(solved), (p, q) => (p + (p - centre) * 0.05).DistanceTo(q)), d => Assert.True(d < 1e-9));
+            // the result file's patches in turn, each control point (CP <node> W <weight>) at its NODE line's coordinates
+            var lines = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(result.Label()), settings.ModelName() + StringTable2.GetString377()));
+            var nodes = lines.Where(l => l.StartsWith("NODE ")).Select(l => l.Split(' ')).ToDictionary(t => t[1], t => new Point3d(double.Parse(t[3]), double.Parse(t[5]), double.Parse(t[7])));
+            Assert.Equal(lines.Where(l => l.StartsWith("CP ")).Select(l => nodes[l.Split(' ')[1]]), result.Surfaces().SelectMany(Points));
 
             for (int bake = 0; bake < 2; bake++)
             {
                 exporter.BakeToDocument(result, host.Doc);
                 int layer = host.Doc.Layers.FindByFullPath(settings.LayerFullPath(), -1);
-                Assert.Equal(result.Surfaces().Count + result.Meshes().Count, host.Doc.Objects.Count(o => o.Attributes.LayerIndex == layer));
+                var baked = host.Doc.Objects.Where(o => o.Attributes.LayerIndex == layer).ToList();
+                Assert.Equal(result.Surfaces().Select(Points), baked.Where(o => o.Geometry is Brep).Select(o => Points(((Brep)o.Geometry).Faces[0].UnderlyingSurface().ToNurbsSurface())));
+                Assert.Equal(result.Meshes().Count, baked.Count(o => o.Geometry is Mesh));
             }
         }
 
-        // Without the solver (a wrong executable path, and none beside the plug-in) the deck is written and the result says what is missing.
+        // Without the solver (a wrong executable path, and the one built beside the plug-in moved away meanwhile) the deck is written
+        // and the result says what is missing.
         [Fact]
         public void Kiwi3DWithoutTheSolverReportsIt()
         {
             var settings = new SimulationSettings();
             settings.ExecutablePath(Path.Combine(Path.GetTempPath(), "no-such-folder", "Kiwi3DSolver.exe"));
-            var result = new SimulationExporter(SmallTube(), settings).Export();
+            string beside = Path.Combine(Path.GetDirectoryName(typeof(SimulationExporter).Assembly.Location), StringTable2.GetString410());
+            File.Move(beside, beside + ".away");
+            ImportSettings result;
+            try { result = new SimulationExporter(SmallTube(), settings).Export(); } finally { File.Move(beside + ".away", beside); }
             Assert.False(result.IsEnabled());
             Assert.Equal(StringTable2.GetString406() + StringTable2.GetString410(), result.OutputPath());
             Assert.True(File.Exists(result.Label()));
