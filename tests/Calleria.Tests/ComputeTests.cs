@@ -155,4 +155,30 @@ namespace Calleria.Tests
             Assert.Equal(canopy + r.CanopyBreps.Count, breps(StringTable2.GetString221())); // not baked twice
         }
     }
+
+    // Computing the wing from other curves than the sample's, in a document of their own (the class above keeps its computed wing).
+    public class ComputeOtherWingTests
+    {
+        // A smaller wing, its leading and trailing edges drawn at 0.9 of the sample's: the middle point at which RebuildPath re-seams the
+        // tip rib's closed path lies within rounding of the path's start, a seam that Rhino takes as already there. The wing computes,
+        // the tip rib's path starting at its middle point.
+        [Fact]
+        public void WingComputesWhenARibSeamFallsAtItsPathStart()
+        {
+            var host = new Host();
+            foreach (var name in new[] { "LeadingEdge", "TrailingEdge" })
+                host.Doc.Objects.Transform(host.Doc.Objects.Single(o => o.Attributes.Name == name).Id, Transform.Scale(Point3d.Origin, 0.9), true);
+            try
+            {
+                var p = Wing.Parameters(host);
+                var wing = Wing.Compute(host, p).Result;
+                var ribs = wing.FrontSource.Ribs;
+                Assert.Equal(p.Heights.Count + 2, ribs.Count);
+                Assert.Equal(2 * (ribs.Count - 1), wing.TubeBreps.Count);
+                var tip = ribs[ribs.Count - 1];
+                Assert.True(tip.Path.IsClosed && tip.Path.PointAtStart.DistanceTo(tip.GetMidPoint()) < 1e-6);
+            }
+            finally { host.PlugIn.Store.globalPreviewConduit.Enabled = false; host.PlugIn.Store.OnDocumentClose(null, null); }
+        }
+    }
 }

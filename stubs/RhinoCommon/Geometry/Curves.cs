@@ -393,7 +393,8 @@ namespace Rhino.Geometry
         }
         public bool ChangeClosedCurveSeam(double t)
         {
-            if (!IsClosed) return false; var d = Domain; if (t <= d.Min || t >= d.Max) return true;
+            // a seam within rounding of the domain's start or end is already there, as in Rhino
+            if (!IsClosed) return false; var d = Domain; double s = d.NormalizedParameterAt(t); if (s <= RhinoMath.SqrtEpsilon || s >= 1 - RhinoMath.SqrtEpsilon) return true;
             return CopyFrom(JoinTwo(TrimCore(t, d.T1), TrimCore(d.T0, t)));
         }
         /// <summary>Replaces this curve's shape by c (same class, or convertible); false if not possible.</summary>
