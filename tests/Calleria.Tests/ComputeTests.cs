@@ -63,6 +63,27 @@ namespace Calleria.Tests
                 Assert.Contains(r.TubeBreps, o => { var ob = o.GetBoundingBox(true); return Math.Abs(ob.Min.X + b.Max.X) < 1 && Math.Abs(ob.Max.Y - b.Max.Y) < 1; });
         }
 
+        // The form-finding's mesh of the computed wing (job 14 behind the licence check): BrepMeshBuilder meshes the mid wing's lofts,
+        // the tip plates and their mirror images joined into one brep. Neighbouring faces share their vertices along the ribs, so the
+        // mesh welds there: its naked edges run along the lofts' open sides only, none along a rib.
+        [Fact]
+        public void SimulationMeshIsClosedAlongTheRibs()
+        {
+            var parameters = new TuningParameters();
+            var builder = new App.Caching.BrepMeshBuilder();
+            builder.BuildGoals(r, parameters);
+            var system = new KangarooSolver.PhysicalSystem();
+            builder.AssignParticleIndices(system, parameters.LearningRate());
+            var mesh = builder.GetMeshes(system).Single();
+            var uses = mesh.Faces.SelectMany(f => new[] { (f.A, f.B), (f.B, f.C), (f.C, f.A) }).GroupBy(e => (Math.Min(e.Item1, e.Item2), Math.Max(e.Item1, e.Item2)));
+            var naked = uses.Where(g => g.Count() == 1).Select(g => (mesh.Vertices[g.Key.Item1] + mesh.Vertices[g.Key.Item2]) / 2).ToList();
+            var mirror = Transform.Mirror(new Plane(r.BackSource.GetMirrorOrigin(), Plane.WorldYZ.Normal));
+            var ribs = r.BackSource.Ribs.SelectMany(x => { var m = x.Path.DuplicateCurve(); m.Transform(mirror); return new[] { x.Path, m }; });
+            var along = ribs.SelectMany(c => Enumerable.Range(1, 399).Select(i => c.PointAt(c.Domain.ParameterAt(i / 400.0)))).ToList(); // ends left out
+            Assert.NotEmpty(naked);
+            Assert.DoesNotContain(naked, e => along.Any(q => q.DistanceTo(e) < 2));
+        }
+
         [Fact]
         public void SketchDrawsTheGuideFrameFromTheWingShapeCells()
         {

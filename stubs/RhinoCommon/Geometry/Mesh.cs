@@ -56,7 +56,8 @@ namespace Rhino.Geometry
         public MeshVertexColorList VertexColors => new MeshVertexColorList(this);
         public override bool IsValid => v.Count > 0 && f.Count > 0 && f.All(x => Math.Max(Math.Max(x.A, x.B), Math.Max(x.C, x.D)) < v.Count);
 
-        // one mesh per brep face, as Rhino does; grid density from the maximum edge length when one is given
+        // one mesh per brep face, as Rhino does; grid density from the maximum edge length when one is given. As in Rhino, faces that
+        // share an edge share its vertices: each face's mesh takes in the other's vertices along the edge, so that the two weld there
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
         {
             if (brep == null) return null;
@@ -73,7 +74,47 @@ namespace Rhino.Geometry
                 else if (mp.GridMinCount > 0) n = mp.GridMinCount;
                 r.Add(FromTriangles(face.Triangles(n)));
             }
+            foreach (var e in brep.Edges.Where(x => x.Valence == EdgeAdjacency.Interior))
+            {   // the edge as a fine polyline, on which the vertices of both faces along it find their parameters
+                var c = new PolylineCurve(Enumerable.Range(0, 2001).Select(i => e.PointAt(e.Domain.ParameterAt(i / 2000.0))));
+                Mesh a = r[e.faceIdx[0]], b = r[e.faceIdx[1]];
+                double tolerance = brep.joinTolerance + e.GetLength() / 2000;
+                var (pa, pb) = (a.NakedVertices(c, tolerance), b.NakedVertices(c, tolerance));
+                a.SplitNakedEdges(pa, pb.Select(x => (b.v[x.Key], x.Value)).ToList(), c); b.SplitNakedEdges(pb, pa.Select(x => (a.v[x.Key], x.Value)).ToList(), c);
+            }
             return r.ToArray();
+        }
+        IEnumerable<(int, int)> NakedEdges()
+        {
+            var uses = f.SelectMany(FaceEdges).GroupBy(x => x.Item1 < x.Item2 ? x : (x.Item2, x.Item1)).ToDictionary(g => g.Key, g => g.Count());
+            return f.SelectMany(FaceEdges).Where(x => uses[x.Item1 < x.Item2 ? x : (x.Item2, x.Item1)] == 1);
+        }
+        // the naked vertices within the tolerance of the curve, with their parameters on it
+        Dictionary<int, double> NakedVertices(Curve c, double tolerance)
+        {
+            var box = c.GetBoundingBox(true); box.Inflate(tolerance); var r = new Dictionary<int, double>();
+            foreach (int i in NakedEdges().Select(x => x.Item1).Where(i => box.Contains(v[i])))
+                if (c.ClosestPoint(v[i], out double t) && c.PointAt(t).DistanceTo(v[i]) <= tolerance) r[i] = t;
+            return r;
+        }
+        // splits each naked edge between these vertices at the points whose parameters on the curve lie between its ends' (on a closed
+        // curve the shorter way round): the edge's triangle is fanned from its third corner
+        void SplitNakedEdges(Dictionary<int, double> along, List<(Point3d p, double t)> points, Curve c)
+        {
+            double period = c.Domain.Length, eps = 1e-9 * period;
+            Func<double, double, double> gap = (x, y) => c.IsClosed ? ((y - x) % period + period) % period : y - x;
+            foreach (var (a, b) in NakedEdges().Where(x => along.ContainsKey(x.Item1) && along.ContainsKey(x.Item2)).ToList())
+            {
+                double ta = along[a], tb = along[b]; bool forward = c.IsClosed ? gap(ta, tb) <= period / 2 : tb >= ta;
+                Func<double, double> from = t => forward ? gap(ta, t) : gap(t, ta);
+                var chain = new List<int> { a };
+                foreach (var q in points.Where(q => from(q.t) > eps && from(q.t) < from(tb) - eps).OrderBy(q => from(q.t))) { chain.Add(v.Count); v.Add(q.p); }
+                if (chain.Count == 1) continue;
+                int i = f.FindIndex(x => FaceEdges(x).Contains((a, b))), k = f[i].A + f[i].B + f[i].C - a - b;
+                chain.Add(b); f.RemoveAt(i);
+                for (int j = 0; j + 1 < chain.Count; j++) f.Add(new MeshFace(chain[j], chain[j + 1], k));
+            }
+            fn.Clear(); Normals.ComputeNormals();
         }
         internal static Mesh FromTriangles(IEnumerable<Point3d[]> tris)
         {
