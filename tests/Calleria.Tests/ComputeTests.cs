@@ -64,8 +64,8 @@ namespace Calleria.Tests
         }
 
         // The form-finding's mesh of the computed wing (job 14 behind the licence check): BrepMeshBuilder meshes the mid wing's lofts,
-        // the tip plates and their mirror images joined into one brep. Neighbouring faces share their vertices along the ribs, so the
-        // mesh welds there: its naked edges run along the lofts' open sides only, none along a rib.
+        // the tip plates and their mirror images joined into one brep. The rib paths are closed loops about the size of the rib circles,
+        // and neighbouring faces share their vertices along them, so the mesh welds into one closed surface: no naked edge.
         [Fact]
         public void SimulationMeshIsClosedAlongTheRibs()
         {
@@ -76,12 +76,8 @@ namespace Calleria.Tests
             builder.AssignParticleIndices(system, parameters.LearningRate());
             var mesh = builder.GetMeshes(system).Single();
             var uses = mesh.Faces.SelectMany(f => new[] { (f.A, f.B), (f.B, f.C), (f.C, f.A) }).GroupBy(e => (Math.Min(e.Item1, e.Item2), Math.Max(e.Item1, e.Item2)));
-            var naked = uses.Where(g => g.Count() == 1).Select(g => (mesh.Vertices[g.Key.Item1] + mesh.Vertices[g.Key.Item2]) / 2).ToList();
-            var mirror = Transform.Mirror(new Plane(r.BackSource.GetMirrorOrigin(), Plane.WorldYZ.Normal));
-            var ribs = r.BackSource.Ribs.SelectMany(x => { var m = x.Path.DuplicateCurve(); m.Transform(mirror); return new[] { x.Path, m }; });
-            var along = ribs.SelectMany(c => Enumerable.Range(1, 399).Select(i => c.PointAt(c.Domain.ParameterAt(i / 400.0)))).ToList(); // ends left out
-            Assert.NotEmpty(naked);
-            Assert.DoesNotContain(naked, e => along.Any(q => q.DistanceTo(e) < 2));
+            Assert.All(r.BackSource.Ribs, x => Assert.True(x.Path.IsClosed && Math.Abs(x.Path.GetLength() / (Math.PI * x.BaseCircle.Diameter) - 1) < 0.02));
+            Assert.DoesNotContain(uses, g => g.Count() == 1);
         }
 
         [Fact]

@@ -356,16 +356,19 @@ namespace Rhino.Geometry
             return new[] { CreateFromSurface(new FunctionSurface(f, sd, d)) };
         }
 
-        // tapered extrusion: the curve is moved along the direction and scaled about its centroid so that its mean radius grows by distance * tan(draftAngle)
+        // tapered extrusion: the curve is moved along the direction, to the side of the reference plane behind its normal (so the plane
+        // flipped takes it the other way), and scaled about its centroid so that its mean radius shrinks by tan(draftAngle) per unit
+        // moved along the direction: the extrusions of one curve with a plane and with that plane flipped continue one cone through it
         public static Brep[] CreateFromTaperedExtrudeWithRef(Curve curve, Vector3d direction, double distance, double draftAngle, Plane plane, double tolerance)
         {
             if (curve == null) return new Brep[0];
             var c = BrepMath.Centroid(curve); var dir = direction; dir.Unitize();
+            if (dir * plane.Normal > 0) distance = -distance;
             var pts = SurfaceMath.Sample(curve); double r = pts.Average(p => p.DistanceTo(c));
             var crv = curve.DuplicateCurve(); var dom = crv.Domain;
             Func<double, double, Point3d> f = (u, v) =>
             {
-                double h = v * distance, k = r > 0 ? (r + h * Math.Tan(draftAngle)) / r : 1;
+                double h = v * distance, k = r > 0 ? (r - h * Math.Tan(draftAngle)) / r : 1;
                 var p = crv.PointAt(u);
                 return c + (p - c) * k + dir * h;
             };
@@ -444,7 +447,8 @@ namespace Rhino.Geometry
         internal void TransformFace(Transform x) { tcache.Clear(); srf.Transform(x); if (trims != null) foreach (var l in trims) foreach (var c in l) c.Transform(x); }
         public override bool Transform(Transform xform) { TransformFace(xform); return true; }
         protected override GeometryBase DuplicateShallowCore() => DuplicateFace(false).faces[0];
-        protected internal override IEnumerable<Point3d> BoxPoints() => trims == null ? srf.BoxPoints() : trims[0].SelectMany(c => SurfaceMath.Sample(c));
+        // a trimmed face lies within its boundary loops, all of them (a band of a tube has two)
+        protected internal override IEnumerable<Point3d> BoxPoints() => trims == null ? srf.BoxPoints() : trims.SelectMany(l => l).SelectMany(c => SurfaceMath.Sample(c));
 
         // boundary loops in 3D: the trim curves, or the untrimmed surface's four sides (collapsed sides and seams left out)
         internal List<List<Curve>> BoundaryLoops() => Loops3d().Select(l => l.Select(x => x.Item1).ToList()).ToList();
