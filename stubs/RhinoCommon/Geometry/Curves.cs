@@ -335,11 +335,10 @@ namespace Rhino.Geometry
             if (r1 < r2) { pl = new Plane(pl.Origin, pl.YAxis, -pl.XAxis); var r = r1; r1 = r2; r2 = r; } // major axis along X
             var e = new Ellipse(pl, r1, r2);
             var ring = Enumerable.Range(0, 720).Select(i => e.PointAt(2 * Math.PI * i / 720)).ToList();
-            double Gap(Point3d p) // nearest ring point, refined by ternary search on the angle
+            double Gap(Point3d p) // nearest ring point, refined by golden-section search on the angle
             {
-                int k = Enumerable.Range(0, 720).OrderBy(i => ring[i].DistanceTo(p)).First(); double a = 2 * Math.PI * (k - 1) / 720, b = 2 * Math.PI * (k + 1) / 720;
-                for (int it = 0; it < 60; it++) { double a1 = a + (b - a) / 3, b1 = b - (b - a) / 3; if (e.PointAt(a1).DistanceTo(p) < e.PointAt(b1).DistanceTo(p)) b = b1; else a = a1; }
-                return e.PointAt(0.5 * (a + b)).DistanceTo(p);
+                int k = Enumerable.Range(0, 720).OrderBy(i => ring[i].DistanceTo(p)).First();
+                return e.PointAt(GoldenMin(a => e.PointAt(a).DistanceToSquared(p), 2 * Math.PI * (k - 1) / 720, 2 * Math.PI * (k + 1) / 720)).DistanceTo(p);
             }
             double tol = Math.Max(tolerance, 1e-6 * Math.Max(e.Radius1, e.Radius2));
             if (!pts.All(p => Gap(p) <= tol)) return false;
