@@ -452,6 +452,9 @@ namespace App.Caching
 
             this.SetEndPoint(trans * this.GetEndPoint());
             this.SetStartPoint(trans * this.GetStartPoint());
+            this.SetFarPoint(trans * this.GetFarPoint());
+            this.SetMidPoint(trans * this.GetMidPoint());
+            this.SetAxisPoint(trans * this.GetAxisPoint());
         }
 
 
