@@ -187,6 +187,8 @@ namespace App.Caching
                 var brepSplitByList = sourceBreps[i].Split(CuttingCurves, 0.01);
                 if (brepSplitByList != null && brepSplitByList.Length > 0)
                     breps.AddRange(brepSplitByList);
+                else
+                    breps.Add(sourceBreps[i].DuplicateBrep());
             }
 
             // 将分割后的Brep进行压缩和修复
