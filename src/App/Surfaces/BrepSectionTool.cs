@@ -537,7 +537,7 @@ namespace App.Surfaces
 
         public BrepSectionTool Clone()
         {
-            BrepSectionTool copy = new BrepSectionTool(InputBrep.DuplicateBrep(), StartTrimmed, EndTrimmed);
+            BrepSectionTool copy = new BrepSectionTool(InputBrep?.DuplicateBrep(), StartTrimmed, EndTrimmed);
 
 
             if (OutputBrep != null)
@@ -553,11 +553,11 @@ namespace App.Surfaces
 
                 if (TopEdges.Count > 0)
                 {
-                    copy.TopEdges = new List<Curve>(TopEdges);
+                    copy.TopEdges = TopEdges.Select(c => c.DuplicateCurve()).ToList();
                 }
                 if (SideEdges.Count > 0)
                 {
-                    copy.SideEdges = new List<Curve>(SideEdges);
+                    copy.SideEdges = SideEdges.Select(c => c.DuplicateCurve()).ToList();
                 }
                 if (SelectedPoints.Count > 0)
                 {
@@ -566,7 +566,7 @@ namespace App.Surfaces
 
                 if (ResultCurves.Count > 0)
                 {
-                    copy.ResultCurves = new List<Curve>(ResultCurves);
+                    copy.ResultCurves = ResultCurves.Select(c => c.DuplicateCurve()).ToList();
                 }
             }
 
@@ -783,7 +783,10 @@ namespace App.Surfaces
             secondUnit.Unitize();
             double firstAngle = Math.Atan2(firstUnit.Y, firstUnit.X);
             double secondAngle = Math.Atan2(secondUnit.Y, secondUnit.X);
-            return secondAngle - firstAngle;
+            double diff = secondAngle - firstAngle;
+            if (diff > Math.PI) diff -= 2 * Math.PI;
+            else if (diff < -Math.PI) diff += 2 * Math.PI;
+            return diff;
         }
 
 
