@@ -240,7 +240,7 @@ namespace App.Caching
 				ResultCurve = BoundaryCircle.ToNurbsCurve();
 				return;
 			}
-			if (SplitBreps(SourceBrep, TargetBrep, BoundaryCircle))
+			if (SplitBreps(SourceBrep, TargetBrep, BoundaryCircle) && sourcePiece != null && targetPiece != null)
 			{
 				Intersection.BrepBrep(sourcePiece, targetPiece, 2.0 * num, out Curve[] curveA, out Point3d[] _);
 				List<Curve> list = GetTwoLongestCurves(curveA);
