@@ -205,7 +205,7 @@ namespace App.Caching
             {
                 if (i == 1 & fromStart)
                 {
-                    Rhino.Geometry.Point3d offsetPoint = curve.PointAtLength(offset);
+                    Rhino.Geometry.Point3d offsetPoint = curve.PointAtLength(curve.GetLength(_interval) + offset);
                     points.Add(offsetPoint);
                 }
                 else
@@ -217,7 +217,7 @@ namespace App.Caching
             }
 
 
-            if (points.Count > 2)
+            if (points.Count > 0)
                 points.RemoveAt(0);
             return points;
         }
