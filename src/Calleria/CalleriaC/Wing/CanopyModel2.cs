@@ -919,7 +919,7 @@ namespace Canopy
                 }
             }
             UnrollingCommand fh = new UnrollingCommand(Result, parameters.MinimumValue());
-            fh.SetSpacings(new List<double>(list));
+            fh.SetSpacings(new List<double>(list ?? new List<double>()));
             fh.RefreshLayout();
         }
 
