@@ -135,6 +135,10 @@ namespace Canopy
             {
                 Frame.Transform(e);
             }
+            if (Center.IsValid)
+            {
+                Center.Transform(e);
+            }
             edgesBuilt = false;
             edgeA = (edgeB = (edgeC = null));
             edgeD = (edgeE = null);
