@@ -289,7 +289,7 @@ namespace App.Surfaces
 
         void ExtendBeyondStation(RibBuilder coas, int gre)
         {
-            if (coas.Sections.Count == 0)
+            if (coas.Sections.Count < 2)
             {
                 return;
             }
