@@ -185,7 +185,7 @@ namespace nativeUnrolligClassses
                 IntPtr pConstCurves = new SimpleArrayCurvePointer(inputCurves).ConstPointer();
                 SimpleArrayBrepPointer ptrLofts = new SimpleArrayBrepPointer();
                 IntPtr pLofts = ptrLofts.NonConstPointer();
-                UnsafeNativeMethods.Loft(pConstCurves, pLofts);
+                res = UnsafeNativeMethods.Loft(pConstCurves, pLofts);
 
                 var c = ptrLofts.Count;
                 var arrayC = ptrLofts.ToNonConstArray();
