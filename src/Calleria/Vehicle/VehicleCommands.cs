@@ -198,7 +198,8 @@ namespace Canopy
                     createdApplication = true;
                 }
 
-                application.Visible = false;
+                if (createdApplication)
+                    application.Visible = false;
                 bool originalEvents = application.EnableEvents;
                 bool originalScreenUpdating = application.ScreenUpdating;
                 try
