@@ -276,6 +276,7 @@ namespace App.Surfaces
         private double CalculateScaledWidth(double firstTipChordWidth, double secondTipChordWidth, double windBoardWidth, double radiusOfTheR)
         {
             double chordAngleInTheCurve = (firstTipChordWidth - secondTipChordWidth) / 2 / windBoardWidth;
+            if (chordAngleInTheCurve == 0) { return firstTipChordWidth; }
             double x1 = firstTipChordWidth / 2 / chordAngleInTheCurve - (radiusOfTheR + windBoardWidth);
             return firstTipChordWidth * x1 / (x1 + radiusOfTheR + windBoardWidth);
         }
