@@ -266,7 +266,7 @@ namespace App.Caching
             crv1.ClosestPoint(mainP1, out double parameter1);
             crv1.ClosestPoint(mainP2, out double parameter2);
             double distance = crv1.GetLength(new rg.Interval(parameter1, parameter2)) / divisions;
-            rg.Interval interval = new rg.Interval(0, parameter1);
+            rg.Interval interval = new rg.Interval(crv1.Domain.Min, parameter1);
             double length = crv1.GetLength(interval);
 
             for (int k = 0; k < divisions; ++k)
@@ -290,7 +290,7 @@ namespace App.Caching
             crv1pl.ClosestPoint(mainP1, out double parameter1);
             crv1pl.ClosestPoint(mainP2, out double parameter2);
             double distance = crv1pl.GetLength(new rg.Interval(parameter1, parameter2)) / divisions;
-            rg.Interval interval = new rg.Interval(0, parameter1);
+            rg.Interval interval = new rg.Interval(crv1pl.Domain.Min, parameter1);
             double length = crv1pl.GetLength(interval);
 
             for (int k = 0; k < divisions; ++k)
