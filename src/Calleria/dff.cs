@@ -287,10 +287,13 @@ namespace App.Surfaces
 
             //  几何坐标变换镜像
             for (int i = 0; i < SelectedPoints.Count; i++)
-                SelectedPoints[i] = TransformPoint(SelectedPoints[i], transformR);
+                SelectedPoints[i] = TransformPoint(TransformPoint(SelectedPoints[i], transformR), transformF);
 
             for (int i = 0; i < StartPoints().Count; i++)
-                StartPoints()[i] = TransformPoint(StartPoints()[i], transformR);
+                StartPoints()[i] = TransformPoint(TransformPoint(StartPoints()[i], transformR), transformF);
+
+            for (int i = 0; i < EndPoints.Count; i++)
+                EndPoints[i] = TransformPoint(TransformPoint(EndPoints[i], transformR), transformF);
         }
         //  将单个点拉到曲面上
         Point3d PullPointToFace(Brep box, Point3d l)
@@ -347,7 +350,8 @@ namespace App.Surfaces
             if (EndPoints.Count > 0)
                 for (int i = 0; i < EndPoints.Count; i++) EndPoints[i] += edgeVector;
 
-            for (int i = 0; i < Curves.Count; i++) Curves[i].Translate(edgeVector);
+            for (int i = 0; i < Curves.Count; i++)
+                if (!SectionCurves().Any(c => ReferenceEquals(c, Curves[i]))) Curves[i].Translate(edgeVector);
         }
         /// <summary>
         /// 内部将旋转所有几何参数
@@ -463,6 +467,8 @@ namespace App.Surfaces
 
             //  右手坐标系，逆时针为正（中轴线向量1与中轴线向量2之间的角度）
             double returnAngle = angle2 - angle1;
+            if (returnAngle > Math.PI) returnAngle -= 2 * Math.PI;
+            else if (returnAngle < -Math.PI) returnAngle += 2 * Math.PI;
 
             return returnAngle;
         }
