@@ -336,7 +336,10 @@ namespace Canopy
             a.Unitize();
             b.Unitize();
             double angleA =Math.Atan2(a.Y, a.X);
-            return Math.Atan2(b.Y, b.X) - angleA;
+            double diff = Math.Atan2(b.Y, b.X) - angleA;
+            if (diff > Math.PI) diff -= 2 * Math.PI;
+            else if (diff < -Math.PI) diff += 2 * Math.PI;
+            return diff;
         }
         public int CompareTo(BrepPointSet other)
         {
