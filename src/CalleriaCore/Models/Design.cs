@@ -228,7 +228,7 @@ namespace App.Caching
             if (meanCurves.Length > 0)
             {
                 Brep[] b3 = Brep.CreatePlanarBreps(meanCurves[0], 0.01);
-                if (b3.Length > 0)
+                if (b3 != null && b3.Length > 0)
                 {
                     if (b3[0] != null)
                     {
@@ -316,6 +316,10 @@ namespace App.Caching
                     }
                     medium_struct.Add(crvs[i]);
                 }
+                if (leftTPCrv == null || rightTPCrv == null)
+                {
+                    return brep_;
+                }
                 leftTPCrv = InterpolateCurve(leftTPCrv, 4); //уплощаем кривые
                 rightTPCrv = InterpolateCurve(rightTPCrv, 4);
                 List<Curve> totalCurves = new List<Curve>();
@@ -326,7 +330,7 @@ namespace App.Caching
                 if (res.Length > 0)
                 {
                     Brep[] newBreps = Brep.CreatePlanarBreps(res[0], 0.01);
-                    if (newBreps.Length > 0)
+                    if (newBreps != null && newBreps.Length > 0)
                     {
                         brep_ = newBreps[0];
                     }                                          
@@ -343,7 +347,7 @@ namespace App.Caching
             double parStep = 1.0 / (internal_num + 1);
             List<Point3d> points = new List<Point3d>();
             points.Add(st_pt);
-            for (int i = 1; i < internal_num; i++)
+            for (int i = 1; i <= internal_num; i++)
             {
                 Point3d pt = a1.PointAtNormalizedLength(i * parStep);
                 points.Add(pt);
