@@ -113,7 +113,7 @@ namespace Canopy {
 						continue;
 					}
 
-					if (i == ralCurve.Count - 1)
+					if (i == ralCurve.Count - 1 && i > 0)
 					{
 						Curve[] jcuts = Curve.JoinCurves(new List<Curve>() { ralCurve[i].DuplicateCurve(), ralCurve[i - 1].DuplicateCurve() });
 						cuts.AddRange(jcuts);
@@ -203,6 +203,7 @@ namespace Canopy {
 					//つなぎ目の追加
 					for (int i = 0; i < Panels.Count; i++)
 					{
+						if (Panels[i].InputBrep == null) continue;
 						Panels[i].PullCurvesToFace(GuideCurves);
 						Panels[i].PullAndFilterCurves(SeamCurves);
 						Panels[i].PullCurvesWithLabels(FlangeCurves);
@@ -229,7 +230,12 @@ namespace Canopy {
 
 			for (int i = 0; i < nno.Count; i++)
 			{
-				Brep no1 = nno[i].InputBrep.DuplicateBrep();
+				Brep no1 = nno[i].InputBrep?.DuplicateBrep();
+				if (no1 == null)
+				{
+					continue;
+				}
+
 				ProjectCurvesOntoBrep(res, pl, depth, hs, no1);
 
 				//スカラップ生成
@@ -319,7 +325,7 @@ namespace Canopy {
 				{
 					Point3d cp;
 					cp = new Point3d();
-					var no = kno[ko].InputBrep.DuplicateBrep();
+					var no = kno[ko].InputBrep?.DuplicateBrep();
 					if (no != null && no.Faces.Count > 0)
 					{
 						cp = no.ClosestPoint(hp);
@@ -699,7 +705,7 @@ namespace Canopy {
 				}
 			}
 
-			Point3d origin = nkev[0].GetBoundingBox(true).PointAt(0, 0, 0);
+			Point3d origin = nkev.Count > 0 ? nkev[0].GetBoundingBox(true).PointAt(0, 0, 0) : Point3d.Origin;
 			BuildOutput(nkev, BE1, origin);
 
 			//右側の追加
@@ -1041,7 +1047,10 @@ namespace Canopy {
 					em = fd[0];
 				}
 
-				loft9.Add(em);
+				if (em != null)
+				{
+					loft9.Add(em);
+				}
 			}
 
 			this.DrawBreps(Color.LightBlue, loft9, StringTable2.GetString472());
