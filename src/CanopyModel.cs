@@ -316,7 +316,8 @@ namespace App.Caching
                     }
                     if (this.MainRig2.GuideCurves.Count != 0)
                     {
-                        ExtraCurves2.Add(ProfileCurve);
+                        if (!ExtraCurves2.Contains(ProfileCurve))
+                            ExtraCurves2.Add(ProfileCurve);
                         CurveGroup item3 = new CurveGroup(this.ExtraCurves2, Color.Red);
                         list5.Add(item3);
                     }
@@ -649,7 +650,7 @@ namespace App.Caching
 					list4.AddRange(this.CanopyBreps2);
 					this.DrawBreps(Color.LightSeaGreen, list4, StringTable2.GetString22());
 
-					list5.AddRange(BackSource.GetProjectedPoints());
+					list5.AddRange(FrontSource.GetProjectedPoints());
 					DrawBreps(Color.Orange, list5, StringTable2.GetString22());
 
 					list6.AddRange(TensionedCurves2);
