@@ -263,7 +263,7 @@ namespace App.Surfaces
                 }
                 if (TangentCurves.Count > 0)
                 {
-                    copy.TangentCurves = new List<Curve>(TangentCurves);
+                    copy.TangentCurves = TangentCurves.Select(crv => crv.DuplicateCurve()).ToList();
                 }
                 if (SelectedPoints.Count > 0)
                 {
@@ -276,7 +276,7 @@ namespace App.Surfaces
 
         public void DuplicateCurves()
         {
-            TrimmedCurves = new List<Curve>(TangentCurves);
+            TrimmedCurves = TangentCurves.Select(crv => crv.DuplicateCurve()).ToList();
             if (TangentCurve != null)
             {
                 ExtraCurve = TangentCurve.DuplicateCurve();
