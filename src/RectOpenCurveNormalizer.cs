@@ -236,7 +236,12 @@ namespace App.Caching
         static List<Curve> CloseSingleCurve(Curve c, double ex_len)
         {
             List<Curve> output = new List<Curve>();
-            CurveIntersections events = Intersection.CurveSelf(c.Extend(CurveEnd.Both, ex_len, CurveExtensionStyle.Line), 0.5);
+            Curve longCurve = c.Extend(CurveEnd.Both, ex_len, CurveExtensionStyle.Line);
+            if (longCurve == null)
+            {
+                return output;
+            }
+            CurveIntersections events = Intersection.CurveSelf(longCurve, 0.5);
             List<Point3d> meetingPoints = new List<Point3d>();
             foreach (IntersectionEvent ev in events)
             {
@@ -249,8 +254,11 @@ namespace App.Caching
             {
                 Point3d mp = meetingPoints[0];
                 Curve extendedCurve = c.Extend(CurveEnd.Both, CurveExtensionStyle.Line, mp);
-                extendedCurve.MakeClosed(0.5);
-                output.Add(extendedCurve);
+                if (extendedCurve != null)
+                {
+                    extendedCurve.MakeClosed(0.5);
+                    output.Add(extendedCurve);
+                }
             }
             return output;
         }
