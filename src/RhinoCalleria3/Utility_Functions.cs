@@ -58,7 +58,7 @@ namespace Canopy
             string cachePath = System.IO.Path.Combine(folder, name + StringTable2.GetString377());
             if (System.IO.File.Exists(cachePath) && new System.IO.FileInfo(cachePath).Length > 100) return true;
             string statusPath = System.IO.Path.Combine(folder, StringTable2.GetString378());
-            if (System.IO.File.Exists(statusPath)) { string content = System.IO.File.ReadAllText(statusPath); bool found = content.Contains(StringTable2.GetString379(), System.StringComparison.OrdinalIgnoreCase); return false; }
+            if (System.IO.File.Exists(statusPath)) { string content = System.IO.File.ReadAllText(statusPath); bool found = content.Contains(StringTable2.GetString379(), System.StringComparison.OrdinalIgnoreCase); return found; }
             return false;
         }
 
