@@ -287,9 +287,9 @@ namespace App.Caching
             List<CircleSectionComponent> list = new List<CircleSectionComponent>();
             if (e.Count > 2)
             {
-                for (int i = 0; i < e.Count - 1; i++)
+                for (int i = 0; i < e.Count; i++)
                 {
-                    if (e[i].StartPoint.DistanceTo(e[i + 1].StartPoint) < 0.01)
+                    if (i < e.Count - 1 && e[i].StartPoint.DistanceTo(e[i + 1].StartPoint) < 0.01)
                     {
                         CircleSectionComponent item = MergeSections(e[i], e[i + 1]);
                         list.Add(item);
@@ -301,7 +301,10 @@ namespace App.Caching
                     }
                 }
             }
-            list.Add(e[e.Count - 1]);
+            else
+            {
+                list.AddRange(e);
+            }
             e = list;
             if (e.Count > 2)
             {
@@ -382,9 +385,9 @@ namespace App.Caching
                 if (flag2 && flag)
                 {
                     DrawCurve(Color.Red, curveB, StringTable2.GetString102());
-                    list.Add(i - 1);
-                    list.Add(i);
-                    list.Add(i + 1);
+                    if (!list.Contains(i - 1)) list.Add(i - 1);
+                    if (!list.Contains(i)) list.Add(i);
+                    if (!list.Contains(i + 1)) list.Add(i + 1);
                 }
             }
             return list;
@@ -535,7 +538,7 @@ namespace App.Caching
             BuildPathLines();
             double l = LowerBound;
             double num = UpperBound;
-            Point3d point3d = new Point3d(ConicRibs[0].GetStartPoint());
+            Point3d point3d = ConicRibs != null && ConicRibs.Count > 0 ? new Point3d(ConicRibs[0].GetStartPoint()) : Origin;
             Origin = new Point3d(point3d);
             TransformPathLines(l, num, Math.PI / 2.0, point3d);
             List<Brep> list = new List<Brep>();
