@@ -234,9 +234,9 @@ namespace App.Surfaces
 			List<CircleSectionComponent> merged = new List<CircleSectionComponent>();
 			if (sections.Count > 2)
 			{
-				for (int i = 0; i < sections.Count - 1; i++)
+				for (int i = 0; i < sections.Count; i++)
 				{
-					if (sections[i].StartPoint.DistanceTo(sections[i + 1].StartPoint) < 0.01)
+					if (i < sections.Count - 1 && sections[i].StartPoint.DistanceTo(sections[i + 1].StartPoint) < 0.01)
 					{
 						var combined = MergeSections(sections[i], sections[i + 1]);
 						merged.Add(combined);
@@ -248,7 +248,10 @@ namespace App.Surfaces
 					}
 				}
 			}
-			merged.Add(sections[sections.Count - 1]);
+			else
+			{
+				merged.AddRange(sections);
+			}
 			sections = merged;
 			List<SectionProfile> segments;
 			if (sections.Count > 2)
@@ -333,6 +336,10 @@ namespace App.Surfaces
 				}
 			}
 			Curve axis = Curve.CreateInterpolatedCurve(seamPoints, 5, CurveKnotStyle.Chord);
+			if (axis == null)
+			{
+				return null;
+			}
 			if (Sections.Count > 0)
 			{
 				Sections[0].SeamPoint = axis.PointAtStart;
