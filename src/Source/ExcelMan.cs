@@ -166,6 +166,11 @@ namespace Calleria.ExcelMan
         {
             var doc = RhinoDoc.ActiveDoc;
             string docname = doc.Name;
+            if (string.IsNullOrEmpty(docname) || doc.Path == null)
+            {
+                workbookPath = "";
+                return workbookPath;
+            }
             string path = doc.Path.Replace(docname, "");
 
             string newFilename = docname.Replace(".3dm", ".xlsx");
@@ -1402,6 +1407,7 @@ namespace Calleria.ExcelMan
                 // since we need excel open from now
 
                 
+                if (System.IO.File.Exists(workbookPath))
                 {
                     var Workbooks = xlApp.Workbooks;
                     xlWorkbook = Workbooks.Open(workbookPath);
@@ -1410,7 +1416,8 @@ namespace Calleria.ExcelMan
 
 
 
-                xlWorkbook.Save();
+                if (xlWorkbook != null)
+                    xlWorkbook.Save();
 
                 objectsSolved = false;
 
@@ -1472,13 +1479,16 @@ namespace Calleria.ExcelMan
 
 
 
-                    Marshal.ReleaseComObject(xlRange);
+                    if (xlRange != null)
+                        Marshal.ReleaseComObject(xlRange);
 
-                    Marshal.ReleaseComObject(xlWorksheet);
+                    if (xlWorksheet != null)
+                        Marshal.ReleaseComObject(xlWorksheet);
 
                     //close and release
 
-                    Marshal.ReleaseComObject(xlWorkbook);
+                    if (xlWorkbook != null)
+                        Marshal.ReleaseComObject(xlWorkbook);
 
                     if (xlApp != null)
                     {
