@@ -755,7 +755,7 @@ public class BrepMeshBuilder : CurveHelper
             return cenA.Y.CompareTo(cenB.Y);
         });
 
-        var splitResult = outerSolid.Split(new[] { sectionBreps[0] }, 0.1);
+        var splitResult = outerSolid?.Split(new[] { sectionBreps[0] }, 0.1);
 
         var layerBreps = new List<Brep>();
         var blendBreps = new List<Brep>();
@@ -1539,7 +1539,7 @@ public class BrepMeshBuilder : CurveHelper
         };
 
         var joinedBreps = new List<Brep>();
-        joinedBreps.AddRange(Brep.JoinBreps(breps, 2.0));
+        joinedBreps.AddRange(Brep.JoinBreps(breps, 2.0) ?? breps.ToArray());
 
         var combMesh = new Mesh();
         for (var bi = 0; bi < joinedBreps.Count; bi++)
