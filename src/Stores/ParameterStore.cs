@@ -427,6 +427,10 @@ namespace Calleria.UI.Stores
                         mainViewModel._ProgressStatus = 0;
                         task.Cancel();
                         WingParameters = excelMan.readFile(associatedWB, excelMan.xlApp);
+                        if (selectedCurves.LEadingCurve == null)
+                            throw new Exception("Error: Leading edge curve is not assigned. Please assign leading edge curve and click Update.");
+                        if (selectedCurves.TEdgeCurve == null)
+                            throw new Exception("Error: Trailing edge is not assigned. Please assign trailing edge curve and click Update.");
                         Action<System.Threading.CancellationToken> generate = new Action<System.Threading.CancellationToken>((cancellationToken) =>
                         {
                             wingCalculator = new CanopyModel2(in WingParameters, globalPreviewConduit);
