@@ -31,6 +31,7 @@ namespace App.Caching
         Curve topCurve = null;
         Curve bottomCurve = null;
         Curve sideCurve = null;
+        double appliedShift = 0.0;
         List<PolylineCurve> polylineGuides = new List<PolylineCurve>();
         List<Curve> guideCurves = new List<Curve>();
         List<PolylineCurve> polylineOutlines = new List<PolylineCurve>();
@@ -171,6 +172,8 @@ namespace App.Caching
             GuideCurves = new List<Curve>();
             PolylineOutlines = new List<PolylineCurve>();
             OutlineCurves = new List<Curve>();
+            ConstraintCurves = new List<Curve>();
+            ProfileCurves = new List<Curve>();
 
             double d = Height;
 
@@ -181,8 +184,9 @@ namespace App.Caching
                     IsFinal = true;
 
                 }
-                TopCurve.Translate( 0, d, 0 );
-                BottomCurve.Translate( 0, d, 0 );
+                TopCurve.Translate( 0, d - appliedShift, 0 );
+                BottomCurve.Translate( 0, d - appliedShift, 0 );
+                appliedShift = d;
 
 
                 if( Path != null )
