@@ -477,6 +477,7 @@ namespace App.Caching
             foreach (var item in GetGuidsFromStrings(ObstacleCurvesKey))
             {
                 var crv = GetCurveById(item);
+                if (crv == null) continue;
                 crv.Transform(matrix);
                 setLayer(item, StringTable2.GetString478());
                 ObstacleCurves.Add(crv);
@@ -487,6 +488,7 @@ namespace App.Caching
             {
                 setLayer(item, StringTable2.GetString478());
                 var crv = GetPolylineById(item);
+                if (crv == null) continue;
                 crv.Transform(matrix);
                 ObstaclePolylines.Add(crv);
             }
@@ -496,6 +498,7 @@ namespace App.Caching
             {
                 setLayer(item, StringTable2.GetString479());
                 var crv = GetCurveById(item);
+                if (crv == null) continue;
                 crv.Transform(matrix);
                 BuildingCurves.Add(crv);
             }
@@ -505,6 +508,7 @@ namespace App.Caching
             {
                 setLayer(item, StringTable2.GetString479());
                 var crv = GetPolylineById(item);
+                if (crv == null) continue;
                 crv.Transform(matrix);
                 BuildingPolylines.Add(crv);
             }
@@ -514,6 +518,7 @@ namespace App.Caching
             {
                 setLayer(item, StringTable2.GetString480());
                 var crv = GetCurveById(item);
+                if (crv == null) continue;
                 crv.Transform(matrix);
                 ComponentCurves.Add(crv);
             }
