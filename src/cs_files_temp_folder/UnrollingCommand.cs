@@ -393,7 +393,7 @@ namespace App.Caching
             WingBuilder tempApplication = model.BackSource;
 
             Curve customOrigin = null;
-            if (tempApplication.GetRibLines()[0] != null)
+            if (tempApplication.GetRibLines().Count > 0 && tempApplication.GetRibLines()[0] != null)
                 customOrigin = tempApplication.GetRibLines()[0];
 
             Brep cEnvelope = sectionModel.Breps[0];
@@ -413,6 +413,7 @@ namespace App.Caching
                 Curve tempListCurve = null;
                 this.TrimSolidEnvelope(cSol, tempApplication, ref tempListCurve, customOrigin, cEnvelope, isTempBrepSolid, ref breps, sectionModel);
 
+                if (tempListCurve == null) return listC;
                 tempListCurve = tempListCurve.Fit(3, 0.001, 0.01);
 
                 profiles[0].AddMainCurve(tempListCurve);
