@@ -1766,7 +1766,7 @@ namespace Canopy
                     }
                     catch
                     {
-                        rldDno = ((LineCurve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                        rldDno = ((Curve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
                     }
                 }
             }
@@ -1810,7 +1810,7 @@ namespace Canopy
                         {
                             if (crv.IsLinear())
                             {
-                                rldDno = ((LineCurve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                                rldDno = ((Curve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
                             }
                             else
                             {
@@ -1988,6 +1988,12 @@ namespace Canopy
                         else
                         {
                             PolylineCurve plccriv = ros1.Geometry as PolylineCurve;
+                            Polyline plbuf;
+                            if (plccriv == null && curBuff.TryGetPolyline(out plbuf))
+                            {
+                                plccriv = new PolylineCurve(plbuf);
+                                plccriv.SetUserString(StringTable2.GetString418(), RosColorString);
+                            }
                             plccis.Add(plccriv);
                             plcGuids.Add(ros1.Id);
                         }
