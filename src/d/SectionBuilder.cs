@@ -139,7 +139,7 @@ namespace App.Caching
             if (newCurves.Length > 0)
             {
                 Brep[] newBreps = Brep.CreatePlanarBreps(newCurves[0], 0.01);
-                if (newBreps.Length > 0 && newBreps[0] != null)
+                if (newBreps != null && newBreps.Length > 0 && newBreps[0] != null)
                 {
                     ps = newBreps[0];
                 }
@@ -241,6 +241,10 @@ namespace App.Caching
                         others.Add(curves[i]);
                     }
                 }
+                if (top == null || bottom == null)
+                {
+                    return brep;
+                }
                 top = ResampleCurve(top, 4);
                 bottom = ResampleCurve(bottom, 4);
                 List<Curve> forJoin = new List<Curve>();
@@ -250,7 +254,7 @@ namespace App.Caching
                 if (newCurves.Length > 0)
                 {
                     Brep[] newBreps = Brep.CreatePlanarBreps(newCurves[0], 0.01);
-                    if (newBreps.Length > 0)
+                    if (newBreps != null && newBreps.Length > 0)
                     {
                         brep = newBreps[0];
                     }
