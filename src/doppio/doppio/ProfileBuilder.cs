@@ -134,6 +134,11 @@ namespace Canopy
                         Vector3d toPrevious = block[i - 1] - block[i];
                         Vector3d toNext = block[i + 1] - block[i];
                         offset = toPrevious + toNext;
+                        if (offset.IsTiny())
+                        {
+                            offset = toNext;
+                            offset.Rotate(-1.5707963267948966, Vector3d.ZAxis);
+                        }
                     }
                     offset.Unitize();
                     offset *= block[i].DistanceTo(blockReference[i]);
@@ -209,7 +214,7 @@ namespace Canopy
 
         private static PolylineCurve TrimAtX(Point3d[] points, Curve boundary, double limitX, out List<Point3d> trimmedPoints)
         {
-            trimmedPoints = new List<Point3d>();
+            trimmedPoints = new List<Point3d>(points);
             if (boundary == null || double.IsNegativeInfinity(limitX)) return new PolylineCurve(points);
 
             List<Point3d> list = new List<Point3d>();
@@ -230,7 +235,7 @@ namespace Canopy
                     break;
                 }
             }
-            trimmedPoints.AddRange(list);
+            if (list.Count >= 2) trimmedPoints = list;
             if (list.Count < 2) return new PolylineCurve(points);
 
             return new PolylineCurve(list);
