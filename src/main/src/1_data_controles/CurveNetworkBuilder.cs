@@ -233,13 +233,18 @@ namespace App.Caching
                 {
                     pieces = curve.PullToBrepFace(Units[u].SourceBrep.Faces[0], tolerance);
                     double length = 0;
+                    List<Curve> faceCurves = new List<Curve>();
                     if (pieces.Length != 0)
                     {
                         foreach (Curve piece in pieces)
                         {
                             length += piece.ToNurbsCurve().GetLength();
-                            curves.Add(piece);
+                            faceCurves.Add(piece);
                         }
+                    }
+                    if (length > lengths.DefaultIfEmpty(0).Max())
+                    {
+                        curves = faceCurves;
                     }
                     
                     lengths.Add(length);
