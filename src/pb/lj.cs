@@ -169,7 +169,11 @@ namespace App.Caching
         {
             Plane plane = new Plane();
             Vector3d cross = Vector3d.CrossProduct(rib.GetEndCone().Axis, rib.GetStartCone().Axis);
-            cross.Unitize();
+            if (!cross.Unitize())
+            {
+                cross.PerpendicularTo(rib.GetEndCone().Axis);
+                cross.Unitize();
+            }
             //旋转轴
             Plane pln = new Plane(rib.GetFarPoint(), cross);
             //表皮方向交点
