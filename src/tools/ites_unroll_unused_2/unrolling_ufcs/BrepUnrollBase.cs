@@ -327,7 +327,7 @@ namespace App.Caching
 
                 {
 
-                    OutputBrep = unrolledBreps[0];
+                    OutputBrep = Brep.JoinBreps(unrolledBreps, 0.001)[0];
 
                     List<Curve> curves = new List<Curve>();
 
