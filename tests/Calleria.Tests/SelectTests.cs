@@ -51,7 +51,8 @@ namespace Calleria.Tests
         {
             var host = new Host();
             var store = host.PlugIn.Store;
-            foreach (var p in new[] { "LeadingEdge", "TrailingEdge", "StroutTop" }) { host.Select(Buttons[p].name); host.ViewModel.SelectCommand.Execute(p); }
+            foreach (var p in new[] { "LeadingEdge", "TrailingEdge", "StroutTop", "StroutBottomCurve" }) { host.Select(Buttons[p].name); host.ViewModel.SelectCommand.Execute(p); }
+            host.Doc.Objects.Delete(host.Doc.Objects.Single(o => o.Name == "StrutBottom"), true);   // an assigned curve deleted since is left out
             Assert.True(host.Doc.Write());
             var before = store.selectedCurves;
             RhinoDoc.EndOpenDocumentInitialViewUpdate += store.OnDocumentOpen;   // as the panel attaches it
@@ -66,6 +67,7 @@ namespace Calleria.Tests
             Assert.Equal(Obj("TrailingEdge").Id, cache.BottomEdge);
             Assert.Equal(Mids(new[] { (Curve)Obj("LeadingEdge").Geometry }), Mids(new[] { cache.LEadingCurve }));
             Assert.Equal(Mids(doc.Objects.Where(o => o.Name == "StrutTop").Select(o => (Curve)o.Geometry)), Mids(Buttons["StroutTop"].read(cache)));
+            Assert.Empty(Buttons["StroutBottomCurve"].read(cache));
             Assert.Equal(StringTable2.GetString485(), doc.Layers[Obj("LeadingEdge").Attributes.LayerIndex].Name);
             Assert.Equal(StringTable2.GetString486(), doc.Layers[Obj("TrailingEdge").Attributes.LayerIndex].Name);
             Assert.Single(doc.Objects, o => o.Name == StringTable2.GetString656() + StringTable2.GetString648() + "_0");
@@ -89,6 +91,21 @@ namespace Calleria.Tests
             Assert.Equal(StringTable2.GetString420(), Host.Answer(DialogResult.OK, () => host.ViewModel.SelectCommand.Execute("LeadingEdge")));
             Assert.Null(store.selectedCurves.LEadingCurve);                                          // OK clears it
             Assert.Equal(Guid.Empty.ToString(), host.Doc.Strings.GetValue(store.selectedCurves.BaseCurveKey));
+        }
+
+        // A polyline that the document holds as another kind of curve (here a poly-curve of lines) is assigned as a polyline.
+        [Fact]
+        public void StrutTopDrawnAsLinesIsAssignedAsAPolyline()
+        {
+            var host = new Host();
+            var drawn = new PolyCurve();
+            drawn.Append(new LineCurve(new Point3d(-7000, 0, 0), new Point3d(-6200, 250, 0)));
+            drawn.Append(new LineCurve(new Point3d(-6200, 250, 0), new Point3d(-5300, 0, 0)));
+            host.Doc.Objects.AddCurve(drawn, new ObjectAttributes { Name = "Lines" });
+            host.Select("Lines");
+            host.ViewModel.SelectCommand.Execute("StroutTop");
+            Assert.False(host.ViewModel.DisplayError, host.ViewModel.ErrorText);
+            Assert.Equal(Mids(new Curve[] { drawn }), Mids(host.PlugIn.Store.selectedCurves.UpperPolylines));
         }
 
         // The ids stored under a key: its value, or its entries (SaveGuidsToStrings).
