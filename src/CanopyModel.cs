@@ -90,7 +90,7 @@ namespace App.Caching
 		public List<Brep> TensionedPanelBreps2 { get; internal set; } = new List<Brep>();
 		public void TrailingPanelBreps2(List<Brep> e) => TensionedPanelBreps2 = e;
 		public List<Brep> _builtCanopyBreps => CanopyBreps;
-		// What ScaleWingCommand (RecomputeBoundingBoxCommands) reads of the computed wing.
+		// What ScaleWingCommand reads of the computed wing.
 		public WingBuilder coordinateSystems => FrontSource;
 		public Curve GridLineHost => ProfileCurve; // the centre profile, in the plane x = const that StationAngles samples
 		public List<Point3d> SpanwiseCoordinateValues => SnapPoints2;

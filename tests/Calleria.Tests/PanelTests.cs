@@ -35,7 +35,7 @@ namespace Calleria.Tests
         [Fact]
         public void PanelBindsEveryCommandAndFlag()
         {
-            var controls = XDocument.Load(Path.Combine(Host.Root, "src/Calleria/UI/Dialogs/U.xaml")).Descendants().ToList();
+            var controls = XDocument.Load(Path.Combine(Host.Root, "src/Calleria/UI/Dialogs/MainView.xaml")).Descendants().ToList();
             var paths = controls.SelectMany(e => e.Attributes()).Select(a => Regex.Match(a.Value, @"^\{Binding (\w+)")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
             Assert.All(paths, p => Assert.NotNull(typeof(MainViewModel).GetProperty(p)));
             var parameters = new Dictionary<string, string[]>

@@ -1,6 +1,6 @@
 namespace Calleria.Localization
 {
-    /// <summary>Texts of the resize-to-target command (RecomputeBoundingBoxCommands).</summary>
+    /// <summary>Texts of the resize-to-target command (ScaleWingCommand).</summary>
     public static class UiStrings
     {
         public const string ScaleErrorTitle = "Resize wing";

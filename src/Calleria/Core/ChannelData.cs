@@ -68,7 +68,7 @@ public class ChannelData
     private double yaw; public double Yaw() => yaw; public void Yaw(double e) => yaw = e;
     private double zoom; public double Zoom() => zoom; public void Zoom(double e) => zoom = e;
 
-    // Descriptive names (template wings: VehicleCommands, PickAndCarryEquations) of the members the Excel writers use for the same cell.
+    // Descriptive names (template wings: RhinoExcelExporter, WingMath) of the members the Excel writers use for the same cell.
     public double LeIntersegmentOffset { get => Slope(); set => Slope(value); } // H24
     public double LeClosingSeamOffset { get => Intercept(); set => Intercept(value); } // H25
     public double SowToLineOffset { get => Start(); set => Start(value); } // H26

@@ -6,7 +6,7 @@ using Calleria.UI.Stores;
 namespace Canopy
 {
     /// <summary>
-    /// Interaction logic for U.xaml
+    /// Interaction logic for MainView.xaml
     /// </summary>
     public partial class MainView : UserControl
     {
