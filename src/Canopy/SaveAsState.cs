@@ -35,33 +35,33 @@ namespace Canopy
         private bool locked = true;
         private string error = "";
 
-        public SaveAsState(ParameterStore e)
+        public SaveAsState(ParameterStore parameterStore)
         {
-            store = e;
+            store = parameterStore;
             backCommand = new RelayCommand2(_ => SetPage(page - 1), _ => page > 0);
             nextCommand = new RelayCommand2(_ => SetPage(page + 1), _ => page < 3);
-            finishCommand = new RelayCommand2(Finish, _ => page == 3 && awm().Length == 0);
+            finishCommand = new RelayCommand2(Finish, _ => page == 3 && Error().Length == 0);
             cancelCommand = new RelayCommand2(_ => closeAction?.Invoke(), null);
             profiles = ProfileLoader.LoadProfiles();
             if (profiles.Count > 0)
             {
-                avp(0);
+                SelectProfile(0);
             }
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
         // CurrentPage; close callback; Size; option one (RearWingMode) selected
-        public int avo() => page;
-        public void avo(Action e) => closeAction = e;
-        public void avo(double e) { if (size != e) { size = e; Changed(StringTable2.GetString62()); } }
-        public void avo(bool e) => SetRearWingMode(!e);
+        public int CurrentPage() => page;
+        public void SetCloseAction(Action close) => closeAction = close;
+        public void SetSize(double value) { if (size != value) { size = value; Changed(StringTable2.GetString62()); } }
+        public void SetOptionTwoSelected(bool selected) => SetRearWingMode(!selected);
 
         // Title; selected profile; Gap; option one selected
-        public string avp() => StringTable2.GetString39() + " (" + (page + 1) + "/4)";
-        public void avp(int e)
+        public string Title() => StringTable2.GetString39() + " (" + (page + 1) + "/4)";
+        public void SelectProfile(int index)
         {
-            profileIndex = e;
+            profileIndex = index;
             ProfileData profile = SelectedProfile();
             if (profile != null)
             {
@@ -77,50 +77,50 @@ namespace Canopy
             }
             Changed(StringTable2.GetString64());
         }
-        public void avp(double e) { if (gap != e) { gap = e; Changed(StringTable2.GetString59()); } }
-        public void avp(bool e) => SetRearWingMode(e);
+        public void SetGap(double value) { if (gap != value) { gap = value; Changed(StringTable2.GetString59()); } }
+        public void SetOptionOneSelected(bool selected) => SetRearWingMode(selected);
 
         // profiles; option two value; method two (IsCountMode) selected
-        public IEnumerable<ProfileData> avq() => profiles;
-        public void avq(int e) { if (optionTwoValue != e) { optionTwoValue = e; Changed(StringTable2.GetString66()); } }
-        public void avq(bool e) => SetCountMode(e);
+        public IEnumerable<ProfileData> Profiles() => profiles;
+        public void SetOptionTwoValue(int value) { if (optionTwoValue != value) { optionTwoValue = value; Changed(StringTable2.GetString66()); } }
+        public void SetMethodTwoSelected(bool selected) => SetCountMode(selected);
 
         // selected profile index; method one selected
-        public int avr() => profileIndex;
-        public void avr(bool e) => SetCountMode(!e);
+        public int SelectedProfileIndex() => profileIndex;
+        public void SetMethodOneSelected(bool selected) => SetCountMode(!selected);
 
         // profile description; option one value; output one (IsLocked) selected
-        public string avs()
+        public string ProfileDescription()
         {
             ProfileData profile = SelectedProfile();
             if (profile == null) return "";
             return profile.GetCategory() + Environment.NewLine + "Size " + profile.GetMarginTop().ToString("0.0") + " to " + profile.GetMarginBottom().ToString("0.0")
                 + ", gap " + profile.GetMarginLeft().ToString("F2") + " to " + profile.GetMarginRight().ToString("F2");
         }
-        public void avs(int e) { if (optionOneValue != e) { optionOneValue = e; Changed(StringTable2.GetString63()); } }
-        public void avs(bool e) => SetLocked(e);
+        public void SetOptionOneValue(int value) { if (optionOneValue != value) { optionOneValue = value; Changed(StringTable2.GetString63()); } }
+        public void SetOutputOneSelected(bool selected) => SetLocked(selected);
 
         // Size; method two value (odd 3..9); output two selected
-        public double avt() => size;
-        public void avt(int e) { if (methodTwoValue != e) { methodTwoValue = e; Changed(null); } }
-        public void avt(bool e) => SetLocked(!e);
+        public double Size() => size;
+        public void SetMethodTwoValue(int value) { if (methodTwoValue != value) { methodTwoValue = value; Changed(null); } }
+        public void SetOutputTwoSelected(bool selected) => SetLocked(!selected);
 
         // Gap; method one value
-        public double avu() => gap;
-        public void avu(int e) { if (methodOneValue != e) { methodOneValue = e; Changed(null); } }
+        public double Gap() => gap;
+        public void SetMethodOneValue(int value) { if (methodOneValue != value) { methodOneValue = value; Changed(null); } }
 
-        public bool avv() => !rearWingMode;
-        public bool avw() => rearWingMode;
-        public int avx() => optionTwoValue;
-        public int avz() => optionOneValue;
-        public bool awa() => countMode;
-        public bool awb() => !countMode;
-        public int awc() => methodTwoValue;
-        public int awd() => methodOneValue;
-        public bool awe() => locked;
-        public bool awf() => !locked;
+        public bool OptionTwoSelected() => !rearWingMode;
+        public bool OptionOneSelected() => rearWingMode;
+        public int OptionTwoValue() => optionTwoValue;
+        public int OptionOneValue() => optionOneValue;
+        public bool MethodTwoSelected() => countMode;
+        public bool MethodOneSelected() => !countMode;
+        public int MethodTwoValue() => methodTwoValue;
+        public int MethodOneValue() => methodOneValue;
+        public bool OutputOneSelected() => locked;
+        public bool OutputTwoSelected() => !locked;
 
-        public string awg()
+        public string Summary()
         {
             ProfileData profile = SelectedProfile();
             return "Profile:  " + (profile?.GetName() ?? "-") + Environment.NewLine
@@ -133,7 +133,7 @@ namespace Canopy
         }
 
         // the error for an invalid choice, or the failure of Finish
-        public string awm()
+        public string Error()
         {
             if (error.Length > 0) return error;
             ProfileData profile = SelectedProfile();
@@ -147,40 +147,40 @@ namespace Canopy
             return "";
         }
 
-        public ICommand awi() => backCommand;
-        public ICommand awh() => nextCommand;
-        public ICommand awj() => finishCommand;
-        public ICommand awk() => cancelCommand;
+        public ICommand BackCommand() => backCommand;
+        public ICommand NextCommand() => nextCommand;
+        public ICommand FinishCommand() => finishCommand;
+        public ICommand CancelCommand() => cancelCommand;
 
         private ProfileData SelectedProfile() => profileIndex >= 0 && profileIndex < profiles.Count ? profiles[profileIndex] : null;
 
-        private void SetPage(int e)
+        private void SetPage(int value)
         {
-            page = Math.Max(0, Math.Min(3, e));
+            page = Math.Max(0, Math.Min(3, value));
             Raise(StringTable2.GetString61());
             Raise(StringTable2.GetString58());
         }
 
-        private void SetRearWingMode(bool e)
+        private void SetRearWingMode(bool value)
         {
-            if (rearWingMode == e) return;
-            rearWingMode = e;
+            if (rearWingMode == value) return;
+            rearWingMode = value;
             Raise(StringTable2.GetString33());
             Changed(StringTable2.GetString124());
         }
 
-        private void SetCountMode(bool e)
+        private void SetCountMode(bool value)
         {
-            if (countMode == e) return;
-            countMode = e;
+            if (countMode == value) return;
+            countMode = value;
             Raise(StringTable2.GetString35());
             Changed(StringTable2.GetString125());
         }
 
-        private void SetLocked(bool e)
+        private void SetLocked(bool value)
         {
-            if (locked == e) return;
-            locked = e;
+            if (locked == value) return;
+            locked = value;
             Raise(StringTable2.GetString37());
             Changed(StringTable2.GetString126());
         }
@@ -201,10 +201,10 @@ namespace Canopy
             return settings;
         }
 
-        private void Finish(object e)
+        private void Finish(object parameter)
         {
             error = "";
-            if (awm().Length > 0)
+            if (Error().Length > 0)
             {
                 Raise(StringTable2.GetString65());
                 return;
@@ -229,17 +229,17 @@ namespace Canopy
         }
 
         // a choice changed: the summary and the error follow it
-        private void Changed(string e)
+        private void Changed(string propertyName)
         {
             error = "";
-            if (e != null) Raise(e);
+            if (propertyName != null) Raise(propertyName);
             Raise(StringTable2.GetString60());
             Raise(StringTable2.GetString65());
         }
 
-        private void Raise(string e)
+        private void Raise(string propertyName)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(e));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }

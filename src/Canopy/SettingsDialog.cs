@@ -54,10 +54,10 @@ public class SettingsDialog : Dialog
 
     private readonly Panel summaryPage;
 
-    public SettingsDialog(SaveAsState e)
+    public SettingsDialog(SaveAsState saveAsState)
     {
-        state = e;
-        state.avo(CloseDialog);
+        state = saveAsState;
+        state.SetCloseAction(CloseDialog);
         Title = StringTable2.GetString39();
         MinimumSize = new Size(580, 520);
         Resizable = false;
@@ -65,19 +65,19 @@ public class SettingsDialog : Dialog
 
         titleLabel = new Label
         {
-            Text = state.avp(),
+            Text = state.Title(),
             Font = new Font(SystemFont.Bold, 16.0f)
         };
         profileListBox = new ListBox { Height = 280 };
-        foreach (ProfileData profile in state.avq())
+        foreach (ProfileData profile in state.Profiles())
         {
             profileListBox.Items.Add(new ListItem { Text = profile.GetName(), Key = profile.GetName() });
         }
 
-        profileListBox.SelectedIndex = state.avr();
+        profileListBox.SelectedIndex = state.SelectedProfileIndex();
         profileDescriptionLabel = new Label
         {
-            Text = state.avs(),
+            Text = state.ProfileDescription(),
             TextColor = Colors.Gray,
             Wrap = WrapMode.Word
         };
@@ -100,23 +100,23 @@ public class SettingsDialog : Dialog
         // page 1
         //
 
-        sizeLabel = new Label { Text = FormatSize(state.avt()) };
+        sizeLabel = new Label { Text = FormatSize(state.Size()) };
         sizeSlider = new Slider
         {
             MinValue = 2,
             MaxValue = 20,
-            Value = (int)(state.avt() * 2.0),
+            Value = (int)(state.Size() * 2.0),
             SnapToTick = true,
             TickFrequency = 1
         };
 
         sizeSlider.ValueChanged += OnSizeChanged;
-        gapLabel = new Label { Text = FormatGap(state.avu()) };
+        gapLabel = new Label { Text = FormatGap(state.Gap()) };
         gapSlider = new Slider
         {
             MinValue = 10,
             MaxValue = 40,
-            Value = (int)(state.avu() * 10.0),
+            Value = (int)(state.Gap() * 10.0),
             SnapToTick = true,
             TickFrequency = 1
         };
@@ -150,22 +150,22 @@ public class SettingsDialog : Dialog
         // page 2
         //
 
-        optionOneRadio = new RadioButton { Text = StringTable2.GetString43(), Checked = state.avw() };
-        optionTwoRadio = new RadioButton(optionOneRadio) { Text = StringTable2.GetString44(), Checked = state.avv() };
-        optionOneTextBox = new TextBox { Text = state.avz().ToString(), Width = 50 };
-        optionTwoTextBox = new TextBox { Text = state.avx().ToString(), Width = 50 };
+        optionOneRadio = new RadioButton { Text = StringTable2.GetString43(), Checked = state.OptionOneSelected() };
+        optionTwoRadio = new RadioButton(optionOneRadio) { Text = StringTable2.GetString44(), Checked = state.OptionTwoSelected() };
+        optionOneTextBox = new TextBox { Text = state.OptionOneValue().ToString(), Width = 50 };
+        optionTwoTextBox = new TextBox { Text = state.OptionTwoValue().ToString(), Width = 50 };
         optionOneRow = new StackLayout
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
-            Visible = state.avw(),
+            Visible = state.OptionOneSelected(),
             Items = { new Label { Text = StringTable2.GetString18(), VerticalAlignment = VerticalAlignment.Center }, optionOneTextBox }
         };
         optionTwoRow = new StackLayout
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
-            Visible = state.avv(),
+            Visible = state.OptionTwoSelected(),
             Items = { new Label { Text = StringTable2.GetString45(), VerticalAlignment = VerticalAlignment.Center }, optionTwoTextBox }
         };
         optionOneRadio.CheckedChanged += OnOptionOneChecked;
@@ -192,28 +192,28 @@ public class SettingsDialog : Dialog
         //
         // page 3
         //
-        methodOneRadio = new RadioButton { Text = StringTable2.GetString21(), Checked = state.awb() };
-        methodTwoRadio = new RadioButton(methodOneRadio) { Text = StringTable2.GetString46(), Checked = state.awa() };
-        methodOneTextBox = new TextBox { Text = state.awd().ToString(), Width = 50 };
+        methodOneRadio = new RadioButton { Text = StringTable2.GetString21(), Checked = state.MethodOneSelected() };
+        methodTwoRadio = new RadioButton(methodOneRadio) { Text = StringTable2.GetString46(), Checked = state.MethodTwoSelected() };
+        methodOneTextBox = new TextBox { Text = state.MethodOneValue().ToString(), Width = 50 };
         methodTwoDropDown = new DropDown { Width = 60 };
         foreach (var value in new[] { 3, 5, 7, 9 })
         {
             methodTwoDropDown.Items.Add(new ListItem { Text = value.ToString(), Key = value.ToString() });
         }
 
-        methodTwoDropDown.SelectedKey = ClampOdd(state.awc()).ToString();
+        methodTwoDropDown.SelectedKey = ClampOdd(state.MethodTwoValue()).ToString();
         methodOneRow = new StackLayout
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
-            Visible = state.awb(),
+            Visible = state.MethodOneSelected(),
             Items = { new Label { Text = StringTable2.GetString47(), VerticalAlignment = VerticalAlignment.Center }, methodOneTextBox }
         };
         methodTwoRow = new StackLayout
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
-            Visible = state.awa(),
+            Visible = state.MethodTwoSelected(),
             Items = { new Label { Text = StringTable2.GetString23(), VerticalAlignment = VerticalAlignment.Center }, methodTwoDropDown }
         };
         methodOneRadio.CheckedChanged += OnMethodOneChecked;
@@ -240,8 +240,8 @@ public class SettingsDialog : Dialog
         //
         // page 4
         //
-        outputOneRadio = new RadioButton { Text = StringTable2.GetString48(), Checked = state.awe() };
-        outputTwoRadio = new RadioButton(outputOneRadio) { Text = StringTable2.GetString49(), Checked = state.awf() };
+        outputOneRadio = new RadioButton { Text = StringTable2.GetString48(), Checked = state.OutputOneSelected() };
+        outputTwoRadio = new RadioButton(outputOneRadio) { Text = StringTable2.GetString49(), Checked = state.OutputTwoSelected() };
         outputOneRadio.CheckedChanged += OnOutputOneChecked;
         outputTwoRadio.CheckedChanged += OnOutputTwoChecked;
         var outputGroup = new GroupBox
@@ -279,7 +279,7 @@ public class SettingsDialog : Dialog
 
         summaryLabel = new Label
         {
-            Text = state.awg(),
+            Text = state.Summary(),
             Font = new Font(StringTable2.GetString52(), 12, FontStyle.None)
         };
 
@@ -342,9 +342,9 @@ public class SettingsDialog : Dialog
         state.PropertyChanged += OnStatePropertyChanged;
     }
 
-    private void OnStatePropertyChanged(object e, PropertyChangedEventArgs s)
+    private void OnStatePropertyChanged(object s, PropertyChangedEventArgs e)
     {
-        var name = s.PropertyName;
+        var name = e.PropertyName;
         if (name == null)
         {
             return;
@@ -352,77 +352,77 @@ public class SettingsDialog : Dialog
 
         if (name == StringTable2.GetString58())
         {
-            ShowPage(state.avo());
+            ShowPage(state.CurrentPage());
         }
         else if (name == StringTable2.GetString61())
         {
-            titleLabel.Text = state.avp();
+            titleLabel.Text = state.Title();
         }
         else if (name == StringTable2.GetString62())
         {
-            sizeLabel.Text = FormatSize(state.avt());
-            if (sizeSlider.Value != (int)(state.avt() * 2.0))
+            sizeLabel.Text = FormatSize(state.Size());
+            if (sizeSlider.Value != (int)(state.Size() * 2.0))
             {
-                sizeSlider.Value = (int)(state.avt() * 2.0);
+                sizeSlider.Value = (int)(state.Size() * 2.0);
             }
         }
         else if (name == StringTable2.GetString59())
         {
-            gapLabel.Text = FormatGap(state.avu());
-            if (gapSlider.Value != (int)(state.avu() * 10.0))
+            gapLabel.Text = FormatGap(state.Gap());
+            if (gapSlider.Value != (int)(state.Gap() * 10.0))
             {
-                gapSlider.Value = (int)(state.avu() * 10.0);
+                gapSlider.Value = (int)(state.Gap() * 10.0);
             }
         }
         else if (name == StringTable2.GetString64())
         {
-            profileDescriptionLabel.Text = state.avs();
+            profileDescriptionLabel.Text = state.ProfileDescription();
         }
         else if (name == StringTable2.GetString60())
         {
-            summaryLabel.Text = state.awg();
+            summaryLabel.Text = state.Summary();
         }
         else if (name == StringTable2.GetString65())
         {
-            errorLabel.Text = state.awm();
+            errorLabel.Text = state.Error();
         }
         else if (name == StringTable2.GetString63())
         {
-            if (optionOneTextBox.Text != state.avz().ToString())
+            if (optionOneTextBox.Text != state.OptionOneValue().ToString())
             {
-                optionOneTextBox.Text = state.avz().ToString();
+                optionOneTextBox.Text = state.OptionOneValue().ToString();
             }
         }
         else if (name == StringTable2.GetString66())
         {
-            if (optionTwoTextBox.Text != state.avx().ToString())
+            if (optionTwoTextBox.Text != state.OptionTwoValue().ToString())
             {
-                optionTwoTextBox.Text = state.avx().ToString();
+                optionTwoTextBox.Text = state.OptionTwoValue().ToString();
             }
         }
         else if (name == StringTable2.GetString33())
         {
-            optionOneRadio.Checked = state.avw();
-            optionTwoRadio.Checked = state.avv();
-            optionOneRow.Visible = state.avw();
-            optionTwoRow.Visible = state.avv();
+            optionOneRadio.Checked = state.OptionOneSelected();
+            optionTwoRadio.Checked = state.OptionTwoSelected();
+            optionOneRow.Visible = state.OptionOneSelected();
+            optionTwoRow.Visible = state.OptionTwoSelected();
         }
         else if (name == StringTable2.GetString35())
         {
-            methodOneRadio.Checked = state.awb();
-            methodTwoRadio.Checked = state.awa();
-            methodOneRow.Visible = state.awb();
-            methodTwoRow.Visible = state.awa();
+            methodOneRadio.Checked = state.MethodOneSelected();
+            methodTwoRadio.Checked = state.MethodTwoSelected();
+            methodOneRow.Visible = state.MethodOneSelected();
+            methodTwoRow.Visible = state.MethodTwoSelected();
         }
         else if (name == StringTable2.GetString37())
         {
-            outputOneRadio.Checked = state.awe();
+            outputOneRadio.Checked = state.OutputOneSelected();
         }
     }
 
-    private void ShowPage(int e)
+    private void ShowPage(int page)
     {
-        switch (e)
+        switch (page)
         {
             case 0:
                 pageHost.Content = profilePage;
@@ -438,9 +438,9 @@ public class SettingsDialog : Dialog
                 break;
         }
 
-        backButton.Enabled = state.awi().CanExecute(null);
-        nextButton.Enabled = state.awh().CanExecute(null);
-        finishButton.Enabled = state.awj().CanExecute(null);
+        backButton.Enabled = state.BackCommand().CanExecute(null);
+        nextButton.Enabled = state.NextCommand().CanExecute(null);
+        finishButton.Enabled = state.FinishCommand().CanExecute(null);
     }
 
     private static string FormatSize(double e)
@@ -468,24 +468,24 @@ public class SettingsDialog : Dialog
 
     private void OnProfileSelected(object s, EventArgs e)
     {
-        state.avp(profileListBox.SelectedIndex);
+        state.SelectProfile(profileListBox.SelectedIndex);
     }
 
     private void OnSizeChanged(object s, EventArgs e)
     {
-        state.avo(sizeSlider.Value / 2.0);
+        state.SetSize(sizeSlider.Value / 2.0);
     }
 
     private void OnGapChanged(object s, EventArgs e)
     {
-        state.avp(gapSlider.Value / 10.0);
+        state.SetGap(gapSlider.Value / 10.0);
     }
 
     private void OnOptionOneChecked(object s, EventArgs e)
     {
         if (optionOneRadio.Checked)
         {
-            state.avp(true);
+            state.SetOptionOneSelected(true);
             optionOneRow.Visible = true;
             optionTwoRow.Visible = false;
         }
@@ -495,7 +495,7 @@ public class SettingsDialog : Dialog
     {
         if (optionTwoRadio.Checked)
         {
-            state.avo(true);
+            state.SetOptionTwoSelected(true);
             optionOneRow.Visible = false;
             optionTwoRow.Visible = true;
         }
@@ -505,7 +505,7 @@ public class SettingsDialog : Dialog
     {
         if (int.TryParse(optionOneTextBox.Text, out var t))
         {
-            state.avs(t);
+            state.SetOptionOneValue(t);
         }
     }
 
@@ -513,7 +513,7 @@ public class SettingsDialog : Dialog
     {
         if (int.TryParse(optionTwoTextBox.Text, out var t))
         {
-            state.avq(t);
+            state.SetOptionTwoValue(t);
         }
     }
 
@@ -521,7 +521,7 @@ public class SettingsDialog : Dialog
     {
         if (methodOneRadio.Checked)
         {
-            state.avr(true);
+            state.SetMethodOneSelected(true);
             methodOneRow.Visible = true;
             methodTwoRow.Visible = false;
         }
@@ -531,7 +531,7 @@ public class SettingsDialog : Dialog
     {
         if (methodTwoRadio.Checked)
         {
-            state.avq(true);
+            state.SetMethodTwoSelected(true);
             methodOneRow.Visible = false;
             methodTwoRow.Visible = true;
         }
@@ -541,7 +541,7 @@ public class SettingsDialog : Dialog
     {
         if (int.TryParse(methodOneTextBox.Text, out var t))
         {
-            state.avu(t);
+            state.SetMethodOneValue(t);
         }
     }
 
@@ -549,7 +549,7 @@ public class SettingsDialog : Dialog
     {
         if (int.TryParse(methodTwoDropDown.SelectedKey, out var t))
         {
-            state.avt(t);
+            state.SetMethodTwoValue(t);
         }
     }
 
@@ -557,7 +557,7 @@ public class SettingsDialog : Dialog
     {
         if (outputOneRadio.Checked)
         {
-            state.avs(true);
+            state.SetOutputOneSelected(true);
         }
     }
 
@@ -565,27 +565,27 @@ public class SettingsDialog : Dialog
     {
         if (outputTwoRadio.Checked)
         {
-            state.avt(true);
+            state.SetOutputTwoSelected(true);
         }
     }
 
     private void OnBackClick(object s, EventArgs e)
     {
-        state.awi().Execute(null);
+        state.BackCommand().Execute(null);
     }
 
     private void OnNextClick(object s, EventArgs e)
     {
-        state.awh().Execute(null);
+        state.NextCommand().Execute(null);
     }
 
     private void OnFinishClick(object s, EventArgs e)
     {
-        state.awj().Execute(null);
+        state.FinishCommand().Execute(null);
     }
 
     private void OnCancelClick(object s, EventArgs e)
     {
-        state.awk().Execute(null);
+        state.CancelCommand().Execute(null);
     }
 }

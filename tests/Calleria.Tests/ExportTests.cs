@@ -124,13 +124,13 @@ namespace Calleria.Tests
             var host = new Host();
             var state = new SaveAsState(host.PlugIn.Store);
             var objects = host.Doc.Objects.Select(o => o.Id).ToList();
-            state.avp(state.avq().ToList().FindIndex(p => p.GetName() == "SmallWing"));   // 3.48 m²: sizes 1.0 to 8.7
-            state.avo(9.0);
-            for (int i = 0; i < 3; i++) state.awh().Execute(null);
-            Assert.Equal(3, state.avo());
-            Assert.Equal("The size must lie between 1.0 and 8.7.", state.awm());
-            Assert.False(state.awj().CanExecute(null));
-            state.awj().Execute(null);
+            state.SelectProfile(state.Profiles().ToList().FindIndex(p => p.GetName() == "SmallWing"));   // 3.48 m²: sizes 1.0 to 8.7
+            state.SetSize(9.0);
+            for (int i = 0; i < 3; i++) state.NextCommand().Execute(null);
+            Assert.Equal(3, state.CurrentPage());
+            Assert.Equal("The size must lie between 1.0 and 8.7.", state.Error());
+            Assert.False(state.FinishCommand().CanExecute(null));
+            state.FinishCommand().Execute(null);
             Assert.Empty(Directory.GetFiles(host.Folder, "*.xlsx"));
             Assert.Equal(objects, host.Doc.Objects.Select(o => o.Id));
         }
