@@ -51,13 +51,11 @@ namespace Canopy
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        // CurrentPage; close callback; Size; option one (RearWingMode) selected
         public int CurrentPage() => page;
         public void SetCloseAction(Action close) => closeAction = close;
         public void SetSize(double value) { if (size != value) { size = value; Changed(StringTable2.GetString62()); } }
         public void SetOptionTwoSelected(bool selected) => SetRearWingMode(!selected);
 
-        // Title; selected profile; Gap; option one selected
         public string Title() => StringTable2.GetString39() + " (" + (page + 1) + "/4)";
         public void SelectProfile(int index)
         {
@@ -80,16 +78,13 @@ namespace Canopy
         public void SetGap(double value) { if (gap != value) { gap = value; Changed(StringTable2.GetString59()); } }
         public void SetOptionOneSelected(bool selected) => SetRearWingMode(selected);
 
-        // profiles; option two value; method two (IsCountMode) selected
         public IEnumerable<ProfileData> Profiles() => profiles;
         public void SetOptionTwoValue(int value) { if (optionTwoValue != value) { optionTwoValue = value; Changed(StringTable2.GetString66()); } }
         public void SetMethodTwoSelected(bool selected) => SetCountMode(selected);
 
-        // selected profile index; method one selected
         public int SelectedProfileIndex() => profileIndex;
         public void SetMethodOneSelected(bool selected) => SetCountMode(!selected);
 
-        // profile description; option one value; output one (IsLocked) selected
         public string ProfileDescription()
         {
             ProfileData profile = SelectedProfile();
@@ -100,12 +95,11 @@ namespace Canopy
         public void SetOptionOneValue(int value) { if (optionOneValue != value) { optionOneValue = value; Changed(StringTable2.GetString63()); } }
         public void SetOutputOneSelected(bool selected) => SetLocked(selected);
 
-        // Size; method two value (odd 3..9); output two selected
         public double Size() => size;
+        // method two value: odd, 3 to 9
         public void SetMethodTwoValue(int value) { if (methodTwoValue != value) { methodTwoValue = value; Changed(null); } }
         public void SetOutputTwoSelected(bool selected) => SetLocked(!selected);
 
-        // Gap; method one value
         public double Gap() => gap;
         public void SetMethodOneValue(int value) { if (methodOneValue != value) { methodOneValue = value; Changed(null); } }
 
