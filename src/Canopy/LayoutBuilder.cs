@@ -86,12 +86,12 @@ namespace Canopy {
 		{
 		}
 
-		public LayoutBuilder(List<int> addNode)
+		public LayoutBuilder(List<int> flags)
 		{
-			Flags = new List<int>(addNode);
+			Flags = new List<int>(flags);
 		}
 
-		public bool Build(bool noRun = false)
+		public bool Build(bool preparePanels = false)
 		{
 			LoadInput();
 			BuildClosingCurve();
@@ -102,25 +102,25 @@ namespace Canopy {
 					CurrentPoint = RailTargets[0];
 				}
 
-				List<Curve> ralCurve = SplitBaseCurve();
+				List<Curve> baseSegments = SplitBaseCurve();
 
 				List<Curve> cuts = new List<Curve>();
 				List<Curve> shellCurves = new List<Curve>();
-				for (int i = 0; i < ralCurve.Count; i++)
+				for (int i = 0; i < baseSegments.Count; i++)
 				{
-					if (i == ralCurve.Count - 2)
+					if (i == baseSegments.Count - 2)
 					{
 						continue;
 					}
 
-					if (i == ralCurve.Count - 1 && i > 0)
+					if (i == baseSegments.Count - 1 && i > 0)
 					{
-						Curve[] jcuts = Curve.JoinCurves(new List<Curve>() { ralCurve[i].DuplicateCurve(), ralCurve[i - 1].DuplicateCurve() });
+						Curve[] jcuts = Curve.JoinCurves(new List<Curve>() { baseSegments[i].DuplicateCurve(), baseSegments[i - 1].DuplicateCurve() });
 						cuts.AddRange(jcuts);
 					}
 					else
 					{
-						cuts.Add(ralCurve[i]);
+						cuts.Add(baseSegments[i]);
 					}
 				}
 
@@ -183,7 +183,7 @@ namespace Canopy {
 						}
 					}
 
-					if (noRun)
+					if (preparePanels)
 					{
 						AlignCorners(i, sc, cc, section);
 					}
@@ -198,7 +198,7 @@ namespace Canopy {
 				SeamCurves = cutter;
 
 				FlangeCurves = ProjectPatternCurves(Panels);
-				if (noRun)
+				if (preparePanels)
 				{
 					//つなぎ目の追加
 					for (int i = 0; i < Panels.Count; i++)
@@ -219,129 +219,129 @@ namespace Canopy {
 			return true;
 		}
 
-		private List<Curve> ProjectPatternCurves(List<BrepSectionTool> nno)
+		private List<Curve> ProjectPatternCurves(List<BrepSectionTool> panels)
 		{
 			List<Curve> res = new List<Curve>();
 			Plane pl = Plane.WorldXY;
 			double depth = 3000;
 			pl.Translate(new Vector3d(0, 0, -depth / 2.0));
 
-			List<Curve> hs = new List<Curve>(SourceCurves);
+			List<Curve> sourceCurves = new List<Curve>(SourceCurves);
 
-			for (int i = 0; i < nno.Count; i++)
+			for (int i = 0; i < panels.Count; i++)
 			{
-				Brep no1 = nno[i].InputBrep?.DuplicateBrep();
-				if (no1 == null)
+				Brep brep = panels[i].InputBrep?.DuplicateBrep();
+				if (brep == null)
 				{
 					continue;
 				}
 
-				ProjectCurvesOntoBrep(res, pl, depth, hs, no1);
+				ProjectCurvesOntoBrep(res, pl, depth, sourceCurves, brep);
 
 				//スカラップ生成
-				ProjectPolylineSegments(res, pl, depth, no1);
+				ProjectPolylineSegments(res, pl, depth, brep);
 			}
 
 			return res;
 		}
 
-		private static void ProjectCurvesOntoBrep(List<Curve> res, Plane pl, double depth, List<Curve> hs, Brep no1)
+		private static void ProjectCurvesOntoBrep(List<Curve> res, Plane pl, double depth, List<Curve> curves, Brep brep)
 		{
-			for (int j = 0; j < hs.Count; j++)
+			for (int j = 0; j < curves.Count; j++)
 			{
-				var h = hs[j].DuplicateCurve();
-				string t = h.GetUserString(StringTable2.GetString418());
-				string t2 = h.GetUserString(StringTable2.GetString497());
-				var extS = Extrusion.Create(h, pl, depth, false).ToBrep();
-				Intersection.BrepBrep(extS, no1, 0.01, out Curve[] extInter, out Point3d[] extInter2);
+				var curve = curves[j].DuplicateCurve();
+				string t = curve.GetUserString(StringTable2.GetString418());
+				string t2 = curve.GetUserString(StringTable2.GetString497());
+				var extrusion = Extrusion.Create(curve, pl, depth, false).ToBrep();
+				Intersection.BrepBrep(extrusion, brep, 0.01, out Curve[] intersections, out Point3d[] intersectionPoints);
 
-				if (extInter.Length == 0)
+				if (intersections.Length == 0)
 				{
 					continue;
 				}
 
-				foreach (var extCurve1 in extInter)
+				foreach (var intersection in intersections)
 				{
-					if (extCurve1.GetLength() <= 1.5)
+					if (intersection.GetLength() <= 1.5)
 					{
 						continue;
 					}
 
-					var ccurve = extCurve1.PullToBrepFace(no1.Faces[0], 0.001);
-					if (ccurve.Length == 0)
+					var pulled = intersection.PullToBrepFace(brep.Faces[0], 0.001);
+					if (pulled.Length == 0)
 					{
 						continue;
 					}
 
-					var cc = ccurve[0].Rebuild(100, 3, true);
+					var rebuilt = pulled[0].Rebuild(100, 3, true);
 					if (t != null)
 					{
-						cc.SetUserString(StringTable2.GetString418(), t);
+						rebuilt.SetUserString(StringTable2.GetString418(), t);
 					}
 
 					if (t2 != null)
 					{
-						cc.SetUserString(StringTable2.GetString497(), t2);
+						rebuilt.SetUserString(StringTable2.GetString497(), t2);
 					}
 
-					res.Add(cc);
+					res.Add(rebuilt);
 				}
 			}
 		}
 
 		//パターンスカラップ生成
-		private void ProjectPolylineSegments(List<Curve> res, Plane pl, double depth, Brep no1)
+		private void ProjectPolylineSegments(List<Curve> res, Plane pl, double depth, Brep brep)
 		{
 			for (int j = 0; j < PolylineCurves.Count; j++)
 			{
-				Curve chs = PolylineCurves[j];
+				Curve polyline = PolylineCurves[j];
 				string t = PolylineCurves[j].GetUserString(StringTable2.GetString418());
-				List<Curve> stc1 = new List<Curve>();
-				var stcCY = chs.DuplicateSegments();
-				stc1.AddRange(stcCY);
-				if (stc1.Count > 0)
+				List<Curve> segments = new List<Curve>();
+				var pieces = polyline.DuplicateSegments();
+				segments.AddRange(pieces);
+				if (segments.Count > 0)
 				{
-					for (int i = 0; i < stc1.Count; i++)
+					for (int i = 0; i < segments.Count; i++)
 					{
 						if (t != null)
 						{
-							stc1[i].SetUserString(StringTable2.GetString418(), t);
+							segments[i].SetUserString(StringTable2.GetString418(), t);
 						}
 					}
 				}
 
-				ProjectCurvesOntoBrep(res, pl, depth, stc1, no1);
+				ProjectCurvesOntoBrep(res, pl, depth, segments, brep);
 			}
 		}
 
 
 		//スカラップのポイントとSHを一致させる処理
-		private void AttachSamplePoints(List<BrepSectionTool> kno, List<Point3d> hpList)
+		private void AttachSamplePoints(List<BrepSectionTool> panels, List<Point3d> points)
 		{
-			for (int i = 0; i < hpList.Count; i++)
+			for (int i = 0; i < points.Count; i++)
 			{
-				Point3d hp = hpList[i];
-				for (int ko = 0; ko < kno.Count; ko++)
+				Point3d point = points[i];
+				for (int ko = 0; ko < panels.Count; ko++)
 				{
-					Point3d cp;
-					cp = new Point3d();
-					var no = kno[ko].InputBrep?.DuplicateBrep();
-					if (no != null && no.Faces.Count > 0)
+					Point3d closest;
+					closest = new Point3d();
+					var brep = panels[ko].InputBrep?.DuplicateBrep();
+					if (brep != null && brep.Faces.Count > 0)
 					{
-						cp = no.ClosestPoint(hp);
-						if (cp.DistanceToSquared(hp) < 10)
+						closest = brep.ClosestPoint(point);
+						if (closest.DistanceToSquared(point) < 10)
 						{
-							kno[ko].ExtraPoints.Add(cp);
+							panels[ko].ExtraPoints.Add(closest);
 						}
 					}
 				}
 			}
 
-			for (int ii = 0; ii < kno.Count; ii++)
+			for (int ii = 0; ii < panels.Count; ii++)
 			{
-				if (kno[ii].ExtraPoints.Count > 0)
+				if (panels[ii].ExtraPoints.Count > 0)
 				{
-					kno[ii].AddPoints(kno[ii].ExtraPoints, kno[ii].selectedPointsKey);
+					panels[ii].AddPoints(panels[ii].ExtraPoints, panels[ii].selectedPointsKey);
 				}
 			}
 		}
@@ -350,7 +350,7 @@ namespace Canopy {
 		/// <summary>
 		///バルジ面を方眼のボリュームに合わせる処理
 		/// </summary>
-		private void AlignCorners(int i, Curve shellCurve, Curve cp, BrepSectionTool Rho)
+		private void AlignCorners(int i, Curve shellCurve, Curve cutCurve, BrepSectionTool section)
 		{
 			if (i == 0)
 			{
@@ -368,16 +368,16 @@ namespace Canopy {
 					{
 						EL = RailPoints[1];
 						EL2 = shellCurve.PointAtEnd;
-						opL = cp.PointAtStart;
-						opL2 = cp.PointAtEnd;
+						opL = cutCurve.PointAtStart;
+						opL2 = cutCurve.PointAtEnd;
 					}
 					else
 					{
-						Rho.SnapCorners(shellCurve.PointAtEnd, RailPoints[1], cp.PointAtEnd, cp.PointAtStart);
+						section.SnapCorners(shellCurve.PointAtEnd, RailPoints[1], cutCurve.PointAtEnd, cutCurve.PointAtStart);
 						EL = shellCurve.PointAtEnd;
 						EL2 = RailPoints[1];
-						opL = cp.PointAtEnd;
-						opL2 = cp.PointAtStart;
+						opL = cutCurve.PointAtEnd;
+						opL2 = cutCurve.PointAtStart;
 					}
 
 					//例外の時＋Yの最大値の小さいライン
@@ -418,7 +418,7 @@ namespace Canopy {
 						EL = SWAP;
 					}
 
-					Rho.SnapCorners(EL, EL2, opL, opL2);
+					section.SnapCorners(EL, EL2, opL, opL2);
 
 					return;
 				}
@@ -431,80 +431,80 @@ namespace Canopy {
 			{
 				if (shellCurve.PointAtEnd.Y < shellCurve.PointAtStart.Y)
 				{
-					Rho.SnapCorners(shellCurve.PointAtStart, shellCurve.PointAtEnd, cp.PointAtStart, cp.PointAtEnd);
+					section.SnapCorners(shellCurve.PointAtStart, shellCurve.PointAtEnd, cutCurve.PointAtStart, cutCurve.PointAtEnd);
 				}
 				else
 				{
-					Rho.SnapCorners(shellCurve.PointAtEnd, shellCurve.PointAtStart, cp.PointAtEnd, cp.PointAtStart);
+					section.SnapCorners(shellCurve.PointAtEnd, shellCurve.PointAtStart, cutCurve.PointAtEnd, cutCurve.PointAtStart);
 				}
 			}
 		}
 
-		private double ComputeArea(List<Brep> noz)
+		private double ComputeArea(List<Brep> breps)
 		{
 			double area = 0;
-			for (int i = 0; i < noz.Count; i++)
+			for (int i = 0; i < breps.Count; i++)
 			{
-				area = area + noz[i].GetArea();
+				area = area + breps[i].GetArea();
 			}
 
 			area = area * 2;
 			return Math.Round(area / 1000000, 3);
 		}
 
-		private List<Brep> ExtendAndTrim(Curve cutter, List<Brep> pts)
+		private List<Brep> ExtendAndTrim(Curve cutter, List<Brep> breps)
 		{
-			List<Brep> je = new List<Brep>();
-			for (int i = 0; i < pts.Count; i++)
+			List<Brep> trimmed = new List<Brep>();
+			for (int i = 0; i < breps.Count; i++)
 			{
-				if (pts[i].Faces.Count > 0)
+				if (breps[i].Faces.Count > 0)
 				{
-					var ho1 = pts[i].Faces[0].Extend(IsoStatus.North, 500.0, false).ToBrep();
-					var ho2 = pts[i].Faces[0].Extend(IsoStatus.South, 500.0, false).ToBrep();
-					pts[i] = ho2;
-					if (ho1.GetBoundingBox(true).Center.Y > ho2.GetBoundingBox(true).Center.Y)
+					var northExtended = breps[i].Faces[0].Extend(IsoStatus.North, 500.0, false).ToBrep();
+					var southExtended = breps[i].Faces[0].Extend(IsoStatus.South, 500.0, false).ToBrep();
+					breps[i] = southExtended;
+					if (northExtended.GetBoundingBox(true).Center.Y > southExtended.GetBoundingBox(true).Center.Y)
 					{
-						pts[i] = ho1;
+						breps[i] = northExtended;
 					}
 				}
 
-				Brep br = TrimBrepWithCurveAlongY(pts[i], cutter);
-				je.Add(br);
+				Brep br = TrimBrepWithCurveAlongY(breps[i], cutter);
+				trimmed.Add(br);
 			}
 
-			return je;
+			return trimmed;
 		}
 
 		private List<Curve> SplitBaseCurve()
 		{
-			List<Curve> l1 = new List<Curve>();
-			List<double> ds = new List<double>();
-			var kJ = RailPoints;
-			for (int i = 0; i < kJ.Count; i++)
+			List<Curve> pieces = new List<Curve>();
+			List<double> splitParams = new List<double>();
+			var railPoints = RailPoints;
+			for (int i = 0; i < railPoints.Count; i++)
 			{
 				if (i != 0)
 				{
-					Point3d nA = new Point3d(kJ[i]);
-					var t = Transform.PlanarProjection(new Plane(kJ[i], new Vector3d(0, 0, 1)));
-					var ca = BaseCurve.DuplicateCurve();
-					ca.Transform(t);
-					ca.ClosestPoint(kJ[i], out double cz);
-					nA = ca.PointAt(cz);
+					Point3d onCurve = new Point3d(railPoints[i]);
+					var projection = Transform.PlanarProjection(new Plane(railPoints[i], new Vector3d(0, 0, 1)));
+					var flatCurve = BaseCurve.DuplicateCurve();
+					flatCurve.Transform(projection);
+					flatCurve.ClosestPoint(railPoints[i], out double param);
+					onCurve = flatCurve.PointAt(param);
 
-					var g = new Vector3d(0.0, 0.0, 1.0);
-					var cp = IntersectCurveWithRay(BaseCurve, nA, g, 1);
-					if (cp.X != -100000)
+					var up = new Vector3d(0.0, 0.0, 1.0);
+					var hit = IntersectCurveWithRay(BaseCurve, onCurve, up, 1);
+					if (hit.X != -100000)
 					{
-						BaseCurve.ClosestPoint(cp, out double cq);
-						ds.Add(cq);
+						BaseCurve.ClosestPoint(hit, out double splitParam);
+						splitParams.Add(splitParam);
 					}
 				}
 			}
 
-			var cg = BaseCurve.Split(ds);
-			l1.AddRange(cg);
-			SplitCurves = l1;
-			return l1;
+			var splitCurves = BaseCurve.Split(splitParams);
+			pieces.AddRange(splitCurves);
+			SplitCurves = pieces;
+			return pieces;
 		}
 
 		private void LoadInput()
