@@ -568,60 +568,60 @@ namespace Canopy {
 			v.Rotate(Theta, new Vector3d(0, 0, 1));
 			for (int j = 0; j < Panels.Count; j++)
 			{
-				BrepSectionTool ia = Panels[j];
-				Vector3d vA;
+				BrepSectionTool panel = Panels[j];
+				Vector3d direction;
 				if (j == Panels.Count - 1)
 				{
-					vA = ia.RightInnerPoint - ia.EndPoint;
-					double an = this.SignedAngleBetweenXY(v, vA);
-					ia.RotateAbout(-an, ia.EndPoint);
+					direction = panel.RightInnerPoint - panel.EndPoint;
+					double angle = this.SignedAngleBetweenXY(v, direction);
+					panel.RotateAbout(-angle, panel.EndPoint);
 				}
 				else
 				{
-					vA = ia.LeftInnerPoint - ia.InnerStartPoint;
-					double an = this.SignedAngleBetweenXY(v, vA);
-					ia.RotateAbout(-an, ia.InnerStartPoint);
+					direction = panel.LeftInnerPoint - panel.InnerStartPoint;
+					double angle = this.SignedAngleBetweenXY(v, direction);
+					panel.RotateAbout(-angle, panel.InnerStartPoint);
 				}
 			}
 
 			//梁の始点をコア左側に合わせる
 			if (Panels.Count > 0)
 			{
-				var jp = ReferencePoint - Panels[0].LeftInnerPoint;
-				jp.Z = 0;
-				Panels[0].MoveBy(jp);
+				var offset = ReferencePoint - Panels[0].LeftInnerPoint;
+				offset.Z = 0;
+				Panels[0].MoveBy(offset);
 			}
 
 			for (int a = 0; a < Panels.Count; a++)
 			{
-				BrepSectionTool ia = Panels[a];
-				if (!ia.StartTrimmed)
+				BrepSectionTool panel = Panels[a];
+				if (!panel.StartTrimmed)
 				{
-					Point3d gu = Panels[a].EndPoint;
-					Vector3d ma = Panels[a - 1].InnerStartPoint - gu;
-					ma = ma + new Vector3d(0, 100, 0);
-					ia.MoveBy(ma);
+					Point3d end = Panels[a].EndPoint;
+					Vector3d shift = Panels[a - 1].InnerStartPoint - end;
+					shift = shift + new Vector3d(0, 100, 0);
+					panel.MoveBy(shift);
 				}
 			}
 
 			if (!double.IsNaN(custom190thickness) && Panels.Count > 0)
 			{
 				//厚み190を除外した厚みを足す
-				BoundingBox wholebb = BoundingBox.Empty;
-				foreach (var r1 in Panels)
+				BoundingBox totalBox = BoundingBox.Empty;
+				foreach (var panel in Panels)
 				{
-					if (r1.OutputBrep != null)
+					if (panel.OutputBrep != null)
 					{
-						wholebb.Union(r1.OutputBrep.GetBoundingBox(true));
+						totalBox.Union(panel.OutputBrep.GetBoundingBox(true));
 					}
 				}
 
-				if (wholebb.IsValid)
+				if (totalBox.IsValid)
 				{
-					var move = new Vector3d(0, custom190thickness - wholebb.Max.Y, 0);
-					foreach (var move1 in Panels)
+					var move = new Vector3d(0, custom190thickness - totalBox.Max.Y, 0);
+					foreach (var panel in Panels)
 					{
-						move1.MoveBy(move);
+						panel.MoveBy(move);
 					}
 				}
 			}
@@ -629,43 +629,43 @@ namespace Canopy {
 			BuildWalls();
 
 			//リバース梁の追加
-			Point3d YK = new Point3d(0, 0, 0);
+			Point3d mirrorOrigin = new Point3d(0, 0, 0);
 			if (Panels.Count > 0)
 			{
-				YK = Panels[0].LeftInnerPoint;
+				mirrorOrigin = Panels[0].LeftInnerPoint;
 			}
 
-			List<BrepSectionTool> ad = new List<BrepSectionTool>();
-			Plane pk = new Plane(YK, Plane.WorldYZ.Normal);
+			List<BrepSectionTool> mirrored = new List<BrepSectionTool>();
+			Plane mirrorPlane = new Plane(mirrorOrigin, Plane.WorldYZ.Normal);
 			for (int i = 0; i < Panels.Count; i++)
 			{
-				BrepSectionTool dk = Panels[i].Clone();
-				dk.TransformByPlane(pk);
-				ad.Add(dk);
+				BrepSectionTool copy = Panels[i].Clone();
+				copy.TransformByPlane(mirrorPlane);
+				mirrored.Add(copy);
 			}
 
-			Panels.AddRange(ad);
+			Panels.AddRange(mirrored);
 
 			//x方向でX = 0以前に始点が行ってしまうのを防ぐ処理
 			if (Bounds.IsValid)
 			{
-				BoundingBox DIX = BoundingBox.Empty;
-				foreach (var ms in Panels)
+				BoundingBox panelsBox = BoundingBox.Empty;
+				foreach (var panel in Panels)
 				{
-					if (ms.OutputBrep != null)
+					if (panel.OutputBrep != null)
 					{
-						DIX.Union(ms.OutputBrep.GetBoundingBox(true));
+						panelsBox.Union(panel.OutputBrep.GetBoundingBox(true));
 					}
 				}
 
-				if (DIX.IsValid)
+				if (panelsBox.IsValid)
 				{
-					if (DIX.Max.X > Bounds.Min.X)
+					if (panelsBox.Max.X > Bounds.Min.X)
 					{
-						var KGT = new Vector3d(Bounds.Min.X - DIX.Max.X - 500.0, 0, 0);
-						foreach (var mt in Panels)
+						var xShift = new Vector3d(Bounds.Min.X - panelsBox.Max.X - 500.0, 0, 0);
+						foreach (var panel in Panels)
 						{
-							mt.MoveBy(KGT);
+							panel.MoveBy(xShift);
 						}
 					}
 				}
@@ -688,50 +688,50 @@ namespace Canopy {
 			faceBuilder.BuildFaces();
 			networks.AddRange(faceBuilder.Shells);
 
-			List<Brep> nkev = new List<Brep>();
-			List<Point3d> nkev2 = new List<Point3d>();
-			List<Curve> BE1 = new List<Curve>();
+			List<Brep> wallBreps = new List<Brep>();
+			List<Point3d> wallPoints = new List<Point3d>();
+			List<Curve> edgeCurves = new List<Curve>();
 			for (int ii = 0; ii < networks.Count; ii++)
 			{
-				nkev.AddRange(networks[ii].JoinedBreps);
+				wallBreps.AddRange(networks[ii].JoinedBreps);
 				if (networks[ii].Points.Count > 0)
 				{
-					nkev2.AddRange(networks[ii].Points);
+					wallPoints.AddRange(networks[ii].Points);
 				}
 
 				if (networks[ii].Curves.Count > 0)
 				{
-					BE1.AddRange(networks[ii].NakedEdges);
+					edgeCurves.AddRange(networks[ii].NakedEdges);
 				}
 			}
 
-			Point3d origin = nkev.Count > 0 ? nkev[0].GetBoundingBox(true).PointAt(0, 0, 0) : Point3d.Origin;
-			BuildOutput(nkev, BE1, origin);
+			Point3d origin = wallBreps.Count > 0 ? wallBreps[0].GetBoundingBox(true).PointAt(0, 0, 0) : Point3d.Origin;
+			BuildOutput(wallBreps, edgeCurves, origin);
 
 			//右側の追加
-			var ft = new List<Brep>();
-			for (int a = 0; a < nkev.Count; a++)
+			var mirroredBreps = new List<Brep>();
+			for (int a = 0; a < wallBreps.Count; a++)
 			{
-				var ftA = nkev[a].DuplicateBrep();
+				var mirroredBrep = wallBreps[a].DuplicateBrep();
 				var mirror = Transform.Mirror(origin, new Vector3d(1, 0, 0));
-				ftA.Transform(mirror);
-				ft.Add(ftA);
+				mirroredBrep.Transform(mirror);
+				mirroredBreps.Add(mirroredBrep);
 			}
 
 			var mirrorPoints = new List<Point3d>();
-			for (int a = 0; a < nkev2.Count; a++)
+			for (int a = 0; a < wallPoints.Count; a++)
 			{
 				var mirror = Transform.Mirror(origin, new Vector3d(1, 0, 0));
-				var NTY = nkev2[a];
-				NTY.Transform(mirror);
-				mirrorPoints.Add(NTY);
+				var point = wallPoints[a];
+				point.Transform(mirror);
+				mirrorPoints.Add(point);
 			}
 
-			nkev.AddRange(ft);
-			nkev2.AddRange(mirrorPoints);
+			wallBreps.AddRange(mirroredBreps);
+			wallPoints.AddRange(mirrorPoints);
 
 			var wallTotalBBox = BoundingBox.Empty;
-			foreach (var item in nkev)
+			foreach (var item in wallBreps)
 			{
 				wallTotalBBox.Union(item.GetBoundingBox(true));
 			}
@@ -739,39 +739,39 @@ namespace Canopy {
 			Bounds = wallTotalBBox;
 
 			//mirrorcurveも作る
-			var curve_1 = new List<Curve>();
-			for (int a = 0; a < BE1.Count; a++)
+			var mirroredCurves = new List<Curve>();
+			for (int a = 0; a < edgeCurves.Count; a++)
 			{
 				var mirror = Transform.Mirror(origin, new Vector3d(1, 0, 0));
-				var BE12 = BE1[a].DuplicateCurve();
-				BE12.Transform(mirror);
-				curve_1.Add(BE12);
+				var mirroredCurve = edgeCurves[a].DuplicateCurve();
+				mirroredCurve.Transform(mirror);
+				mirroredCurves.Add(mirroredCurve);
 			}
 
-			BE1.AddRange(curve_1);
+			edgeCurves.AddRange(mirroredCurves);
 
 
-			this.DrawBreps(Color.AliceBlue, nkev, StringTable2.GetString472());
-			this.DrawBreps(Color.Blue, nkev2, StringTable2.GetString472());
+			this.DrawBreps(Color.AliceBlue, wallBreps, StringTable2.GetString472());
+			this.DrawBreps(Color.Blue, wallPoints, StringTable2.GetString472());
 
-			for (int ii = 0; ii < BE1.Count; ii++)
+			for (int ii = 0; ii < edgeCurves.Count; ii++)
 			{
 				Color color = Color.Blue;
-				string col0 = BE1[ii].GetUserString(StringTable2.GetString418());
-				if (col0 != null)
+				string label = edgeCurves[ii].GetUserString(StringTable2.GetString418());
+				if (label != null)
 				{
-					color = LabelToColor(col0);
+					color = LabelToColor(label);
 				}
 
-				DrawCurve(color, BE1[ii], StringTable2.GetString472());
+				DrawCurve(color, edgeCurves[ii], StringTable2.GetString472());
 			}
 
 			//壁線
-			var s3 = new List<Curve>(BE1);
-			s3.AddRange(BuildCanvasCurves(origin));
+			var cutCurves = new List<Curve>(edgeCurves);
+			cutCurves.AddRange(BuildCanvasCurves(origin));
 
 			//コアを紋切り型処理
-			SplitPanels(nkev, nkev2, s3);
+			SplitPanels(wallBreps, wallPoints, cutCurves);
 		}
 
 		/// <summary>
@@ -779,13 +779,13 @@ namespace Canopy {
 		/// </summary>
 		/// <param name="inputCurves">開口部生成線</param>
 		/// <param name="origin">中央基準線</param>
-		private void BuildOutput(List<Brep> inputBase0, List<Curve> inputCurves, Point3d origin)
+		private void BuildOutput(List<Brep> inputBreps, List<Curve> inputCurves, Point3d origin)
 		{
 			//リセット
 			Output = null;
 
 			//入力材料不足エラー
-			if (inputBase0 == null || inputBase0.Count == 0)
+			if (inputBreps == null || inputBreps.Count == 0)
 			{
 				return;
 			}
@@ -795,61 +795,61 @@ namespace Canopy {
 				return;
 			}
 
-			var funcOST = FilterByKey(inputCurves, StringTable2.GetString499());
-			var funcOST1 = FilterByKey(inputCurves, StringTable2.GetString500());
-			var funcOST2 = FilterByKey(inputCurves, StringTable2.GetString501());
+			var sideCurves = FilterByKey(inputCurves, StringTable2.GetString499());
+			var topCurves = FilterByKey(inputCurves, StringTable2.GetString500());
+			var bottomCurves = FilterByKey(inputCurves, StringTable2.GetString501());
 
-			if (funcOST.Count == 0 || funcOST1.Count == 0 || funcOST2.Count == 0)
+			if (sideCurves.Count == 0 || topCurves.Count == 0 || bottomCurves.Count == 0)
 			{
 				return;
 			}
 
 			Plane originTarget = new Plane(origin, new Vector3d(1, 0, 0));
-			CanopyModel s3980 = new CanopyModel
+			CanopyModel model = new CanopyModel
 			{
-				SideCurves = funcOST,
-				TopCurves = funcOST1,
-				BottomCurves = funcOST2,
+				SideCurves = sideCurves,
+				TopCurves = topCurves,
+				BottomCurves = bottomCurves,
 			};
-			s3980.Surfaces = inputBase0.Select((keyExcept) => keyExcept?.DuplicateBrep()).Where((valueDeterminan) => valueDeterminan != null)
+			model.Surfaces = inputBreps.Select((brep) => brep?.DuplicateBrep()).Where((copy) => copy != null)
 				.ToList();
-			s3980.Frame = originTarget;
-			Output = s3980;
+			model.Frame = originTarget;
+			Output = model;
 			FillOutput(Output);
 		}
 
-		private void FillOutput(CanopyModel nex)
+		private void FillOutput(CanopyModel model)
 		{
 			//エレメントから入力を復帰
-			foreach (BrepSectionTool em in Panels)
+			foreach (BrepSectionTool panel in Panels)
 			{
-				if (em != null)
+				if (panel != null)
 				{
-					if (em.InputBrep != null)
+					if (panel.InputBrep != null)
 					{
-						nex.Patches.Add(em.InputBrep.DuplicateBrep());
+						model.Patches.Add(panel.InputBrep.DuplicateBrep());
 					}
 
-					if (em.LeftCurve != null)
+					if (panel.LeftCurve != null)
 					{
-						nex.LeftCurves.Add(em.LeftCurve.DuplicateCurve());
+						model.LeftCurves.Add(panel.LeftCurve.DuplicateCurve());
 					}
 
-					if (em.BottomCurve != null)
+					if (panel.BottomCurve != null)
 					{
-						nex.RightCurves.Add(em.BottomCurve.DuplicateCurve());
+						model.RightCurves.Add(panel.BottomCurve.DuplicateCurve());
 					}
 
-					if (em.InputBrep != null && em.LeftCurve != null)
+					if (panel.InputBrep != null && panel.LeftCurve != null)
 					{
-						nex.Markers.Add(new CanopyModel.Marker { Patch = em.InputBrep.DuplicateBrep(), Guide = em.LeftCurve.DuplicateCurve()});
+						model.Markers.Add(new CanopyModel.Marker { Patch = panel.InputBrep.DuplicateBrep(), Guide = panel.LeftCurve.DuplicateCurve()});
 					}
 				}
 			}
 
 			if (Panels.Count > 0)
 			{
-				nex.Anchor = Panels[0].LeftPoint;
+				model.Anchor = Panels[0].LeftPoint;
 			}
 		}
 
@@ -859,14 +859,14 @@ namespace Canopy {
 		private List<Curve> BuildCanvasCurves(Point3d newOrigin)
 		{
 			List<Curve> res = new List<Curve>();
-			var mmr = Output;
-			if (mmr == null || !mmr.IsComplete())
+			var model = Output;
+			if (model == null || !model.IsComplete())
 			{
 				return res;
 			}
 
-			CanopyCanvas cti = new CanopyCanvas();
-			if (cti.Curves().Count == 0)
+			CanopyCanvas canvas = new CanopyCanvas();
+			if (canvas.Curves().Count == 0)
 			{
 				return res;
 			}
@@ -874,12 +874,12 @@ namespace Canopy {
 			int columnTimesCount = 0;
 			int wallTimesCount = 0;
 			var mirror = Transform.Mirror(newOrigin, new Vector3d(1, 0, 0));
-			foreach (var t in cti.Curves())
+			foreach (var profile in canvas.Curves())
 			{
-				var curveTo = cti.BuildCurve(t, mmr);
+				var curveTo = canvas.BuildCurve(profile, model);
 				if (curveTo != null)
 				{
-					string userString = t.ArgbLabel;
+					string userString = profile.ArgbLabel;
 					curveTo.SetUserString(StringTable2.GetString418(), userString);
 					res.Add(curveTo);
 
@@ -888,7 +888,7 @@ namespace Canopy {
 					mirrorC.SetUserString(StringTable2.GetString418(), userString);
 					res.Add(mirrorC);
 
-					if (t.HasPresetName)
+					if (profile.HasPresetName)
 					{
 						columnTimesCount++;
 					}
@@ -903,70 +903,70 @@ namespace Canopy {
 			return res;
 		}
 
-		private static List<Curve> FilterByKey(List<Curve> fbs, string nok)
+		private static List<Curve> FilterByKey(List<Curve> curves, string key)
 		{
-			return fbs.Where(valueDzn => valueDzn != null && valueDzn.GetUserString(StringTable2.GetString497()) == nok)
-				.Select((keyExcept) => keyExcept.DuplicateCurve()).ToList();
+			return curves.Where(curve => curve != null && curve.GetUserString(StringTable2.GetString497()) == key)
+				.Select((curve) => curve.DuplicateCurve()).ToList();
 		}
 
 		/// <summary>
 		/// 開口処理
 		/// </summary>
 		private void SplitPanels(
-			List<Brep> refBaseSurface,
-			List<Point3d> jetBox,
-			List<Curve> mounsdId)
+			List<Brep> breps,
+			List<Point3d> seedPoints,
+			List<Curve> curves)
 		{
-			PanelSplitter staDefo = new PanelSplitter(refBaseSurface, jetBox, mounsdId);
-			staDefo.SeedCount = Divisions;
+			PanelSplitter splitter = new PanelSplitter(breps, seedPoints, curves);
+			splitter.SeedCount = Divisions;
 			if (Parameters.Count > 2)
 			{
-				staDefo.SeedSpacing = Parameters[0];
-				staDefo.MinLength = Parameters[1];
-				staDefo.EdgeOffset = Parameters[2];
+				splitter.SeedSpacing = Parameters[0];
+				splitter.MinLength = Parameters[1];
+				splitter.EdgeOffset = Parameters[2];
 			}
 			else
 			{
-				staDefo.SeedSpacing = 20;
-				staDefo.MinLength = 5;
-				staDefo.EdgeOffset = 10;
+				splitter.SeedSpacing = 20;
+				splitter.MinLength = 5;
+				splitter.EdgeOffset = 10;
 			}
 
-			staDefo.MaxLength = FirstScale;
-			staDefo.Margin = SecondScale;
-			staDefo.Scale = ThirdScale;
-			staDefo.Run();
+			splitter.MaxLength = FirstScale;
+			splitter.Margin = SecondScale;
+			splitter.Scale = ThirdScale;
+			splitter.Run();
 		}
 
 		private void BuildClosingCurve()
 		{
 			if (Flags.Count > 0)
 			{
-				int adNo = -1;
+				int lastOpening = -1;
 
 				for (int i = 0; i < Flags.Count; i++)
 				{
 					if (Flags[i] == 1)
 					{
-						adNo = i;
+						lastOpening = i;
 					}
 				}
 
-				int sasu = Flags.Count - (adNo + 1) + 2;
+				int tailCount = Flags.Count - (lastOpening + 1) + 2;
 
-				List<Point3d> aj = new List<Point3d>();
+				List<Point3d> tailPoints = new List<Point3d>();
 
-				if (RailPoints.Count > sasu)
+				if (RailPoints.Count > tailCount)
 				{
-					for (int i = 0; i < sasu; i++)
+					for (int i = 0; i < tailCount; i++)
 					{
-						aj.Add(RailPoints[RailPoints.Count - sasu + i]);
+						tailPoints.Add(RailPoints[RailPoints.Count - tailCount + i]);
 					}
 				}
 
-				if (aj.Count < 0)
+				if (tailPoints.Count < 0)
 				{
-					Curve cv = Curve.CreateInterpolatedCurve(aj, 7);
+					Curve cv = Curve.CreateInterpolatedCurve(tailPoints, 7);
 					ClosingCurve = cv.DuplicateCurve();
 				}
 			}
@@ -975,29 +975,29 @@ namespace Canopy {
 		/// <summary>
 		/// sweep2連結側の場合 使用中
 		/// </summary>
-		private List<BrepSectionTool> BuildLoftedPanels(List<Curve> flpp, List<Curve> refShellCurve)
+		private List<BrepSectionTool> BuildLoftedPanels(List<Curve> guideCurves, List<Curve> seamCurves)
 		{
-			List<BrepSectionTool> pts01 = new List<BrepSectionTool>();
-			List<Brep> loft9 = new List<Brep>();
-			List<Point3d> ff9 = new List<Point3d>();
-			List<Point3d> ff10 = new List<Point3d>();
+			List<BrepSectionTool> panels = new List<BrepSectionTool>();
+			List<Brep> lofts = new List<Brep>();
+			List<Point3d> upperPoints = new List<Point3d>();
+			List<Point3d> lowerPoints = new List<Point3d>();
 
-			List<Curve> allCurv_ = RebuildInterpolated(flpp);
+			List<Curve> curves = RebuildInterpolated(guideCurves);
 
-			this.DrawBreps(Color.Red, allCurv_, StringTable2.GetString472());
+			this.DrawBreps(Color.Red, curves, StringTable2.GetString472());
 
 			//始点側と終点側の継ぎ目
-			allCurv_.Insert(0, BaseCurve);
+			curves.Insert(0, BaseCurve);
 			if (ClosingCurve != null)
 			{
-				allCurv_.Add(ClosingCurve);
+				curves.Add(ClosingCurve);
 			}
 
 			// 下層
-			for (int i = 0; i < allCurv_.Count - 1; i++)
+			for (int i = 0; i < curves.Count - 1; i++)
 			{
-				Curve h1 = allCurv_[i];
-				Curve h2 = allCurv_[i + 1];
+				Curve h1 = curves[i];
+				Curve h2 = curves[i + 1];
 
 				h1 = h1.ToNurbsCurve();
 				h1 = h1.Rebuild(100, h1.Degree, true);
@@ -1018,110 +1018,110 @@ namespace Canopy {
 					ptE = h1.PointAtEnd;
 				}
 
-				ff9.Add(ptS);
-				ff10.Add(ptE);
+				upperPoints.Add(ptS);
+				lowerPoints.Add(ptE);
 
-				if (i == allCurv_.Count - 2)
+				if (i == curves.Count - 2)
 				{
 					if (h2.PointAtEnd.Y > h2.PointAtStart.Y)
 					{
-						ff9.Add(h2.PointAtEnd);
-						ff10.Add(h2.PointAtStart);
+						upperPoints.Add(h2.PointAtEnd);
+						lowerPoints.Add(h2.PointAtStart);
 					}
 					else
 					{
-						ff9.Add(h2.PointAtStart);
-						ff10.Add(h2.PointAtEnd);
+						upperPoints.Add(h2.PointAtStart);
+						lowerPoints.Add(h2.PointAtEnd);
 					}
 				}
 
-				Brep em = null;
-				Brep[] fd = Brep.CreateDevelopableLoft(h1,
+				Brep loft = null;
+				Brep[] created = Brep.CreateDevelopableLoft(h1,
 					h2,
 					!Curve.DoDirectionsMatch(h1, h2),
 					false,
 					100);
 
-				if (fd.Length == 1)
+				if (created.Length == 1)
 				{
-					em = fd[0];
+					loft = created[0];
 				}
 
-				if (em != null)
+				if (loft != null)
 				{
-					loft9.Add(em);
+					lofts.Add(loft);
 				}
 			}
 
-			this.DrawBreps(Color.LightBlue, loft9, StringTable2.GetString472());
-			loft9.Sort((eg, ha) =>
+			this.DrawBreps(Color.LightBlue, lofts, StringTable2.GetString472());
+			lofts.Sort((a, b) =>
 			{
-				var df = eg.GetBoundingBox(true);
-				var dh = df.Center;
-				var of = ha.GetBoundingBox(true);
-				var oh = of.Center;
-				return oh.X.CompareTo(dh.X);
+				var boxA = a.GetBoundingBox(true);
+				var centerA = boxA.Center;
+				var boxB = b.GetBoundingBox(true);
+				var centerB = boxB.Center;
+				return centerB.X.CompareTo(centerA.X);
 			});
 
-			Solids = new List<Brep>(loft9);
+			Solids = new List<Brep>(lofts);
 
-			if (ff10.Count == ff9.Count && ff10.Count == loft9.Count + 1)
+			if (lowerPoints.Count == upperPoints.Count && lowerPoints.Count == lofts.Count + 1)
 			{
-				for (int i = 0; i < ff9.Count - 1; i++)
+				for (int i = 0; i < upperPoints.Count - 1; i++)
 				{
-					Brep em = loft9[i];
+					Brep loft = lofts[i];
 
-					BrepSectionTool No = new BrepSectionTool(i == 0, i == loft9.Count - 1);
+					BrepSectionTool section = new BrepSectionTool(i == 0, i == lofts.Count - 1);
 
-					var cs = em.ClosestPoint(ff9[i]);
-					var cs2 = em.ClosestPoint(ff9[i + 1]);
+					var upperStart = loft.ClosestPoint(upperPoints[i]);
+					var upperEnd = loft.ClosestPoint(upperPoints[i + 1]);
 
-					var cs009 = em.ClosestPoint(ff10[i]);
-					var cs010 = em.ClosestPoint(ff10[i + 1]);
+					var lowerStart = loft.ClosestPoint(lowerPoints[i]);
+					var lowerEnd = loft.ClosestPoint(lowerPoints[i + 1]);
 
-					No.InputBrep = em.DuplicateBrep();
-					No.SnapCorners(cs009, cs010, cs, cs2);
-					No.ApplyLayout(true, false);
+					section.InputBrep = loft.DuplicateBrep();
+					section.SnapCorners(lowerStart, lowerEnd, upperStart, upperEnd);
+					section.ApplyLayout(true, false);
 
-					pts01.Add(No);
+					panels.Add(section);
 				}
 			}
 
-			return pts01;
+			return panels;
 		}
 
 		/// <summary>
 		/// 開口上下位置でわけ
 		/// </summary>
-		private List<Curve> SplitAtOpenings(List<Brep> nno,
-			List<Point3d> nushio,
-			out List<Curve> b1)
+		private List<Curve> SplitAtOpenings(List<Brep> breps,
+			List<Point3d> points,
+			out List<Curve> seams)
 		{
-			b1 = new List<Curve>();
-			List<Curve> mz = new List<Curve>();
-			List<Plane> ns3 = CreatePlanes(nushio);
+			seams = new List<Curve>();
+			List<Curve> sections = new List<Curve>();
+			List<Plane> planes = CreatePlanes(points);
 
-			if (ns3.Count > 1)
+			if (planes.Count > 1)
 			{
-				ns3.RemoveAt(0);
+				planes.RemoveAt(0);
 			}
 
-			if (ns3.Count > 1)
+			if (planes.Count > 1)
 			{
-				ns3.RemoveAt(ns3.Count - 1);
+				planes.RemoveAt(planes.Count - 1);
 			}
 
-			Brep[] joins = Brep.JoinBreps(nno, 0.1);
+			Brep[] joins = Brep.JoinBreps(breps, 0.1);
 
 			if (joins.Length == 1)
 			{
-				Brep hoge1 = joins[0];
+				Brep joined = joins[0];
 
-				for (int i = 0; i < ns3.Count; i++)
+				for (int i = 0; i < planes.Count; i++)
 				{
 					Curve[] curve1;
 					Curve cc;
-					Intersection.BrepPlane(hoge1, ns3[i], 0.01, out curve1, out var hoge3);
+					Intersection.BrepPlane(joined, planes[i], 0.01, out curve1, out var intersectionPoints);
 
 					cc = null;
 					curve1 = Curve.JoinCurves(curve1);
@@ -1133,45 +1133,45 @@ namespace Canopy {
 
 					if (cc != null)
 					{
-						mz.Add(cc);
+						sections.Add(cc);
 					}
 				}
 			}
 
-			List<int> kj = new List<int>(Flags);
-			if (kj.Count > 0)
+			List<int> flags = new List<int>(Flags);
+			if (flags.Count > 0)
 			{
-				kj.RemoveAt(0);
+				flags.RemoveAt(0);
 			}
 
-			List<Curve> ms = new List<Curve>();
-			if (mz.Count <= kj.Count)
+			List<Curve> guides = new List<Curve>();
+			if (sections.Count <= flags.Count)
 			{
-				for (int i = 0; i < mz.Count; i++)
+				for (int i = 0; i < sections.Count; i++)
 				{
-					if (kj[i] == 1)
+					if (flags[i] == 1)
 					{
-						ms.Add(mz[i]);
+						guides.Add(sections[i]);
 					}
 					else
 					{
-						b1.Add(mz[i]);
+						seams.Add(sections[i]);
 					}
 				}
 			}
 
-			return ms;
+			return guides;
 		}
 
-		private List<Curve> RebuildInterpolated(List<Curve> hl99)
+		private List<Curve> RebuildInterpolated(List<Curve> curves)
 		{
 			int degree = 3;
 
 			List<Curve> crvs = new List<Curve>();
 
-			for (int i = 0; i < hl99.Count; i++)
+			for (int i = 0; i < curves.Count; i++)
 			{
-				PolylineCurve pc = new PolylineCurve(hl99[i].ToPolyline(0.001, 0.01, 1.0, 1000.0));
+				PolylineCurve pc = new PolylineCurve(curves[i].ToPolyline(0.001, 0.01, 1.0, 1000.0));
 
 				List<Point3d> points = new List<Point3d>();
 
@@ -1186,19 +1186,19 @@ namespace Canopy {
 			return crvs;
 		}
 
-		private List<Plane> CreatePlanes(List<Point3d> flp)
+		private List<Plane> CreatePlanes(List<Point3d> points)
 		{
-			List<Plane> lp = new List<Plane>();
+			List<Plane> planes = new List<Plane>();
 
-			for (int i = 0; i < flp.Count; i++)
+			for (int i = 0; i < points.Count; i++)
 			{
-				Point3d nPt = flp[i];
+				Point3d point = points[i];
 				Vector3d v = new Vector3d(1, 0, 0);
-				Plane plRes = new Plane(nPt, v);
-				lp.Add(plRes);
+				Plane plane = new Plane(point, v);
+				planes.Add(plane);
 			}
 
-			return lp;
+			return planes;
 		}
 
 		private void LayoutMirroredPanels()
@@ -1210,54 +1210,54 @@ namespace Canopy {
 				MirroredPanels[j].CreateSectionPlane();
 			}
 
-			double rt = 0;
-			Vector3d l7 = new Vector3d(0, 1, 0);
-			l7.Rotate(rt, new Vector3d(0, 0, 1));
+			double theta = 0;
+			Vector3d axis = new Vector3d(0, 1, 0);
+			axis.Rotate(theta, new Vector3d(0, 0, 1));
 
 			for (int i = 0; i < MirroredPanels.Count; i++)
 			{
-				BrepSectionTool ml = MirroredPanels[i];
-				Vector3d ml_z = ml.LeftInnerPoint - ml.InnerStartPoint;
-				double ml_ = this.SignedAngleBetweenXY(l7, ml_z);
-				ml.RotateAbout(-ml_, ml.TopPoint);
+				BrepSectionTool panel = MirroredPanels[i];
+				Vector3d direction = panel.LeftInnerPoint - panel.InnerStartPoint;
+				double angle = this.SignedAngleBetweenXY(axis, direction);
+				panel.RotateAbout(-angle, panel.TopPoint);
 			}
 
 			//梁の始点をコア左側に合わせる
 			if (MirroredPanels.Count > 0)
 			{
-				var fj = ReferencePoint + OriginPoint - MirroredPanels[0].LeftInnerPoint;
-				fj.Z = 0;
-				MirroredPanels[0].MoveBy(fj);
+				var offset = ReferencePoint + OriginPoint - MirroredPanels[0].LeftInnerPoint;
+				offset.Z = 0;
+				MirroredPanels[0].MoveBy(offset);
 			}
 
 			for (int a = 0; a < MirroredPanels.Count; a++)
 			{
-				BrepSectionTool ia = MirroredPanels[a];
-				if (!ia.StartTrimmed)
+				BrepSectionTool panel = MirroredPanels[a];
+				if (!panel.StartTrimmed)
 				{
-					Point3d gu = MirroredPanels[a].InnerStartPoint;
-					Vector3d ma = MirroredPanels[a - 1].EndPoint - gu;
-					ma = ma + new Vector3d(-20, 0, 0);
-					ia.MoveBy(ma);
+					Point3d start = MirroredPanels[a].InnerStartPoint;
+					Vector3d shift = MirroredPanels[a - 1].EndPoint - start;
+					shift = shift + new Vector3d(-20, 0, 0);
+					panel.MoveBy(shift);
 				}
 			}
 
-			Point3d kj = new Point3d(0, 0, 0);
+			Point3d mirrorOrigin = new Point3d(0, 0, 0);
 			if (Panels.Count > 0)
 			{
-				kj = Panels[0].LeftInnerPoint + new Point3d(-10, 0, 0);
+				mirrorOrigin = Panels[0].LeftInnerPoint + new Point3d(-10, 0, 0);
 			}
 
-			List<BrepSectionTool> njp = new List<BrepSectionTool>();
-			Plane pk = new Plane(kj, Plane.WorldYZ.Normal);
+			List<BrepSectionTool> mirrored = new List<BrepSectionTool>();
+			Plane mirrorPlane = new Plane(mirrorOrigin, Plane.WorldYZ.Normal);
 			for (int i = 0; i < MirroredPanels.Count; i++)
 			{
-				BrepSectionTool dk = MirroredPanels[i].Clone();
-				dk.TransformByPlane(pk);
-				njp.Add(dk);
+				BrepSectionTool copy = MirroredPanels[i].Clone();
+				copy.TransformByPlane(mirrorPlane);
+				mirrored.Add(copy);
 			}
 
-			MirroredPanels.AddRange(njp);
+			MirroredPanels.AddRange(mirrored);
 
 			//カラー付け
 			for (int i = 0; i < MirroredPanels.Count; i++)
