@@ -63,31 +63,31 @@ namespace Canopy
         }
 
         //dist0 < dist1を探して返す
-        public static bool CurvesCentroidCloser(List<Curve> libcis0, List<Curve> ciss, Point3d pdpc)//dist0 < dist1を探して返す
+        public static bool CurvesCentroidCloser(List<Curve> firstCurves, List<Curve> secondCurves, Point3d point)//dist0 < dist1を探して返す
         {
             bool resultBool = true;
-            int tmpi;
+            int i;
             double dist0;
             double dist1;
             Point3d pt0;
             Point3d pt1;
             //平均値を求める
             pt0 = new Point3d();
-            for (tmpi = 0; tmpi < libcis0.Count; tmpi++)//dist0 < dist1を探して返す
+            for (i = 0; i < firstCurves.Count; i++)//dist0 < dist1を探して返す
             {
-                Curve cindiv = (Curve)libcis0[tmpi];//dist0 < dist1を探して返す
-                pt0 += cindiv.PointAtNormalizedLength(0.5);
+                Curve curve = firstCurves[i];//dist0 < dist1を探して返す
+                pt0 += curve.PointAtNormalizedLength(0.5);
             }
-            pt0 = pt0 / libcis0.Count;
+            pt0 = pt0 / firstCurves.Count;
             pt1 = new Point3d();
-            for (tmpi = 0; tmpi < ciss.Count; tmpi++)//dist0 < dist1を探して返す
+            for (i = 0; i < secondCurves.Count; i++)//dist0 < dist1を探して返す
             {
-                Curve cindiv = (Curve)ciss[tmpi];//dist0 < dist1を探して返す
-                pt1 += cindiv.PointAtNormalizedLength(0.5);
+                Curve curve = secondCurves[i];//dist0 < dist1を探して返す
+                pt1 += curve.PointAtNormalizedLength(0.5);
             }
-            pt1 = pt1 / ciss.Count;
-            dist0 = pt0.DistanceTo(pdpc);
-            dist1 = pt1.DistanceTo(pdpc);
+            pt1 = pt1 / secondCurves.Count;
+            dist0 = pt0.DistanceTo(point);
+            dist1 = pt1.DistanceTo(point);
             if (dist1 < dist0)
             {
                 resultBool = false;
@@ -96,13 +96,13 @@ namespace Canopy
             return resultBool;
         }
 
-        public static bool IsFirstLongerOnBrep(List<Curve> libcis0, List<Curve> ciss, Brep ai)
+        public static bool IsFirstLongerOnBrep(List<Curve> firstCurves, List<Curve> secondCurves, Brep brep)
         {//dist0 > dist1を探して返す
             double dist0;
             double dist1;
             bool resultBool = false;
-            dist0 = GetOverlapLength(libcis0, ai);
-            dist1 = GetOverlapLength(ciss, ai);
+            dist0 = GetOverlapLength(firstCurves, brep);
+            dist1 = GetOverlapLength(secondCurves, brep);
             if (dist0 > dist1)
             {
                 resultBool = true;
@@ -110,23 +110,23 @@ namespace Canopy
             return resultBool;
         }
 
-        static double GetOverlapLength(List<Curve> libcis, Brep libbai)//断面カーブ長さを求める
+        static double GetOverlapLength(List<Curve> curves, Brep brep)//断面カーブ長さを求める
         {
             double totallength = 0;
             double tls = 0.1;
-            foreach (Curve sindicrv in libcis)//断面カーブ長さを求める
+            foreach (Curve curve in curves)//断面カーブ長さを求める
             {
-                if (libbai.Faces.Count > 0)
+                if (brep.Faces.Count > 0)
                 {
                     Curve[] overlap;//重なり部分
-                    Point3d[] iptis;//交点配列
-                    Intersection.CurveBrep(sindicrv, libbai, 0.5, out overlap, out iptis);
-                    sindicrv.PullToBrepFace(libbai.Faces[0], tls);
+                    Point3d[] points;//交点配列
+                    Intersection.CurveBrep(curve, brep, 0.5, out overlap, out points);
+                    curve.PullToBrepFace(brep.Faces[0], tls);
                     if (overlap != null)
                     {
-                        foreach (Curve libovrc in overlap)//断面カーブ長さを求める
+                        foreach (Curve overlapCurve in overlap)//断面カーブ長さを求める
                         {
-                            totallength += libovrc.GetLength();
+                            totallength += overlapCurve.GetLength();
                         }
                     }
                 }
@@ -154,11 +154,11 @@ namespace Canopy
                 double yLength = hdr.Max.Y - hdr.Min.Y;
                 double xLength = hdr.Max.X - hdr.Min.X;
 
-                List<Curve> cnscis = new List<Curve>();
+                List<Curve> edgeCurves = new List<Curve>();
                 var edges = hdr.GetEdges();
                 for (int i = 0; i < edges.Length; i++)
                 {
-                    cnscis.Add((Curve)edges[i].ToNurbsCurve());
+                    edgeCurves.Add(edges[i].ToNurbsCurve());
                 }
 
                 if (xLength > yLength)
@@ -320,130 +320,130 @@ namespace Canopy
             }
         }
 
-        public List<Curve> ExtendAndJoinCurves(List<Curve> ciss, double extendlen = 500)//交差している部分のカーブを取得
+        public List<Curve> ExtendAndJoinCurves(List<Curve> curves, double extendLength = 500)//交差している部分のカーブを取得
         {
-            List<Curve> libcia = new List<Curve>();//出力用カーブ
+            List<Curve> trimmed = new List<Curve>();//出力用カーブ
 
-            for (int i = 0; i < ciss.Count; i++)//交差している部分のカーブを取得
+            for (int i = 0; i < curves.Count; i++)//交差している部分のカーブを取得
             {//500距離延長
-                ciss[i] = ciss[i].Extend(CurveEnd.Both, extendlen, CurveExtensionStyle.Line);
+                curves[i] = curves[i].Extend(CurveEnd.Both, extendLength, CurveExtensionStyle.Line);
             }
 
-            for (int i = 0; i < ciss.Count; i++)//交差している部分のカーブを取得
+            for (int i = 0; i < curves.Count; i++)//交差している部分のカーブを取得
             {//交点
-                List<Point3d> iptis = new List<Point3d>();
-                for (int j = 0; j < ciss.Count; j++)//交差している部分のカーブを取得
+                List<Point3d> points = new List<Point3d>();
+                for (int j = 0; j < curves.Count; j++)//交差している部分のカーブを取得
                 {
                     if (i != j)
                     {
-                        Curve ici0 = ciss[i];
-                        Curve ici1 = ciss[j];
-                        var events = Intersection.CurveCurve(ici0, ici1, 0.001, 0.001);
+                        Curve curve0 = curves[i];
+                        Curve curve1 = curves[j];
+                        var events = Intersection.CurveCurve(curve0, curve1, 0.001, 0.001);
                         foreach (var ievt in events)
                         {
                             if (ievt.IsPoint)
                             {
-                                iptis.Add(ievt.PointA);
+                                points.Add(ievt.PointA);
                             }
                         }
                     }
                 }
-                if (iptis.Count >= 2)
+                if (points.Count >= 2)
                 {
-                    Curve clde = TrimCurveBetweenPoints(ciss[i], iptis);//交点配置によるカットカーブ取得
-                    libcia.Add(clde);
+                    Curve trimmedCurve = TrimCurveBetweenPoints(curves[i], points);//交点配置によるカットカーブ取得
+                    trimmed.Add(trimmedCurve);
                 }
             }
-            return new List<Curve>(Curve.JoinCurves(libcia));
+            return new List<Curve>(Curve.JoinCurves(trimmed));
         }
 
-        public List<Curve> RebuildCurvesAtIntersections(List<Curve> ciss, List<Curve> libcis)//交差している部分のカーブを取得、断面カーブとの交点
+        public List<Curve> RebuildCurvesAtIntersections(List<Curve> curves, List<Curve> sectionCurves)//交差している部分のカーブを取得、断面カーブとの交点
         {
-            List<Curve> libcia = new List<Curve>();
-            for (int i = 0; i < ciss.Count; i++)//交差している部分のカーブを取得
+            List<Curve> trimmed = new List<Curve>();
+            for (int i = 0; i < curves.Count; i++)//交差している部分のカーブを取得
             {//交点
-                List<Point3d> iptis = new List<Point3d>();
-                for (int j = 0; j < ciss.Count; j++)//交差している部分のカーブを取得
+                List<Point3d> points = new List<Point3d>();
+                for (int j = 0; j < curves.Count; j++)//交差している部分のカーブを取得
                 {
                     if (i != j)
                     {
-                        Curve ici0 = ciss[i];
-                        Curve ici1 = ciss[j];
-                        var events = Intersection.CurveCurve(ici0, ici1, 0.001, 0.001);
+                        Curve curve0 = curves[i];
+                        Curve curve1 = curves[j];
+                        var events = Intersection.CurveCurve(curve0, curve1, 0.001, 0.001);
                         foreach (var ievt in events)
                         {
                             if (ievt.IsPoint)
                             {
-                                iptis.Add(ievt.PointA);
+                                points.Add(ievt.PointA);
                             }
                         }
                     }
                 }
-                if (iptis.Count == 0)
+                if (points.Count == 0)
                 {
-                    Curve ccid = ciss[i];
-                    List<Point3d> iptis2;
-                    if (TryGetIntersectionPoints(ccid, libcis, out iptis2) && iptis2.Count >= 2)
+                    Curve curve = curves[i];
+                    List<Point3d> cutPoints;
+                    if (TryGetIntersectionPoints(curve, sectionCurves, out cutPoints) && cutPoints.Count >= 2)
                     {
-                        Curve clde = TrimCurveBetweenPoints(ccid, iptis2);//交点配置によるカットカーブ取得
-                        libcia.Add(clde);
+                        Curve trimmedCurve = TrimCurveBetweenPoints(curve, cutPoints);//交点配置によるカットカーブ取得
+                        trimmed.Add(trimmedCurve);
                     }
                 }
-                else if (iptis.Count == 1)
+                else if (points.Count == 1)
                 {
-                    Curve clde = ciss[i];
-                    List<Point3d> iptis2 = new List<Point3d>();
-                    iptis2.Add(iptis[0]);
-                    List<Point3d> libiptis3;
-                    if (TryGetIntersectionPoints(clde, libcis, out libiptis3))
+                    Curve curve = curves[i];
+                    List<Point3d> cutPoints = new List<Point3d>();
+                    cutPoints.Add(points[0]);
+                    List<Point3d> sectionPoints;
+                    if (TryGetIntersectionPoints(curve, sectionCurves, out sectionPoints))
                     {
-                        iptis2.AddRange(libiptis3);
-                        if (iptis2.Count >= 2)
+                        cutPoints.AddRange(sectionPoints);
+                        if (cutPoints.Count >= 2)
                         {
-                            Curve rtnclvs = TrimCurveBetweenPoints(clde, iptis2);//交点配置によるカットカーブ取得
-                            libcia.Add(rtnclvs);
+                            Curve trimmedCurve = TrimCurveBetweenPoints(curve, cutPoints);//交点配置によるカットカーブ取得
+                            trimmed.Add(trimmedCurve);
                         }
                     }
                 }
-                else if (iptis.Count >= 2)
+                else if (points.Count >= 2)
                 {
-                    Curve rtnclvs = TrimCurveBetweenPoints(ciss[i], iptis);//交点配置によるカットカーブ取得
-                    libcia.Add(rtnclvs);
+                    Curve trimmedCurve = TrimCurveBetweenPoints(curves[i], points);//交点配置によるカットカーブ取得
+                    trimmed.Add(trimmedCurve);
                 }
             }
-            return libcia;
+            return trimmed;
         }
 
-        static Curve TrimCurveBetweenPoints(Curve ciss, List<Point3d> iptis)
+        static Curve TrimCurveBetweenPoints(Curve curve, List<Point3d> points)
         {
             Curve rtnclvs = null;
-            if (iptis.Count >= 2)
+            if (points.Count >= 2)
             {
                 Point3d ni0 = new Point3d();
                 Point3d ni1 = new Point3d();
                 double ld0 = double.MaxValue;//差分最大値
                 double ld1 = double.MaxValue;//差分最大値
-                for (int i = 0; i < iptis.Count; i++)
+                for (int i = 0; i < points.Count; i++)
                 {
-                    Point3d ici = iptis[i];
-                    double hs = ici.DistanceTo(ciss.PointAtStart);//始点と交点の距離
-                    ici = iptis[i];
-                    double kx = ici.DistanceTo(ciss.PointAtEnd);//終点と交点の距離
+                    Point3d point = points[i];
+                    double hs = point.DistanceTo(curve.PointAtStart);//始点と交点の距離
+                    point = points[i];
+                    double kx = point.DistanceTo(curve.PointAtEnd);//終点と交点の距離
                     if (hs < ld0)//差のが小さい
                     {
                         ld0 = hs;
-                        ni0 = iptis[i];
+                        ni0 = points[i];
                     }
                     if (kx < ld1)//差のが小さい
                     {
                         ld1 = kx;
-                        ni1 = iptis[i];
+                        ni1 = points[i];
                     }
                 }
                 List<Point3d> libpti = new List<Point3d>(2);//最大2つ
                 libpti.Add(ni0);
                 libpti.Add(ni1);
-                List<Curve> cutdlidis = SplitCurveAtPoints(ciss, libpti);//分割したカーブ
+                List<Curve> cutdlidis = SplitCurveAtPoints(curve, libpti);//分割したカーブ
                 bool logical0 = false;
                 for (int i = 0; i < cutdlidis.Count; i++)
                 {
@@ -475,7 +475,7 @@ namespace Canopy
                 }
                 else
                 {
-                    return ciss;//分割しない
+                    return curve;//分割しない
                 }
             }
             else
@@ -484,156 +484,156 @@ namespace Canopy
             }
         }
 
-        public static List<Curve> SplitCurveAtPoints(Curve ciss, List<Point3d> libipt)
+        public static List<Curve> SplitCurveAtPoints(Curve curve, List<Point3d> points)
         {
-            List<Curve> libcis = new List<Curve>();//部分カーブ
-            List<double> doulist = new List<double>();
-            for (int i = 0; i < libipt.Count; i++)
+            List<Curve> pieces = new List<Curve>();//部分カーブ
+            List<double> parameters = new List<double>();
+            for (int i = 0; i < points.Count; i++)
             {
-                double cip;
-                ciss.ClosestPoint(libipt[i], out cip);
-                doulist.Add(cip);
+                double t;
+                curve.ClosestPoint(points[i], out t);
+                parameters.Add(t);
             }
-            Curve[] tmpli = ciss.Split(doulist);
-            libcis.AddRange(tmpli);
-            return libcis;
+            Curve[] split = curve.Split(parameters);
+            pieces.AddRange(split);
+            return pieces;
         }
 
-        bool TryGetIntersectionPoints(Curve ciss, List<Curve> libcis, out List<Point3d> libiptis)//交差しているポイントを取得
+        bool TryGetIntersectionPoints(Curve curve, List<Curve> curves, out List<Point3d> points)//交差しているポイントを取得
         {//交差しているポイントを取得
             bool logical = false;
-            libiptis = new List<Point3d>();
-            for (int i = 0; i < libcis.Count; i++)
+            points = new List<Point3d>();
+            for (int i = 0; i < curves.Count; i++)
             {
-                Curve cvb = libcis[i];
-                var events = Intersection.CurveCurve(ciss, cvb, 0.001, 0.001);
+                Curve other = curves[i];
+                var events = Intersection.CurveCurve(curve, other, 0.001, 0.001);
                 foreach (var ievt in events)
                 {
                     if (ievt.IsPoint)
                     {
                         logical = true;
-                        libiptis.Add(ievt.PointA);
+                        points.Add(ievt.PointA);
                     }
                 }
             }
             return logical;
         }
 
-        public static List<Curve> RebuildCurvesAtIntersections(List<Curve> ciss, List<Point3d> libipt)//点の配列をカーブに適応して、カーブを分割する
+        public static List<Curve> RebuildCurvesAtIntersections(List<Curve> curves, List<Point3d> points)//点の配列をカーブに適応して、カーブを分割する
         {//分割する
-            List<Curve> libcis = new List<Curve>();//部分カーブ
-            for (int i = 0; i < ciss.Count; i++)
+            List<Curve> pieces = new List<Curve>();//部分カーブ
+            for (int i = 0; i < curves.Count; i++)
             {
-                List<Curve> tmpli = SplitCurveByParameters(ciss[i], libipt);//分割する
-                libcis.AddRange(tmpli);
+                List<Curve> split = SplitCurveByParameters(curves[i], points);//分割する
+                pieces.AddRange(split);
             }
-            return libcis;
+            return pieces;
         }
 
-        public static List<Curve> SplitCurveByParameters(Curve ciss, List<Point3d> libipt)//点の配列をカーブに適応して、カーブを分割する
+        public static List<Curve> SplitCurveByParameters(Curve curve, List<Point3d> points)//点の配列をカーブに適応して、カーブを分割する
         {
-            List<Curve> libcis = new List<Curve>();//部分カーブ
-            List<double> doulist = new List<double>();
-            for (int i = 0; i < libipt.Count; i++)
+            List<Curve> pieces = new List<Curve>();//部分カーブ
+            List<double> parameters = new List<double>();
+            for (int i = 0; i < points.Count; i++)
             {
-                double cip;
-                ciss.ClosestPoint(libipt[i], out cip);
-                doulist.Add(cip);
+                double t;
+                curve.ClosestPoint(points[i], out t);
+                parameters.Add(t);
             }
-            Curve[] tmpli = ciss.Split(doulist);
-            libcis.AddRange(tmpli);
-            return libcis;
+            Curve[] split = curve.Split(parameters);
+            pieces.AddRange(split);
+            return pieces;
         }
 
-        public Curve GetLongestSplitPiece(Curve ciss, double vmn)//指定の割合からどの範囲にあるカーブか
+        public Curve GetLongestSplitPiece(Curve curve, double normalizedLength)//指定の割合からどの範囲にあるカーブか
         {//0.35 = 35%の位置
 
             Curve cutcrvSlt = null;
 
-            Point3d mdPt = ciss.PointAtNormalizedLength(vmn);
-            double rptcmax;
-            ciss.NormalizedLengthParameter(vmn, out rptcmax);
-            Curve[] cutcrv = ciss.Split(rptcmax);//カーブを切る
-            if (cutcrv.Length > 1)//長さがあれば
+            Point3d mdPt = curve.PointAtNormalizedLength(normalizedLength);
+            double t;
+            curve.NormalizedLengthParameter(normalizedLength, out t);
+            Curve[] pieces = curve.Split(t);//カーブを切る
+            if (pieces.Length > 1)//長さがあれば
             {
-                List<Curve> lstcrvSlt = new List<Curve>(cutcrv);
+                List<Curve> lstcrvSlt = new List<Curve>(pieces);
                 lstcrvSlt.Sort((s1, s2) => s2.GetLength().CompareTo(s1.GetLength()));//長い順に並び変える
                 cutcrvSlt = lstcrvSlt[0];
             }
             return cutcrvSlt;
         }
 
-        public Brep TrimBrepWithCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        public Brep TrimBrepWithCurve(Brep brep, Curve curve)//交差しあっているサーフェイスを残す
         {
             Brep r = null;
-            Curve CisXtd = ciss.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
-            CisXtd.Translate(0, 0, -10);//交点が出るように低い位置に移動
-            Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
-            Brep[] iBrp = ai.Split(eBrp, 0.001);
+            Curve cutterCurve = curve.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+            cutterCurve.Translate(0, 0, -10);//交点が出るように低い位置に移動
+            Brep cutter = Surface.CreateExtrusion(cutterCurve, new Vector3d(0, 0, 4000)).ToBrep();
+            Brep[] pieces = brep.Split(cutter, 0.001);
             double lastsf = double.MinValue;
             int defaultint = 0;
-            if (iBrp.Length > 0)
+            if (pieces.Length > 0)
             {
-                for (int i = 0; i < iBrp.Length; i++)
+                for (int i = 0; i < pieces.Length; i++)
                 {
-                    double brpsf = iBrp[i].GetArea();
+                    double brpsf = pieces[i].GetArea();
                     if (brpsf > lastsf)
                     {
                         lastsf = brpsf;
                         defaultint = i;
                     }
                 }
-                r = iBrp[defaultint];
+                r = pieces[defaultint];
             }
             else
             {
-                r = ai;//処理ができなければそもそもの値を戻しておきます。
+                r = brep;//処理ができなければそもそもの値を戻しておきます。
             }
             return r;
         }
 
-        public Brep TrimBrepWithCurveAlongY(Brep ai, Curve ciss)//最も低い位置のブレプを取得
+        public Brep TrimBrepWithCurveAlongY(Brep brep, Curve curve)//最も低い位置のブレプを取得
         {
             Brep r = null;
-            Curve CisXtd = ciss.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
-            CisXtd.Translate(0, 0, -1000);//交点が出るように低い位置に移動
-            Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
-            Brep[] iBrp = ai.Split(eBrp, 0.001);
-            if (iBrp.Length > 0)
+            Curve cutterCurve = curve.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+            cutterCurve.Translate(0, 0, -1000);//交点が出るように低い位置に移動
+            Brep cutter = Surface.CreateExtrusion(cutterCurve, new Vector3d(0, 0, 4000)).ToBrep();
+            Brep[] pieces = brep.Split(cutter, 0.001);
+            if (pieces.Length > 0)
             {
-                List<Brep> iBrp1 = new List<Brep>(iBrp);
-                iBrp1.Sort((s1, s2) => s1.GetBoundingBox(true).Min.Y.CompareTo(s2.GetBoundingBox(true).Min.Y));//y座標が小さい順から並び変える
-                r = iBrp1[0];//一番低いやつ
+                List<Brep> sortedPieces = new List<Brep>(pieces);
+                sortedPieces.Sort((s1, s2) => s1.GetBoundingBox(true).Min.Y.CompareTo(s2.GetBoundingBox(true).Min.Y));//y座標が小さい順から並び変える
+                r = sortedPieces[0];//一番低いやつ
             }
             else
             {
-                r = ai;//処理ができなければそもそもの値を戻しておきます。
+                r = brep;//処理ができなければそもそもの値を戻しておきます。
             }
 
             return r;
         }
 
-        public Brep TrimBrepWithOpenCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        public Brep TrimBrepWithOpenCurve(Brep brep, Curve curve)//交差しあっているサーフェイスを残す
         {
-            if (ciss != null)//交差しあっているサーフェイスを残す
+            if (curve != null)//交差しあっているサーフェイスを残す
             {
                 Brep r = null;
-                Curve CisXtd = ciss.DuplicateCurve();
-                if (CisXtd.IsClosed != true)
+                Curve cutterCurve = curve.DuplicateCurve();
+                if (cutterCurve.IsClosed != true)
                 {
-                    CisXtd = CisXtd.Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
-                    CisXtd.Translate(0, 0, -10);//交点が出るように低い位置に移動
-                    Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
-                    Brep[] iBrp = ai.Split(eBrp, 0.001);
-                    if (iBrp.Length > 0)
+                    cutterCurve = cutterCurve.Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+                    cutterCurve.Translate(0, 0, -10);//交点が出るように低い位置に移動
+                    Brep cutter = Surface.CreateExtrusion(cutterCurve, new Vector3d(0, 0, 4000)).ToBrep();
+                    Brep[] pieces = brep.Split(cutter, 0.001);
+                    if (pieces.Length > 0)
                     {
-                        List<Brep> iBrp1 = new List<Brep>(iBrp);
-                        iBrp1.Sort((s1, s2) => s2.GetBoundingBox(true).Center.X.CompareTo(s1.GetBoundingBox(true).Center.X));//中心のx座標が大きい順に並び変える、右から左の順序
-                        r = iBrp1[0];//最初の値を返す
+                        List<Brep> sortedPieces = new List<Brep>(pieces);
+                        sortedPieces.Sort((s1, s2) => s2.GetBoundingBox(true).Center.X.CompareTo(s1.GetBoundingBox(true).Center.X));//中心のx座標が大きい順に並び変える、右から左の順序
+                        r = sortedPieces[0];//最初の値を返す
                     }
                     else
                     {
-                        r = ai;//処理ができなければそもそもの値を戻しておきます。
+                        r = brep;//処理ができなければそもそもの値を戻しておきます。
                     }
                     if (r.IsValid)
                     {
@@ -641,69 +641,69 @@ namespace Canopy
                     }
                     else
                     {
-                        return ai;
+                        return brep;
                     }
                 }
                 else
                 {
-                    return ai;
+                    return brep;
                 }
             }
             else
             {
-                return ai;
+                return brep;
             }
         }
 
-        public Brep TrimBrepWithDeepCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        public Brep TrimBrepWithDeepCurve(Brep brep, Curve curve)//交差しあっているサーフェイスを残す
         {
-            if (ciss != null)//交差しあっているサーフェイスを残す
+            if (curve != null)//交差しあっているサーフェイスを残す
             {
                 Brep r = null;
-                Curve CisXtd = ciss.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
-                CisXtd.Translate(0, 0, -2000);//交点が出るように低い位置に移動
-                Brep eBrp = Surface.CreateExtrusion(CisXtd, new Vector3d(0, 0, 4000)).ToBrep();
-                Brep[] iBrp = ai.Split(eBrp, 0.001);
-                if (iBrp.Length > 0)
+                Curve cutterCurve = curve.DuplicateCurve().Extend(CurveEnd.Both, 500, CurveExtensionStyle.Line);
+                cutterCurve.Translate(0, 0, -2000);//交点が出るように低い位置に移動
+                Brep cutter = Surface.CreateExtrusion(cutterCurve, new Vector3d(0, 0, 4000)).ToBrep();
+                Brep[] pieces = brep.Split(cutter, 0.001);
+                if (pieces.Length > 0)
                 {
-                    List<Brep> iBrp1 = new List<Brep>(iBrp);
-                    iBrp1.Sort((s1, s2) => s2.GetBoundingBox(true).Center.X.CompareTo(s1.GetBoundingBox(true).Center.X));//中心のx座標が大きい順から並び変える、右から左
-                    r = iBrp1[0];
+                    List<Brep> sortedPieces = new List<Brep>(pieces);
+                    sortedPieces.Sort((s1, s2) => s2.GetBoundingBox(true).Center.X.CompareTo(s1.GetBoundingBox(true).Center.X));//中心のx座標が大きい順から並び変える、右から左
+                    r = sortedPieces[0];
                 }
                 else
                 {
-                    r = ai;//処理ができなければそもそもの値を戻しておきます。
+                    r = brep;//処理ができなければそもそもの値を戻しておきます。
                 }
                 return r;
             }
             else
             {
-                return ai;
+                return brep;
             }
         }
 
-        public Brep SplitBrepWithCurve(Brep ai, Curve ciss)//交差しあっているサーフェイスを残す
+        public Brep SplitBrepWithCurve(Brep brep, Curve curve)//交差しあっているサーフェイスを残す
         {
-            if (ciss != null)//交差しあっているサーフェイスを残す
+            if (curve != null)//交差しあっているサーフェイスを残す
             {
                 Brep r = null;
-                Curve cs = ciss.DuplicateCurve();
-                Brep[] iBrp = ai.Split(new List<Curve>() { cs }, 0.001);
-                if (iBrp.Length > 0)
+                Curve cutterCurve = curve.DuplicateCurve();
+                Brep[] pieces = brep.Split(new List<Curve>() { cutterCurve }, 0.001);
+                if (pieces.Length > 0)
                 {
-                    List<Brep> iBrp1 = new List<Brep>(iBrp);
-                    iBrp1.Sort((s1, s2) => s1.GetBoundingBox(true).Center.X.CompareTo(s2.GetBoundingBox(true).Center.X));//中心のx座標が小さい順に並び変える、左から右の順序
-                    r = iBrp1[0];
+                    List<Brep> sortedPieces = new List<Brep>(pieces);
+                    sortedPieces.Sort((s1, s2) => s1.GetBoundingBox(true).Center.X.CompareTo(s2.GetBoundingBox(true).Center.X));//中心のx座標が小さい順に並び変える、左から右の順序
+                    r = sortedPieces[0];
                 }
                 else
                 {
-                    r = ai;//処理ができなければそもそもの値を戻しておきます。
+                    r = brep;//処理ができなければそもそもの値を戻しておきます。
                 }
                 return r;
             }
             else
             {
-                return ai;
+                return brep;
             }
         }
         #endregion
