@@ -708,7 +708,7 @@ namespace Canopy
         }
         #endregion
         #region Public Output note
-        protected void DrawBrep(System.Drawing.Color items, Brep ai, string param = "")//ノート出力
+        protected void DrawBrep(System.Drawing.Color items, Brep brep, string param = "")//ノート出力
         {
             // Obtain the active Rhino document
             RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
@@ -726,45 +726,45 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            Rhino.Geometry.Brep tobj = ai;//経由をして出力カーブを明示する
+            Rhino.Geometry.Brep output = brep;//経由をして出力カーブを明示する
 
-            AddToDocument(rhino_doc, ObjAttr, tobj);
+            AddToDocument(rhino_doc, ObjAttr, output);
 
             // Redraw Rhino's views
             rhino_doc.Views.Redraw();
         }
 
-        private static void AddToDocument(RhinoDoc io_doc, Rhino.DocObjects.ObjectAttributes ob, Brep ai)
+        private static void AddToDocument(RhinoDoc doc, Rhino.DocObjects.ObjectAttributes attributes, Brep brep)
         {
-            if (ai != null)
+            if (brep != null)
             {
-                io_doc.Objects.Add(ai, ob);
+                doc.Objects.Add(brep, attributes);
             }
         }
 
-        private static void AddToDocument(RhinoDoc io_doc, Rhino.DocObjects.ObjectAttributes ob, Curve ai)
+        private static void AddToDocument(RhinoDoc doc, Rhino.DocObjects.ObjectAttributes attributes, Curve curve)
         {
-            if (ai != null)
+            if (curve != null)
             {
-                io_doc.Objects.Add(ai, ob);
+                doc.Objects.Add(curve, attributes);
             }
         }
 
-        private void AddToDocument(RhinoDoc io_doc, Rhino.DocObjects.ObjectAttributes ob, Mesh ai)
+        private void AddToDocument(RhinoDoc doc, Rhino.DocObjects.ObjectAttributes attributes, Mesh mesh)
         {
-            if (ai != null)
+            if (mesh != null)
             {
-                io_doc.Objects.Add(ai, ob);
+                doc.Objects.Add(mesh, attributes);
             }
         }
 
-        protected void DrawBreps(System.Drawing.Color items, List<Mesh> aies, string param = "")
+        protected void DrawBreps(System.Drawing.Color items, List<Mesh> meshes, string param = "")
         {
-            if (aies == null)
+            if (meshes == null)
             {
                 return;
             }
-            if (aies.Count == 0)
+            if (meshes.Count == 0)
             {
                 return;
             }
@@ -784,23 +784,23 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            for (int i = 0; i < aies.Count; i++)
+            for (int i = 0; i < meshes.Count; i++)
             {
-                Mesh tobj = aies[i];//経由をして出力カーブを明示する
-                this.AddToDocument(rhino_doc, ObjAttr, tobj);
+                Mesh mesh = meshes[i];//経由をして出力カーブを明示する
+                this.AddToDocument(rhino_doc, ObjAttr, mesh);
             }
 
             // Redraw Rhino's views
             rhino_doc.Views.Redraw();
         }
 
-        protected void DrawBreps(System.Drawing.Color items, List<Brep> aies, string param = "")
+        protected void DrawBreps(System.Drawing.Color items, List<Brep> breps, string param = "")
         {
-            if (aies == null)
+            if (breps == null)
             {
                 return;
             }
-            if (aies.Count == 0)
+            if (breps.Count == 0)
             {
                 return;
             }
@@ -818,10 +818,10 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            for (int i = 0; i < aies.Count; i++)
+            for (int i = 0; i < breps.Count; i++)
             {
-                Brep tobj = aies[i];//経由をして出力カーブを明示する
-                AddToDocument(rhino_doc, ObjAttr, tobj);
+                Brep brep = breps[i];//経由をして出力カーブを明示する
+                AddToDocument(rhino_doc, ObjAttr, brep);
             }
 
             // Redraw Rhino's views
@@ -830,27 +830,27 @@ namespace Canopy
 
         public void DrawBreps(System.Drawing.Color items, List<CurveNetworkBuilder> networks, string layerName = "")
         {
-            List<Brep> aies = new List<Brep>();
-            List<Curve> ciss = new List<Curve>();
+            List<Brep> breps = new List<Brep>();
+            List<Curve> nakedEdges = new List<Curve>();
             List<Point3d> pis = new List<Point3d>();
             List<Point3d> pis0 = new List<Point3d>();
             for (int i = 0; i < networks.Count; i++)
             {
                 if (networks[i].JoinedBreps.Count > 0)
                 {
-                    aies.Add(networks[i].JoinedBreps[0]);
-                    ciss.AddRange(networks[i].NakedEdges);
+                    breps.Add(networks[i].JoinedBreps[0]);
+                    nakedEdges.AddRange(networks[i].NakedEdges);
                     pis0.AddRange(networks[i].Points);
                     pis.AddRange(networks[i].Anchors);
                 }
             }
-            DrawBreps(items, aies, layerName);
-            DrawBreps(System.Drawing.Color.Red, ciss, layerName);
+            DrawBreps(items, breps, layerName);
+            DrawBreps(System.Drawing.Color.Red, nakedEdges, layerName);
             DrawBreps(System.Drawing.Color.Blue, pis0, layerName);
             DrawBreps(System.Drawing.Color.LightGreen, pis, layerName);
         }
 
-        protected void DrawPoint(System.Drawing.Color items, Point3d dir, string param = "")//ノート出力
+        protected void DrawPoint(System.Drawing.Color items, Point3d point, string param = "")//ノート出力
         {
             // Obtain the active Rhino document
             RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
@@ -868,20 +868,20 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            Point3d tobj = dir;//経由をして出力カーブを明示する
-            rhino_doc.Objects.AddPoint(tobj, ObjAttr);
+            Point3d output = point;//経由をして出力カーブを明示する
+            rhino_doc.Objects.AddPoint(output, ObjAttr);
 
             // Redraw Rhino's views
             rhino_doc.Views.Redraw();
         }
 
-        protected void DrawBreps(System.Drawing.Color items, List<Point3d> tdirs, string param = "")
+        protected void DrawBreps(System.Drawing.Color items, List<Point3d> points, string param = "")
         {
-            if (tdirs == null)
+            if (points == null)
             {
                 return;
             }
-            if (tdirs.Count == 0)
+            if (points.Count == 0)
             {
                 return;
             }
@@ -901,17 +901,17 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            for (int i = 0; i < tdirs.Count; i++)
+            for (int i = 0; i < points.Count; i++)
             {
-                Point3d tobj = tdirs[i];//経由をして出力カーブを明示する
-                rhino_doc.Objects.AddPoint(tobj, ObjAttr);
+                Point3d point = points[i];//経由をして出力カーブを明示する
+                rhino_doc.Objects.AddPoint(point, ObjAttr);
             }
 
             // Redraw Rhino's views
             rhino_doc.Views.Redraw();
         }
 
-        protected static void DrawCurve(System.Drawing.Color items, Curve ciss, string param = "")//ノート出力
+        protected static void DrawCurve(System.Drawing.Color items, Curve curve, string param = "")//ノート出力
         {
             // Obtain the active Rhino document
             RhinoDoc rhino_doc = Rhino.RhinoDoc.ActiveDoc;
@@ -929,20 +929,20 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            Curve tobj = ciss;//経由をして出力カーブを明示する
-            AddToDocument(rhino_doc, ObjAttr, tobj);
+            Curve output = curve;//経由をして出力カーブを明示する
+            AddToDocument(rhino_doc, ObjAttr, output);
 
             // Redraw Rhino's views
             rhino_doc.Views.Redraw();
         }
 
-        protected void DrawBreps(System.Drawing.Color items, List<Curve> ciss, string param = "")
+        protected void DrawBreps(System.Drawing.Color items, List<Curve> curves, string param = "")
         {
-            if (ciss == null)
+            if (curves == null)
             {
                 return;
             }
-            if (ciss.Count == 0)
+            if (curves.Count == 0)
             {
                 return;
             }
@@ -962,10 +962,10 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            for (int i = 0; i < ciss.Count; i++)
+            for (int i = 0; i < curves.Count; i++)
             {
-                Curve tobj = ciss[i];//経由をして出力カーブを明示する
-                AddToDocument(rhino_doc, ObjAttr, tobj);
+                Curve curve = curves[i];//経由をして出力カーブを明示する
+                AddToDocument(rhino_doc, ObjAttr, curve);
             }
 
             // Redraw Rhino's views
@@ -1014,13 +1014,13 @@ namespace Canopy
             io_doc.Views.Redraw();
         }
 
-        protected void DrawBreps(System.Drawing.Color items, List<PolylineCurve> ciss, string param = "")
+        protected void DrawBreps(System.Drawing.Color items, List<PolylineCurve> curves, string param = "")
         {
-            if (ciss == null)
+            if (curves == null)
             {
                 return;
             }
-            if (ciss.Count == 0)
+            if (curves.Count == 0)
             {
                 return;
             }
@@ -1038,10 +1038,10 @@ namespace Canopy
                     ObjAttr.LayerIndex = paraparam0.Index;
             }
             // Add the geometry to the Rhino document
-            for (int i = 0; i < ciss.Count; i++)
+            for (int i = 0; i < curves.Count; i++)
             {
-                Curve tobj = ciss[i];//経由をして出力カーブを明示する
-                AddToDocument(rhino_doc, ObjAttr, tobj);
+                Curve curve = curves[i];//経由をして出力カーブを明示する
+                AddToDocument(rhino_doc, ObjAttr, curve);
             }
 
             // Redraw Rhino's views
@@ -1108,7 +1108,7 @@ namespace Canopy
             DrawBreps(colour, cCrvs, layername);
         }
 
-        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<PolylineCurve> ciss, string param1 = "", int param2 = -1)
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<PolylineCurve> curves, string param1 = "", int param2 = -1)
         {
             RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
 
@@ -1133,13 +1133,13 @@ namespace Canopy
             }
 
             lidelGuid = new List<Guid>();
-            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            for (int i = 0; i < curves.Count; i++)
             {
-                PolylineCurve cindiv = ciss[tmpi];
-                if (cindiv != null)
+                PolylineCurve curve = curves[i];
+                if (curve != null)
                 {
                     // Add the geometry to the Rhino document
-                    Guid curveGuid = io_doc.Objects.Add(cindiv, ObjAttr);
+                    Guid curveGuid = io_doc.Objects.Add(curve, ObjAttr);
                     lidelGuid.Add(curveGuid);
                 }
             }
@@ -1149,7 +1149,7 @@ namespace Canopy
             RhinoDoc.ActiveDoc.Views.Redraw();
         }
 
-        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Point3d> ciss, string param1 = "", int param2 = -1)
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Point3d> points, string param1 = "", int param2 = -1)
         {
             //Point3d
             RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
@@ -1178,11 +1178,11 @@ namespace Canopy
 
 
             lidelGuid = new List<Guid>();
-            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            for (int i = 0; i < points.Count; i++)
             {
-                Point3d cindiv = ciss[tmpi];
+                Point3d point = points[i];
                 // Add the geometry to the Rhino document
-                Guid curveGuid = io_doc.Objects.AddPoint(cindiv, ObjAttr);
+                Guid curveGuid = io_doc.Objects.AddPoint(point, ObjAttr);
                 lidelGuid.Add(curveGuid);
             }
             SaveGuidsToStrings(lidelGuid, param, param0);
@@ -1191,7 +1191,7 @@ namespace Canopy
             RhinoDoc.ActiveDoc.Views.Redraw();
         }
 
-        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Curve> ciss, string param1 = "", int param2 = -1)
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Curve> curves, string param1 = "", int param2 = -1)
         {
             //Curve
             RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
@@ -1220,20 +1220,20 @@ namespace Canopy
 
 
             lidelGuid = new List<Guid>();
-            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            for (int i = 0; i < curves.Count; i++)
             {
-                Curve cindiv = ciss[tmpi];
-                if (cindiv != null)
+                Curve curve = curves[i];
+                if (curve != null)
                 {
                     // Add the geometry to the Rhino document
-                    Guid curveGuid = io_doc.Objects.Add(cindiv, ObjAttr);
+                    Guid curveGuid = io_doc.Objects.Add(curve, ObjAttr);
                     lidelGuid.Add(curveGuid);
                 }
             }
             SaveGuidsToStrings(lidelGuid, param, param0);
         }
 
-        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Brep> ciss, string param1 = "", int param2 = -1)
+        protected void AddBrepsToLayer(System.Drawing.Color items, string param, string param0, List<Brep> breps, string param1 = "", int param2 = -1)
         {
             //Brep
             RhinoDoc io_doc = Rhino.RhinoDoc.ActiveDoc;
@@ -1261,15 +1261,15 @@ namespace Canopy
             }
 
 
-            //ciss-uuidobjects-stringobjects
+            //breps-uuidobjects-stringobjects
             lidelGuid = new List<Guid>();
-            for (int tmpi = 0; tmpi < ciss.Count; tmpi++)
+            for (int i = 0; i < breps.Count; i++)
             {
-                Brep cindiv = ciss[tmpi];
-                if (cindiv != null)
+                Brep brep = breps[i];
+                if (brep != null)
                 {
                     // Add the geometry to the Rhino document
-                    Guid curveGuid = io_doc.Objects.Add(cindiv, ObjAttr);
+                    Guid curveGuid = io_doc.Objects.Add(brep, ObjAttr);
                     lidelGuid.Add(curveGuid);
                 }
             }
@@ -1381,13 +1381,13 @@ namespace Canopy
         }
         #endregion
         #region 点の移動
-        protected Point3d IntersectCurveWithRay(Curve ciss, Point3d mpo, Vector3d dir, int direction)
+        protected Point3d IntersectCurveWithRay(Curve curve, Point3d origin, Vector3d dir, int direction)
         {
             dir = dir * direction;
             Point3d rtnpt;
             Vector3d move = dir;
-            Line line = new Line(mpo, move);
-            var events = Intersection.CurveLine(ciss, line, 0.1, 0.1);
+            Line line = new Line(origin, move);
+            var events = Intersection.CurveLine(curve, line, 0.1, 0.1);
             if (events != null && events.Count != 0)
             {
                 rtnpt = events[0].PointA;
@@ -1551,77 +1551,77 @@ namespace Canopy
         }
         #endregion
         #region 鏡像
-        protected List<Point3d> MirrorBreps(List<Point3d> libds1, Plane aei2d)
+        protected List<Point3d> MirrorBreps(List<Point3d> points, Plane plane)
         {
             List<Point3d> cpls = new List<Point3d>();
 
-            for (int tmpi = 0; tmpi < libds1.Count; tmpi++)
+            for (int tmpi = 0; tmpi < points.Count; tmpi++)
             {
-                var transform = Rhino.Geometry.Transform.Mirror(aei2d);
+                var transform = Rhino.Geometry.Transform.Mirror(plane);
 
-                Point3d bufferPoint = new Point3d(libds1[tmpi]);
+                Point3d bufferPoint = new Point3d(points[tmpi]);
                 bufferPoint.Transform(transform);
                 cpls.Add(bufferPoint);
             }
             return cpls;//点の配列なら
         }
 
-        protected List<Curve> MirrorBreps(List<Curve> cis1, Plane aei2d)
+        protected List<Curve> MirrorBreps(List<Curve> curves, Plane plane)
         {
             List<Curve> cplsc = new List<Curve>();
 
-            for (int tmpi = 0; tmpi < cis1.Count; tmpi++)
+            for (int tmpi = 0; tmpi < curves.Count; tmpi++)
             {
-                var transform = Rhino.Geometry.Transform.Mirror(aei2d);
+                var transform = Rhino.Geometry.Transform.Mirror(plane);
 
-                Curve bufferPoint = cis1[tmpi].DuplicateCurve();
+                Curve bufferPoint = curves[tmpi].DuplicateCurve();
                 bufferPoint.Transform(transform);
                 cplsc.Add(bufferPoint);
             }
             return cplsc;//カーブの配列なら
         }
 
-        protected List<Brep> MirrorBreps(List<Brep> abrf1, Plane aei2d)
+        protected List<Brep> MirrorBreps(List<Brep> breps, Plane plane)
         {
             List<Brep> cplsa = new List<Brep>();
 
-            for (int tmpi = 0; tmpi < abrf1.Count; tmpi++)
+            for (int tmpi = 0; tmpi < breps.Count; tmpi++)
             {
-                var transform = Rhino.Geometry.Transform.Mirror(aei2d);
+                var transform = Rhino.Geometry.Transform.Mirror(plane);
 
-                Brep bufferPoint = abrf1[tmpi].DuplicateBrep();
+                Brep bufferPoint = breps[tmpi].DuplicateBrep();
                 bufferPoint.Transform(transform);
                 cplsa.Add(bufferPoint);
             }
             return cplsa;//ブレプの配列なら
         }
 
-        protected List<Point3d> MirrorAndCombineBreps(Plane aei2d, List<Point3d> libds1)
+        protected List<Point3d> MirrorAndCombineBreps(Plane plane, List<Point3d> points)
         {
             List<Point3d> cpls = new List<Point3d>();
-            List<Point3d> cplshd = MirrorBreps(libds1, aei2d);
-            cpls.AddRange(libds1);//生成
+            List<Point3d> cplshd = MirrorBreps(points, plane);
+            cpls.AddRange(points);//生成
             cpls.AddRange(cplshd);//同結
             return cpls;
         }
 
-        protected List<Curve> MirrorAndCombineBreps(Plane aei2d, List<Curve> cis)
+        protected List<Curve> MirrorAndCombineBreps(Plane plane, List<Curve> curves)
         {
             List<Curve> cplsc = new List<Curve>();
-            List<Curve> cplshd = MirrorBreps(cis, aei2d);
-            cplsc.AddRange(cis);
+            List<Curve> cplshd = MirrorBreps(curves, plane);
+            cplsc.AddRange(curves);
             cplsc.AddRange(cplshd);
-            cis.Clear();
+            curves.Clear();
             return cplsc;
         }
 
-        protected List<Brep> MirrorAndCombineBreps(Plane aei2d, List<Brep> ai1)
+        protected List<Brep> MirrorAndCombineBreps(Plane plane, List<Brep> breps)
         {
             List<Brep> cplsa = new List<Brep>();
-            List<Brep> cplshd = MirrorBreps(ai1, aei2d);
-            cplsa.AddRange(ai1);
+            List<Brep> cplshd = MirrorBreps(breps, plane);
+            cplsa.AddRange(breps);
             cplsa.AddRange(cplshd);
-            ai1.Clear();
+            breps.Clear();
             return cplsa;
         }
 
@@ -1632,7 +1632,7 @@ namespace Canopy
             foreach (PolylineCurve ispolyline in libplc1)
             {
                 ispolyline.Point(0);
-                Point3d iptis = ispolyline.PointAtStart;
+                Point3d start = ispolyline.PointAtStart;
                 if (ispolyline.PointAtStart.X > ispolyline.PointAtEnd.X)
                 {
                     //反転させる
@@ -1653,11 +1653,11 @@ namespace Canopy
             return libcis;
         }
 
-        protected List<Curve> OrientCurves(List<Curve> ciss)
+        protected List<Curve> OrientCurves(List<Curve> curves)
         {
-            List<Curve> libcis = new List<Curve>();
-            ciss.Sort((s1, s2) => s1.PointAtNormalizedLength(0.5).X.CompareTo(s2.PointAtNormalizedLength(0.5).X));//x座標が小さい順に並び変える、左から右の順序
-            foreach (Curve cci in ciss)
+            List<Curve> oriented = new List<Curve>();
+            curves.Sort((s1, s2) => s1.PointAtNormalizedLength(0.5).X.CompareTo(s2.PointAtNormalizedLength(0.5).X));//x座標が小さい順に並び変える、左から右の順序
+            foreach (Curve cci in curves)
             {
                 if (cci != null)
                 {
@@ -1666,17 +1666,17 @@ namespace Canopy
                         cci.Reverse();
                     }
                 }
-                libcis.Add(cci);
+                oriented.Add(cci);
             }
-            return libcis;
+            return oriented;
         }
         #endregion
         #region 未分割カーブを取得する
 
-        protected void GetSelectedCurves(out List<Curve> libcis, out List<Guid> libguid)
+        protected void GetSelectedCurves(out List<Curve> curves, out List<Guid> libguid)
         {
             ObjectType filter = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjectTypes();//選択オブジェクトタイプを取得
-            libcis = new List<Curve>();//返り値用リスト
+            curves = new List<Curve>();//返り値用リスト
             libguid = new List<Guid>();
             if (filter == ObjectType.Curve)//選択タイプがCurveなら
             {
@@ -1689,21 +1689,21 @@ namespace Canopy
                     if (cci.IsPolyline())
                     {
                         Curve polyline = new LineCurve(cci.PointAtStart, cci.PointAtEnd);//先頭と終端のみの直線
-                        libcis.Add(polyline);
+                        curves.Add(polyline);
                         libguid.Add(ros1.Id);
                     }
                     else
                     {
-                        LineCurve lncv = ros1.Geometry as LineCurve;
-                        if (lncv != null)
+                        LineCurve line = ros1.Geometry as LineCurve;
+                        if (line != null)
                         {
-                            libcis.Add(lncv);
+                            curves.Add(line);
                             libguid.Add(ros1.Id);
                         }
                         else
                         {
                             Curve crvs = ros1.Geometry as Curve;
-                            libcis.Add(crvs);
+                            curves.Add(crvs);
                             libguid.Add(ros1.Id);
                         }
                     }
@@ -1719,19 +1719,19 @@ namespace Canopy
             return crvs;
         }
 
-        protected Curve GetCurveFromSource(Guid guidcis, GeometrySource dr0)
+        protected Curve GetCurveFromSource(Guid guidcis, GeometrySource source)
         {
             Curve cplc = null;
             string strid = guidcis.ToString();
             if (strid != null && strid != StringTable2.GetString102() && strid != StringTable2.GetString417())//guidがnullならスキップ
             {
-                Rhino.Geometry.GeometryBase ronbj;
-                Rhino.DocObjects.ObjectAttributes ronatr;
-                ronbj = dr0.GetGeometry(guidcis, out ronatr);//guidの物を拾ってくる
-                if (ronbj != null)
+                Rhino.Geometry.GeometryBase geometry;
+                Rhino.DocObjects.ObjectAttributes attributes;
+                geometry = source.GetGeometry(guidcis, out attributes);//guidの物を拾ってくる
+                if (geometry != null)
                 {
-                    cplc = (Curve)ronbj;
-                    System.Drawing.Color snatr = ronatr.ObjectColor;
+                    cplc = (Curve)geometry;
+                    System.Drawing.Color snatr = attributes.ObjectColor;
                     string snscs = ColorToLabel(snatr);
                     cplc.SetUserString(StringTable2.GetString418(), snscs);
 
@@ -1742,35 +1742,35 @@ namespace Canopy
 
         protected PolylineCurve GetPolylineById(Guid guidcis)
         {
-            PolylineCurve rldDno = null;
+            PolylineCurve polyline = null;
             DocumentGeometrySource rhinofunction_getplcr2d = new DocumentGeometrySource(Rhino.RhinoDoc.ActiveDoc);
-            rldDno = GetPolylineFromSource(guidcis, rhinofunction_getplcr2d);
-            return rldDno;
+            polyline = GetPolylineFromSource(guidcis, rhinofunction_getplcr2d);
+            return polyline;
         }
 
-        protected PolylineCurve GetPolylineFromSource(Guid guidcis, GeometrySource dr0)
+        protected PolylineCurve GetPolylineFromSource(Guid guidcis, GeometrySource source)
         {
-            PolylineCurve rldDno = null;
+            PolylineCurve polyline = null;
             string strid = guidcis.ToString();
             if (strid != null && strid != StringTable2.GetString102() && strid != StringTable2.GetString417())//guidがnullならスキップ
             {
-                Rhino.Geometry.GeometryBase ronbj;
-                Rhino.DocObjects.ObjectAttributes ronatr;
-                ronbj = dr0.GetGeometry(guidcis, out ronatr);//guidの物を拾ってくる
-                if (ronbj != null)
+                Rhino.Geometry.GeometryBase geometry;
+                Rhino.DocObjects.ObjectAttributes attributes;
+                geometry = source.GetGeometry(guidcis, out attributes);//guidの物を拾ってくる
+                if (geometry != null)
                 {
                     try
                     {
-                        ((Rhino.Geometry.Curve)ronbj).IsLinear();
-                        rldDno = (PolylineCurve)ronbj;
+                        ((Rhino.Geometry.Curve)geometry).IsLinear();
+                        polyline = (PolylineCurve)geometry;
                     }
                     catch
                     {
-                        rldDno = ((Curve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                        polyline = ((Curve)geometry).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
                     }
                 }
             }
-            return rldDno;
+            return polyline;
         }
 
         protected PolylineCurve GetPolylineOrCurveById(Guid guidcis, out Curve CurveBuff)
@@ -1782,57 +1782,56 @@ namespace Canopy
         protected PolylineCurve GetPolylineOrCurveFromSource(Guid guidcis, GeometrySource Rhino_GetPolyline, out Curve CurveBuff)
         {
             CurveBuff = null;
-            PolylineCurve rldDno = null;
+            PolylineCurve polyline = null;
             string strid = guidcis.ToString();
             if (strid != null && strid != StringTable2.GetString102() && strid != StringTable2.GetString417())
             {
-                Rhino.Geometry.GeometryBase ronbj;
-                Rhino.DocObjects.ObjectAttributes ronatr;
-                ronbj = Rhino_GetPolyline.GetGeometry(guidcis, out ronatr);//guidの物を拾ってくる
-                if (ronbj != null)
+                Rhino.Geometry.GeometryBase geometry;
+                Rhino.DocObjects.ObjectAttributes attributes;
+                geometry = Rhino_GetPolyline.GetGeometry(guidcis, out attributes);//guidの物を拾ってくる
+                if (geometry != null)
                 {
                     try
                     {
-                        ((Rhino.Geometry.Curve)ronbj).IsLinear();
+                        ((Rhino.Geometry.Curve)geometry).IsLinear();
 
-                        rldDno = (PolylineCurve)ronbj;
+                        polyline = (PolylineCurve)geometry;
                     }
                     catch
                     {
-                        Curve crv = ((Rhino.Geometry.Curve)ronbj);
+                        Curve crv = ((Rhino.Geometry.Curve)geometry);
                         if (crv.HasNurbsForm() == 1)
                         {
-                            Curve clses = ((Rhino.Geometry.Curve)ronbj);
-                            LineCurve llclcute = new LineCurve(clses.PointAtStart, clses.PointAtEnd);
-                            CurveBuff = llclcute.DuplicateCurve();
+                            LineCurve line = new LineCurve(crv.PointAtStart, crv.PointAtEnd);
+                            CurveBuff = line.DuplicateCurve();
                         }
                         else
                         {
                             if (crv.IsLinear())
                             {
-                                rldDno = ((Curve)ronbj).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                                polyline = crv.ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
                             }
                             else
                             {
-                                CurveBuff = (Curve)ronbj;
+                                CurveBuff = crv;
                             }
                         }
                     }
                 }
-                if (rldDno != null)
+                if (polyline != null)
                 {
-                    System.Drawing.Color snatr = ronatr.ObjectColor;
+                    System.Drawing.Color snatr = attributes.ObjectColor;
                     string snscs = ColorToLabel(snatr);
-                    rldDno.SetUserString(StringTable2.GetString418(), snscs);
+                    polyline.SetUserString(StringTable2.GetString418(), snscs);
                 }
                 if (CurveBuff != null)
                 {
-                    System.Drawing.Color snatr = ronatr.ObjectColor;
+                    System.Drawing.Color snatr = attributes.ObjectColor;
                     string snscs = ColorToLabel(snatr);
                     CurveBuff.SetUserString(StringTable2.GetString418(), snscs);
                 }
             }
-            return rldDno;
+            return polyline;
         }
 
         protected bool TryGetSelectedCurve(out Curve re, out Guid out_guid)//複数があるのではなく、選択が 0個か 1個　どちらか
@@ -1945,11 +1944,11 @@ namespace Canopy
         }
         #endregion
 
-        protected void GetSelectedPolylinesAndCurves(out List<PolylineCurve> plccis, out List<Curve> crvCis, out List<Guid> crvGuids, out List<Guid> plcGuids)
+        protected void GetSelectedPolylinesAndCurves(out List<PolylineCurve> polylines, out List<Curve> crvCis, out List<Guid> crvGuids, out List<Guid> plcGuids)
         {
             ObjectType filter = Rhino.RhinoDoc.ActiveDoc.Objects.GetSelectedObjectTypes();//選択オブジェクトタイプを取得
 
-            plccis = new List<PolylineCurve>();
+            polylines = new List<PolylineCurve>();
             crvCis = new List<Curve>();
             plcGuids = new List<System.Guid>();
             crvGuids = new List<System.Guid>();
@@ -1963,38 +1962,38 @@ namespace Canopy
                 {
                     System.Drawing.Color RosColor1 = ros1.Attributes.ObjectColor;
                     string RosColorString = ColorToLabel(RosColor1);
-                    Curve curBuff = ros1.Geometry as Curve;
-                    curBuff.SetUserString(StringTable2.GetString418(), RosColorString);
-                    bool logicalPolyline = curBuff.IsPolyline();
-                    bool logicalLinear = curBuff.IsLinear();
+                    Curve curve = ros1.Geometry as Curve;
+                    curve.SetUserString(StringTable2.GetString418(), RosColorString);
+                    bool logicalPolyline = curve.IsPolyline();
+                    bool logicalLinear = curve.IsLinear();
                     if (logicalPolyline)
                     {
                         if (logicalLinear)
                         {
-                            LineCurve lncv = ros1.Geometry as LineCurve;
-                            if (lncv != null)
+                            LineCurve line = ros1.Geometry as LineCurve;
+                            if (line != null)
                             {
-                                PolylineCurve polyline = lncv.ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
-                                plccis.Add(polyline);
+                                PolylineCurve polyline = line.ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
+                                polylines.Add(polyline);
                                 plcGuids.Add(ros1.Id);
                             }
                             else
                             {
                                 PolylineCurve polyline = (ros1.Geometry as Curve).ToPolyline(1, 1, Math.PI, 100, 0, 0.01, 1, 1000000, true);
-                                plccis.Add(polyline);
+                                polylines.Add(polyline);
                                 plcGuids.Add(ros1.Id);
                             }
                         }
                         else
                         {
-                            PolylineCurve plccriv = ros1.Geometry as PolylineCurve;
-                            Polyline plbuf;
-                            if (plccriv == null && curBuff.TryGetPolyline(out plbuf))
+                            PolylineCurve polylineCurve = ros1.Geometry as PolylineCurve;
+                            Polyline polyline;
+                            if (polylineCurve == null && curve.TryGetPolyline(out polyline))
                             {
-                                plccriv = new PolylineCurve(plbuf);
-                                plccriv.SetUserString(StringTable2.GetString418(), RosColorString);
+                                polylineCurve = new PolylineCurve(polyline);
+                                polylineCurve.SetUserString(StringTable2.GetString418(), RosColorString);
                             }
-                            plccis.Add(plccriv);
+                            polylines.Add(polylineCurve);
                             plcGuids.Add(ros1.Id);
                         }
 
