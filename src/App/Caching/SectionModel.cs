@@ -264,7 +264,7 @@ namespace App.Caching
             }
         }
 
-        List<Point3d> ComputePoints( List<double> von, List<double> length )
+        List<Point3d> ComputePoints( List<double> distances, List<double> angles )
         {
             List<Point3d> pts = new List<Point3d>();
             List<string> names = new List<string>();
@@ -285,16 +285,16 @@ namespace App.Caching
             if( RightCurves.Count > 0 )
             {
                 Point3d p = new Point3d();
-                Curve nsh = RightCurves[ RightCurves.Count - 1 ];
+                Curve lastCurve = RightCurves[ RightCurves.Count - 1 ];
 
                 {
-                    if( nsh.PointAtEnd.Y > nsh.PointAtStart.Y )
+                    if( lastCurve.PointAtEnd.Y > lastCurve.PointAtStart.Y )
                     {
-                        p = nsh.PointAtEnd;
+                        p = lastCurve.PointAtEnd;
                     }
                     else
                     {
-                        p = nsh.PointAtStart;
+                        p = lastCurve.PointAtStart;
                     }
 
 
@@ -316,11 +316,11 @@ namespace App.Caching
 
 
                     dir.Unitize();
-                    if( fullLength > 0 && von.Count == length.Count )
+                    if( fullLength > 0 && distances.Count == angles.Count )
                     {
-                        for( int i = 0; i < von.Count; i++ )
+                        for( int i = 0; i < distances.Count; i++ )
                         {
-                            if( von[ i ] == 0 )
+                            if( distances[ i ] == 0 )
                             {
                                 continue;
                             }
@@ -328,14 +328,14 @@ namespace App.Caching
                                 ? tempNames[ i ]
                                 : StringTable2.GetString102();
 
-                            double fc = von[ i ];
+                            double distance = distances[ i ];
 
 
 
-                            Point3d pst = start + dir * fc;
-                            double pt;
-                            crvCrawl.ClosestPoint( pst, out pt );
-                            Point3d ptOnLine = crvCrawl.PointAt( pt );
+                            Point3d approxPoint = start + dir * distance;
+                            double t;
+                            crvCrawl.ClosestPoint( approxPoint, out t );
+                            Point3d ptOnLine = crvCrawl.PointAt( t );
 
                             double middle = 0;
                             Point3d? middlePt = null;
@@ -348,9 +348,9 @@ namespace App.Caching
 
                                 if( middleZero != new Point3d() )
                                 {
-                                    if( length[ i ] != 0 )
+                                    if( angles[ i ] != 0 )
                                     {
-                                        middleZero = RotateAroundCurve( middleZero, length[ i ], crvCrawl, sensorsLocationsCurve );
+                                        middleZero = RotateAroundCurve( middleZero, angles[ i ], crvCrawl, sensorsLocationsCurve );
                                     }
                                     pts.Add( middleZero );
                                     names.Add( name );
@@ -359,9 +359,9 @@ namespace App.Caching
                             }
 
                             {
-                                if( length[ i ] != 0 )
+                                if( angles[ i ] != 0 )
                                 {
-                                    ptOnLine = RotateAroundCurve( ptOnLine, length[ i ], crvCrawl, sensorsLocationsCurve );
+                                    ptOnLine = RotateAroundCurve( ptOnLine, angles[ i ], crvCrawl, sensorsLocationsCurve );
                                 }
                                 pts.Add( ptOnLine );
                                 names.Add( name );
@@ -382,26 +382,26 @@ namespace App.Caching
             return pts;
         }
 
-        static List<Curve> BuildBridgeCurves( Point3d rds, Point3d endcrds )
+        static List<Curve> BuildBridgeCurves( Point3d start, Point3d end )
         {
             List<Curve> fiberCoverLines = new List<Curve>();
 
 
             double alturaCalha = 60.0;
 
-            double comprimentoCaboFibra = Math.Min( 10, Math.Min( alturaCalha, rds.DistanceTo( endcrds ) ) * 0.3 );
+            double comprimentoCaboFibra = Math.Min( 10, Math.Min( alturaCalha, start.DistanceTo( end ) ) * 0.3 );
 
-            Vector3d dir = endcrds - rds;
+            Vector3d dir = end - start;
 
             dir.Unitize();
             Vector3d up = -Vector3d.ZAxis;
 
-            Point3d AlturaCaloha = rds + up * alturaCalha;
-            Point3d AlturaCalohaEnd = endcrds + up * alturaCalha;
+            Point3d AlturaCaloha = start + up * alturaCalha;
+            Point3d AlturaCalohaEnd = end + up * alturaCalha;
 
 
 
-            fiberCoverLines.Add( new LineCurve( rds, AlturaCaloha - up * comprimentoCaboFibra ) );
+            fiberCoverLines.Add( new LineCurve( start, AlturaCaloha - up * comprimentoCaboFibra ) );
 
             Point3d arc1start = AlturaCaloha - up * comprimentoCaboFibra;
             Point3d arc1end = AlturaCaloha + dir * comprimentoCaboFibra;
@@ -417,21 +417,21 @@ namespace App.Caching
 
             fiberCoverLines.Add( new ArcCurve( new Arc( arc2start, arc2mid, arc2end ) ) );
 
-            fiberCoverLines.Add( new LineCurve( arc2end, endcrds ) );
+            fiberCoverLines.Add( new LineCurve( arc2end, end ) );
 
             return fiberCoverLines;
         }
 
 
-        Point3d RotateAroundCurve( Point3d smartstrPKT, double length, Curve constraintCurve, Curve Ziel )
+        Point3d RotateAroundCurve( Point3d point, double angle, Curve constraintCurve, Curve targetCurve )
         {
             bool loopCalled = false;
-            Point3d itog = new Point3d( smartstrPKT );
-            if( Ziel == null )
-                return itog;
+            Point3d result = new Point3d( point );
+            if( targetCurve == null )
+                return result;
 
             double t;
-            constraintCurve.ClosestPoint( smartstrPKT, out t );
+            constraintCurve.ClosestPoint( point, out t );
             Vector3d tangent = constraintCurve.TangentAt( t );
             tangent.Unitize();
 
@@ -439,14 +439,14 @@ namespace App.Caching
             perpendicular.Rotate( Rhino.RhinoMath.ToRadians( 90 ), new Vector3d( 1, 0, 0 ) );
 
 
-            Point3d outZackCurveStart = IntersectCurveWithRay( Ziel, smartstrPKT, perpendicular, 1 );
-            if( outZackCurveStart != new Point3d() )
+            Point3d hit = IntersectCurveWithRay( targetCurve, point, perpendicular, 1 );
+            if( hit != new Point3d() )
             {
                 loopCalled = true;
-                Point3d mid = smartstrPKT + (outZackCurveStart - smartstrPKT) / 2;
+                Point3d mid = point + (hit - point) / 2;
                 Vector3d dir = tangent;
 
-                itog.Transform( Transform.Rotation( length / RadiansToDegrees, dir, mid ) );
+                result.Transform( Transform.Rotation( angle / RadiansToDegrees, dir, mid ) );
             }
 
             if( !loopCalled )
@@ -454,16 +454,16 @@ namespace App.Caching
                 throw new Exception( StringTable2.GetString704() );
             }
 
-            return itog;
+            return result;
         }
 
-        Point3d FindStartPoint( Point3d dart )
+        Point3d FindStartPoint( Point3d end )
         {
-            Point3d itog = new Point3d();
+            Point3d result = new Point3d();
 
 
-            Point3d cpjbLocalZero = new Point3d();
-            Point3d weirLocal = new Point3d();
+            Point3d pathPoint = new Point3d();
+            Point3d start = new Point3d();
 
             if( Sections.Count > 0 )
             {
@@ -476,38 +476,38 @@ namespace App.Caching
 
                 Line l = new Line( Sections[ 0 ].BaseCircle.Center, Sections[ 0 ].BaseCircle.Center + new Vector3d( 0, -1000, 0 ) );
 
-                CurveIntersections cisworldzx = Intersection.CurveCurve( l.ToNurbsCurve(), Sections[ 0 ].Path, 0.01, 0.01 );
+                CurveIntersections pathEvents = Intersection.CurveCurve( l.ToNurbsCurve(), Sections[ 0 ].Path, 0.01, 0.01 );
 
 
 
-                List<Point3d> mate = new List<Point3d>();
+                List<Point3d> pathHits = new List<Point3d>();
 
-                foreach( IntersectionEvent x in cisworldzx )
+                foreach( IntersectionEvent x in pathEvents )
                 {
                     if( x.IsPoint )
                     {
-                        mate.Add( x.PointA );
+                        pathHits.Add( x.PointA );
 
                     }
                 }
 
-                if( mate.Count > 0 )
+                if( pathHits.Count > 0 )
                 {
-                    mate.Sort( ( Point3d p1, Point3d p2 ) => p1.Y.CompareTo( p2.Y ) );
-                    cpjbLocalZero = mate[ 0 ];
+                    pathHits.Sort( ( Point3d p1, Point3d p2 ) => p1.Y.CompareTo( p2.Y ) );
+                    pathPoint = pathHits[ 0 ];
 
                     {
-                        Vector3d dring = new Vector3d( 0, 0, -1 );
+                        Vector3d down = new Vector3d( 0, 0, -1 );
 
 
-                        double radius = Sections[ 0 ].BaseCircle.Center.DistanceTo( dart );
+                        double radius = Sections[ 0 ].BaseCircle.Center.DistanceTo( end );
 
 
-                        Circle circleXYatpqrt = new Circle( Plane.WorldYZ, dart, radius );
+                        Circle yzCircle = new Circle( Plane.WorldYZ, end, radius );
 
 
 
-                        CurveIntersections cisTemp = Intersection.CurveCurve( circleXYatpqrt.ToNurbsCurve(), Sections[ 0 ].BaseCircle.ToNurbsCurve(), 0.01, 0.01 );
+                        CurveIntersections cisTemp = Intersection.CurveCurve( yzCircle.ToNurbsCurve(), Sections[ 0 ].BaseCircle.ToNurbsCurve(), 0.01, 0.01 );
 
                         List<Point3d> interPoints = new List<Point3d>();
 
@@ -524,24 +524,24 @@ namespace App.Caching
                         {
                             interPoints.Sort( ( Point3d p1, Point3d p2 ) => p1.Z.CompareTo( p2.Z ) );
                             Point3d firstPoint = interPoints[ 0 ];
-                            Vector3d dir = firstPoint - dart;
+                            Vector3d dir = firstPoint - end;
                             dir.Unitize();
 
 
 
 
                             bool worked;
-                            Point3d point = TryLineIntersectionPoint( firstPoint, dir, cpjbLocalZero, dring, out worked );
+                            Point3d point = TryLineIntersectionPoint( firstPoint, dir, pathPoint, down, out worked );
 
 
 
                             if( worked && point.IsValid )
                             {
-                                weirLocal = point;
+                                start = point;
                             }
                             else
                             {
-                                weirLocal = cpjbLocalZero;
+                                start = pathPoint;
                             }
 
 
@@ -549,10 +549,10 @@ namespace App.Caching
                     }
                 }
 
-                itog = weirLocal;
+                result = start;
             }
 
-            return itog;
+            return result;
         }
 
         Point3d IntersectCircleWithCurve( Point3d center, double radius, Curve curve )
@@ -584,10 +584,10 @@ namespace App.Caching
         }
 
 
-        Brep CutSegment( Brep segment, List<Brep> tube, Curve Schnittkurve )
+        Brep CutSegment( Brep segment, List<Brep> tube, Curve cutCurve )
         {
-            Brep sesemint = null;
-            List<Curve> vyrtyX = new List<Curve>();
+            Brep result = null;
+            List<Curve> intersectionCurves = new List<Curve>();
 
             for( int i = 0; i < tube.Count; i++ )
             {
@@ -595,14 +595,14 @@ namespace App.Caching
                 {
                     foreach( Curve temp in tempCurves )
                     {
-                        vyrtyX.Add( temp );
+                        intersectionCurves.Add( temp );
                     }
                 }
             }
 
-            if( vyrtyX.Count > 0 )
+            if( intersectionCurves.Count > 0 )
             {
-                Curve[] joinedCurves = Curve.JoinCurves( vyrtyX.ToArray() );
+                Curve[] joinedCurves = Curve.JoinCurves( intersectionCurves.ToArray() );
 
                 CollectAnchorPoints( joinedCurves );
 
@@ -610,38 +610,38 @@ namespace App.Caching
                 List<Brep> split = new List<Brep>( segment.Split( joinedCurves, 0.1 ) );
                 Brep bigBrep = new Brep();
 
-                double tempy = double.MinValue;
-                int temp = -1;
+                double maxY = double.MinValue;
+                int topIndex = -1;
                 for( int i = 0; i < split.Count; i++ )
                 {
                     BoundingBox boundingBox = split[ i ].GetBoundingBox( true );
-                    if( boundingBox.Center.Y > tempy )
+                    if( boundingBox.Center.Y > maxY )
                     {
-                        tempy = boundingBox.Center.Y;
-                        temp = i;
+                        maxY = boundingBox.Center.Y;
+                        topIndex = i;
                     }
                 }
 
 
-                if( temp != -1 )
+                if( topIndex != -1 )
                 {
-                    bigBrep = split[ temp ];
+                    bigBrep = split[ topIndex ];
                 }
 
-                if( Schnittkurve != null && bigBrep != null )
+                if( cutCurve != null && bigBrep != null )
                 {
                     List<Curve> curveList = new List<Curve>();
 
-                    var rashu = Transform.PlanarProjection( Plane.WorldXY );
-                    Schnittkurve.Transform( rashu );
+                    var xyProjection = Transform.PlanarProjection( Plane.WorldXY );
+                    cutCurve.Transform( xyProjection );
 
-                    curveList.Add( Schnittkurve );
+                    curveList.Add( cutCurve );
 
 
                     double minY = double.MaxValue;
                     int index = -1;
                     Brep[] split2 = bigBrep.Split( curveList, 0.1 );
-                    CollectProfileIntersections( Schnittkurve );
+                    CollectProfileIntersections( cutCurve );
 
                     for( int i = 0; i < split2.Length; i++ )
                     {
@@ -655,13 +655,13 @@ namespace App.Caching
 
                     if( index != -1 )
                     {
-                        sesemint = split2[ index ];
+                        result = split2[ index ];
                     }
 
                 }
             }
 
-            return sesemint;
+            return result;
         }
 
         void CollectProfileIntersections( Curve curve )
@@ -674,44 +674,44 @@ namespace App.Caching
                 Point3d second = new Point3d();
 
 
-                Curve wseriCurveFirst = ProfileCurves[ 0 ].DuplicateCurve();
-                Curve wseriCurveEnd = ProfileCurves[ 1 ].DuplicateCurve();
+                Curve firstProfile = ProfileCurves[ 0 ].DuplicateCurve();
+                Curve secondProfile = ProfileCurves[ 1 ].DuplicateCurve();
 
 
-                wseriCurveFirst = wseriCurveFirst.Extend( CurveEnd.Both, 300, CurveExtensionStyle.Line );
-                wseriCurveEnd = wseriCurveEnd.Extend( CurveEnd.Both, 300, CurveExtensionStyle.Line );
+                firstProfile = firstProfile.Extend( CurveEnd.Both, 300, CurveExtensionStyle.Line );
+                secondProfile = secondProfile.Extend( CurveEnd.Both, 300, CurveExtensionStyle.Line );
 
 
-                CurveIntersections wsentin1 = Intersection.CurveCurve( curve, wseriCurveFirst, 0.5, 0.5 );
+                CurveIntersections firstEvents = Intersection.CurveCurve( curve, firstProfile, 0.5, 0.5 );
 
-                List<Point3d> wsernat = new List<Point3d>();
+                List<Point3d> firstHits = new List<Point3d>();
 
-                foreach( var z in wsentin1 )
+                foreach( var z in firstEvents )
                 {
                     if( z.IsPoint )
                     {
-                        wsernat.Add( z.PointA );
+                        firstHits.Add( z.PointA );
                     }
                 }
-                if( wsernat.Count > 0 )
+                if( firstHits.Count > 0 )
                 {
-                    first = wsernat[ 0 ];
+                    first = firstHits[ 0 ];
                 }
 
 
-                CurveIntersections wsentin11 = Intersection.CurveCurve( curve, wseriCurveEnd, 0.5, 0.5 );
-                List<Point3d> wsernescht = new List<Point3d>();
+                CurveIntersections secondEvents = Intersection.CurveCurve( curve, secondProfile, 0.5, 0.5 );
+                List<Point3d> secondHits = new List<Point3d>();
 
-                foreach( var z in wsentin11 )
+                foreach( var z in secondEvents )
                 {
                     if( z.IsPoint )
                     {
-                        wsernescht.Add( z.PointA );
+                        secondHits.Add( z.PointA );
                     }
                 }
-                if( wsernescht.Count > 0 )
+                if( secondHits.Count > 0 )
                 {
-                    second = wsernescht[ 0 ];
+                    second = secondHits[ 0 ];
                 }
 
                 ExtraPoints.Add( first );
@@ -1046,108 +1046,108 @@ namespace App.Caching
                 secondaryUnrolledX[ 0 ] = tmp;
             }
 
-            List<Brep> kobjInOutCut = new List<Brep>( Breps );
+            List<Brep> segmentBreps = new List<Brep>( Breps );
 
 
 
-            if( kobjInOutCut.Count == secondaryUnrolledX.Count && secondaryUnrolledX.Count == secondaryUnrolledY.Count )
+            if( segmentBreps.Count == secondaryUnrolledX.Count && secondaryUnrolledX.Count == secondaryUnrolledY.Count )
             {
-                for( int id = 0; id < kobjInOutCut.Count; id++ )
+                for( int id = 0; id < segmentBreps.Count; id++ )
                 {
-                    SectionProfile data = new SectionProfile( kobjInOutCut[ id ], id == 0, id == kobjInOutCut.Count - 1, secondaryUnrolledX[ id ].DuplicateCurve() );
+                    SectionProfile data = new SectionProfile( segmentBreps[ id ], id == 0, id == segmentBreps.Count - 1, secondaryUnrolledX[ id ].DuplicateCurve() );
                     bool result;
-                    kobjInOutCut[ id ].UserDictionary.TryGetBool( StringTable2.GetString492(), out result );
+                    segmentBreps[ id ].UserDictionary.TryGetBool( StringTable2.GetString492(), out result );
                     data.IsFlipped = result;
-                    Curve zue = secondaryUnrolledY[ id ].DuplicateCurve();
+                    Curve midLine = secondaryUnrolledY[ id ].DuplicateCurve();
 
-                    zue = zue.Trim( CurveEnd.Both, 0.1 );
+                    midLine = midLine.Trim( CurveEnd.Both, 0.1 );
 
-                    Curve jDotB = secondaryUnrolledX[ id ];
-                    Curve kcLnerr = secondaryUnrolledX[ id ].DuplicateCurve();
-                    jDotB.Translate( 0.01, 0, 0 );
-                    kcLnerr.Translate( -0.01, 0, 0 );
+                    Curve baseRight = secondaryUnrolledX[ id ];
+                    Curve baseLeft = secondaryUnrolledX[ id ].DuplicateCurve();
+                    baseRight.Translate( 0.01, 0, 0 );
+                    baseLeft.Translate( -0.01, 0, 0 );
 
-                    Curve[] d1 = zue.PullToBrepFace( kobjInOutCut[ id ].Faces[ 0 ], 0.1 );
-                    List<Curve> d2 = new List<Curve>();
-                    for( int a = 0; a < d1.Length; a++ )
+                    Curve[] pulledMid = midLine.PullToBrepFace( segmentBreps[ id ].Faces[ 0 ], 0.1 );
+                    List<Curve> longPieces = new List<Curve>();
+                    for( int a = 0; a < pulledMid.Length; a++ )
                     {
-                        if( d1[ a ].GetLength() > 1 )
+                        if( pulledMid[ a ].GetLength() > 1 )
                         {
-                            d2.Add( d1[ a ] );
+                            longPieces.Add( pulledMid[ a ] );
                         }
                     }
-                    if( d2.Count == 1 )
+                    if( longPieces.Count == 1 )
                     {
-                        zue = d2[ 0 ];
+                        midLine = longPieces[ 0 ];
                     }
 
 
 
-                    Point3d zuemim = new Point3d();
-                    Point3d zueax = new Point3d();
-                    if( zue.PointAtStart.DistanceTo( zue.PointAtEnd ) < 0.3 )
+                    Point3d midStart = new Point3d();
+                    Point3d midEnd = new Point3d();
+                    if( midLine.PointAtStart.DistanceTo( midLine.PointAtEnd ) < 0.3 )
                     {
-                        BoundingBox box = zue.GetBoundingBox( true );
+                        BoundingBox box = midLine.GetBoundingBox( true );
 
 
-                        zuemim = box.Min;
-                        zueax = box.Max;
+                        midStart = box.Min;
+                        midEnd = box.Max;
 
 
-                        zue.ClosestPoint( zuemim, out double chi );
-                        zue.ClosestPoint( zueax, out double chih );
+                        midLine.ClosestPoint( midStart, out double startT );
+                        midLine.ClosestPoint( midEnd, out double endT );
 
-                        zuemim = zue.PointAt( chi );
-                        zueax = zue.PointAt( chih );
+                        midStart = midLine.PointAt( startT );
+                        midEnd = midLine.PointAt( endT );
 
                     }
                     else
                     {
-                        zuemim = zue.PointAtStart;
-                        zueax = zue.PointAtEnd;
+                        midStart = midLine.PointAtStart;
+                        midEnd = midLine.PointAtEnd;
                     }
 
 
 
 
-                    Curve[] Zeelejurst = jDotB.PullToBrepFace( kobjInOutCut[ id ].Faces[ 0 ], 0.01 );
-                    if( Zeelejurst.Length == 1 )
+                    Curve[] pulledRight = baseRight.PullToBrepFace( segmentBreps[ id ].Faces[ 0 ], 0.01 );
+                    if( pulledRight.Length == 1 )
                     {
-                        jDotB = Zeelejurst[ 0 ];
+                        baseRight = pulledRight[ 0 ];
                     }
 
 
 
-                    Curve[] magie2225 = kcLnerr.PullToBrepFace( kobjInOutCut[ id ].Faces[ 0 ], 0.01 );
-                    if( magie2225.Length == 1 )
+                    Curve[] pulledLeft = baseLeft.PullToBrepFace( segmentBreps[ id ].Faces[ 0 ], 0.01 );
+                    if( pulledLeft.Length == 1 )
                     {
-                        kcLnerr = magie2225[ 0 ];
+                        baseLeft = pulledLeft[ 0 ];
                     }
 
 
 
 
-                    jDotB = jDotB.Trim( CurveEnd.Both, 0.1 );
-                    kcLnerr = kcLnerr.Trim( CurveEnd.Both, 0.1 );
+                    baseRight = baseRight.Trim( CurveEnd.Both, 0.1 );
+                    baseLeft = baseLeft.Trim( CurveEnd.Both, 0.1 );
 
 
 
-                    Point3d two = zuemim;
-                    Point3d two2 = zueax;
-                    double ond = 1;
+                    Point3d two = midStart;
+                    Point3d two2 = midEnd;
+                    double maxDistance = 1;
                     ComponentIndex ci;
                     double s;
                     double t;
                     Vector3d normal;
-                    data.InputBrep.ClosestPoint( jDotB.PointAtStart, out Point3d bacPKt, out ci, out s, out t, ond, out normal );
-                    data.InputBrep.ClosestPoint( jDotB.PointAtEnd, out Point3d bacPKt2, out ci, out s, out t, ond, out normal );
-                    data.InputBrep.ClosestPoint( kcLnerr.PointAtStart, out Point3d bacPKt3, out ci, out s, out t, ond, out normal );
-                    data.InputBrep.ClosestPoint( kcLnerr.PointAtEnd, out Point3d bacPKt4, out ci, out s, out t, ond, out normal );
+                    data.InputBrep.ClosestPoint( baseRight.PointAtStart, out Point3d baseRightStart, out ci, out s, out t, maxDistance, out normal );
+                    data.InputBrep.ClosestPoint( baseRight.PointAtEnd, out Point3d baseRightEnd, out ci, out s, out t, maxDistance, out normal );
+                    data.InputBrep.ClosestPoint( baseLeft.PointAtStart, out Point3d baseLeftStart, out ci, out s, out t, maxDistance, out normal );
+                    data.InputBrep.ClosestPoint( baseLeft.PointAtEnd, out Point3d baseLeftEnd, out ci, out s, out t, maxDistance, out normal );
 
-                    data.InputBrep.ClosestPoint( two, out two, out ci, out s, out t, ond, out normal );
-                    data.InputBrep.ClosestPoint( two2, out two2, out ci, out s, out t, ond, out normal );
+                    data.InputBrep.ClosestPoint( two, out two, out ci, out s, out t, maxDistance, out normal );
+                    data.InputBrep.ClosestPoint( two2, out two2, out ci, out s, out t, maxDistance, out normal );
 
-                    data.SetCornerPoints( bacPKt, bacPKt2, bacPKt3, bacPKt4, two, two2 );
+                    data.SetCornerPoints( baseRightStart, baseRightEnd, baseLeftStart, baseLeftEnd, two, two2 );
 
 
                     blocks.Add( data );
@@ -1164,17 +1164,17 @@ namespace App.Caching
         }
 
 
-        void AssignSelectedPoints( List<SectionProfile> reihen, List<Point3d> points, List<string> names = null )
+        void AssignSelectedPoints( List<SectionProfile> blocks, List<Point3d> points, List<string> names = null )
         {
             if( points.Count > 0 )
             {
-                for( int i = 0; i < reihen.Count; i++ )
+                for( int i = 0; i < blocks.Count; i++ )
                 {
                     List<Point3d> test = new List<Point3d>();
                     List<string> test2 = new List<string>();
                     for( int j = 0; j < points.Count; j++ )
                     {
-                        if( reihen[ i ].InputBrep.ClosestPoint( points[ j ] ).DistanceTo( points[ j ] ) < 0.1 )
+                        if( blocks[ i ].InputBrep.ClosestPoint( points[ j ] ).DistanceTo( points[ j ] ) < 0.1 )
                         {
                             test.Add( points[ j ] );
 
@@ -1191,27 +1191,27 @@ namespace App.Caching
 
                     if( test.Count > 0 )
                     {
-                        reihen[ i ].AddPoints( test, reihen[ i ].selectedPointsKey );
-                        reihen[ i ].SelectedLabels = test2;
+                        blocks[ i ].AddPoints( test, blocks[ i ].selectedPointsKey );
+                        blocks[ i ].SelectedLabels = test2;
                     }
                 }
             }
         }
 
-        void AssignEndPoints( List<SectionProfile> reihen, List<Point3d> points )
+        void AssignEndPoints( List<SectionProfile> blocks, List<Point3d> points )
         {
             if( points == null || points.Count == 0 )
             {
                 return;
             }
 
-            for( int i = 0; i < reihen.Count; i++ )
+            for( int i = 0; i < blocks.Count; i++ )
             {
                 List<Point3d> test = new List<Point3d>();
                 List<string> test2 = new List<string>();
                 for( int j = 0; j < points.Count; j++ )
                 {
-                    if( reihen[ i ].InputBrep.ClosestPoint( points[ j ] ).DistanceTo( points[ j ] ) < 0.1 )
+                    if( blocks[ i ].InputBrep.ClosestPoint( points[ j ] ).DistanceTo( points[ j ] ) < 0.1 )
                     {
                         test.Add( points[ j ] );
                         test2.Add( StringTable2.GetString705() + (j + 1) );
@@ -1221,8 +1221,8 @@ namespace App.Caching
 
                 if( test.Count > 0 )
                 {
-                    reihen[ i ].AddPoints( test, reihen[ i ].endPointsKey );
-                    reihen[ i ].Labels = test2;
+                    blocks[ i ].AddPoints( test, blocks[ i ].endPointsKey );
+                    blocks[ i ].Labels = test2;
                 }
             }
         }
@@ -1231,7 +1231,7 @@ namespace App.Caching
 
 
 
-        public void ArrangeSections( CanopyModel dsda, double uhmst, List<SectionProfile> blocks, List<double> zperi, Vector3d appVec = default, double velocity1 = double.NaN )
+        public void ArrangeSections( CanopyModel model, double tolerance, List<SectionProfile> blocks, List<double> spacings, Vector3d appVec = default, double topY = double.NaN )
         {
             {
                 for( int i = 0; i < blocks.Count; i++ )
@@ -1270,10 +1270,10 @@ namespace App.Caching
                 for( int i = 0; i < blocks.Count; i++ )
                 {
                     SectionProfile block = blocks[ i ];
-                    Vector3d atohe = block.TopInnerPoint - block.TopPoint;
-                    double huewt = SignedAngleBetweenXY( reference, atohe );
+                    Vector3d topDirection = block.TopInnerPoint - block.TopPoint;
+                    double angle = SignedAngleBetweenXY( reference, topDirection );
 
-                    block.RotateAbout( -huewt, block.TopPoint );
+                    block.RotateAbout( -angle, block.TopPoint );
 
 
                 }
@@ -1289,39 +1289,39 @@ namespace App.Caching
 
                     if( !block.StartTrimmed )
                     {
-                        Point3d kscyz = blocks[ i ].TopPoint;
-                        Vector3d vScale = blocks[ i - 1 ].TopInnerPoint - kscyz;
+                        Point3d topPoint = blocks[ i ].TopPoint;
+                        Vector3d vScale = blocks[ i - 1 ].TopInnerPoint - topPoint;
 
                         vScale = vScale + new Vector3d( 200, 0, 0 );
                         block.MoveBy( vScale );
                     }
                 }
 
-                if( !double.IsNaN( velocity1 ) )
+                if( !double.IsNaN( topY ) )
                 {
                     BoundingBox boundingBox = BoundingBox.Empty;
-                    foreach( SectionProfile block2 in blocks )
+                    foreach( SectionProfile block in blocks )
                     {
-                        if( block2.OutputBrep != null )
+                        if( block.OutputBrep != null )
                         {
-                            boundingBox.Union( block2.OutputBrep.GetBoundingBox( true ) );
+                            boundingBox.Union( block.OutputBrep.GetBoundingBox( true ) );
                         }
                     }
 
                     if( boundingBox.IsValid )
                     {
-                        Vector3d targetShift = new Vector3d( 0, velocity1 - boundingBox.Max.Y, 0 );
-                        foreach( SectionProfile block5 in blocks )
+                        Vector3d targetShift = new Vector3d( 0, topY - boundingBox.Max.Y, 0 );
+                        foreach( SectionProfile block in blocks )
                         {
-                            block5.MoveBy( targetShift );
+                            block.MoveBy( targetShift );
                         }
                     }
                 }
                 List<Brep> boxedCut = new List<Brep>();
-                List<SectionProfile> list2 = new List<SectionProfile>();
+                List<SectionProfile> uncutBlocks = new List<SectionProfile>();
 
                 List<SectionProfile> cutBlocks = new List<SectionProfile>();
-                List<Curve> nsw = new List<Curve>();
+                List<Curve> cutCurves = new List<Curve>();
 
                 for( int i = 0; i < blocks.Count; i++ )
                 {
@@ -1331,36 +1331,36 @@ namespace App.Caching
 
                         if( blocks[ i ].LeftCurve() != null )
                         {
-                            nsw.Add( blocks[ i ].LeftCurve() );
+                            cutCurves.Add( blocks[ i ].LeftCurve() );
                         }
 
                         if( blocks[ i ].SectionCurves().Count > 0 )
                         {
-                            nsw.AddRange( blocks[ i ].SectionCurves() );
+                            cutCurves.AddRange( blocks[ i ].SectionCurves() );
                         }
                     }
                     else
                     {
-                        list2.Add( blocks[ i ] );
+                        uncutBlocks.Add( blocks[ i ] );
                     }
                 }
 
-                PanelBuilder sjdbf = new PanelBuilder( list2, uhmst, false );
-                sjdbf.SetSpacings( new List<double>( zperi ) );
+                PanelBuilder panelBuilder = new PanelBuilder( uncutBlocks, tolerance, false );
+                panelBuilder.SetSpacings( new List<double>( spacings ) );
 
 
                 List<CurveNetworkBuilder> containerLines = new List<CurveNetworkBuilder>();
 
 
-                if( dsda.MiddleStrut2.IsFinal )
+                if( model.MiddleStrut2.IsFinal )
                 {
-                    int zqxh = 0;
-                    zqxh = zperi.Count * 2 + 1;
+                    int pieceCount = 0;
+                    pieceCount = spacings.Count * 2 + 1;
 
 
-                    sjdbf.BuildPieces( zqxh );
+                    panelBuilder.BuildPieces( pieceCount );
 
-                    containerLines.AddRange( sjdbf.GetPieces() );
+                    containerLines.AddRange( panelBuilder.GetPieces() );
                 }
 
 
@@ -1398,14 +1398,14 @@ namespace App.Caching
 
                 if( cutBlocks.Count > 0 && containerLines.Count > 0 )
                 {
-                    Point3d zpit = cutBlocks[ cutBlocks.Count - 1 ].OutputBrep.GetBoundingBox( true ).PointAt( 1, 0, 0 );
+                    Point3d cutCorner = cutBlocks[ cutBlocks.Count - 1 ].OutputBrep.GetBoundingBox( true ).PointAt( 1, 0, 0 );
 
-                    Point3d tert = secondaryBBox.PointAt( 0, 0, 0 );
+                    Point3d piecesCorner = secondaryBBox.PointAt( 0, 0, 0 );
 
-                    double jdis = zpit.X - tert.X;
+                    double gapX = cutCorner.X - piecesCorner.X;
                     for( int i = 0; i < containerLines.Count; i++ )
                     {
-                        containerLines[ i ].Translate3( jdis + 100, 0 );
+                        containerLines[ i ].Translate3( gapX + 100, 0 );
                     }
 
 
@@ -1414,31 +1414,31 @@ namespace App.Caching
 
                 if( cutBlocks.Count > 0 )
                 {
-                    Brep enot = cutBlocks[ 0 ].OutputBrep;
+                    Brep firstBrep = cutBlocks[ 0 ].OutputBrep;
 
 
-                    Curve dcbs = cutBlocks[ 0 ].LeftCurve();
+                    Curve cutCurve = cutBlocks[ 0 ].LeftCurve();
                     if( cutBlocks[ 0 ].LeftCurve() == null && cutBlocks[ 0 ].SectionCurves().Count > 0 )
                     {
                         if( cutBlocks[ 0 ].SectionCurves().Count > 1 )
                         {
-                            Curve[] ctew = Curve.JoinCurves( cutBlocks[ 0 ].SectionCurves() );
+                            Curve[] joined = Curve.JoinCurves( cutBlocks[ 0 ].SectionCurves() );
 
-                            if( ctew.Length > 0 )
+                            if( joined.Length > 0 )
                             {
-                                dcbs = ctew[ 0 ];
+                                cutCurve = joined[ 0 ];
 
                             }
                         }
                         else
                         {
-                            dcbs = cutBlocks[ 0 ].SectionCurves()[ 0 ].DuplicateCurve();
+                            cutCurve = cutBlocks[ 0 ].SectionCurves()[ 0 ].DuplicateCurve();
                         }
 
 
                     }
 
-                    Brep segment = TrimBrepWithOpenCurve( enot, dcbs );
+                    Brep segment = TrimBrepWithOpenCurve( firstBrep, cutCurve );
 
 
 
@@ -1461,22 +1461,22 @@ namespace App.Caching
 
                             Curve helpingCurve = JoinToSingleCurve( tempCurves );
 
-                            Brep gwtg = containerLines[ i ].JoinedBreps[ 0 ].DuplicateBrep();
+                            Brep joinedBrep = containerLines[ i ].JoinedBreps[ 0 ].DuplicateBrep();
 
 
                             DrawCurve( Color.Blue, helpingCurve, StringTable2.GetString474() );
 
 
 
-                            gwtg.JoinNakedEdges( 0.1 );
-                            gwtg.CullUnusedEdges();
-                            gwtg.CullUnusedFaces();
-                            gwtg.Compact();
-                            gwtg.Repair( 0.1 );
+                            joinedBrep.JoinNakedEdges( 0.1 );
+                            joinedBrep.CullUnusedEdges();
+                            joinedBrep.CullUnusedFaces();
+                            joinedBrep.Compact();
+                            joinedBrep.Repair( 0.1 );
 
-                            Brep osjt = TrimBrepWithOpenCurve( gwtg, helpingCurve );
+                            Brep trimmed = TrimBrepWithOpenCurve( joinedBrep, helpingCurve );
 
-                            containerLines[ i ].JoinedBreps[ 0 ] = osjt.DuplicateBrep();
+                            containerLines[ i ].JoinedBreps[ 0 ] = trimmed.DuplicateBrep();
 
                         }
                     }
@@ -1484,21 +1484,21 @@ namespace App.Caching
 
 
 
-                List<Point3d> wABCD = new List<Point3d>();
+                List<Point3d> selectedPoints = new List<Point3d>();
                 for( int i = 0; i < cutBlocks.Count; i++ )
                 {
                     boxedCut.Add( cutBlocks[ i ].OutputBrep );
 
                     if( cutBlocks[ i ].SelectedPoints.Count > 0 )
                     {
-                        wABCD.AddRange( cutBlocks[ i ].SelectedPoints );
+                        selectedPoints.AddRange( cutBlocks[ i ].SelectedPoints );
                     }
                 }
 
-                DrawBreps( Color.Red, nsw, StringTable2.GetString474() );
+                DrawBreps( Color.Red, cutCurves, StringTable2.GetString474() );
                 DrawBreps( Color.White, boxedCut, StringTable2.GetString474() );
                 DrawBreps( Color.White, containerLines, StringTable2.GetString474() );
-                DrawBreps( Color.Blue, wABCD, StringTable2.GetString474() );
+                DrawBreps( Color.Blue, selectedPoints, StringTable2.GetString474() );
                 if( !hasContainerLines )
                 {
                     PlaceSections( cutBlocks );
@@ -1509,11 +1509,11 @@ namespace App.Caching
         }
 
 
-        void DrawOutline( List<SectionProfile> blocks, double wsi, double lsw )
+        void DrawOutline( List<SectionProfile> blocks, double extension, double offsetDistance )
         {
 
-            double ywi = 3500;
-            List<SectionProfile> giho = new List<SectionProfile>();
+            double shiftX = 3500;
+            List<SectionProfile> copies = new List<SectionProfile>();
 
 
             for( int i = 0; i < blocks.Count; i++ )
@@ -1533,21 +1533,21 @@ namespace App.Caching
 
                 }
 
-                giho.Add( block );
+                copies.Add( block );
             }
 
 
             bool hasContainerLines = true;
-            List<Point3d> vhz = new List<Point3d>();
-            List<string> workh1 = new List<string>();
+            List<Point3d> selectedPoints = new List<Point3d>();
+            List<string> selectedLabels = new List<string>();
 
-            List<Point3d> caloria = new List<Point3d>();
-            List<string> rufejj = new List<string>();
+            List<Point3d> endPoints = new List<Point3d>();
+            List<string> endLabels = new List<string>();
 
-            for( int i = 0; i < giho.Count; i++ )
+            for( int i = 0; i < copies.Count; i++ )
             {
-                giho[ i ].MoveBy( new Vector3d( ywi, 0, 0 ) );
-                if( giho[ i ].Curves.Count < 4 )
+                copies[ i ].MoveBy( new Vector3d( shiftX, 0, 0 ) );
+                if( copies[ i ].Curves.Count < 4 )
                 {
                     hasContainerLines = false;
                 }
@@ -1555,44 +1555,44 @@ namespace App.Caching
 
             if( hasContainerLines )
             {
-                AlignSections( giho );
+                AlignSections( copies );
 
 
 
-                List<Curve> wrtring = AlignSectionCurves( giho );
+                List<Curve> outline = AlignSectionCurves( copies );
 
 
 
-                for( int i = 0; i < giho.Count; i++ )
+                for( int i = 0; i < copies.Count; i++ )
                 {
 
-                    vhz.AddRange( giho[ i ].SelectedPoints );
-                    workh1.AddRange( giho[ i ].SelectedLabels );
+                    selectedPoints.AddRange( copies[ i ].SelectedPoints );
+                    selectedLabels.AddRange( copies[ i ].SelectedLabels );
 
-                    caloria.AddRange( giho[ i ].EndPoints );
-                    rufejj.AddRange( giho[ i ].Labels );
+                    endPoints.AddRange( copies[ i ].EndPoints );
+                    endLabels.AddRange( copies[ i ].Labels );
                 }
 
-                DrawCurve( Color.FromArgb( 255, 0, 255, 0 ), wrtring[ 1 ], StringTable2.GetString474() );
-                DrawCurve( Color.FromArgb( 255, 0, 255, 0 ), wrtring[ 3 ], StringTable2.GetString474() );
-                DrawBreps( Color.White, vhz, StringTable2.GetString474() );
-                DrawTextAtPoints( vhz, workh1, StringTable2.GetString474() );
+                DrawCurve( Color.FromArgb( 255, 0, 255, 0 ), outline[ 1 ], StringTable2.GetString474() );
+                DrawCurve( Color.FromArgb( 255, 0, 255, 0 ), outline[ 3 ], StringTable2.GetString474() );
+                DrawBreps( Color.White, selectedPoints, StringTable2.GetString474() );
+                DrawTextAtPoints( selectedPoints, selectedLabels, StringTable2.GetString474() );
 
 
-                if( caloria.Count > 0 )
+                if( endPoints.Count > 0 )
                 {
-                    DrawBreps( Color.White, caloria, StringTable2.GetString474() );
-                    DrawTextAtPoints( caloria, rufejj, StringTable2.GetString474() );
+                    DrawBreps( Color.White, endPoints, StringTable2.GetString474() );
+                    DrawTextAtPoints( endPoints, endLabels, StringTable2.GetString474() );
                 }
 
 
-                Curve[] dofine = Curve.JoinCurves( ExtendOutline( wrtring, wsi ), 0.01 );
+                Curve[] joined = Curve.JoinCurves( ExtendOutline( outline, extension ), 0.01 );
 
                 Curve root = null;
 
-                if( dofine.Length > 0 )
+                if( joined.Length > 0 )
                 {
-                    root = dofine[ 0 ];
+                    root = joined[ 0 ];
 
 
                     DrawCurve( Color.Red, root, StringTable2.GetString474() );
@@ -1612,9 +1612,9 @@ namespace App.Caching
 
                     try
                     {
-                        if( lsw > 0 )
+                        if( offsetDistance > 0 )
                         {
-                            core = offsetter.OffsetBothSides( root, lsw );
+                            core = offsetter.OffsetBothSides( root, offsetDistance );
 
 
                             DrawBreps( Color.FromArgb( 255, 0, 255, 0 ), core, StringTable2.GetString474() );
@@ -1635,139 +1635,139 @@ namespace App.Caching
 
         }
 
-        List<Curve> ExtendOutline( List<Curve> dtrtQL, double fug )
+        List<Curve> ExtendOutline( List<Curve> outline, double extension )
         {
-            List<Curve> enfes = new List<Curve>();
+            List<Curve> result = new List<Curve>();
 
-            double uga1 = dtrtQL[ 1 ].GetLength() / 4.0;
-            double uga2 = dtrtQL[ 3 ].GetLength() / 4.0;
+            double startExtension = outline[ 1 ].GetLength() / 4.0;
+            double endExtension = outline[ 3 ].GetLength() / 4.0;
 
-            uga1 = uga1 + fug;
-            uga2 = uga2 + fug;
+            startExtension = startExtension + extension;
+            endExtension = endExtension + extension;
 
-            Curve qas1 = dtrtQL[ 0 ].DuplicateCurve();
-            Curve qas2 = dtrtQL[ 2 ].DuplicateCurve();
+            Curve firstSide = outline[ 0 ].DuplicateCurve();
+            Curve secondSide = outline[ 2 ].DuplicateCurve();
 
 
-            if( qas1.PointAtStart.X > qas1.PointAtEnd.X )
+            if( firstSide.PointAtStart.X > firstSide.PointAtEnd.X )
             {
-                qas1.Reverse();
+                firstSide.Reverse();
             }
 
-            if( qas2.PointAtStart.X > qas2.PointAtEnd.X )
+            if( secondSide.PointAtStart.X > secondSide.PointAtEnd.X )
             {
-                qas2.Reverse();
+                secondSide.Reverse();
             }
 
-            qas1 = qas1.Extend( CurveEnd.Start, uga1, CurveExtensionStyle.Line );
-            qas1 = qas1.Extend( CurveEnd.End, uga2, CurveExtensionStyle.Line );
+            firstSide = firstSide.Extend( CurveEnd.Start, startExtension, CurveExtensionStyle.Line );
+            firstSide = firstSide.Extend( CurveEnd.End, endExtension, CurveExtensionStyle.Line );
 
 
-            qas2 = qas2.Extend( CurveEnd.Start, uga1, CurveExtensionStyle.Line );
-            qas2 = qas2.Extend( CurveEnd.End, uga2, CurveExtensionStyle.Line );
+            secondSide = secondSide.Extend( CurveEnd.Start, startExtension, CurveExtensionStyle.Line );
+            secondSide = secondSide.Extend( CurveEnd.End, endExtension, CurveExtensionStyle.Line );
 
-            Curve drfk1 = new LineCurve( qas1.PointAtStart, qas2.PointAtStart );
-            Curve lsj = new LineCurve( qas1.PointAtEnd, qas2.PointAtEnd );
+            Curve startLine = new LineCurve( firstSide.PointAtStart, secondSide.PointAtStart );
+            Curve endLine = new LineCurve( firstSide.PointAtEnd, secondSide.PointAtEnd );
 
-            enfes.Add( qas1 );
-            enfes.Add( drfk1 );
-            enfes.Add( qas2 );
-            enfes.Add( lsj );
+            result.Add( firstSide );
+            result.Add( startLine );
+            result.Add( secondSide );
+            result.Add( endLine );
 
-            return enfes;
+            return result;
         }
 
 
-        List<Curve> AlignSectionCurves( List<SectionProfile> reihen )
+        List<Curve> AlignSectionCurves( List<SectionProfile> blocks )
         {
-            List<Curve> points= new List<Curve>();
+            List<Curve> outline= new List<Curve>();
 
 
 
-            for ( int i = 1; i < reihen.Count; i++)
+            for ( int i = 1; i < blocks.Count; i++)
             {
 
 
 
-                double rfew = reihen[i - 1].Curves[0].PointAtEnd.Y - reihen[i].Curves[0].PointAtStart.Y;
-                reihen[i].Curves[0].Translate(new Vector3d(0, rfew, 0));
+                double firstShift = blocks[i - 1].Curves[0].PointAtEnd.Y - blocks[i].Curves[0].PointAtStart.Y;
+                blocks[i].Curves[0].Translate(new Vector3d(0, firstShift, 0));
 
 
 
-                double rhrf = reihen[i - 1].Curves[2].PointAtEnd.Y - reihen[i].Curves[2].PointAtStart.Y;
-                reihen[i].Curves[2].Translate(new Vector3d(0, rhrf, 0));
+                double secondShift = blocks[i - 1].Curves[2].PointAtEnd.Y - blocks[i].Curves[2].PointAtStart.Y;
+                blocks[i].Curves[2].Translate(new Vector3d(0, secondShift, 0));
             }
 
 
 
 
-            List<Curve> ergre = new List<Curve>();
-            List<Curve> reth = new List<Curve>();
-            for ( int i = 0; i < reihen.Count; i++)
+            List<Curve> firstSides = new List<Curve>();
+            List<Curve> secondSides = new List<Curve>();
+            for ( int i = 0; i < blocks.Count; i++)
             {
-                ergre.Add(reihen[i].Curves[0]);
-                reth.Add(reihen[i].Curves[2]);
+                firstSides.Add(blocks[i].Curves[0]);
+                secondSides.Add(blocks[i].Curves[2]);
             }
             
 
-            if( ergre.Count > 0)
+            if( firstSides.Count > 0)
             {
-                Curve prhr = new LineCurve(ergre[0].PointAtStart, reth[0].PointAtStart);
+                Curve startLine = new LineCurve(firstSides[0].PointAtStart, secondSides[0].PointAtStart);
 
-                Curve sth = new LineCurve(ergre[ergre.Count - 1].PointAtEnd, reth[reth.Count - 1].PointAtEnd);
-
-
-                Curve[] jhghuj = Curve.JoinCurves(ergre, 0.01);
-                Curve[] hjnn = Curve.JoinCurves(reth, 0.01);
+                Curve endLine = new LineCurve(firstSides[firstSides.Count - 1].PointAtEnd, secondSides[secondSides.Count - 1].PointAtEnd);
 
 
-                if (jhghuj.Length > 0 )
+                Curve[] joinedFirst = Curve.JoinCurves(firstSides, 0.01);
+                Curve[] joinedSecond = Curve.JoinCurves(secondSides, 0.01);
+
+
+                if (joinedFirst.Length > 0 )
                 {
-                    points.Add(jhghuj[0]);
+                    outline.Add(joinedFirst[0]);
                 }
 
-                points.Add(prhr);
+                outline.Add(startLine);
 
-                if ( hjnn.Length > 0)
+                if ( joinedSecond.Length > 0)
                 {
-                    points.Add(hjnn[0]);
+                    outline.Add(joinedSecond[0]);
                 }
 
-                points.Add(sth);
+                outline.Add(endLine);
 
 
 
             }
 
-            return points;
+            return outline;
         }
 
 
 
-        void AlignSections( List<SectionProfile> reihen )
+        void AlignSections( List<SectionProfile> blocks )
         {
-            for( int i = 0; i < reihen.Count; i++ )
+            for( int i = 0; i < blocks.Count; i++ )
             {
-                if( reihen[ i ].Curves[ 0 ].PointAtStart.X > reihen[ i ].Curves[ 0 ].PointAtEnd.X )
+                if( blocks[ i ].Curves[ 0 ].PointAtStart.X > blocks[ i ].Curves[ 0 ].PointAtEnd.X )
                 {
-                    reihen[ i ].Curves[ 0 ].Reverse();
+                    blocks[ i ].Curves[ 0 ].Reverse();
                 }
             }
 
-            for( int i = 0; i < reihen.Count; i++ )
+            for( int i = 0; i < blocks.Count; i++ )
             {
-                if( reihen[ i ].Curves[ 2 ].PointAtStart.X > reihen[ i ].Curves[ 2 ].PointAtEnd.X )
+                if( blocks[ i ].Curves[ 2 ].PointAtStart.X > blocks[ i ].Curves[ 2 ].PointAtEnd.X )
                 {
-                    reihen[ i ].Curves[ 2 ].Reverse();
+                    blocks[ i ].Curves[ 2 ].Reverse();
                 }
             }
 
 
 
-            for( int i = 1; i < reihen.Count; i++ )
+            for( int i = 1; i < blocks.Count; i++ )
             {
-                double rfew = reihen[ i - 1 ].Curves[ 0 ].PointAtEnd.X - reihen[ i ].Curves[ 0 ].PointAtStart.X;
-                reihen[ i ].MoveBy( new Vector3d( rfew, 0, 0 ) );
+                double shiftX = blocks[ i - 1 ].Curves[ 0 ].PointAtEnd.X - blocks[ i ].Curves[ 0 ].PointAtStart.X;
+                blocks[ i ].MoveBy( new Vector3d( shiftX, 0, 0 ) );
             }
         }
 
