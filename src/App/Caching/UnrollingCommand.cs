@@ -85,59 +85,59 @@ namespace App.Caching
 
         public void UpdateCurves()
         {
-            SectionModel grad = this.Context.TensionedMiddleStrut != null ? this.Context.TensionedMiddleStrut : this.Context.MiddleStrut2;
-            List<SectionProfile> uiSurfLoadUtilityList = grad.BuildSectionObjects(this.Context);
-            List<Curve> intCrvDividedFaceList = this.BuildSectionCurves(uiSurfLoadUtilityList, this.Context, grad);
+            SectionModel sectionModel = this.Context.TensionedMiddleStrut != null ? this.Context.TensionedMiddleStrut : this.Context.MiddleStrut2;
+            List<SectionProfile> profiles = sectionModel.BuildSectionObjects(this.Context);
+            List<Curve> sectionCurves = this.BuildSectionCurves(profiles, this.Context, sectionModel);
 
-            this.Context.TrailingPanel2.SetCurves(new List<Curve>(intCrvDividedFaceList));
+            this.Context.TrailingPanel2.SetCurves(new List<Curve>(sectionCurves));
             this.Context.TrailingPanel2.Rebuild();
 
             //Display...
-            GridLayout wipD = new GridLayout();
-            wipD.ArrangeLayers(GridLayout.Slot.Main, this.Context, new string[] { StringTable2.GetString475(), StringTable2.GetString678() }, StringTable2.GetString679());
+            GridLayout layout = new GridLayout();
+            layout.ArrangeLayers(GridLayout.Slot.Main, this.Context, new string[] { StringTable2.GetString475(), StringTable2.GetString678() }, StringTable2.GetString679());
         }
 
         public void UnrollPanels()
         {
-            SectionModel grad = this.Context.TensionedMiddleStrut != null ? this.Context.TensionedMiddleStrut : this.Context.MiddleStrut2;
-            List<SectionProfile> uiSurfLoadUtilityList = grad.BuildSectionObjects(this.Context);
+            SectionModel sectionModel = this.Context.TensionedMiddleStrut != null ? this.Context.TensionedMiddleStrut : this.Context.MiddleStrut2;
+            List<SectionProfile> profiles = sectionModel.BuildSectionObjects(this.Context);
 
-            List<Curve> intCrvDividedFaceList = this.BuildSectionCurves(uiSurfLoadUtilityList, this.Context, grad);
+            List<Curve> sectionCurves = this.BuildSectionCurves(profiles, this.Context, sectionModel);
 
-            if (intCrvDividedFaceList.Count > 0)
+            if (sectionCurves.Count > 0)
             {
                 Curve joinedCrv = null;
-                Curve[] jC = Curve.JoinCurves(intCrvDividedFaceList);
-                if (jC.Length > 0) joinedCrv = jC[0];
+                Curve[] joined = Curve.JoinCurves(sectionCurves);
+                if (joined.Length > 0) joinedCrv = joined[0];
 
                 if (joinedCrv != null) { this.Context.BaseCurve2 = joinedCrv; }
-                else { this.Context.BaseCurve2 = intCrvDividedFaceList[0]; }
+                else { this.Context.BaseCurve2 = sectionCurves[0]; }
             }
 
             List<BrepCurveSet> beamInfoW = new List<BrepCurveSet>();
 
 
             //build one curve set per surface
-            Point3d ebP0 = new Point3d(0, 0, 0);
+            Point3d firstTopPoint = new Point3d(0, 0, 0);
             if (this.Context.BackSource.GetSectionCurves().Count == this.Context.BackSource.GetSurfaces().Count && this.Context.BackSource.GetInnerCurves().Count == this.Context.BackSource.GetSurfaces().Count && this.Context.BackSource.GetInnerCurves().Count == this.Context.BackSource.GetOuterCurves().Count)
             {
                 for (int i = 0; i < this.Context.BackSource.GetSurfaces().Count; i++)
                 {
                     //get inner and outer curves of the surface
-                    Curve wFaceCrv = this.Context.BackSource.GetInnerCurves()[i].DuplicateCurve();
-                    Curve fFaceCrv = this.Context.BackSource.GetOuterCurves()[i].DuplicateCurve();
+                    Curve innerCrv = this.Context.BackSource.GetInnerCurves()[i].DuplicateCurve();
+                    Curve outerCrv = this.Context.BackSource.GetOuterCurves()[i].DuplicateCurve();
 
                     //get curve set wrapper
-                    BrepCurveSet tempBeamInfo = new BrepCurveSet(this.Context.BackSource.GetSurfaces()[i], i == 0, i == this.Context.BackSource.GetSurfaces().Count - 1, wFaceCrv);
+                    BrepCurveSet tempBeamInfo = new BrepCurveSet(this.Context.BackSource.GetSurfaces()[i], i == 0, i == this.Context.BackSource.GetSurfaces().Count - 1, innerCrv);
 
                     //get section curve
-                    Curve wCCrv = this.Context.BackSource.GetSectionCurves()[i].DuplicateCurve();
-                    Point3d wCCrvP0 = wCCrv.PointAtStart;
-                    Point3d wCCrvP1 = wCCrv.PointAtEnd;
+                    Curve sectionCrv = this.Context.BackSource.GetSectionCurves()[i].DuplicateCurve();
+                    Point3d sectionStart = sectionCrv.PointAtStart;
+                    Point3d sectionEnd = sectionCrv.PointAtEnd;
 
                     //get curve endpoints
-                    Point3d wFaceCrvP0 = fFaceCrv.PointAtStart;
-                    Point3d wFaceCrvP1 = fFaceCrv.PointAtEnd;
+                    Point3d outerStart = outerCrv.PointAtStart;
+                    Point3d outerEnd = outerCrv.PointAtEnd;
 
                     //rib midpoints on both sides
                     Point3d avgBrepLLPoint;
@@ -155,10 +155,10 @@ namespace App.Caching
                         avgBrepULPoint = new Point3d();
                     }
 
-                    tempBeamInfo.SetControlPoints(wCCrvP0, wCCrvP1, wFaceCrvP0, wFaceCrvP1, avgBrepLLPoint, avgBrepULPoint);
+                    tempBeamInfo.SetControlPoints(sectionStart, sectionEnd, outerStart, outerEnd, avgBrepLLPoint, avgBrepULPoint);
 
                     //pull section curve onto the surface
-                    tempBeamInfo.PullToFace(wCCrv);
+                    tempBeamInfo.PullToFace(sectionCrv);
 
                     //if first curve set in list...
                     if (i == 0)
@@ -166,13 +166,13 @@ namespace App.Caching
                         if (this.Context.BaseCurve2 != null)
                         {
                             //get base curve
-                            Curve iC = this.Context.BaseCurve2.DuplicateCurve();
-                            Curve[] ici = iC.PullToBrepFace(this.Context.BackSource.GetSurfaces()[i].Faces[0], 0.1);
-                            if (ici.Length > 0)
+                            Curve backCurve = this.Context.BaseCurve2.DuplicateCurve();
+                            Curve[] pulled = backCurve.PullToBrepFace(this.Context.BackSource.GetSurfaces()[i].Faces[0], 0.1);
+                            if (pulled.Length > 0)
                             {
-                                iC = ici[0];
+                                backCurve = pulled[0];
                             }
-                            tempBeamInfo.SetBackCurve(iC);
+                            tempBeamInfo.SetBackCurve(backCurve);
                         }
                     }
 
@@ -202,7 +202,7 @@ namespace App.Caching
                 beamInfoW[0].Translate4(moveVector);
 
                 //save locations
-                ebP0 = beamInfoW[0].TopPoint;
+                firstTopPoint = beamInfoW[0].TopPoint;
 
             }
             for (int i = 0; i < beamInfoW.Count; i++)
@@ -217,11 +217,11 @@ namespace App.Caching
             baseV.Rotate(angle, new Vector3d(0, 0, 1));
             for (int i = 0; i < beamInfoW.Count; i++)
             {
-                BrepCurveSet uI = beamInfoW[i];
+                BrepCurveSet curveSet = beamInfoW[i];
 
-                Vector3d checkUI = uI.TopInnerPoint - uI.TopPoint;
+                Vector3d checkUI = curveSet.TopInnerPoint - curveSet.TopPoint;
                 double angleToRotate = this.SignedAngleBetweenXY(baseV, checkUI);
-                uI.Rotate4(-angleToRotate, uI.TopPoint);
+                curveSet.Rotate4(-angleToRotate, curveSet.TopPoint);
             }
 
             //Continuance Steps
@@ -242,12 +242,12 @@ namespace App.Caching
             //Output mirrored curve sets
             List<BrepCurveSet> subBeams = new List<BrepCurveSet>();
 
-            Plane yzP = new Plane(ebP0, Plane.WorldYZ.Normal);
+            Plane mirrorPlane = new Plane(firstTopPoint, Plane.WorldYZ.Normal);
             for (int i = 0; i < beamInfoW.Count; i++)
             {
-                BrepCurveSet sbi = beamInfoW[i].Duplicate();
-                sbi.MirrorToPlane(yzP);
-                subBeams.Add(sbi);
+                BrepCurveSet mirrored = beamInfoW[i].Duplicate();
+                mirrored.MirrorToPlane(mirrorPlane);
+                subBeams.Add(mirrored);
             }
 
             //Add mirrored sets to beamInfoW...
@@ -269,18 +269,18 @@ namespace App.Caching
                 beamInfoW[i].Translate4(new Vector3d(-(totalOffsetInX / 2) + (i * beamSpacingInX), -1500, 0));
 
                 //OutputWorkingCurves
-                BrepEdgeOffsetter culmCCO = new BrepEdgeOffsetter();
-                culmCCO.OffsetSourceCurves(beamInfoW[i], this.OriginX(), this.OriginY(), 500);
-                compiledProfilingCurvesFromBeams.AddRange(culmCCO.JoinedCurves);
-                compiledCutoutCurvesFromBeams.AddRange(culmCCO.ResultCurves);
+                BrepEdgeOffsetter offsetter = new BrepEdgeOffsetter();
+                offsetter.OffsetSourceCurves(beamInfoW[i], this.OriginX(), this.OriginY(), 500);
+                compiledProfilingCurvesFromBeams.AddRange(offsetter.JoinedCurves);
+                compiledCutoutCurvesFromBeams.AddRange(offsetter.ResultCurves);
 
                 //MARKING
-                if (culmCCO.ResultCurves.Count > 0)
+                if (offsetter.ResultCurves.Count > 0)
                 {
                     string baseText = CurveHelper.GetDocumentShortName();
 
                     Rhino.Geometry.BoundingBox botBox = Rhino.Geometry.BoundingBox.Empty;
-                    foreach (Curve crv in culmCCO.ResultCurves)
+                    foreach (Curve crv in offsetter.ResultCurves)
                     {
                         botBox.Union(crv.GetBoundingBox(true));
                     }
@@ -302,13 +302,13 @@ namespace App.Caching
                 //ADDITION OF OFFSET CURVES
                 if (beamInfoW[i].PulledCurve != null && this.Angle > 0)
                 {
-                    Curve tempSC = beamInfoW[i].PulledCurve;
-                    List<Curve> offSC;
-                    Utility.OffsetCurves(tempSC, out offSC, 0.01, this.Angle);
-                    List<Curve> offSC2;
-                    Utility.OffsetCurves(tempSC, out offSC2, 0.01, -this.Angle);
-                    compiledOffsetCurvesFromBeams.AddRange(offSC);
-                    compiledOffsetCurvesFromBeams.AddRange(offSC2);
+                    Curve pulledCurve = beamInfoW[i].PulledCurve;
+                    List<Curve> positiveOffsets;
+                    Utility.OffsetCurves(pulledCurve, out positiveOffsets, 0.01, this.Angle);
+                    List<Curve> negativeOffsets;
+                    Utility.OffsetCurves(pulledCurve, out negativeOffsets, 0.01, -this.Angle);
+                    compiledOffsetCurvesFromBeams.AddRange(positiveOffsets);
+                    compiledOffsetCurvesFromBeams.AddRange(negativeOffsets);
                 }
 
                 beamInfoW[i].Step = this.GridRows();
@@ -388,7 +388,7 @@ namespace App.Caching
 
         private List<Curve> BuildSectionCurves(List<SectionProfile> profiles, CanopyModel model, SectionModel sectionModel)
         {
-            List<Curve> listC = new List<Curve>();
+            List<Curve> curves = new List<Curve>();
 
             WingBuilder tempApplication = model.BackSource;
 
@@ -396,41 +396,41 @@ namespace App.Caching
             if (tempApplication.GetRibLines().Count > 0 && tempApplication.GetRibLines()[0] != null)
                 customOrigin = tempApplication.GetRibLines()[0];
 
-            Brep cEnvelope = sectionModel.Breps[0];
-            cEnvelope.UserDictionary.TryGetBool(StringTable2.GetString492(), out bool isTempBrepSolid);
-            Brep breps = cEnvelope.DuplicateBrep();
-            List<Brep> cSol = model.LeadingPanelBreps2();
+            Brep envelope = sectionModel.Breps[0];
+            envelope.UserDictionary.TryGetBool(StringTable2.GetString492(), out bool isTempBrepSolid);
+            Brep breps = envelope.DuplicateBrep();
+            List<Brep> panelBreps = model.LeadingPanelBreps2();
             if (model.IsTensioned2)
             {
                 int maxLimInit = 30;
                 if (model.TensionedPanelBreps2.Count < maxLimInit)
                     maxLimInit = model.TensionedPanelBreps2.Count;
-                cSol = new List<Brep>(model.TensionedPanelBreps2.GetRange(0, maxLimInit));
+                panelBreps = new List<Brep>(model.TensionedPanelBreps2.GetRange(0, maxLimInit));
             }
 
             if (isTempBrepSolid == true)
             {
                 Curve tempListCurve = null;
-                this.TrimSolidEnvelope(cSol, tempApplication, ref tempListCurve, customOrigin, cEnvelope, isTempBrepSolid, ref breps, sectionModel);
+                this.TrimSolidEnvelope(panelBreps, tempApplication, ref tempListCurve, customOrigin, envelope, isTempBrepSolid, ref breps, sectionModel);
 
-                if (tempListCurve == null) return listC;
+                if (tempListCurve == null) return curves;
                 tempListCurve = tempListCurve.Fit(3, 0.001, 0.01);
 
                 profiles[0].AddMainCurve(tempListCurve);
 
-                listC.Add(tempListCurve);
+                curves.Add(tempListCurve);
             }
             else
             {
-                int limFI = 10;
+                int limit = 10;
 
-                if (profiles.Count >= limFI)
+                if (profiles.Count >= limit)
                 {
-                    for (int i = 0; i < limFI; i++)
+                    for (int i = 0; i < limit; i++)
                     {
-                        List<Curve> tempListCurve = this.IntersectWithMirroredBreps(cSol, tempApplication, customOrigin, sectionModel.Breps[i], sectionModel);
+                        List<Curve> tempListCurve = this.IntersectWithMirroredBreps(panelBreps, tempApplication, customOrigin, sectionModel.Breps[i], sectionModel);
 
-                        listC.AddRange(tempListCurve);
+                        curves.AddRange(tempListCurve);
 
                         profiles[i].SetSectionCurves(tempListCurve);
 
@@ -438,12 +438,12 @@ namespace App.Caching
                 }
             }
 
-            return listC;
+            return curves;
         }
 
         private List<Curve> IntersectWithMirroredBreps(List<Brep> panelBreps, WingBuilder wing, Curve customOrigin, Brep envelope, SectionModel sectionModel)
         {
-            List<Curve> cSC = new List<Curve>();
+            List<Curve> result = new List<Curve>();
             if (wing.GetRibLines().Count > 0)
             {
                 wing.GetRibLines()[0].TryGetPlane(out Plane tempPlane, 1.0);
@@ -452,12 +452,12 @@ namespace App.Caching
                 List<Curve> cAllVarients = new List<Curve>();
                 for (int i = 0; i < twoBrepsList.Count; i++)
                 {
-                    Curve[] ce;
-                    Point3d[] pe;
-                    bool eiSuccessful = Rhino.Geometry.Intersect.Intersection.BrepBrep(envelope, twoBrepsList[i], 0.01, out ce, out pe);
-                    if (eiSuccessful)
+                    Curve[] curves;
+                    Point3d[] points;
+                    bool intersected = Rhino.Geometry.Intersect.Intersection.BrepBrep(envelope, twoBrepsList[i], 0.01, out curves, out points);
+                    if (intersected)
                     {
-                        foreach (Curve crv in ce)
+                        foreach (Curve crv in curves)
                         {
                             if (crv != null)
                                 cAllVarients.Add(crv);
@@ -469,14 +469,14 @@ namespace App.Caching
 
                 if (cAllVarients.Count > 0)
                 {
-                    Curve[] iC = Curve.JoinCurves(cAllVarients);
-                    cSC.AddRange(iC);
+                    Curve[] joined = Curve.JoinCurves(cAllVarients);
+                    result.AddRange(joined);
                 }
             }
-            return cSC;
+            return result;
         }
 
-        private void TrimSolidEnvelope(List<Brep> panelBreps, WingBuilder wing, ref Curve sectionCurve, Curve customOrigin, Brep envelope, bool isSolid, ref Brep cSO, SectionModel sectionModel)
+        private void TrimSolidEnvelope(List<Brep> panelBreps, WingBuilder wing, ref Curve sectionCurve, Curve customOrigin, Brep envelope, bool isSolid, ref Brep solid, SectionModel sectionModel)
         {
             if (wing.GetRibLines().Count > 0)
             {
@@ -486,12 +486,12 @@ namespace App.Caching
                 List<Curve> cAllVarients = new List<Curve>();
                 for (int i = 0; i < twoBrepsList.Count; i++)
                 {
-                    Curve[] ce;
-                    Point3d[] pe;
-                    bool eiSuccessful = Rhino.Geometry.Intersect.Intersection.BrepBrep(cSO, twoBrepsList[i], 0.01, out ce, out pe);
-                    if (eiSuccessful)
+                    Curve[] curves;
+                    Point3d[] points;
+                    bool intersected = Rhino.Geometry.Intersect.Intersection.BrepBrep(solid, twoBrepsList[i], 0.01, out curves, out points);
+                    if (intersected)
                     {
-                        foreach (Curve crv in ce)
+                        foreach (Curve crv in curves)
                         {
                             if (crv != null)
                                 cAllVarients.Add(crv);
@@ -502,30 +502,30 @@ namespace App.Caching
 
                 if (cAllVarients.Count > 0)
                 {
-                    Curve[] iC = Curve.JoinCurves(cAllVarients);
+                    Curve[] joined = Curve.JoinCurves(cAllVarients);
 
-                    Curve tNoFOnServer = iC[0];
-                    if (tNoFOnServer != null)
-                        sectionCurve = tNoFOnServer.DuplicateCurve();
+                    Curve firstCurve = joined[0];
+                    if (firstCurve != null)
+                        sectionCurve = firstCurve.DuplicateCurve();
 
                     //split the envelope with the intersection curves
-                    Brep[] pB = envelope.Split(iC, 0.01);
-                    if (pB.Length > 0)
+                    Brep[] pieces = envelope.Split(joined, 0.01);
+                    if (pieces.Length > 0)
                     {
-                        List<Brep> lBreps = new List<Brep>(pB);
-                        lBreps.Sort((i, j) => j.GetBoundingBox(true).Center.Y.CompareTo(i.GetBoundingBox(true).Center.Y));
-                        if (lBreps.Count >= 4)
+                        List<Brep> sortedPieces = new List<Brep>(pieces);
+                        sortedPieces.Sort((i, j) => j.GetBoundingBox(true).Center.Y.CompareTo(i.GetBoundingBox(true).Center.Y));
+                        if (sortedPieces.Count >= 4)
                         {
-                            Brep[] jB10 = Brep.JoinBreps(new List<Brep>() { lBreps[0], lBreps[1] }, 0.01);
-                            if (jB10.Length > 0)
-                                cSO = jB10[0];
+                            Brep[] joinedPair = Brep.JoinBreps(new List<Brep>() { sortedPieces[0], sortedPieces[1] }, 0.01);
+                            if (joinedPair.Length > 0)
+                                solid = joinedPair[0];
                         }
 
-                        cSO = lBreps[0];
+                        solid = sortedPieces[0];
                     }
                 }
             }
-            cSO.UserDictionary.Set(StringTable2.GetString492(), isSolid);
+            solid.UserDictionary.Set(StringTable2.GetString492(), isSolid);
 
         }
 
@@ -534,12 +534,12 @@ namespace App.Caching
             List<Brep> beamFacesBreps = new List<Brep>();
             List<Curve> webCenterCurves = new List<Curve>();
             List<Curve> finalCurves = new List<Curve>();
-            List<Point3d> fells = new List<Point3d>();
+            List<Point3d> selectedPoints = new List<Point3d>();
             for (int i = 0; i < curveSets.Count; i++)
             {
                 beamFacesBreps.Add(curveSets[i].OutputBrep);
                 webCenterCurves.Add(curveSets[i].PulledCurve);
-                fells.AddRange(curveSets[i].SelectedPoints);
+                selectedPoints.AddRange(curveSets[i].SelectedPoints);
 
                 if (curveSets[i].GetBackCurve() != null)
                 {
@@ -558,26 +558,26 @@ namespace App.Caching
             }
             this.AddBrepsToLayer(System.Drawing.Color.FromArgb(255, 0, 255, 0), StringTable2.GetString692() + suffix, StringTable2.GetString687(), webCenterCurves, StringTable2.GetString473(), -1);
             this.AddBrepsToLayer(System.Drawing.Color.FromArgb(255, 0, 255, 0), StringTable2.GetString693() + suffix, StringTable2.GetString694(), finalCurves, StringTable2.GetString473(), -1);
-            this.AddBrepsToLayer(System.Drawing.Color.Blue, StringTable2.GetString695() + suffix, StringTable2.GetString685(), fells, StringTable2.GetString473(), -1);
+            this.AddBrepsToLayer(System.Drawing.Color.Blue, StringTable2.GetString695() + suffix, StringTable2.GetString685(), selectedPoints, StringTable2.GetString473(), -1);
         }
 
         public void RefreshLayout()
         {
-            SectionModel grad = this.Context.TensionedMiddleStrut != null ? this.Context.TensionedMiddleStrut : this.Context.MiddleStrut2;
+            SectionModel sectionModel = this.Context.TensionedMiddleStrut != null ? this.Context.TensionedMiddleStrut : this.Context.MiddleStrut2;
 
-            if (grad != null)
+            if (sectionModel != null)
             {
-                List<SectionProfile> uiSurfLoadUtilityList = grad.BuildSectionObjects(this.Context);
-                this.BuildSectionCurves(uiSurfLoadUtilityList, this.Context, grad);
+                List<SectionProfile> profiles = sectionModel.BuildSectionObjects(this.Context);
+                this.BuildSectionCurves(profiles, this.Context, sectionModel);
 
-                GridLayout wip = new GridLayout();
-                double globalTime = wip.GetSlotY(GridLayout.Slot.Sections, this.Context);
+                GridLayout layout = new GridLayout();
+                double slotY = layout.GetSlotY(GridLayout.Slot.Sections, this.Context);
 
 
                 //arrange the section objects in their layout slot
-                grad.ArrangeSections(this.Context, this.Scale, uiSurfLoadUtilityList, this.Samples, new Vector3d(0, 0, 0), globalTime);
+                sectionModel.ArrangeSections(this.Context, this.Scale, profiles, this.Samples, new Vector3d(0, 0, 0), slotY);
 
-                wip.ArrangeLayer(GridLayout.Slot.Sections, this.Context, StringTable2.GetString474(), null);
+                layout.ArrangeLayer(GridLayout.Slot.Sections, this.Context, StringTable2.GetString474(), null);
             }
         }
 
@@ -588,15 +588,15 @@ namespace App.Caching
                 //Extract and Rotate solid
                 Brep brepCopyC0 = this.Context.MiddleStrut2.Solid.DuplicateBrep();
                 double angleRotate = Math.PI / 2;
-                Point3d cvP = this.Context.MiddleStrut2.Loft().GetCenterPoint();
+                Point3d center = this.Context.MiddleStrut2.Loft().GetCenterPoint();
 
-                brepCopyC0.Rotate(-angleRotate, new Vector3d(0, 1, 0), cvP);
-                brepCopyC0.Rotate(-angleRotate, new Vector3d(0, 0, 1), cvP);
+                brepCopyC0.Rotate(-angleRotate, new Vector3d(0, 1, 0), center);
+                brepCopyC0.Rotate(-angleRotate, new Vector3d(0, 0, 1), center);
 
                 this.DrawBrep(System.Drawing.Color.Green, brepCopyC0, StringTable2.GetString476());
 
-                GridLayout ext = new GridLayout();
-                ext.ArrangeLayer(GridLayout.Slot.Preview, this.Context, StringTable2.GetString476(), null);
+                GridLayout layout = new GridLayout();
+                layout.ArrangeLayer(GridLayout.Slot.Preview, this.Context, StringTable2.GetString476(), null);
             }
         }
     }
