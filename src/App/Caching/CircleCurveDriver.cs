@@ -218,9 +218,9 @@ namespace App.Caching
                 var p = this.GetStartPoint();
 
                 Path.ClosestPoint(p, out double t);
-                var pro = Path.PointAt(t);
+                var closest = Path.PointAt(t);
 
-                SetStartPoint(pro);
+                SetStartPoint(closest);
             }
         }
 
@@ -231,12 +231,12 @@ namespace App.Caching
                 if (this.GetWorkPlane().IsValid)
                 {
                     Transform trans = Transform.PlanarProjection(this.GetWorkPlane());
-                    Point3d cop = this.GetStartPoint();
-                    cop.Transform(trans);
-                    Path.ClosestPoint(cop, out double t);
-                    var pro = Path.PointAt(t);
+                    Point3d projected = this.GetStartPoint();
+                    projected.Transform(trans);
+                    Path.ClosestPoint(projected, out double t);
+                    var closest = Path.PointAt(t);
 
-                    SetStartPoint(pro);
+                    SetStartPoint(closest);
                 }
                 else
                 {
@@ -244,7 +244,7 @@ namespace App.Caching
                 }
             }
         }
-        public void PlaceAtAngle(double valu)
+        public void PlaceAtAngle(double degrees)
         {
             if (Path == null)
             {
@@ -263,12 +263,12 @@ namespace App.Caching
                 Point3d point = temp.PointAt(t);
                 temp.ChangeClosedCurveSeam(t);
                 temp.SetStartPoint(point);
-                var tim = temp.PointAtNormalizedLength(0.1);
-                if (tim.Z<temp.PointAtStart.Z)
+                var ahead = temp.PointAtNormalizedLength(0.1);
+                if (ahead.Z<temp.PointAtStart.Z)
                 {
                     temp.Reverse();
                 }
-                SetEndPoint(GetPointAtAngle(valu));
+                SetEndPoint(GetPointAtAngle(degrees));
                 #endregion
             }
         }
@@ -276,8 +276,8 @@ namespace App.Caching
         /// <summary>
         /// Set the new end point acording to the angle value 
         /// </summary>
-        /// <param name="valu"></param>
-        public void PlaceAtFraction(double valu)
+        /// <param name="degrees"></param>
+        public void PlaceAtFraction(double degrees)
         {
             if (Path == null)
             {
@@ -287,7 +287,7 @@ namespace App.Caching
             else
             {
                 SetFlipped(true);
-                double angl = valu / 360.0;
+                double fraction = degrees / 360.0;
 
                 #region Clculate the start paramtr
 
@@ -297,19 +297,19 @@ namespace App.Caching
                 Point3d point = temp.PointAt(t);
                 temp.ChangeClosedCurveSeam(t);
                 temp.SetStartPoint(point);
-                var tim = temp.PointAtNormalizedLength(0.1);
-                if (tim.Z < temp.PointAtStart.Z)
+                var ahead = temp.PointAtNormalizedLength(0.1);
+                if (ahead.Z < temp.PointAtStart.Z)
                 {
                     temp.Reverse();
                 }
-                SetEndPoint(temp.PointAtNormalizedLength(angl));
+                SetEndPoint(temp.PointAtNormalizedLength(fraction));
                
 
                 #endregion
             }
         }
 
-        public Point3d GetPointAtAngle(double valu)
+        public Point3d GetPointAtAngle(double degrees)
         {
             if(Path != null)
             {
@@ -318,10 +318,10 @@ namespace App.Caching
                 crv.Domain = new Interval(0, 100);
                 crv.ClosestPoint(GetStartPoint(), out var t, 3.0);
                 bool flippedDir = false;
-                Interval intverl = new Interval(0, t);
+                Interval span = new Interval(0, t);
                 flippedDir = FlipTraceCurveDirection(flippedDir);
-                var ratio = crv.GetLength(intverl) / crv.GetLength();
-                var invert = -valu/360.0;
+                var ratio = crv.GetLength(span) / crv.GetLength();
+                var invert = -degrees/360.0;
                 if (flippedDir)
                 {
                     invert = invert * -1;
@@ -366,8 +366,8 @@ namespace App.Caching
         /// <summary>
         /// Set the new mid point and axis point acording to the angle value 
         /// </summary>
-        /// <param name="valu"></param>
-        public void PlaceAtAngleAndNext(double valu)
+        /// <param name="degrees"></param>
+        public void PlaceAtAngleAndNext(double degrees)
         {
             if (Path == null)
             {
@@ -377,7 +377,7 @@ namespace App.Caching
             else
             {
                 SetReversed(true);
-                double angl = valu / 360.0;
+                double fraction = degrees / 360.0;
 
                 #region Calculate the start paramtr
 
@@ -396,18 +396,18 @@ namespace App.Caching
                 }
                 if (!flippedDir)
                 {
-                    SetMidPoint(temp.PointAtNormalizedLength(angl));
-                    SetAxisPoint(temp.PointAtNormalizedLength(angl + 0.03));
+                    SetMidPoint(temp.PointAtNormalizedLength(fraction));
+                    SetAxisPoint(temp.PointAtNormalizedLength(fraction + 0.03));
                 }
                 else
                 {
-                    SetMidPoint(temp.PointAtNormalizedLength(1 - angl));
-                    SetAxisPoint(temp.PointAtNormalizedLength(1 - (angl + 0.03)));
+                    SetMidPoint(temp.PointAtNormalizedLength(1 - fraction));
+                    SetAxisPoint(temp.PointAtNormalizedLength(1 - (fraction + 0.03)));
                 }
                 #endregion
             }
-            SetMidPoint(GetPointAtAngle(valu));
-            SetAxisPoint(GetPointAtAngle(valu + 1.0));
+            SetMidPoint(GetPointAtAngle(degrees));
+            SetAxisPoint(GetPointAtAngle(degrees + 1.0));
             
         }
 
@@ -424,14 +424,14 @@ namespace App.Caching
             if (Path != null)
             {
                 Path.ClosestPoint(tip, out double t, 300);
-                var pr = Path.PointAt(t);
+                var closest = Path.PointAt(t);
                 Path.ChangeClosedCurveSeam(t);
-                Path.SetStartPoint(pr);
+                Path.SetStartPoint(closest);
 
 
                 var crv = Path.DuplicateCurve();
                 crv.ChangeClosedCurveSeam(t);
-                crv.SetStartPoint(pr);
+                crv.SetStartPoint(closest);
 
                 Path = crv;
 
@@ -631,24 +631,24 @@ namespace App.Caching
             {
                 DrawCurve(Color.Blue, this.Path, StringTable2.GetString102());
 
-                var mode = this.Path.ExtremeParameters(new Vector3d(1, 0, 0));
-                var mold = this.Path.ExtremeParameters(new Vector3d(0, 1, 0));
-                List<Point3d> adda = new List<Point3d>();
-                List<Point3d> add = new List<Point3d>();
-                foreach (var item in mode)
+                var xExtremes = this.Path.ExtremeParameters(new Vector3d(1, 0, 0));
+                var yExtremes = this.Path.ExtremeParameters(new Vector3d(0, 1, 0));
+                List<Point3d> xPoints = new List<Point3d>();
+                List<Point3d> yPoints = new List<Point3d>();
+                foreach (var item in xExtremes)
                 {
                     var pa = this.Path.PointAt(item);
-                    adda.Add(pa);
+                    xPoints.Add(pa);
 
                 }
-                foreach (var item in mold)
+                foreach (var item in yExtremes)
                 {
                     var pa = this.Path.PointAt(item);
-                    add.Add(pa);
+                    yPoints.Add(pa);
 
                 }
-                this.DrawBreps(Color.AliceBlue, adda, StringTable2.GetString102());
-                    this.DrawBreps(Color.Orange, add, StringTable2.GetString102());
+                this.DrawBreps(Color.AliceBlue, xPoints, StringTable2.GetString102());
+                    this.DrawBreps(Color.Orange, yPoints, StringTable2.GetString102());
 
 
 
@@ -658,10 +658,9 @@ namespace App.Caching
 
         public Brep CreateCornerBrep()
         {
-            var pla = this.GetWorkPlane();
+            var plane = this.GetWorkPlane();
             var f = GetAngle() * 2;
-            var plar = pla;
-            Rectangle3d rec = new Rectangle3d(plar, new Interval(-f / 2, f / 2), new Interval(-f / 2, f / 2));
+            Rectangle3d rec = new Rectangle3d(plane, new Interval(-f / 2, f / 2), new Interval(-f / 2, f / 2));
             return  Brep.CreateFromCornerPoints(rec.Corner(0), rec.Corner(1), rec.Corner(2), rec.Corner(3), 0.01);
         }
         #endregion
