@@ -86,77 +86,77 @@ namespace App.Caching
                     CircleCurveDriver rib_Before = Ribs[i - 1];
                     CircleCurveDriver rib_After = Ribs[i + 1];
 
-                    Vector3d Nriv_Vector = rib_Before.GetFarPoint() - New.GetFarPoint();
-                    Vector3d Napr_Vector = rib_After.GetFarPoint() - New.GetFarPoint();
+                    Vector3d toBefore = rib_Before.GetFarPoint() - New.GetFarPoint();
+                    Vector3d toAfter = rib_After.GetFarPoint() - New.GetFarPoint();
 
-                    Ribs[i].Tangent = new Vector3d(Nriv_Vector);
-                    Ribs[i].Direction = new Vector3d(Napr_Vector);
+                    Ribs[i].Tangent = new Vector3d(toBefore);
+                    Ribs[i].Direction = new Vector3d(toAfter);
 
-                    Napr_Vector.Unitize();
-                    Nriv_Vector.Unitize();
+                    toAfter.Unitize();
+                    toBefore.Unitize();
 
-                    Circle crvDeflt = CreateCreate(New.GetFarPoint(), New.GetAngle(), Nriv_Vector);
-                    Circle crvStart = CreateCreate(New.GetFarPoint(), New.GetAngle(), Napr_Vector);
+                    Circle circleBefore = CreateCreate(New.GetFarPoint(), New.GetAngle(), toBefore);
+                    Circle circleAfter = CreateCreate(New.GetFarPoint(), New.GetAngle(), toAfter);
 
-                    double d_riv, d_apr, ang_riv, ang_apr;
+                    double distanceBefore, distanceAfter, angleBefore, angleAfter;
 
-                    d_riv = New.GetFarPoint().DistanceTo(rib_Before.GetFarPoint());
-                    d_apr = New.GetFarPoint().DistanceTo(rib_After.GetFarPoint());
+                    distanceBefore = New.GetFarPoint().DistanceTo(rib_Before.GetFarPoint());
+                    distanceAfter = New.GetFarPoint().DistanceTo(rib_After.GetFarPoint());
 
-                    ang_riv = GetAngle(New.GetAngle(), rib_Before.GetAngle(), d_riv);
-                    ang_apr = GetAngle(New.GetAngle(), rib_After.GetAngle(), d_apr);
+                    angleBefore = GetAngle(New.GetAngle(), rib_Before.GetAngle(), distanceBefore);
+                    angleAfter = GetAngle(New.GetAngle(), rib_After.GetAngle(), distanceAfter);
 
                     #region 创建并组合为一个整体【管状brep】
-                    Brep[] borStart = BrepCreate(brepThickness, Nriv_Vector, ref crvDeflt, ref d_riv, ang_riv, crvDeflt.Plane);
+                    Brep[] beforeTube = BrepCreate(brepThickness, toBefore, ref circleBefore, ref distanceBefore, angleBefore, circleBefore.Plane);
 
-                    Plane pln = new Plane(crvDeflt.Plane);
+                    Plane pln = new Plane(circleBefore.Plane);
                     pln.Flip();
-                    Brep[] borEnd = BrepCreate(brepThickness, Nriv_Vector, ref crvDeflt, ref d_riv, ang_riv, pln);
+                    Brep[] beforeTubeFlipped = BrepCreate(brepThickness, toBefore, ref circleBefore, ref distanceBefore, angleBefore, pln);
 
-                    Brep[] borEndS = BrepCreate(brepThickness, Napr_Vector, ref crvStart, ref d_apr, ang_apr, crvStart.Plane);
+                    Brep[] afterTube = BrepCreate(brepThickness, toAfter, ref circleAfter, ref distanceAfter, angleAfter, circleAfter.Plane);
                     #endregion
 
                     #region 判断1
-                    Cone cone1 = ConeCreate(crvDeflt, -ang_riv, Nriv_Vector);
-                    Cone cone2 = ConeCreate(crvStart, -ang_apr, Napr_Vector);
+                    Cone cone1 = ConeCreate(circleBefore, -angleBefore, toBefore);
+                    Cone cone2 = ConeCreate(circleAfter, -angleAfter, toAfter);
 
                     Ribs[i].SetStartCone(cone1);
                     Ribs[i].SetEndCone(cone2);
 
                     //新圆心对正交面
-                    Plane pln3 = new Plane(crvStart.Plane);
+                    Plane pln3 = new Plane(circleAfter.Plane);
                     pln3.Flip();
-                    Brep[] borStartEC = BrepCreate(brepThickness, Napr_Vector, ref crvStart, ref d_apr, ang_apr, pln3);
+                    Brep[] afterTubeFlipped = BrepCreate(brepThickness, toAfter, ref circleAfter, ref distanceAfter, angleAfter, pln3);
                     #endregion
 
                     #region 合并布尔
-                    Brep brpPlnAntPsn = null;
-                    Brep brpPlnAntNgt = null;
-                    List<Brep> borlstStart = new List<Brep>();
-                    borlstStart.AddRange(borStart);
-                    borlstStart.AddRange(borEnd);
+                    Brep topBrep = null;
+                    Brep bottomBrep = null;
+                    List<Brep> beforeParts = new List<Brep>();
+                    beforeParts.AddRange(beforeTube);
+                    beforeParts.AddRange(beforeTubeFlipped);
                     //合并主体管状
-                    var borResultsS = Brep.JoinBreps(borlstStart, brepThickness * 2);
-                    foreach (var borResult in borResultsS)
+                    var joinedBefore = Brep.JoinBreps(beforeParts, brepThickness * 2);
+                    foreach (var joined in joinedBefore)
                     {
-                        brpPlnAntPsn = borResult;
+                        topBrep = joined;
                         break;
                     }
-                    List<Brep> borlstEnd = new List<Brep>();
-                    borlstEnd.AddRange(borEndS);
-                    borlstEnd.AddRange(borStartEC);
+                    List<Brep> afterParts = new List<Brep>();
+                    afterParts.AddRange(afterTube);
+                    afterParts.AddRange(afterTubeFlipped);
 
-                    var borResultsE = Brep.JoinBreps(borlstEnd, brepThickness * 2);
-                    foreach (var borResult in borResultsE)
+                    var joinedAfter = Brep.JoinBreps(afterParts, brepThickness * 2);
+                    foreach (var joined in joinedAfter)
                     {
-                        brpPlnAntNgt = borResult;
+                        bottomBrep = joined;
                         break;
                     }
                     #endregion
 
                     //最终
-                    Ribs[i].TopBrep = brpPlnAntPsn;
-                    Ribs[i].BottomBrep = brpPlnAntNgt;
+                    Ribs[i].TopBrep = topBrep;
+                    Ribs[i].BottomBrep = bottomBrep;
                 }
             }
         }
@@ -245,20 +245,20 @@ namespace App.Caching
         /// <summary>
         /// 根据两端直径差和距离求出拔模角度
         /// </summary>
-        /// <param name="riv"></param>
-        /// <param name="apr"></param>
+        /// <param name="diameter"></param>
+        /// <param name="otherDiameter"></param>
         /// <param name="thickness"></param>
         /// <returns></returns>
-        private double GetAngle(double riv, double apr, double thickness)
+        private double GetAngle(double diameter, double otherDiameter, double thickness)
         {
             double t = 0;
-            if (apr > riv)
+            if (otherDiameter > diameter)
             {
-                t = -Math.Atan(0.5 * (apr - riv) / thickness);
+                t = -Math.Atan(0.5 * (otherDiameter - diameter) / thickness);
             }
             else
             {
-                t = Math.Atan(0.5 * (riv - apr) / thickness);
+                t = Math.Atan(0.5 * (diameter - otherDiameter) / thickness);
             }
             if (t == 0)
             {
@@ -272,13 +272,13 @@ namespace App.Caching
         /// 创建圆
         /// </summary>
         /// <param name="Point3d">圆心</param>
-        /// <param name="doe">直径</param>
+        /// <param name="diameter">直径</param>
         /// <param name="v3">所在平面</param>
         /// <returns></returns>
-        private static Circle CreateCreate(Point3d Point3d, double doe, Vector3d v3)
+        private static Circle CreateCreate(Point3d Point3d, double diameter, Vector3d v3)
         {
             Plane p1 = new Plane(Point3d, v3);
-            Circle circle = new Circle(p1, Point3d, doe / 2);
+            Circle circle = new Circle(p1, Point3d, diameter / 2);
             return circle;
         }
 
