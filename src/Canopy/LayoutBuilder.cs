@@ -479,16 +479,15 @@ namespace Canopy {
 		{
 			List<Curve> pieces = new List<Curve>();
 			List<double> splitParams = new List<double>();
-			var railPoints = RailPoints;
-			for (int i = 0; i < railPoints.Count; i++)
+			for (int i = 0; i < RailPoints.Count; i++)
 			{
 				if (i != 0)
 				{
-					Point3d onCurve = new Point3d(railPoints[i]);
-					var projection = Transform.PlanarProjection(new Plane(railPoints[i], new Vector3d(0, 0, 1)));
+					Point3d onCurve = new Point3d(RailPoints[i]);
+					var projection = Transform.PlanarProjection(new Plane(RailPoints[i], new Vector3d(0, 0, 1)));
 					var flatCurve = BaseCurve.DuplicateCurve();
 					flatCurve.Transform(projection);
-					flatCurve.ClosestPoint(railPoints[i], out double param);
+					flatCurve.ClosestPoint(RailPoints[i], out double param);
 					onCurve = flatCurve.PointAt(param);
 
 					var up = new Vector3d(0.0, 0.0, 1.0);
