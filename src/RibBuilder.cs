@@ -185,7 +185,7 @@ namespace App.Surfaces
 			section.EndPoint = position;
 			section.Radius = radius;
 			var normal = new Vector3d(tangent);
-			normal.Rotate(1.5707963267948966, new Vector3d(0.0, 0.0, 1.0));
+			normal.Rotate(Math.PI / 2, new Vector3d(0.0, 0.0, 1.0));
 			var plane = new Plane(position, normal);
 			Circle circle = new Circle(plane, position, section.Radius / 2.0);
 			section.Circle = circle;
@@ -380,7 +380,7 @@ namespace App.Surfaces
 			Vector3d direction = new Vector3d(end - start);
 			direction.Unitize();
 			Vector3d normal = new Vector3d(direction);
-			normal.Rotate(1.5707963267948966, new Vector3d(0.0, 0.0, 1.0));
+			normal.Rotate(Math.PI / 2, new Vector3d(0.0, 0.0, 1.0));
 			Plane plane = new Plane(end, normal);
 			Circle circle = new Circle(plane, end, merged.Radius / 2.0);
 			merged.Circle = circle;
@@ -590,7 +590,7 @@ namespace App.Surfaces
 			side.Unitize();
 			Vector3d axis = section.ProjectedStart - section.EndPoint;
 			axis.Unitize();
-			side.Rotate(1.5707963267948966, axis);
+			side.Rotate(Math.PI / 2, axis);
 			leftPoint = side * 2.0 + center;
 			rightPoint = -side * 2.0 + center;
 			section.InputCurve.ClosestPoint(leftPoint, out var leftParameter);

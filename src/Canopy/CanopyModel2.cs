@@ -430,10 +430,10 @@ namespace Canopy
 
                 Curve curve11 = opProfileCurve.DuplicateCurve();
                 Curve curve = pBPY[0].InputCurve.DuplicateCurve();
-                curve11.Rotate(-1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
-                curve.Rotate(-1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
-                curve11.Rotate(-1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center);
-                curve.Rotate(-1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center);
+                curve11.Rotate(-Math.PI / 2, new Vector3d(0.0, 1.0, 0.0), center);
+                curve.Rotate(-Math.PI / 2, new Vector3d(0.0, 1.0, 0.0), center);
+                curve11.Rotate(-Math.PI / 2, new Vector3d(0.0, 0.0, 1.0), center);
+                curve.Rotate(-Math.PI / 2, new Vector3d(0.0, 0.0, 1.0), center);
                 curve11.Translate(xValue, 0.0, 0.0);
                 curve.Translate(xValue, 0.0, 0.0);
                 profCrvRADISIDE = curve11.DuplicateCurve();
@@ -461,10 +461,10 @@ namespace Canopy
 
                 Curve curve11 = opProfileCurve.DuplicateCurve();
                 Curve curve = pPoints.Ribs[0].ProfileCurve.DuplicateCurve();
-                curve11.Rotate(-1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
-                curve.Rotate(-1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
-                curve11.Rotate(-1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center);
-                curve.Rotate(-1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center);
+                curve11.Rotate(-Math.PI / 2, new Vector3d(0.0, 1.0, 0.0), center);
+                curve.Rotate(-Math.PI / 2, new Vector3d(0.0, 1.0, 0.0), center);
+                curve11.Rotate(-Math.PI / 2, new Vector3d(0.0, 0.0, 1.0), center);
+                curve.Rotate(-Math.PI / 2, new Vector3d(0.0, 0.0, 1.0), center);
                 curve11.Translate(xValue, 0.0, 0.0);
                 curve.Translate(xValue, 0.0, 0.0);
                 profCrvRADISIDE = curve11.DuplicateCurve();
@@ -667,8 +667,8 @@ namespace Canopy
                 }
                 Point3d center = new Point3d(pPoints.Ribs[0].GetCenter());
                 brep.Translate(7000.0, -2000.0, 0.0);
-                brep.Rotate(1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center);
-                brep.Rotate(1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center);
+                brep.Rotate(Math.PI / 2, new Vector3d(0.0, 0.0, 1.0), center);
+                brep.Rotate(Math.PI / 2, new Vector3d(0.0, 1.0, 0.0), center);
                 customObjectRib_Mid.Solid = brep;
             }
             if (customObjectRib_Mid.Breps.Count != 0 && customObjectRib_Mid.TopSections.Count != 0 && customObjectRib_Mid.BottomSections.Count != 0 && pPoints.GetRibLines().Count > 0)
@@ -679,10 +679,10 @@ namespace Canopy
             {
                 Point3d center2 = new Point3d(pPoints.Ribs[0].GetCenter());
                 Point3d point3d4 = new Point3d(pointOnCanopyArc.X, pointOnCanopyArc.Y + 2000.0, 0.0);
-                Transform transform = Transform.Rotation(-1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center2);
-                Transform transform2 = Transform.Rotation(-1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center2);
-                Transform transform3 = Transform.Rotation(1.5707963267948966, new Vector3d(0.0, 0.0, 1.0), center2);
-                Transform transform4 = Transform.Rotation(1.5707963267948966, new Vector3d(0.0, 1.0, 0.0), center2);
+                Transform transform = Transform.Rotation(-Math.PI / 2, new Vector3d(0.0, 1.0, 0.0), center2);
+                Transform transform2 = Transform.Rotation(-Math.PI / 2, new Vector3d(0.0, 0.0, 1.0), center2);
+                Transform transform3 = Transform.Rotation(Math.PI / 2, new Vector3d(0.0, 0.0, 1.0), center2);
+                Transform transform4 = Transform.Rotation(Math.PI / 2, new Vector3d(0.0, 1.0, 0.0), center2);
                 Transform xform = Transform.Rotation(angleDeg, new Vector3d(0.0, 0.0, 1.0), point3d4);
                 List<Point3d> list = new List<Point3d>();
                 foreach (Point3d item in pCustomObjectRib.AnchorPoints)

@@ -122,12 +122,12 @@ namespace Canopy
                     if (i == 0)
                     {
                         offset = block[1] - block[0];
-                        offset.Rotate(-1.5707963267948966, Vector3d.ZAxis);
+                        offset.Rotate(-Math.PI / 2, Vector3d.ZAxis);
                     }
                     else if (i == block.Length - 1)
                     {
                         offset = block[block.Length - 2] - block[block.Length - 1];
-                        offset.Rotate(1.5707963267948966, Vector3d.ZAxis);
+                        offset.Rotate(Math.PI / 2, Vector3d.ZAxis);
                     }
                     else
                     {
@@ -137,7 +137,7 @@ namespace Canopy
                         if (offset.IsTiny())
                         {
                             offset = toNext;
-                            offset.Rotate(-1.5707963267948966, Vector3d.ZAxis);
+                            offset.Rotate(-Math.PI / 2, Vector3d.ZAxis);
                         }
                     }
                     offset.Unitize();
