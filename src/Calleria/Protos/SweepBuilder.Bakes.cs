@@ -191,232 +191,232 @@ namespace App.Surfaces
         {
             IsComplete = true;
             List<CircleCurveDriver> order = new List<CircleCurveDriver>(Source.Ribs);
-            var tar = order.Count;
-            var pux = 0;
-            var uux = StationIndex - 1;
-            List<CircleCurveDriver> bakes = new List<CircleCurveDriver>();
-            for (int s = pux; s <= uux; s++)
+            var ribCount = order.Count;
+            var firstIndex = 0;
+            var lastIndex = StationIndex - 1;
+            List<CircleCurveDriver> ribs = new List<CircleCurveDriver>();
+            for (int s = firstIndex; s <= lastIndex; s++)
             {
-                if (s >= 0 && s < tar)
+                if (s >= 0 && s < ribCount)
                 {
-                    bakes.Add(order[s]);
+                    ribs.Add(order[s]);
                 }
             }
             Curve path;
             Brep sweep;
-            SweepRibs(bakes, out path, out sweep);
+            SweepRibs(ribs, out path, out sweep);
             SectionBrep = sweep.DuplicateBrep();
             List<Point3d> guidePoints, leftPoints, rightPoints;
             ProjectPointsToStation(sweep, out guidePoints, out leftPoints, out rightPoints);
             Endpoints = guidePoints;
-            Curve mn = Curve.CreateInterpolatedCurve(guidePoints, 5, CurveKnotStyle.Chord);
-            Curve q = Curve.CreateInterpolatedCurve(leftPoints, 5, CurveKnotStyle.Chord);
-            Curve ca = Curve.CreateInterpolatedCurve(rightPoints, 5, CurveKnotStyle.Chord);
-            Rails = new List<Curve>(SplitAndSort(mn, guidePoints));
-            if (ca.PointAtStart.X < ca.PointAtEnd.X)
+            Curve guideCurve = Curve.CreateInterpolatedCurve(guidePoints, 5, CurveKnotStyle.Chord);
+            Curve leftCurve = Curve.CreateInterpolatedCurve(leftPoints, 5, CurveKnotStyle.Chord);
+            Curve rightCurve = Curve.CreateInterpolatedCurve(rightPoints, 5, CurveKnotStyle.Chord);
+            Rails = new List<Curve>(SplitAndSort(guideCurve, guidePoints));
+            if (rightCurve.PointAtStart.X < rightCurve.PointAtEnd.X)
             {
-                ca.Reverse();
+                rightCurve.Reverse();
             }
-            if (q.PointAtStart.X < q.PointAtEnd.X)
+            if (leftCurve.PointAtStart.X < leftCurve.PointAtEnd.X)
             {
-                q.Reverse();
+                leftCurve.Reverse();
             }
 
-            RibBuilder coas = new RibBuilder(bakes, path, mn, q, ca);
-            coas.Focus = Source.LeadingEdgeCurve.PointAtStart;
-            coas.StartParameter = Width;
-            coas.EndParameter = Height;
+            RibBuilder builder = new RibBuilder(ribs, path, guideCurve, leftCurve, rightCurve);
+            builder.Focus = Source.LeadingEdgeCurve.PointAtStart;
+            builder.StartParameter = Width;
+            builder.EndParameter = Height;
 
             if (Source.LeadingEdgeCurve.PointAtEnd.X > Source.LeadingEdgeCurve.PointAtStart.X)
             {
-                coas.Focus = Source.LeadingEdgeCurve.PointAtEnd;
+                builder.Focus = Source.LeadingEdgeCurve.PointAtEnd;
             }
-            coas.Build();
-            Segments = coas.Segments;
-            Anchors = new List<Point3d>(coas.Intersections);
-            LeftRail = coas.Profile;
-            RightRail = coas.Rail;
+            builder.Build();
+            Segments = builder.Segments;
+            Anchors = new List<Point3d>(builder.Intersections);
+            LeftRail = builder.Profile;
+            RightRail = builder.Rail;
             Solids = new List<Brep>();
 
-            var qib = coas.GetCurves(out var pip);
-            CapCurve = qib;
-            Rails = pip;
+            var capCurve = builder.GetCurves(out var rails);
+            CapCurve = capCurve;
+            Rails = rails;
             for (int i = 0; i < Segments.Count; i++)
             {
                 Solids.Add(Segments[i].InputBrep);
             }
             if (Rails.Count > 0)
             {
-                Rails[Rails.Count - 1] = coas.TrimToProfile(Rails[Rails.Count - 1]);
+                Rails[Rails.Count - 1] = builder.TrimToProfile(Rails[Rails.Count - 1]);
                 if (Endpoints.Count > 0)
                 {
-                    var ky = Rails[Rails.Count - 1].DuplicateCurve();
-                    Endpoints[0] = ky.PointAtEnd;
-                    if (ky.PointAtStart.X > ky.PointAtEnd.X)
+                    var lastRail = Rails[Rails.Count - 1].DuplicateCurve();
+                    Endpoints[0] = lastRail.PointAtEnd;
+                    if (lastRail.PointAtStart.X > lastRail.PointAtEnd.X)
                     {
-                        Endpoints[0] = ky.PointAtStart;
+                        Endpoints[0] = lastRail.PointAtStart;
                     }
                 }
             }
-            Stations(new List<CircleSectionComponent>(coas.Sections));
-            Frames = coas.Joints;
-            ExtendBeyondStation(coas, bakes.Count);
+            Stations(new List<CircleSectionComponent>(builder.Sections));
+            Frames = builder.Joints;
+            ExtendBeyondStation(builder, ribs.Count);
             SamplePoints = ProjectLeftPoints();
         }
 
-        CircleCurveDriver ToDriver(CircleSectionComponent jep)
+        CircleCurveDriver ToDriver(CircleSectionComponent section)
         {
-            CircleCurveDriver hyy = new CircleCurveDriver();
-            hyy.SetStartPoint(jep.StartPoint);
-            hyy.SetFarPoint(jep.EndPoint);
-            hyy.SetAngle(jep.Radius);
-            hyy.BaseCircle = jep.Circle;
-            hyy.Offset = new Vector3d(jep.StartDirection);
-            hyy.Displacement = new Vector3d(jep.EndDirection);
-            hyy.Tangent = new Vector3d(jep.EndOffset);
-            hyy.Direction = new Vector3d(jep.StartOffset);
-            hyy.SetLocked(jep.ForceClosed);
-            hyy.SetMirrored(jep.ReverseStart);
-            hyy.SetAligned(jep.ReverseEnd);
-            if (jep.InputCurve != null)
+            CircleCurveDriver driver = new CircleCurveDriver();
+            driver.SetStartPoint(section.StartPoint);
+            driver.SetFarPoint(section.EndPoint);
+            driver.SetAngle(section.Radius);
+            driver.BaseCircle = section.Circle;
+            driver.Offset = new Vector3d(section.StartDirection);
+            driver.Displacement = new Vector3d(section.EndDirection);
+            driver.Tangent = new Vector3d(section.EndOffset);
+            driver.Direction = new Vector3d(section.StartOffset);
+            driver.SetLocked(section.ForceClosed);
+            driver.SetMirrored(section.ReverseStart);
+            driver.SetAligned(section.ReverseEnd);
+            if (section.InputCurve != null)
             {
-                hyy.Path = jep.InputCurve.DuplicateCurve();
+                driver.Path = section.InputCurve.DuplicateCurve();
             }
-            hyy.SetEndPoint(jep.SeamPoint);
-            hyy.SetMidPoint(jep.ProjectedStart);
-            return hyy;
+            driver.SetEndPoint(section.SeamPoint);
+            driver.SetMidPoint(section.ProjectedStart);
+            return driver;
         }
 
-        void ExtendBeyondStation(RibBuilder coas, int gre)
+        void ExtendBeyondStation(RibBuilder builder, int builtCount)
         {
-            if (coas.Sections.Count < 2)
+            if (builder.Sections.Count < 2)
             {
                 return;
             }
-            List<CircleCurveDriver> bakes = new List<CircleCurveDriver>();
+            List<CircleCurveDriver> ribs = new List<CircleCurveDriver>();
             for (int i = StationIndex; i < Source.Ribs.Count; i++)
             {
-                bakes.Add(Source.Ribs[i]);
+                ribs.Add(Source.Ribs[i]);
             }
-            var cha = ToDriver(coas.Sections[coas.Sections.Count - 1]);
-            var chappa = ToDriver(coas.Sections[coas.Sections.Count - 2]);
-            bakes.Insert(0, cha);
-            bakes.Insert(0, chappa);
-            if (bakes.Count == 0)
+            var lastDriver = ToDriver(builder.Sections[builder.Sections.Count - 1]);
+            var previousDriver = ToDriver(builder.Sections[builder.Sections.Count - 2]);
+            ribs.Insert(0, lastDriver);
+            ribs.Insert(0, previousDriver);
+            if (ribs.Count == 0)
             {
                 return;
             }
-            var bykes = PrepareRibs(bakes);
+            var orientedRibs = PrepareRibs(ribs);
             Nodes = new List<CircleCurveDriver>();
-            for (int i = 0; i < bykes.Count; i++)
+            for (int i = 0; i < orientedRibs.Count; i++)
             {
-                Nodes.Add(bykes[i]);
+                Nodes.Add(orientedRibs[i]);
             }
 
-            var mb = new List<double>();
-            var nm = new List<double>();
+            var ribAngles = new List<double>();
+            var seamAngles = new List<double>();
             for (int m = StationIndex - 1; m < Source.Ribs.Count; m++)
             {
-                mb.Add(Source.Parameters.RibAngles[m]);
-                nm.Add(Source.Parameters.SeamAngles[m]);
+                ribAngles.Add(Source.Parameters.RibAngles[m]);
+                seamAngles.Add(Source.Parameters.SeamAngles[m]);
             }
-            for (int k = 0; k < bykes.Count; k++)
+            for (int k = 0; k < orientedRibs.Count; k++)
             {
-                bykes[k].SnapPointToPlane();
-                if (k < mb.Count)
+                orientedRibs[k].SnapPointToPlane();
+                if (k < ribAngles.Count)
                 {
-                    bykes[k].PlaceAtAngle(mb[k]);
+                    orientedRibs[k].PlaceAtAngle(ribAngles[k]);
                 }
-                if (k < nm.Count)
+                if (k < seamAngles.Count)
                 {
-                    bykes[k].PlaceAtAngleAndNext(nm[k]);
+                    orientedRibs[k].PlaceAtAngleAndNext(seamAngles[k]);
                 }
             }
-            for (int i = 0; i < bykes.Count; i++)
+            for (int i = 0; i < orientedRibs.Count; i++)
             {
-                var gio = StationIndex + i - 1;
-                if (gio < StationIndex || gio >= Source.Ribs.Count)
+                var ribIndex = StationIndex + i - 1;
+                if (ribIndex < StationIndex || ribIndex >= Source.Ribs.Count)
                 {
                     continue;
                 }
-                Source.Ribs[gio].SetStartPoint(bykes[i].GetStartPoint());
-                Source.Ribs[gio].SetEndPoint(bykes[i].GetEndPoint());
-                Source.Ribs[gio].SetMidPoint(bykes[i].GetMidPoint());
+                Source.Ribs[ribIndex].SetStartPoint(orientedRibs[i].GetStartPoint());
+                Source.Ribs[ribIndex].SetEndPoint(orientedRibs[i].GetEndPoint());
+                Source.Ribs[ribIndex].SetMidPoint(orientedRibs[i].GetMidPoint());
             }
 
-            for (int i = 0; i < bykes.Count; i++)
+            for (int i = 0; i < orientedRibs.Count; i++)
             {
-                bykes[i].RebuildPath(true);
+                orientedRibs[i].RebuildPath(true);
             }
-            var anc = LoftRibs(bykes);
-            for (int s = 0; s < anc.Count; s++)
+            var lofts = LoftRibs(orientedRibs);
+            for (int s = 0; s < lofts.Count; s++)
             {
-                Panels.Add(anc[s].DuplicateBrep());
+                Panels.Add(lofts[s].DuplicateBrep());
             }
-            if (bykes.Count > 0)
+            if (orientedRibs.Count > 0)
             {
-                ReplaceEndSegment(coas, bykes[0]);
+                ReplaceEndSegment(builder, orientedRibs[0]);
             }
-            Solids.AddRange(anc);
-            UpdateRails(bykes);
+            Solids.AddRange(lofts);
+            UpdateRails(orientedRibs);
         }
 
-        void ReplaceEndSegment(RibBuilder coas, CircleCurveDriver snb)
+        void ReplaceEndSegment(RibBuilder builder, CircleCurveDriver endRib)
         {
-            CircleSectionComponent dop = coas.Sections[coas.Sections.Count - 2];
-            var sade = coas.BuildEndSegment(dop, snb);
-            if (sade != null)
+            CircleSectionComponent section = builder.Sections[builder.Sections.Count - 2];
+            var endSegment = builder.BuildEndSegment(section, endRib);
+            if (endSegment != null)
             {
-                Solids[Solids.Count - 1] = sade.InputBrep;
-                coas.Segments[coas.Segments.Count - 1] = sade;
+                Solids[Solids.Count - 1] = endSegment.InputBrep;
+                builder.Segments[builder.Segments.Count - 1] = endSegment;
             }
         }
 
-        List<Brep> LoftWithEndSection(RibBuilder coas, CircleCurveDriver snb)
+        List<Brep> LoftWithEndSection(RibBuilder builder, CircleCurveDriver endRib)
         {
-            List<Brep> op = new List<Brep>();
+            List<Brep> result = new List<Brep>();
 
             for (int k = 0; k < Solids.Count - 1; k++)
             {
-                op.Add(Solids[k]);
+                result.Add(Solids[k]);
             }
 
-            if (coas.Sections.Count > 1)
+            if (builder.Sections.Count > 1)
             {
-                CircleSectionComponent hob = coas.Sections[coas.Sections.Count - 2];
-                List<Curve> bleps = new List<Curve>();
-                bleps.Add(hob.InputCurve);
-                bleps.Add(snb.Path);
-                if (!Curve.DoDirectionsMatch(bleps[0], bleps[1]))
+                CircleSectionComponent section = builder.Sections[builder.Sections.Count - 2];
+                List<Curve> loftCurves = new List<Curve>();
+                loftCurves.Add(section.InputCurve);
+                loftCurves.Add(endRib.Path);
+                if (!Curve.DoDirectionsMatch(loftCurves[0], loftCurves[1]))
                 {
-                    bleps[0].Reverse();
+                    loftCurves[0].Reverse();
                 }
-                var grammar = Brep.CreateFromLoftRebuild(bleps,
+                var lofts = Brep.CreateFromLoftRebuild(loftCurves,
                                                         Point3d.Unset, Point3d.Unset, LoftType.Normal, false, 50);
-                if (grammar != null)
+                if (lofts != null)
                 {
-                    foreach (var i in grammar)
+                    foreach (var i in lofts)
                     {
                         if (i == null)
                         {
                             continue;
                         }
                         i.Repair(0.1);
-                        op.Add(i);
+                        result.Add(i);
                     }
                 }
             }
-            return op;
+            return result;
         }
 
         List<CircleCurveDriver> PrepareRibs(List<CircleCurveDriver> order)
         {
-            List<Point3d> cpo = ExtendPoints(order);
-            List<double> gra = GetRibWidths(order);
+            List<Point3d> extendedPoints = ExtendPoints(order);
+            List<double> widths = GetRibWidths(order);
 
-            var appar = new List<CircleCurveDriver>(order);
-            CircleCurveDriver maos = this.CreateEndRib(order, cpo, gra, appar);
-            order.Add(maos);
+            var ribsCopy = new List<CircleCurveDriver>(order);
+            CircleCurveDriver endRib = this.CreateEndRib(order, extendedPoints, widths, ribsCopy);
+            order.Add(endRib);
 
             return OrientRibs(order, false);
         }
@@ -426,18 +426,18 @@ namespace App.Surfaces
             List<Brep> re = new List<Brep>();
             for (int s = 0; s < order.Count - 1; s++)
             {
-                List<Curve> maior = new List<Curve>();
-                maior.Add(order[s].Path);
-                maior.Add(order[s + 1].Path);
-                if (!Curve.DoDirectionsMatch(maior[0], maior[1]))
+                List<Curve> loftCurves = new List<Curve>();
+                loftCurves.Add(order[s].Path);
+                loftCurves.Add(order[s + 1].Path);
+                if (!Curve.DoDirectionsMatch(loftCurves[0], loftCurves[1]))
                 {
-                    maior[0].Reverse();
+                    loftCurves[0].Reverse();
                 }
-                var gra = Brep.CreateFromLoftRebuild(maior,
+                var lofts = Brep.CreateFromLoftRebuild(loftCurves,
                                                         Point3d.Unset, Point3d.Unset, LoftType.Normal, false, 50);
-                if (gra != null)
+                if (lofts != null)
                 {
-                    foreach (var i in gra)
+                    foreach (var i in lofts)
                     {
                         if (i == null)
                             continue;
@@ -455,36 +455,36 @@ namespace App.Surfaces
             {
                 return;
             }
-            List<Point3d> sjn = new List<Point3d>();
-            List<Point3d> emu = new List<Point3d>();
-            List<Point3d> des = new List<Point3d>();
+            List<Point3d> endPoints = new List<Point3d>();
+            List<Point3d> startPoints = new List<Point3d>();
+            List<Point3d> midPoints = new List<Point3d>();
             for (int k = 0; k < order.Count; k++)
             {
-                sjn.Add(order[k].GetEndPoint());
-                emu.Add(order[k].GetStartPoint());
-                des.Add(order[k].GetMidPoint());
+                endPoints.Add(order[k].GetEndPoint());
+                startPoints.Add(order[k].GetStartPoint());
+                midPoints.Add(order[k].GetMidPoint());
             }
-            if (sjn.Count <= 1)
+            if (endPoints.Count <= 1)
             {
                 return;
             }
-            var per = LeftRail;
-            if (per != null)
+            var leftRail = LeftRail;
+            if (leftRail != null)
             {
-                var da = per.ToNurbsCurve();
+                var da = leftRail.ToNurbsCurve();
                 if (da != null)
                 {
                     if (da.Points.Count > 0)
                     {
-                        var castro = emu[0];
-                        var memia = da.PointAtStart.DistanceTo(castro);
-                        if (da.PointAtEnd.DistanceTo(castro) < memia)
+                        var target = startPoints[0];
+                        var startDistance = da.PointAtStart.DistanceTo(target);
+                        if (da.PointAtEnd.DistanceTo(target) < startDistance)
                         {
-                            da.Points.SetPoint(da.Points.Count - 1, castro);
+                            da.Points.SetPoint(da.Points.Count - 1, target);
                         }
                         else
                         {
-                            da.Points.SetPoint(0, castro);
+                            da.Points.SetPoint(0, target);
                         }
                         LeftRail = da;
                     }
@@ -498,15 +498,15 @@ namespace App.Surfaces
                 {
                     if (da.Points.Count > 0)
                     {
-                        var castro = des[0];
-                        var memia = da.PointAtStart.DistanceTo(castro);
-                        if (da.PointAtEnd.DistanceTo(castro) < memia)
+                        var target = midPoints[0];
+                        var startDistance = da.PointAtStart.DistanceTo(target);
+                        if (da.PointAtEnd.DistanceTo(target) < startDistance)
                         {
-                            da.Points.SetPoint(da.Points.Count - 1, castro);
+                            da.Points.SetPoint(da.Points.Count - 1, target);
                         }
                         else
                         {
-                            da.Points.SetPoint(0, castro);
+                            da.Points.SetPoint(0, target);
                         }
                         RightRail = da;
                     }
@@ -520,50 +520,50 @@ namespace App.Surfaces
                 {
                     if (da.Points.Count > 0)
                     {
-                        var castro = sjn[0];
-                        var memia = da.PointAtStart.DistanceTo(castro);
-                        if (da.PointAtEnd.DistanceTo(castro) < memia)
+                        var target = endPoints[0];
+                        var startDistance = da.PointAtStart.DistanceTo(target);
+                        if (da.PointAtEnd.DistanceTo(target) < startDistance)
                         {
-                            da.Points.SetPoint(da.Points.Count - 1, castro);
+                            da.Points.SetPoint(da.Points.Count - 1, target);
                         }
                         else
                         {
-                            da.Points.SetPoint(0, castro);
+                            da.Points.SetPoint(0, target);
                         }
                         CapCurve = da;
                     }
                 }
             }
 
-            Polyline per_ = new Polyline(emu);
-            Polyline pur = new Polyline(des);
-            Polyline pun = new Polyline(sjn);
-            var nurbs_ = per_.ToNurbsCurve();
-            var nurbs_mer = pur.ToNurbsCurve();
-            var nurbs_mom = pun.ToNurbsCurve();
-            var lines = new List<Curve>(new Curve[] { LeftRail, nurbs_ });
-            var lines_mer = new List<Curve>(new Curve[] { RightRail, nurbs_mer });
-            var lines_mom = new List<Curve>();
-            lines_mom.Add(CapCurve);
-            lines_mom.Add(nurbs_mom);
-            var dopa = Curve.JoinCurves(lines, 0.1);
-            var dopamer = Curve.JoinCurves(lines_mer, 0.1);
-            var dopamom = Curve.JoinCurves(lines_mom, 0.1);
-            if (dopa.Length > 0)
+            Polyline startPolyline = new Polyline(startPoints);
+            Polyline midPolyline = new Polyline(midPoints);
+            Polyline endPolyline = new Polyline(endPoints);
+            var startNurbs = startPolyline.ToNurbsCurve();
+            var midNurbs = midPolyline.ToNurbsCurve();
+            var endNurbs = endPolyline.ToNurbsCurve();
+            var lines = new List<Curve>(new Curve[] { LeftRail, startNurbs });
+            var midLines = new List<Curve>(new Curve[] { RightRail, midNurbs });
+            var endLines = new List<Curve>();
+            endLines.Add(CapCurve);
+            endLines.Add(endNurbs);
+            var joinedLeft = Curve.JoinCurves(lines, 0.1);
+            var joinedRight = Curve.JoinCurves(midLines, 0.1);
+            var joinedCap = Curve.JoinCurves(endLines, 0.1);
+            if (joinedLeft.Length > 0)
             {
-                LeftRail = dopa[0];
+                LeftRail = joinedLeft[0];
             }
-            if (dopamer.Length > 0)
+            if (joinedRight.Length > 0)
             {
-                RightRail = dopamer[0];
+                RightRail = joinedRight[0];
             }
-            if (dopamom.Length > 0)
+            if (joinedCap.Length > 0)
             {
-                CapCurve = dopamom[0];
+                CapCurve = joinedCap[0];
                 var dat = new List<Point3d>(Endpoints);
-                for (int i = 1; i < sjn.Count; i++)
+                for (int i = 1; i < endPoints.Count; i++)
                 {
-                    dat.Add(sjn[i]);
+                    dat.Add(endPoints[i]);
                 }
                 Rails = new List<Curve>(SplitAndSort(CapCurve, dat));
                 Anchors = new List<Point3d>(dat);
@@ -575,22 +575,22 @@ namespace App.Surfaces
         
         void BuildFull()
         {
-            List<CircleCurveDriver> bakes = new List<CircleCurveDriver>(Source.Ribs);
+            List<CircleCurveDriver> ribs = new List<CircleCurveDriver>(Source.Ribs);
             Curve crv;
             Brep brep;
-            SweepRibs(bakes, out crv, out brep);
+            SweepRibs(ribs, out crv, out brep);
             SectionBrep = brep.DuplicateBrep();
-            List<Point3d> mn, q, ca;
-            ProjectAllPoints(brep, out mn, out q, out ca);
-            Endpoints = mn;
+            List<Point3d> guidePoints, leftPoints, rightPoints;
+            ProjectAllPoints(brep, out guidePoints, out leftPoints, out rightPoints);
+            Endpoints = guidePoints;
             
             Curve p1;
             Curve p2;
             Curve p3;
-            p1 = Curve.CreateInterpolatedCurve(mn, 5, CurveKnotStyle.Chord);
-            p2 = Curve.CreateInterpolatedCurve(q, 5, CurveKnotStyle.Chord);
-            p3 = Curve.CreateInterpolatedCurve(ca, 5, CurveKnotStyle.Chord);
-            Rails = new List<Curve>(SplitAndSort(p1, mn));
+            p1 = Curve.CreateInterpolatedCurve(guidePoints, 5, CurveKnotStyle.Chord);
+            p2 = Curve.CreateInterpolatedCurve(leftPoints, 5, CurveKnotStyle.Chord);
+            p3 = Curve.CreateInterpolatedCurve(rightPoints, 5, CurveKnotStyle.Chord);
+            Rails = new List<Curve>(SplitAndSort(p1, guidePoints));
             if (p3.PointAtStart.X < p3.PointAtEnd.X)
             {
                 p3.Reverse();
@@ -600,67 +600,67 @@ namespace App.Surfaces
                 p2.Reverse();
             }
 
-            RibBuilder coas = new RibBuilder(bakes, crv, p1, p2, p3);
-            coas.Focus = Source.LeadingEdgeCurve.PointAtStart;
-            coas.StartParameter = Width;
-            coas.EndParameter = Height;
+            RibBuilder builder = new RibBuilder(ribs, crv, p1, p2, p3);
+            builder.Focus = Source.LeadingEdgeCurve.PointAtStart;
+            builder.StartParameter = Width;
+            builder.EndParameter = Height;
 
             if (Source.LeadingEdgeCurve.PointAtEnd.X > Source.LeadingEdgeCurve.PointAtStart.X)
             {
-                coas.Focus = Source.LeadingEdgeCurve.PointAtEnd;
+                builder.Focus = Source.LeadingEdgeCurve.PointAtEnd;
             }
-            coas.Build();
-            Segments = coas.Segments;
-            Anchors = new List<Point3d>(coas.Intersections);
-            LeftRail = coas.Profile;
-            RightRail = coas.Rail;
+            builder.Build();
+            Segments = builder.Segments;
+            Anchors = new List<Point3d>(builder.Intersections);
+            LeftRail = builder.Profile;
+            RightRail = builder.Rail;
             Solids = new List<Brep>();
 
-            Curve qib = coas.GetCurves(out var pip);
-            CapCurve = qib;
-            Rails = pip;
+            Curve capCurve = builder.GetCurves(out var rails);
+            CapCurve = capCurve;
+            Rails = rails;
             for (int i = 0; i < Segments.Count; i++)
             {
                 Solids.Add(Segments[i].InputBrep);
             }
             if (Rails.Count > 0)
             {
-                Rails[Rails.Count - 1] = coas.TrimToProfile(Rails[Rails.Count - 1]);
+                Rails[Rails.Count - 1] = builder.TrimToProfile(Rails[Rails.Count - 1]);
                 if (Endpoints.Count > 0)
                 {
-                    var ky = Rails[Rails.Count - 1].DuplicateCurve();
-                    Endpoints[0] = ky.PointAtEnd;
-                    if (ky.PointAtStart.X > ky.PointAtEnd.X)
+                    var lastRail = Rails[Rails.Count - 1].DuplicateCurve();
+                    Endpoints[0] = lastRail.PointAtEnd;
+                    if (lastRail.PointAtStart.X > lastRail.PointAtEnd.X)
                     {
-                        Endpoints[0] = ky.PointAtStart;
+                        Endpoints[0] = lastRail.PointAtStart;
                     }
                 }
             }
-            Stations(new List<CircleSectionComponent>(coas.Sections));
-            Frames = coas.Joints;
+            Stations(new List<CircleSectionComponent>(builder.Sections));
+            Frames = builder.Joints;
             SamplePoints = ProjectLeftPoints();
         }
 
-        void ProjectAllPoints(Brep brep, out List<Point3d> mn, out List<Point3d> q, out List<Point3d> ca)
+        void ProjectAllPoints(Brep brep, out List<Point3d> guidePoints, out List<Point3d> leftPoints, out List<Point3d> rightPoints)
         {
-            mn = new List<Point3d>();
-            q = new List<Point3d>();
-            ca = new List<Point3d>();
+            guidePoints = new List<Point3d>();
+            leftPoints = new List<Point3d>();
+            rightPoints = new List<Point3d>();
             if (brep == null || brep.Faces.Count <= 0)
             {
                 return;
             }
             for (int k = 0; k < Source.GetSectionPoints().Count; k++)
             {
-                var jem = brep.ClosestPoint(Source.GetSectionPoints()[k]);
-                mn.Add(jem);
+                var guidePoint = brep.ClosestPoint(Source.GetSectionPoints()[k]);
+                guidePoints.Add(guidePoint);
             }
             for (int k = 0; k < Source.Ribs.Count; k++)
             {
-                var bz = brep.ClosestPoint(Source.Ribs[k].GetStartPoint());
-                q.Add(bz);
-                var bzz = brep.ClosestPoint(Source.Ribs[k].GetMidPoint());
-                ca.Add(bzz);
+                var leftPoint = brep.ClosestPoint(Source.Ribs[k].GetStartPoint());
+                leftPoints.Add(leftPoint);
+                var rightPoint = brep.ClosestPoint(Source.Ribs[k].GetMidPoint());
+                rightPoints.Add(rightPoint);
             }
         }
 
@@ -675,64 +675,64 @@ namespace App.Surfaces
             }
             for (int k = 0; k < Math.Min(StationIndex, Source.GetSectionPoints().Count); k++)
             {
-                var gio = brep.ClosestPoint(Source.GetSectionPoints()[k]);
-                guidePoints.Add(gio);
+                var guidePoint = brep.ClosestPoint(Source.GetSectionPoints()[k]);
+                guidePoints.Add(guidePoint);
             }
             for (int k = 0; k < Math.Min(StationIndex, Source.Ribs.Count); k++)
             {
-                var bz = brep.ClosestPoint(Source.Ribs[k].GetStartPoint());
-                leftPoints.Add(bz);
-                var beg = brep.ClosestPoint(Source.Ribs[k].GetMidPoint());
-                rightPoints.Add(beg);
+                var leftPoint = brep.ClosestPoint(Source.Ribs[k].GetStartPoint());
+                leftPoints.Add(leftPoint);
+                var rightPoint = brep.ClosestPoint(Source.Ribs[k].GetMidPoint());
+                rightPoints.Add(rightPoint);
             }
         }
 
-        void SweepRibs(List<CircleCurveDriver> bakes, out Curve crv, out Brep brep)
+        void SweepRibs(List<CircleCurveDriver> ribs, out Curve crv, out Brep brep)
         {
-            List<Point3d> pypa = new List<Point3d>();
-            List<Curve> fap = new List<Curve>();
-            List<Circle> cik = new List<Circle>();
-            for (int emu = 0; emu < bakes.Count; emu++)
+            List<Point3d> centers = new List<Point3d>();
+            List<Curve> sections = new List<Curve>();
+            List<Circle> circles = new List<Circle>();
+            for (int i = 0; i < ribs.Count; i++)
             {
-                bakes[emu].FitCenterFromEllipse();
-                pypa.Add(bakes[emu].GetProjectedPoint());
+                ribs[i].FitCenterFromEllipse();
+                centers.Add(ribs[i].GetProjectedPoint());
             }
-            crv = Curve.CreateInterpolatedCurve(pypa, 5, CurveKnotStyle.Chord);
-            for (int emu = 0; emu < bakes.Count; emu++)
+            crv = Curve.CreateInterpolatedCurve(centers, 5, CurveKnotStyle.Chord);
+            for (int i = 0; i < ribs.Count; i++)
             {
-                var gyilku = bakes[emu].GetProjectedPoint();
-                crv.ClosestPoint(gyilku, out var pomgama);
-                var mamapa = crv.TangentAt(pomgama);
-                var gegphoto = new Circle(new Plane(gyilku, mamapa), gyilku, bakes[emu].BaseCircle.Radius);
-                Curve cbio = gegphoto.ToNurbsCurve();
-                cbio = SeamCurveAt(cbio, bakes[emu].GetMidPoint());
-                fap.Add(cbio);
-                cik.Add(gegphoto);
+                var center = ribs[i].GetProjectedPoint();
+                crv.ClosestPoint(center, out var parameter);
+                var tangent = crv.TangentAt(parameter);
+                var circle = new Circle(new Plane(center, tangent), center, ribs[i].BaseCircle.Radius);
+                Curve section = circle.ToNurbsCurve();
+                section = SeamCurveAt(section, ribs[i].GetMidPoint());
+                sections.Add(section);
+                circles.Add(circle);
             }
-            var phala = Brep.CreateFromSweep(crv, fap, false, 0.01);
-            if (phala.Length == 0)
+            var sweeps = Brep.CreateFromSweep(crv, sections, false, 0.01);
+            if (sweeps.Length == 0)
             {
-                for (int k = 0; k < fap.Count; k++)
+                for (int k = 0; k < sections.Count; k++)
                 {
-                    fap[k] = (Curve)fap[k].Rebuild(50, fap[k].Degree, true);
+                    sections[k] = sections[k].Rebuild(50, sections[k].Degree, true);
                 }
-                phala = Brep.CreateFromSweep(crv, fap, false, 0.01);
+                sweeps = Brep.CreateFromSweep(crv, sections, false, 0.01);
             }
-            if (phala.Length == 0)
+            if (sweeps.Length == 0)
             {
                 CurveHelper.DrawCurve(System.Drawing.Color.Orange, crv, StringTable2.GetString102());
-                DrawBreps(System.Drawing.Color.White, fap, StringTable2.GetString102());
-                for (int k = 0; k < fap.Count; k++)
+                DrawBreps(System.Drawing.Color.White, sections, StringTable2.GetString102());
+                for (int k = 0; k < sections.Count; k++)
                 {
-                    DrawPoint(System.Drawing.Color.Blue, fap[k].PointAtStart, StringTable2.GetString102());
+                    DrawPoint(System.Drawing.Color.Blue, sections[k].PointAtStart, StringTable2.GetString102());
                 }
                 brep = null;
             }
             else
             {
-                if (phala[0] != null)
+                if (sweeps[0] != null)
                 {
-                    brep = phala[0].DuplicateBrep();
+                    brep = sweeps[0].DuplicateBrep();
                 }
                 else
                 {
@@ -741,46 +741,45 @@ namespace App.Surfaces
             }
         }
 
-        List<Curve> SplitAndSort(Curve iee, List<Point3d> gyui)
+        List<Curve> SplitAndSort(Curve curve, List<Point3d> points)
         {
-            List<Curve> cvom = new List<Curve>();
-            if (gyui.Count > 2)
+            List<Curve> result = new List<Curve>();
+            if (points.Count > 2)
             {
-                var gimgim = new List<Point3d>(gyui);
-                gimgim.RemoveAt(0);
-                gimgim.RemoveAt(gimgim.Count - 1);
-                var hug = new List<Curve>(CurveHelper.SplitCurveByParameters(iee, gimgim));
-                var bak = iee.PointAtStart;
-                if (iee.PointAtEnd.X < iee.PointAtStart.X)
+                var innerPoints = new List<Point3d>(points);
+                innerPoints.RemoveAt(0);
+                innerPoints.RemoveAt(innerPoints.Count - 1);
+                var pieces = new List<Curve>(CurveHelper.SplitCurveByParameters(curve, innerPoints));
+                var start = curve.PointAtStart;
+                if (curve.PointAtEnd.X < curve.PointAtStart.X)
                 {
-                    bak = iee.PointAtEnd;
+                    start = curve.PointAtEnd;
                 }
-                hug.Sort((couchpotato, tomato) =>
+                pieces.Sort((a, b) =>
                 {
-                    var fat = couchpotato.PointAtStart;
-                    var lean = fat.DistanceTo(bak);
-                    return lean.CompareTo(tomato.PointAtStart.DistanceTo(bak));
+                    var aStart = a.PointAtStart;
+                    var distance = aStart.DistanceTo(start);
+                    return distance.CompareTo(b.PointAtStart.DistanceTo(start));
                 });
-                cvom = new List<Curve>(hug);
+                result = new List<Curve>(pieces);
             }
-            return cvom;
+            return result;
         }
 
         public Curve SeamCurveAt(Curve curve, Point3d point)
         {
-            Point3d bye = point;
             var s = curve;
             if (s != null)
             {
-                double ml;
-                s.ClosestPoint(bye, out ml, 300);
-                Point3d l = s.PointAt(ml);
-                s.ChangeClosedCurveSeam(ml);
-                s.SetStartPoint(l);
-                var richard = s.DuplicateCurve();
-                richard.ChangeClosedCurveSeam(ml);
-                richard.SetStartPoint(l);
-                s = richard;
+                double parameter;
+                s.ClosestPoint(point, out parameter, 300);
+                Point3d seamPoint = s.PointAt(parameter);
+                s.ChangeClosedCurveSeam(parameter);
+                s.SetStartPoint(seamPoint);
+                var copy = s.DuplicateCurve();
+                copy.ChangeClosedCurveSeam(parameter);
+                copy.SetStartPoint(seamPoint);
+                s = copy;
                 s = s.Rebuild(80, s.Degree, true);
                 return s;
             }
@@ -793,7 +792,7 @@ namespace App.Surfaces
             {
                 return;
             }
-            Dictionary<int, List<Point3d>> dico = new Dictionary<int, List<Point3d>>();
+            Dictionary<int, List<Point3d>> pointsByProfile = new Dictionary<int, List<Point3d>>();
             for (int m = 0; m < mmia.Count; m++)
             {
                 double mina = double.MaxValue;
@@ -816,15 +815,15 @@ namespace App.Surfaces
                 {
                     continue;
                 }
-                if (!dico.ContainsKey(indx))
+                if (!pointsByProfile.ContainsKey(indx))
                 {
-                    dico[indx] = new List<Point3d>();
+                    pointsByProfile[indx] = new List<Point3d>();
                 }
-                dico[indx].Add(cp);
+                pointsByProfile[indx].Add(cp);
             }
-            foreach (var zoozoo in dico)
+            foreach (var pair in pointsByProfile)
             {
-                boats[zoozoo.Key].AddPoints(zoozoo.Value, boats[zoozoo.Key].selectedPointsKey);
+                boats[pair.Key].AddPoints(pair.Value, boats[pair.Key].selectedPointsKey);
             }
         }
 
@@ -834,7 +833,7 @@ namespace App.Surfaces
             {
                 return;
             }
-            Dictionary<int, List<Point3d>> dico = new Dictionary<int, List<Point3d>>();
+            Dictionary<int, List<Point3d>> pointsByProfile = new Dictionary<int, List<Point3d>>();
             for (int m = 0; m < mmia.Count; m++)
             {
                 double mina = double.MaxValue;
@@ -857,15 +856,15 @@ namespace App.Surfaces
                 {
                     continue;
                 }
-                if (!dico.ContainsKey(indx))
+                if (!pointsByProfile.ContainsKey(indx))
                 {
-                    dico[indx] = new List<Point3d>();
+                    pointsByProfile[indx] = new List<Point3d>();
                 }
-                dico[indx].Add(cp);
+                pointsByProfile[indx].Add(cp);
             }
-            foreach (var zoozoo in dico)
+            foreach (var pair in pointsByProfile)
             {
-                boats[zoozoo.Key].AddPoints(zoozoo.Value, boats[zoozoo.Key].startPointsKey);
+                boats[pair.Key].AddPoints(pair.Value, boats[pair.Key].startPointsKey);
             }
         }
 
@@ -880,14 +879,14 @@ namespace App.Surfaces
             {
                 Point3d e = Source.GetLeftPoints()[j];
                 Point3d cp = Point3d.Unset;
-                var da = double.MaxValue;  
+                var minDistance = double.MaxValue;  
                 for (int i = 0; i < Solids.Count; i++)
                 {
                     Point3d r = Solids[i].ClosestPoint(e);
-                    var dima = r.DistanceTo(e);
-                    if (dima < da)
+                    var distance = r.DistanceTo(e);
+                    if (distance < minDistance)
                     {
-                        da = dima;
+                        minDistance = distance;
                         cp = r;
                     }
                 }
@@ -974,21 +973,21 @@ namespace App.Surfaces
                     {
                         last = true;
                     }
-                    Curve southsoot = b2[k].DuplicateCurve();
-                    Curve westwoot = b3[k].DuplicateCurve();
+                    Curve midLine = b2[k].DuplicateCurve();
+                    Curve axisLine = b3[k].DuplicateCurve();
 
-                    BrepCurveSet eacro = new BrepCurveSet(l[k], first, last, southsoot);
-                    Curve northna = b1[k].DuplicateCurve();
-                    var northstart = northna.PointAtStart;
-                    var northend = northna.PointAtEnd;
-                    var zoneastart = order[k].Path.PointAtNormalizedLength(0.5);
-                    var zoneaend = order[k+1].Path.PointAtNormalizedLength(0.5);
-                    var sunan = westwoot.PointAtStart;
-                    var sunaend = westwoot.PointAtEnd;
-                    eacro.SetControlPoints(northstart, northend, sunan, sunaend, zoneastart, zoneaend);
-                    eacro.PullToFace(northna);
+                    BrepCurveSet strip = new BrepCurveSet(l[k], first, last, midLine);
+                    Curve endLine = b1[k].DuplicateCurve();
+                    var endLineStart = endLine.PointAtStart;
+                    var endLineEnd = endLine.PointAtEnd;
+                    var pathMidStart = order[k].Path.PointAtNormalizedLength(0.5);
+                    var pathMidEnd = order[k+1].Path.PointAtNormalizedLength(0.5);
+                    var axisStart = axisLine.PointAtStart;
+                    var axisEnd = axisLine.PointAtEnd;
+                    strip.SetControlPoints(endLineStart, endLineEnd, axisStart, axisEnd, pathMidStart, pathMidEnd);
+                    strip.PullToFace(endLine);
 
-                    crvs.Add(eacro);
+                    crvs.Add(strip);
                 }
             }
             for (int i = 0; i < crvs.Count; i++)
@@ -1008,17 +1007,17 @@ namespace App.Surfaces
             for (int i = 0; i < crvs.Count; i++)
             {
                 var m = crvs[i];
-                var csta = ((Curve)new LineCurve(m.TopPoint, m.TopInnerPoint)).PointAtNormalizedLength(0.5);
+                var midPoint = new LineCurve(m.TopPoint, m.TopInnerPoint).PointAtNormalizedLength(0.5);
                 var vector = m.TopInnerPoint - m.TopPoint;
                 vector.Unitize();
                 vector.Rotate(-Math.PI / 2, new Vector3d(0, 0, 1));
-                var plane = new Plane(csta, vector);
+                var plane = new Plane(midPoint, vector);
                 m.MirrorToPlane(plane);
             }
             #endregion
-            double ford = 0;
+            double angle = 0;
             var xAxis = new Vector3d(1, 0, 0);
-            xAxis.Rotate(ford, new Vector3d(0, 0, 1));
+            xAxis.Rotate(angle, new Vector3d(0, 0, 1));
 
             #region Rotate
 
@@ -1027,8 +1026,8 @@ namespace App.Surfaces
                 var m = crvs[i];
                 var leap = m.TopInnerPoint - m.TopPoint;
 
-                double myn = SignedAngleBetweenXY(xAxis, leap);
-                m.Rotate4(-myn, m.TopPoint);
+                double rotation = SignedAngleBetweenXY(xAxis, leap);
+                m.Rotate4(-rotation, m.TopPoint);
             }
             #endregion
 
@@ -1038,9 +1037,9 @@ namespace App.Surfaces
                 var m = crvs[i];
                 if (!m.StartTrimmed)
                 {
-                    var moyo = crvs[i].TopPoint;
-                    var mmy = crvs[i - 1].TopInnerPoint - moyo;
-                    m.Translate4(mmy);
+                    var topPoint = crvs[i].TopPoint;
+                    var shift = crvs[i - 1].TopInnerPoint - topPoint;
+                    m.Translate4(shift);
                 }
             }
             #endregion
@@ -1048,21 +1047,21 @@ namespace App.Surfaces
 
             #region Magnetize
             double distance = 300.0;
-            double tediousTedium = distance * (crvs.Count - 1);
+            double totalWidth = distance * (crvs.Count - 1);
             crvs.Sort((ge, e) =>
             {
                 Rhino.Geometry.BoundingBox bBox = ((Rhino.Geometry.GeometryBase)ge.OutputBrep).GetBoundingBox(true);
                 Rhino.Geometry.Point3d center = bBox.Center;
-                double gedog = center.X;
+                double x = center.X;
 
                 bBox = ((Rhino.Geometry.GeometryBase)e.OutputBrep).GetBoundingBox(true);
                 center = bBox.Center;
 
-                return gedog.CompareTo(center.X);
+                return x.CompareTo(center.X);
             });
             for (int i = 0; i < crvs.Count; i++)
             {
-                crvs[i].Translate4(new Vector3d(-tediousTedium / 2 + i * distance, -1500, 0));
+                crvs[i].Translate4(new Vector3d(-totalWidth / 2 + i * distance, -1500, 0));
             }
             #endregion
             AlignStrips(crvs);
@@ -1129,8 +1128,8 @@ namespace App.Surfaces
                 List<Curve> lai = new List<Curve>();
                 foreach (var cc in Guides)
                 {
-                    Curve[] laic = cc.PullToBrepFace(boca[i].InputBrep.Faces[0], 0.1);
-                    lai.AddRange(laic);
+                    Curve[] pulled = cc.PullToBrepFace(boca[i].InputBrep.Faces[0], 0.1);
+                    lai.AddRange(pulled);
                 }
                 if (lai.Count <= 0)
                 {
@@ -1183,35 +1182,35 @@ namespace App.Surfaces
             DrawBreps(System.Drawing.Color.Green, startPoints, StringTable2.GetString475());
 
             #endregion
-            List<SectionProfile> gau = new List<SectionProfile>();
+            List<SectionProfile> profiles = new List<SectionProfile>();
             for (int i = 0; i < boca.Count; i++)
             {
-                gau.Add(boca[i]);
+                profiles.Add(boca[i]);
             }
-            BrepSectioner f = new BrepSectioner(gau);
+            BrepSectioner f = new BrepSectioner(profiles);
             List<CurveNetworkBuilder> clothes = new List<CurveNetworkBuilder>();
-            int GigaG = 1;
+            int panelCount = 1;
             for (int i = 0; i < Percentages.Count; i++)
             {
                 if (Percentages[i] > 0)
                 {
-                    GigaG++;
+                    panelCount++;
                 }
             }
-            f.BuildPanels(GigaG, Percentages, Offsets);
+            f.BuildPanels(panelCount, Percentages, Offsets);
             f.ProcessSlice(Margin, Depth);
             var dm = f.Parts;
             clothes.AddRange(dm);
             ArrangeNetworks(clothes);
             DrawBreps(System.Drawing.Color.White, clothes, StringTable2.GetString475());
-            double sqo = 0;
+            double mirrorX = 0;
             if (clothes.Count > 0 && clothes[0].Units.Count > 0)
             {
-                Point3d bbt = clothes[0].Units[0].GetStartPoint();
-                Point3d bbl = clothes[0].Units[0].GetCornerPoint();
-                sqo = Math.Min(bbt.X, bbl.X) - 100;
+                Point3d startPoint = clothes[0].Units[0].GetStartPoint();
+                Point3d cornerPoint = clothes[0].Units[0].GetCornerPoint();
+                mirrorX = Math.Min(startPoint.X, cornerPoint.X) - 100;
             }
-            Plane th = new Plane(new Point3d(sqo, 0, 0), Plane.WorldYZ.Normal);
+            Plane th = new Plane(new Point3d(mirrorX, 0, 0), Plane.WorldYZ.Normal);
             for (int i = 0; i < clothes.Count; i++)
             {
                 clothes[i].Mirror(th);
@@ -1244,10 +1243,10 @@ namespace App.Surfaces
                 {
                     continue;
                 }
-                var miman = clothes[i - 1].JoinedBreps[0].GetBoundingBox(true);
-                var bodob = clothes[i].JoinedBreps[0].GetBoundingBox(true);
-                var soap = miman.Min.Y - bodob.Max.Y - max;
-                clothes[i].Translate3(0, soap);
+                var previousBox = clothes[i - 1].JoinedBreps[0].GetBoundingBox(true);
+                var box = clothes[i].JoinedBreps[0].GetBoundingBox(true);
+                var shift = previousBox.Min.Y - box.Max.Y - max;
+                clothes[i].Translate3(0, shift);
             }
         }
         List<CurveNetworkBuilder> TrimNetworks(List<CurveNetworkBuilder> clothes)
@@ -1258,16 +1257,16 @@ namespace App.Surfaces
                 {
                     List<Curve> cmb = new List<Curve>();
                     cmb.AddRange(clothes[s].NakedEdges);
-                    var kndls = JoinToSingleCurve(cmb);
+                    var boundary = JoinToSingleCurve(cmb);
                     Brep csb = clothes[s].JoinedBreps[0].DuplicateBrep();
-                    CurveHelper.DrawCurve(System.Drawing.Color.Blue, kndls, StringTable2.GetString475());
+                    CurveHelper.DrawCurve(System.Drawing.Color.Blue, boundary, StringTable2.GetString475());
                     csb.JoinNakedEdges(0.1);
                     csb.CullUnusedEdges();
                     csb.CullUnusedFaces();
                     csb.Compact();
                     csb.Repair(0.1);
-                    var eri = TrimBrepWithOpenCurve(csb, kndls);
-                    clothes[s].JoinedBreps[0] = eri.DuplicateBrep();
+                    var trimmed = TrimBrepWithOpenCurve(csb, boundary);
+                    clothes[s].JoinedBreps[0] = trimmed.DuplicateBrep();
                 }
             }
             return clothes;
@@ -1275,8 +1274,8 @@ namespace App.Surfaces
 
         Brep LayoutSegments(List<SectionProfile> boats)
         {
-            Brep gogo = null;
-            double lol = -2000;
+            Brep result = null;
+            double trimmedOffsetY = -2000;
             double dd = 30;
             var da = new Vector3d(0, 0, 0);
             for (int i = 0; i < boats.Count; i++)
@@ -1292,35 +1291,35 @@ namespace App.Surfaces
             } // moving away
 
             // rotate
-            double jh = 0;
+            double angle = 0;
             var xAxis = new Vector3d(1, 0, 0);
-            xAxis.Rotate(jh, new Vector3d(0, 0, 1));
+            xAxis.Rotate(angle, new Vector3d(0, 0, 1));
             for (int i = 0; i < boats.Count; i++)
             {
                 SectionProfile abo = boats[i];
                 var leap = abo.TopInnerPoint - abo.TopPoint;
 
-                double myn = SignedAngleBetweenXY(xAxis, leap);
-                abo.RotateAbout(-myn, abo.TopPoint);
+                double rotation = SignedAngleBetweenXY(xAxis, leap);
+                abo.RotateAbout(-rotation, abo.TopPoint);
             }
             for (int i = 0; i < boats.Count; i++)
             {
                 SectionProfile abo = boats[i];
                 if (abo.StartTrimmed)
                 {
-                    abo.MoveBy(new Vector3d(0, lol, 0));
+                    abo.MoveBy(new Vector3d(0, trimmedOffsetY, 0));
                 }
                 if (!abo.StartTrimmed)
                 {
-                    var mqrm = boats[i].TopPoint;
-                    var mqpa = boats[i - 1].TopInnerPoint - mqrm;
-                    mqpa += new Vector3d(dd, 0, 0);
-                    abo.MoveBy(mqpa);
+                    var topPoint = boats[i].TopPoint;
+                    var shift = boats[i - 1].TopInnerPoint - topPoint;
+                    shift += new Vector3d(dd, 0, 0);
+                    abo.MoveBy(shift);
                 }
                 DrawBreps(System.Drawing.Color.Blue, abo.SectionCurves(), StringTable2.GetString475());
                 CurveHelper.DrawCurve(System.Drawing.Color.Brown, abo.LeftCurve(), StringTable2.GetString475());
             }
-            return gogo;
+            return result;
         }
 
         #endregion
