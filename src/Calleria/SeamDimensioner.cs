@@ -193,8 +193,8 @@ namespace App.Caching
                         crv2 = this.RightCurves[nextItem.Count];
                         crv2.ClosestPoint(item.SecondPoint, out double parameter2);
                         crv2.ClosestPoint(nextItem.SecondPoint, out double parameter2z);
-                        rg.Interval fob = new rg.Interval(parameter2, parameter2z);
-                        length2 = crv2.GetLength(fob);
+                        rg.Interval interval2 = new rg.Interval(parameter2, parameter2z);
+                        length2 = crv2.GetLength(interval2);
                     }
                     //Setup   End Item-1 WINDOW
                     else if (nextItem.Index != -1 && nextItem.Count == -1)
@@ -365,82 +365,82 @@ namespace App.Caching
         private List<PointVectorState> MergeWithExtraCurves(List<PointVectorState> corners, List<rg.Curve> walls)
         {
             List<PointVectorState> wallsAndCorners = new List<PointVectorState>();
-            List<PointVectorState> verbHerbs = this.FilterSnapped(corners);
+            List<PointVectorState> snappedCorners = this.FilterSnapped(corners);
             if (walls.Count == 0)
             {
-                return verbHerbs;
+                return snappedCorners;
             }
 
 
             //Going Over new Item and making sure that they don't overlap
             //Because if they overlap it pushes the line overlapping the corner
             List<rg.Curve> wallsOneWay = this.OrientDownward(walls);
-            for (int i = 0; i < verbHerbs.Count; i++)
+            for (int i = 0; i < snappedCorners.Count; i++)
             {
                 bool overlap = false;
                 for (int j = 0; j < wallsOneWay.Count; j++)
                 {
                     //If Start of Item Matches with any of these Curves
-                    if (verbHerbs[i].SecondPoint.DistanceTo(wallsOneWay[j].PointAtStart) < (0.01))
+                    if (snappedCorners[i].SecondPoint.DistanceTo(wallsOneWay[j].PointAtStart) < (0.01))
                     {
-                        for (int k = 0; k < verbHerbs.Count; k++)
+                        for (int k = 0; k < snappedCorners.Count; k++)
                         {
-                            if (verbHerbs[k].ClosestPoint.DistanceTo(wallsOneWay[j].PointAtEnd) < (0.01))
+                            if (snappedCorners[k].ClosestPoint.DistanceTo(wallsOneWay[j].PointAtEnd) < (0.01))
                             {
                                 overlap = true;
 
-                                rg.Vector3d solOfChocolateBread = verbHerbs[k].ClosestPoint - verbHerbs[i].SecondPoint;
-                                PointVectorState breadItem = new PointVectorState(verbHerbs[i].SecondPoint, solOfChocolateBread);
-                                breadItem.SecondPoint = verbHerbs[i].SecondPoint;
-                                breadItem.ClosestPoint = verbHerbs[k].ClosestPoint;
-                                breadItem.IsSnapped = true;
-                                breadItem.Index = verbHerbs[i].Index;
-                                breadItem.Count = verbHerbs[i].Count;
-                                breadItem.Rank = verbHerbs[k].Rank;
-                                breadItem.Depth = verbHerbs[k].Depth;
-                                breadItem.IsEnabled = true;
-                                breadItem.IsAligned = true;
-                                wallsAndCorners.Add(breadItem);
+                                rg.Vector3d direction = snappedCorners[k].ClosestPoint - snappedCorners[i].SecondPoint;
+                                PointVectorState mergedItem = new PointVectorState(snappedCorners[i].SecondPoint, direction);
+                                mergedItem.SecondPoint = snappedCorners[i].SecondPoint;
+                                mergedItem.ClosestPoint = snappedCorners[k].ClosestPoint;
+                                mergedItem.IsSnapped = true;
+                                mergedItem.Index = snappedCorners[i].Index;
+                                mergedItem.Count = snappedCorners[i].Count;
+                                mergedItem.Rank = snappedCorners[k].Rank;
+                                mergedItem.Depth = snappedCorners[k].Depth;
+                                mergedItem.IsEnabled = true;
+                                mergedItem.IsAligned = true;
+                                wallsAndCorners.Add(mergedItem);
                             }
                         }
                     }
                     //Or If end of Item matches with any of these Curves
-                    else if (verbHerbs[i].ClosestPoint.DistanceTo(wallsOneWay[j].PointAtEnd) < (0.01))
+                    else if (snappedCorners[i].ClosestPoint.DistanceTo(wallsOneWay[j].PointAtEnd) < (0.01))
                     {
                         overlap = true;
                     }
                 }
                 if (!overlap)
                 {
-                    wallsAndCorners.Add(verbHerbs[i]);
+                    wallsAndCorners.Add(snappedCorners[i]);
                 }
             }
 
             return this.RemoveDuplicates(wallsAndCorners);
         }
 
-        private List<rg.Curve> OrientDownward(List<rg.Curve> homeworks)
+        private List<rg.Curve> OrientDownward(List<rg.Curve> curves)
         {
-            List<rg.Curve> bookToBePrinted = new List<rg.Curve>();
+            List<rg.Curve> result = new List<rg.Curve>();
 
             List<rg.Point3d> point3dsStart = new List<rg.Point3d>();
             List<rg.Point3d> point3dsEnd = new List<rg.Point3d>();
 
-            for (int i = 0; i < homeworks.Count; i++)
+            for (int i = 0; i < curves.Count; i++)
             {
                 //Simplify it so that it is only one way
-                if (homeworks[i].PointAtStart.Y > homeworks[i].PointAtEnd.Y)
+                if (curves[i].PointAtStart.Y > curves[i].PointAtEnd.Y)
                 {
-                    bookToBePrinted.Add(homeworks[i]);
-                    point3dsStart.Add(homeworks[i].PointAtStart);
-                    point3dsEnd.Add(homeworks[i].PointAtEnd);
+                    result.Add(curves[i]);
+                    point3dsStart.Add(curves[i].PointAtStart);
+                    point3dsEnd.Add(curves[i].PointAtEnd);
                 }
                 else
                 {
-                    var addThisReallyMeansSubractBad = new rg.LineCurve(homeworks[i].PointAtEnd, homeworks[i].PointAtStart);
-                    bookToBePrinted.Add(addThisReallyMeansSubractBad);
-                    point3dsStart.Add(addThisReallyMeansSubractBad.PointAtStart);
-                    point3dsEnd.Add(addThisReallyMeansSubractBad.PointAtEnd);
+                    var reversed = new rg.LineCurve(curves[i].PointAtEnd, curves[i].PointAtStart);
+                    result.Add(reversed);
+                    point3dsStart.Add(reversed.PointAtStart);
+                    point3dsEnd.Add(reversed.PointAtEnd);
                 }
             }
 
@@ -450,7 +450,7 @@ namespace App.Caching
                 this.AddBrepsToLayer(Color.Blue, LabelPrefix + StringTable2.GetString715(), StringTable2.GetString685(), point3dsEnd, LabelPrefix + StringTable2.GetString483(), -1);
             }
 
-            return bookToBePrinted;
+            return result;
         }
 
         private List<PointVectorState> RemoveDuplicates(List<PointVectorState> inputs)
@@ -522,8 +522,8 @@ namespace App.Caching
             for (int i = 0; i < wallsOrWindows.Count; i++)
             {
                 wallsOrWindows[i].ClosestPoint(item.FirstPoint, out double parameter);
-                rg.Point3d jelly = wallsOrWindows[i].PointAt(parameter);
-                double dis = jelly.DistanceToSquared(item.FirstPoint);
+                rg.Point3d wallPoint = wallsOrWindows[i].PointAt(parameter);
+                double dis = wallPoint.DistanceToSquared(item.FirstPoint);
                 if (dis < round)
                 {
                     round = dis;
@@ -536,8 +536,8 @@ namespace App.Caching
             for (int i = 0; i < wallsOrWindows1.Count; i++)
             {
                 wallsOrWindows1[i].ClosestPoint(item.FirstPoint, out double parameter);
-                rg.Point3d marmalade = wallsOrWindows1[i].PointAt(parameter);
-                double dis = marmalade.DistanceToSquared(item.FirstPoint);
+                rg.Point3d windowPoint = wallsOrWindows1[i].PointAt(parameter);
+                double dis = windowPoint.DistanceToSquared(item.FirstPoint);
 
                 if (dis < round1)
                 {
@@ -671,15 +671,15 @@ namespace App.Caching
         {
             wl = new g.List<int>();
             windows2 = new g.List<int>();
-            rg.Point3d tigers = new rg.Point3d();
+            rg.Point3d hitPoint = new rg.Point3d();
             g.List<rg.Point3d> point3s = new g.List<rg.Point3d>();
             int v = 0;
             for (int t = 0; t < walls.Count; t++)
             {
-                var how = this.IntersectCurveWithRay(walls[t], item.Origin, item.Direction, 1);
-                if (how.Z != -100000)
+                var hit = this.IntersectCurveWithRay(walls[t], item.Origin, item.Direction, 1);
+                if (hit.Z != -100000)
                 {
-                    point3s.Add(how);
+                    point3s.Add(hit);
                     wl.Add(v);
                 }
                 v++;
@@ -699,7 +699,7 @@ namespace App.Caching
             var yes = false;
             if (point3s.Count == 1)
             {
-                tigers = point3s[0];
+                hitPoint = point3s[0];
                 yes = true;
             }
             else if (point3s.Count > 1)
@@ -708,12 +708,12 @@ namespace App.Caching
                 {
                     return a.DistanceTo(item.Origin).CompareTo(b.DistanceTo(item.Origin));
                 });
-                tigers = point3s[0];
+                hitPoint = point3s[0];
                 yes = true;
             }
             if (yes)
             {
-                item.FirstPoint = tigers;
+                item.FirstPoint = hitPoint;
                 item.IsSnapped = true;
             }
 
@@ -1090,7 +1090,7 @@ namespace App.Caching
         }
 
         //Getting the correct Item's rebuild index
-        private rg.Vector3d GetPointDirection(int loc, rg.PolylineCurve sozzled)
+        private rg.Vector3d GetPointDirection(int loc, rg.PolylineCurve polyline)
         {
             rg.Vector3d requiredVector = new rg.Vector3d();
 
@@ -1101,22 +1101,22 @@ namespace App.Caching
             //first
             if (loc == 0)
             {
-                requiredVector = sozzled.Point(loc + 1) - sozzled.Point(loc);
+                requiredVector = polyline.Point(loc + 1) - polyline.Point(loc);
                 requiredVector.Rotate((System.Math.PI / 2), new rg.Vector3d(0, 0, 1));
             }
             //last
-            else if (loc == (sozzled.PointCount - 1))
+            else if (loc == (polyline.PointCount - 1))
             {
-                requiredVector = sozzled.Point(loc - 1) - sozzled.Point(loc);
+                requiredVector = polyline.Point(loc - 1) - polyline.Point(loc);
                 requiredVector.Rotate(-(System.Math.PI / 2), new rg.Vector3d(0, 0, 1));
             }
             //corner
             else
             {
-                vector1 = sozzled.Point(loc - 1) - sozzled.Point(loc);
+                vector1 = polyline.Point(loc - 1) - polyline.Point(loc);
                 vector1.Unitize();
 
-                vector2 = sozzled.Point(loc + 1) - sozzled.Point(loc);
+                vector2 = polyline.Point(loc + 1) - polyline.Point(loc);
                 vector2.Unitize();
 
                 requiredVector = vector1 + vector2;
@@ -1144,7 +1144,7 @@ namespace App.Caching
                     choose = k;
                 }
             }
-            var chef = new rg.Vector3d();
+            var direction = new rg.Vector3d();
 
             if (choose != -1)
             {
@@ -1153,11 +1153,11 @@ namespace App.Caching
                 {
                     opposite = opposite - 4;
                 }
-                chef = this.Corners[opposite] - this.Corners[choose];
+                direction = this.Corners[opposite] - this.Corners[choose];
                 pt = this.Corners[opposite];
             }
 
-            return chef;
+            return direction;
         }
 
         private g.List<rg.Point3d> GetCornerPoints(g.List<rg.PolylineCurve> wall1pls, g.List<rg.Curve> wall1, g.List<rg.PolylineCurve> windpls, g.List<rg.Curve> wind)
