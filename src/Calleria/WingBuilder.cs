@@ -245,12 +245,12 @@ namespace App.Surfaces
             { 
                 waveLineProjectionApproximation[0] = new Point3d(GetMirrorOrigin().X, waveLineProjectionApproximation[0].Y, waveLineProjectionApproximation[0].Z); 
             }
-            var x333 = this.BuildRibsFromProjection(waveLineProjectionApproximation);
-            x333 = this.TensionRibs(x333);
-            this.SetSectionCurves(this.BuildRibLines(in x333)); // НЕ УДАЛЯТЬ
-            this.Ribs = x333; //НЕ УДАЛЯТЬ
-            this.SetInnerCurves(this.BuildCenterLines(x333, Parameters.Offsets));
-            this.SetSurfaces(this.BuildSurfaces(x333, true));
+            var ribs = this.BuildRibsFromProjection(waveLineProjectionApproximation);
+            ribs = this.TensionRibs(ribs);
+            this.SetSectionCurves(this.BuildRibLines(in ribs)); // НЕ УДАЛЯТЬ
+            this.Ribs = ribs; //НЕ УДАЛЯТЬ
+            this.SetInnerCurves(this.BuildCenterLines(ribs, Parameters.Offsets));
+            this.SetSurfaces(this.BuildSurfaces(ribs, true));
             this.SetProjectedPoints(this.CalculatePolarPoints(this.Ribs, this.Parameters.Lows(), this.Parameters.Highs(), this.Parameters.Medians()));
             this.SetBackCurves(this.BuildFarPointLines(this.Ribs));
             this.SegmentPoints = waveLineProjectionApproximation; // нужно, чтобы правильно применять изменение положения по X в на вкладке с настройками
@@ -305,11 +305,11 @@ namespace App.Surfaces
                         directionToNextRib.Unitize();
                         var distanceMinusBorder = actualRibToRibDistance - desiredRibToRibDistance;
                         var translationVector = distanceMinusBorder * directionToNextRib;
-                        var rtr = nextRib.GetDiameter();
-                        var ftr = currentRib.GetDiameter();
-                        if (rtr != -1 && ftr != -1)
+                        var nextDiameter = nextRib.GetDiameter();
+                        var currentDiameter = currentRib.GetDiameter();
+                        if (nextDiameter != -1 && currentDiameter != -1)
                         {
-                            var e = this.CalculateScaledWidth(ftr, rtr, desiredRibToRibDistance, distanceMinusBorder) / rtr;
+                            var e = this.CalculateScaledWidth(currentDiameter, nextDiameter, desiredRibToRibDistance, distanceMinusBorder) / nextDiameter;
                             {
                                 var icePoint = nextRib.TryFitCircle(out var ee, 10) ? ee.Center : nextRib.GetFarPoint();
                                 for (int j = i; j < tensionedRibs.Count; j++)
@@ -343,14 +343,14 @@ namespace App.Surfaces
         /// <returns></returns>
         private List<double> GetCurveLengths(List<Curve> x)
         {
-            var x11 = new List<double>();
+            var lengths = new List<double>();
             for (int i = 0; i < x.Count; i++)
             {
-                var xx = x[i];
-                x11.Add(xx.GetLength());
+                var curve = x[i];
+                lengths.Add(curve.GetLength());
             }
 
-            return x11;
+            return lengths;
         }
 
         /// <summary>
@@ -369,14 +369,14 @@ namespace App.Surfaces
 
             if (SegmentPoints.Count() > 0) { this.SetMirrorOrigin(SegmentPoints[0]); }
             // предварительные нервюры с положением обусловленным двугранными углами
-            var preliminaryRibs = this.CreatePreliminaryRibs(SegmentPoints, new(Parameters.Widths), out this.ExtendedPoints, out var ggg);
+            var preliminaryRibs = this.CreatePreliminaryRibs(SegmentPoints, new(Parameters.Widths), out this.ExtendedPoints, out var shedRotationAngles);
             this.PrepareRibs(preliminaryRibs);
-            var x333 = this.AddEndRibs(preliminaryRibs, this.ExtendedPoints, ggg);
-            this.Ribs = this.OrientRibs(x333, false);
+            var ribsWithEnds = this.AddEndRibs(preliminaryRibs, this.ExtendedPoints, shedRotationAngles);
+            this.Ribs = this.OrientRibs(ribsWithEnds, false);
             this.OrientWingRibs(this.Ribs);
             this.ApplyKeelAngles(preliminaryRibs);
-            var uuu = this.Parameters.Rights();
-            preliminaryRibs = this.ApplyAdjustmentAngles(in preliminaryRibs, in uuu);
+            var tensionedAdjustmentAngles = this.Parameters.Rights();
+            preliminaryRibs = this.ApplyAdjustmentAngles(in preliminaryRibs, in tensionedAdjustmentAngles);
             return preliminaryRibs;
         }
 
@@ -597,10 +597,10 @@ namespace App.Surfaces
 
                         if (polarDistances[i] > 0)
                         {
-                            var jjj = start + sternDirection * polarDistances[i] / 2;
-                            var ggg = start - sternDirection * polarDistances[i] / 2;
-                            rotatedPoints.Add(jjj);
-                            rotatedPoints.Add(ggg);
+                            var forwardPoint = start + sternDirection * polarDistances[i] / 2;
+                            var backwardPoint = start - sternDirection * polarDistances[i] / 2;
+                            rotatedPoints.Add(forwardPoint);
+                            rotatedPoints.Add(backwardPoint);
                             directionsAndCoordinates.Add(b);
                             directionsAndCoordinates.Add(b);
                             continue;
@@ -679,8 +679,8 @@ namespace App.Surfaces
                     originalbrep.Transform(mirror);
                     if (rotatedPoints[skedIndex].X < this.GetMirrorOrigin().X)
                     {
-                        var ssss = ProjectPointToBrep(rotatedPoints[skedIndex], initialBrep);
-                        listPointShedPoinzId.Add(ssss);
+                        var projected = ProjectPointToBrep(rotatedPoints[skedIndex], initialBrep);
+                        listPointShedPoinzId.Add(projected);
                     }
                     else
                     {
@@ -813,7 +813,7 @@ namespace App.Surfaces
             var tensionedAdjustmentAngles = new List<double>(dihedralAnglesIn);
 
             arrow = new List<Plane>();
-            var volnw = new List<Point3d>(segmentPoints);
+            var rotatedPoints = new List<Point3d>(segmentPoints);
             for (int i = 0; i < segmentPoints.Count; i++)
             {
                 if (i > 0)
@@ -824,7 +824,7 @@ namespace App.Surfaces
                 }
             }
 
-            if (volnw.Count == tensionedAdjustmentAngles.Count + 1
+            if (rotatedPoints.Count == tensionedAdjustmentAngles.Count + 1
                     && tensionedAdjustmentAngles.Count == arrow.Count)
             {
                 for (int i = 0; i < tensionedAdjustmentAngles.Count; i++)
@@ -832,8 +832,8 @@ namespace App.Surfaces
                     //На следующий заход
                     var a = tensionedAdjustmentAngles[i] / RadiansToDegrees;
                     var plane = arrow[i];
-                    var center = volnw[i];
-                    for (int j = i; j < volnw.Count; j++)
+                    var center = rotatedPoints[i];
+                    for (int j = i; j < rotatedPoints.Count; j++)
                     {
                         if (j < arrow.Count)
                         {
@@ -842,16 +842,16 @@ namespace App.Surfaces
                             arrow[j] = g;
                         }
 
-                        if (j < volnw.Count)
+                        if (j < rotatedPoints.Count)
                         {
                             var o = Transform.Rotation(a, plane.Normal, center);
-                            volnw[j] = o * volnw[j];
+                            rotatedPoints[j] = o * rotatedPoints[j];
                         }
                     }
                 }
             }
 
-            return volnw;
+            return rotatedPoints;
         }
 
         /// <summary>
@@ -934,17 +934,17 @@ namespace App.Surfaces
             var df = pointResult + firstNAP;
             firstNA.Unitize();
             firstNAP.Unitize();
-            var gfg1 = firstNAP + firstNA;
-            gfg1.Unitize();
-            gfg1 *= rotationAngle / 2;
-            var gg2 = gfg1 + pointResult;
+            var bisector = firstNAP + firstNA;
+            bisector.Unitize();
+            bisector *= rotationAngle / 2;
+            var bisectorPoint = bisector + pointResult;
             var diag = cf - df;
             if (diag.Length < 0.001) { diag = directionToPreviousPoint; }
-            var gh4 = gg2 - pointResult;
-            gh4.Unitize();
-            var centerPoint = pointResult + gh4 * (rotationAngle / 2);
-            var ert = new Plane(gg2, diag);
-            var preliminaryRibProjectionCircle = new Circle(ert, centerPoint, rotationAngle / 2);
+            var bisectorDirection = bisectorPoint - pointResult;
+            bisectorDirection.Unitize();
+            var centerPoint = pointResult + bisectorDirection * (rotationAngle / 2);
+            var circlePlane = new Plane(bisectorPoint, diag);
+            var preliminaryRibProjectionCircle = new Circle(circlePlane, centerPoint, rotationAngle / 2);
             preliminaryRibProjection.BaseCircle = preliminaryRibProjectionCircle;
 
 
@@ -1032,11 +1032,11 @@ namespace App.Surfaces
                 var normaltoRotate = Vector3d.CrossProduct(new Vector3d(third - penultimate), new Vector3d(last - penultimate));
 
 
-                var vvv = new Vector3d(last - penultimate);
-                vvv.Rotate(this.extensionAngle / RadiansToDegrees, normaltoRotate);
-                vvv.Unitize();
-                vvv *= extensionLength;
-                var dest = last + vvv;
+                var extension = new Vector3d(last - penultimate);
+                extension.Rotate(this.extensionAngle / RadiansToDegrees, normaltoRotate);
+                extension.Unitize();
+                extension *= extensionLength;
+                var dest = last + extension;
                 newSegmentPointsDistrib1.Add(dest);
             }
 
