@@ -173,22 +173,22 @@ namespace App.Caching
 
         public void BuildOutline()
         {
-            List<Rhino.Geometry.Curve> on1 = new List<Rhino.Geometry.Curve>();
-            List<Rhino.Geometry.Curve> om1 = new List<Rhino.Geometry.Curve>();
-            this.AddOffsetCurves(on1, om1, this.SeamCurves, this.SeamOffset);
-            this.AddOffsetCurves(on1, om1, this.FoldCurves, this.FoldOffset);
-            this.AddOffsetCurves(on1, om1, this.CutCurves, this.CutOffset);
-            this.AddOffsetCurves(on1, om1, this.LeftCurves, this.LeftOffset);
-            this.AddOffsetCurves(on1, om1, this.RightCurves, this.RightOffset);
-            this.AddOffsetCurves(on1, om1, this.TopCurves, this.TopOffset);
+            List<Rhino.Geometry.Curve> innerCurves = new List<Rhino.Geometry.Curve>();
+            List<Rhino.Geometry.Curve> outerCurves = new List<Rhino.Geometry.Curve>();
+            this.AddOffsetCurves(innerCurves, outerCurves, this.SeamCurves, this.SeamOffset);
+            this.AddOffsetCurves(innerCurves, outerCurves, this.FoldCurves, this.FoldOffset);
+            this.AddOffsetCurves(innerCurves, outerCurves, this.CutCurves, this.CutOffset);
+            this.AddOffsetCurves(innerCurves, outerCurves, this.LeftCurves, this.LeftOffset);
+            this.AddOffsetCurves(innerCurves, outerCurves, this.RightCurves, this.RightOffset);
+            this.AddOffsetCurves(innerCurves, outerCurves, this.TopCurves, this.TopOffset);
             for (int index = 0; index < this.UnlabeledCurves.Count; ++index)
-                on1.Add(this.UnlabeledCurves[index]);
-            Rhino.Geometry.Curve[] curveArray = Rhino.Geometry.Curve.JoinCurves(on1, 0.01);
+                innerCurves.Add(this.UnlabeledCurves[index]);
+            Rhino.Geometry.Curve[] curveArray = Rhino.Geometry.Curve.JoinCurves(innerCurves, 0.01);
             List<Rhino.Geometry.Curve> curveList = new List<Rhino.Geometry.Curve>();
             if (curveArray != null && curveArray.Length != 0)
                 curveList.AddRange(curveArray);
             this.JoinedCurves = CurveCloser.CloseCurves(curveList, 400.0, false);
-            this.PendingCurves = om1;
+            this.PendingCurves = outerCurves;
         }
 
         private void AddOffsetCurves(

@@ -702,11 +702,11 @@ namespace App.Surfaces
             }
 
             //  固定两边的定义域为0到1
-            var btmdo = new Interval(0.0, 1.0);
-            var topdo = new Interval(0.0, 1.0);
+            var bottomDomain = new Interval(0.0, 1.0);
+            var topDomain = new Interval(0.0, 1.0);
 
-            topLine.Domain = topdo;
-            btmLine.Domain = btmdo;
+            topLine.Domain = topDomain;
+            btmLine.Domain = bottomDomain;
 
             if (RightCurve() != null)
             {

@@ -164,10 +164,10 @@ namespace App.Surfaces {
 
         protected List<Curve> SplitAtIntersection(Curve curve, Curve guide, out bool was_splitted) {
             was_splitted = false;
-            List<Curve> ths = new List<Curve>();
+            List<Curve> result = new List<Curve>();
             if (guide == null) {
-                ths.Add(curve);
-                return ths;
+                result.Add(curve);
+                return result;
             }
             var intersections = Intersection.CurveCurve(curve, guide, 0.1, 0.1);
             Point3d knot = new Point3d();
@@ -198,14 +198,14 @@ namespace App.Surfaces {
                 }
                 parts = curve.Split(t);
                 if (parts != null) {
-                    ths.AddRange(parts); // split is fine
+                    result.AddRange(parts); // split is fine
                 } else {
-                    ths.Add(curve);
+                    result.Add(curve);
                 }
             } else {
-                ths.Add(curve);
+                result.Add(curve);
             }
-            return ths;
+            return result;
         }
 
         public void ApplyLayout(bool corners_only = false, bool with_bottom = false) {
