@@ -323,11 +323,12 @@ namespace App.Caching
 
 
 
-                if (unrolledBreps.Count()> 0 && Brep.JoinBreps(unrolledBreps, 0.001).Length > 0)
+                Brep[] joinedBreps = unrolledBreps.Count() > 0 ? Brep.JoinBreps(unrolledBreps, 0.001) : new Brep[0];
+                if (joinedBreps.Length > 0)
 
                 {
 
-                    OutputBrep = Brep.JoinBreps(unrolledBreps, 0.001)[0];
+                    OutputBrep = joinedBreps[0];
 
                     List<Curve> curves = new List<Curve>();
 
