@@ -58,7 +58,7 @@ namespace Canopy
             }
             else
             {
-                return 0;
+                return e.IsParallelTo(s) == -1 ? Math.PI : 0;
             }
         }
 

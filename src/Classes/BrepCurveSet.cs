@@ -107,6 +107,7 @@ namespace App.Surfaces
                             {
                                 controlPointGroup2Temp.Add(OutputCurves[j]);
                             }
+                            PulledCurve = Curve.JoinCurves(controlPointGroup2Temp).FirstOrDefault();
                         }
                     }
                 }

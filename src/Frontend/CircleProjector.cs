@@ -312,9 +312,9 @@ namespace App.Caching
                 rotationCircle.Rotate(reversed * (thirdAngle), SourceCircle.Plane.Normal, Anchor);
                 rotationCircle.Rotate(-reversed * (thirdAngle), rotationCircle.Normal, rotationCircle.Center);
 
-                TranslateAll(rotationCircle.Center - SourceCircle.Center);
+                ProjectedCircle.Translate(rotationCircle.Center - SourceCircle.Center);
 
-                Rhino.Geometry.Point3d circleClosestPoint = SourceCircle.ClosestPoint(Anchor);
+                Rhino.Geometry.Point3d circleClosestPoint = ProjectedCircle.ClosestPoint(Anchor);
 
                 Rhino.Geometry.Vector3d CircleMove = Anchor - circleClosestPoint;
 
@@ -428,7 +428,7 @@ namespace App.Caching
                         }
                         else
                         {
-                            TrimCurve = SourceCircle.ToNurbsCurve();
+                            concatenatedCurve = SourceCircle.ToNurbsCurve();
                             smallIsLargest = true;
 
                         }

@@ -81,14 +81,17 @@ public class BrepMeshBuilder : CurveHelper
         if (breps.Count > 0)
         {
             Point3d? center = null;
+            var wingBox = BoundingBox.Empty;
+            foreach (var brep in breps)
+                wingBox.Union(brep.GetBoundingBox(false));
             if (parameters.Strategy() == SimulationScope.Translate
                 && (model.MiddleStrut2?.IsBuilt() ?? false)
                 && model.MiddleStrut2.Breps?.Count > 0)
-                BuildTranslateShell(breps, center ?? Point3d.Unset, curves, midX, model, parameters, progress);
+                BuildTranslateShell(breps, center ?? wingBox.Center, curves, midX, model, parameters, progress);
             else if (parameters.Strategy() == SimulationScope.Presinter_1_8
                      && (model.MiddleStrut2?.IsBuilt() ?? false)
                      && model.MiddleStrut2.Breps?.Count > 0)
-                BuildCapShell(breps, center ?? Point3d.Unset, model, parameters, progress);
+                BuildCapShell(breps, center ?? wingBox.Center, model, parameters, progress);
             else
             {
                 progress?.Report(StringTable2.GetString555() + breps.Count + StringTable2.GetString556());

@@ -48,19 +48,17 @@ namespace Canopy
 
         private void LoadRecords (Rhino.RhinoDoc doc)
         {
-            try
+            var section = App.Resources.StringTable2.GetString425();
+
+            var entryNames = doc.Strings.GetEntryNames(section);
+
+            Records = new List<CurveRecord>();
+            for (int i = 0; i < entryNames.Length; i++)
             {
-                var section = App.Resources.StringTable2.GetString425();
-
-                var entryNames = doc.Strings.GetEntryNames(section);
-
-                Records = new List<CurveRecord>();
-                for (int i = 0; i < entryNames.Length; i++)
+                var name = entryNames[i];
+                try
                 {
-                    var name = entryNames[i];
                     var id = doc.Strings.GetValue(section, name);
-
-                    doc.Objects.Hide(Guid.Parse(id), true);
 
                     var curve = (Rhino.Geometry.Curve)doc.Objects.FindId(Guid.Parse(id)).Geometry;
                     CurveRecord record = new CurveRecord(curve);
@@ -70,30 +68,32 @@ namespace Canopy
                     record.Threshold = threshold;
 
                     Records.Add(record);
+
+                    doc.Objects.Hide(Guid.Parse(id), true);
                 }
+                catch (Exception ex) { Rhino.RhinoApp.WriteLine(section + " " + name + ": " + ex.Message); }
             }
-            catch { }
         }
         private void LoadCurves (Rhino.RhinoDoc doc)
         {
             var section = App.Resources.StringTable2.GetString427();
 
 
-            try
+            var entryNames = doc.Strings.GetEntryNames(section);
+
+
+            for (int i = 0; i < entryNames.Length; i++)
             {
-                var entryNames = doc.Strings.GetEntryNames(section);
-
-
-                for (int i = 0; i < entryNames.Length; i++)
+                var name = entryNames[i];
+                try
                 {
-                    var name = entryNames[i];
                     var id = doc.Strings.GetValue(section, name);
 
 
                     Curves.Add((Rhino.Geometry.Curve)doc.Objects.FindId(Guid.Parse(id)).Geometry);
                 }
+                catch (Exception ex) { Rhino.RhinoApp.WriteLine(section + " " + name + ": " + ex.Message); }
             }
-            catch { }
         }
     }
 }
